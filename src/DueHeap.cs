@@ -1,0 +1,104 @@
+using System.Collections.Generic;
+
+namespace UltimateQOL
+{
+    // Binary min-heap ordered by DeviceState.Due. Entries carry their own HeapIndex for
+    // O(log n) remove/reschedule.
+    internal sealed class DueHeap
+    {
+        internal int Count => _a.Count;
+        /// <summary>
+        /// On an empty heap, _a[0] throws.
+        /// </summary>
+        internal DeviceState Peek() => _a[0];
+
+        internal void Push(DeviceState s) { s.HeapIndex = _a.Count; _a.Add(s); SiftUp(s.HeapIndex); }
+
+        internal DeviceState Pop()
+        {
+            DeviceState top = _a[0];
+            RemoveAt(0);
+            return top;
+        }
+
+        internal void Remove(DeviceState s)
+        {
+            int i = s.HeapIndex;
+            // A stale or foreign index makes this a no-op apart from resetting HeapIndex to -1.
+            // Removing twice is therefore harmless.
+            if (i < 0 || i >= _a.Count || !ReferenceEquals(_a[i], s)) { s.HeapIndex = -1; return; }
+            RemoveAt(i);
+        }
+
+        // Re-evaluate after s.Due changed: float toward the front if it fires sooner, sink toward the back if later.
+        internal void Update(DeviceState s)
+        {
+            int i = s.HeapIndex;
+            if (i < 0 || i >= _a.Count || !ReferenceEquals(_a[i], s)) return;
+            SiftUp(i);
+            // This reads s.HeapIndex again because SiftUp may have moved s. At most one of the two
+            // sifts moves it.
+            SiftDown(s.HeapIndex);
+        }
+
+        private void RemoveAt(int i)
+        {
+            DeviceState removed = _a[i];
+            int last = _a.Count - 1;
+            if (i != last)
+            {
+                DeviceState moved = _a[last];
+                _a[i] = moved;
+                moved.HeapIndex = i;
+                _a.RemoveAt(last);
+                // The item that filled the gap can need to move either way depending on how it compares.
+                SiftUp(i);
+                // This uses moved.HeapIndex because SiftUp may already have relocated it.
+                SiftDown(moved.HeapIndex);
+            }
+            else
+            {
+                _a.RemoveAt(last);
+            }
+            removed.HeapIndex = -1;
+        }
+
+        private readonly System.Collections.Generic.List<DeviceState> _a = new System.Collections.Generic.List<DeviceState>(256);
+
+        private void Swap(int i, int j)
+        {
+            // Both entries get their HeapIndex updated, which keeps _a[k].HeapIndex == k for every
+            // k.
+            DeviceState t = _a[i]; DeviceState u = _a[j];
+            _a[i] = u; u.HeapIndex = i;
+            _a[j] = t; t.HeapIndex = j;
+        }
+
+        private void SiftUp(int i)
+        {
+            while (i > 0)
+            {
+                // For example, index 5 has parent 2, and index 2 has children 5 and 6.
+                int p = (i - 1) / 2;
+                if (_a[p].Due <= _a[i].Due) break;
+                Swap(i, p);
+                i = p;
+            }
+        }
+
+        private void SiftDown(int i)
+        {
+            int n = _a.Count;
+            while (true)
+            {
+                int l = 2 * i + 1;
+                if (l >= n) break;
+                int r = l + 1;
+                int m = (r < n && _a[r].Due < _a[l].Due) ? r : l;
+                if (_a[i].Due <= _a[m].Due) break;
+                Swap(i, m);
+                i = m;
+            }
+        }
+    }
+}
