@@ -228,7 +228,7 @@ namespace UltimateQOL {
             int ok = 0, no = 0;
             _seen = 0; _errors = 0; _lastError = "";
             try {
-                // A separate Harmony id, so UnpatchSelf removes only these hooks and leaves the
+                // A separate Harmony id, so UnpatchAll(Id) removes only these hooks and leaves the
                 // mod's other patches in place.
                 _h = new Harmony(OwnerId);
                 var pre = new HarmonyMethod(AccessTools.Method(typeof(ActionLogHooks), "InvPrefix"));
@@ -270,11 +270,11 @@ namespace UltimateQOL {
         }
 
         internal static void Disable() {
-            // _h is cleared before unpatching, so Enable can run again even if UnpatchSelf throws,
+            // _h is cleared before unpatching, so Enable can run again even if UnpatchAll throws,
             // and a second Disable does nothing.
             Harmony h = _h; _h = null;
             if (h == null) return;
-            try { h.UnpatchSelf(); } catch { }
+            try { h.UnpatchAll(h.Id); } catch { }
         }
 
         /// <summary>

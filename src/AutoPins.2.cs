@@ -29,8 +29,8 @@ namespace UltimateQOL
                         break;
                     }
                 // The first teleport at or below 3000 gives the pin position. A location without a
-                // dungeon category then counts as PortalIn.
-                if (tele != null) AutoPins.Register(tele, cat == PinCat.None ? PinCat.PortalIn : cat);
+                // dungeon category then counts as an unrecognised dungeon.
+                if (tele != null) AutoPins.Register(tele, cat == PinCat.None ? PinCat.Dungeon : cat);
                 else if (cat != PinCat.None) AutoPins.Register(__instance, cat);
                 var rune = __instance.GetComponentInChildren<RuneStone>(true);
                 if (rune != null) AutoPins.Register(rune, PinCat.Runestone);

@@ -36,7 +36,7 @@ namespace UltimateQOL
             long started = Perf.Begin();
             try { AutomationSystem.Tick(st); }
             catch (Exception ex) { st.NextCheck = Time.time + 60f; Warn("Station automation error (" + st.Def.Id + "): " + ex.Message); }
-            finally { Perf.End(Stage.Station, started); }
+            finally { Perf.End(Perf.Stations, started); }
         }
     }
 

@@ -82,7 +82,7 @@ namespace UltimateQOL
             Rect barRect;
             if (!QolUi.ScreenRect(gui.m_container, out barRect)) return;
             float s = QolUi.Scale;
-            string label = Translation.T("");
+            string label = Translation.T("cu_send");
             float bh = Mathf.Round(26f * s);
             float bw = Mathf.Round(Mathf.Max(92f * s, QolUi.Width(GameSkin.ButtonText ?? QolUi.Name, label) + 20f * s));
             float by = Mathf.Min(barRect.yMax - bh * 0.5f, Screen.height - bh - 2f);

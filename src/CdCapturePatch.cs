@@ -23,7 +23,7 @@ namespace UltimateQOL
             {
                 // Finds the first BinaryWriter.Write(byte[]) in the save routine, the call that
                 // writes the file contents.
-                var matcher = new CodeMatcher(list).MatchForward(false, new CodeMatch(OpCodes.Callvirt, ArrayWriter));
+                var matcher = new CodeMatcher(list).MatchStartForward(new CodeMatch(OpCodes.Callvirt, ArrayWriter));
                 if (matcher.IsInvalid || Hook == null)
                 {
                     Plugin.Warn("CharacterData: the character save of this game version was not recognised; capturing is disabled.");

@@ -71,7 +71,7 @@ namespace UltimateQOL
         }
 
         private static AnimalDef AddAnimal(string id, string prefab, string nameKey, string icon, string young,
-            bool isExtra, bool canBreed, bool native)
+            bool isExtra = false, bool canBreed = true, bool native = true)
         {
             var def = new AnimalDef { Id = id, Prefab = prefab, Young = young, NameKey = nameKey, IconPrefab = icon,
                 Extra = isExtra, CanBreed = canBreed, Native = native };

@@ -178,7 +178,7 @@ namespace UltimateQOL
             return p == null ? 0 : ContainerRegistry.FreeSpaceFor(p.GetInventory(), sample);
         }
 
-        internal static void Begin(string token, int amount, int source)
+        internal static void Begin(string token, int amount, int source = FromPanel)
         {
             Player p = Player.m_localPlayer;
             if (p == null || string.IsNullOrEmpty(token) || amount <= 0) return;
@@ -194,7 +194,7 @@ namespace UltimateQOL
             Step(p);
         }
 
-        internal static void Cancel(int source)
+        internal static void Cancel(int source = FromPanel)
         {
             // Only the surface that started the run may cancel it. A cancel from the other source
             // is ignored.

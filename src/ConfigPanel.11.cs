@@ -600,8 +600,8 @@ namespace UltimateQOL
             Commit(Cfg.AnimalExtra, string.Join(",", list.ToArray()));
         }
 
-        private static PanelPage AddPage(string id, string title, string intro, string icon, bool iconIsItem,
-            StationDef station, string section)
+        private static PanelPage AddPage(string id, string title, string intro, string icon, bool iconIsItem = false,
+            StationDef station = null, string section = null)
         {
             var page = new PanelPage { Id = id, TitleKey = title, IntroKey = intro, IconPrefab = icon, IconIsItem = iconIsItem, Station = station, SectionKey = section };
             Pages.Add(page);

@@ -216,7 +216,7 @@ namespace UltimateQOL
         /// <summary>
         /// Any non-bool effective value reads as false.
         /// </summary>
-        private static object ShownBool(Setting s) { object v = s.Effective; return v is bool ? (bool)v : false; }
+        private static bool ShownBool(Setting s) { object v = s.Effective; return v is bool ? (bool)v : false; }
         /// <summary>
         /// Types other than int and float read as 0.
         /// </summary>
@@ -439,7 +439,7 @@ namespace UltimateQOL
             GUI.Label(new Rect(x, y, size.x + 2f, size.y), text, style);
         }
 
-        private static bool Button(Rect r, string text, int kind, bool enabled)
+        private static bool Button(Rect r, string text, int kind = 0, bool enabled = true)
         {
             bool prior = GUI.enabled;
             GUI.enabled = prior && enabled;

@@ -184,16 +184,6 @@ namespace UltimateQOL
         private static readonly string[] DrawerLenKeys = new string[] { "dr_len_0", "dr_len_1", "dr_len_2" };
         private static readonly string[] StoneMapKeys = new string[] { "us_map_0", "us_map_1", "us_map_2" };
 
-        private sealed class ScreenRow
-        {
-            internal Func<bool> Server;
-            internal BoolSetting Off;
-            internal string Key;
-            internal string Name;
-            internal string Help;
-            internal float HelpH;
-            internal float HelpW = -1f;
-        }
         private static readonly BossTable[] BossTables = new BossTable[6];
         /// <summary>
         /// The fractions in each column set sum to 1 (0.30 + 0.17 + 0.15 + 0.38, and likewise
@@ -269,14 +259,6 @@ namespace UltimateQOL
         private static readonly List<float> _cfAreaH = new List<float>(8);
         private static readonly List<int> _cfAreaState = new List<int>(8);
 
-        private sealed class PlaceIcon
-        {
-            internal string Name;
-            internal string Title;
-            internal string Label;
-            internal Sprite Icon;
-            internal float LabelScale = -1f;
-        }
         private static readonly List<PlaceIcon> _places = new List<PlaceIcon>(48);
         private static readonly List<string> _placeExtra = new List<string>(8);
         private static float _placesAt = -100f;
@@ -302,13 +284,6 @@ namespace UltimateQOL
         private static readonly Dictionary<int, float> Pending = new Dictionary<int, float>();
         private static readonly int[] TableShown = new int[11];
         private static readonly float[] TableChances = new float[11];
-        private sealed class CmdListState
-        {
-            internal List<string> Names;
-            internal string Source;
-            internal string Control;
-            internal string Input = "";
-        }
         private static readonly CmdListState _blockList = new CmdListState { Control = "UQ_BlockCmd" };
         private static readonly CmdListState _allowList = new CmdListState { Control = "UQ_AllowCmd" };
         private static readonly List<MonRow> _monRows = new List<MonRow>(40);

@@ -125,7 +125,7 @@ internal sealed partial class ConfigPanel : MonoBehaviour
     t.Top = Translation.T(BossRules.PerPlayer ? "bg_portal_personal" : "bg_portal_world");
     t.TopKind = 2;
     t.Cols = PortalCols;
-    t.Header = [Translation.T("bg_tb_items"), Translation.T("bg_tb_needs"), Translation.T("")];
+    t.Header = [Translation.T("bg_tb_items"), Translation.T("bg_tb_needs"), Translation.T("bg_tb_state")];
 
     var rule = BossRules.PortalRule;
     var icons = new List<Sprite>(8);
@@ -157,7 +157,7 @@ internal sealed partial class ConfigPanel : MonoBehaviour
     t.Top = Translation.T(BossRules.PerPlayer ? "bg_dungeon_personal" : "bg_dungeon_world");
     t.TopKind = 2;
     t.Cols = BiomeCols;
-    t.Header = [Translation.T("bg_tb_biome"), Translation.T("bg_tb_opens"), Translation.T("")];
+    t.Header = [Translation.T("bg_tb_biome"), Translation.T("bg_tb_opens"), Translation.T("bg_tb_state")];
 
     var rule = BossRules.DungeonRule;
     for (var i = 0; i < BossBiomes.Order.Length; i++)
@@ -197,7 +197,7 @@ internal sealed partial class ConfigPanel : MonoBehaviour
     t.Top = Translation.T("bg_rewards_box");
     t.TopKind = 3;
     t.Cols = BiomeCols;
-    t.Header = [Translation.T("bg_tb_biome"), Translation.T("bg_tb_boss"), Translation.T("")];
+    t.Header = [Translation.T("bg_tb_biome"), Translation.T("bg_tb_boss"), Translation.T("bg_tb_state")];
 
     var rule = BossRules.PeacefulRule;
     for (var i = 0; i < BossBiomes.Order.Length; i++)
@@ -209,7 +209,7 @@ internal sealed partial class ConfigPanel : MonoBehaviour
       int style;
       if (!rule || boss == null)
       {
-        state = Translation.T("");
+        state = Translation.T("bg_st_no");
         style = 4;
       }
       else if (BossRules.WorldDefeated(boss))
@@ -232,7 +232,7 @@ internal sealed partial class ConfigPanel : MonoBehaviour
     int mistStyle;
     if (!mistoff)
     {
-      mist = Translation.T("");
+      mist = Translation.T("bg_st_no");
       mistStyle = 4;
     }
     else if (BossRules.IsDefeated(q))
@@ -411,7 +411,7 @@ internal sealed partial class ConfigPanel : MonoBehaviour
         y += btnH + 8f * _scale;
       }
 
-      if (draw && Button(new Rect(x, y, w, btnH), label, false, editing))
+      if (draw && Button(new Rect(x, y, w, btnH), label, 0, editing))
       {
         var step = i < PlanSteps.Length ? PlanSteps[i] : 0;
         var edits = new List<KeyValuePair<Setting, object>>();

@@ -6,8 +6,6 @@ namespace UltimateQOL;
 
 internal sealed partial class ConfigPanel : MonoBehaviour
 {
-  /// <summary>Cached icons by item prefab name.</summary>
-  private static readonly Dictionary<string, Sprite> BossItemSprites = new();
   private static bool _bossSpritesBuilt;
 
   /// <summary>Item sprite for a prefab id, from a table built once ObjectDB has items.</summary>
@@ -124,7 +122,7 @@ internal sealed partial class ConfigPanel : MonoBehaviour
       Label(new Rect(textX, bx.y + 6f * _scale, Mathf.Max(10f, bx.x - textX - 8f * _scale), 20f * _scale), e.FitVersionText, _sMeta);
     }
 
-    if (Button(bx, actLabel, true, true))
+    if (Button(bx, actLabel, 1, true))
     {
       if (!string.IsNullOrEmpty(e.Url))
         IntegrationHub.Open(e, ConfigSync.LocalCanEdit);

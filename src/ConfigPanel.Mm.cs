@@ -160,10 +160,6 @@ namespace UltimateQOL
 
         private static string _planText;
 
-        private static bool _bossSpritesBuilt;
-        private static Texture2D _slotTex;
-        private static Texture2D _modTagTex;
-
         private const int RcMaxText = 60000;
         private static int     _rcTab;
         private static string  _rcSel;
@@ -181,6 +177,25 @@ namespace UltimateQOL
         private const int MgMods = 43;
         private const int MgConflicts = 44;
         private const int MgPerms = 45;
+
+        // The page ids the server pages are built with; DrawCustom and CustomHeight pick each
+        // page's drawer by them. The Qol pages have no drawer: they show their cards alone.
+        private static class Helpers
+        {
+            internal const int PagePerformance = 4, PageMonitor = 5, PageCommands = 6, PageMap = 7, PageQol = 8;
+        }
+
+        // A page whose Custom is None has no block under its cards.
+        private static class PageCustom
+        {
+            internal const int None = 0;
+        }
+
+        // The button kinds of Button: 0 plain, 1 gold (primary), 2 green (on), 3 red (off).
+        private static class BS
+        {
+            internal const int Off = 0, Gold = 1, Safe = 2, Danger = 3;
+        }
 
         private static string _mgConfirm;
         private static float _mgConfirmUntil;

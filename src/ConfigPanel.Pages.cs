@@ -508,7 +508,7 @@ internal sealed partial class ConfigPanel : MonoBehaviour
         bool dividerPending = true;
         for (int i = 0; i < Cfg.Devices.Count; i++)
         {
-            BaseDeviceDef device = Cfg.Devices[i];
+            DeviceDef device = Cfg.Devices[i];
             if (device.Id == "FrostFoundry") continue;
             AddDevicePage(device, dividerPending ? "side_devices" : null);
             dividerPending = false;                             // The label goes above the first of these

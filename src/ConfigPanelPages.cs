@@ -314,14 +314,6 @@ namespace UltimateQOL
         // A level 0-2, with 2 the bad end.
         private static int Lvl(float v, float warn, float bad) { return v > bad ? 2 : v > warn ? 1 : 0; }
 
-        private sealed class MonRow
-        {
-            public string Label;
-            public string Value;
-            public int State;
-            public float H;
-        }
-
         private static void MonHead(string key)
         {
             _monRows.Add(new MonRow { Label = Translation.T(key).ToUpperInvariant(), Value = null, State = -1 });

@@ -7,15 +7,16 @@ namespace UltimateQOL
     internal static class ConnectionInfo
     {
         internal enum Hosting { Unknown, Local, Dedicated, Remote }
-        internal enum Backend { Unknown, Steamworks, PlayFab }
+        internal enum Backend { Unknown, Steamworks, PlayFab, None }
 
         internal static Backend CurrentBackend()
         {
             // Any exception while reading game state counts as Unknown, so the text never throws.
             try
             {
+                // Outside a session no network backend is in use.
                 if (ZNet.instance == null)
-                    return Backend.Unknown;
+                    return Backend.None;
                 // Each backend value the game reports is mapped to this add-on's own enum;
                 // anything unrecognised counts as Unknown.
                 switch (ZNet.m_onlineBackend)

@@ -115,7 +115,7 @@ namespace UltimateQOL
         }
 
         /// <summary>A single-item clone of the prefab's item at full durability and the current world level, ready for adding.</summary>
-        internal static ItemDrop.ItemData Template(ItemDrop prefab, bool cheated)
+        internal static ItemDrop.ItemData Template(ItemDrop prefab, bool cheated = false)
         {
             ItemDrop.ItemData d = prefab.m_itemData.Clone();
             d.m_stack = 1;

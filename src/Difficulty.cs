@@ -76,6 +76,13 @@ namespace UltimateQOL
         internal static float EnemyHealth { get { return On ? Mathf.Max(0.1f, Pct(Cfg.DfEnemyHealth)) : 1f; } }
         internal static float BossHealth { get { return On ? Mathf.Max(0.1f, Pct(Cfg.DfBossHealth)) : 1f; } }
 
+        /// <summary>The health factor the health texts divide by: boss or enemy health while on,
+        /// else 1.</summary>
+        internal static float ExtraHealth(bool boss) { return boss ? BossHealth : EnemyHealth; }
+
+        /// <summary>Stamina regen factor on top of the world rate while on, else 1.</summary>
+        internal static float RegenFactor { get { return On ? Mathf.Max(0.1f, Pct(Cfg.DfStaminaRegen)) : 1f; } }
+
         internal static void Apply()
         {
             try
@@ -145,6 +152,11 @@ namespace UltimateQOL
         static float _durability = 1f;
         static float _food = 1f;
         static float _carry = 1f;
+
+        /// <summary>The world's own rates, before the multipliers above.</summary>
+        internal static float WorldEnemyDamage { get { return _enemyDmg; } }
+        internal static float WorldPlayerDamage { get { return _playerDmg; } }
+        internal static float WorldLevelUp { get { return _levelUp; } }
         #endregion
     }
 

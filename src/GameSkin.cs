@@ -18,6 +18,9 @@ namespace UltimateQOL
         static float _styleScale = -1;
         static Font _buttonFont;
 
+        /// <summary>Button kinds for <see cref="Button"/>: the neutral tint and the positive gold one.</summary>
+        internal const int Plain = 0, Primary = 1;
+
         /// <summary>
         /// Ready triggers a load attempt and turns true only once a panel sprite has been found and
         /// passes Usable.
@@ -184,7 +187,7 @@ namespace UltimateQOL
             return true;
         }
 
-        internal static bool Sunken(Rect r, bool focus)
+        internal static bool Sunken(Rect r, bool focus = false)
         {
             Load();
             if (_sunken == null || _panel == null) return false;

@@ -186,8 +186,8 @@ namespace UltimateQOL
             { return new FieldSpec { Code = code, Field = null, Group = 6, Kind = FKind.Float, Min = min, Max = max, Status = true, StatusField = field, Skill = slot }; }
         private static FieldSpec D(string code, int index, bool level)
             { return new FieldSpec { Code = code, Field = null, Group = 2, Kind = FKind.Float, Min = 0f, Max = 100000f, Damage = index, Level = level }; }
-        private static FieldSpec St(string code, string field, float min, float max)
-            { return new FieldSpec { Code = code, Field = null, Group = 6, Kind = FKind.Float, Min = min, Max = max, Status = true, StatusField = field }; }
+        private static FieldSpec St(string code, string field, float min, float max, FKind kind = FKind.Float)
+            { return new FieldSpec { Code = code, Field = null, Group = 6, Kind = kind, Min = min, Max = max, Status = true, StatusField = field }; }
 
         // The resistance a stats effect gives against one damage kind, an exact entry before a shared one
         private static int ResGet(SE_Stats ss, int index)
@@ -281,6 +281,17 @@ namespace UltimateQOL
             if (t == typeof(int)) return Mathf.RoundToInt(value);
             if (t == typeof(float)) return value;
             return Convert.ChangeType(value, t, CultureInfo.InvariantCulture);
+        }
+
+        // Any stored value as a float: a vector gives its height, as FromFloatOn writes it
+        private static float ToFloat(object value)
+        {
+            if (value == null) return 0f;
+            if (value is float) return (float)value;
+            if (value is bool) return (bool)value ? 1f : 0f;
+            if (value is Vector3) return ((Vector3)value).y;
+            if (value is Enum) return Convert.ToInt32(value, CultureInfo.InvariantCulture);
+            return Convert.ToSingle(value, CultureInfo.InvariantCulture);
         }
 
         // A short number for an effect, from its name, never zero for an effect
@@ -447,45 +458,45 @@ namespace UltimateQOL
                     F("durl", "m_durabilityPerLevel", 4, FKind.Float, 0f, 1000000f),
                     F("udd", "m_useDurabilityDrain", 4, FKind.Float, 0f, 1000f),
                     F("dds", "m_durabilityDrain", 4, FKind.Float, 0f, 100f),
-                    F("mov", "m_movementModifier", 5, FKind.Float, -1f, 100f),
-                    F("eir", "m_eitrRegenModifier", 5, FKind.Float, -10f, 1000f),
-                    F("hms", "m_homeItemsStaminaModifier", 5, FKind.Float, -10f, 1000f),
-                    F("htr", "m_heatResistanceModifier", 5, FKind.Float, -10f, 1000f),
-                    F("jps", "m_jumpStaminaModifier", 5, FKind.Float, -10f, 1000f),
-                    F("ats", "m_attackStaminaModifier", 5, FKind.Float, -10f, 1000f),
-                    F("bls", "m_blockStaminaModifier", 5, FKind.Float, -10f, 1000f),
-                    F("dgs", "m_dodgeStaminaModifier", 5, FKind.Float, -10f, 1000f),
-                    F("sws", "m_swimStaminaModifier", 5, FKind.Float, -10f, 1000f),
-                    F("sns", "m_sneakStaminaModifier", 5, FKind.Float, -10f, 1000f),
-                    F("rns", "m_runStaminaModifier", 5, FKind.Float, -10f, 1000f),
+                    F("mov", "m_movementModifier", 5, FKind.Norm, -1f, 100f),
+                    F("eir", "m_eitrRegenModifier", 5, FKind.Norm, -10f, 1000f),
+                    F("hms", "m_homeItemsStaminaModifier", 5, FKind.Norm, -10f, 1000f),
+                    F("htr", "m_heatResistanceModifier", 5, FKind.Norm, -10f, 1000f),
+                    F("jps", "m_jumpStaminaModifier", 5, FKind.Norm, -10f, 1000f),
+                    F("ats", "m_attackStaminaModifier", 5, FKind.Norm, -10f, 1000f),
+                    F("bls", "m_blockStaminaModifier", 5, FKind.Norm, -10f, 1000f),
+                    F("dgs", "m_dodgeStaminaModifier", 5, FKind.Norm, -10f, 1000f),
+                    F("sws", "m_swimStaminaModifier", 5, FKind.Norm, -10f, 1000f),
+                    F("sns", "m_sneakStaminaModifier", 5, FKind.Norm, -10f, 1000f),
+                    F("rns", "m_runStaminaModifier", 5, FKind.Norm, -10f, 1000f),
                     St("se_dur", "m_ttl", 0f, 100000f),
                     St("se_hot", "m_healthOverTime", 0f, 100000f),
                     St("se_sot", "m_staminaOverTime", 0f, 100000f),
                     St("se_eot", "m_eitrOverTime", 0f, 100000f),
-                    St("se_hreg", "m_healthRegenMultiplier", 0f, 100f),
-                    St("se_sreg", "m_staminaRegenMultiplier", 0f, 100f),
-                    St("se_ereg", "m_eitrRegenMultiplier", 0f, 100f),
-                    St("se_spd", "m_speedModifier", -1f, 100f),
+                    St("se_hreg", "m_healthRegenMultiplier", 0f, 100f, FKind.Mult),
+                    St("se_sreg", "m_staminaRegenMultiplier", 0f, 100f, FKind.Mult),
+                    St("se_ereg", "m_eitrRegenMultiplier", 0f, 100f, FKind.Mult),
+                    St("se_spd", "m_speedModifier", -1f, 100f, FKind.Norm),
                     St("se_cw", "m_addMaxCarryWeight", 0f, 100000f),
                     St("se_arm", "m_addArmor", 0f, 100000f),
-                    St("se_jump", "m_jumpModifier", -1f, 100f),
-                    St("se_fall", "m_fallDamageModifier", -1f, 100f),
-                    St("se_dmg", "m_damageModifier", -100f, 1000f),
+                    St("se_jump", "m_jumpModifier", -1f, 100f, FKind.Norm),
+                    St("se_fall", "m_fallDamageModifier", -1f, 100f, FKind.Norm),
+                    St("se_dmg", "m_damageModifier", -100f, 1000f, FKind.Norm),
                     St("se_hup", "m_healthUpFront", 0f, 100000f),
                     St("se_sup", "m_staminaUpFront", 0f, 100000f),
                     St("se_eup", "m_eitrUpFront", 0f, 100000f),
-                    St("se_jsu", "m_jumpStaminaUseModifier", -1f, 10f),
-                    St("se_asu", "m_attackStaminaUseModifier", -1f, 10f),
-                    St("se_bsu", "m_blockStaminaUseModifier", -1f, 10f),
-                    St("se_dsu", "m_dodgeStaminaUseModifier", -1f, 10f),
-                    St("se_wsu", "m_swimStaminaUseModifier", -1f, 10f),
-                    St("se_hsu", "m_homeItemStaminaUseModifier", -1f, 10f),
-                    St("se_nsu", "m_sneakStaminaUseModifier", -1f, 10f),
-                    St("se_usu", "m_runStaminaUseModifier", -1f, 10f),
-                    St("se_noi", "m_noiseModifier", -1f, 10f),
-                    St("se_stl", "m_stealthModifier", -1f, 10f),
-                    St("se_swp", "m_swimSpeedModifier", -1f, 100f),
-                    St("se_stg", "m_staggerModifier", -1f, 10f),
+                    St("se_jsu", "m_jumpStaminaUseModifier", -1f, 10f, FKind.Norm),
+                    St("se_asu", "m_attackStaminaUseModifier", -1f, 10f, FKind.Norm),
+                    St("se_bsu", "m_blockStaminaUseModifier", -1f, 10f, FKind.Norm),
+                    St("se_dsu", "m_dodgeStaminaUseModifier", -1f, 10f, FKind.Norm),
+                    St("se_wsu", "m_swimStaminaUseModifier", -1f, 10f, FKind.Norm),
+                    St("se_hsu", "m_homeItemStaminaUseModifier", -1f, 10f, FKind.Norm),
+                    St("se_nsu", "m_sneakStaminaUseModifier", -1f, 10f, FKind.Norm),
+                    St("se_usu", "m_runStaminaUseModifier", -1f, 10f, FKind.Norm),
+                    St("se_noi", "m_noiseModifier", -1f, 10f, FKind.Norm),
+                    St("se_stl", "m_stealthModifier", -1f, 10f, FKind.Norm),
+                    St("se_swp", "m_swimSpeedModifier", -1f, 100f, FKind.Norm),
+                    St("se_stg", "m_staggerModifier", -1f, 10f, FKind.Norm),
                     St("se_tmb", "m_timedBlockBonus", 0f, 100f),
                     Sk("se_sk1", "m_skillLevelModifier", 1, -100f, 100f),
                     Sk("se_sk2", "m_skillLevelModifier2", 2, -100f, 100f),
@@ -507,10 +518,10 @@ namespace UltimateQOL
                     all.Add(At(n, "hp", "m_attackHealth", FKind.Float, 0f, 1000f));
                     all.Add(At(n, "rng", "m_attackRange", FKind.Float, 0f, 100f));
                     all.Add(At(n, "ang", "m_attackAngle", FKind.Float, 0f, 360f));
-                    all.Add(At(n, "spd", "m_speedFactor", FKind.Float, 0f, 5f));
-                    all.Add(At(n, "dmg", "m_damageMultiplier", FKind.Float, 0f, 100f));
-                    all.Add(At(n, "frc", "m_forceMultiplier", FKind.Float, 0f, 100f));
-                    all.Add(At(n, "stg", "m_staggerMultiplier", FKind.Float, 0f, 100f));
+                    all.Add(At(n, "spd", "m_speedFactor", FKind.Mult, 0f, 5f));
+                    all.Add(At(n, "dmg", "m_damageMultiplier", FKind.Mult, 0f, 100f));
+                    all.Add(At(n, "frc", "m_forceMultiplier", FKind.Mult, 0f, 100f));
+                    all.Add(At(n, "stg", "m_staggerMultiplier", FKind.Mult, 0f, 100f));
                     all.Add(At(n, "rec", "m_recoilPushback", FKind.Float, 0f, 100f));
                     all.Add(At(n, "rsk", "m_raiseSkillAmount", FKind.Float, 0f, 10f));
                     all.Add(At(n, "pvl", "m_projectileVel", FKind.Float, 0f, 500f, 2));
@@ -940,7 +951,11 @@ namespace UltimateQOL
         {
             Float,
             Int,
-            Bool
+            Bool,
+            // A factor around 1, stepped by its own size
+            Mult,
+            // A change around 0, where -0.05 means 5 % less
+            Norm
         }
     }
 }

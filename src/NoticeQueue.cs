@@ -124,13 +124,13 @@ namespace UltimateQOL
     [HarmonyPatch(typeof(MessageHud), "ShowMessage")]
     internal static class NoticeQueueMessagePatch
     {
-        private static bool Prefix(MessageHud.MessageType type, string text, int amount)
+        private static bool Prefix(MessageHud.MessageType type, string text, int amount, Sprite icon)
         {
             // A failure in the skill check is ignored so the message continues normally.
             try { if (SkillProgress.HideGameMessage(text)) return false; } catch { }
             if (Cfg.LeftSideNotifications == null || !Cfg.LeftSideNotifications.Value ||
                 type != MessageHud.MessageType.TopLeft) return true;
-            NoticeQueue.Add(text, amount);
+            NoticeQueue.Add(text, amount, icon);
             // Returning false stops the game showing the message itself.
             return false;
         }

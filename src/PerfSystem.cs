@@ -1269,3 +1269,10 @@ internal static class PerfSystem
         return _others;
     }
 }
+
+/// <summary>A fireplace that appears while the fire rate is lowered gets the lowered rate too.</summary>
+[HarmonyPatch(typeof(Fireplace), "Awake")]
+internal static class PerfFireplaceAwakePatch
+{
+    private static void Postfix(Fireplace __instance) { PerfSystem.FireplaceAwake(__instance); }
+}

@@ -467,7 +467,7 @@ namespace UltimateQOL
         {
             try { Background.Wait(5000); } catch { }
             try { if (_watcher != null) _watcher.Dispose(); } catch { }
-            try { if (_harmony != null) _harmony.UnpatchSelf(); } catch { }
+            try { if (_harmony != null) _harmony.UnpatchAll(_harmony.Id); } catch { }
         }
 
         internal static void Log(string message)

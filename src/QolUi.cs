@@ -411,7 +411,7 @@ internal static class QolUi
         Card(r);
     }
 
-    internal static void Frame(Rect r, float t)
+    internal static void Frame(Rect r, float t = 1f)
     {
         Ensure();
         if (Event.current.type != EventType.Repaint)
@@ -447,7 +447,7 @@ internal static class QolUi
         GUI.Label(r, text ?? "", style);
     }
 
-    internal static bool Button(Rect r, string text, int kind, bool enabled)
+    internal static bool Button(Rect r, string text, int kind = 0, bool enabled = true)
     {
         Ensure();
         // A disabled button never shows hover.

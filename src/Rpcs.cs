@@ -1,6 +1,6 @@
 namespace UltimateQOL
 {
-    internal enum CardKind  { Toggle, Number, Key }
+    internal enum CardKind  { Toggle, Number, Key, Text, Color, Action }
 
     internal enum CdPhase  { Waiting, Evaluating, Restoring, WaitUpload, Registering, Active, Closing }
 
@@ -54,43 +54,4 @@ namespace UltimateQOL
     internal enum DeviceKind  { Torch, Fire, Cooking, Fermenter, Beehive, SapCollector, Shield, Ballista }
 
     internal enum MgRole  { Player, Moderator, Admin, Master }
-
-    internal enum PinCat
-    {
-        None,
-        Dungeon,
-        Runestone,
-        Boss,
-        DunBurial,
-        DunSunken,
-        DunFrost,
-        DunMine,
-        DunTroll,
-        DunPutrid,
-        DunTunnels,
-        DunMork,
-        Copper,
-        Tin,
-        Iron,
-        Silver,
-        Obsidian,
-        Flametal,
-        BlackMarble,
-        Bloodgold,
-        Leviathan,
-        OreOther,
-        Raspberry,
-        Blueberry,
-        Cloudberry,
-        Thistle,
-        Mushroom,
-        Dandelion,
-        Fiddlehead,
-        SmokePuff,
-        Lingonberry,
-        /// <summary>
-        /// Count is the number of categories and is used as a size, not as a category.
-        /// </summary>
-        Count,
-    }
 }

@@ -34,7 +34,7 @@ namespace UltimateQOL
         internal static bool IsOpen { get { return _open; } }
 
         // The slider top is what is in reach and also fits in the backpack.
-        internal static void Open(string token, string name, Sprite icon, int source)
+        internal static void Open(string token, string name, Sprite icon, int source = ChestTake.FromPanel)
         {
             Player p = Player.m_localPlayer;
             if (p == null || string.IsNullOrEmpty(token)) return;
@@ -72,7 +72,7 @@ namespace UltimateQOL
         }
 
         // One surface closing closes the picker layered on it - nothing waits.
-        internal static void CloseFor(int source)
+        internal static void CloseFor(int source = ChestTake.FromPanel)
         {
             if (_open && _source == source) Close();
         }

@@ -75,6 +75,12 @@ namespace UltimateQOL
         }
     }
 
+    /// <summary>The values of <see cref="DisconnectNotice.Kind"/> that read differently from a kick.</summary>
+    internal static class DisconnectReason
+    {
+        internal const int Banned = 2, ModMismatch = 3;
+    }
+
     // Se descarta la sesion cliente en cuanto ZNet se destruye.
     [HarmonyPatch(typeof(ZNet), "OnDestroy")]
     internal static class ManagementSessionPatch

@@ -44,7 +44,7 @@ namespace UltimateQOL
             return false;
         }
 
-        internal static void SendAction(ZDOID id, int act, int amount)
+        internal static void SendAction(ZDOID id, int act, int amount = 0)
         {
             if (!ServerReady())
                 return;

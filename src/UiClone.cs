@@ -64,7 +64,7 @@ namespace UltimateQOL
         }
 
         internal static GameObject Make(Transform source, Transform parent, string name,
-            bool clicksThrough, bool leafOnly)
+            bool clicksThrough = true, bool leafOnly = false)
         {
             if (source == null || parent == null)
                 return null;

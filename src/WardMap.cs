@@ -290,7 +290,7 @@ namespace UltimateQOL
         static bool ServerKnowsIt()
         {
             // A missing version becomes "", which fails to parse and counts as too old.
-            try { return Version.TryParse(ConfigSync.ServerVersion ?? "", out Version v) && v >= new Version(1, 0, 5); }
+            try { return System.Version.TryParse(ConfigSync.ServerVersion ?? "", out System.Version v) && v >= new System.Version(1, 0, 5); }
             catch { return false; }
         }
 

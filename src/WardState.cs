@@ -24,6 +24,14 @@ internal sealed class WardState : MonoBehaviour
     internal int Shape;
     private bool _wasActive;
 
+    /// <summary>The values stored in the ward's ZDO under WardSystem.ShapeHash.</summary>
+    internal enum WardShape
+    {
+        Circle = 0,
+        Square = 1,
+        Rectangle = 2,
+    }
+
     /// <summary>
     /// This is the radius of a circle that encloses the whole area, and it is copied into
     /// Area.m_radius. For a rectangle it is the half-diagonal: X=3, Z=4 gives 5.

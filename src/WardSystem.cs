@@ -374,7 +374,7 @@ namespace UltimateQOL
         }
 
         // ---- messaging ----
-        internal static void Send(WardState ws, int op, Action<ZPackage> args)
+        internal static void Send(WardState ws, int op, Action<ZPackage> args = null)
         {
             var p = Player.m_localPlayer;
             if (ws == null || ws.NView == null || !ws.NView.IsValid() || p == null) return;

@@ -1,0 +1,76 @@
+// Stand-in for the game's Attack: one weapon attack (melee or projectile) and its settings.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+[Serializable]
+public class Attack
+{
+    public string m_attackAnimation = "";
+    public GameObject m_attackProjectile;
+    public float m_attackStamina = 10f;
+    public float m_attackEitr;
+    public string m_drawAnimationState = "";
+    public bool m_bowDraw;
+    public float m_drawDurationMin = 1f;
+    public bool m_requiresReload;
+    public float m_reloadTime = 2f;
+    public float m_projectileVel = 10f;
+    public float m_projectileVelMin = 2f;
+    public float m_projectileAccuracy = 10f;
+    public float m_projectileAccuracyMin = 20f;
+    public float m_recoilPushback;
+    public float m_speedFactor = 0.2f;
+    public float m_attackRange = 1.5f;
+
+    public Humanoid m_character;
+    public ItemDrop.ItemData m_weapon;
+    public ItemDrop.ItemData m_ammoItem;
+
+    public Attack Clone()
+    {
+        return (Attack)MemberwiseClone();
+    }
+
+    public bool Start(Humanoid character, ItemDrop.ItemData weapon)
+    {
+        m_character = character;
+        m_weapon = weapon;
+        if (!string.IsNullOrEmpty(weapon.m_shared.m_ammoType))
+        {
+            m_ammoItem = character.GetInventory().GetAmmoItem(weapon.m_shared.m_ammoType);
+            if (m_ammoItem == null) return false;
+        }
+        OnAttackTrigger();
+        return true;
+    }
+
+    public void OnAttackTrigger()
+    {
+        if (m_attackProjectile != null) FireProjectileBurst();
+        else DoMeleeAttack();
+    }
+
+    public void DoMeleeAttack()
+    {
+        Vector3 origin = m_character.transform.position;
+        foreach (Character other in Character.GetAllCharacters().ToArray())
+        {
+            if (other == m_character || other.IsDead()) continue;
+            if (Vector3.Distance(other.transform.position, origin) > m_attackRange) continue;
+            HitData hit = new HitData();
+            hit.m_damage = m_weapon.m_shared.m_damages;
+            hit.m_point = other.GetCenterPoint();
+            hit.m_skill = m_weapon.m_shared.m_skillType;
+            hit.SetAttacker(m_character);
+            other.Damage(hit);
+        }
+    }
+
+    public void FireProjectileBurst()
+    {
+        if (m_ammoItem != null) m_character.GetInventory().RemoveItem(m_ammoItem, 1);
+        Transform from = m_character.transform;
+        UnityEngine.Object.Instantiate(m_attackProjectile, from.position + Vector3.up, from.rotation);
+    }
+}

@@ -1,0 +1,16 @@
+// Stand-in for the game's EnvSetup: one weather environment.
+using System;
+using UnityEngine;
+
+[Serializable]
+public class EnvSetup
+{
+    public string m_name = "";
+    public bool m_isWet;
+    public bool m_isFreezing;
+    public bool m_isFreezingAtNight;
+    public bool m_alwaysDark;
+    public float m_snowBuildup;
+    public GameObject[] m_psystems = new GameObject[0];
+    public GameObject m_envObject;
+}

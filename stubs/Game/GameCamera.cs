@@ -1,0 +1,123 @@
+// Stand-in for the game's GameCamera: the third-person camera, its distance, field of view and free-fly mode.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public class GameCamera : MonoBehaviour
+{
+    public static GameCamera instance;
+
+    public float m_minDistance = 1f;
+    public float m_maxDistance = 6f;
+    public float m_maxDistanceBoat = 6f;
+    public float m_fov = 65f;
+    public bool m_smoothYTilt;
+    public LayerMask m_blockCameraMask;
+
+    public float m_distance = 4f;
+    public float m_fovBase = 65f;
+    public float m_tempFov;
+    public float m_tempFovTime;
+    public bool m_freeFly;
+    public float m_freeFlyYaw;
+    public float m_freeFlyPitch;
+    public Vector3 m_freeFlyVel;
+    public Transform m_freeFlyTarget;
+    public Transform m_freeFlyLockon;
+    public bool m_mouseCapture;
+
+    public void Awake()
+    {
+        instance = this;
+        m_fovBase = m_fov;
+    }
+
+    public void OnDestroy()
+    {
+        if (instance == this) instance = null;
+    }
+
+    public void LateUpdate()
+    {
+        float dt = Time.deltaTime;
+        UpdateMouseCapture();
+        if (m_freeFly) UpdateFreeFly(dt);
+        else UpdateCamera(dt);
+    }
+
+    public void UpdateMouseCapture()
+    {
+        m_mouseCapture = !InventoryGui.IsVisible() && !Menu.IsVisible() && !Minimap.IsOpen();
+    }
+
+    public bool InFreeFly() { return m_freeFly; }
+
+    public void ToggleFreeFly()
+    {
+        m_freeFly = !m_freeFly;
+    }
+
+    public void UpdateFreeFly(float dt)
+    {
+        transform.position += m_freeFlyVel * dt;
+        transform.rotation = Quaternion.Euler(m_freeFlyPitch, m_freeFlyYaw, 0f);
+    }
+
+    public void UpdateCamera(float dt)
+    {
+        m_distance = Mathf.Clamp(m_distance, m_minDistance, Player.m_localPlayer != null && Player.m_localPlayer.GetControlledShip() != null ? m_maxDistanceBoat : m_maxDistance);
+        if (m_tempFovTime > 0f)
+        {
+            m_tempFovTime -= dt;
+            m_fov = m_tempFov;
+        }
+        else
+        {
+            m_fov = m_fovBase;
+        }
+        GetCameraPosition(dt, out Vector3 pos, out Quaternion rot);
+        transform.position = pos;
+        transform.rotation = rot;
+    }
+
+    public void GetCameraPosition(float dt, out Vector3 pos, out Quaternion rot)
+    {
+        Player player = Player.m_localPlayer;
+        if (player == null)
+        {
+            pos = transform.position;
+            rot = transform.rotation;
+            return;
+        }
+        Transform eye = player.m_eye != null ? player.m_eye : player.transform;
+        rot = eye.rotation;
+        pos = eye.position - rot * Vector3.forward * m_distance;
+        CollideRay2(0.2f, eye.position, ref pos);
+    }
+
+    /// <summary>Pulls the camera in front of whatever blocks the line from the eye.</summary>
+    public bool CollideRay2(float marginOffset, Vector3 from, ref Vector3 to)
+    {
+        Vector3 dir = to - from;
+        float distance = dir.magnitude;
+        if (distance <= 0f) return false;
+        if (!Physics.Raycast(from, dir / distance, out RaycastHit hit, distance, m_blockCameraMask.value)) return false;
+        to = from + dir / distance * Mathf.Max(0f, hit.distance - marginOffset);
+        return true;
+    }
+
+    public void SetTempFOV(float fov, float time)
+    {
+        m_tempFov = fov;
+        m_tempFovTime = time;
+    }
+
+    public void ResetTempFOV()
+    {
+        m_tempFovTime = 0f;
+    }
+
+    public void AddShake(Vector3 point, float range, float strength, bool continous)
+    {
+    }
+}

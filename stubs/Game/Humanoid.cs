@@ -1,0 +1,145 @@
+// Stand-in for the game's Humanoid: a character with an inventory, equipped items and attacks.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public class Humanoid : Character
+{
+    public GameObject[] m_defaultItems = new GameObject[0];
+    public GameObject[] m_randomWeapon = new GameObject[0];
+
+    public Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
+    public ItemDrop.ItemData m_rightItem;
+    public ItemDrop.ItemData m_leftItem;
+    public ItemDrop.ItemData m_utilityItem;
+    public ItemDrop.ItemData m_hiddenRightItem;
+    public ItemDrop.ItemData m_hiddenLeftItem;
+    public Attack m_currentAttack;
+    public float m_blockTimer = 9999f;
+    public float m_blockStaminaDrain = 10f;
+    public float m_attackDrawTime;
+
+    public VisEquipment m_visEquipment;
+
+    public override void Awake()
+    {
+        base.Awake();
+        m_visEquipment = GetComponent<VisEquipment>();
+    }
+
+    public Inventory GetInventory() { return m_inventory; }
+
+    public ItemDrop.ItemData GetCurrentWeapon()
+    {
+        return m_rightItem != null && m_rightItem.IsWeapon() ? m_rightItem : m_leftItem;
+    }
+
+    public bool IsItemEquiped(ItemDrop.ItemData item)
+    {
+        return item != null && (item == m_rightItem || item == m_leftItem || item == m_utilityItem);
+    }
+
+    public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
+    {
+        if (item == null || !item.IsEquipable()) return false;
+        if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Utility) m_utilityItem = item;
+        else if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Shield) m_leftItem = item;
+        else m_rightItem = item;
+        item.m_equipped = true;
+        return true;
+    }
+
+    public void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
+    {
+        if (item == null) return;
+        if (m_rightItem == item) m_rightItem = null;
+        if (m_leftItem == item) m_leftItem = null;
+        if (m_utilityItem == item) m_utilityItem = null;
+        item.m_equipped = false;
+    }
+
+    public void ShowHandItems()
+    {
+        if (m_hiddenRightItem != null) EquipItem(m_hiddenRightItem, true);
+        if (m_hiddenLeftItem != null) EquipItem(m_hiddenLeftItem, true);
+        m_hiddenRightItem = null;
+        m_hiddenLeftItem = null;
+    }
+
+    public void UseItem(Inventory inventory, ItemDrop.ItemData item, bool fromInventoryGui)
+    {
+        if (inventory == null) inventory = m_inventory;
+        if (!inventory.ContainsItem(item)) return;
+        if (item.IsEquipable()) EquipItem(item, true);
+        else if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable) inventory.RemoveOneItem(item);
+    }
+
+    public bool Pickup(GameObject go, bool autoequip = true, bool autoPickupDelay = true)
+    {
+        ItemDrop drop = go != null ? go.GetComponent<ItemDrop>() : null;
+        if (drop == null || !drop.CanPickup(autoPickupDelay)) return false;
+        int amount = drop.m_itemData.m_stack;
+        ItemDrop.ItemData item = drop.m_itemData.Clone();
+        item.m_pickedUp = true;
+        if (!m_inventory.AddItem(item)) return false;
+        ShowPickupMessage(drop.m_itemData, amount);
+        Destroy(go);
+        return true;
+    }
+
+    public bool StartAttack(Character target, bool secondaryAttack)
+    {
+        ItemDrop.ItemData weapon = GetCurrentWeapon();
+        if (weapon == null || weapon.m_shared.m_attack == null || InAttack()) return false;
+        Attack attack = weapon.m_shared.m_attack.Clone();
+        if (!attack.Start(this, weapon)) return false;
+        m_currentAttack = attack;
+        return true;
+    }
+
+    public bool InAttack() { return m_currentAttack != null; }
+
+    public void CheckRun(Vector3 moveDir, float dt)
+    {
+        if (IsDrawingBow()) m_attackDrawTime += dt;
+    }
+
+    public override bool IsDrawingBow()
+    {
+        ItemDrop.ItemData weapon = GetCurrentWeapon();
+        return weapon != null && weapon.m_shared.m_attack != null && weapon.m_shared.m_attack.m_bowDraw && m_attackDrawTime > 0f;
+    }
+
+    public float GetAttackDrawPercentage()
+    {
+        ItemDrop.ItemData weapon = GetCurrentWeapon();
+        if (weapon == null || weapon.m_shared.m_attack == null || !weapon.m_shared.m_attack.m_bowDraw) return 0f;
+        return Mathf.Clamp01(m_attackDrawTime / Mathf.Max(0.01f, weapon.m_shared.m_attack.m_drawDurationMin));
+    }
+
+    public ItemDrop.ItemData GetCurrentBlocker()
+    {
+        return m_leftItem != null ? m_leftItem : GetCurrentWeapon();
+    }
+
+    /// <summary>Blocks a hit with the shield or weapon; a block within the parry window counts double.</summary>
+    public bool BlockAttack(HitData hit, Character attacker)
+    {
+        ItemDrop.ItemData blocker = GetCurrentBlocker();
+        if (blocker == null) return false;
+        Player player = this as Player;
+        if (player != null)
+        {
+            float staminaUse = m_blockStaminaDrain;
+            player.GetSEMan().ModifyBlockStaminaUsage(m_blockStaminaDrain, ref staminaUse);
+            player.UseStamina(staminaUse);
+        }
+        bool parry = m_blockTimer < 0.25f;
+        float power = blocker.m_shared.m_blockPower * (parry ? 2f : 1f);
+        float total = hit.GetTotalBlockableDamage();
+        bool staggered = AddStaggerDamage(total - power, hit.m_dir);
+        float left = staggered ? total : hit.BlockDamage(power);
+        m_blockTimer = 9999f;
+        return left < total;
+    }
+}

@@ -1,0 +1,45 @@
+// Stand-in for the game's InventoryGrid: the on-screen grid of cells that shows one Inventory.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public class InventoryGrid : MonoBehaviour
+{
+    public GameObject m_elementPrefab;
+    public List<InventoryElement> m_elements = new List<InventoryElement>();
+    public Inventory m_inventory;
+
+    public Inventory GetInventory() { return m_inventory; }
+
+    /// <summary>Drops a dragged stack (or part of it) on a cell of this grid.</summary>
+    public bool DropItem(Inventory fromInventory, ItemDrop.ItemData item, int amount, Vector2i pos)
+    {
+        return m_inventory.MoveItemToThis(fromInventory, item, amount, pos.x, pos.y);
+    }
+
+    public void UpdateInventory(Inventory inventory, Player player, ItemDrop.ItemData dragItem)
+    {
+        m_inventory = inventory;
+        UpdateGui(player, dragItem);
+    }
+
+    /// <summary>Keeps one element per cell, row by row, and marks the cells that hold an item.</summary>
+    public void UpdateGui(Player player, ItemDrop.ItemData dragItem)
+    {
+        if (m_inventory == null) return;
+        int width = m_inventory.GetWidth();
+        int count = width * m_inventory.GetHeight();
+        while (m_elements.Count < count)
+        {
+            GameObject go = m_elementPrefab != null ? Instantiate(m_elementPrefab, transform) : new GameObject("element");
+            InventoryElement element = go.GetComponent<InventoryElement>();
+            if (element == null) element = go.AddComponent<InventoryElement>();
+            element.m_pos = new Vector2i(m_elements.Count % width, m_elements.Count / width);
+            m_elements.Add(element);
+        }
+        foreach (InventoryElement element in m_elements)
+        {
+            element.m_used = m_inventory.GetItemAt(element.m_pos.x, element.m_pos.y) != null;
+        }
+    }
+}

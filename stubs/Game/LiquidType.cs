@@ -1,0 +1,7 @@
+// Stand-in for the game's LiquidType: the kinds of liquid surface (water, tar).
+public enum LiquidType
+{
+    Water,
+    Tar,
+    All = 10
+}

@@ -1,0 +1,939 @@
+// Stand-in for the game's Player: the player character, with its foods, known recipes, build mode, teleport and custom data.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public class Player : Humanoid
+{
+    public enum RequirementMode
+    {
+        CanBuild,
+        IsKnown,
+        CanAlmostBuild
+    }
+
+    public enum PlacementStatus
+    {
+        Valid,
+        Invalid,
+        BlockedbyPlayer,
+        NoBuildZone,
+        PrivateZone,
+        MoreSpace,
+        NoTeleportArea,
+        ExtensionMissingStation,
+        WrongBiome,
+        NeedCultivated,
+        NeedDirt,
+        NotInDungeon,
+        NoRayHits
+    }
+
+    public class Food
+    {
+        public string m_name = "";
+        public ItemDrop.ItemData m_item;
+        public float m_time;
+        public float m_health;
+        public float m_stamina;
+        public float m_eitr;
+    }
+
+    public static Player m_localPlayer;
+    public static readonly List<Player> s_players = new List<Player>();
+    public static HashSet<string> m_addUniqueKeyQueue = new HashSet<string>();
+
+    public Dictionary<string, string> m_customData = new Dictionary<string, string>();
+    public List<Food> m_foods = new List<Food>();
+    public HashSet<string> m_knownRecipes = new HashSet<string>();
+    public HashSet<string> m_knownMaterial = new HashSet<string>();
+    public HashSet<string> m_uniques = new HashSet<string>();
+    public Skills m_skills;
+    public SEMan m_seman;
+
+    public float m_maxPlaceDistance = 5f;
+    public float m_deepSnowBuildHeight = 1f;
+    public float m_placeRotationDegrees = 22.5f;
+    public float m_maxInteractDistance = 5f;
+    public float m_autoPickupRange = 2f;
+    public float m_crouchSpeed = 2f;
+    public float m_baseStamina = 50f;
+    public float m_maxCarryWeight = 300f;
+    public float m_guardianPowerCooldown;
+    public StatusEffect m_guardianSE;
+    public EffectList m_pickupEffects = new EffectList();
+    public GameObject m_tombstone;
+
+    public long m_playerID;
+    public string m_playerName = "";
+    public float m_stamina = 50f;
+    public float m_maxStamina = 50f;
+    public float m_eitr;
+    public float m_maxEitr;
+    public bool m_pvp;
+    public bool m_godMode;
+    public bool m_ghostMode;
+    public bool m_noPlacementCost;
+    public bool m_isLoading;
+    public bool m_enableAutoPickup = true;
+    public bool m_autoRun;
+    public float m_lookYaw;
+    public float m_lookPitch;
+    public bool m_attached;
+    public bool m_sleeping;
+    public bool m_inBed;
+    public bool m_crouching;
+    public Ship m_controlledShip;
+    public CraftingStation m_currentStation;
+
+    public PieceTable m_buildPieces;
+    public Piece m_selectedPiece;
+    public GameObject m_placementGhost;
+    public PlacementStatus m_placementStatus = PlacementStatus.Invalid;
+    public Piece m_hoveringPiece;
+    public GameObject m_hovering;
+    public Character m_hoveringCreature;
+    public int m_buildRemoveDebt;
+    public int m_removeRayMask;
+    public ItemDrop.ItemData m_weaponLoaded;
+
+    public bool m_teleporting;
+    public bool m_distantTeleport;
+    public float m_teleportTimer;
+    public Vector3 m_teleportTargetPos;
+    public Quaternion m_teleportTargetRot = Quaternion.identity;
+
+    public override void Awake()
+    {
+        base.Awake();
+        s_players.Add(this);
+        m_skills = GetComponent<Skills>();
+        if (m_skills == null) m_skills = gameObject.AddComponent<Skills>();
+        m_skills.m_player = this;
+        m_seman = new SEMan(this, m_nview);
+    }
+
+    public override void OnDestroy()
+    {
+        base.OnDestroy();
+        s_players.Remove(this);
+        if (m_localPlayer == this) m_localPlayer = null;
+    }
+
+    public override bool IsPlayer()
+    {
+        return true;
+    }
+
+    public static List<Player> GetAllPlayers()
+    {
+        return s_players;
+    }
+
+    public static void GetPlayersInRange(Vector3 point, float range, List<Player> players)
+    {
+        foreach (Player player in s_players)
+        {
+            if (Vector3.Distance(player.transform.position, point) < range) players.Add(player);
+        }
+    }
+
+    public static Player GetClosestPlayer(Vector3 point, float maxRange)
+    {
+        Player closest = null;
+        float best = maxRange;
+        foreach (Player player in s_players)
+        {
+            float distance = Vector3.Distance(player.transform.position, point);
+            if (distance < best)
+            {
+                best = distance;
+                closest = player;
+            }
+        }
+        return closest;
+    }
+
+    public static bool IsPlayerInRange(Vector3 point, float range)
+    {
+        foreach (Player player in s_players)
+        {
+            if (Vector3.Distance(player.transform.position, point) < range) return true;
+        }
+        return false;
+    }
+
+    public static bool IsPlayerInRange(Vector3 point, float range, float minNoise)
+    {
+        return IsPlayerInRange(point, range);
+    }
+
+    public void SetPlayerID(long playerID, string name)
+    {
+        m_playerID = playerID;
+        m_playerName = name;
+        if (m_nview != null && m_nview.IsValid())
+        {
+            m_nview.GetZDO().Set(ZDOVars.s_playerID, playerID);
+            m_nview.GetZDO().Set("playerName", name);
+        }
+    }
+
+    public long GetPlayerID()
+    {
+        return m_playerID;
+    }
+
+    public string GetPlayerName()
+    {
+        return m_playerName;
+    }
+
+    public override Skills GetSkills()
+    {
+        return m_skills;
+    }
+
+    public SEMan GetSEMan()
+    {
+        return m_seman;
+    }
+
+    public float GetSkillLevel(Skills.SkillType skill)
+    {
+        return m_skills.GetSkillLevel(skill);
+    }
+
+    public void RaiseSkill(Skills.SkillType skill, float value = 1f)
+    {
+        m_skills.RaiseSkill(skill, value);
+    }
+
+    public void OnSkillLevelup(Skills.SkillType skill, float level)
+    {
+    }
+
+    // A player's messages show on the screen of the machine that plays it.
+    public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool insertFront = false)
+    {
+        if (this == m_localPlayer && MessageHud.instance != null) MessageHud.instance.ShowMessage(type, msg, amount, icon, insertFront);
+    }
+
+    // Each frame of the local player: the auto pickup and hide keys, then build mode, stats, food, teleport and pickup.
+    public void Update()
+    {
+        if (this != m_localPlayer) return;
+        float dt = Time.deltaTime;
+        bool takeInput = TakeInput();
+        if (takeInput)
+        {
+            bool joyPress = ZInput.GetButtonDown("JoyAutoPickup");
+            if (ZInput.GetButtonDown("AutoPickup") | joyPress)
+            {
+                m_enableAutoPickup = !m_enableAutoPickup;
+                Message(MessageHud.MessageType.TopLeft, m_enableAutoPickup ? "$msg_autopickup_on" : "$msg_autopickup_off");
+            }
+            if (ZInput.GetButtonDown("Hide"))
+            {
+                if (RightItem != null || LeftItem != null) HideHandItems();
+                else ShowHandItems();
+            }
+        }
+        UpdatePlacement(takeInput, dt);
+        UpdateStats(dt);
+        UpdateFood(dt, false);
+        UpdateTeleport(dt);
+        AutoPickup(dt);
+    }
+
+    public ItemDrop.ItemData RightItem { get { return m_rightItem; } }
+
+    public ItemDrop.ItemData LeftItem { get { return m_leftItem; } }
+
+    public void HideHandItems()
+    {
+        m_hiddenRightItem = m_rightItem;
+        m_hiddenLeftItem = m_leftItem;
+        UnequipItem(m_rightItem, true);
+        UnequipItem(m_leftItem, true);
+    }
+
+    public bool TakeInput()
+    {
+        return !m_teleporting && !IsDead() && !InCutscene();
+    }
+
+    public bool AlwaysRotateCamera()
+    {
+        return InPlaceMode();
+    }
+
+    public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold,
+        bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge)
+    {
+        m_crouching = crouch;
+        if (autoRun) m_autoRun = !m_autoRun;
+        if (attack && !InPlaceMode()) StartAttack(null, false);
+    }
+
+    public void SetMouseLook(Vector2 mouseLook)
+    {
+        m_lookYaw += mouseLook.x;
+        m_lookPitch = Mathf.Clamp(m_lookPitch - mouseLook.y, -89f, 89f);
+    }
+
+    public void FaceLookDirection()
+    {
+        transform.rotation = Quaternion.Euler(0f, m_lookYaw, 0f);
+    }
+
+    // Picks up the loose items within reach, the ones the game lets be picked up and that fit.
+    public void AutoPickup(float dt)
+    {
+        if (!m_enableAutoPickup || IsTeleporting()) return;
+        if (IsEncumbered()) return;
+        foreach (ItemDrop item in ItemDrop.s_instances.ToArray())
+        {
+            if (item == null || Vector3.Distance(item.transform.position, transform.position) > m_autoPickupRange) continue;
+            if (!item.CanPickup(true)) continue;
+            if (!m_inventory.CanAddItem(item.m_itemData, -1)) continue;
+            Pickup(item.gameObject, true, true);
+        }
+    }
+
+    public bool Interact(GameObject go, bool hold, bool alt)
+    {
+        Interactable interactable = go != null ? go.GetComponentInParent<Interactable>() : null;
+        return interactable != null && interactable.Interact(this, hold, alt);
+    }
+
+    public GameObject GetHoverObject()
+    {
+        return m_hovering;
+    }
+
+    public Character GetHoverCreature()
+    {
+        return m_hoveringCreature;
+    }
+
+    public Piece GetHoveringPiece()
+    {
+        return m_hoveringPiece;
+    }
+
+    // Stamina, eitr and the guardian power cooldown.
+    public void UpdateStats(float dt)
+    {
+        m_maxStamina = m_baseStamina;
+        float hp, stamina, eitr;
+        GetTotalFoodValue(out hp, out stamina, out eitr);
+        m_maxStamina += stamina;
+        m_maxEitr = eitr;
+        m_stamina = Mathf.Min(m_maxStamina, m_stamina + dt * 6f);
+        m_guardianPowerCooldown = Mathf.Max(0f, m_guardianPowerCooldown - dt);
+        if (m_seman != null) m_seman.Update(dt);
+    }
+
+    // Foods run out as their time passes.
+    public void UpdateFood(float dt, bool forceUpdate)
+    {
+        for (int i = m_foods.Count - 1; i >= 0; i--)
+        {
+            m_foods[i].m_time -= dt;
+            if (m_foods[i].m_time <= 0f) m_foods.RemoveAt(i);
+        }
+    }
+
+    public List<Food> GetFoods()
+    {
+        return m_foods;
+    }
+
+    public void GetTotalFoodValue(out float hp, out float stamina, out float eitr)
+    {
+        hp = m_health;
+        stamina = 0f;
+        eitr = 0f;
+        foreach (Food food in m_foods)
+        {
+            hp += food.m_health;
+            stamina += food.m_stamina;
+            eitr += food.m_eitr;
+        }
+    }
+
+    public bool CanEat(ItemDrop.ItemData item, bool showMessages)
+    {
+        foreach (Food food in m_foods)
+        {
+            if (food.m_item.m_shared.m_name == item.m_shared.m_name) return false;
+        }
+        return m_foods.Count < 3;
+    }
+
+    public bool EatFood(ItemDrop.ItemData item)
+    {
+        if (!CanEat(item, true)) return false;
+        m_foods.Add(new Food
+        {
+            m_name = item.m_dropPrefab != null ? item.m_dropPrefab.name : item.m_shared.m_name,
+            m_item = item,
+            m_time = item.m_shared.m_foodBurnTime,
+            m_health = item.m_shared.m_food,
+            m_stamina = item.m_shared.m_foodStamina,
+            m_eitr = item.m_shared.m_foodEitr
+        });
+        return true;
+    }
+
+    public bool IsEncumbered()
+    {
+        return m_inventory.GetTotalWeight() > GetMaxCarryWeight();
+    }
+
+    public float GetMaxCarryWeight()
+    {
+        return m_maxCarryWeight;
+    }
+
+    public int GetComfortLevel()
+    {
+        List<Piece> pieces = new List<Piece>();
+        Piece.GetAllComfortPiecesInRadius(transform.position, 10f, pieces);
+        int comfort = 1;
+        foreach (Piece piece in pieces) comfort += piece.GetComfort();
+        return comfort;
+    }
+
+    public bool UseStamina(float v)
+    {
+        m_stamina = Mathf.Max(0f, m_stamina - v);
+        return true;
+    }
+
+    public bool HaveStamina(float amount = 0f)
+    {
+        return m_stamina >= amount;
+    }
+
+    public void AddStamina(float v)
+    {
+        m_stamina = Mathf.Min(m_maxStamina, m_stamina + v);
+    }
+
+    public void UseEitr(float v)
+    {
+        m_eitr = Mathf.Max(0f, m_eitr - v);
+    }
+
+    public bool HaveEitr(float amount = 0f)
+    {
+        return m_eitr >= amount;
+    }
+
+    public void AddEitr(float v)
+    {
+        m_eitr = Mathf.Min(m_maxEitr, m_eitr + v);
+    }
+
+    public float GetMaxEitr()
+    {
+        return m_maxEitr;
+    }
+
+    public void AddNoise(float range)
+    {
+    }
+
+    public Vector3 GetEyePoint()
+    {
+        return m_eye != null ? m_eye.position : transform.position + Vector3.up * 1.6f;
+    }
+
+    public bool InWater()
+    {
+        return IsSwimming();
+    }
+
+    public bool IsCrouching()
+    {
+        return m_crouching;
+    }
+
+    public bool IsPVPEnabled()
+    {
+        return m_pvp;
+    }
+
+    public bool CanSwitchPVP()
+    {
+        return true;
+    }
+
+    public void SetPVP(bool enabled)
+    {
+        m_pvp = enabled;
+    }
+
+    public bool InGodMode()
+    {
+        return m_godMode;
+    }
+
+    public void SetGodMode(bool godMode)
+    {
+        m_godMode = godMode;
+    }
+
+    public bool InGhostMode()
+    {
+        return m_ghostMode;
+    }
+
+    public void SetGhostMode(bool ghostmode)
+    {
+        m_ghostMode = ghostmode;
+    }
+
+    public bool NoCostCheat()
+    {
+        return m_noPlacementCost;
+    }
+
+    public bool PlacementCostDisabled { get { return m_noPlacementCost; } }
+
+    public bool InCutscene()
+    {
+        return false;
+    }
+
+    public bool InShelter()
+    {
+        return false;
+    }
+
+    public bool InBed()
+    {
+        return m_inBed;
+    }
+
+    public bool IsSleeping()
+    {
+        return m_sleeping;
+    }
+
+    public bool IsAttached()
+    {
+        return m_attached;
+    }
+
+    public bool IsRiding()
+    {
+        return false;
+    }
+
+    public void AttachStart(Transform attachPoint, GameObject colliderRoot, bool hideWeapons, bool isBed, bool onShip,
+        string attachAnimation, Vector3 detachOffset)
+    {
+        m_attached = true;
+        m_inBed = isBed;
+        transform.position = attachPoint.position;
+    }
+
+    public void AttachStop()
+    {
+        m_attached = false;
+        m_inBed = false;
+    }
+
+    public bool IsAttachedToShip()
+    {
+        return m_attached && GetStandingOnShip() != null;
+    }
+
+    public Ship GetControlledShip()
+    {
+        return m_controlledShip;
+    }
+
+    public Ship GetStandingOnShip()
+    {
+        foreach (Ship ship in Ship.s_currentShips)
+        {
+            if (ship.m_players.Contains(this)) return ship;
+        }
+        return null;
+    }
+
+    public string GetGuardianPowerName()
+    {
+        return m_guardianSE != null ? m_guardianSE.name : "";
+    }
+
+    public bool HaveUniqueKey(string name)
+    {
+        return m_uniques.Contains(name);
+    }
+
+    public void AddUniqueKey(string name)
+    {
+        m_uniques.Add(name);
+    }
+
+    public bool RemoveUniqueKey(string name)
+    {
+        return m_uniques.Remove(name);
+    }
+
+    public List<string> GetUniqueKeys()
+    {
+        return new List<string>(m_uniques);
+    }
+
+    public bool IsMaterialKnown(string name)
+    {
+        return m_knownMaterial.Contains(name);
+    }
+
+    public bool IsRecipeKnown(string name)
+    {
+        return m_knownRecipes.Contains(name);
+    }
+
+    public void AddKnownRecipe(Recipe recipe)
+    {
+        m_knownRecipes.Add(recipe.m_item.m_itemData.m_shared.m_name);
+    }
+
+    public void AddKnownPiece(Piece piece)
+    {
+        m_knownRecipes.Add(piece.m_name);
+    }
+
+    public void AddKnownItem(ItemDrop.ItemData item)
+    {
+        m_knownMaterial.Add(item.m_shared.m_name);
+    }
+
+    public CraftingStation GetCurrentCraftingStation()
+    {
+        return m_currentStation;
+    }
+
+    public bool RequiredCraftingStation(Recipe recipe, int qualityLevel, bool checkLevel)
+    {
+        CraftingStation required = recipe.GetRequiredStation(qualityLevel);
+        if (required == null) return true;
+        CraftingStation current = GetCurrentCraftingStation();
+        return current != null && current.m_name == required.m_name;
+    }
+
+    public bool HaveRequirementItems(Recipe piece, bool discover, int qualityLevel, int amount = 1)
+    {
+        foreach (Piece.Requirement requirement in piece.m_resources)
+        {
+            if (requirement.m_resItem == null) continue;
+            int need = requirement.GetAmount(qualityLevel) * amount;
+            if (m_inventory.CountItems(requirement.m_resItem.m_itemData.m_shared.m_name, -1, true) < need) return false;
+        }
+        return true;
+    }
+
+    public bool HaveRequirements(Recipe recipe, bool discover, int qualityLevel, int amount = 1)
+    {
+        if (!discover && !RequiredCraftingStation(recipe, qualityLevel, true)) return false;
+        return m_noPlacementCost || HaveRequirementItems(recipe, discover, qualityLevel, amount);
+    }
+
+    public bool HaveRequirements(Piece piece, RequirementMode mode)
+    {
+        if (mode == RequirementMode.IsKnown) return m_knownRecipes.Contains(piece.m_name);
+        if (m_noPlacementCost) return true;
+        foreach (Piece.Requirement requirement in piece.m_resources)
+        {
+            if (requirement.m_resItem == null) continue;
+            string item = requirement.m_resItem.m_itemData.m_shared.m_name;
+            if (mode == RequirementMode.CanAlmostBuild)
+            {
+                if (!m_inventory.HaveItem(item, true)) return false;
+            }
+            else if (m_inventory.CountItems(item, -1, true) < requirement.m_amount)
+            {
+                return false;
+            }
+        }
+        return true;
+    }
+
+    public void ConsumeResources(Piece.Requirement[] requirements, int qualityLevel, int itemQuality = -1, int multiplier = 1)
+    {
+        foreach (Piece.Requirement requirement in requirements)
+        {
+            if (requirement.m_resItem == null) continue;
+            int amount = requirement.GetAmount(qualityLevel) * multiplier;
+            if (amount > 0) m_inventory.RemoveItem(requirement.m_resItem.m_itemData.m_shared.m_name, amount, itemQuality, true);
+        }
+    }
+
+    public bool InPlaceMode()
+    {
+        return m_buildPieces != null;
+    }
+
+    public Piece GetSelectedPiece()
+    {
+        return m_selectedPiece;
+    }
+
+    public PlacementStatus GetPlacementStatus()
+    {
+        return m_placementStatus;
+    }
+
+    public void UpdateAvailablePiecesList()
+    {
+    }
+
+    // The ghost is a copy of the selected piece that follows the aim point.
+    public void SetupPlacementGhost()
+    {
+        if (m_placementGhost != null)
+        {
+            UnityEngine.Object.Destroy(m_placementGhost);
+            m_placementGhost = null;
+        }
+        if (m_selectedPiece == null) return;
+        m_placementGhost = UnityEngine.Object.Instantiate(m_selectedPiece.gameObject);
+        m_placementGhost.name = m_selectedPiece.gameObject.name;
+    }
+
+    public void UpdatePlacement(bool takeInput, float dt)
+    {
+        UpdateWearNTearHover();
+        if (!InPlaceMode()) return;
+        UpdatePlacementGhost(false);
+    }
+
+    public void UpdatePlacementGhost(bool flashGuardStone)
+    {
+        if (m_placementGhost == null)
+        {
+            m_placementStatus = PlacementStatus.Invalid;
+            return;
+        }
+        Piece piece = m_placementGhost.GetComponent<Piece>();
+        m_placementGhost.transform.position = transform.position + transform.forward * 2f;
+        m_placementGhost.transform.rotation = transform.rotation;
+        Heightmap.Biome biome = Heightmap.FindBiome(m_placementGhost.transform.position);
+        if (piece.m_onlyInBiome != Heightmap.Biome.None && (piece.m_onlyInBiome & biome) == 0)
+        {
+            m_placementStatus = PlacementStatus.WrongBiome;
+        }
+        else if (!PrivateArea.CheckAccess(m_placementGhost.transform.position, 0f, flashGuardStone, false))
+        {
+            m_placementStatus = PlacementStatus.PrivateZone;
+        }
+        else
+        {
+            m_placementStatus = PlacementStatus.Valid;
+        }
+        SetPlacementGhostValid(m_placementStatus == PlacementStatus.Valid);
+    }
+
+    public void SetPlacementGhostValid(bool valid)
+    {
+    }
+
+    public void UpdateWearNTearHover()
+    {
+    }
+
+    public bool TryPlacePiece(Piece piece)
+    {
+        UpdatePlacementGhost(false);
+        if (m_placementStatus != PlacementStatus.Valid || m_placementGhost == null) return false;
+        if (!HaveRequirements(piece, RequirementMode.CanBuild)) return false;
+        PlacePiece(piece, m_placementGhost.transform.position, m_placementGhost.transform.rotation, true);
+        if (!m_noPlacementCost) ConsumeResources(piece.m_resources, 0, -1, 1);
+        return true;
+    }
+
+    public void PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack)
+    {
+        GameObject placed = UnityEngine.Object.Instantiate(piece.gameObject, pos, rot);
+        Piece placedPiece = placed.GetComponent<Piece>();
+        placedPiece.SetCreator(GetPlayerID());
+        placedPiece.OnPlaced();
+        WearNTear wear = placed.GetComponent<WearNTear>();
+        if (wear != null) wear.OnPlaced();
+    }
+
+    public bool CheckCanRemovePiece(Piece piece)
+    {
+        return piece.CanBeRemoved();
+    }
+
+    // Removes the hovered piece, giving its resources back.
+    public bool RemovePiece()
+    {
+        Piece piece = m_hoveringPiece;
+        if (piece == null || !piece.m_canBeRemoved || !CheckCanRemovePiece(piece)) return false;
+        if (!PrivateArea.CheckAccess(piece.transform.position, 0f, true, false)) return false;
+        piece.DropResources();
+        ZNetView view = piece.GetComponent<ZNetView>();
+        if (view != null) view.Destroy();
+        else UnityEngine.Object.Destroy(piece.gameObject);
+        return true;
+    }
+
+    public void Repair(ItemDrop.ItemData toolItem, Piece repairPiece)
+    {
+        Piece piece = m_hoveringPiece;
+        WearNTear wear = piece != null ? piece.GetComponent<WearNTear>() : null;
+        if (wear != null) wear.Repair();
+    }
+
+    public float GetBuildStamina()
+    {
+        return RightItem != null ? RightItem.m_shared.m_attack.m_attackStamina : 0f;
+    }
+
+    public float GetPlaceDurability(ItemDrop.ItemData tool)
+    {
+        return tool.m_shared.m_useDurabilityDrain;
+    }
+
+    public bool ToggleEquipped(ItemDrop.ItemData item)
+    {
+        if (!item.IsEquipable()) return false;
+        if (IsItemEquiped(item)) UnequipItem(item, true);
+        else EquipItem(item, true);
+        return true;
+    }
+
+    public void RemoveEquipAction(ItemDrop.ItemData item)
+    {
+    }
+
+    public ItemDrop.ItemData GetAmmoItem()
+    {
+        return m_ammoItem;
+    }
+
+    public ItemDrop.ItemData m_ammoItem;
+
+    public void UpdateAttackBowDraw(ItemDrop.ItemData weapon, float dt)
+    {
+        if (IsDrawingBow()) m_attackDrawTime += dt;
+    }
+
+    public void SetWeaponLoaded(ItemDrop.ItemData weapon)
+    {
+        m_weaponLoaded = weapon;
+    }
+
+    public bool IsWeaponLoaded()
+    {
+        return m_weaponLoaded != null;
+    }
+
+    public bool IsTeleporting()
+    {
+        return m_teleporting;
+    }
+
+    public bool IsTeleportable(bool requirementCheck = true)
+    {
+        return m_inventory.IsTeleportable();
+    }
+
+    public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
+    {
+        if (IsTeleporting()) return false;
+        m_teleporting = true;
+        m_distantTeleport = distantTeleport;
+        m_teleportTimer = 0f;
+        m_teleportTargetPos = pos;
+        m_teleportTargetRot = rot;
+        return true;
+    }
+
+    // A teleport lands after two seconds.
+    public void UpdateTeleport(float dt)
+    {
+        if (!m_teleporting) return;
+        m_teleportTimer += dt;
+        if (m_teleportTimer < 2f) return;
+        transform.position = m_teleportTargetPos;
+        transform.rotation = m_teleportTargetRot;
+        m_teleporting = false;
+    }
+
+    public void OnSpawned(bool spawnValkyrie)
+    {
+    }
+
+    public override void OnDeath()
+    {
+        if (m_skills != null) m_skills.OnDeath();
+        m_foods.Clear();
+        CreateTombStone();
+        base.OnDeath();
+    }
+
+    // The inventory moves into a tomb stone where the player died.
+    public void CreateTombStone()
+    {
+        if (m_inventory.NrOfItems() == 0) return;
+        GameObject tomb;
+        if (m_tombstone != null)
+        {
+            tomb = UnityEngine.Object.Instantiate(m_tombstone, transform.position, transform.rotation);
+        }
+        else
+        {
+            tomb = new GameObject("Player_tombstone");
+            tomb.transform.position = transform.position;
+            tomb.AddComponent<ZNetView>();
+            tomb.AddComponent<Container>();
+            tomb.AddComponent<TombStone>();
+        }
+        Container container = tomb.GetComponent<Container>();
+        TombStone stone = tomb.GetComponent<TombStone>();
+        foreach (ItemDrop.ItemData item in m_inventory.GetAllItems().ToArray()) container.GetInventory().AddItem(item);
+        m_inventory.RemoveAll();
+        stone.Setup(m_playerName, m_playerID);
+    }
+
+    public void Save(ZPackage pkg)
+    {
+        pkg.Write(m_customData.Count);
+        foreach (KeyValuePair<string, string> entry in m_customData)
+        {
+            pkg.Write(entry.Key);
+            pkg.Write(entry.Value);
+        }
+        pkg.Write(m_knownRecipes.Count);
+        foreach (string recipe in m_knownRecipes) pkg.Write(recipe);
+        pkg.Write(m_uniques.Count);
+        foreach (string key in m_uniques) pkg.Write(key);
+        m_inventory.Save(pkg);
+    }
+
+    public void Load(ZPackage pkg)
+    {
+        m_isLoading = true;
+        m_customData.Clear();
+        int count = pkg.ReadInt();
+        for (int i = 0; i < count; i++) m_customData[pkg.ReadString()] = pkg.ReadString();
+        m_knownRecipes.Clear();
+        count = pkg.ReadInt();
+        for (int i = 0; i < count; i++) m_knownRecipes.Add(pkg.ReadString());
+        m_uniques.Clear();
+        count = pkg.ReadInt();
+        for (int i = 0; i < count; i++) m_uniques.Add(pkg.ReadString());
+        m_inventory.Load(pkg);
+        m_isLoading = false;
+    }
+}

@@ -1,0 +1,77 @@
+// Stand-in for the game's SpawnSystem: spawns the creatures of its spawn lists around the players of its zone.
+using System.Collections.Generic;
+using UnityEngine;
+
+public class SpawnSystem : MonoBehaviour
+{
+    public class SpawnData
+    {
+        public string m_name = "";
+        public bool m_enabled = true;
+        public GameObject m_prefab;
+        public int m_maxSpawned = 1;
+        public float m_spawnInterval = 4f;
+        public float m_spawnChance = 100f;
+        public bool m_spawnAtDay = true;
+        public bool m_spawnAtNight = true;
+        public float m_spawnDistance = 10f;
+    }
+
+    public List<SpawnSystemList> m_spawnLists = new List<SpawnSystemList>();
+    public float m_timer;
+
+    public void Awake()
+    {
+    }
+
+    public void Update()
+    {
+        m_timer += Time.deltaTime;
+        if (m_timer < 4f) return;
+        m_timer = 0f;
+        UpdateSpawning();
+    }
+
+    // Each entry spawns near the local player while fewer than its maximum are around and its chance comes up.
+    public void UpdateSpawning()
+    {
+        Player player = Player.m_localPlayer;
+        if (player == null) return;
+        foreach (SpawnSystemList list in m_spawnLists)
+        {
+            foreach (SpawnData critter in list.m_spawners)
+            {
+                if (!critter.m_enabled || critter.m_prefab == null) continue;
+                if (GetNrOfInstances(critter.m_prefab, player.transform.position, 40f, false, false) >= critter.m_maxSpawned) continue;
+                if (Random.Range(0f, 100f) > critter.m_spawnChance) continue;
+                Vector3 spawnPoint = player.transform.position + Quaternion.Euler(0f, Random.Range(0f, 360f), 0f) * Vector3.forward * critter.m_spawnDistance;
+                if (IsSpawnPointGood(critter, ref spawnPoint)) Spawn(critter, spawnPoint, false);
+            }
+        }
+    }
+
+    public bool IsSpawnPointGood(SpawnData spawn, ref Vector3 spawnPoint)
+    {
+        return !Player.IsPlayerInRange(spawnPoint, 5f);
+    }
+
+    public void Spawn(SpawnData critter, Vector3 spawnPoint, bool eventSpawner)
+    {
+        Object.Instantiate(critter.m_prefab, spawnPoint, Quaternion.identity);
+    }
+
+    // The characters of that prefab within range; tamed ones only when counting for procreation.
+    public static int GetNrOfInstances(GameObject prefab, Vector3 center, float maxRange, bool eventCreaturesOnly = false, bool procreationOnly = false)
+    {
+        int count = 0;
+        foreach (Character character in Character.GetAllCharacters())
+        {
+            string name = character.gameObject.name;
+            if (name.EndsWith("(Clone)")) name = name.Substring(0, name.Length - 7);
+            if (name != prefab.name || Vector3.Distance(character.transform.position, center) > maxRange) continue;
+            if (procreationOnly && !character.IsTamed()) continue;
+            count++;
+        }
+        return count;
+    }
+}

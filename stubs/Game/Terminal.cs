@@ -1,0 +1,145 @@
+// Stand-in for the game's Terminal: the console/chat base that holds the registered console commands and runs typed lines.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public class Terminal : MonoBehaviour
+{
+    public delegate void ConsoleEvent(ConsoleEventArgs args);
+
+    public class ConsoleEventArgs
+    {
+        public string[] Args;
+        public Terminal Context;
+
+        public ConsoleEventArgs(string line, Terminal context)
+        {
+            Context = context;
+            Args = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+        }
+
+        public int Length { get { return Args.Length; } }
+
+        public string this[int i] { get { return Args[i]; } }
+    }
+
+    public class ConsoleCommand
+    {
+        public string Command;
+        public string Description;
+        public bool IsCheat;
+        public bool OnlyServer;
+        public bool IsSecret;
+        public bool RemoteCommand;
+        public readonly ConsoleEvent action;
+
+        // Building a command registers it under its name, replacing an older one of that name.
+        public ConsoleCommand(string command, string description, ConsoleEvent action, bool isCheat = false,
+            bool isNetwork = false, bool onlyServer = false, bool isSecret = false, bool allowInDevBuild = false,
+            bool isDevOnly = false, object optionsFetcher = null, bool alwaysRefreshTabOptions = false,
+            bool remoteCommand = false, bool onlyAdmin = false)
+        {
+            Command = command.ToLowerInvariant();
+            Description = description;
+            this.action = action;
+            IsCheat = isCheat;
+            OnlyServer = onlyServer;
+            IsSecret = isSecret;
+            RemoteCommand = remoteCommand;
+            commands[Command] = this;
+        }
+
+        public bool IsValid(Terminal context, bool skipAllowedCheck = false)
+        {
+            if (IsCheat && !context.IsCheatsEnabled()) return false;
+            if (OnlyServer && (ZNet.instance == null || !ZNet.instance.IsServer())) return false;
+            return true;
+        }
+
+        public bool ShowCommand(Terminal context)
+        {
+            return !IsSecret && IsValid(context);
+        }
+
+        public void RunAction(ConsoleEventArgs args)
+        {
+            action(args);
+        }
+    }
+
+    public static Dictionary<string, ConsoleCommand> commands = new Dictionary<string, ConsoleCommand>();
+    public static bool m_cheat;
+    public static bool m_terminalInitialized;
+
+    public List<string> m_chatBuffer = new List<string>();
+    public List<string> m_commandList = new List<string>();
+
+    public virtual void Awake()
+    {
+        InitTerminal();
+    }
+
+    // Registers the game's own commands once; the plug-in adds its commands after this.
+    public static void InitTerminal()
+    {
+        if (m_terminalInitialized) return;
+        m_terminalInitialized = true;
+        new ConsoleCommand("spawn", "[prefab] [count] Spawns something near you", Spawn);
+    }
+
+    public static void Spawn(ConsoleEventArgs args)
+    {
+        if (args.Length < 2) return;
+        Player player = Player.m_localPlayer;
+        GameObject prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(args[1]) : null;
+        if (prefab == null && ObjectDB.instance != null) prefab = ObjectDB.instance.GetItemPrefab(args[1]);
+        if (prefab == null)
+        {
+            args.Context.AddString("Missing object " + args[1]);
+            return;
+        }
+        int count = args.Length > 2 ? int.Parse(args[2]) : 1;
+        Vector3 at = player != null ? player.transform.position + player.transform.forward * 2f + Vector3.up : Vector3.zero;
+        for (int i = 0; i < count; i++)
+        {
+            UnityEngine.Object.Instantiate(prefab, at + Vector3.up * i, Quaternion.identity);
+        }
+        args.Context.AddString("Spawning object " + args[1]);
+    }
+
+    public bool IsCheatsEnabled()
+    {
+        return m_cheat && ZNet.instance != null && ZNet.instance.LocalPlayerIsAdminOrHost();
+    }
+
+    public void updateCommandList()
+    {
+        m_commandList.Clear();
+        foreach (ConsoleCommand c in commands.Values)
+        {
+            if (c.ShowCommand(this)) m_commandList.Add(c.Command);
+        }
+    }
+
+    // Runs a typed line: the first word names the command, the rest are its arguments.
+    public void TryRunCommand(string text, bool silentFail = false, bool skipAllowedCheck = false)
+    {
+        ConsoleEventArgs args = new ConsoleEventArgs(text, this);
+        if (args.Length == 0) return;
+        ConsoleCommand command;
+        if (commands.TryGetValue(args[0].ToLowerInvariant(), out command) && command.IsValid(this, skipAllowedCheck))
+        {
+            command.RunAction(args);
+        }
+        else if (!silentFail)
+        {
+            AddString("Unknown command " + args[0]);
+        }
+    }
+
+    public virtual void AddString(string text)
+    {
+        m_chatBuffer.Add(text);
+        System.Console.WriteLine(text);
+    }
+}

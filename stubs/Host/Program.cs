@@ -1,0 +1,37 @@
+// Stand-in for the game's executable: starts a world with the plug-in loaded, then runs standard input as console
+// commands ("key NAME" presses a key for one frame) and steps frames.
+using System;
+using System.IO;
+using UnityEngine;
+
+namespace Host
+{
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            string root = args.Length > 0 ? args[0] : Path.Combine(Directory.GetCurrentDirectory(), "host-data");
+            string dll = Path.Combine(AppContext.BaseDirectory, "UltimateQOL.dll");
+            HostSession.Start(root, dll);
+            System.Console.WriteLine("World started. Type a console command, 'key NAME', or 'quit'.");
+            string line;
+            while ((line = System.Console.ReadLine()) != null)
+            {
+                line = line.Trim();
+                if (line == "quit" || Application.isQuitting) break;
+                if (line.StartsWith("key ", StringComparison.Ordinal))
+                {
+                    KeyCode key;
+                    if (Enum.TryParse(line.Substring(4).Trim(), true, out key)) Input.PressKey(key);
+                    else System.Console.WriteLine("Unknown key " + line.Substring(4).Trim());
+                }
+                else if (line.Length > 0)
+                {
+                    HostSession.Command(line);
+                }
+                HostSession.Frames(2);
+            }
+            return 0;
+        }
+    }
+}

@@ -1,0 +1,151 @@
+// Stands in for UnityEngine.GUI and ScaleMode (IMGUI controls: they draw nothing and record themselves in GuiLog).
+namespace UnityEngine
+{
+    public enum ScaleMode
+    {
+        StretchToFill = 0,
+        ScaleToFit = 2
+    }
+
+    public class GUI
+    {
+        public static Color color = Color.white;
+        public static Color contentColor = Color.white;
+        public static bool enabled = true;
+        public static int depth;
+        public static Matrix4x4 matrix = Matrix4x4.identity;
+        public static GUISkin skin = new GUISkin();
+
+        static string _nextName;
+        static string _focusName;
+        static bool _focusAsked;
+        static int _focusId;
+
+        public static void Label(Rect position, string text, GUIStyle style)
+        {
+            GuiLog.Draw("Label", text, false, position);
+        }
+
+        public static void Label(Rect position, GUIContent content, GUIStyle style)
+        {
+            GuiLog.Draw("Label", content?.text, false, position);
+        }
+
+        public static void Box(Rect position, string text, GUIStyle style)
+        {
+            GuiLog.Draw("Box", text, false, position);
+        }
+
+        public static void Box(Rect position, GUIContent content, GUIStyle style)
+        {
+            GuiLog.Draw("Box", content?.text, false, position);
+        }
+
+        public static bool Button(Rect position, string text, GUIStyle style)
+        {
+            return GuiLog.Draw("Button", text, enabled, position);
+        }
+
+        public static bool Button(Rect position, GUIContent content, GUIStyle style)
+        {
+            return GuiLog.Draw("Button", content?.text, enabled, position);
+        }
+
+        public static string TextField(Rect position, string text, int maxLength, GUIStyle style)
+        {
+            TextControl();
+            GuiLog.Draw("TextField", text, false, position);
+            return text;
+        }
+
+        public static string TextArea(Rect position, string text, int maxLength, GUIStyle style)
+        {
+            TextControl();
+            GuiLog.Draw("TextArea", text, false, position);
+            return text;
+        }
+
+        public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue)
+        {
+            GuiLog.Draw("Slider", value.ToString(System.Globalization.CultureInfo.InvariantCulture), false, position);
+            return value;
+        }
+
+        public static void DrawTexture(Rect position, Texture image)
+        {
+        }
+
+        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend)
+        {
+        }
+
+        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect, Color color, float borderWidth, float borderRadius)
+        {
+        }
+
+        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords)
+        {
+        }
+
+        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords, bool alphaBlend)
+        {
+        }
+
+        public static void BeginGroup(Rect position)
+        {
+        }
+
+        public static void EndGroup()
+        {
+        }
+
+        public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect)
+        {
+            return scrollPosition;
+        }
+
+        public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect, bool alwaysShowHorizontal, bool alwaysShowVertical, GUIStyle horizontalScrollbar, GUIStyle verticalScrollbar)
+        {
+            return scrollPosition;
+        }
+
+        public static void EndScrollView()
+        {
+        }
+
+        // Names the next text control, so that FocusControl can reach it.
+        public static void SetNextControlName(string name)
+        {
+            _nextName = name;
+        }
+
+        // The named text control takes the keyboard focus when it is drawn next.
+        public static void FocusControl(string name)
+        {
+            _focusName = name;
+            _focusAsked = !string.IsNullOrEmpty(name);
+            if (!_focusAsked)
+            {
+                GUIUtility.keyboardControl = 0;
+            }
+        }
+
+        public static string GetNameOfFocusedControl()
+        {
+            return GUIUtility.keyboardControl != 0 && GUIUtility.keyboardControl == _focusId ? _focusName : "";
+        }
+
+        // A text control takes an id; the one named in FocusControl gets the keyboard focus.
+        static void TextControl()
+        {
+            int id = GUIUtility.GetControlID(FocusType.Keyboard);
+            if (_focusAsked && _nextName == _focusName)
+            {
+                _focusAsked = false;
+                _focusId = id;
+                GUIUtility.keyboardControl = id;
+            }
+            _nextName = null;
+        }
+    }
+}

@@ -1,0 +1,59 @@
+// Stand-in only (no Unity counterpart): the record of the IMGUI controls drawn in a frame, and presses queued by text.
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public static class GuiLog
+    {
+        // Controls drawn since the last BeginFrame, in drawing order: kind ("Button", "Label", ...) and text.
+        public static readonly List<(string Kind, string Text)> Controls = new List<(string Kind, string Text)>();
+
+        static readonly List<string> queued = new List<string>();
+        static readonly List<string> armed = new List<string>();
+        static readonly List<Rect> rects = new List<Rect>();
+
+        // Called by the frame step before the OnGUI pass: clears the record, arms the presses queued last frame
+        // and starts the pass with a fresh Repaint event and control ids from 1.
+        public static void BeginFrame()
+        {
+            Event.current = new Event { type = EventType.Repaint };
+            GUIUtility.ResetControlIds();
+            Controls.Clear();
+            rects.Clear();
+            armed.Clear();
+            armed.AddRange(queued);
+            queued.Clear();
+        }
+
+        // Queues a press: on the next frame, the first pressable control whose text equals it answers as clicked.
+        public static void Press(string text)
+        {
+            queued.Add(text);
+        }
+
+        // Records a control; for a pressable one, true when an armed press matches its text (the press is used up).
+        // A button without text (an invisible hit area over a drawn label) goes by the text of the latest
+        // control drawn this frame whose centre lies inside its rect.
+        public static bool Draw(string kind, string text, bool pressable, Rect rect)
+        {
+            if (string.IsNullOrEmpty(text) && kind == "Button")
+            {
+                for (int i = Controls.Count - 1; i >= 0; i--)
+                {
+                    if (!string.IsNullOrEmpty(Controls[i].Text) && rect.Contains(rects[i].center))
+                    {
+                        text = Controls[i].Text;
+                        break;
+                    }
+                }
+            }
+            Controls.Add((kind, text));
+            rects.Add(rect);
+            if (!pressable || string.IsNullOrEmpty(text))
+            {
+                return false;
+            }
+            return armed.Remove(text);
+        }
+    }
+}
