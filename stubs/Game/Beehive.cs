@@ -71,4 +71,10 @@ public class Beehive : MonoBehaviour
         for (int i = 0; i < level; i++) Instantiate(m_honeyItem.gameObject, at, Quaternion.identity);
         m_nview.GetZDO().Set(ZDOVars.s_level, 0);
     }
+
+    // The hover text the game shows over the device.
+    public string GetHoverText()
+    {
+        return m_name;
+    }
 }

@@ -226,4 +226,16 @@ public class CookingStation : MonoBehaviour
             return;
         }
     }
+
+    // The hover text the game shows over the device.
+    public string HoverText()
+    {
+        return m_name;
+    }
+
+    // The hover text the game shows over the device.
+    public string OnHoverFuelSwitch()
+    {
+        return m_name;
+    }
 }

@@ -99,4 +99,10 @@ public class Fermenter : MonoBehaviour
         Vector3 at = m_outputPoint != null ? m_outputPoint.position : transform.position + Vector3.up;
         for (int i = 0; i < conversion.m_producedItems; i++) Instantiate(conversion.m_to.gameObject, at, Quaternion.identity);
     }
+
+    // The hover text the game shows over the device.
+    public string GetHoverText()
+    {
+        return m_name;
+    }
 }

@@ -114,4 +114,10 @@ public class Fireplace : MonoBehaviour
     {
         if (m_nview.IsOwner()) m_nview.GetZDO().Set(ZDOVars.s_state, IsOn() ? 0 : 1);
     }
+
+    // The hover text the game shows over the device.
+    public string GetHoverText()
+    {
+        return m_name;
+    }
 }

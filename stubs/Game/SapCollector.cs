@@ -51,4 +51,10 @@ public class SapCollector : MonoBehaviour
         ItemDrop.DropItem(m_spawnItem.m_itemData, level, at.position, at.rotation);
         m_nview.GetZDO().Set(ZDOVars.s_level, 0);
     }
+
+    // The hover text the game shows over the device.
+    public string GetHoverText()
+    {
+        return m_name;
+    }
 }

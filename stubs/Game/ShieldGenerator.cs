@@ -72,4 +72,16 @@ public class ShieldGenerator : MonoBehaviour
         }
         return false;
     }
+
+    // The hover text the game shows over the device.
+    public string GetHoverText()
+    {
+        return name;
+    }
+
+    // The hover text the game shows over the device.
+    public string OnHoverAddFuel()
+    {
+        return name;
+    }
 }

@@ -106,4 +106,10 @@ public class Turret : MonoBehaviour
             if (ammo.m_visual != null) ammo.m_visual.SetActive(ammo.m_ammo != null && ammo.m_ammo.gameObject.name == loaded);
         }
     }
+
+    // The hover text the game shows over the device.
+    public string GetHoverText()
+    {
+        return name;
+    }
 }

@@ -1,0 +1,82 @@
+using System.IO;
+using System.Threading;
+using BepInEx;
+using Host;
+using Xunit;
+
+namespace UltimateQOL.Tests
+{
+    /// <summary>The start: the loader adds the plug-in, its patches apply, its console commands answer.</summary>
+    public sealed class StartTests
+    {
+        [Fact]
+        public void LoaderStartsThePlugin_PatchesApply_CommandsAreRegistered()
+        {
+            Loaded.Ensure();
+            Assert.NotNull(Plugin.Instance);
+            Assert.Same(Plugin.Instance, HostSession.Plugin);
+            foreach (string command in new[]
+            {
+                Plugin.PanelCommand, Plugin.StatsCommand, Plugin.ResetDungeonsCommand, Plugin.NjordCommand,
+                Plugin.ResetProgressCommand, Plugin.LookTraceCommand, Plugin.NoticeTestCommand, Plugin.CheckCommand, "ultimateqol_log"
+            })
+            {
+                Assert.True(Terminal.commands.ContainsKey(command), command);
+            }
+        }
+
+        [Fact]
+        public void CheckCommand_WritesTheReportWithVersionChangedSettingsAndSkippedPatches()
+        {
+            Loaded.Ensure();
+            string path = Path.Combine(Paths.ConfigPath, "UltimateQOL_check.txt");
+            File.Delete(path);
+            object old = Cfg.StorageRange.Entry.BoxedValue;
+            try
+            {
+                Cfg.StorageRange.Entry.BoxedValue = 33f;
+                HostSession.Command(Plugin.CheckCommand);
+                for (int i = 0; i < 200 && !File.Exists(path); i++) Thread.Sleep(10);
+                Thread.Sleep(50);
+                string text = File.ReadAllText(path);
+                Assert.Contains(Plugin.Version, text);
+                Assert.Contains("StorageRange = 33", text);
+                // Only the two patch classes whose game targets are not rebuilt (README) are skipped.
+                Assert.Contains("SKIPPED SmoothSaveSelectPatch", text);
+                Assert.Contains("SKIPPED PlayerCapacityCrossplayPatch", text);
+                Assert.Equal(2, text.Split("SKIPPED ").Length - 1);
+            }
+            finally { Cfg.StorageRange.Entry.BoxedValue = old; }
+        }
+
+        [Fact]
+        public void SettingsFile_OutsideEditIsReloaded_OwnSaveIsNot()
+        {
+            Loaded.Ensure();
+            string path = Plugin.Instance.Config.ConfigFilePath;
+            object old = Cfg.StorageRange.Entry.BoxedValue;
+            try
+            {
+                // The mod's own save: the watcher sees the write, but it is within 3 s of the own change.
+                Cfg.StorageRange.Entry.BoxedValue = 21f;
+                int version = Cfg.Version;
+                Thread.Sleep(200);
+                HostSession.Frames(40);
+                Assert.Equal(version, Cfg.Version);
+
+                // An outside edit, after the 3 s window, is read back on a later frame.
+                HostSession.Frames(160);
+                string text = File.ReadAllText(path);
+                File.WriteAllText(path, text.Replace("StorageRange = 21\n", "StorageRange = 27\n"));
+                for (int i = 0; i < 50 && Cfg.StorageRange.Value != 27f; i++)
+                {
+                    Thread.Sleep(20);
+                    HostSession.Frames(5);
+                }
+                Assert.Equal(27f, Cfg.StorageRange.Value);
+                Assert.True(Cfg.Version > version);
+            }
+            finally { Cfg.StorageRange.Entry.BoxedValue = old; }
+        }
+    }
+}
