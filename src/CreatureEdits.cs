@@ -81,7 +81,7 @@ namespace UltimateQOL
                 // Positions carry meaning, so a short line is dropped whole.
                 if (f.Length < 6 || !RecipeEdits.ValidName(f[0])) continue;
                 CeEntry e = new CeEntry { Key = f[0] };
-                // Health below 1 and speed below 10 percent mean "as the game has it".
+                // An empty health or speed means "as the game has it"; numbers are clamped.
                 e.Health = Int(f[1], -1, 1, 1000000);
                 e.Speed = Int(f[2], -1, 10, 500);
                 if (f[3].Length > 0)

@@ -134,4 +134,25 @@ namespace UltimateQOL
             catch (Exception e) { Plugin.Warn("Extra slots (respawn): " + e.Message); }
         }
     }
+
+    /// <summary>The extra slots' items sit outside the grid and take none of its free cells.</summary>
+    [HarmonyPatch(typeof(Inventory), "GetEmptySlots")]
+    internal static class ExtraSlotsEmptyPatch
+    {
+        private static void Postfix(Inventory __instance, ref int __result)
+        {
+            try { __result += ExtraSlots.OutsideCount(__instance); }
+            catch { }
+        }
+    }
+
+    [HarmonyPatch(typeof(Inventory), "HaveEmptySlot")]
+    internal static class ExtraSlotsHaveEmptyPatch
+    {
+        private static void Postfix(Inventory __instance, ref bool __result)
+        {
+            try { if (!__result) __result = __instance.GetAllItems().Count - ExtraSlots.OutsideCount(__instance) < __instance.GetWidth() * __instance.GetHeight(); }
+            catch { }
+        }
+    }
 }

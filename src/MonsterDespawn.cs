@@ -38,7 +38,6 @@ namespace UltimateQOL
         private static readonly List<ZDOID> Gone = new List<ZDOID>();
         private static readonly List<ZDO> Found = new List<ZDO>();
         private static readonly Dictionary<int, int> Kinds = new Dictionary<int, int>();
-        private static List<string> _prefabs;
         private static ZdoSweep _sweep;
         private static ZNet _session;
         private static float _nextPass;
@@ -67,7 +66,6 @@ namespace UltimateQOL
                 _session = net;
                 Reset();
                 Kinds.Clear();
-                _prefabs = null;
                 _nextPass = Time.time + 20f;
             }
             if (!On)
@@ -78,10 +76,10 @@ namespace UltimateQOL
             if (_sweep == null)
             {
                 if (Time.time < _nextPass || ZNetScene.instance == null || ZDOMan.instance == null) { return; }
-                if (_prefabs == null) { _prefabs = Prefabs(); }
-                if (_prefabs.Count == 0) { _nextPass = Time.time + PassSeconds; return; }
+                List<string> prefabs = Prefabs();
+                if (prefabs.Count == 0) { _nextPass = Time.time + PassSeconds; return; }
                 _sweep = new ZdoSweep();
-                _sweep.Begin(_prefabs);
+                _sweep.Begin(prefabs);
                 Found.Clear();
             }
             if (!_sweep.Step(Found, 400)) { return; }

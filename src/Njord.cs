@@ -221,7 +221,7 @@ namespace UltimateQOL
                 if (zn != null && zn.IsValid())
                 {
                     zn.GetZDO().Set(Key, 1);
-                    zn.GetZDO().Set("Cynotix.UQ.Wild", 1);
+                    zn.GetZDO().Set(MonsterDespawn.Key, true);
                 }
                 // Level 4 gives a 25% chance of a level 2 serpent, and level 5 a 50% chance.
                 if (lvl >= 4 && UnityEngine.Random.value < (lvl == 5 ? 0.5f : 0.25f)) ch.SetLevel(2);

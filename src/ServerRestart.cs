@@ -19,7 +19,7 @@ namespace UltimateQOL
         private const string StampFormat = "yyyyMMddHHmm";
         /// <summary>Message kinds sent to the players.</summary>
         private const int MsgWarn = 0, MsgLastMinute = 1, MsgCancelled = 2, MsgNow = 3;
-        private const int Idle = 0, LastMinute = 1, Saving = 2, Quitting = 3;
+        private const int Idle = 0, LastMinute = 1, Saving = 2;
         /// <summary>Longest wait for the characters to be saved before the players are disconnected.</summary>
         private const float SaveWaitSeconds = 20f;
 
@@ -68,7 +68,6 @@ namespace UltimateQOL
 
         private static void Step(ZNet net, DateTime now)
         {
-            if (_phase == Quitting) { return; }
             if (_phase == Saving) { Finish(net); return; }
             if (_phase == LastMinute && now >= _target) { Begin(net); return; }
             DateTime next;
@@ -140,8 +139,9 @@ namespace UltimateQOL
                 try { net.Disconnect(peers[i]); }
                 catch (Exception ex) { Plugin.Warn("Scheduled restart disconnect: " + ex.Message); }
             }
-            _phase = Quitting;
             Plugin.Log("Scheduled restart: shutting down.");
+            // The game closes now, or once the last character saves are written; nothing is left to do.
+            _phase = Idle;
             Application.Quit();
         }
 

@@ -71,6 +71,14 @@ public class Attack
     {
         if (m_ammoItem != null) m_character.GetInventory().RemoveItem(m_ammoItem, 1);
         Transform from = m_character.transform;
-        UnityEngine.Object.Instantiate(m_attackProjectile, from.position + Vector3.up, from.rotation);
+        GameObject go = UnityEngine.Object.Instantiate(m_attackProjectile, from.position + Vector3.up, from.rotation);
+        Projectile projectile = go.GetComponent<Projectile>();
+        if (projectile == null) return;
+        HitData hit = new HitData();
+        hit.m_damage = m_weapon.m_shared.m_damages;
+        hit.m_skill = m_weapon.m_shared.m_skillType;
+        hit.m_ranged = true;
+        hit.SetAttacker(m_character);
+        projectile.Setup(m_character, from.forward * m_projectileVel, -1f, hit, m_weapon, m_ammoItem);
     }
 }

@@ -20,6 +20,45 @@ public class Bed : MonoBehaviour
         return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_owner, 0L) : 0L;
     }
 
+    public bool IsMine()
+    {
+        return Player.m_localPlayer != null && GetOwner() == Player.m_localPlayer.GetPlayerID();
+    }
+
+    // Sleeping needs no enemy within 10 m, a heat area within 5 m and a dry sleeper; the stand-in world has no roofs to test.
+    public bool CheckEnemies(Player human)
+    {
+        foreach (Character c in Character.GetAllCharacters())
+        {
+            if (c.IsDead() || !BaseAI.IsEnemy(c, human) || Vector3.Distance(c.transform.position, transform.position) > 10f) continue;
+            human.Message(MessageHud.MessageType.Center, "$msg_bedenemiesnearby");
+            return false;
+        }
+        return true;
+    }
+
+    public bool CheckExposure(Player human)
+    {
+        return true;
+    }
+
+    public bool CheckFire(Player human)
+    {
+        foreach (EffectArea area in EffectArea.s_allAreas)
+        {
+            if ((area.m_type & EffectArea.Type.Heat) != 0 && Vector3.Distance(area.transform.position, transform.position) <= 5f) return true;
+        }
+        human.Message(MessageHud.MessageType.Center, "$msg_bednofire");
+        return false;
+    }
+
+    public bool CheckWet(Player human)
+    {
+        if (!human.GetSEMan().HaveStatusEffect(SEMan.s_statusEffectWet)) return true;
+        human.Message(MessageHud.MessageType.Center, "$msg_bedwet");
+        return false;
+    }
+
     public string GetHoverText()
     {
         string text = GetOwner() != 0L ? "$piece_bed_sleep" : "$piece_bed_unclaimed";

@@ -58,6 +58,16 @@ public class Humanoid : Character
         item.m_equipped = false;
     }
 
+    // The items put away (hidden hand items) show on the back.
+    public void SetupVisEquipment(VisEquipment visEq, bool isRagdoll)
+    {
+        if (visEq == null) return;
+        ItemDrop.ItemData left = m_hiddenLeftItem;
+        ItemDrop.ItemData right = m_hiddenRightItem;
+        visEq.SetLeftBackItem(left != null && left.m_dropPrefab != null ? left.m_dropPrefab.name.GetStableHashCode() : 0, left != null ? left.m_variant : 0, left != null ? left.m_quality : 0);
+        visEq.SetRightBackItem(right != null && right.m_dropPrefab != null ? right.m_dropPrefab.name.GetStableHashCode() : 0, right != null ? right.m_quality : 0);
+    }
+
     public void ShowHandItems()
     {
         if (m_hiddenRightItem != null) EquipItem(m_hiddenRightItem, true);
@@ -71,7 +81,13 @@ public class Humanoid : Character
         if (inventory == null) inventory = m_inventory;
         if (!inventory.ContainsItem(item)) return;
         if (item.IsEquipable()) EquipItem(item, true);
-        else if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable) inventory.RemoveOneItem(item);
+        else if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable)
+        {
+            // A player eats food; what it cannot eat stays in the inventory.
+            Player player = this as Player;
+            if (player != null && item.m_shared.m_food > 0f && !player.EatFood(item)) return;
+            inventory.RemoveOneItem(item);
+        }
     }
 
     public bool Pickup(GameObject go, bool autoequip = true, bool autoPickupDelay = true)

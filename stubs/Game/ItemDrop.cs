@@ -74,6 +74,11 @@ public class ItemDrop : MonoBehaviour
         return !autoPickupDelay || Time.time - m_spawnTime > 0.5f;
     }
 
+    // The game reads the item's data back from its ZDO here; in the stand-in m_itemData is always the current data.
+    public void Load()
+    {
+    }
+
     public bool IsPiece() { return m_isPiece; }
 
     public void MakePiece(bool destroyOnPickup = false)
@@ -122,6 +127,8 @@ public class ItemDrop : MonoBehaviour
         item.m_itemData.m_durability = Mathf.Min(item.m_itemData.m_durability, item.m_itemData.GetMaxDurability());
     }
 
+    // Copied with each spawned drop, as the engine copies serialized data; the shared data stays shared.
+    [Serializable]
     public class ItemData
     {
         public enum ItemType

@@ -75,7 +75,7 @@ public class Player : Humanoid
     public bool m_ghostMode;
     public bool m_noPlacementCost;
     public bool m_isLoading;
-    public bool m_enableAutoPickup = true;
+    public static bool m_enableAutoPickup = true;
     public bool m_autoRun;
     public float m_lookYaw;
     public float m_lookPitch;
@@ -603,7 +603,9 @@ public class Player : Humanoid
 
     public void AddKnownRecipe(Recipe recipe)
     {
-        m_knownRecipes.Add(recipe.m_item.m_itemData.m_shared.m_name);
+        // A recipe learnt for the first time is announced with an unlock toast.
+        if (m_knownRecipes.Add(recipe.m_item.m_itemData.m_shared.m_name) && MessageHud.instance != null)
+            MessageHud.instance.QueueUnlockMsg(null, "$msg_newrecipe", recipe.m_item.m_itemData.m_shared.m_name);
     }
 
     public void AddKnownPiece(Piece piece)

@@ -55,6 +55,11 @@ public class PrivateArea : MonoBehaviour
         return m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool(ZDOVars.s_enabled);
     }
 
+    public void SetEnabled(bool enabled)
+    {
+        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_enabled, enabled);
+    }
+
     public bool IsPermitted(long playerID)
     {
         return m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetString(ZDOVars.s_permitted, "").Contains(playerID + ";");

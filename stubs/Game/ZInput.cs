@@ -21,6 +21,7 @@ public class ZInput
         { "Hide", KeyCode.R },
         { "Inventory", KeyCode.Tab },
         { "Map", KeyCode.M },
+        { "AutoPickup", KeyCode.V },
     };
 
     // Mouse and gamepad state for the current frame (stand-in: set by the host or a test; the engine has no mouse).

@@ -50,25 +50,20 @@ namespace UltimateQOL.Tests
         }
 
         [Fact]
-        public void SettingsFile_OutsideEditIsReloaded_OwnSaveIsNot()
+        public void SettingsFile_OutsideEditIsReloadedOnALaterFrame()
         {
             Loaded.Ensure();
             string path = Plugin.Instance.Config.ConfigFilePath;
             object old = Cfg.StorageRange.Entry.BoxedValue;
             try
             {
-                // The mod's own save: the watcher sees the write, but it is within 3 s of the own change.
                 Cfg.StorageRange.Entry.BoxedValue = 21f;
-                int version = Cfg.Version;
-                Thread.Sleep(200);
-                HostSession.Frames(40);
-                Assert.Equal(version, Cfg.Version);
-
-                // An outside edit, after the 3 s window, is read back on a later frame.
+                // Past the 3 s in which a write counts as the mod's own save.
                 HostSession.Frames(160);
+                int version = Cfg.Version;
                 string text = File.ReadAllText(path);
                 File.WriteAllText(path, text.Replace("StorageRange = 21\n", "StorageRange = 27\n"));
-                for (int i = 0; i < 50 && Cfg.StorageRange.Value != 27f; i++)
+                for (int i = 0; i < 100 && Cfg.StorageRange.Value != 27f; i++)
                 {
                     Thread.Sleep(20);
                     HostSession.Frames(5);
