@@ -83,7 +83,12 @@ public class Character : MonoBehaviour
     public bool IsBoss() { return m_boss; }
     public bool IsDead() { return m_dead; }
     public bool IsTamed() { return m_tamed; }
-    public void SetTamed(bool tamed) { m_tamed = tamed; }
+    public void SetTamed(bool tamed)
+    {
+        m_tamed = tamed;
+        // The game keeps the tamed flag on the creature's ZDO, where the world's counts read it.
+        if (m_nview != null && m_nview.GetZDO() != null) m_nview.GetZDO().Set(ZDOVars.s_tamed, tamed);
+    }
     public bool IsSwimming() { return m_swimming; }
     public virtual bool IsDrawingBow() { return false; }
     public bool IsOwner() { return m_nview == null || m_nview.IsOwner(); }

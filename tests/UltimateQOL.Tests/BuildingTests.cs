@@ -1,0 +1,343 @@
+using System;
+using System.Collections.Generic;
+using Host;
+using UnityEngine;
+using Xunit;
+
+namespace UltimateQOL.Tests
+{
+    // The building area: snap points, kept poses, station range, no-build zones, area repair, structure rules.
+    public sealed class BuildingTests
+    {
+        // ---- helpers ----------------------------------------------------------------------
+
+        static Player Me => Player.m_localPlayer;
+
+        // Loads the plug-in once; a local player that an earlier test removed is spawned again.
+        static void Ready()
+        {
+            Loaded.Ensure();
+            if (Player.m_localPlayer == null)
+            {
+                Game.instance.SpawnPlayer(Vector3.zero, false);
+                HostSession.Frames(1);
+            }
+            Me.SetHealth(Me.GetMaxHealth());
+        }
+
+        // Sets a setting the way the file or the panel does; the returned action puts it back.
+        static Action Set(Setting s, object v)
+        {
+            object was = s.Entry.BoxedValue;
+            s.Entry.BoxedValue = v;
+            return () => s.Entry.BoxedValue = was;
+        }
+
+        static void Undo(params Action[] all)
+        {
+            for (int i = all.Length - 1; i >= 0; i--) all[i]();
+            HostSession.Frames(1);
+        }
+
+        static void Gone(params Component[] all)
+        {
+            foreach (Component c in all) if (c != null) UnityEngine.Object.Destroy(c.gameObject);
+            HostSession.Frames(1);
+        }
+
+        // A piece prefab of the test's own, kept inactive under the host's prefab holder.
+        static Piece PiecePrefab(string name, bool wear, params Type[] extra)
+        {
+            GameObject go = new GameObject(name);
+            go.transform.SetParent(HostSession.Prefabs.transform);
+            go.AddComponent<ZNetView>();
+            Piece piece = go.AddComponent<Piece>();
+            piece.m_name = "$" + name;
+            if (wear) go.AddComponent<WearNTear>();
+            foreach (Type t in extra) go.AddComponent(t);
+            return piece;
+        }
+
+        static Piece Place(Piece prefab, Vector3 at)
+        {
+            GameObject go = UnityEngine.Object.Instantiate(prefab.gameObject, at, Quaternion.identity);
+            go.SetActive(true);
+            return go.GetComponent<Piece>();
+        }
+
+        // ---- 1. smart snap points ---------------------------------------------------------
+
+        [Fact]
+        public void SmartSnap_ChestGetsEightCornersAndTwoCentres_SwitchedOffNone()
+        {
+            Ready();
+            Piece chest = PiecePrefab("uq_snap_chest", true, typeof(Container));
+            BoxCollider box = chest.gameObject.AddComponent<BoxCollider>();
+            box.center = new Vector3(0f, 0.5f, 0f);
+            box.size = new Vector3(1.6f, 1f, 0.8f);
+            Piece placed = Place(chest, new Vector3(300f, 0f, 300f));
+            Action[] undo = { Set(Cfg.SmartSnap, true), Set(Cfg.SnapContainers, true) };
+            try
+            {
+                List<Transform> points = new List<Transform>();
+                placed.GetSnapPoints(points);
+                Assert.Equal(10, points.Count);
+                Assert.Contains(points, p => (p.localPosition - new Vector3(0.8f, 1f, 0.4f)).sqrMagnitude < 1e-6f);
+                Assert.Contains(points, p => p.localPosition.sqrMagnitude < 1e-6f);
+
+                Cfg.SnapContainers.Entry.BoxedValue = false;
+                points.Clear();
+                placed.GetSnapPoints(points);
+                Assert.Empty(points);
+            }
+            finally { Undo(undo); Gone(placed, chest); }
+        }
+
+        // ---- 3. keep the placed pose -----------------------------------------------------
+
+        [Fact]
+        public void KeepRotation_PlacedPieceKeepsThePlayersTurnAndIsMarked()
+        {
+            Ready();
+            Piece prefab = PiecePrefab("uq_keep_piece", true, typeof(RandomPieceRotation));
+            Action[] undo = { Set(Cfg.AbKeepRotation, true) };
+            List<Piece> found = new List<Piece>();
+            try
+            {
+                Vector3 at = new Vector3(320f, 0f, 320f);
+                Me.PlacePiece(prefab, at, Quaternion.Euler(0f, 30f, 0f), false);
+                Piece.GetAllPiecesInRadius(at, 1f, found);
+                Piece placed = found.Find(p => p.name.StartsWith("uq_keep_piece"));
+                Assert.NotNull(placed);
+                Assert.Equal(30f, placed.transform.rotation.eulerAngles.y, 2);
+                Assert.True(placed.GetComponent<ZNetView>().GetZDO().GetBool(PlacedKeep.RotationMark));
+            }
+            finally { Undo(undo); Gone(found.ToArray()); Gone(prefab); }
+        }
+
+        // ---- 6. build-station range --------------------------------------------------------
+
+        [Fact]
+        public void BuildRadiusZero_NoStationNeeded_HundredIsVanilla()
+        {
+            Ready();
+            Vector3 far = new Vector3(5000f, 0f, 5000f);
+            Action[] undo = { Set(Cfg.BuildRadius, 100) };
+            try
+            {
+                Assert.Null(CraftingStation.HaveBuildStationInRange("$piece_workbench", far));
+                Cfg.BuildRadius.Entry.BoxedValue = 0;
+                CraftingStation s = CraftingStation.HaveBuildStationInRange("$piece_workbench", far);
+                Assert.NotNull(s);
+                Assert.Equal("$piece_workbench", s.m_name);
+            }
+            finally { Undo(undo); }
+        }
+
+        // ---- 8. build in no-build zones ----------------------------------------------------
+
+        [Fact]
+        public void NoBuildZones_TraderFreedByItsOption_DungeonHeightByItsOwn()
+        {
+            Ready();
+            GameObject go = new GameObject("Vendor_BlackForest");
+            go.transform.position = new Vector3(-400f, 0f, -400f);
+            go.AddComponent<Location>();
+            Vector3 inside = new Vector3(-395f, 0f, -400f);
+            Action[] undo = { Set(Cfg.BuildTraders, false), Set(Cfg.BuildDungeon, false) };
+            try
+            {
+                Assert.True(Location.IsInsideNoBuildLocation(inside));
+                Cfg.BuildTraders.Entry.BoxedValue = true;
+                Assert.False(Location.IsInsideNoBuildLocation(inside));
+
+                go.transform.position = new Vector3(-400f, 5000f, -400f);
+                Vector3 dungeon = new Vector3(-395f, 5000f, -400f);
+                Cfg.BuildTraders.Entry.BoxedValue = false;
+                Assert.True(Location.IsInsideNoBuildLocation(dungeon));
+                Cfg.BuildDungeon.Entry.BoxedValue = true;
+                Assert.False(Location.IsInsideNoBuildLocation(dungeon));
+            }
+            finally { Undo(undo); UnityEngine.Object.Destroy(go); HostSession.Frames(1); }
+        }
+
+        // ---- 9. area repair -----------------------------------------------------------------
+
+        [Fact]
+        public void AreaRepair_OneHammerRepairFixesTheDamagedPiecesAround()
+        {
+            Ready();
+            Piece prefab = PiecePrefab("uq_repair_wall", true);
+            Vector3 at = new Vector3(340f, 0f, 340f);
+            Piece a = Place(prefab, at), b = Place(prefab, at + new Vector3(3f, 0f, 0f)), c = Place(prefab, at + new Vector3(40f, 0f, 0f));
+            WearNTear wa = a.GetComponent<WearNTear>(), wb = b.GetComponent<WearNTear>(), wc = c.GetComponent<WearNTear>();
+            Action[] undo = { Set(Cfg.RepairAllEnabled, true), Set(Cfg.RepairAllRange, 10f) };
+            Vector3 was = Me.transform.position;
+            try
+            {
+                Me.transform.position = at;
+                wa.SetHealth(40f); wb.SetHealth(50f); wc.SetHealth(60f);
+                Me.m_hoveringPiece = a;
+                Me.Repair(null, a);
+                Assert.Equal(1f, wa.GetHealthPercentage());
+                Assert.Equal(1f, wb.GetHealthPercentage());
+                // Beyond RepairAllRange.
+                Assert.Equal(0.6f, wc.GetHealthPercentage(), 3);
+            }
+            finally { Me.m_hoveringPiece = null; Me.transform.position = was; Undo(undo); Gone(a, b, c, prefab); }
+        }
+
+        // ---- 10. structure rules -------------------------------------------------------------
+
+        [Fact]
+        public void StructureRules_CreatureHitsSparePlayerBuiltPiecesOnly()
+        {
+            Ready();
+            Piece prefab = PiecePrefab("woodwall_uq", true);
+            Vector3 at = new Vector3(360f, 0f, 360f);
+            Piece built = Place(prefab, at), wild = Place(prefab, at + new Vector3(2f, 0f, 0f));
+            built.SetCreator(Me.GetPlayerID());
+            GameObject boar = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Boar"), at, Quaternion.identity);
+            boar.SetActive(true);
+            Action[] undo = { Set(Cfg.SiNoCreature, true) };
+            try
+            {
+                HitData hit = new HitData();
+                hit.m_damage.m_blunt = 30f;
+                hit.SetAttacker(boar.GetComponent<Character>());
+                built.GetComponent<WearNTear>().Damage(hit);
+                wild.GetComponent<WearNTear>().Damage(hit);
+                Assert.Equal(1f, built.GetComponent<WearNTear>().GetHealthPercentage());
+                Assert.Equal(0.7f, wild.GetComponent<WearNTear>().GetHealthPercentage(), 3);
+
+                Cfg.SiNoCreature.Entry.BoxedValue = false;
+                built.GetComponent<WearNTear>().Damage(hit);
+                Assert.Equal(0.7f, built.GetComponent<WearNTear>().GetHealthPercentage(), 3);
+            }
+            finally { Undo(undo); Gone(built, wild, prefab); UnityEngine.Object.Destroy(boar); HostSession.Frames(1); }
+        }
+            // ---- 12. player wards --------------------------------------------------------------
+
+        [Fact]
+        public void Ward_OwnerTogglesOnUseThroughTheServer_OthersWardRefuses()
+        {
+            Ready();
+            Piece prefab = PiecePrefab("guard_stone_uq", true, typeof(PrivateArea));
+            Action[] undo = { Set(Cfg.WardSystem, true) };
+            Vector3 at = new Vector3(380f, 0f, 380f);
+            Piece mine = Place(prefab, at), theirs = Place(prefab, at + new Vector3(30f, 0f, 0f));
+            mine.SetCreator(Me.GetPlayerID());
+            theirs.SetCreator(Me.GetPlayerID() + 1);
+            Vector3 was = Me.transform.position;
+            Me.transform.position = at;
+            try
+            {
+                PrivateArea area = mine.GetComponent<PrivateArea>();
+                Assert.NotNull(mine.GetComponent<WardState>());
+                Assert.False(area.IsEnabled());
+                Assert.True(area.Interact(Me, false, false));
+                Assert.True(area.IsEnabled());
+
+                PrivateArea other = theirs.GetComponent<PrivateArea>();
+                HostSession.Frames(10);
+                Assert.False(other.Interact(Me, false, false));
+                Assert.False(other.IsEnabled());
+            }
+            finally { Me.transform.position = was; Undo(undo); Gone(mine, theirs, prefab); }
+        }
+
+        // ---- 16. torch warmth -----------------------------------------------------------------
+
+        [Fact]
+        public void PlacedFire_BlocksColdNearby_NotOnceItIsOut()
+        {
+            Ready();
+            StatusEffect cold = ScriptableObject.CreateInstance<StatusEffect>();
+            cold.name = "Cold";
+            ObjectDB.instance.m_StatusEffects.Add(cold);
+            Piece prefab = PiecePrefab("fire_uq", true, typeof(Fireplace));
+            Vector3 was = Me.transform.position;
+            Vector3 at = new Vector3(400f, 0f, 400f);
+            Me.transform.position = at;
+            Piece fire = Place(prefab, at + new Vector3(0.5f, 0f, 0f));
+            Action[] undo = { Set(Cfg.TorchWarmth, false), Set(Cfg.PlacedTorchWarmth, true) };
+            Player me = Me;
+            SEMan se = me.GetSEMan();
+            try
+            {
+                HostSession.Frames(30);
+                Assert.True(TorchWarmth.Warming);
+                Assert.Null(se.AddStatusEffect(SEMan.s_statusEffectCold));
+                Assert.False(se.HaveStatusEffect(SEMan.s_statusEffectCold));
+
+                fire.GetComponent<Fireplace>().SetFuel(0f);
+                HostSession.Frames(30);
+                Assert.False(TorchWarmth.Warming);
+                Assert.NotNull(se.AddStatusEffect(SEMan.s_statusEffectCold));
+            }
+            finally
+            {
+                se.RemoveStatusEffect(SEMan.s_statusEffectCold, true);
+                ObjectDB.instance.m_StatusEffects.Remove(cold);
+                if (me != null) me.transform.position = was;
+                Undo(undo);
+                Gone(fire, prefab);
+            }
+        }
+    
+        // ---- 2. freeze and nudge the build ghost -------------------------------------------
+
+        [Fact]
+        public void FreezeGhost_InsertHoldsIt_ArrowNudgesByTheStep_InsertAgainReleases()
+        {
+            Ready();
+            Piece prefab = PiecePrefab("uq_ghost_piece", false);
+            Player me = Me;
+            Vector3 was = me.transform.position;
+            Quaternion turn = me.transform.rotation;
+            // The ghost stands where the player builds, inside the area the scene keeps loaded.
+            Piece ghost = Place(prefab, new Vector3(420f, 0f, 422f));
+            Action[] undo =
+            {
+                Set(Cfg.AbEnabled, true), Set(Cfg.AbKey, "Insert"), Set(Cfg.AbGrid, 0f), Set(Cfg.AbMoveStep, 0.5f)
+            };
+            try
+            {
+                me.transform.position = new Vector3(420f, 0f, 420f);
+                me.transform.rotation = Quaternion.identity;
+                me.m_placementGhost = ghost.gameObject;
+                me.UpdatePlacementGhost(false);
+                Vector3 held = ghost.transform.position;
+                Assert.Equal(Player.PlacementStatus.Valid, me.GetPlacementStatus());
+
+                Input.PressKey(KeyCode.Insert);
+                HostSession.Frames(1);
+                me.UpdatePlacementGhost(false);
+                // Frozen: the player steps aside, the ghost stays.
+                me.transform.position += new Vector3(1f, 0f, 0f);
+                HostSession.Frames(1);
+                me.UpdatePlacementGhost(false);
+                Assert.Equal(held, ghost.transform.position);
+
+                Input.PressKey(KeyCode.UpArrow);
+                HostSession.Frames(1);
+                me.UpdatePlacementGhost(false);
+                Assert.Equal(held.z + 0.5f, ghost.transform.position.z, 3);
+                Assert.Equal(Player.PlacementStatus.Valid, me.GetPlacementStatus());
+
+                Input.PressKey(KeyCode.Insert);
+                HostSession.Frames(1);
+                me.UpdatePlacementGhost(false);
+                Assert.Equal(held.x + 1f, ghost.transform.position.x, 3);
+            }
+            finally
+            {
+                me.m_placementGhost = null;
+                me.transform.position = was;
+                me.transform.rotation = turn;
+                Undo(undo);
+                Gone(ghost, prefab);
+            }
+        }
+    }
+}
