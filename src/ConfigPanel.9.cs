@@ -211,7 +211,7 @@ internal sealed partial class ConfigPanel : MonoBehaviour
         }
         float none = StarTable.Compute(ShownTable(false), factor, TableChances);
         var text = new System.Text.StringBuilder();
-        text.Append(Translation.T("df_stars_n")).Append(' ').Append(Pct1(none));
+        text.Append(Translation.T("df_stars_n", 0)).Append(' ').Append(Pct1(none));
         for (int k = 1; k <= 10; k++)
         {
             if (!(TableChances[k] <= 0f))
@@ -227,7 +227,7 @@ internal sealed partial class ConfigPanel : MonoBehaviour
     private static string TableLine(float none, float[] chances)
     {
         var text = new System.Text.StringBuilder();
-        text.Append(Translation.T("df_stars_n")).Append(' ').Append(Pct1(none));
+        text.Append(Translation.T("df_stars_n", 0)).Append(' ').Append(Pct1(none));
         for (int k = 1; k <= 10; k++)
         {
             if (!(chances[k] <= 0f))
