@@ -184,8 +184,14 @@ namespace UltimateQOL
 
         private static bool PlayerNear(Vector3 pos)
         {
+            return PlayerNear(pos, Radius);
+        }
+
+        // Also used by MonsterDespawn with its own radius.
+        internal static bool PlayerNear(Vector3 pos, float radius)
+        {
             // Compares squared distances; a 300 m radius gives 90000.
-            float r2 = Radius * Radius;
+            float r2 = radius * radius;
             Player local = Player.m_localPlayer;
             // Counts a player on the server itself as well as ready peers at their reference
             // position.

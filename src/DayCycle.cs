@@ -224,7 +224,7 @@ namespace UltimateQOL
             {
                 // With no key yet, a config equal to the game's 21 + 9 minutes needs no key.
                 if (Math.Abs(dayQ - 1260.0) < 0.5 && Math.Abs(nightQ - 540.0) < 0.5) return;
-                double vanLen = _vanillaDayLength > 0L ? _vanillaDayLength : VanillaLength;
+                double vanLen = _vanillaDayLength > 0L ? _vanillaDayLength : Math.Max(1L, EnvMan.instance.m_dayLengthSec);
                 // Without a key, days count from time zero at the game's own length.
                 double c = now / vanLen;
                 day = (int)Math.Floor(c);

@@ -195,18 +195,7 @@ namespace UltimateQOL
 
         private static bool PlayerNear(Vector3 pos)
         {
-            // Squared distances: 160 m gives 25600.
-            float r2 = Radius * Radius;
-            Player local = Player.m_localPlayer;
-            if (local != null && (local.transform.position - pos).sqrMagnitude <= r2) { return true; }
-            List<ZNetPeer> peers = ZNet.instance.GetPeers();
-            for (int i = 0; i < peers.Count; i++)
-            {
-                ZNetPeer p = peers[i];
-                if (p == null || !p.IsReady()) { continue; }
-                if ((p.m_refPos - pos).sqrMagnitude <= r2) { return true; }
-            }
-            return false;
+            return BossDespawn.PlayerNear(pos, Radius);
         }
     }
 

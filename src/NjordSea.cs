@@ -949,12 +949,13 @@ internal static class NjordSea
                 ZPackage pkg = NjordNet.Test("fog");
                 // The new state is sent, not applied here. Each machine, including this one,
                 // applies it in ApplyTest.
-                pkg.Write(!ForceFog);
+                bool was = ForceFog;
+                pkg.Write(!was);
                 if (!NjordNet.Send(pkg))
                     return Unsent;
-                // The reply is picked from ForceFog as read here, the same value whose opposite
-                // was just sent.
-                return ForceFog
+                // The reply is picked from ForceFog as read before sending: on the host the
+                // broadcast has already flipped it by now.
+                return was
                     ? "Njord test: fog back to normal for everyone."
                     : "Njord test: thick sea fog on for everyone (any time). Run it again to stop.";
             }

@@ -227,6 +227,7 @@ namespace UltimateQOL
                 AutoEat.Tick();
                 WisplightLevels.Tick();
                 MegingjordLevels.Tick();
+                QuickBenchRepair.Tick();
             }
             catch (Exception e) { WarnStep("Auto eat and Wisplight", e); }
             try { ItemDrawers.Tick(); }

@@ -105,6 +105,8 @@ public class Character : MonoBehaviour
     public void SetLevel(int level)
     {
         m_level = level;
+        // The game keeps the level on the creature's ZDO, so every peer reads the same stars.
+        if (m_nview != null && m_nview.GetZDO() != null) m_nview.GetZDO().Set(ZDOVars.s_level, level);
         SetMaxHealth(GetMaxHealthBase() * level);
         SetHealth(GetMaxHealth());
     }

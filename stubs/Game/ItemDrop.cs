@@ -20,7 +20,10 @@ public class ItemDrop : MonoBehaviour
     {
         m_nview = GetComponent<ZNetView>();
         m_spawnTime = Time.time;
-        if (m_itemData.m_dropPrefab == null) m_itemData.m_dropPrefab = gameObject;
+        // The item's prefab is the database's, found by this object's prefab name.
+        GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(gameObject)) : null;
+        if (prefab != null) m_itemData.m_dropPrefab = prefab;
+        else if (m_itemData.m_dropPrefab == null) m_itemData.m_dropPrefab = gameObject;
         s_instances.Add(this);
     }
 

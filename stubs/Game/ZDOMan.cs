@@ -25,7 +25,7 @@ public class ZDOMan
 
     public static ZDOMan s_instance;
     public static ZDOMan instance => s_instance;
-    private static long s_sessionID;
+    public static long s_sessionID;
 
     public Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
     public List<ZDO>[] m_objectsBySector = new List<ZDO>[s_sectorWidth * s_sectorWidth];

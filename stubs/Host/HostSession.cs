@@ -75,6 +75,12 @@ namespace Host
             Main.AddComponent<Console>();
             Main.SetActive(true);
             EngineLoop.Step();
+            GameObject player = new GameObject("Player");
+            player.transform.SetParent(Prefabs.transform);
+            player.AddComponent<ZNetView>();
+            player.AddComponent<ZSyncTransform>();
+            player.AddComponent<Player>().m_faction = Character.Faction.Players;
+            Game.instance.m_playerPrefab = player;
             Game.instance.SpawnPlayer(Vector3.zero, false);
             EngineLoop.Step();
         }

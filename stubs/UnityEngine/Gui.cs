@@ -53,6 +53,7 @@ namespace UnityEngine
 
         public static string TextField(Rect position, string text, int maxLength, GUIStyle style)
         {
+            if (GuiLog.TakeTyped(_nextName, out string typedText)) text = typedText;
             TextControl();
             GuiLog.Draw("TextField", text, false, position);
             return text;
@@ -60,6 +61,7 @@ namespace UnityEngine
 
         public static string TextArea(Rect position, string text, int maxLength, GUIStyle style)
         {
+            if (GuiLog.TakeTyped(_nextName, out string typedText)) text = typedText;
             TextControl();
             GuiLog.Draw("TextArea", text, false, position);
             return text;

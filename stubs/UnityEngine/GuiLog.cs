@@ -12,6 +12,21 @@ namespace UnityEngine
         static readonly List<string> armed = new List<string>();
         static readonly List<Rect> rects = new List<Rect>();
 
+        static readonly Dictionary<string, string> typed = new Dictionary<string, string>();
+
+        // Queues typing: the next text field drawn under this control name (GUI.SetNextControlName) returns the text.
+        public static void Type(string controlName, string text)
+        {
+            typed[controlName] = text;
+        }
+
+        // The text typed into the named field, once; false when nothing was typed there.
+        public static bool TakeTyped(string controlName, out string text)
+        {
+            text = null;
+            return controlName != null && typed.Remove(controlName, out text);
+        }
+
         // Called by the frame step before the OnGUI pass: clears the record, arms the presses queued last frame
         // and starts the pass with a fresh Repaint event and control ids from 1.
         public static void BeginFrame()

@@ -257,6 +257,8 @@ namespace UnityEngine
         public void Emit(EmitParams emitParams, int count) => particleCount = Math.Min(particleCount + count, m_Main.maxParticles);
 
         public void Emit(int count) => particleCount = Math.Min(particleCount + count, m_Main.maxParticles);
+
+        public void Clear() => particleCount = 0;
     }
 
     public class ParticleSystemRenderer : Renderer

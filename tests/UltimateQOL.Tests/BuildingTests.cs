@@ -13,16 +13,10 @@ namespace UltimateQOL.Tests
 
         static Player Me => Player.m_localPlayer;
 
-        // Loads the plug-in once; a local player that an earlier test removed is spawned again.
+        // Loads the plug-in once and brings the world back to its start.
         static void Ready()
         {
             Loaded.Ensure();
-            if (Player.m_localPlayer == null)
-            {
-                Game.instance.SpawnPlayer(Vector3.zero, false);
-                HostSession.Frames(1);
-            }
-            Me.SetHealth(Me.GetMaxHealth());
         }
 
         // Sets a setting the way the file or the panel does; the returned action puts it back.
@@ -39,11 +33,7 @@ namespace UltimateQOL.Tests
             HostSession.Frames(1);
         }
 
-        static void Gone(params Component[] all)
-        {
-            foreach (Component c in all) if (c != null) UnityEngine.Object.Destroy(c.gameObject);
-            HostSession.Frames(1);
-        }
+        static void Gone(params Component[] all) { Loaded.Gone(all); }
 
         // A piece prefab of the test's own, kept inactive under the host's prefab holder.
         static Piece PiecePrefab(string name, bool wear, params Type[] extra)
@@ -175,7 +165,7 @@ namespace UltimateQOL.Tests
             Vector3 was = Me.transform.position;
             try
             {
-                Me.transform.position = at;
+                Loaded.MovePlayer(at);
                 wa.SetHealth(40f); wb.SetHealth(50f); wc.SetHealth(60f);
                 Me.m_hoveringPiece = a;
                 Me.Repair(null, a);
@@ -184,7 +174,7 @@ namespace UltimateQOL.Tests
                 // Beyond RepairAllRange.
                 Assert.Equal(0.6f, wc.GetHealthPercentage(), 3);
             }
-            finally { Me.m_hoveringPiece = null; Me.transform.position = was; Undo(undo); Gone(a, b, c, prefab); }
+            finally { Me.m_hoveringPiece = null; Loaded.MovePlayer(was); Undo(undo); Gone(a, b, c, prefab); }
         }
 
         // ---- 10. structure rules -------------------------------------------------------------
@@ -214,7 +204,7 @@ namespace UltimateQOL.Tests
                 built.GetComponent<WearNTear>().Damage(hit);
                 Assert.Equal(0.7f, built.GetComponent<WearNTear>().GetHealthPercentage(), 3);
             }
-            finally { Undo(undo); Gone(built, wild, prefab); UnityEngine.Object.Destroy(boar); HostSession.Frames(1); }
+            finally { Undo(undo); Gone(built, wild, prefab); Loaded.Gone(boar); }
         }
             // ---- 12. player wards --------------------------------------------------------------
 
@@ -229,7 +219,7 @@ namespace UltimateQOL.Tests
             mine.SetCreator(Me.GetPlayerID());
             theirs.SetCreator(Me.GetPlayerID() + 1);
             Vector3 was = Me.transform.position;
-            Me.transform.position = at;
+            Loaded.MovePlayer(at);
             try
             {
                 PrivateArea area = mine.GetComponent<PrivateArea>();
@@ -243,7 +233,7 @@ namespace UltimateQOL.Tests
                 Assert.False(other.Interact(Me, false, false));
                 Assert.False(other.IsEnabled());
             }
-            finally { Me.transform.position = was; Undo(undo); Gone(mine, theirs, prefab); }
+            finally { Loaded.MovePlayer(was); Undo(undo); Gone(mine, theirs, prefab); }
         }
 
         // ---- 16. torch warmth -----------------------------------------------------------------
@@ -258,7 +248,7 @@ namespace UltimateQOL.Tests
             Piece prefab = PiecePrefab("fire_uq", true, typeof(Fireplace));
             Vector3 was = Me.transform.position;
             Vector3 at = new Vector3(400f, 0f, 400f);
-            Me.transform.position = at;
+            Loaded.MovePlayer(at);
             Piece fire = Place(prefab, at + new Vector3(0.5f, 0f, 0f));
             Action[] undo = { Set(Cfg.TorchWarmth, false), Set(Cfg.PlacedTorchWarmth, true) };
             Player me = Me;
@@ -279,7 +269,7 @@ namespace UltimateQOL.Tests
             {
                 se.RemoveStatusEffect(SEMan.s_statusEffectCold, true);
                 ObjectDB.instance.m_StatusEffects.Remove(cold);
-                if (me != null) me.transform.position = was;
+                if (me != null) Loaded.MovePlayer(was);
                 Undo(undo);
                 Gone(fire, prefab);
             }
@@ -303,7 +293,7 @@ namespace UltimateQOL.Tests
             };
             try
             {
-                me.transform.position = new Vector3(420f, 0f, 420f);
+                Loaded.MovePlayer(new Vector3(420f, 0f, 420f));
                 me.transform.rotation = Quaternion.identity;
                 me.m_placementGhost = ghost.gameObject;
                 me.UpdatePlacementGhost(false);
@@ -314,7 +304,7 @@ namespace UltimateQOL.Tests
                 HostSession.Frames(1);
                 me.UpdatePlacementGhost(false);
                 // Frozen: the player steps aside, the ghost stays.
-                me.transform.position += new Vector3(1f, 0f, 0f);
+                Loaded.MovePlayer(me.transform.position + new Vector3(1f, 0f, 0f));
                 HostSession.Frames(1);
                 me.UpdatePlacementGhost(false);
                 Assert.Equal(held, ghost.transform.position);
@@ -333,7 +323,7 @@ namespace UltimateQOL.Tests
             finally
             {
                 me.m_placementGhost = null;
-                me.transform.position = was;
+                Loaded.MovePlayer(was);
                 me.transform.rotation = turn;
                 Undo(undo);
                 Gone(ghost, prefab);

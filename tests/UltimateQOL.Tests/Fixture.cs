@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using Host;
 using Xunit;
@@ -12,9 +13,71 @@ namespace UltimateQOL.Tests
     {
         internal static string Root = Path.Combine(Path.GetTempPath(), "uqol-tests-" + System.Environment.ProcessId);
 
+        // The world's objects when it started (the local player's among them).
+        private static HashSet<ZDOID> s_startZdos;
+
+        // Also brings the shared world back to its start where an earlier test left it otherwise: a living local
+        // player at the origin with an empty inventory, no networked object but those the world started with, no
+        // window open, the game not paused.
         internal static void Ensure()
         {
+            if (HostSession.Plugin == null && Directory.Exists(Root)) Directory.Delete(Root, true);
             HostSession.Start(Root, typeof(UltimateQOL.Plugin).Assembly.Location);
+            if (s_startZdos == null) s_startZdos = new HashSet<ZDOID>(ZDOMan.instance.m_objectsByID.Keys);
+            Player p = Player.m_localPlayer;
+            ZNetView view = p != null ? p.GetComponent<ZNetView>() : null;
+            if (p == null || p.IsDead() || view == null || !view.IsValid())
+            {
+                Player.m_localPlayer = null;
+                if (p != null) Gone(p);
+                Game.instance.SpawnPlayer(UnityEngine.Vector3.zero, false);
+                HostSession.Frames(1);
+            }
+            p = Player.m_localPlayer;
+            ZDO own = p.GetComponent<ZNetView>().GetZDO();
+            bool removed = false;
+            foreach (ZDO zdo in new List<ZDO>(ZDOMan.instance.m_objectsByID.Values))
+            {
+                if (zdo == own || s_startZdos.Contains(zdo.m_uid)) continue;
+                ZNetView live = ZNetScene.instance.FindInstance(zdo);
+                if (live != null) ZNetScene.instance.Destroy(live.gameObject);
+                else ZDOMan.instance.DestroyZDO(zdo);
+                removed = true;
+            }
+            MovePlayer(UnityEngine.Vector3.zero);
+            p.transform.rotation = UnityEngine.Quaternion.identity;
+            p.SetHealth(p.GetMaxHealth());
+            p.GetInventory().RemoveAll();
+            if (ConfigPanel.IsOpen) ConfigPanel.Close();
+            if (Minimap.IsOpen()) Minimap.instance.SetMapMode(Minimap.MapMode.None);
+            if (InventoryGui.IsVisible()) InventoryGui.instance.Hide();
+            Game.m_paused = false;
+            if (removed) HostSession.Frames(1);
+        }
+
+        // Moves the local player with its ZDO: the scene keeps only the objects whose ZDO is near the player, so a
+        // player moved without it would be taken away at the next frame.
+        internal static void MovePlayer(UnityEngine.Vector3 at)
+        {
+            Player p = Player.m_localPlayer;
+            p.transform.position = at;
+            ZNetView view = p.GetComponent<ZNetView>();
+            if (view != null && view.IsValid()) view.GetZDO().SetPosition(at);
+        }
+
+        // Removes what a test made, then one frame: networked objects through the scene, so that their ZDO goes too
+        // and the scene does not build them again; others plainly.
+        internal static void Gone(params UnityEngine.Object[] all)
+        {
+            foreach (UnityEngine.Object o in all)
+            {
+                if (o == null) continue;
+                UnityEngine.GameObject go = o is UnityEngine.Component c ? c.gameObject : o as UnityEngine.GameObject;
+                if (go == null) UnityEngine.Object.Destroy(o);
+                else if (go.GetComponent<ZNetView>() != null && ZNetScene.instance != null) ZNetScene.instance.Destroy(go);
+                else UnityEngine.Object.Destroy(go);
+            }
+            HostSession.Frames(1);
         }
     }
 }

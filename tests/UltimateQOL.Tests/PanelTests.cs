@@ -4,25 +4,625 @@ using System.IO;
 using Host;
 using UnityEngine;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace UltimateQOL.Tests
 {
-    public sealed class PanelTests
+    /// <summary>Area "panel": the settings panel and its pages, the main-menu quick connect, host protection, station feeding, stone guard.</summary>
+    public sealed class PanelTests : IDisposable
     {
-        readonly ITestOutputHelper o;
-        public PanelTests(ITestOutputHelper o) { this.o = o; }
+        private readonly List<KeyValuePair<Setting, object>> _restore = new List<KeyValuePair<Setting, object>>();
+        private readonly List<ZNetPeer> _peers = new List<ZNetPeer>();
+        private readonly List<GameObject> _made = new List<GameObject>();
+        private readonly List<Action> _undo = new List<Action>();
 
-        [Fact]
-        public void Explore()
+        public PanelTests()
         {
             Loaded.Ensure();
+            ConfigPanel.Close();
+            HostSession.Frames(1);
+        }
+
+        public void Dispose()
+        {
+            ConfigPanel.Close();
+            ZNet.m_isServer = true;
+            foreach (ZNetPeer p in _peers) ZNet.instance.Disconnect(p);
+            ZNet.instance.m_adminList.m_list.RemoveAll(h => h.StartsWith("panel-", StringComparison.Ordinal));
+            for (int i = _undo.Count - 1; i >= 0; i--) _undo[i]();
+            for (int i = _restore.Count - 1; i >= 0; i--) _restore[i].Key.Entry.BoxedValue = _restore[i].Value;
+            foreach (GameObject go in _made) if (go != null) UnityEngine.Object.Destroy(go);
+            ConfigSync.ResetSession();
+            // A kick notice meant for the kicked player lands in this one-process world too.
+            MenuPanels.Notice = null;
+            MenuPanels.Error = null;
+            HostSession.Frames(2);
+        }
+
+        // ---------------------------------------------------------------- helpers
+
+        private void Set(Setting s, object value)
+        {
+            _restore.Add(new KeyValuePair<Setting, object>(s, s.Entry.BoxedValue));
+            s.Entry.BoxedValue = value;
+        }
+
+        // Remembers a setting's value so the test may change it through the panel.
+        private void Keep(Setting s)
+        {
+            _restore.Add(new KeyValuePair<Setting, object>(s, s.Entry.BoxedValue));
+        }
+
+        private static string T(string key, params object[] args)
+        {
+            return args.Length > 0 ? Translation.T(key, args) : Translation.T(key);
+        }
+
+        private static bool Drawn(string text)
+        {
+            return GuiLog.Controls.Exists(c => c.Text == text);
+        }
+
+        private static void AssertDrawn(string text)
+        {
+            Assert.True(Drawn(text), "'" + text + "' is not drawn; drawn: " + string.Join(" | ", GuiLog.Controls.ConvertAll(c => c.Text).FindAll(t => !string.IsNullOrEmpty(t) && t != "?")));
+        }
+
+        private static int Count(string text)
+        {
+            return GuiLog.Controls.FindAll(c => c.Text == text).Count;
+        }
+
+        private static void Click(string text)
+        {
+            GuiLog.Press(text);
+            HostSession.Frames(2);
+        }
+
+        private static void OpenPanel()
+        {
+            HostSession.Command(Plugin.PanelCommand);
+            HostSession.Frames(2);
+            Assert.True(ConfigPanel.IsOpen);
+        }
+
+        private static string CfgFile()
+        {
+            return File.ReadAllText(Cfg.DepositEnabled.Entry.ConfigFile.ConfigFilePath);
+        }
+
+        private GameObject Place(GameObject prefab, Vector3 at)
+        {
+            GameObject go = UnityEngine.Object.Instantiate(prefab, at, Quaternion.identity);
+            go.SetActive(true);
+            _made.Add(go);
+            return go;
+        }
+
+        private GameObject Prefab(string name)
+        {
+            GameObject go = new GameObject(name);
+            go.transform.SetParent(HostSession.Prefabs.transform);
+            _made.Add(go);
+            return go;
+        }
+
+        // A player's game connecting to this server over the network stand-in; returns the client's end.
+        private ZRpc Join(string name, long uid, bool admin, out ZNetPeer peer)
+        {
+            string host = "panel-" + name.ToLowerInvariant();
+            if (admin) ZNet.instance.m_adminList.Add(host);
+            ZLoopbackSocket.CreatePair("server", host, out ZLoopbackSocket serverEnd, out ZLoopbackSocket clientEnd);
+            peer = ZNet.instance.Connect(serverEnd);
+            _peers.Add(peer);
+            ZRpc client = new ZRpc(clientEnd);
+            ZPackage info = new ZPackage();
+            info.Write(uid); info.Write(ZNet.c_version); info.Write(ZNet.c_networkVersion); info.Write(Vector3.zero); info.Write(name); info.Write("");
+            client.Invoke("PeerInfo", info);
+            HostSession.Frames(2);
+            return client;
+        }
+
+        // This game as a client of a server (that does not answer), for the length of act.
+        private static void AsClient(Action act)
+        {
+            ZLoopbackSocket.CreatePair("me", "server", out ZLoopbackSocket a, out ZLoopbackSocket b);
+            ZNetPeer server = new ZNetPeer(a, true) { m_uid = 4343L, m_playerName = "Server" };
+            ZNet.m_isServer = false;
+            ZNet.instance.m_peers.Add(server);
+            ConfigSync.ResetSession();
+            try { act(); }
+            finally
+            {
+                ConfigPanel.Close();
+                ZNet.instance.m_peers.Remove(server);
+                ZNet.m_isServer = true;
+                ConfigSync.ResetSession();
+                // A personal view forced on the client stays the chosen tab: back to the admin view for later opens.
+                HostSession.Command(Plugin.PanelCommand);
+                HostSession.Frames(2);
+                if (Drawn(Translation.T("status_player"))) { GuiLog.Press(Translation.T("pf_switch")); HostSession.Frames(2); }
+                ConfigPanel.Close();
+                HostSession.Frames(1);
+            }
+        }
+
+        private static int Shown(string text)
+        {
+            return MessageHud.instance.m_shown.FindAll(m => m == text).Count;
+        }
+
+        // ---------------------------------------------------------------- 1. open and close
+
+        [Fact]
+        public void Open_F3OpensTheAdminEditor_ClosesChatAndInventory_F3ClosesIt()
+        {
+            GameObject chat = new GameObject("panel_console_window", typeof(RectTransform));
+            _made.Add(chat);
+            global::Console.instance.m_chatWindow = (RectTransform)chat.transform;
+            _undo.Add(() => global::Console.instance.m_chatWindow = null);
+            InventoryGui.instance.Show(null);
+            _undo.Add(() => InventoryGui.instance.Hide());
+
+            // While the console window is up, F3 is typing, not the panel.
             Input.PressKey(KeyCode.F3);
             HostSession.Frames(2);
-            o.WriteLine("open " + ConfigPanel.IsOpen);
-            foreach (var c in GuiLog.Controls) o.WriteLine(c.Kind + " | " + c.Text);
-            File.WriteAllLines("/tmp/paneltest-gui.txt", GuiLog.Controls.ConvertAll(c => c.Kind + " | " + c.Text));
+            Assert.False(ConfigPanel.IsOpen);
+
+            // The console command opens it and the panel takes the screen over.
+            OpenPanel();
+            AssertDrawn(T("status_live_local"));
+            Assert.False(global::Console.IsVisible());
+            Assert.False(InventoryGui.IsVisible());
+            Assert.False(Player.m_localPlayer.TakeInput());
+
+            Input.PressKey(KeyCode.F3);
+            HostSession.Frames(2);
+            Assert.False(ConfigPanel.IsOpen);
+            Assert.False(Drawn(T("status_live_local")));
+
+            Input.PressKey(KeyCode.F3);
+            HostSession.Frames(2);
+            Assert.True(ConfigPanel.IsOpen);
+        }
+
+        [Fact]
+        public void Open_CtrlF3IsLeftToOtherBindings_AndAnUnsetKeyOpensNothing()
+        {
+            Input.PressKey(KeyCode.LeftControl);
+            Input.PressKey(KeyCode.F3);
+            HostSession.Frames(2);
+            Assert.False(ConfigPanel.IsOpen);
+
+            Set(Cfg.PanelKey, "None");
+            Input.PressKey(KeyCode.F3);
+            HostSession.Frames(2);
+            Assert.False(ConfigPanel.IsOpen);
+        }
+
+        [Fact]
+        public void Open_AsAClient_ServerWithoutTheModOrSilent_OpensThePersonalPages()
+        {
+            AsClient(() =>
+            {
+                // No mod on the server: the personal pages open at once, with the reason in the middle of the screen.
+                List<string> said = global::Console.instance.m_chatBuffer;
+                int before = said.Count;
+                HostSession.Command(Plugin.PanelCommand);
+                HostSession.Frames(2);
+                Assert.True(ConfigPanel.IsOpen);
+                Assert.Contains(T("console_server_no_mod"), said.GetRange(before, said.Count - before));
+                AssertDrawn(T("status_player"));
+                Assert.False(Drawn(T("page_defaults")) && Drawn("Storage"));
+                ConfigPanel.Close();
+                HostSession.Frames(1);
+
+                // The server runs the mod but gives no answer: after 6 s the personal pages open.
+                ConfigSync.ServerHasMod = true;
+                int silent = Shown(T("console_no_answer"));
+                Input.PressKey(KeyCode.F3);
+                HostSession.Frames(2);
+                Assert.False(ConfigPanel.IsOpen);
+                HostSession.Frames(310);
+                Assert.True(ConfigPanel.IsOpen);
+                Assert.Equal(silent + 1, Shown(T("console_no_answer")));
+                AssertDrawn(T("status_player"));
+            });
+        }
+
+        // ---------------------------------------------------------------- 2. edit a setting
+
+        [Fact]
+        public void Edit_AToggleClickedOnAPageLandsInTheCfgFile_CardsWithoutEffectLightUp_PageDefaultsUndoes()
+        {
+            Keep(Cfg.DepositEnabled);
+            Assert.False(Cfg.DepositEnabled.Value);
+            OpenPanel();
+            Click("Storage");
+            AssertDrawn("1 - Storage  >  DepositEnabled");
+            int dim = Count("<i>" + T("note_no_effect") + "</i>");
+            Assert.True(dim > 0);
+
+            // The first switch of the page is "Deposit enabled".
+            int first = GuiLog.Controls.FindIndex(c => c.Text == T("off"));
+            Assert.True(first > GuiLog.Controls.FindIndex(c => c.Text == "1 - Storage  >  DepositEnabled"), "an earlier switch: " + string.Join(" | ", GuiLog.Controls.GetRange(Math.Max(0, first - 12), 13).ConvertAll(c => c.Text)));
+            Click(T("off"));
+            Assert.True(Cfg.DepositEnabled.Value);
+            Assert.Contains("DepositEnabled = true", CfgFile());
+            AssertDrawn(T("toast_applied"));
+            Assert.True(Count("<i>" + T("note_no_effect") + "</i>") < dim);
+
+            Click(T("page_defaults"));
+            Assert.False(Cfg.DepositEnabled.Value);
+            Assert.Contains("DepositEnabled = false", CfgFile());
+        }
+
+        [Fact]
+        public void Edit_KeyCaptureHoldsThePanelKey_AClickAgainCancels_ReadOnlyViewChangesNothing()
+        {
+            OpenPanel();
+            Click("Storage");
+            Click("N");
+            AssertDrawn(T("key_waiting"));
+            // F3 while a key is being captured is the key being assigned: the panel stays.
+            Input.PressKey(KeyCode.F3);
+            HostSession.Frames(2);
+            Assert.True(ConfigPanel.IsOpen);
+            Click(T("key_waiting"));
+            Assert.False(Drawn(T("key_waiting")));
+            Assert.Equal(KeyCode.N, Cfg.DepositKey.Value);
             ConfigPanel.Close();
+            HostSession.Frames(1);
+
+            // A client that may not edit sees values but its clicks change nothing.
+            Keep(Cfg.DepositEnabled);
+            AsClient(() =>
+            {
+                HostSession.Command(Plugin.PanelCommand);
+                HostSession.Frames(2);
+                Assert.True(ConfigPanel.IsOpen);
+                Click(T("off"));
+                Assert.False(Cfg.DepositEnabled.Value);
+            });
+        }
+
+        // ---------------------------------------------------------------- 3. search
+
+        [Fact]
+        public void Search_AMistypedQueryFindsTheCard_AHitOpensItsPage_NonsenseFindsNothing()
+        {
+            OpenPanel();
+            GuiLog.Type("uq_panel_search", "depsoit enabled");
+            HostSession.Frames(30);
+            Assert.Contains(GuiLog.Controls, c => c.Text == "1 - Storage  >  DepositEnabled");
+            Assert.Contains(GuiLog.Controls, c => c.Text != null && c.Text.EndsWith("\"depsoit enabled\"", StringComparison.Ordinal));
+
+            Click(T("search_open"));
+            AssertDrawn("Quick deposit, chest finder and other storage help.");
+            Assert.False(GuiLog.Controls.Exists(c => c.Text != null && c.Text.EndsWith("\"depsoit enabled\"", StringComparison.Ordinal)));
+
+            GuiLog.Type("uq_panel_search", "zqxjv");
+            HostSession.Frames(30);
+            AssertDrawn(T("search_none", "zqxjv"));
+        }
+
+        // ---------------------------------------------------------------- 4. animal pages
+
+        [Fact]
+        public void Animals_RemoveAllOfAKindTakesTwoClicks_AndKillsTheTamedOnes()
+        {
+            GameObject boar = Place(ZNetScene.instance.GetPrefab("Boar"), new Vector3(7f, 0f, -9f));
+            Character c = boar.GetComponent<Character>();
+            c.SetTamed(true);
+            GameObject wild = Place(ZNetScene.instance.GetPrefab("Boar"), new Vector3(9f, 0f, -9f));
+            OpenPanel();
+            Click("Boar");
+            Click(T("an_purge_button"));
+            Assert.False(c.IsDead());
+            AssertDrawn(T("an_purge_confirm"));
+            Click(T("an_purge_confirm"));
+            HostSession.Frames(2);
+            AssertDrawn(T("an_purge_sent"));
+            Assert.True(c == null || c.IsDead());
+            Assert.False(wild.GetComponent<Character>().IsDead());
+        }
+
+        // ---------------------------------------------------------------- 5. mod manager
+
+        [Fact]
+        public void ModTexts_ExportWritesTheShownTexts_ImportOfAnUnchangedFileSendsNothing()
+        {
+            OpenPanel();
+            Click("Mod texts");
+            Click(T("mm_tab_texts"));
+            string[] before = Directory.Exists(ModTexts.ExportFolder) ? Directory.GetFiles(ModTexts.ExportFolder) : new string[0];
+            Click(T("mm_export"));
+            string[] after = Directory.GetFiles(ModTexts.ExportFolder);
+            string made = Array.Find(after, f => Array.IndexOf(before, f) < 0);
+            Assert.NotNull(made);
+            _undo.Add(() => File.Delete(made));
+            string text = File.ReadAllText(made);
+            int rows = Array.FindAll(text.Split('\n'), l => l.Length > 0 && l[0] != '#').Length;
+            Assert.True(rows > 0, text);
+            Assert.Contains("enemy_boar = ", text);
+            AssertDrawn(T("mm_exported", rows));
+
+            // Importing the file as exported adds nothing.
+            Click(T("mm_import"));
+            AssertDrawn(T("mm_import_nothing"));
+        }
+
+        // ---------------------------------------------------------------- 6. server management
+
+        [Fact]
+        public void Management_BlockedCommandRemovedWithX_AndKickNeedsAReason()
+        {
+            Keep(Cfg.BlockedCommands);
+            ZRpc client = Join("Tove", 72001, false, out ZNetPeer tove);
+            OpenPanel();
+            Click("Commands");
+            AssertDrawn("printseeds");
+            Click("x");
+            Assert.DoesNotContain("printseeds", (string)Cfg.BlockedCommands.Value);
+            Assert.Contains("BlockedCommands", CfgFile());
+            Assert.False(Drawn("printseeds"));
+
+            // The players page lists Tove; with no reason typed the kick button does nothing.
+            Click("Players");
+            HostSession.Frames(30);
+            AssertDrawn("Tove");
+            Click(T("mg_kick"));
+            HostSession.Frames(2);
+            Assert.Contains(tove, ZNet.instance.GetPeers());
+
+            // With a reason, Tove is kicked.
+            GuiLog.Type("UQ_MgReason", "griefing");
+            HostSession.Frames(2);
+            Click(T("mg_kick"));
+            HostSession.Frames(100);
+            Assert.DoesNotContain(tove, ZNet.instance.GetPeers());
+        }
+
+        [Fact]
+        public void Management_WhitelistAddTakesTwoClicksWhileOpen_AndTheMasterClearsIt()
+        {
+            const string id = "76561199999000001";
+            _undo.Add(() => ZNet.instance.m_permittedList.m_list.Remove(id));
+            OpenPanel();
+            Click("Whitelist");
+            GuiLog.Type("UQ_MgWlId", id);
+            HostSession.Frames(2);
+            Click(T("mg_add"));
+            AssertDrawn(T("mg_confirm"));
+            Assert.DoesNotContain(id, ZNet.instance.m_permittedList.GetList());
+            Click(T("mg_confirm"));
+            HostSession.Frames(2);
+            Assert.Contains(id, ZNet.instance.m_permittedList.GetList());
+            AssertDrawn(T("mg_wl_on", 1));
+
+            Click(T("mg_wl_clear"));
+            Click(T("mg_confirm"));
+            HostSession.Frames(2);
+            Assert.DoesNotContain(id, ZNet.instance.m_permittedList.GetList());
+        }
+
+        // ---------------------------------------------------------------- 7. monitor and connection
+
+        [Fact]
+        public void Monitor_TheHostsOwnReadingsReplaceTheWait_ConnectionPageListsTheHost()
+        {
+            OpenPanel();
+            Click("Server monitor");
+            HostSession.Frames(300);
+            Assert.False(Drawn(T("mon_wait")));
+            Assert.True(Drawn(T("mon_ok")) || Drawn(T("mon_busy")) || Drawn(T("mon_bad")));
+            Assert.True(ServerMonitor.HistoryCount > 0);
+
+            Click("Connection");
+            AssertDrawn(Player.m_localPlayer.GetPlayerName());
+        }
+
+        // ---------------------------------------------------------------- 8. personal performance
+
+        [Fact]
+        public void Performance_ThePersonalViewAppliesAPreset_AndResetGoesBack()
+        {
+            foreach (KeyValuePair<Setting, object> kv in PerfProfiles.Changes(1)) Keep(kv.Key);
+            OpenPanel();
+            Click(T("pf_switch"));
+            try
+            {
+                AssertDrawn(T("status_player"));
+                Click(T("pf_prof_1"));
+                AssertDrawn(T("pf_prof_applied", T("pf_prof_1")));
+                foreach (KeyValuePair<Setting, object> kv in PerfProfiles.Changes(1))
+                    Assert.Equal(kv.Key.Normalize(kv.Value), kv.Key.Normalize(kv.Key.Effective));
+                Assert.Equal(1, PerfProfiles.Current());
+
+                Click(T("pf_reset"));
+                AssertDrawn(T("pf_reset_done"));
+                Assert.NotEqual(1, PerfProfiles.Current());
+            }
+            finally
+            {
+                // Back to the admin view, so later opens start there.
+                Click(T("pf_switch"));
+            }
+        }
+
+        // ---------------------------------------------------------------- 9. character data
+
+        [Fact]
+        public void CharacterData_TheActionsShowOnlyWithServerCharacters_AndArchiveArmsOnTheFirstClick()
+        {
+            OpenPanel();
+            Click("Server characters");
+            Assert.False(Drawn(T("cd_archive_button")));
+
+            Set(Cfg.CharServerEnabled, true);
+            HostSession.Frames(2);
+            AssertDrawn(T("cd_archive_button"));
+            AssertDrawn(T("cd_resume_button"));
+            Click(T("cd_archive_button"));
+            AssertDrawn(T("cd_archive_confirm"));
+            Assert.False(Drawn(T("cd_admin_sent")));
+        }
+
+        // ---------------------------------------------------------------- 10. boss pages
+
+        [Fact]
+        public void Bosses_TheTableReadsTheDayRule()
+        {
+            OpenPanel();
+            Click("Bosses");
+            AssertDrawn("Eikthyr");
+            AssertDrawn(T("bg_st_open"));
+        }
+
+        // ---------------------------------------------------------------- 11. integrations
+
+        [Fact]
+        public void Integrations_NoOtherModIsInstalledHere()
+        {
+            OpenPanel();
+            Click("Other mods");
+            Assert.True(Count(T("ig_not_installed")) >= 1);
+            Assert.False(Drawn(T("ig_open")));
+        }
+
+        // ---------------------------------------------------------------- 12. map places
+
+        [Fact]
+        public void MapPlaces_APlaceClickedHiddenGoesIntoTheList_AndBackOut()
+        {
+            Keep(Cfg.MiHideOther);
+            Minimap.LocationSpriteData icon = new Minimap.LocationSpriteData { m_name = "PanelCrypt" };
+            Minimap.instance.m_locationIcons.Add(icon);
+            _undo.Add(() => Minimap.instance.m_locationIcons.Remove(icon));
+            OpenPanel();
+            Click("Map");
+            HostSession.Frames(60);
+            AssertDrawn(T("mi_shown"));
+            Click(T("mi_shown"));
+            Assert.Contains("PanelCrypt", (string)Cfg.MiHideOther.Value);
+            Click(T("mi_hidden"));
+            Assert.DoesNotContain("PanelCrypt", (string)Cfg.MiHideOther.Value);
+        }
+
+        // ---------------------------------------------------------------- 13. main-menu quick connect
+
+        [Fact]
+        public void QuickConnect_TheMainMenuListsTheLastServer_AndWritesTheServersTemplate()
+        {
+            string pinned = Path.Combine(ModPaths.Root, "servers.txt");
+            string recent = Path.Combine(ModPaths.Root, "recent_servers.txt");
+            Directory.CreateDirectory(ModPaths.Root);
+            if (File.Exists(pinned)) File.Delete(pinned);
+            File.WriteAllText(recent, "d\tplay.example\t2456\t\tsecret\tPanel Town\t0\n");
+            _undo.Add(() => { File.Delete(recent); File.Delete(pinned); });
+
+            GameObject menu = new GameObject("panel_menu");
+            _made.Add(menu);
+            GameObject main = new GameObject("main");
+            main.transform.SetParent(menu.transform);
+            FejdStartup start = menu.AddComponent<FejdStartup>();
+            start.m_mainMenu = main;
+            _undo.Add(() => { if (FejdStartup.instance == start) FejdStartup.instance = null; });
+            HostSession.Frames(2);
+
+            AssertDrawn(T("qc_title"));
+            AssertDrawn("Panel Town");
+            Assert.Contains("NAME:IP:PORT:PASSWORD", File.ReadAllText(pinned));
+        }
+
+        // ---------------------------------------------------------------- 14. host protection
+
+        [Fact]
+        public void MasterGuard_KickingTheHostIsRefusedAndTheCallerTold_OthersAreKicked()
+        {
+            ZNet.instance.m_adminList.m_list.Insert(0, "panel-host");
+            ZRpc admin = Join("Sigrun", 73001, true, out ZNetPeer sigrun);
+            List<string> told = new List<string>();
+            admin.Register<string>("RemotePrint", (rpc, text) => told.Add(text));
+            ZRpc other = Join("Orm", 73002, false, out ZNetPeer orm);
+
+            admin.Invoke("Kick", "panel-host");
+            admin.Invoke("RemoteCommand", "ban panel-host");
+            HostSession.Frames(2);
+            admin.Update(0f);
+            Assert.Equal(new[] { T("mg_denied_master"), T("mg_denied_master") }, told.ToArray());
+            Assert.DoesNotContain("panel-host", ZNet.instance.m_bannedList.GetList());
+
+            admin.Invoke("Kick", "Orm");
+            HostSession.Frames(2);
+            Assert.DoesNotContain(orm, ZNet.instance.GetPeers());
+            Assert.Contains(sigrun, ZNet.instance.GetPeers());
+        }
+
+        // ---------------------------------------------------------------- 16. feed stations from chests
+
+        [Fact]
+        public void Stations_ASmelterIsFedOneLogFromANearbyChest_OnlyWhenTheSettingIsOnAndThePlayerHasNone()
+        {
+            Player me = Player.m_localPlayer;
+            Vector3 at = me.transform.position;
+            me.GetInventory().RemoveAll();
+            _undo.Add(() => me.GetInventory().RemoveAll());
+
+            GameObject wood = ZNetScene.instance.GetPrefab("Wood");
+            GameObject prefab = Prefab("panel_smelter");
+            prefab.AddComponent<ZNetView>();
+            Smelter sm = prefab.AddComponent<Smelter>();
+            sm.m_fuelItem = wood.GetComponent<ItemDrop>();
+            Smelter smelter = Place(prefab, at + new Vector3(-6f, 0f, 2f)).GetComponent<Smelter>();
+            Container chest = Place(ZNetScene.instance.GetPrefab("piece_chest_wood"), at + new Vector3(-6f, 0f, 5f)).GetComponent<Container>();
+            ItemDrop.ItemData logs = wood.GetComponent<ItemDrop>().m_itemData.Clone();
+            logs.m_dropPrefab = wood;
+            logs.m_stack = 5;
+            chest.GetInventory().AddItem(logs);
+            HostSession.Frames(2);
+
+            // Off: nothing is borrowed.
+            Set(Cfg.StationFromContainers, false);
+            Assert.False(smelter.OnAddFuel(null, me, null));
+            Assert.Equal(5, chest.GetInventory().CountItems("$item_wood"));
+
+            Set(Cfg.StationFromContainers, true);
+            Assert.True(smelter.OnAddFuel(null, me, null));
+            Assert.Equal(1f, smelter.GetFuel());
+            Assert.Equal(4, chest.GetInventory().CountItems("$item_wood"));
+            Assert.Equal(0, me.GetInventory().CountItems("$item_wood"));
+
+            // A player who carries logs uses his own first.
+            ItemDrop.ItemData own = logs.Clone();
+            own.m_stack = 1;
+            me.GetInventory().AddItem(own);
+            Assert.True(smelter.OnAddFuel(null, me, null));
+            Assert.Equal(4, chest.GetInventory().CountItems("$item_wood"));
+        }
+
+        // ---------------------------------------------------------------- 17. ultimate stone guard
+
+        [Fact]
+        public void Stone_OnlyItsCreatorOrAnAdminMayRemoveIt()
+        {
+            Player me = Player.m_localPlayer;
+            GameObject go = new GameObject("panel_stone");
+            go.SetActive(false);
+            _made.Add(go);
+            Piece piece = go.AddComponent<Piece>();
+            go.AddComponent<UStoneMono>();
+            piece.SetCreator(me.GetPlayerID() + 1);
+
+            // The host may edit: allowed.
+            Assert.True(me.CheckCanRemovePiece(piece));
+            AsClient(() =>
+            {
+                int before = Shown(T("us_msg_remove_denied"));
+                Assert.False(me.CheckCanRemovePiece(piece));
+                Assert.Equal(before + 1, Shown(T("us_msg_remove_denied")));
+                piece.SetCreator(me.GetPlayerID());
+                Assert.True(me.CheckCanRemovePiece(piece));
+            });
         }
     }
 }

@@ -6,21 +6,16 @@ using Xunit;
 namespace UltimateQOL.Tests
 {
     /// <summary>The settings store: Cfg bound on the loader's ConfigFile, its .cfg file written and read back.</summary>
-    public sealed class SettingsStoreTests : IDisposable
+    public sealed class SettingsStoreTests
     {
-        private readonly string _dir = Path.Combine(Path.GetTempPath(), "uq-settings-" + Guid.NewGuid().ToString("N"));
-
-        public void Dispose()
-        {
-            try { Directory.Delete(_dir, true); } catch { }
-        }
-
         [Fact]
         public void FileIsWrittenWithDefaults_OutsideEditIsReadBack_OutOfRangeIsClamped()
         {
-            string path = Path.Combine(_dir, "config", "Cynotix.UltimateQOL.cfg");
-            var file = new ConfigFile(path, false);
-            Cfg.Initialize(file);
+            // The loader's file of the plug-in, bound once at its start in the tests' fresh config folder; the
+            // settings stay bound to it, so the whole world keeps its settings.
+            Loaded.Ensure();
+            ConfigFile file = Plugin.Instance.Config;
+            string path = file.ConfigFilePath;
 
             // A fresh config folder gets the file, with the sections, the descriptions and the defaults.
             Assert.True(File.Exists(path));
@@ -50,7 +45,12 @@ namespace UltimateQOL.Tests
                 file.Reload();
                 Assert.Equal(50f, Cfg.StorageRange.Value);
             }
-            finally { Cfg.Changed -= onChanged; }
+            finally
+            {
+                Cfg.Changed -= onChanged;
+                File.WriteAllText(path, text);
+                file.Reload();
+            }
         }
     }
 }

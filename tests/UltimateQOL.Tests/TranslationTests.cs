@@ -44,7 +44,7 @@ namespace UltimateQOL.Tests
             Vector3 was = p.transform.position;
             object on = Cfg.DepositEnabled.Entry.BoxedValue;
             Cfg.DepositEnabled.Entry.BoxedValue = true;
-            p.transform.position = new Vector3(-4100f, 0f, 2700f);
+            Loaded.MovePlayer(new Vector3(-4100f, 0f, 2700f));
             try
             {
                 HostSession.Frames(30);
@@ -54,7 +54,7 @@ namespace UltimateQOL.Tests
             }
             finally
             {
-                p.transform.position = was;
+                Loaded.MovePlayer(was);
                 Cfg.DepositEnabled.Entry.BoxedValue = on;
                 HostSession.Frames(1);
             }

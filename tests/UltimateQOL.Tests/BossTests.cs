@@ -1,0 +1,997 @@
+using System;
+using System.Collections.Generic;
+using Host;
+using UnityEngine;
+using Xunit;
+
+namespace UltimateQOL.Tests
+{
+    /// <summary>Area "bosses": progress lock, notices and death messages, through the loaded plug-in.</summary>
+    public sealed class BossTests
+    {
+        // ---- helpers -------------------------------------------------------------------
+
+        private static Player Me()
+        {
+            Loaded.Ensure();
+            Player p = Player.m_localPlayer;
+            if (p == null)
+            {
+                Game.instance.SpawnPlayer(Vector3.zero, false);
+                HostSession.Frames(1);
+                p = Player.m_localPlayer;
+            }
+            if (p.m_nview == null) p.m_nview = p.gameObject.AddComponent<ZNetView>();
+            return p;
+        }
+
+        private sealed class Undo : IDisposable
+        {
+            private readonly List<KeyValuePair<Setting, object>> _old = new List<KeyValuePair<Setting, object>>();
+
+            internal Undo(object[] pairs)
+            {
+                for (int i = 0; i < pairs.Length; i += 2)
+                {
+                    Setting s = (Setting)pairs[i];
+                    _old.Add(new KeyValuePair<Setting, object>(s, s.Entry.BoxedValue));
+                    s.Entry.BoxedValue = pairs[i + 1];
+                }
+            }
+
+            public void Dispose()
+            {
+                for (int i = _old.Count - 1; i >= 0; i--) _old[i].Key.Entry.BoxedValue = _old[i].Value;
+            }
+        }
+
+        /// <summary>Sets settings the way the file does (setting, value, ...), undone on Dispose.</summary>
+        private static IDisposable With(params object[] pairs) { return new Undo(pairs); }
+
+        private static string LastConsoleLine()
+        {
+            List<string> buffer = global::Console.instance.m_chatBuffer;
+            return buffer.Count > 0 ? buffer[buffer.Count - 1] : "";
+        }
+
+        private static bool Drawn(string text)
+        {
+            foreach (var c in GuiLog.Controls) if (c.Text != null && c.Text.Contains(text)) return true;
+            return false;
+        }
+
+        private static int Shown(string text)
+        {
+            int n = 0;
+            foreach (string s in MessageHud.instance.m_shown) if (s.Contains(text)) n++;
+            return n;
+        }
+
+        // ---- 6: progress lock reset ------------------------------------------------------------
+
+        [Fact]
+        public void ResetProgressCommandRemovesBossKeysAndTheCharactersKeysButKeepsWorldSettings()
+        {
+            Player me = Me();
+            ZoneSystem.instance.SetGlobalKey("defeated_eikthyr");
+            ZoneSystem.instance.SetGlobalKey("NoBuildCost");
+            me.AddUniqueKey("bossgate_test_key");
+            try
+            {
+                HostSession.Command(Plugin.ResetProgressCommand);
+                HostSession.Frames(1);
+
+                Assert.StartsWith("Progress removed:", LastConsoleLine());
+                Assert.False(ZoneSystem.instance.GetGlobalKey("defeated_eikthyr"));
+                Assert.True(ZoneSystem.instance.GetGlobalKey("NoBuildCost"));
+                Assert.Empty(me.GetUniqueKeys());
+            }
+            finally { ZoneSystem.instance.RemoveGlobalKey("NoBuildCost"); }
+        }
+
+        // ---- 17: join and leave lines -------------------------------------------------------------
+
+        [Fact]
+        public void TestNoticeCommandShowsAJoinLineAndAnUnknownKindShowsNone()
+        {
+            Me();
+            HostSession.Command(Plugin.NoticeTestCommand + " join Sigrun");
+            HostSession.Frames(1);
+            Assert.True(Drawn("Sigrun"));
+
+            HostSession.Command(Plugin.NoticeTestCommand + " wave Halvard");
+            HostSession.Frames(1);
+            Assert.False(Drawn("Halvard"));
+        }
+
+        [Fact]
+        public void APeerJoiningAndLeavingGivesOneLineEachOnlyWhileTheNoticesAreOn()
+        {
+            Me();
+            ZLoopbackSocket a, b;
+            ZLoopbackSocket.CreatePair("server", "astrid-pc", out a, out b);
+            ZNetPeer peer = new ZNetPeer(a, false) { m_uid = 90001, m_playerName = "Astrid" };
+            using (With(Cfg.PfJoinNotice, true, Cfg.PfLeaveNotice, false))
+            {
+                // The first list only records who is there.
+                HostSession.Frames(3);
+                ZNet.instance.m_peers.Add(peer);
+                try
+                {
+                    float until = Time.unscaledTime + 3f;
+                    bool seen = false;
+                    while (Time.unscaledTime < until && !seen) { HostSession.Frames(1); seen = Drawn("Astrid"); }
+                    Assert.True(seen);
+                }
+                finally { ZNet.instance.m_peers.Remove(peer); }
+                // Leaving lines are off: after the join line has expired nothing names her again.
+                float was = Time.frameStep;
+                Time.frameStep = 0.5f;
+                try { HostSession.Frames(40); }
+                finally { Time.frameStep = was; }
+                Assert.False(Drawn("Astrid"));
+            }
+        }
+
+        // ---- 21: death messages ---------------------------------------------------------------------
+
+        // What a victim's client sends to the server when its player dies (cause, killer name).
+        private static void ReportDeath(int cause, string by)
+        {
+            ZPackage pkg = new ZPackage();
+            pkg.Write(cause);
+            pkg.Write(by);
+            ZRoutedRpc.instance.InvokeRoutedRPC("UQOL_DeathReport", pkg);
+        }
+
+        [Fact]
+        public void ADeathReportIsAnnouncedToAllOnceWithinFiveSeconds()
+        {
+            using (With(Cfg.DeathMessages, true, Cfg.LeftSideNotifications, false))
+            {
+                Player me = Me();
+                string who = "<color=#FFC34D>" + me.GetPlayerName() + "</color>";
+                // Out of the 5 s window of any earlier report.
+                Seconds(6f);
+                int before = Shown(who);
+                ReportDeath(DeathNotice.Fall, "");
+                HostSession.Frames(1);
+                Assert.Equal(before + 1, Shown(who));
+                Assert.Contains(Translation.T("dm_fall", who), MessageHud.instance.m_shown);
+
+                // A second report of the same sender within 5 s is dropped by the server.
+                ReportDeath(DeathNotice.Drowned, "");
+                HostSession.Frames(1);
+                Assert.Equal(before + 1, Shown(who));
+
+                // A kill report without a killer's name becomes a plain death.
+                Seconds(6f);
+                ReportDeath(DeathNotice.KilledBy, "");
+                HostSession.Frames(1);
+                Assert.Contains(Translation.T("dm_died", who), MessageHud.instance.m_shown);
+            }
+        }
+
+        // ---- 1: boss order ----------------------------------------------------------------------
+
+        private static GameObject MadeItem(string name)
+        {
+            GameObject go = ZNetScene.instance.GetPrefab(name);
+            if (go != null) return go;
+            go = HostSession.Item(name, "$item_" + name.ToLowerInvariant(), 50, 1f);
+            ZNetScene.instance.m_prefabs.Add(go);
+            ZNetScene.instance.m_namedPrefabs[name.GetStableHashCode()] = go;
+            ObjectDB.instance.m_items.Add(go);
+            return go;
+        }
+
+        private static void Seconds(float seconds)
+        {
+            float was = Time.frameStep;
+            Time.frameStep = 0.5f;
+            try { HostSession.Frames(Mathf.CeilToInt(seconds / 0.5f)); }
+            finally { Time.frameStep = was; }
+        }
+
+        [Fact]
+        public void TheElderAltarRefusesUntilEikthyrIsBeatenThenTakesTheSeed()
+        {
+            Player me = Me();
+            GameObject seed = MadeItem("AncientSeed");
+            GameObject elder = new GameObject("gd_king");
+            elder.SetActive(false);
+            GameObject altarGo = new GameObject("altar");
+            OfferingBowl altar = altarGo.AddComponent<OfferingBowl>();
+            altar.m_bossItem = seed.GetComponent<ItemDrop>();
+            altar.m_bossPrefab = elder;
+            me.GetInventory().AddItem(seed, 1);
+            ItemDrop.ItemData offered = me.GetInventory().GetAllItems().Find(x => x.m_shared.m_name == "$item_ancientseed");
+            ZoneSystem.instance.RemoveGlobalKey("defeated_eikthyr");
+            using (With(Cfg.BgLock, false, Cfg.BgPrevious, true, Cfg.BgPerPlayer, false))
+            {
+                try
+                {
+                    Seconds(2f);
+                    Assert.True(altar.UseItem(me, offered));
+                    Assert.Equal(1, me.GetInventory().CountItems("$item_ancientseed"));
+                    Assert.Contains(Translation.T("bg_msg_previous"), MessageHud.instance.m_shown);
+
+                    ZoneSystem.instance.SetGlobalKey("defeated_eikthyr");
+                    Seconds(2f);
+                    Assert.True(altar.UseItem(me, offered));
+                    Assert.Equal(0, me.GetInventory().CountItems("$item_ancientseed"));
+                }
+                finally
+                {
+                    ZoneSystem.instance.RemoveGlobalKey("defeated_eikthyr");
+                    me.GetInventory().RemoveItem("$item_ancientseed", 10);
+                    foreach (GameObject go in UnityEngine.Object.FindObjectsByType<GameObject>(FindObjectsSortMode.None))
+                        if (go.name.StartsWith("gd_king(Clone)", StringComparison.Ordinal)) UnityEngine.Object.Destroy(go);
+                    UnityEngine.Object.Destroy(altarGo);
+                    HostSession.Frames(1);
+                }
+            }
+        }
+
+        [Fact]
+        public void LockAllRefusesEvenAnAltarOfNoKnownBoss()
+        {
+            Player me = Me();
+            GameObject stone = MadeItem("Stone");
+            GameObject altarGo = new GameObject("shrine");
+            OfferingBowl altar = altarGo.AddComponent<OfferingBowl>();
+            altar.m_bossItem = stone.GetComponent<ItemDrop>();
+            altar.m_bossPrefab = new GameObject("pebble");
+            me.GetInventory().AddItem(stone, 1);
+            using (With(Cfg.BgLock, true))
+            {
+                try
+                {
+                    Seconds(2f);
+                    Assert.True(altar.UseItem(me, me.GetInventory().GetAllItems().Find(x => x.m_shared.m_name == "$item_stone")));
+                    Assert.Equal(1, me.GetInventory().CountItems("$item_stone"));
+                    Assert.Contains(Translation.T("bg_msg_locked"), MessageHud.instance.m_shown);
+                }
+                finally
+                {
+                    me.GetInventory().RemoveItem("$item_stone", 50);
+                    UnityEngine.Object.Destroy(altarGo);
+                    HostSession.Frames(1);
+                }
+            }
+        }
+
+        // ---- 2: personal boss credit --------------------------------------------------------------
+
+        private static Character Boss(Vector3 at)
+        {
+            GameObject go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Boar"), at, Quaternion.identity);
+            Character c = go.GetComponent<Character>();
+            c.m_boss = true;
+            c.m_defeatSetGlobalKey = "defeated_eikthyr";
+            return c;
+        }
+
+        private static bool HasCredit(Player p)
+        {
+            foreach (string k in p.GetUniqueKeys())
+                if (k.StartsWith("bossgate_", StringComparison.Ordinal) && k.EndsWith("_defeated_eikthyr", StringComparison.Ordinal)) return true;
+            return false;
+        }
+
+        [Fact]
+        public void ABossDyingNearbyCreditsThePlayerAndOneFarAwayDoesNot()
+        {
+            Player me = Me();
+            foreach (string k in new List<string>(me.GetUniqueKeys())) me.RemoveUniqueKey(k);
+            Vector3 here = me.transform.position;
+
+            Boss(here + new Vector3(100f, 0f, 0f)).OnDeath();
+            HostSession.Frames(2);
+            Assert.False(HasCredit(me));
+
+            Boss(here + new Vector3(10f, 0f, 0f)).OnDeath();
+            HostSession.Frames(2);
+            Assert.True(HasCredit(me));
+            foreach (string k in new List<string>(me.GetUniqueKeys())) me.RemoveUniqueKey(k);
+        }
+
+        // ---- 19: tombstone within reach ---------------------------------------------------------
+
+        private static TombStone Grave(Vector3 at, Player owner)
+        {
+            GameObject go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("piece_chest_wood"), at, Quaternion.identity);
+            TombStone t = go.AddComponent<TombStone>();
+            t.Setup(owner.GetPlayerName(), owner.GetPlayerID());
+            t.m_container.GetInventory().AddItem(MadeItem("TestAmber"), 7);
+            return t;
+        }
+
+        [Fact]
+        public void AltLTakesTheTombstoneWithinReachButNotOneFurther()
+        {
+            Player me = Me();
+            me.GetInventory().RemoveItem("$item_testamber", 999);
+            // Graves that earlier deaths left at the origin would be nearer than this test's.
+            foreach (TombStone old in UnityEngine.Object.FindObjectsByType<TombStone>(FindObjectsSortMode.None))
+                UnityEngine.Object.Destroy(old.gameObject);
+            HostSession.Frames(1);
+            TombStone far = Grave(me.transform.position + new Vector3(6f, 0f, 0f), me);
+            TombStone near = null;
+            using (With(Cfg.TombReach, true))
+            {
+                try
+                {
+                    Seconds(6f);
+                    Input.PressKey(KeyCode.LeftAlt); Input.PressKey(KeyCode.L);
+                    HostSession.Frames(2);
+                    Assert.Equal(0, me.GetInventory().CountItems("$item_testamber"));
+
+                    near = Grave(me.transform.position + new Vector3(2f, 0f, 0f), me);
+                    HostSession.Frames(2);
+                    // The key alone, without the modifier, does nothing.
+                    Input.PressKey(KeyCode.L);
+                    HostSession.Frames(2);
+                    Assert.Equal(0, me.GetInventory().CountItems("$item_testamber"));
+
+                    Input.PressKey(KeyCode.LeftAlt); Input.PressKey(KeyCode.L);
+                    HostSession.Frames(2);
+                    Assert.Equal(7, me.GetInventory().CountItems("$item_testamber"));
+                    Assert.True(near == null);
+                    Assert.False(far == null);
+                }
+                finally
+                {
+                    me.GetInventory().RemoveItem("$item_testamber", 999);
+                    if (far != null) UnityEngine.Object.Destroy(far.gameObject);
+                    if (near != null) UnityEngine.Object.Destroy(near.gameObject);
+                    HostSession.Frames(1);
+                }
+            }
+        }
+
+        // ---- 9: abandoned boss despawn ----------------------------------------------------------
+
+        private static GameObject BossPrefab()
+        {
+            GameObject go = ZNetScene.instance.GetPrefab("TestBoss");
+            if (go != null) return go;
+            go = new GameObject("TestBoss");
+            go.transform.SetParent(HostSession.Prefabs.transform);
+            go.AddComponent<ZNetView>();
+            Character c = go.AddComponent<Character>();
+            c.m_name = "$enemy_testboss";
+            c.m_boss = true;
+            ZNetScene.instance.m_prefabs.Add(go);
+            ZNetScene.instance.m_namedPrefabs["TestBoss".GetStableHashCode()] = go;
+            return go;
+        }
+
+        [Fact]
+        public void ABossIsKeptWhileAPlayerStaysNearAndRemovedWhenLeftAloneForItsMinutes()
+        {
+            Player me = Me();
+            GameObject prefab = BossPrefab();
+            Vector3 home = me.transform.position;
+            using (With(Cfg.BgDespawnMinutes, 1))
+            {
+                GameObject boss = UnityEngine.Object.Instantiate(prefab, home + new Vector3(20f, 0f, 0f), Quaternion.identity);
+                ZDO zdo = boss.GetComponent<ZNetView>().GetZDO();
+                try
+                {
+                    Seconds(100f);
+                    Assert.NotNull(ZDOMan.instance.GetZDO(zdo.m_uid));
+
+                    // The boss is left behind, beyond 300 m of any player.
+                    boss.transform.position = home + new Vector3(400f, 0f, 0f);
+                    zdo.SetPosition(boss.transform.position);
+                    Seconds(100f);
+                    Assert.Null(ZDOMan.instance.GetZDO(zdo.m_uid));
+                }
+                finally
+                {
+                    if (boss != null) UnityEngine.Object.Destroy(boss);
+                    HostSession.Frames(1);
+                }
+            }
+        }
+
+        // ---- 12: dungeon reset command --------------------------------------------------------------
+
+        [Fact]
+        public void ResetDungeonsCommandAsksTheDungeonsWithinRangeOnly()
+        {
+            Player me = Me();
+            HostSession.Command(Plugin.ResetDungeonsCommand + " 30");
+            Assert.Equal("No loaded dungeon within 30 m.", LastConsoleLine());
+
+            GameObject go = new GameObject("Crypt2");
+            go.transform.position = me.transform.position + new Vector3(20f, 5000f, 0f);
+            go.AddComponent<ZNetView>();
+            go.AddComponent<DungeonGenerator>();
+            try
+            {
+                HostSession.Frames(1);
+                HostSession.Command(Plugin.ResetDungeonsCommand + " 10");
+                Assert.Equal("No loaded dungeon within 10 m.", LastConsoleLine());
+                // A range that can't be read falls back to 50 m.
+                HostSession.Command(Plugin.ResetDungeonsCommand + " far");
+                Assert.StartsWith("1 dungeon(s) within 50 m", LastConsoleLine());
+                Assert.NotNull(go.GetComponent<DungeonResetWatcher>());
+            }
+            finally
+            {
+                UnityEngine.Object.Destroy(go);
+                HostSession.Frames(1);
+            }
+        }
+
+        // ---- 20: grave gear re-equipped -----------------------------------------------------------
+
+        [Fact]
+        public void TakingBackTheGraveReEquipsWhatWasWornAtDeath()
+        {
+            Player me = Me();
+            GameObject helmetPrefab = MadeItem("HelmetTestBronze");
+            ItemDrop.ItemData.SharedData shared = helmetPrefab.GetComponent<ItemDrop>().m_itemData.m_shared;
+            shared.m_itemType = ItemDrop.ItemData.ItemType.Helmet;
+            shared.m_maxStackSize = 1;
+            foreach (TombStone old in UnityEngine.Object.FindObjectsByType<TombStone>(FindObjectsSortMode.None))
+                UnityEngine.Object.Destroy(old.gameObject);
+            HostSession.Frames(1);
+            using (With(Cfg.TombRestore, true))
+            {
+                TombStone grave = null;
+                try
+                {
+                    me.GetInventory().AddItem(helmetPrefab, 1);
+                    ItemDrop.ItemData helmet = me.GetInventory().GetAllItems().Find(x => x.m_shared.m_name == shared.m_name);
+                    me.EquipItem(helmet);
+                    // What the game's death does with the inventory.
+                    me.CreateTombStone();
+                    HostSession.Frames(1);
+                    grave = UnityEngine.Object.FindObjectsByType<TombStone>(FindObjectsSortMode.None)[0];
+
+                    Player again = Me();
+                    Assert.Equal(0, again.GetInventory().CountItems(shared.m_name));
+                    grave.m_container.TakeAll(again);
+                    HostSession.Frames(1);
+                    ItemDrop.ItemData back = again.GetInventory().GetAllItems().Find(x => x.m_shared.m_name == shared.m_name);
+                    Assert.NotNull(back);
+                    Assert.True(again.IsItemEquiped(back));
+                }
+                finally
+                {
+                    Player p = Me();
+                    foreach (ItemDrop.ItemData it in p.GetInventory().GetAllItems()) if (it.m_shared.m_name == shared.m_name) p.UnequipItem(it);
+                    p.GetInventory().RemoveItem(shared.m_name, 10);
+                    if (grave != null) UnityEngine.Object.Destroy(grave.gameObject);
+                    HostSession.Frames(1);
+                }
+            }
+        }
+            // ---- 3: ores through portals ----------------------------------------------------------------
+
+        [Fact]
+        public void CopperOreMayTravelOnceTheElderIsBeatenAndAnyItemWithTheAllItemsOption()
+        {
+            Player me = Me();
+            GameObject ore = MadeItem("CopperOre");
+            ore.GetComponent<ItemDrop>().m_itemData.m_shared.m_teleportable = false;
+            GameObject relic = MadeItem("TestRelicStone");
+            relic.GetComponent<ItemDrop>().m_itemData.m_shared.m_teleportable = false;
+            Inventory inv = me.GetInventory();
+            ZoneSystem.instance.RemoveGlobalKey("defeated_gdking");
+            using (With(Cfg.BgPortal, true, Cfg.BgPortalAll, false, Cfg.BgPerPlayer, false))
+            {
+                try
+                {
+                    inv.AddItem(ore, 5);
+                    Seconds(1.5f);
+                    Assert.False(inv.IsTeleportable());
+
+                    ZoneSystem.instance.SetGlobalKey("defeated_gdking");
+                    Seconds(1.5f);
+                    Assert.True(inv.IsTeleportable());
+
+                    // An item that no boss releases keeps the whole inventory back.
+                    inv.AddItem(relic, 1);
+                    Assert.False(inv.IsTeleportable());
+                    using (With(Cfg.BgPortalAll, true)) Assert.True(inv.IsTeleportable());
+                }
+                finally
+                {
+                    ZoneSystem.instance.RemoveGlobalKey("defeated_gdking");
+                    inv.RemoveAll();
+                }
+            }
+        }
+
+        // ---- 4: dungeons gated by biome --------------------------------------------------------------
+
+        [Fact]
+        public void ASwampDungeonStaysShutUntilTheElderIsBeatenButItsExitNever()
+        {
+            Player me = Me();
+            Vector3 at = new Vector3(6000f, 0f, 6000f);
+            GameObject land = new GameObject("Heightmap_swamp");
+            land.transform.position = at;
+            land.AddComponent<Heightmap>().m_biome = Heightmap.Biome.Swamp;
+            GameObject target = new GameObject("dungeon_target");
+            target.transform.position = me.transform.position;
+            Teleport targetPoint = target.AddComponent<Teleport>();
+            GameObject door = new GameObject("dungeon_entrance");
+            door.transform.position = at;
+            Teleport entrance = door.AddComponent<Teleport>();
+            entrance.m_targetPoint = targetPoint;
+            GameObject exitGo = new GameObject("dungeon_exit");
+            exitGo.transform.position = at + new Vector3(0f, 5000f, 0f);
+            Teleport exit = exitGo.AddComponent<Teleport>();
+            exit.m_targetPoint = targetPoint;
+            ZoneSystem.instance.RemoveGlobalKey("defeated_gdking");
+            using (With(Cfg.BgDungeons, true, Cfg.BgPerPlayer, false))
+            {
+                try
+                {
+                    Seconds(1.5f);
+                    Assert.True(entrance.Interact(me, false, false));
+                    Assert.False(me.IsTeleporting());
+                    Assert.Contains(Translation.T("bg_msg_dungeon", BossRules.Name(BossRules.ByKey("TheElder"))), MessageHud.instance.m_shown);
+
+                    // The way out of a dungeon is never held.
+                    Assert.True(exit.Interact(me, false, false));
+                    Assert.True(me.IsTeleporting());
+                    Seconds(3f);
+                    Assert.False(me.IsTeleporting());
+
+                    ZoneSystem.instance.SetGlobalKey("defeated_gdking");
+                    Seconds(1.5f);
+                    Assert.True(entrance.Interact(me, false, false));
+                    Assert.True(me.IsTeleporting());
+                    Seconds(3f);
+                }
+                finally
+                {
+                    ZoneSystem.instance.RemoveGlobalKey("defeated_gdking");
+                    UnityEngine.Object.Destroy(land);
+                    UnityEngine.Object.Destroy(target);
+                    UnityEngine.Object.Destroy(door);
+                    UnityEngine.Object.Destroy(exitGo);
+                    HostSession.Frames(1);
+                }
+            }
+        }
+
+        // ---- 5: boss reward rules ---------------------------------------------------------------------
+
+        [Fact]
+        public void TheCryptKeyAndTheElderTradesWaitForThePlayersOwnKill()
+        {
+            Player me = Me();
+            foreach (string k in new List<string>(me.GetUniqueKeys())) me.RemoveUniqueKey(k);
+            GameObject keyPrefab = MadeItem("CryptKey");
+            keyPrefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Utility;
+            keyPrefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize = 1;
+            string trophy = MadeItem("TrophyTheElder").GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
+            GameObject traderGo = new GameObject("trader_test");
+            Trader trader = traderGo.AddComponent<Trader>();
+            trader.m_items.Add(new Trader.TradeItem { m_prefab = keyPrefab.GetComponent<ItemDrop>(), m_requiredGlobalKey = "defeated_gdking" });
+            trader.m_items.Add(new Trader.TradeItem { m_prefab = MadeItem("Resin").GetComponent<ItemDrop>() });
+            ZoneSystem.instance.SetGlobalKey("defeated_gdking");
+            ItemDrop.ItemData key = null;
+            using (With(Cfg.BgKeyItems, true, Cfg.BgTraders, true, Cfg.BgPerPlayer, false))
+            {
+                try
+                {
+                    me.GetInventory().AddItem(keyPrefab, 1);
+                    key = me.GetInventory().GetAllItems().Find(x => x.m_shared.m_name == "$item_cryptkey");
+                    Seconds(1.5f);
+                    // The world's kill is not this player's: the key stays off and its offer hidden.
+                    Assert.False(me.EquipItem(key));
+                    Assert.Contains(Translation.T("bg_msg_keyitem", BossRules.Name(BossRules.ByKey("TheElder"))), MessageHud.instance.m_shown);
+                    Assert.Single(trader.GetAvailableItems());
+
+                    // Knowing the boss's trophy counts as having killed it.
+                    me.m_knownMaterial.Add(trophy);
+                    Assert.True(me.EquipItem(key));
+                    Assert.Equal(2, trader.GetAvailableItems().Count);
+                }
+                finally
+                {
+                    if (key != null) me.UnequipItem(key);
+                    me.m_knownMaterial.Remove(trophy);
+                    me.GetInventory().RemoveAll();
+                    ZoneSystem.instance.RemoveGlobalKey("defeated_gdking");
+                    UnityEngine.Object.Destroy(traderGo);
+                    HostSession.Frames(1);
+                }
+            }
+        }
+
+        // ---- 11: health numbers on bars ----------------------------------------------------------------
+
+        [Fact]
+        public void TheBossBarShowsItsHealthWithoutTheExtraHealthFactor()
+        {
+            Player me = Me();
+            GameObject hudGo = new GameObject("EnemyHud_boss_test");
+            EnemyHud hud = hudGo.AddComponent<EnemyHud>();
+            GameObject template = new GameObject("boss_hud");
+            template.transform.SetParent(HostSession.Prefabs.transform);
+            GameObject bar = new GameObject("health", typeof(RectTransform));
+            bar.transform.SetParent(template.transform);
+            ((RectTransform)bar.transform).sizeDelta = new Vector2(300f, 20f);
+            bar.AddComponent<GuiBar>();
+            hud.m_baseHudBoss = template;
+            GameObject boss = UnityEngine.Object.Instantiate(BossPrefab(), me.transform.position + new Vector3(3f, 0f, 0f), Quaternion.identity);
+            Character c = boss.GetComponent<Character>();
+            c.SetMaxHealth(1000f);
+            c.SetHealth(500f);
+            using (With(Cfg.HudBossHealth, true, Cfg.PoBossHp, false, Cfg.DifficultyCustom, true, Cfg.DfBossHealth, 200))
+            {
+                try
+                {
+                    HostSession.Frames(3);
+                    Assert.True(Drawn("250 / 500  (50%)"));
+
+                    // The player's own switch turns the numbers off.
+                    using (With(Cfg.PoBossHp, true))
+                    {
+                        HostSession.Frames(2);
+                        Assert.False(Drawn("250 / 500"));
+                    }
+                }
+                finally
+                {
+                    ZNetScene.instance.Destroy(boss);
+                    UnityEngine.Object.Destroy(hudGo);
+                    UnityEngine.Object.Destroy(template);
+                    HostSession.Frames(1);
+                }
+            }
+        }
+
+        // ---- 13: dungeon room counts ---------------------------------------------------------------------
+
+        [Fact]
+        public void BurialChambersTakeTheirOwnRoomCountsAndOtherDungeonsKeepTheirs()
+        {
+            Me();
+            GameObject crypt = new GameObject("DG_ForestCrypt");
+            crypt.transform.position = new Vector3(7000f, 5000f, 7000f);
+            DungeonGenerator dg = crypt.AddComponent<DungeonGenerator>();
+            GameObject camp = new GameObject("DG_TestCamp");
+            camp.transform.position = new Vector3(7100f, 5000f, 7000f);
+            DungeonGenerator other = camp.AddComponent<DungeonGenerator>();
+            using (With(Cfg.DgEnabled, true, Cfg.DgBurialMin, 40, Cfg.DgBurialMax, 45))
+            {
+                try
+                {
+                    dg.Generate(ZoneSystem.SpawnMode.Full);
+                    Assert.InRange(dg.m_placedRooms.Count, 40, 45);
+                    other.Generate(ZoneSystem.SpawnMode.Full);
+                    Assert.InRange(other.m_placedRooms.Count, 3, 20);
+
+                    // A maximum set below the minimum is raised to meet it.
+                    using (With(Cfg.DgBurialMax, 20))
+                    {
+                        dg.Generate(ZoneSystem.SpawnMode.Full);
+                        Assert.Equal(40, dg.m_placedRooms.Count);
+                    }
+
+                    // Off again: the generator's own counts come back.
+                    using (With(Cfg.DgEnabled, false))
+                    {
+                        dg.Generate(ZoneSystem.SpawnMode.Full);
+                        Assert.Equal(3, dg.m_minRooms);
+                        Assert.Equal(20, dg.m_maxRooms);
+                    }
+                }
+                finally
+                {
+                    UnityEngine.Object.Destroy(crypt);
+                    UnityEngine.Object.Destroy(camp);
+                    HostSession.Frames(1);
+                }
+            }
+        }
+
+        // ---- 14: building inside dungeons --------------------------------------------------------------
+
+        [Fact]
+        public void BuildingInsideDungeonsIsAllowedOnlyWithTheOption()
+        {
+            Me();
+            EnvMan env = EnvMan.instance;
+            bool was = env.m_interiorBuildingOverride;
+            env.m_interiorBuildingOverride = false;
+            try
+            {
+                using (With(Cfg.BuildDungeon, false)) Assert.False(env.CheckInteriorBuildingOverride());
+                using (With(Cfg.BuildDungeon, true)) Assert.True(env.CheckInteriorBuildingOverride());
+            }
+            finally { env.m_interiorBuildingOverride = was; }
+        }
+
+        // ---- 18: mist particle size ----------------------------------------------------------------------
+
+        [Fact]
+        public void MistParticlesGrowWithTheOptionAndGetTheirSizeBackWhenItIsOff()
+        {
+            Me();
+            GameObject go = new GameObject("Mist_test");
+            ParticleSystemRenderer ren = go.AddComponent<ParticleSystemRenderer>();
+            ren.maxParticleSize = 0.5f;
+            go.AddComponent<ParticleMist>();
+            try
+            {
+                using (With(Cfg.PfOn, true, Cfg.PfMistSize, false))
+                {
+                    Seconds(2f);
+                    Assert.Equal(0.5f, ren.maxParticleSize);
+                    using (With(Cfg.PfMistSize, true))
+                    {
+                        Seconds(2f);
+                        Assert.Equal(1f, ren.maxParticleSize);
+                    }
+                    Seconds(2f);
+                    Assert.Equal(0.5f, ren.maxParticleSize);
+                }
+            }
+            finally
+            {
+                UnityEngine.Object.Destroy(go);
+                HostSession.Frames(1);
+            }
+        }
+            // ---- 7 and 8: boss scoreboard and records ------------------------------------------------------
+
+        // A boss of this test's own, hit twice by the local player: the second hit kills it.
+        private static ZDO KillBossByHand(Player me, Vector3 at)
+        {
+            GameObject boss = UnityEngine.Object.Instantiate(BossPrefab(), at, Quaternion.identity);
+            Character c = boss.GetComponent<Character>();
+            c.SetMaxHealth(1000f);
+            c.SetHealth(1000f);
+            ZDO zdo = boss.GetComponent<ZNetView>().GetZDO();
+            HitData first = new HitData { m_attacker = me.GetZDOID() };
+            first.m_damage.m_blunt = 400f;
+            c.Damage(first);
+            HostSession.Frames(1);
+            HitData last = new HitData { m_attacker = me.GetZDOID() };
+            last.m_damage.m_blunt = 600f;
+            c.Damage(last);
+            HostSession.Frames(2);
+            return zdo;
+        }
+
+        // The stand-in's death is a plain Destroy: the boss's record goes too, so the scene does not build it again.
+        private static void Bury(ZDO zdo)
+        {
+            if (zdo == null || ZDOMan.instance.GetZDO(zdo.m_uid) == null) return;
+            ZNetView live = ZNetScene.instance.FindInstance(zdo);
+            if (live != null) ZNetScene.instance.Destroy(live.gameObject);
+            else ZDOMan.instance.DestroyZDO(zdo);
+            HostSession.Frames(1);
+        }
+
+        [Fact]
+        public void ABossKillShowsTheDamageRankingUntilTheCloseKey()
+        {
+            Player me = Me();
+            string name = me.GetPlayerName();
+            ZDO zdo = null;
+            using (With(Cfg.BossScoreboard, true, Cfg.BossRecords, false, Cfg.BossScoreboardKey, "Backspace"))
+            {
+                try
+                {
+                    zdo = KillBossByHand(me, me.transform.position + new Vector3(5f, 0f, 0f));
+                    Assert.True(Drawn(name));
+                    Assert.True(Drawn("100"));
+
+                    Input.PressKey(KeyCode.Backspace);
+                    HostSession.Frames(2);
+                    Assert.False(Drawn(name));
+                }
+                finally { Bury(zdo); }
+            }
+        }
+
+        [Fact]
+        public void ABossKillIsRecordedAndTheAltarShowsTheBoardOnlyWithTheKeyHeld()
+        {
+            Player me = Me();
+            string name = me.GetPlayerName();
+            GameObject altarGo = new GameObject("altar_records");
+            altarGo.transform.position = me.transform.position + new Vector3(2f, 0f, 0f);
+            OfferingBowl altar = altarGo.AddComponent<OfferingBowl>();
+            altar.m_bossPrefab = BossPrefab();
+            ZDO zdo = null;
+            using (With(Cfg.BossScoreboard, false, Cfg.BossRecords, true, Cfg.BossRecordsKey, "LeftAlt"))
+            {
+                try
+                {
+                    zdo = KillBossByHand(me, me.transform.position + new Vector3(5f, 0f, 0f));
+
+                    // Using the altar without the key is the altar's own business.
+                    me.Interact(altarGo, false, false);
+                    HostSession.Frames(2);
+                    Assert.False(Drawn(Translation.T("boss_rec_c_time")));
+
+                    Input.PressKey(KeyCode.LeftAlt);
+                    HostSession.Frames(1);
+                    me.Interact(altarGo, false, false);
+                    HostSession.Frames(2);
+                    Assert.True(Drawn(Translation.T("boss_rec_c_time")));
+                    Assert.True(Drawn(name));
+                }
+                finally
+                {
+                    BossRecordsPanel.Close();
+                    Bury(zdo);
+                    UnityEngine.Object.Destroy(altarGo);
+                    HostSession.Frames(1);
+                }
+            }
+        }
+
+        // ---- 15: fast dungeon doors ----------------------------------------------------------------------
+
+        [Fact]
+        public void ADungeonDoorIsInstantWithFastDungeonsWhenItsDestinationIsLoaded()
+        {
+            Player me = Me();
+            GameObject target = new GameObject("door_target");
+            target.transform.position = me.transform.position + new Vector3(4f, 0f, 0f);
+            Teleport targetPoint = target.AddComponent<Teleport>();
+            GameObject doorGo = new GameObject("door_entrance");
+            doorGo.transform.position = me.transform.position + new Vector3(1f, 0f, 0f);
+            Teleport door = doorGo.AddComponent<Teleport>();
+            door.m_targetPoint = targetPoint;
+            using (With(Cfg.FastDungeons, false, Cfg.FastPortals, false, Cfg.BgDungeons, false))
+            {
+                try
+                {
+                    Assert.True(door.Interact(me, false, false));
+                    HostSession.Frames(2);
+                    Assert.True(me.IsTeleporting());
+                    Seconds(3f);
+                    Assert.False(me.IsTeleporting());
+
+                    Loaded.MovePlayer(Vector3.zero);
+                    using (With(Cfg.FastDungeons, true))
+                    {
+                        Assert.True(door.Interact(me, false, false));
+                        HostSession.Frames(2);
+                        Assert.False(me.IsTeleporting());
+                        Assert.Equal(target.transform.position, me.transform.position);
+                    }
+                }
+                finally
+                {
+                    Seconds(3f);
+                    Loaded.MovePlayer(Vector3.zero);
+                    UnityEngine.Object.Destroy(target);
+                    UnityEngine.Object.Destroy(doorGo);
+                    HostSession.Frames(1);
+                }
+            }
+        }
+
+        // ---- 16: looted dungeon cross ----------------------------------------------------------------------
+
+        private static GameObject DungeonChestPrefab()
+        {
+            GameObject go = ZNetScene.instance.GetPrefab("TreasureChest_test");
+            if (go != null) return go;
+            go = new GameObject("TreasureChest_test");
+            go.transform.SetParent(HostSession.Prefabs.transform);
+            go.AddComponent<ZNetView>();
+            Container c = go.AddComponent<Container>();
+            c.m_width = 4;
+            c.m_height = 2;
+            c.m_defaultItems.m_drops.Add(new DropTable.DropData { m_item = MadeItem("Resin"), m_stackMin = 1, m_stackMax = 1, m_weight = 1f });
+            ZNetScene.instance.m_prefabs.Add(go);
+            ZNetScene.instance.m_namedPrefabs["TreasureChest_test".GetStableHashCode()] = go;
+            return go;
+        }
+
+        [Fact]
+        public void AnEmptiedDungeonGetsACrossOnItsPinUntilAChestIsFilledAgain()
+        {
+            Player me = Me();
+            Vector3 at = new Vector3(3500f, 5000f, 3500f);
+            GameObject dgGo = new GameObject("DG_TestLooted");
+            dgGo.transform.position = at;
+            dgGo.AddComponent<DungeonGenerator>();
+            GameObject chest = UnityEngine.Object.Instantiate(DungeonChestPrefab(), at + new Vector3(5f, 0f, 0f), Quaternion.identity);
+            Minimap.PinData pin = Minimap.instance.AddPin(new Vector3(at.x, 0f, at.z + 10f), Minimap.PinType.Icon3, "crypt", true, false);
+            using (With(Cfg.AutoPinLooted, true))
+            {
+                try
+                {
+                    // Outside the dungeon, beside its entrance, the chests are not counted.
+                    Loaded.MovePlayer(new Vector3(at.x + 2f, 0f, at.z));
+                    Seconds(4f);
+                    Assert.False(pin.m_checked);
+
+                    Loaded.MovePlayer(at + new Vector3(2f, 0f, 0f));
+                    Seconds(4f);
+                    Assert.True(pin.m_checked);
+                    Assert.Equal("3500,3500,0", me.m_customData["UQOL_looted"]);
+
+                    chest.GetComponent<Container>().GetInventory().AddItem(MadeItem("Resin"), 1);
+                    Seconds(4f);
+                    Assert.False(pin.m_checked);
+                    Assert.False(me.m_customData.ContainsKey("UQOL_looted"));
+                }
+                finally
+                {
+                    if (Player.m_localPlayer != null) Loaded.MovePlayer(Vector3.zero);
+                    me.m_customData.Remove("UQOL_looted");
+                    Minimap.instance.RemovePin(pin);
+                    ZNetScene.instance.Destroy(chest);
+                    UnityEngine.Object.Destroy(dgGo);
+                    HostSession.Frames(1);
+                }
+            }
+        }
+            // ---- 10: a boss breaks sanctuaries ------------------------------------------------------------------
+
+        [Fact]
+        public void ABossNearASanctuaryBreaksItWithAMessageAndItComesBackWhenTheBossIsGone()
+        {
+            Player me = Me();
+            Vector3 at = new Vector3(-380f, 0f, 380f);
+            GameObject wardPrefab = new GameObject("guard_stone_sanct_test");
+            wardPrefab.transform.SetParent(HostSession.Prefabs.transform);
+            wardPrefab.AddComponent<ZNetView>();
+            wardPrefab.AddComponent<Piece>().m_name = "$piece_guardstone";
+            wardPrefab.AddComponent<PrivateArea>();
+            GameObject ward = null, boss = null;
+            // A base: a bed and a workbench inside the ward for the sanctuary's minute.
+            GameObject bed = new GameObject("bed_test");
+            bed.transform.position = at + new Vector3(3f, 0f, 0f);
+            bed.AddComponent<Piece>();
+            bed.AddComponent<Bed>();
+            GameObject bench = new GameObject("piece_workbench_test");
+            bench.transform.position = at + new Vector3(-3f, 0f, 0f);
+            bench.AddComponent<Piece>();
+            bench.AddComponent<CraftingStation>().m_name = "$piece_workbench";
+            using (With(Cfg.WardSystem, true, Cfg.WardSanctuary, true, Cfg.WardSanctuaryMinutes, 1))
+            {
+                try
+                {
+                    ward = UnityEngine.Object.Instantiate(wardPrefab, at, Quaternion.identity);
+                    ward.GetComponent<Piece>().SetCreator(me.GetPlayerID());
+                    ZDO wz = ward.GetComponent<ZNetView>().GetZDO();
+                    wz.Set(ZDOVars.s_enabled, true);
+                    WardState ws = ward.GetComponent<WardState>();
+                    Loaded.MovePlayer(at);
+                    Seconds(100f);
+                    Assert.True(WardSystem.IsSanctuary(ws));
+
+                    boss = UnityEngine.Object.Instantiate(BossPrefab(), at + new Vector3(60f, 0f, 0f), Quaternion.identity);
+                    string name = GameAccess.Localize(boss.GetComponent<Character>().m_name);
+                    Seconds(25f);
+                    Assert.False(WardSystem.IsSanctuary(ws));
+                    Assert.Contains(Translation.T("wd_broken_msg", name), MessageHud.instance.m_shown);
+
+                    ZNetScene.instance.Destroy(boss);
+                    Seconds(25f);
+                    Assert.True(WardSystem.IsSanctuary(ws));
+                }
+                finally
+                {
+                    Loaded.MovePlayer(Vector3.zero);
+                    if (boss != null) ZNetScene.instance.Destroy(boss);
+                    if (ward != null) ZNetScene.instance.Destroy(ward);
+                    UnityEngine.Object.Destroy(wardPrefab);
+                    UnityEngine.Object.Destroy(bed);
+                    UnityEngine.Object.Destroy(bench);
+                    HostSession.Frames(1);
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,441 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection.Emit;
+using HarmonyLib;
+using Host;
+using UnityEngine;
+using Xunit;
+
+namespace UltimateQOL.Tests
+{
+    /// <summary>Area "network": moderation, the mod-list check, world-data compression, the send queue limit.</summary>
+    public sealed class NetworkTests : IDisposable
+    {
+        private readonly List<KeyValuePair<Setting, object>> _restore = new List<KeyValuePair<Setting, object>>();
+        private readonly List<ZNetPeer> _peers = new List<ZNetPeer>();
+
+        public NetworkTests()
+        {
+            Loaded.Ensure();
+        }
+
+        public void Dispose()
+        {
+            foreach (ZNetPeer p in _peers) ZNet.instance.Disconnect(p);
+            ZNet.instance.m_adminList.m_list.RemoveAll(h => h.EndsWith("-net", StringComparison.Ordinal));
+            ZNet.instance.m_bannedList.m_list.RemoveAll(h => h.EndsWith("-net", StringComparison.Ordinal));
+            for (int i = _restore.Count - 1; i >= 0; i--) _restore[i].Key.Entry.BoxedValue = _restore[i].Value;
+            HostSession.Frames(2);
+        }
+
+        private void Set(Setting s, object value)
+        {
+            _restore.Add(new KeyValuePair<Setting, object>(s, s.Entry.BoxedValue));
+            s.Entry.BoxedValue = value;
+        }
+
+        // A player's game connecting to this server over the network stand-in; its peer on the server.
+        private ZNetPeer Join(string name, long uid, bool admin, out ZLoopbackSocket clientEnd)
+        {
+            string host = name.ToLowerInvariant() + "-net";
+            if (admin) ZNet.instance.m_adminList.m_list.Add(host);
+            ZLoopbackSocket.CreatePair("server", host, out ZLoopbackSocket serverEnd, out clientEnd);
+            ZNetPeer peer = ZNet.instance.Connect(serverEnd);
+            _peers.Add(peer);
+            ZRpc client = new ZRpc(clientEnd);
+            ZPackage info = new ZPackage();
+            info.Write(uid); info.Write(ZNet.c_version); info.Write(ZNet.c_networkVersion); info.Write(Vector3.zero); info.Write(name); info.Write("");
+            client.Invoke("PeerInfo", info);
+            HostSession.Frames(2);
+            return peer;
+        }
+
+        private ZNetPeer Join(string name, long uid, bool admin)
+        {
+            return Join(name, uid, admin, out ZLoopbackSocket _);
+        }
+
+        // What this process sends under a routed RPC name while act runs (the handler is held back meanwhile).
+        private static List<ZPackage> Capture(string rpc, Action act)
+        {
+            ZRoutedRpc r = ZRoutedRpc.instance;
+            int hash = rpc.GetStableHashCode();
+            Delegate real = r.m_functions[hash];
+            List<ZPackage> got = new List<ZPackage>();
+            r.m_functions[hash] = (Action<long, ZPackage>)((sender, pkg) => got.Add(pkg));
+            try { act(); }
+            finally { r.m_functions[hash] = real; }
+            return got;
+        }
+
+        // A management action as the peer's game sends it; the result key it gets back.
+        private static string Act(ZNetPeer actor, int action, string id, string text)
+        {
+            ZPackage p = new ZPackage();
+            p.Write(action); p.Write(id); p.Write(text);
+            List<ZPackage> res = Capture(Management.RpcResult, () => ZRoutedRpc.instance.InvokeRoutedRPCAs(actor.m_uid, ZNet.GetUID(), Management.RpcDo, p));
+            Assert.Single(res);
+            return res[0].ReadString();
+        }
+
+        private static string ModerationLog()
+        {
+            Background.Wait(2000);
+            string path = Path.Combine(ModPaths.Root, "moderation_log.txt");
+            return File.Exists(path) ? File.ReadAllText(path) : "";
+        }
+
+        // ---------------------------------------------------------------- 1. moderation
+
+        [Fact]
+        public void Moderation_AdminsKickSendsTheNoticeFirst_DisconnectsLater_AndIsLogged()
+        {
+            ZNetPeer ragna = Join("Ragna", 72001, true);
+            ZNetPeer ulf = Join("Ulf", 72002, false);
+            string reason = "griefing-" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            string result = null;
+            List<ZPackage> notice = Capture(Management.RpcNotice, () => result = Act(ragna, Management.ActKick, "ulf-net", reason));
+
+            Assert.Equal("mg_kicked", result);
+            Assert.Single(notice);
+            Assert.Equal(Management.NoticeKick, notice[0].ReadInt());
+            notice[0].ReadString();
+            Assert.Equal("Ragna", notice[0].ReadString());
+            Assert.Equal(reason, notice[0].ReadString());
+            // The notice goes out first; the cut follows about 1.5 s later.
+            Assert.Contains(ulf, ZNet.instance.GetPeers());
+            HostSession.Frames(100);
+            Assert.DoesNotContain(ulf, ZNet.instance.GetPeers());
+            Assert.Contains(ragna, ZNet.instance.GetPeers());
+            Assert.Contains(reason, ModerationLog());
+        }
+
+        [Fact]
+        public void Moderation_Rules_RightsReasonSelfOfflineAndBadIds()
+        {
+            // The first id on the admin list is the master; Sigrid is an admin below it.
+            ZNet.instance.m_adminList.m_list.Insert(0, "master-net");
+            ZNetPeer sigrid = Join("Sigrid", 72011, true);
+            ZNetPeer knut = Join("Knut", 72012, false);
+            // A normal player may not kick; staff needs a reason, a target online and not themselves; a harmless
+            // mistake (a blank inside the id) is refused before anything happens.
+            Assert.Equal("mg_denied", Act(knut, Management.ActKick, "sigrid-net", "because"));
+            Assert.Equal("mg_need_reason", Act(sigrid, Management.ActKick, "knut-net", "  "));
+            Assert.Equal("mg_self", Act(sigrid, Management.ActKick, "sigrid-net", "test"));
+            Assert.Equal("mg_not_online", Act(sigrid, Management.ActKick, "nobody-net", "test"));
+            Assert.Equal("mg_bad_id", Act(sigrid, Management.ActKick, "knut net", "test"));
+            HostSession.Frames(100);
+            Assert.Contains(knut, ZNet.instance.GetPeers());
+
+            // A ban needs no player online and lands on the game's list; unban takes it off again.
+            Assert.Equal("mg_banned", Act(sigrid, Management.ActBan, "absent-net", "cheating"));
+            Assert.Contains("absent-net", ZNet.instance.m_bannedList.GetList());
+            Assert.Equal("mg_unbanned", Act(sigrid, Management.ActUnban, "absent-net", ""));
+            Assert.DoesNotContain("absent-net", ZNet.instance.m_bannedList.GetList());
+            Assert.Equal("mg_not_found", Act(sigrid, Management.ActUnban, "absent-net", ""));
+
+            // A moderator is written to moderator.txt beside the admin list and may then kick players, never staff.
+            string file = Path.Combine(ModPaths.Root, "moderator.txt");
+            try
+            {
+                Assert.Equal("mg_saved", Act(sigrid, Management.ActModAdd, "knut-net", "Knut"));
+                Assert.Contains("knut-net", File.ReadAllText(file));
+                Assert.Equal("mg_denied_staff", Act(knut, Management.ActKick, "sigrid-net", "revenge"));
+            }
+            finally
+            {
+                Assert.Equal("mg_saved", Act(sigrid, Management.ActModRemove, "knut-net", ""));
+            }
+            Assert.DoesNotContain("knut-net", File.ReadAllText(file));
+        }
+
+        // ---------------------------------------------------------------- 2. mod-list check
+
+        private static ZPackage ModList(List<MgEntry> mods)
+        {
+            ZPackage p = new ZPackage();
+            p.Write(mods.Count);
+            foreach (MgEntry m in mods) { p.Write(m.Id); p.Write(m.Name); p.Write(m.Extra); }
+            p.Write(0);
+            return p;
+        }
+
+        [Fact]
+        public void ModCheck_ClientWithOtherModsIsKickedWithANoticeListingThem()
+        {
+            Set(Cfg.MgModCheck, true);
+            ZNetPeer erik = Join("Erik", 72021, false);
+            List<MgEntry> mods = Management.LocalMods().Select(m => new MgEntry { Id = m.Id, Name = m.Name, Extra = m.Extra }).ToList();
+            MgEntry ours = mods[0];
+            mods[0] = new MgEntry { Id = ours.Id, Name = ours.Name, Extra = "0.0.1" };
+            mods.Add(new MgEntry { Id = "someone.else.mod", Name = "Else", Extra = "1.0" });
+
+            List<ZPackage> notice = Capture(Management.RpcNotice,
+                () => ZRoutedRpc.instance.InvokeRoutedRPCAs(erik.m_uid, ZNet.GetUID(), Management.RpcMods, ModList(mods)));
+
+            Assert.Single(notice);
+            ZPackage n = notice[0];
+            Assert.Equal(Management.NoticeMods, n.ReadInt());
+            n.ReadString();
+            Assert.Equal(0, n.ReadInt());                       // missing
+            Assert.Equal(1, n.ReadInt());                       // wrong version
+            Assert.Equal(ours.Id, n.ReadString());
+            n.ReadString(); n.ReadString(); n.ReadInt();
+            Assert.Equal(1, n.ReadInt());                       // extra
+            Assert.Equal("someone.else.mod", n.ReadString());
+            HostSession.Frames(100);
+            Assert.DoesNotContain(erik, ZNet.instance.GetPeers());
+        }
+
+        [Fact]
+        public void ModCheck_Rules_SameListStays_CheckOffIgnores_BrokenListIgnored()
+        {
+            ZNetPeer astrid = Join("Astrid", 72031, false);
+            List<MgEntry> same = Management.LocalMods();
+            List<MgEntry> none = new List<MgEntry>();
+            // Off: even a client with nothing stays.
+            Assert.Empty(Capture(Management.RpcNotice, () => ZRoutedRpc.instance.InvokeRoutedRPCAs(astrid.m_uid, ZNet.GetUID(), Management.RpcMods, ModList(none))));
+            Set(Cfg.MgModCheck, true);
+            Assert.Empty(Capture(Management.RpcNotice, () => ZRoutedRpc.instance.InvokeRoutedRPCAs(astrid.m_uid, ZNet.GetUID(), Management.RpcMods, ModList(same))));
+            // A harmless mistake: a list cut short is not read as "no mods".
+            ZPackage cut = new ZPackage();
+            cut.Write(3);
+            cut.Write("only.one");
+            Assert.Empty(Capture(Management.RpcNotice, () => ZRoutedRpc.instance.InvokeRoutedRPCAs(astrid.m_uid, ZNet.GetUID(), Management.RpcMods, cut)));
+            HostSession.Frames(100);
+            Assert.Contains(astrid, ZNet.instance.GetPeers());
+        }
+
+        // ---------------------------------------------------------------- 3. connection page data
+
+        [Fact]
+        public void ConnectionPage_AnAdminGetsEveryPlayersLine_TheHostsToo()
+        {
+            // The page's header says how this session is hosted.
+            Assert.Equal(Translation.T("cn_host_label") + ": " + Translation.T("cn_host_local") + "\n"
+                + Translation.T("cn_backend_label") + ": " + Translation.T("cn_backend_steam"), ConnectionInfo.TopText());
+            ZNetPeer yrsa = Join("Yrsa", 72061, true, out ZLoopbackSocket yrsaEnd);
+            Join("Halvar", 72062, false);
+            yrsaEnd.m_queuedBytes = 3072;
+            ZPackage ask = new ZPackage();
+            ask.Write(ConnectionStats.Proto);
+            List<ZPackage> got = Capture(ConnectionStats.RpcData,
+                () => ZRoutedRpc.instance.InvokeRoutedRPCAs(yrsa.m_uid, ZNet.GetUID(), ConnectionStats.RpcReq, ask));
+
+            CnSnapshot snap = CnSnapshot.Read(Assert.Single(got));
+            Assert.Single(snap.Players, p => p.IsHost);
+            CnPlayer y = snap.Players.Single(p => p.Name == "Yrsa");
+            Assert.Equal(3072, y.QueueBytes);
+            Assert.Equal(1f, y.Quality);
+            Assert.Contains(snap.Players, p => p.Name == "Halvar");
+        }
+
+        [Fact]
+        public void ConnectionPage_Rules_OnlyAdminsAreAnswered_OnceASecond_BadListRefused()
+        {
+            ZNetPeer admin = Join("Gorm", 72071, true);
+            ZNetPeer plain = Join("Dagny", 72072, false);
+            ZPackage Ask() { ZPackage p = new ZPackage(); p.Write(ConnectionStats.Proto); return p; }
+            // A player who is not an admin asks (a harmless mistake): no answer.
+            Assert.Empty(Capture(ConnectionStats.RpcData, () => ZRoutedRpc.instance.InvokeRoutedRPCAs(plain.m_uid, ZNet.GetUID(), ConnectionStats.RpcReq, Ask())));
+            // An admin asking twice in the same second is answered once.
+            Assert.Single(Capture(ConnectionStats.RpcData, () =>
+            {
+                ZRoutedRpc.instance.InvokeRoutedRPCAs(admin.m_uid, ZNet.GetUID(), ConnectionStats.RpcReq, Ask());
+                ZRoutedRpc.instance.InvokeRoutedRPCAs(admin.m_uid, ZNet.GetUID(), ConnectionStats.RpcReq, Ask());
+            }));
+            // A list of another version is not read.
+            ZPackage old = new ZPackage();
+            old.Write(1); old.Write(0);
+            old.SetPos(0);
+            Assert.Null(CnSnapshot.Read(old));
+        }
+
+        // ---------------------------------------------------------------- 8. world extras and the HUD clock
+
+        private static string ClockLabel()
+        {
+            HostSession.Frames(45);
+            return GuiLog.Controls.Where(c => c.Kind == "Label" && c.Text != null && c.Text.Contains(Translation.T("clock_day", 5))).Select(c => c.Text).LastOrDefault();
+        }
+
+        [Fact]
+        public void WorldExtras_ClockShowsTimeAndDay_SeasonalPiecesAllYear()
+        {
+            double netTime = ZNet.instance.m_netTime;
+            GameObject maypole = new GameObject("piece_maypole");
+            maypole.transform.SetParent(HostSession.Prefabs.transform);
+            maypole.AddComponent<Piece>().m_enabled = false;
+            ZNetScene.instance.m_prefabs.Add(maypole);
+            ZNetScene.instance.m_namedPrefabs[maypole.name.GetStableHashCode()] = maypole;
+            try
+            {
+                // Day 5, late in the day cycle: 18:00.
+                ZNet.instance.m_netTime = 1200.0 * 5 + 0.85 * 1200.0;
+                Set(Cfg.PoClock, false);
+                Set(Cfg.HudShowTime, true);
+                Set(Cfg.HudShowDay, true);
+                Set(Cfg.Hud24Hour, true);
+                string clock = ClockLabel();
+                Assert.NotNull(clock);
+                Assert.StartsWith("18:0", clock);
+                Assert.EndsWith(" - " + Translation.T("clock_day", 5), clock);
+
+                Set(Cfg.SeasonalComfort, true);
+                HostSession.Frames(320);
+                Assert.True(maypole.GetComponent<Piece>().m_enabled);
+                // Off again: the piece goes back to what the game had.
+                Cfg.SeasonalComfort.Entry.BoxedValue = false;
+                HostSession.Frames(320);
+                Assert.False(maypole.GetComponent<Piece>().m_enabled);
+            }
+            finally
+            {
+                ZNet.instance.m_netTime = netTime;
+                ZNetScene.instance.m_prefabs.Remove(maypole);
+                ZNetScene.instance.m_namedPrefabs.Remove(maypole.name.GetStableHashCode());
+                UnityEngine.Object.Destroy(maypole);
+            }
+        }
+
+        [Fact]
+        public void WorldExtras_Rules_TwelveHourForm_HiddenUnderThePlayerOverlayClock()
+        {
+            double netTime = ZNet.instance.m_netTime;
+            try
+            {
+                ZNet.instance.m_netTime = 1200.0 * 5 + 0.85 * 1200.0;
+                Set(Cfg.PoClock, false);
+                Set(Cfg.HudShowTime, true);
+                Set(Cfg.HudShowDay, true);
+                Set(Cfg.Hud24Hour, false);
+                string clock = ClockLabel();
+                Assert.NotNull(clock);
+                Assert.StartsWith("06:0", clock);
+                Assert.Contains(" PM - ", clock);
+                // The overlay's own clock is on: this one is not drawn.
+                Set(Cfg.PoClock, true);
+                Assert.Null(ClockLabel());
+            }
+            finally { ZNet.instance.m_netTime = netTime; }
+        }
+
+        // ---------------------------------------------------------------- 4. world-data compression
+
+        private static ZPackage Caps(bool reply)
+        {
+            ZPackage p = new ZPackage();
+            p.Write(1); p.Write(1); p.Write(reply);
+            return p;
+        }
+
+        [Fact]
+        public void Compression_ZdoDataGoesDeflatedToAPeerThatCanReadIt_AndArrivesWhole()
+        {
+            Set(Cfg.NetCompress, true);
+            ZNetPeer bjorn = Join("Bjorn", 72041, false, out ZLoopbackSocket clientEnd);
+            // World data worth compressing: many objects with the same text.
+            List<ZDO> made = new List<ZDO>();
+            for (int i = 0; i < 40; i++)
+            {
+                ZDO z = ZDOMan.instance.CreateNewZDO(new Vector3(7100f + i, 0f, 7100f), "Stone".GetStableHashCode());
+                z.Set("note", "a long and repeated piece of text that compresses well");
+                made.Add(z);
+            }
+            // The peer says it can read frames.
+            ZRoutedRpc.instance.InvokeRoutedRPCAs(bjorn.m_uid, ZNet.GetUID(), "Cynotix.UQ.NetCaps", Caps(false));
+            clientEnd.m_received.Clear();
+            clientEnd.m_queuedBytes = 0;
+            HostSession.Frames(1);
+
+            // The client's side: frames arrive under their own name and are inflated into its world data.
+            ZDOMan server = ZDOMan.instance;
+            long session = ZDOMan.GetSessionID();
+            ZDOMan mine = new ZDOMan(72041);
+            ZRpc client = new ZRpc(clientEnd);
+            int frames = 0, plain = 0;
+            client.Register<ZPackage>(NetCompression.RpcFrame, (rpc, pkg) => { frames++; NetCompression.OnFrame(rpc, pkg); });
+            client.Register<ZPackage>("ZDOData", (rpc, pkg) => plain++);
+            try
+            {
+                ZDOMan.s_instance = mine;
+                client.Update(0.02f);
+            }
+            finally { ZDOMan.s_instance = server; ZDOMan.s_sessionID = session; }
+            try
+            {
+                Assert.True(frames >= 1);
+                Assert.Equal(0, plain);
+                foreach (ZDO z in made)
+                {
+                    ZDO got = mine.GetZDO(z.m_uid);
+                    Assert.NotNull(got);
+                    Assert.Equal("a long and repeated piece of text that compresses well", got.GetString("note"));
+                }
+            }
+            finally
+            {
+                foreach (ZDO z in made) ZDOMan.instance.DestroyZDO(z);
+            }
+        }
+
+        [Fact]
+        public void Compression_Rules_NoCapsMeansPlain_DamagedFrameIsDropped()
+        {
+            Set(Cfg.NetCompress, true);
+            ZNetPeer frida = Join("Frida", 72051, false, out ZLoopbackSocket clientEnd);
+            ZDO z = ZDOMan.instance.CreateNewZDO(new Vector3(7200f, 0f, 7200f), "Stone".GetStableHashCode());
+            try
+            {
+                for (int i = 0; i < 30; i++) z.Set("k" + i, "repeated text repeated text repeated text");
+                HostSession.Frames(1);
+                // Without caps from that peer, world data goes as the game sends it.
+                ZRpc client = new ZRpc(clientEnd);
+                int frames = 0, plain = 0;
+                client.Register<ZPackage>(NetCompression.RpcFrame, (rpc, pkg) => frames++);
+                client.Register<ZPackage>("ZDOData", (rpc, pkg) => plain++);
+                client.Update(0.02f);
+                Assert.Equal(0, frames);
+                Assert.True(plain >= 1);
+
+                // A harmless mistake: a frame too short to hold anything is dropped, nothing reaches the world data.
+                int before = ZDOMan.instance.m_objectsByID.Count;
+                NetCompression.OnFrame(frida.m_rpc, new ZPackage(new byte[] { 1, 2, 3 }));
+                Assert.Equal(before, ZDOMan.instance.m_objectsByID.Count);
+            }
+            finally { ZDOMan.instance.DestroyZDO(z); }
+        }
+
+        // ---------------------------------------------------------------- 5. send queue limit
+
+        [Fact]
+        public void SendQueue_TheGamesFixedLimitIsReplacedByThePerPeerLimit()
+        {
+            var method = AccessTools.Method(typeof(ZDOMan), "SendZDOs");
+            List<CodeInstruction> code = PatchProcessor.GetCurrentInstructions(method);
+            Assert.DoesNotContain(code, c => c.opcode == OpCodes.Ldc_I4 && c.operand is int v && v == 10240);
+            Assert.Equal(2, code.Count(c => c.opcode == OpCodes.Call && Equals(c.operand, AccessTools.Method(typeof(NetSteam), nameof(NetSteam.QueueLimitFor)))));
+            // Off, or for a connection that is not Steam's, the limit stays the game's.
+            Assert.Equal(10240, NetSteam.QueueLimitFor(null));
+            ZLoopbackSocket.CreatePair("a", "b", out ZLoopbackSocket a, out ZLoopbackSocket _);
+            Assert.Equal(10240, NetSteam.QueueLimit(a));
+        }
+   
+        // ---------------------------------------------------------------- 6. connection time limit
+
+        [Fact]
+        public void Timeout_SettingRaisesTheGamesLimit_AndKeepsItWhenTheGameResetsIt()
+        {
+            Set(Cfg.NetTimeout, 120);
+            Assert.Equal(120f, ZRpc.m_timeout);
+            // The game sets its own value again (e.g. after loading): raised back.
+            ZRpc.SetLongTimeout(false);
+            Assert.Equal(120f, ZRpc.m_timeout);
+            // Back at the game's value, the game's 30 s return.
+            Cfg.NetTimeout.Entry.BoxedValue = 30;
+            Assert.Equal(30f, ZRpc.m_timeout);
+        }
+    }
+}

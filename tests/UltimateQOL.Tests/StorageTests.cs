@@ -1,0 +1,792 @@
+using System;
+using System.Collections.Generic;
+using Host;
+using UnityEngine;
+using Xunit;
+using ItemType = ItemDrop.ItemData.ItemType;
+
+namespace UltimateQOL.Tests
+{
+    // The storage area: deposit, the chests panel and finder, chest names, extra slots, coin pouch, drawers.
+    public sealed class StorageTests
+    {
+        // ---- helpers ----------------------------------------------------------------------
+
+        static Player Me => Player.m_localPlayer;
+
+        // Moves the player to a spot of the test's own and empties the inventory; undone by the returned action.
+        static Action Spot(Vector3 at)
+        {
+            Vector3 was = Me.transform.position;
+            Loaded.MovePlayer(at);
+            Me.GetInventory().RemoveAll();
+            return () => { Me.GetInventory().RemoveAll(); Loaded.MovePlayer(was); };
+        }
+
+        static Container Chest(Vector3 at)
+        {
+            GameObject prefab = ZNetScene.instance.GetPrefab("piece_chest_wood");
+            GameObject go = UnityEngine.Object.Instantiate(prefab, at, Quaternion.identity);
+            go.SetActive(true);
+            return go.GetComponent<Container>();
+        }
+
+        static ItemDrop.ItemData Stack(string prefab, int n)
+        {
+            GameObject go = ZNetScene.instance.GetPrefab(prefab);
+            ItemDrop.ItemData d = go.GetComponent<ItemDrop>().m_itemData.Clone();
+            d.m_dropPrefab = go;
+            d.m_stack = n;
+            return d;
+        }
+
+        static ItemDrop.ItemData Gear(string token, ItemType type, int stack = 1, int max = 1)
+        {
+            ItemDrop.ItemData d = new ItemDrop.ItemData();
+            d.m_shared.m_name = token;
+            d.m_shared.m_itemType = type;
+            d.m_shared.m_maxStackSize = max;
+            d.m_stack = stack;
+            return d;
+        }
+
+        static ItemDrop.ItemData At(Inventory inv, ItemDrop.ItemData it, int x, int y)
+        {
+            it.m_gridPos = new Vector2i(x, y);
+            inv.GetAllItems().Add(it);
+            return it;
+        }
+
+        // Sets a setting the way the file or the panel does; the returned action puts it back.
+        static Action Set(Setting s, object v)
+        {
+            object was = s.Entry.BoxedValue;
+            s.Entry.BoxedValue = v;
+            return () => s.Entry.BoxedValue = was;
+        }
+
+        static void Undo(params Action[] all)
+        {
+            for (int i = all.Length - 1; i >= 0; i--) all[i]();
+            HostSession.Frames(1);
+        }
+
+        static void Gone(params Component[] all) { Loaded.Gone(all); }
+
+        // Deposits closer than 0.3 s apart are ignored, so each deposit test starts after a pause.
+        static void Deposit()
+        {
+            HostSession.Frames(30);
+            Press(Cfg.DepositKey.Value, 3);
+        }
+
+        static void Press(KeyCode key, int frames = 2)
+        {
+            Input.PressKey(key);
+            HostSession.Frames(frames);
+        }
+
+        // A message shown from the key's text (up to its first placeholder), in whatever language is loaded.
+        static bool Said(string key)
+        {
+            string text = Translation.T(key);
+            int cut = text.IndexOf('{');
+            if (cut >= 0) text = text.Substring(0, cut);
+            text = text.Trim();
+            return MessageHud.instance.m_shown.Exists(s => s.Contains(text));
+        }
+
+        // ---- 1. deposit -------------------------------------------------------------------
+
+        [Fact]
+        public void DepositKeyPutsCarriedItemsIntoChestsThatHoldThem()
+        {
+            Loaded.Ensure();
+            Vector3 at = new Vector3(1000f, 0f, 0f);
+            Action back = Spot(at);
+            Action on = Set(Cfg.DepositEnabled, true);
+            Container chest = Chest(at + Vector3.right * 3f);
+            try
+            {
+                HostSession.Frames(1);
+                chest.GetInventory().AddItem(Stack("Stone", 1));
+                Inventory own = Me.GetInventory();
+                own.AddItem(Stack("Stone", 10));
+                own.AddItem(Stack("Wood", 5));
+                MessageHud.instance.m_shown.Clear();
+
+                Deposit();
+
+                Assert.Equal(11, chest.GetInventory().CountItems("$item_stone"));
+                Assert.Equal(0, own.CountItems("$item_stone"));
+                Assert.Equal(5, own.CountItems("$item_wood"));
+                Assert.True(Said("deposit_done"));
+            }
+            finally { Gone(chest); Undo(back, on); }
+        }
+
+        // ---- 11. extra slots ----------------------------------------------------------------
+
+        [Fact]
+        public void CtrlClickSendsAHelmetToItsSlotAndEquipsIt()
+        {
+            Loaded.Ensure();
+            Action back = Spot(new Vector3(1100f, 0f, 0f));
+            Action[] set = { Set(Cfg.ExtraSlotsEnabled, true), Set(Cfg.ExtraSlotsCtrlEquip, true) };
+            InventoryGrid grid = new GameObject("grid").AddComponent<InventoryGrid>();
+            try
+            {
+                Inventory own = Me.GetInventory();
+                grid.m_inventory = own;
+                ItemDrop.ItemData helmet = At(own, Gear("$item_helmet_test", ItemType.Helmet), 2, 1);
+
+                Input.PressKey(KeyCode.LeftControl);
+                HostSession.Frames(1);
+                InventoryGui.instance.OnSelectedItem(grid, helmet, helmet.m_gridPos);
+
+                Assert.Equal(new Vector2i(0, own.GetHeight()), helmet.m_gridPos);
+                Assert.Equal("0", helmet.m_customData[ExtraSlots.TagKey]);
+                Assert.True(helmet.m_equipped);
+                Assert.Null(InventoryGui.instance.m_dragItem);
+            }
+            finally { Gone(grid); Undo(back, set[0], set[1]); }
+        }
+
+        [Fact]
+        public void QuickSlotKeyUsesTheItemInItsCell()
+        {
+            Loaded.Ensure();
+            Action back = Spot(new Vector3(1200f, 0f, 0f));
+            Action[] set = { Set(Cfg.ExtraSlotsEnabled, true), Set(Cfg.ExtraSlotsQuick, true) };
+            try
+            {
+                Inventory own = Me.GetInventory();
+                ItemDrop.ItemData food = Gear("$item_food_test", ItemType.Consumable, 5, 10);
+                food.m_customData[ExtraSlots.TagKey] = "9";
+                At(own, food, 9 % own.GetWidth(), own.GetHeight() + 9 / own.GetWidth());
+                HostSession.Frames(1);
+
+                Press(Cfg.ExtraSlotsKey1.Value, 3);
+
+                Assert.Equal(4, food.m_stack);
+            }
+            finally { Undo(back, set[0], set[1]); }
+        }
+
+        [Fact]
+        public void DepositSkipsEquippedProtectedAndSlotItems()
+        {
+            Loaded.Ensure();
+            Vector3 at = new Vector3(1300f, 0f, 0f);
+            Action back = Spot(at);
+            Action[] set = { Set(Cfg.DepositEnabled, true), Set(Cfg.SlotProtection, true), Set(Cfg.ExtraSlotsEnabled, true) };
+            Container chest = Chest(at + Vector3.right * 3f);
+            try
+            {
+                HostSession.Frames(1);
+                chest.GetInventory().AddItem(Stack("Stone", 1));
+                Inventory own = Me.GetInventory();
+                ItemDrop.ItemData kept = At(own, Stack("Stone", 7), 3, 2);
+                ItemDrop.ItemData slot = At(own, Stack("Stone", 4), 9 % own.GetWidth(), own.GetHeight() + 1);
+                slot.m_customData[ExtraSlots.TagKey] = "9";
+                ItemDrop.ItemData loose = At(own, Stack("Stone", 2), 5, 3);
+                // Ctrl + right click protects the cell of the first stack.
+                InventoryGrid grid = new GameObject("grid").AddComponent<InventoryGrid>();
+                grid.m_inventory = own;
+                Input.PressKey(KeyCode.LeftControl);
+                HostSession.Frames(1);
+                InventoryGui.instance.OnRightClickItem(grid, kept, kept.m_gridPos);
+                Gone(grid);
+                Assert.Contains("3,2", Me.m_customData["Cynotix.UQ.ProtectedSlots"]);
+
+                Deposit();
+
+                Assert.Equal(3, chest.GetInventory().CountItems("$item_stone"));
+                Assert.Equal(7, kept.m_stack);
+                Assert.Equal(4, slot.m_stack);
+                Assert.False(own.ContainsItem(loose));
+            }
+            finally { Me.m_customData.Remove("Cynotix.UQ.ProtectedSlots"); Gone(chest); Undo(back, set[0], set[1], set[2]); }
+        }
+
+        [Fact]
+        public void DepositWithNoChestNearSaysSoAndAnIgnoredChestCountsAsNone()
+        {
+            Loaded.Ensure();
+            Vector3 at = new Vector3(1400f, 0f, 0f);
+            Action back = Spot(at);
+            Action[] set = { Set(Cfg.DepositEnabled, true), Set(Cfg.ChestIgnoreOn, true) };
+            Container chest = Chest(at + Vector3.right * 3f);
+            try
+            {
+                HostSession.Frames(1);
+                chest.GetInventory().AddItem(Stack("Stone", 1));
+                chest.GetComponent<ZNetView>().GetZDO().Set(ChestIgnore.Key, true);
+                Me.GetInventory().AddItem(Stack("Stone", 5));
+                MessageHud.instance.m_shown.Clear();
+
+                Deposit();
+
+                Assert.Equal(1, chest.GetInventory().CountItems("$item_stone"));
+                Assert.Equal(5, Me.GetInventory().CountItems("$item_stone"));
+                Assert.True(Said("deposit_none_near"));
+            }
+            finally { Gone(chest); Undo(back, set[0], set[1]); }
+        }
+
+        // ---- 2. deposit effects from the server --------------------------------------------
+
+        [Fact]
+        public void ServerDepositEffectPulsesTheChestAndOneFromAPeerIsRefused()
+        {
+            Loaded.Ensure();
+            Vector3 at = new Vector3(1500f, 0f, 0f);
+            Action back = Spot(at);
+            Action on = Set(Cfg.DepositFeedback, true);
+            Container chest = Chest(at + new Vector3(0f, 0f, 3f));
+            Container other = Chest(at + new Vector3(0f, 0f, 4f));
+            GameObject camGo = new GameObject("cam");
+            try
+            {
+                camGo.tag = "MainCamera";
+                camGo.AddComponent<Camera>();
+                camGo.transform.position = at + Vector3.up * 0.5f;
+                HostSession.Frames(1);
+                ZPackage forged = new ZPackage();
+                forged.Write(other.GetComponent<ZNetView>().GetZDO().m_uid);
+                forged.Write("$item_stone");
+                forged.Write(4);
+                ZRoutedRpc.instance.InvokeRoutedRPCAs(123456789L, 0L, DepositFeedback.RpcName, forged);
+
+                DepositFeedback.Broadcast(chest, "$item_stone", 4);
+
+                Assert.NotNull(chest.GetComponent<DepositPulse>());
+                Assert.Null(other.GetComponent<DepositPulse>());
+            }
+            finally { UnityEngine.Object.Destroy(camGo); Gone(chest, other); Undo(back, on); }
+        }
+
+        // ---- 3. taking from nearby chests ---------------------------------------------------
+
+        [Fact]
+        public void TakingFromChestsPullsTheAmountAndKeepOneLeavesOnePerChest()
+        {
+            Loaded.Ensure();
+            Vector3 at = new Vector3(1600f, 0f, 0f);
+            Action back = Spot(at);
+            Action keep = Set(Cfg.CraftKeepOne, true);
+            Container a = Chest(at + Vector3.right * 2f);
+            Container b = Chest(at + Vector3.left * 2f);
+            try
+            {
+                HostSession.Frames(1);
+                a.GetInventory().AddItem(Stack("Stone", 3));
+                b.GetInventory().AddItem(Stack("Stone", 4));
+
+                ChestTake.Begin("$item_stone", 10);
+                HostSession.Frames(30);
+
+                Assert.Equal(5, Me.GetInventory().CountItems("$item_stone"));
+                Assert.Equal(1, a.GetInventory().CountItems("$item_stone"));
+                Assert.Equal(1, b.GetInventory().CountItems("$item_stone"));
+            }
+            finally { ChestTake.Cancel(); Gone(a, b); Undo(back, keep); }
+        }
+
+        // ---- 4. chest finder ---------------------------------------------------------------
+
+        [Fact]
+        public void FinderKeyWithModifierOpensTheSearchWindow()
+        {
+            Loaded.Ensure();
+            Action back = Spot(new Vector3(1700f, 0f, 0f));
+            Action on = Set(Cfg.ChestFinder, true);
+            try
+            {
+                Input.PressKey(Cfg.ChestFinderModifier.Value);
+                Input.PressKey(Cfg.ChestFinderKey.Value);
+                HostSession.Frames(2);
+
+                Assert.True(ChestSearch.Open);
+            }
+            finally { Input.PressKey(KeyCode.Escape); HostSession.Frames(2); ChestSearch.CloseKeepTake(); Undo(back, on); }
+        }
+
+        // ---- 5. chest contents on hover ----------------------------------------------------
+
+        [Fact]
+        public void HoverTextListsTheChestContents()
+        {
+            Loaded.Ensure();
+            Vector3 at = new Vector3(1800f, 0f, 0f);
+            Action back = Spot(at);
+            Action on = Set(Cfg.ChestPeek, true);
+            Container chest = Chest(at + Vector3.right * 2f);
+            try
+            {
+                HostSession.Frames(1);
+                chest.GetInventory().AddItem(Stack("Stone", 3));
+                chest.GetInventory().AddItem(Stack("Wood", 2));
+
+                string text = chest.GetHoverText();
+
+                Assert.Contains("x3", text);
+                Assert.Contains("x2", text);
+            }
+            finally { Gone(chest); Undo(back, on); }
+        }
+
+        // ---- 6. chest names -----------------------------------------------------------------
+
+        [Fact]
+        public void ShiftUseWithAHammerRenamesTheChestThroughTheServer()
+        {
+            Loaded.Ensure();
+            Vector3 at = new Vector3(1900f, 0f, 0f);
+            Action back = Spot(at);
+            Action on = Set(Cfg.RenameContainers, true);
+            Container chest = Chest(at + Vector3.right * 2f);
+            TextInput input = new GameObject("input").AddComponent<TextInput>();
+            try
+            {
+                HostSession.Frames(1);
+                At(Me.GetInventory(), Gear("$item_hammer", ItemType.Tool), 0, 0);
+
+                Assert.True(chest.Interact(Me, false, true));
+                Assert.NotNull(input.m_queuedSign);
+                input.m_queuedSign.SetText("Ore <b>box</b>");
+
+                Assert.Equal("Ore bbox/b", chest.GetComponent<ZNetView>().GetZDO().GetString("Cynotix.UQ.ChestName", ""));
+                Assert.Contains("Ore bbox/b", chest.GetHoverText());
+                Assert.False(InventoryGui.IsVisible());
+            }
+            finally { Gone(chest, input); Undo(back, on); }
+        }
+
+        [Fact]
+        public void RenameFromFarAwayIsRefused()
+        {
+            Loaded.Ensure();
+            Vector3 at = new Vector3(2000f, 0f, 0f);
+            Action back = Spot(at);
+            Action on = Set(Cfg.RenameContainers, true);
+            Container chest = Chest(at + Vector3.right * 10f);
+            try
+            {
+                HostSession.Frames(1);
+                chest.GetComponent<ChestLabel>().SetText("Far");
+
+                Assert.Equal("", chest.GetComponent<ZNetView>().GetZDO().GetString("Cynotix.UQ.ChestName", ""));
+            }
+            finally { Gone(chest); Undo(back, on); }
+        }
+
+        // ---- 8. auto-stack and sort ---------------------------------------------------------
+
+        [Fact]
+        public void OpeningAChestMergesPartialStacksAndSortsThem()
+        {
+            Loaded.Ensure();
+            Vector3 at = new Vector3(2100f, 0f, 0f);
+            Action back = Spot(at);
+            Action[] set = { Set(Cfg.AutoStack, true), Set(Cfg.AutoSort, true) };
+            Container chest = Chest(at + Vector3.right * 2f);
+            try
+            {
+                HostSession.Frames(1);
+                Inventory inv = chest.GetInventory();
+                At(inv, Stack("Wood", 2), 4, 1);
+                At(inv, Stack("Stone", 3), 0, 1);
+                At(inv, Stack("Stone", 4), 2, 0);
+
+                chest.Interact(Me, false, false);
+                HostSession.Frames(1);
+
+                Assert.Equal(2, inv.NrOfItems());
+                Assert.Equal(7, inv.CountItems("$item_stone"));
+                Assert.Equal("$item_stone", inv.GetItemAt(0, 0).m_shared.m_name);
+                Assert.Equal("$item_wood", inv.GetItemAt(1, 0).m_shared.m_name);
+            }
+            finally { InventoryGui.instance.Hide(); chest.SetInUse(false); Gone(chest); Undo(back, set[0], set[1]); }
+        }
+
+        // ---- 12. coin pouch -------------------------------------------------------------------
+
+        [Fact]
+        public void PickedUpCoinsGoIntoThePouch()
+        {
+            Loaded.Ensure();
+            Vector3 at = new Vector3(2200f, 0f, 0f);
+            Action back = Spot(at);
+            Action on = Set(Cfg.CoinPouchEnabled, true);
+            try
+            {
+                GameObject coins = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Coins"), at, Quaternion.identity);
+                coins.SetActive(true);
+                coins.GetComponent<ItemDrop>().m_itemData.m_stack = 25;
+                int before = CoinPouch.Amount(Me);
+
+                Assert.True(Me.Pickup(coins, true, false));
+                HostSession.Frames(1);
+
+                Assert.Equal(before + 25, CoinPouch.Amount(Me));
+                Assert.Equal(0, Me.GetInventory().CountItems("$item_coins"));
+            }
+            finally { CoinPouch.SetAmount(Me, 0); Undo(back, on); }
+        }
+
+        // ---- 11. extra slots: rules ----------------------------------------------------------
+
+        [Fact]
+        public void SlotItemsLeaveTheGridItsFreeCells()
+        {
+            Loaded.Ensure();
+            Action back = Spot(new Vector3(2300f, 0f, 0f));
+            Action on = Set(Cfg.ExtraSlotsEnabled, true);
+            try
+            {
+                Inventory own = Me.GetInventory();
+                for (int i = 0; i < own.GetWidth() * own.GetHeight() - 1; i++)
+                    At(own, Gear("$item_rock" + i, ItemType.Material), i % own.GetWidth(), i / own.GetWidth());
+                ItemDrop.ItemData helmet = At(own, Gear("$item_helmet_test", ItemType.Helmet), 0, own.GetHeight());
+                helmet.m_customData[ExtraSlots.TagKey] = "0";
+
+                Assert.True(own.HaveEmptySlot());
+                Assert.Equal(1, own.GetEmptySlots());
+                Assert.True(own.CanAddItem(Stack("Wood", 1)));
+            }
+            finally { Undo(back, on); }
+        }
+
+        [Fact]
+        public void DroppingASlotItemOnAGridItemSwapsOnlyWhatFitsTheSlot()
+        {
+            Loaded.Ensure();
+            Action back = Spot(new Vector3(2400f, 0f, 0f));
+            Action on = Set(Cfg.ExtraSlotsEnabled, true);
+            InventoryGrid grid = new GameObject("grid").AddComponent<InventoryGrid>();
+            InventoryGui gui = InventoryGui.instance;
+            try
+            {
+                Inventory own = Me.GetInventory();
+                grid.m_inventory = own;
+                ItemDrop.ItemData helmet = At(own, Gear("$item_helmet_a", ItemType.Helmet), 0, own.GetHeight());
+                helmet.m_customData[ExtraSlots.TagKey] = "0";
+                ItemDrop.ItemData wood = At(own, Stack("Wood", 3), 1, 1);
+                ItemDrop.ItemData other = At(own, Gear("$item_helmet_b", ItemType.Helmet), 2, 1);
+                MessageHud.instance.m_shown.Clear();
+
+                // Onto wood: refused, nothing moves.
+                gui.m_dragItem = helmet; gui.m_dragInventory = own; gui.m_dragAmount = 1;
+                gui.OnSelectedItem(grid, wood, wood.m_gridPos);
+                Assert.Equal(new Vector2i(0, own.GetHeight()), helmet.m_gridPos);
+                Assert.Equal(new Vector2i(1, 1), wood.m_gridPos);
+                Assert.True(Said("es_wrong"));
+
+                // Onto another helmet: the two swap, and the new one is worn.
+                gui.m_dragItem = helmet; gui.m_dragInventory = own; gui.m_dragAmount = 1;
+                gui.OnSelectedItem(grid, other, other.m_gridPos);
+                Assert.Equal(new Vector2i(2, 1), helmet.m_gridPos);
+                Assert.Equal(new Vector2i(0, own.GetHeight()), other.m_gridPos);
+                Assert.Equal("0", other.m_customData[ExtraSlots.TagKey]);
+                Assert.False(helmet.m_customData.ContainsKey(ExtraSlots.TagKey));
+                Assert.True(other.m_equipped);
+            }
+            finally { gui.m_dragItem = null; gui.m_dragInventory = null; Gone(grid); Undo(back, on); }
+        }
+
+        [Fact]
+        public void QuickSlotWithAModifierNeedsTheModifierAndAnEmptyCellDoesNothing()
+        {
+            Loaded.Ensure();
+            Action back = Spot(new Vector3(2500f, 0f, 0f));
+            Action[] set = { Set(Cfg.ExtraSlotsEnabled, true), Set(Cfg.ExtraSlotsQuick, true), Set(Cfg.ExtraSlotsModifier, "LeftAlt") };
+            try
+            {
+                Inventory own = Me.GetInventory();
+                ItemDrop.ItemData food = Gear("$item_food_test", ItemType.Consumable, 5, 10);
+                food.m_customData[ExtraSlots.TagKey] = "10";
+                At(own, food, 10 % own.GetWidth(), own.GetHeight() + 10 / own.GetWidth());
+                HostSession.Frames(1);
+
+                Press(Cfg.ExtraSlotsKey2.Value, 3);
+                Assert.Equal(5, food.m_stack);
+                Press(Cfg.ExtraSlotsKey1.Value, 3);
+                Assert.Equal(5, food.m_stack);
+
+                Input.PressKey(KeyCode.LeftAlt);
+                Press(Cfg.ExtraSlotsKey2.Value, 3);
+                Assert.Equal(4, food.m_stack);
+            }
+            finally { Undo(back, set[0], set[1], set[2]); }
+        }
+
+        [Fact]
+        public void EquippingFromTheGridMovesTheItemIntoItsSlot()
+        {
+            Loaded.Ensure();
+            Action back = Spot(new Vector3(2600f, 0f, 0f));
+            Action[] set = { Set(Cfg.ExtraSlotsEnabled, true), Set(Cfg.ExtraSlotsAutoSlot, true) };
+            try
+            {
+                Inventory own = Me.GetInventory();
+                ItemDrop.ItemData legs = At(own, Gear("$item_legs_test", ItemType.Legs), 4, 2);
+                HostSession.Frames(1);
+
+                Me.UseItem(own, legs, true);
+
+                Assert.True(legs.m_equipped);
+                Assert.Equal(new Vector2i(2, own.GetHeight()), legs.m_gridPos);
+                Assert.Equal("2", legs.m_customData[ExtraSlots.TagKey]);
+            }
+            finally { Undo(back, set[0], set[1]); }
+        }
+
+        [Fact]
+        public void TakingBackAGravePutsSlotItemsIntoTheirSlots()
+        {
+            Loaded.Ensure();
+            Vector3 at = new Vector3(2700f, 0f, 0f);
+            Action back = Spot(at);
+            Action on = Set(Cfg.ExtraSlotsEnabled, true);
+            TombStone grave = null;
+            try
+            {
+                Inventory own = Me.GetInventory();
+                ItemDrop.ItemData helmet = At(own, Gear("$item_helmet_test", ItemType.Helmet), 0, own.GetHeight());
+                helmet.m_customData[ExtraSlots.TagKey] = "0";
+                At(own, Stack("Wood", 3), 1, 1);
+                HostSession.Frames(1);
+
+                Me.CreateTombStone();
+                foreach (TombStone t in UnityEngine.Object.FindObjectsByType<TombStone>(FindObjectsSortMode.None))
+                    if ((t.transform.position - at).sqrMagnitude < 1f) grave = t;
+                Assert.NotNull(grave);
+                Assert.False(own.ContainsItem(helmet));
+
+                grave.GetComponent<Container>().TakeAll(Me);
+
+                Assert.Equal(new Vector2i(0, own.GetHeight()), helmet.m_gridPos);
+                Assert.True(own.ContainsItem(helmet));
+                Assert.True(helmet.m_equipped);
+                Assert.Equal(3, own.CountItems("$item_wood"));
+            }
+            finally { Gone(grave); Undo(back, on); }
+        }
+
+        [Fact]
+        public void ExtraRowsGrowTheInventoryAndShrinkOnlyAsRowsEmpty()
+        {
+            Loaded.Ensure();
+            Action back = Spot(new Vector3(2800f, 0f, 0f));
+            Inventory own = Me.GetInventory();
+            int game = own.GetHeight();
+            Action rows = Set(Cfg.ExtraInventoryRows, 2);
+            try
+            {
+                HostSession.Frames(30);
+                Assert.Equal(game + 2, own.GetHeight());
+
+                // A full grid: the last row's item has nowhere to go, so that row stays.
+                for (int i = 0; i < own.GetWidth() * own.GetHeight(); i++)
+                    At(own, Gear("$item_rock" + i, ItemType.Material), i % own.GetWidth(), i / own.GetWidth());
+                Cfg.ExtraInventoryRows.Entry.BoxedValue = 0;
+                HostSession.Frames(30);
+                Assert.Equal(game + 2, own.GetHeight());
+
+                // With room above, the rows empty into it and go.
+                own.RemoveAll();
+                ItemDrop.ItemData low = At(own, Stack("Wood", 1), 3, game + 1);
+                HostSession.Frames(30);
+                Assert.Equal(game, own.GetHeight());
+                Assert.True(low.m_gridPos.y < game);
+            }
+            finally { Undo(back, rows); HostSession.Frames(30); }
+        }
+
+        // ---- 14. item drawers -----------------------------------------------------------------
+
+        [Fact]
+        public void ADrawerRefusesASecondKindOfItem()
+        {
+            Loaded.Ensure();
+            Vector3 at = new Vector3(2900f, 0f, 0f);
+            Action back = Spot(at);
+            Action on = Set(Cfg.DrawersOn, true);
+            GameObject drawer = null;
+            InventoryGrid grid = new GameObject("grid").AddComponent<InventoryGrid>();
+            try
+            {
+                HostSession.Frames(200);
+                GameObject prefab = ZNetScene.instance.GetPrefab("Cynotix_UQ_Drawer_Wood");
+                Assert.NotNull(prefab);
+                drawer = UnityEngine.Object.Instantiate(prefab, at + Vector3.right * 2f, Quaternion.identity);
+                drawer.SetActive(true);
+                HostSession.Frames(2);
+                Inventory box = drawer.GetComponent<Container>().GetInventory();
+                Assert.True(box.AddItem(Stack("Stone", 5)));
+                Inventory own = Me.GetInventory();
+                ItemDrop.ItemData wood = At(own, Stack("Wood", 3), 0, 1);
+
+                Assert.False(box.CanAddItem(wood));
+                grid.m_inventory = box;
+                InventoryGui gui = InventoryGui.instance;
+                gui.m_dragItem = wood; gui.m_dragInventory = own; gui.m_dragAmount = 3;
+                gui.OnSelectedItem(grid, null, new Vector2i(box.GetWidth() - 1, 0));
+
+                Assert.Equal(0, box.CountItems("$item_wood"));
+                Assert.True(own.ContainsItem(wood));
+                Assert.True(box.CanAddItem(Stack("Stone", 1)));
+            }
+            finally { InventoryGui.instance.m_dragItem = null; Loaded.Gone(drawer); Gone(grid); Undo(back, on); }
+        }
+
+        // ---- 13. auto-pickup modes ------------------------------------------------------------
+
+        [Fact]
+        public void AutoPickupKeyCyclesToOnlyKnownItemsWhichPicksUpOnlyWhatIsCarried()
+        {
+            Loaded.Ensure();
+            Vector3 at = new Vector3(3000f, 0f, 0f);
+            Action back = Spot(at);
+            Action on = Set(Cfg.AutoPickupModes, true);
+            ItemDrop wood = null, stone = null;
+            try
+            {
+                Player.m_enableAutoPickup = true;
+                MessageHud.instance.m_shown.Clear();
+                Press(KeyCode.V);
+                Assert.True(AutoPickupModes.OnlyKnown);
+                Assert.True(Player.m_enableAutoPickup);
+                Assert.True(Said("ap_known"));
+
+                Me.GetInventory().AddItem(Stack("Stone", 1));
+                wood = ItemDrop.DropItem(Stack("Wood", 3), 3, at + Vector3.right, Quaternion.identity);
+                stone = ItemDrop.DropItem(Stack("Stone", 2), 2, at + Vector3.left, Quaternion.identity);
+                HostSession.Frames(40);
+                Assert.Equal(3, Me.GetInventory().CountItems("$item_stone"));
+                Assert.Equal(0, Me.GetInventory().CountItems("$item_wood"));
+                Assert.True(wood != null);
+
+                Press(KeyCode.V);
+                Assert.False(Player.m_enableAutoPickup);
+                Press(KeyCode.V);
+                Assert.True(Player.m_enableAutoPickup);
+                Assert.False(AutoPickupModes.OnlyKnown);
+            }
+            finally
+            {
+                AutoPickupModes.OnlyKnown = false;
+                Player.m_enableAutoPickup = true;
+                Gone(wood, stone);
+                Undo(back, on);
+            }
+        }
+
+        // ---- 9. unloading a cart -----------------------------------------------------------------
+
+        [Fact]
+        public void SendButtonOfAnOpenCartUnloadsIntoChestsThatHoldTheItems()
+        {
+            Loaded.Ensure();
+            Vector3 at = new Vector3(3100f, 0f, 0f);
+            Action back = Spot(at);
+            Action on = Set(Cfg.CartUnload, true);
+            Container cart = Chest(at + Vector3.right * 2f);
+            Container chest = Chest(at + Vector3.left * 3f);
+            InventoryGui gui = InventoryGui.instance;
+            RectTransform was = gui.m_container;
+            try
+            {
+                cart.m_wagon = cart.gameObject.AddComponent<Vagon>();
+                RectTransform panel = new GameObject("container", typeof(RectTransform)).GetComponent<RectTransform>();
+                panel.sizeDelta = new Vector2(400f, 200f);
+                panel.position = new Vector3(600f, 400f, 0f);
+                gui.m_container = panel;
+                HostSession.Frames(1);
+                cart.GetInventory().AddItem(Stack("Stone", 6));
+                cart.GetInventory().AddItem(Stack("Wood", 2));
+                chest.GetInventory().AddItem(Stack("Stone", 1));
+                gui.Show(cart, 1);
+                HostSession.Frames(30);
+
+                GuiLog.Press(Translation.T("cu_send"));
+                HostSession.Frames(2);
+
+                Assert.Equal(7, chest.GetInventory().CountItems("$item_stone"));
+                Assert.Equal(0, cart.GetInventory().CountItems("$item_stone"));
+                Assert.Equal(2, cart.GetInventory().CountItems("$item_wood"));
+            }
+            finally
+            {
+                gui.Hide();
+                if (gui.m_container != was) UnityEngine.Object.Destroy(gui.m_container.gameObject);
+                gui.m_container = was;
+                Gone(cart, chest);
+                Undo(back, on);
+            }
+        }
+
+        // ---- 15. stackable chests -----------------------------------------------------------------
+
+        [Fact]
+        public void StackableChestsLetAChestCarryPiecesAndGiveItBackWhenTurnedOff()
+        {
+            Loaded.Ensure();
+            Vector3 at = new Vector3(3200f, 0f, 0f);
+            Action back = Spot(at);
+            Container chest = Chest(at + Vector3.right * 2f);
+            Action on = null;
+            try
+            {
+                WearNTear wear = chest.GetComponent<WearNTear>();
+                wear.m_supports = false;
+
+                on = Set(Cfg.StackableChests, true);
+                HostSession.Frames(1);
+                Assert.True(wear.m_supports);
+
+                on();
+                on = null;
+                HostSession.Frames(1);
+                Assert.False(wear.m_supports);
+            }
+            finally { if (on != null) on(); Gone(chest); Undo(back); }
+        }
+
+        [Fact]
+        public void PouchCoinsGoToTheGraveUnlessKeptOnDeath()
+        {
+            Loaded.Ensure();
+            Vector3 at = new Vector3(3300f, 0f, 0f);
+            Action back = Spot(at);
+            Action on = Set(Cfg.CoinPouchEnabled, true);
+            Action keep = Set(Cfg.CoinPouchKeepOnDeath, true);
+            List<TombStone> graves = new List<TombStone>();
+            try
+            {
+                // Kept: the pouch still holds them after the grave is made.
+                CoinPouch.SetAmount(Me, 40);
+                Me.GetInventory().AddItem(Stack("Wood", 1));
+                Me.CreateTombStone();
+                Assert.Equal(40, CoinPouch.Amount(Me));
+
+                // Not kept: they go with everything else.
+                keep();
+                keep = null;
+                Me.GetInventory().AddItem(Stack("Wood", 1));
+                Me.CreateTombStone();
+                Assert.Equal(0, CoinPouch.Amount(Me));
+                int inGraves = 0;
+                foreach (TombStone t in UnityEngine.Object.FindObjectsByType<TombStone>(FindObjectsSortMode.None))
+                {
+                    if ((t.transform.position - at).sqrMagnitude > 1f) continue;
+                    graves.Add(t);
+                    inGraves += t.GetComponent<Container>().GetInventory().CountItems("$item_coins");
+                }
+                Assert.Equal(40, inGraves);
+            }
+            finally { CoinPouch.SetAmount(Me, 0); if (keep != null) keep(); Gone(graves.ToArray()); Undo(back, on); }
+        }
+    }
+}

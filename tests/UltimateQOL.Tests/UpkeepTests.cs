@@ -1,0 +1,622 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using Host;
+using UnityEngine;
+using Xunit;
+
+namespace UltimateQOL.Tests
+{
+    /// <summary>Area "upkeep": cleanup, saving, performance, monitor, sleep, anti-AFK, restarts.</summary>
+    public sealed class UpkeepTests : IDisposable
+    {
+        private readonly List<KeyValuePair<Setting, object>> _restore = new List<KeyValuePair<Setting, object>>();
+        private readonly List<GameObject> _made = new List<GameObject>();
+
+        public UpkeepTests()
+        {
+            Loaded.Ensure();
+        }
+
+        public void Dispose()
+        {
+            for (int i = _restore.Count - 1; i >= 0; i--) _restore[i].Key.Entry.BoxedValue = _restore[i].Value;
+            Loaded.Gone(_made.ToArray());
+            if (Player.m_localPlayer != null) Loaded.MovePlayer(Vector3.zero);
+            ZNet.m_isDedicated = false;
+            Time.frameStep = 0.02f;
+            HostSession.Frames(2);
+        }
+
+        // Sets a setting the way an edit of the .cfg file does; put back after the test.
+        private void Set(Setting s, object value)
+        {
+            _restore.Add(new KeyValuePair<Setting, object>(s, s.Entry.BoxedValue));
+            s.Entry.BoxedValue = value;
+        }
+
+        private GameObject Prefab(string name, Character.Faction faction, bool tameable)
+        {
+            GameObject go = new GameObject(name);
+            go.transform.SetParent(HostSession.Prefabs.transform);
+            go.AddComponent<ZNetView>();
+            Character c = go.AddComponent<Character>();
+            c.m_name = "$enemy_" + name.ToLowerInvariant();
+            c.m_faction = faction;
+            go.AddComponent<MonsterAI>();
+            if (tameable) go.AddComponent<Tameable>();
+            ZNetScene.instance.m_prefabs.Add(go);
+            ZNetScene.instance.m_namedPrefabs[name.GetStableHashCode()] = go;
+            return go;
+        }
+
+        private static List<Character> Spawned(string prefab)
+        {
+            return Character.GetAllCharacters().Where(c => c != null && c.name.StartsWith(prefab, StringComparison.Ordinal)).ToList();
+        }
+
+        // ---------------------------------------------------------------- 21. abandoned monsters
+
+        [Fact]
+        public void AbandonedMonsters_SpawnedByTheWorldAndLeftAlone_AreRemoved_RaidsAndOlderOnesStay()
+        {
+            Set(Cfg.MobDespawn, true);
+            Set(Cfg.MobDespawnMinutes, 5);
+            GameObject greyling = Prefab("Greyling", Character.Faction.ForestMonsters, false);
+            // A creature that was there before, and a raid's creature.
+            GameObject old = UnityEngine.Object.Instantiate(greyling, new Vector3(30f, 0f, 0f), Quaternion.identity);
+            GameObject spawnerGo = new GameObject("zone spawner");
+            _made.Add(spawnerGo);
+            SpawnSystem spawner = spawnerGo.AddComponent<SpawnSystem>();
+            SpawnSystemList list = spawnerGo.AddComponent<SpawnSystemList>();
+            SpawnSystem.SpawnData data = new SpawnSystem.SpawnData { m_name = "greylings", m_prefab = greyling, m_maxSpawned = 3, m_spawnDistance = 20f };
+            list.m_spawners.Add(data);
+            spawner.m_spawnLists.Add(list);
+            spawner.Spawn(data, new Vector3(-30f, 0f, 0f), true);
+            // The world's spawning puts one down near the player.
+            Time.frameStep = 1f;
+            HostSession.Frames(6);
+            List<Character> all = Spawned("Greyling");
+            Assert.Equal(3, all.Count);
+            ZDO oldZdo = old.GetComponent<ZNetView>().GetZDO();
+            List<ZDO> zdos = all.Select(c => c.GetComponent<ZNetView>().GetZDO()).ToList();
+            ZDO wild = zdos.Single(z => z.GetBool(MonsterDespawn.Key, false));
+            ZDO raid = zdos.Single(z => z != wild && z != oldZdo);
+
+            // The player walks far away; the server's time passes.
+            Loaded.MovePlayer(new Vector3(2000f, 0f, 0f));
+            HostSession.Frames(25);
+            ZNet.instance.m_netTime += 400.0;
+            long removed = MonsterDespawn.Removed;
+            HostSession.Frames(25);
+
+            Assert.Null(ZDOMan.instance.GetZDO(wild.m_uid));
+            Assert.True(MonsterDespawn.Removed > removed);
+            Assert.NotNull(ZDOMan.instance.GetZDO(raid.m_uid));
+            Assert.NotNull(ZDOMan.instance.GetZDO(oldZdo.m_uid));
+            ZDOMan.instance.DestroyZDO(raid);
+            ZDOMan.instance.DestroyZDO(oldZdo);
+        }
+
+        // A player's game connecting to this server: what the server answers, and its peer there.
+        private static int Join(string name, long uid, out ZNetPeer peer)
+        {
+            ZLoopbackSocket.CreatePair("server", name, out ZLoopbackSocket serverEnd, out ZLoopbackSocket clientEnd);
+            peer = ZNet.instance.Connect(serverEnd);
+            ZRpc client = new ZRpc(clientEnd);
+            int error = -1;
+            client.Register<int>("Error", (rpc, e) => error = e);
+            ZPackage info = new ZPackage();
+            info.Write(uid); info.Write(ZNet.c_version); info.Write(ZNet.c_networkVersion); info.Write(Vector3.zero); info.Write(name); info.Write("");
+            client.Invoke("PeerInfo", info);
+            HostSession.Frames(2);
+            client.Update(0.02f);
+            return error;
+        }
+
+        // ---------------------------------------------------------------- 22. scheduled restart
+
+        // The text a key gives, cut where its argument goes, so it matches whatever the argument is.
+        private static string Lead(string key)
+        {
+            string t = Translation.T(key, "\u0001");
+            int i = t.IndexOf('\u0001');
+            return i < 0 ? t : t.Substring(0, i);
+        }
+
+        [Fact]
+        public void ScheduledRestart_WarnsCountsDownRefusesNewPlayers_ThenSavesAndQuits()
+        {
+            ZNet.m_isDedicated = true;
+            DateTime now = DateTime.UtcNow;
+            DateTime at = now.Date.AddHours(now.Hour).AddMinutes(now.Minute + 1);
+            if ((at - now).TotalSeconds < 4) at = at.AddMinutes(1);
+            Set(Cfg.RsWarn1, true);
+            Set(Cfg.RsSkip, "");
+            Set(Cfg.RsTimes, at.ToString("HH:mm", CultureInfo.InvariantCulture));
+            Set(Cfg.RsEnabled, true);
+            Chat.instance.m_chatBuffer.Clear();
+            MessageHud.instance.m_shown.Clear();
+            HostSession.Frames(3);
+
+            // Inside the last minute: the chat warning, the message in the middle, the countdown at the bottom.
+            Assert.Contains(Translation.T("rs_msg_warn", 1), Chat.instance.m_chatBuffer);
+            Assert.Contains(Translation.T("rs_msg_last"), MessageHud.instance.m_shown);
+            Assert.Contains(GuiLog.Controls, c => c.Text != null && c.Text.StartsWith(Lead("rs_countdown"), StringComparison.Ordinal));
+
+            // A player who tries to join now is turned away.
+            Assert.Equal((int)ZNet.ConnectionStatus.ErrorFull, Join("late", 777L, out ZNetPeer peer));
+            Assert.False(peer.IsReady());
+
+            // At the time: the world is saved, everyone is disconnected and the server quits.
+            string world = Path.Combine(Application.persistentDataPath, "worlds", ZNet.instance.GetWorldName() + ".db");
+            if (ZNet.instance.m_saveThread != null) ZNet.instance.m_saveThread.Join();
+            if (File.Exists(world)) File.Delete(world);
+            System.Threading.Thread.Sleep(Math.Max(0, (int)(at - DateTime.UtcNow).TotalMilliseconds) + 300);
+            HostSession.Frames(60);
+            try
+            {
+                Assert.True(File.Exists(world));
+                Assert.Contains(Translation.T("rs_msg_now"), MessageHud.instance.m_shown);
+                Assert.True(Application.isQuitting);
+                Assert.DoesNotContain(peer, ZNet.instance.GetPeers());
+            }
+            finally { Application.isQuitting = false; }
+        }
+
+        [Fact]
+        public void RestartTimes_PanelShowsLocalStoresUtc_DropsWhatIsNoTime_CancelSkipsTheNextOne()
+        {
+            int offset = (int)Math.Round(TimeZoneInfo.Local.GetUtcOffset(DateTime.UtcNow).TotalMinutes);
+            string Local(int utcMinute)
+            {
+                int m = ((utcMinute + offset) % 1440 + 1440) % 1440;
+                return (m / 60).ToString("00") + ":" + (m % 60).ToString("00");
+            }
+            // Typed in local time, stored in UTC and shown back the same; what is not a time is dropped.
+            string typed = Local(5 * 60) + ", 25:00, soon, " + Local(17 * 60 + 30);
+            Assert.Equal("05:00, 17:30", ServerRestart.ToStoredText(typed));
+            Assert.Equal(string.Join(", ", new[] { Local(300), Local(1050) }.OrderBy(x => x)), ServerRestart.ToLocalText("17:30,05:00"));
+            Assert.Equal("", ServerRestart.ToStoredText("tomorrow"));
+
+            // The panel's button cancels the next restart only, and a second press brings it back.
+            DateTime now = DateTime.UtcNow;
+            DateTime a = now.Date.AddHours(now.Hour + 2);
+            DateTime b = a.AddHours(1);
+            Set(Cfg.RsSkip, "");
+            Set(Cfg.RsTimes, a.ToString("HH:mm") + ", " + b.ToString("HH:mm"));
+            Assert.False(ServerRestart.HasCancelled());
+            string cancel = ServerRestart.CancelValue();
+            Assert.Equal(a.ToString("yyyyMMddHHmm"), cancel);
+            string before = ServerRestart.NextText();
+            Cfg.RsSkip.Entry.BoxedValue = cancel;
+            Assert.True(ServerRestart.HasCancelled());
+            Assert.NotEqual(before, ServerRestart.NextText());
+            Assert.Equal("", ServerRestart.CancelValue());
+
+            // No time at all: nothing is next.
+            Cfg.RsTimes.Entry.BoxedValue = "";
+            Assert.False(ServerRestart.HasCancelled());
+            Assert.Equal(Translation.T("rs_next_none"), ServerRestart.NextText());
+        }
+
+        [Fact]
+        public void RestartCancelledInTheLastMinute_StopsTheCountdown_AndNothingHappensOnADedicatedlessHost()
+        {
+            DateTime now = DateTime.UtcNow;
+            DateTime at = now.Date.AddHours(now.Hour).AddMinutes(now.Minute + 1);
+            if ((at - now).TotalSeconds < 4) at = at.AddMinutes(1);
+            Set(Cfg.RsSkip, "");
+            Set(Cfg.RsTimes, at.ToString("HH:mm", CultureInfo.InvariantCulture));
+            Set(Cfg.RsEnabled, true);
+            Chat.instance.m_chatBuffer.Clear();
+            MessageHud.instance.m_shown.Clear();
+            // A server with its own player (not dedicated) never restarts.
+            HostSession.Frames(60);
+            Assert.False(ServerRestart.Busy);
+            Assert.DoesNotContain(Translation.T("rs_msg_last"), MessageHud.instance.m_shown);
+
+            ZNet.m_isDedicated = true;
+            HostSession.Frames(60);
+            Assert.True(ServerRestart.Busy);
+            Cfg.RsSkip.Entry.BoxedValue = ServerRestart.CancelValue();
+            HostSession.Frames(60);
+            Assert.False(ServerRestart.Busy);
+            Assert.Contains(Translation.T("rs_msg_cancelled"), Chat.instance.m_chatBuffer);
+            Assert.DoesNotContain(GuiLog.Controls, c => c.Text != null && c.Text.StartsWith(Lead("rs_countdown"), StringComparison.Ordinal));
+        }
+
+        [Fact]
+        public void AbandonedMonsters_APlayerComingCloseStartsTheTimeAgain_TamedAndAnimalsStay()
+        {
+            Set(Cfg.MobDespawn, true);
+            Set(Cfg.MobDespawnMinutes, 5);
+            Set(Cfg.MobDespawnAnimals, false);
+            GameObject troll = Prefab("Troll2", Character.Faction.ForestMonsters, false);
+            GameObject wolf = Prefab("Wolf2", Character.Faction.MountainMonsters, true);
+            GameObject spawnerGo = new GameObject("zone spawner 2");
+            _made.Add(spawnerGo);
+            SpawnSystem spawner = spawnerGo.AddComponent<SpawnSystem>();
+            Vector3 far = new Vector3(3000f, 0f, 0f);
+            Loaded.MovePlayer(new Vector3(0f, 0f, 3000f));
+            HostSession.Frames(2);
+            ZDO Put(GameObject prefab, Vector3 pos)
+            {
+                spawner.Spawn(new SpawnSystem.SpawnData { m_prefab = prefab }, pos, false);
+                HostSession.Frames(1);
+                return Spawned(prefab.name).Last().GetComponent<ZNetView>().GetZDO();
+            }
+            ZDO visited = Put(troll, new Vector3(0f, 0f, 3010f));
+            ZDO tamed = Put(troll, new Vector3(0f, 0f, 3020f));
+            ZDO animal = Put(wolf, new Vector3(0f, 0f, 3030f));
+            tamed.Set(ZDOVars.s_tamed, true);
+            Assert.True(animal.GetBool(MonsterDespawn.Key, false));
+
+            // Far from all of them for four minutes, then a visit to the first one, then four minutes more.
+            Time.frameStep = 1f;
+            Loaded.MovePlayer(far);
+            HostSession.Frames(25);
+            ZNet.instance.m_netTime += 240.0;
+            HostSession.Frames(12);
+            Loaded.MovePlayer(new Vector3(0f, 0f, 3000f));
+            HostSession.Frames(12);
+            Loaded.MovePlayer(far);
+            HostSession.Frames(2);
+            ZNet.instance.m_netTime += 240.0;
+            HostSession.Frames(12);
+            Assert.NotNull(ZDOMan.instance.GetZDO(visited.m_uid));
+            Assert.NotNull(ZDOMan.instance.GetZDO(tamed.m_uid));
+            Assert.NotNull(ZDOMan.instance.GetZDO(animal.m_uid));
+            Assert.True(MonsterDespawn.Watched >= 1);
+
+            // With the animals' option the wolf is timed too, and goes with the rest; the tamed one never does.
+            Cfg.MobDespawnAnimals.Entry.BoxedValue = true;
+            HostSession.Frames(12);
+            ZNet.instance.m_netTime += 400.0;
+            HostSession.Frames(12);
+            Assert.Null(ZDOMan.instance.GetZDO(visited.m_uid));
+            Assert.Null(ZDOMan.instance.GetZDO(animal.m_uid));
+            Assert.NotNull(ZDOMan.instance.GetZDO(tamed.m_uid));
+            ZDOMan.instance.DestroyZDO(tamed);
+        }
+
+        // ---------------------------------------------------------------- 1-3. ground items
+
+        // The world has run a few days, so the spawn stamps of old things fit in the server's time.
+        private static void WorldIsDaysOld()
+        {
+            if (ZNet.instance.m_netTime < 100000.0) ZNet.instance.m_netTime += 100000.0;
+        }
+
+        // A drop of a registered item, with the spawn stamp the game gives it on its ZDO.
+        private GameObject Drop(string prefab, Vector3 pos, double ageSeconds)
+        {
+            WorldIsDaysOld();
+            GameObject go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), pos, Quaternion.identity);
+            _made.Add(go);
+            go.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_spawnTime, ZNet.instance.GetTime().AddSeconds(-ageSeconds).Ticks);
+            return go;
+        }
+
+        [Fact]
+        public void GroundCleanup_RemovesDropsOlderThanTheLimit_KeepsNewerOnes()
+        {
+            Set(Cfg.CleanupHours, 1f);
+            Set(Cfg.CleanupEnabled, true);
+            GameObject old = Drop("Wood", new Vector3(40f, 0f, -40f), 2 * 3600);
+            GameObject fresh = Drop("Stone", new Vector3(50f, 0f, -40f), 60);
+            Time.frameStep = 0.1f;
+            HostSession.Frames(80);
+            Assert.True(old == null);
+            Assert.False(fresh == null);
+        }
+
+        [Fact]
+        public void WorldCleanNow_RemovesOldSavedDrops_NotPiecesOrNewOnes_AndNotTwiceAtOnce()
+        {
+            Set(Cfg.CleanupHours, 1f);
+            Set(Cfg.CleanupEnabled, true);
+            WorldIsDaysOld();
+            ZDO Saved(string prefab, Vector3 pos, double age, bool piece)
+            {
+                ZDO z = ZDOMan.instance.CreateNewZDO(pos, prefab.GetStableHashCode());
+                z.Set(ZDOVars.s_spawnTime, ZNet.instance.GetTime().AddSeconds(-age).Ticks);
+                if (piece) z.Set(ZDOVars.s_piece, true);
+                return z;
+            }
+            ZDO old = Saved("Wood", new Vector3(-3000f, 0f, 3000f), 3 * 3600, false);
+            ZDO placed = Saved("Wood", new Vector3(-3000f, 0f, 3010f), 3 * 3600, true);
+            ZDO recent = Saved("Resin", new Vector3(-3000f, 0f, 3020f), 600, false);
+            // The panel's "clean now" of the master (here the host).
+            Assert.True(ServerMonitor.RequestWorldClean());
+            Assert.False(ServerMonitor.RequestWorldClean());
+            HostSession.Frames(40);
+            Assert.False(WorldCleaner.Running);
+            Assert.Null(ZDOMan.instance.GetZDO(old.m_uid));
+            Assert.NotNull(ZDOMan.instance.GetZDO(placed.m_uid));
+            Assert.NotNull(ZDOMan.instance.GetZDO(recent.m_uid));
+            ZDOMan.instance.DestroyZDO(placed);
+            ZDOMan.instance.DestroyZDO(recent);
+        }
+
+        [Fact]
+        public void GroundSweep_MovesALyingItemIntoAChestThatHoldsIt_NotIntoOneThatDoesNot()
+        {
+            Set(Cfg.SweepRange, 10f);
+            Set(Cfg.SweepMinutes, 1f);
+            Set(Cfg.SweepEnabled, true);
+            GameObject chestGo = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("piece_chest_wood"), new Vector3(70f, 0f, 70f), Quaternion.identity);
+            GameObject emptyGo = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("piece_chest_wood"), new Vector3(66f, 0f, 74f), Quaternion.identity);
+            _made.Add(chestGo);
+            _made.Add(emptyGo);
+            HostSession.Frames(2);
+            Inventory inv = chestGo.GetComponent<Container>().GetInventory();
+            inv.AddItem(ZNetScene.instance.GetPrefab("Resin"), 5);
+            GameObject drop = Drop("Resin", new Vector3(72f, 0f, 70f), 600);
+            drop.GetComponent<ItemDrop>().m_itemData.m_stack = 7;
+            GameObject other = Drop("Stone", new Vector3(68f, 0f, 72f), 600);
+            Time.frameStep = 0.05f;
+            HostSession.Frames(400);
+            Assert.True(drop == null);
+            Assert.Equal(12, inv.CountItems("$item_resin"));
+            Assert.False(other == null);
+            Assert.Equal(0, emptyGo.GetComponent<Container>().GetInventory().NrOfItems());
+        }
+
+        // ---------------------------------------------------------------- 10-11. saving and the monitor
+
+        [Fact]
+        public void WorldSaveButton_SavesTheWorld_ThenTheCooldownRefusesTheNextClick()
+        {
+            Set(Cfg.SaveCooldownMinutes, 15);
+            Set(Cfg.ManualWorldSave, true);
+            string world = Path.Combine(Application.persistentDataPath, "worlds", ZNet.instance.GetWorldName() + ".db");
+            if (ZNet.instance.m_saveThread != null) ZNet.instance.m_saveThread.Join();
+            if (File.Exists(world)) File.Delete(world);
+            MessageHud.instance.m_shown.Clear();
+            HostSession.Frames(100);
+            WorldSaveAction.Request();
+            // The world is written on the save thread, as the game does.
+            if (ZNet.instance.m_saveThread != null) ZNet.instance.m_saveThread.Join();
+            Assert.True(File.Exists(world));
+            Assert.Contains(Translation.T("world_save_accepted"), MessageHud.instance.m_shown);
+            // A click within 1.5 s is not even a request; a later one meets the cooldown.
+            WorldSaveAction.Request();
+            Assert.Single(MessageHud.instance.m_shown);
+            // Two and a half seconds, in steps the clock adds exactly however long the shared world has run.
+            Time.frameStep = 0.5f;
+            HostSession.Frames(5);
+            Time.frameStep = 0.02f;
+            WorldSaveAction.Request();
+            Assert.Equal(Translation.T("world_save_cooldown", WorldSaveAction.Clock(900 - 2)), MessageHud.instance.m_shown.Last());
+        }
+
+        [Fact]
+        public void ServerMonitor_TheHostWatching_GetsAReadingEveryTwoSeconds_WithTheCleanupFigures()
+        {
+            ServerMonitor.Watch();
+            HostSession.Frames(110);
+            MonitorSnapshot s = ServerMonitor.Latest;
+            Assert.NotNull(s);
+            Assert.True(s.HasWild);
+            Assert.Equal(MonsterDespawn.Removed, s.WildRemoved);
+            Assert.Equal(MonsterDespawn.Watched, s.WildWatched);
+            Assert.True(ServerMonitor.HistoryCount >= 1);
+        }
+
+        // ---------------------------------------------------------------- 20. player limit
+
+        [Fact]
+        public void PlayerLimit_ReplacesTheGamesTenInTheJoinCheck()
+        {
+            Set(Cfg.PlayerLimit, 1);
+            Set(Cfg.PlayerLimitEnabled, true);
+            // The host's own player fills a limit of one.
+            Assert.Equal((int)ZNet.ConnectionStatus.ErrorFull, Join("second", 801L, out ZNetPeer refused));
+            Assert.False(refused.IsReady());
+            Cfg.PlayerLimit.Entry.BoxedValue = 2;
+            Join("second", 802L, out ZNetPeer admitted);
+            try { Assert.True(admitted.IsReady()); }
+            finally { ZNet.instance.Disconnect(admitted); ZNet.instance.Disconnect(refused); }
+        }
+
+        // ---------------------------------------------------------------- 16. obliterator
+
+        private static GameObject Registered(string name, string token, ItemDrop.ItemData.ItemType type)
+        {
+            GameObject go = HostSession.Item(name, token, 1, 1f);
+            go.GetComponent<ItemDrop>().m_itemData.m_shared.m_itemType = type;
+            ObjectDB.instance.m_items.Add(go);
+            ZNetScene.instance.m_prefabs.Add(go);
+            ZNetScene.instance.m_namedPrefabs[name.GetStableHashCode()] = go;
+            return go;
+        }
+
+        [Fact]
+        public void Obliterator_GivesBackProtectedItems_AndAShareOfTheMaterials()
+        {
+            Set(Cfg.ObliteratorPercent, 50);
+            Set(Cfg.RecycleWeapons, true);
+            Set(Cfg.ObliteratorRecycle, true);
+            GameObject club = Registered("ClubU", "$item_clubu", ItemDrop.ItemData.ItemType.OneHandedWeapon);
+            GameObject key = Registered("KeyU", "$item_keyu", ItemDrop.ItemData.ItemType.Material);
+            key.GetComponent<ItemDrop>().m_itemData.m_shared.m_questItem = true;
+            Recipe recipe = ScriptableObject.CreateInstance<Recipe>();
+            recipe.m_item = club.GetComponent<ItemDrop>();
+            recipe.m_resources = new[] { new Piece.Requirement { m_resItem = ZNetScene.instance.GetPrefab("Wood").GetComponent<ItemDrop>(), m_amount = 4 } };
+            ObjectDB.instance.m_recipes.Add(recipe);
+
+            GameObject machine = new GameObject("incinerator");
+            machine.transform.SetParent(HostSession.Prefabs.transform);
+            machine.AddComponent<ZNetView>();
+            Container box = machine.AddComponent<Container>();
+            box.m_width = 4; box.m_height = 2;
+            machine.AddComponent<Incinerator>();
+            GameObject placed = UnityEngine.Object.Instantiate(machine, new Vector3(90f, 0f, -90f), Quaternion.identity);
+            _made.Add(placed);
+            HostSession.Frames(1);
+            Inventory inv = placed.GetComponent<Container>().GetInventory();
+            inv.AddItem(club, 1);
+            inv.AddItem(key, 1);
+            try
+            {
+                placed.GetComponent<Incinerator>().OnIncinerate(null, Player.m_localPlayer, null);
+                HostSession.Frames(70);
+                Assert.Equal(0, inv.CountItems("$item_clubu"));
+                Assert.Equal(1, inv.CountItems("$item_keyu"));
+                Assert.Equal(2, inv.CountItems("$item_wood"));
+            }
+            finally { ObjectDB.instance.m_recipes.Remove(recipe); }
+        }
+
+        // ---------------------------------------------------------------- 14. sleep pause
+
+        [Fact]
+        public void SleepPause_ASmelterDoesNotCountTheNightSkippedBySleeping_ButDoesCountAwakeTime()
+        {
+            Set(Cfg.SleepPause, true);
+            GameObject proto = new GameObject("smelter_u");
+            proto.transform.SetParent(HostSession.Prefabs.transform);
+            proto.AddComponent<ZNetView>();
+            Smelter sm = proto.AddComponent<Smelter>();
+            sm.m_maxFuel = 0;
+            sm.m_secPerProduct = 60f;
+            sm.m_conversion.Add(new Smelter.ItemConversion { m_from = ZNetScene.instance.GetPrefab("Resin").GetComponent<ItemDrop>(), m_to = ZNetScene.instance.GetPrefab("Stone").GetComponent<ItemDrop>() });
+            GameObject placed = UnityEngine.Object.Instantiate(proto, new Vector3(-90f, 0f, -90f), Quaternion.identity);
+            _made.Add(placed);
+            Smelter smelter = placed.GetComponent<Smelter>();
+            HostSession.Frames(60);
+            for (int i = 0; i < 5; i++) smelter.QueueOre("Resin", false);
+            Player p = Player.m_localPlayer;
+            try
+            {
+                // In bed, the night goes by in one step.
+                p.AttachStart(p.transform, null, false, true, false, "", Vector3.zero);
+                HostSession.Frames(2);
+                ZNet.instance.m_netTime += 3000.0;
+                HostSession.Frames(60);
+                Assert.Equal(5, smelter.GetQueueSize());
+            }
+            finally { p.AttachStop(); }
+            // Awake, time passing at its pace is counted: 61 s make one product.
+            HostSession.Frames(60 * 50 + 60);
+            Assert.Equal(4, smelter.GetQueueSize());
+        }
+
+        // ---------------------------------------------------------------- 19-20. world QoL, crossbow
+
+        [Fact]
+        public void Doors_APlayersOpenDoorClosesByItself_OneInTheDoorwayStaysOpen()
+        {
+            Set(Cfg.DoorSeconds, 5);
+            Set(Cfg.DoorAuto, true);
+            GameObject proto = new GameObject("wood_door_u");
+            proto.transform.SetParent(HostSession.Prefabs.transform);
+            proto.AddComponent<ZNetView>();
+            proto.AddComponent<Piece>();
+            proto.AddComponent<Door>();
+            Door Place(Vector3 at)
+            {
+                GameObject go = UnityEngine.Object.Instantiate(proto, at, Quaternion.identity);
+                _made.Add(go);
+                go.GetComponent<Piece>().SetCreator(Player.m_localPlayer.GetPlayerID());
+                return go.GetComponent<Door>();
+            }
+            Door door = Place(new Vector3(-60f, 0f, 60f));
+            Door blocked = Place(new Vector3(0.5f, 0f, 0.5f));
+            HostSession.Frames(2);
+            // Someone opens both (the game's door call).
+            door.RPC_UseDoor(0L, true);
+            blocked.RPC_UseDoor(0L, true);
+            HostSession.Frames(2);
+            Assert.NotEqual(0, door.GetState());
+            HostSession.Frames(6 * 50);
+            Assert.Equal(0, door.GetState());
+            Assert.NotEqual(0, blocked.GetState());
+        }
+
+        [Fact]
+        public void Crossbow_StaysLoadedWhenPutAwayAndTakenOutAgain()
+        {
+            Set(Cfg.KeepCrossbowLoaded, true);
+            Player p = Player.m_localPlayer;
+            ItemDrop.ItemData bow = new ItemDrop.ItemData();
+            bow.m_shared.m_name = "$item_crossbow_u";
+            bow.m_shared.m_itemType = ItemDrop.ItemData.ItemType.TwoHandedWeapon;
+            bow.m_shared.m_skillType = Skills.SkillType.Crossbows;
+            p.GetInventory().AddItem(bow);
+            try
+            {
+                p.EquipItem(bow);
+                p.SetWeaponLoaded(bow);
+                p.UnequipItem(bow);
+                p.SetWeaponLoaded(null);
+                p.EquipItem(bow);
+                Assert.True(p.IsWeaponLoaded());
+            }
+            finally
+            {
+                p.UnequipItem(bow);
+                p.SetWeaponLoaded(null);
+                p.GetInventory().RemoveItem(bow);
+            }
+        }
+
+        // ---------------------------------------------------------------- 15. anti-AFK
+
+        [Fact]
+        public void AntiAfk_AfterTheAwayTimeOnline_ACodeWindowOpens_AndInputIsBlocked_OffClosesIt()
+        {
+            Set(Cfg.AfkMinutes, 5);
+            Set(Cfg.AfkPatterns, false);
+            Set(Cfg.AfkKick, false);
+            Set(Cfg.AfkEnabled, true);
+            // Alone on a host nobody is challenged; with a friend online the clock runs.
+            Assert.Equal(-1, Join("friend", 901L, out ZNetPeer friend));
+            try
+            {
+                Time.frameStep = 1f;
+                HostSession.Frames(200);
+                Assert.False(AntiAfk.Challenge);
+                HostSession.Frames(120);
+                Assert.True(AntiAfk.Challenge);
+                Assert.True(QolUi.Modal);
+            }
+            finally
+            {
+                Cfg.AfkEnabled.Entry.BoxedValue = false;
+                HostSession.Frames(2);
+                ZNet.instance.Disconnect(friend);
+            }
+            Assert.False(AntiAfk.Challenge);
+            Assert.False(QolUi.Modal);
+        }
+
+        // ---------------------------------------------------------------- 18. health bars
+
+        [Fact]
+        public void HealthBars_OfCreaturesAreHidden_AndComeBackWhenTheOptionIsOff()
+        {
+            Set(Cfg.HudHideEnemyBars, true);
+            GameObject hudGo = new GameObject("EnemyHud");
+            _made.Add(hudGo);
+            EnemyHud hud = hudGo.AddComponent<EnemyHud>();
+            GameObject template = new GameObject("enemy_hud_u");
+            template.transform.SetParent(HostSession.Prefabs.transform);
+            GameObject bar = new GameObject("health");
+            bar.transform.SetParent(template.transform);
+            bar.AddComponent<GuiBar>();
+            hud.m_baseHud = template;
+            GameObject boar = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Boar"), new Vector3(2f, 0f, -2f), Quaternion.identity);
+            _made.Add(boar);
+            HostSession.Frames(3);
+            Transform shown = hud.m_huds[boar.GetComponent<Character>()].m_healthSlow.transform;
+            Assert.Equal(Vector3.zero, shown.localScale);
+            Cfg.HudHideEnemyBars.Entry.BoxedValue = false;
+            HostSession.Frames(2);
+            Assert.Equal(Vector3.one, shown.localScale);
+        }
+    }
+}
