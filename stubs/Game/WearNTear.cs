@@ -23,6 +23,8 @@ public class WearNTear : MonoBehaviour
     public GameObject m_worn;
     public GameObject m_broken;
     public GameObject m_wet;
+    public GameObject m_roof;
+    public GameObject m_ashroof;
     public bool m_noRoofWear = true;
     public bool m_noSupportWear = true;
     public bool m_supports = true;

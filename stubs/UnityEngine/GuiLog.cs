@@ -31,13 +31,30 @@ namespace UnityEngine
         // and starts the pass with a fresh Repaint event and control ids from 1.
         public static void BeginFrame()
         {
-            Event.current = new Event { type = EventType.Repaint };
+            Event.current = clickAt.HasValue
+                ? new Event { type = EventType.MouseDown, mousePosition = clickAt.Value, button = 0 }
+                : new Event { type = EventType.Repaint };
+            clickAt = null;
             GUIUtility.ResetControlIds();
             Controls.Clear();
             rects.Clear();
             armed.Clear();
             armed.AddRange(queued);
             queued.Clear();
+        }
+
+        static Vector2? clickAt;
+
+        // Queues a left click: the next frame's OnGUI pass is a MouseDown at this GUI point instead of a Repaint.
+        public static void Click(Vector2 at)
+        {
+            clickAt = at;
+        }
+
+        // Where the control at this index of Controls was drawn.
+        public static Rect RectOf(int index)
+        {
+            return rects[index];
         }
 
         // Queues a press: on the next frame, the first pressable control whose text equals it answers as clicked.

@@ -282,4 +282,43 @@ namespace UnityEngine
         public static void Color(Color c) { }
         public static void Vertex(Vector3 v) { }
     }
+
+    // Image files: here a "JPEG" holds the pixels as they are (width, height, then RGBA bytes), and LoadImage reads
+    // exactly that back.
+    public static class ImageConversion
+    {
+        public static byte[] EncodeToJPG(Texture2D tex, int quality) => Encode(tex.GetPixels32(), tex.width, tex.height);
+
+        public static byte[] EncodeArrayToJPG(Array array, Experimental.Rendering.GraphicsFormat format, uint width, uint height, uint rowBytes = 0, int quality = 75)
+        {
+            return array is Color32[] pixels && pixels.Length == width * height ? Encode(pixels, (int)width, (int)height) : null;
+        }
+
+        public static bool LoadImage(Texture2D tex, byte[] data, bool markNonReadable)
+        {
+            if (tex == null || data == null || data.Length < 8) return false;
+            int w = BitConverter.ToInt32(data, 0), h = BitConverter.ToInt32(data, 4);
+            if (w <= 0 || h <= 0 || data.Length != 8 + w * h * 4) return false;
+            Color32[] pixels = new Color32[w * h];
+            for (int i = 0; i < pixels.Length; i++) pixels[i] = new Color32(data[8 + i * 4], data[9 + i * 4], data[10 + i * 4], data[11 + i * 4]);
+            tex.Reinitialize(w, h);
+            tex.SetPixels32(pixels);
+            return true;
+        }
+
+        private static byte[] Encode(Color32[] pixels, int w, int h)
+        {
+            byte[] data = new byte[8 + pixels.Length * 4];
+            BitConverter.GetBytes(w).CopyTo(data, 0);
+            BitConverter.GetBytes(h).CopyTo(data, 4);
+            for (int i = 0; i < pixels.Length; i++)
+            {
+                data[8 + i * 4] = pixels[i].r;
+                data[9 + i * 4] = pixels[i].g;
+                data[10 + i * 4] = pixels[i].b;
+                data[11 + i * 4] = pixels[i].a;
+            }
+            return data;
+        }
+    }
 }

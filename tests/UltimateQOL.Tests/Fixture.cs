@@ -44,6 +44,15 @@ namespace UltimateQOL.Tests
                 else ZDOMan.instance.DestroyZDO(zdo);
                 removed = true;
             }
+            // The world started with no creature: those a test made without a valid ZDO are not gone yet.
+            foreach (Character c in new List<Character>(Character.GetAllCharacters()))
+            {
+                if (c == null || c == p) continue;
+                ZNetView cv = c.GetComponent<ZNetView>();
+                if (cv != null && cv.IsValid()) ZNetScene.instance.Destroy(c.gameObject);
+                else UnityEngine.Object.Destroy(c.gameObject);
+                removed = true;
+            }
             MovePlayer(UnityEngine.Vector3.zero);
             p.transform.rotation = UnityEngine.Quaternion.identity;
             p.SetHealth(p.GetMaxHealth());
@@ -52,6 +61,9 @@ namespace UltimateQOL.Tests
             if (Minimap.IsOpen()) Minimap.instance.SetMapMode(Minimap.MapMode.None);
             if (InventoryGui.IsVisible()) InventoryGui.instance.Hide();
             Game.m_paused = false;
+            // The world is the server: values a test replayed as a client's must not outlive it.
+            ZNet.m_isServer = true;
+            Cfg.ClearServerValues();
             if (removed) HostSession.Frames(1);
         }
 

@@ -348,6 +348,8 @@ namespace UltimateQOL.Tests
                 Time.frameStep = step;
                 ZNet.instance.m_peers.Remove(peer);
                 Loaded.MovePlayer(Vector3.zero);
+                // Only the owner removes an object for good: both are taken back from the lagging peer first.
+                foreach (ZNetView v in new[] { wild, tame }) if (v != null && v.GetZDO() != null) v.GetZDO().SetOwner(ZDOMan.GetSessionID());
                 Loaded.Gone(wild, tame);
             }
         }

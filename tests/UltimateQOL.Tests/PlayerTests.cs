@@ -1,0 +1,1058 @@
+using System;
+using System.Collections.Generic;
+using Host;
+using UnityEngine;
+using Xunit;
+
+namespace UltimateQOL.Tests
+{
+    /// <summary>The player area: free camera, beds, archery, combat, boats, Njord's Wrath, player rules, shared XP, skills, camera views.</summary>
+    public sealed class PlayerTests
+    {
+        // ---- helpers -------------------------------------------------------------------
+
+        /// <summary>The local player, back at the world's start.</summary>
+        private static Player Me()
+        {
+            Loaded.Ensure();
+            return Player.m_localPlayer;
+        }
+
+        private sealed class Undo : IDisposable
+        {
+            private readonly List<KeyValuePair<Setting, object>> _old = new List<KeyValuePair<Setting, object>>();
+
+            internal Undo(object[] pairs)
+            {
+                for (int i = 0; i < pairs.Length; i += 2)
+                {
+                    Setting s = (Setting)pairs[i];
+                    _old.Add(new KeyValuePair<Setting, object>(s, s.Entry.BoxedValue));
+                    s.Entry.BoxedValue = pairs[i + 1];
+                }
+            }
+
+            public void Dispose()
+            {
+                for (int i = _old.Count - 1; i >= 0; i--) _old[i].Key.Entry.BoxedValue = _old[i].Value;
+            }
+        }
+
+        /// <summary>Sets settings the way the file does (setting, value, setting, value...), undone on Dispose.</summary>
+        private static IDisposable With(params object[] pairs) { return new Undo(pairs); }
+
+        private static ItemDrop.ItemData Shield()
+        {
+            ItemDrop.ItemData shield = new ItemDrop.ItemData();
+            shield.m_shared.m_name = "$item_shield_test";
+            shield.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Shield;
+            shield.m_shared.m_blockPower = 10f;
+            return shield;
+        }
+
+        private static HitData Blunt(float damage)
+        {
+            HitData hit = new HitData();
+            hit.m_damage.m_blunt = damage;
+            hit.m_blockable = true;
+            return hit;
+        }
+
+        private static Character Creature(Vector3 at)
+        {
+            GameObject go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Boar"), at, Quaternion.identity);
+            Character c = go.GetComponent<Character>();
+            c.m_faction = Character.Faction.ForestMonsters;
+            c.SetMaxHealth(1000f);
+            c.SetHealth(1000f);
+            return c;
+        }
+
+        private static void Gone(params UnityEngine.Object[] objects) { Loaded.Gone(objects); }
+
+        private static bool Shown(string key)
+        {
+            foreach (string m in MessageHud.instance.m_shown)
+                if (m.Contains(key)) return true;
+            return false;
+        }
+
+        // ---- 1. admin free camera ----------------------------------------------------------
+
+        [Fact]
+        public void FreeCamera_KeyFliesTheCamera_BodyHiddenInvulnerable_KeyAgainRestores()
+        {
+            Player me = Me();
+            GameCamera cam = GameCamera.instance != null ? null : new GameObject("TestCamera").AddComponent<GameCamera>();
+            bool god = me.InGodMode();
+            try
+            {
+                using (With(Cfg.FreecamEnabled, true))
+                {
+                    Input.PressKey(KeyCode.F10);
+                    HostSession.Frames(1);
+                    Assert.True(AdminFreecam.Active);
+                    Assert.True(me.InGodMode());
+                    Assert.True(me.InGhostMode());
+                    Assert.True(GameCamera.instance.InFreeFly());
+                    Assert.True(me.m_nview.GetZDO().GetBool(AdminFreecam.HiddenHash));
+                    Assert.True(AdminFreecam.IsHidden(me));
+
+                    Input.PressKey(KeyCode.F10);
+                    HostSession.Frames(1);
+                    Assert.False(AdminFreecam.Active);
+                    Assert.False(GameCamera.instance.InFreeFly());
+                    Assert.False(me.InGhostMode());
+                    // God mode stays 3 s after leaving, then goes back to what it was.
+                    HostSession.Frames(Mathf.CeilToInt(3.5f / Time.deltaTime));
+                    Assert.Equal(god, me.InGodMode());
+                }
+            }
+            finally { if (cam != null) Gone(cam); }
+        }
+
+        [Fact]
+        public void FreeCamera_OffInTheSettings_KeyDoesNothing()
+        {
+            Player me = Me();
+            GameCamera cam = GameCamera.instance != null ? null : new GameObject("TestCamera").AddComponent<GameCamera>();
+            try
+            {
+                using (With(Cfg.FreecamEnabled, false))
+                {
+                    Input.PressKey(KeyCode.F10);
+                    HostSession.Frames(1);
+                    Assert.False(AdminFreecam.Active);
+                    Assert.False(me.InGhostMode());
+                }
+            }
+            finally { if (cam != null) Gone(cam); }
+        }
+
+        // ---- 2. sleep in any bed -------------------------------------------------------------
+
+        [Fact]
+        public void AnyBed_SleepsInAnotherPlayersBed_NotWithoutTheSettingOrWhenWet()
+        {
+            Player me = Me();
+            Vector3 at = new Vector3(-40f, 0f, 40f);
+            GameObject go = new GameObject("TestBed");
+            go.transform.position = at;
+            go.AddComponent<ZNetView>();
+            Bed bed = go.AddComponent<Bed>();
+            bed.m_nview.GetZDO().Set(ZDOVars.s_owner, 424242L);
+            GameObject fire = new GameObject("TestFire");
+            fire.transform.position = at + Vector3.right;
+            fire.AddComponent<EffectArea>().m_type = EffectArea.Type.Heat;
+            double time = ZNet.instance.m_netTime;
+            Vector3 pos = me.transform.position;
+            ZNet.instance.m_netTime = EnvMan.instance.m_dayLengthSec * 10.0 + 1.0;
+            try
+            {
+                Assert.False(bed.Interact(me, false, false));
+                Assert.False(me.InBed());
+                using (With(Cfg.SleepAnyBed, true))
+                {
+                    me.GetSEMan().m_statusEffects.Add(new StatusEffect { m_nameHash = SEMan.s_statusEffectWet });
+                    MessageHud.instance.m_shown.Clear();
+                    bed.Interact(me, false, false);
+                    Assert.False(me.InBed());
+                    Assert.True(Shown("msg_bedwet"));
+                    me.GetSEMan().m_statusEffects.Clear();
+
+                    bed.Interact(me, false, false);
+                    Assert.True(me.InBed());
+                    Assert.Equal(424242L, bed.GetOwner());
+                }
+            }
+            finally
+            {
+                me.AttachStop();
+                me.m_inBed = false;
+                me.transform.position = pos;
+                me.GetSEMan().m_statusEffects.Clear();
+                ZNet.instance.m_netTime = time;
+                Gone(bed, fire.transform);
+            }
+        }
+
+        // ---- 4. auto eat -------------------------------------------------------------------
+
+        [Fact]
+        public void AutoEat_FoodThatRanOutIsEatenAgainFromTheInventory_NotWithThePersonalOptOut()
+        {
+            Player me = Me();
+            GameObject prefab = HostSession.Item("TestHoney", "$item_honey", 50, 0.2f);
+            ItemDrop.ItemData.SharedData shared = prefab.GetComponent<ItemDrop>().m_itemData.m_shared;
+            shared.m_itemType = ItemDrop.ItemData.ItemType.Consumable;
+            shared.m_food = 8f;
+            shared.m_foodStamina = 35f;
+            shared.m_foodBurnTime = 900f;
+            Inventory inv = me.GetInventory();
+            inv.RemoveAll();
+            me.m_foods.Clear();
+            inv.AddItem(prefab, 3);
+            int frames = Mathf.CeilToInt(1.2f / Time.deltaTime);
+            try
+            {
+                using (With(Cfg.AutoEat, true, Cfg.AutoEatSeconds, 0))
+                {
+                    me.UseItem(inv, inv.GetAllItems()[0], false);
+                    Assert.Single(me.m_foods);
+                    HostSession.Frames(frames);
+                    me.m_foods[0].m_time = 0f;
+                    HostSession.Frames(frames * 2);
+                    Assert.Single(me.m_foods);
+                    Assert.Equal(1, inv.CountItems("$item_honey", -1, true));
+
+                    using (With(Cfg.PoAutoEat, true))
+                    {
+                        HostSession.Frames(frames);
+                        me.m_foods[0].m_time = 0f;
+                        HostSession.Frames(frames * 2);
+                        Assert.Empty(me.m_foods);
+                        Assert.Equal(1, inv.CountItems("$item_honey", -1, true));
+                    }
+                }
+            }
+            finally { inv.RemoveAll(); me.m_foods.Clear(); UnityEngine.Object.Destroy(prefab); }
+        }
+
+        // ---- 8. boats ------------------------------------------------------------------------
+
+        [Fact]
+        public void BoatNudge_KeyPushesTheStalledBoatThePlayerSteers_OnlyOnceInAWhile()
+        {
+            Player me = Me();
+            GameObject go = new GameObject("TestKarve");
+            go.transform.position = new Vector3(0f, 0f, -60f);
+            go.AddComponent<ZNetView>();
+            Rigidbody body = go.AddComponent<Rigidbody>();
+            Ship ship = go.AddComponent<Ship>();
+            me.m_controlledShip = ship;
+            try
+            {
+                using (With(Cfg.BoatNudge, true))
+                {
+                    Input.PressKey(KeyCode.J);
+                    HostSession.Frames(1);
+                    float speed = body.linearVelocity.magnitude;
+                    Assert.True(speed > 1f);
+                    // A second press at once is ignored (1.5 s between nudges).
+                    Input.PressKey(KeyCode.J);
+                    HostSession.Frames(1);
+                    Assert.True(body.linearVelocity.magnitude <= speed + 0.001f);
+                }
+            }
+            finally { me.m_controlledShip = null; Gone(ship); }
+        }
+
+        // ---- 3. archery ----------------------------------------------------------------------
+
+        [Fact]
+        public void Archery_BowShotFliesFasterAndDropsLess_AsSet()
+        {
+            Player me = Me();
+            GameObject arrow = new GameObject("TestArrowProjectile");
+            arrow.transform.SetParent(HostSession.Prefabs.transform);
+            arrow.AddComponent<Projectile>().m_gravity = 2f;
+            ItemDrop.ItemData bow = new ItemDrop.ItemData();
+            bow.m_shared.m_name = "$item_bow_test";
+            bow.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Bow;
+            bow.m_shared.m_skillType = Skills.SkillType.Bows;
+            bow.m_shared.m_attack = new Attack { m_attackProjectile = arrow, m_projectileVel = 20f, m_attackStamina = 0f };
+            ItemDrop.ItemData old = me.m_rightItem;
+            me.m_rightItem = bow;
+            Projectile shot = null;
+            try
+            {
+                using (With(Cfg.Bow.Velocity, 200, Cfg.Bow.Gravity, 50))
+                {
+                    Assert.True(me.StartAttack(null, false));
+                    foreach (Projectile p in UnityEngine.Object.FindObjectsByType<Projectile>(FindObjectsSortMode.None))
+                        if (p.m_owner == me) shot = p;
+                    Assert.NotNull(shot);
+                    Assert.Equal(40f, shot.m_vel.magnitude, 2);
+                    Assert.Equal(1f, shot.m_gravity, 3);
+                    // The bow's own numbers are put back after the shot.
+                    Assert.Equal(20f, me.m_currentAttack.m_projectileVel, 3);
+                }
+            }
+            finally { me.m_currentAttack = null; me.m_rightItem = old; Gone(shot, arrow.transform); }
+        }
+
+        // ---- 5. weapons on the back --------------------------------------------------------
+
+        [Fact]
+        public void BackWeapons_LastUsedWeaponShowsOnTheBack_RememberedInCustomData()
+        {
+            Player me = Me();
+            VisEquipment vis = me.GetComponent<VisEquipment>() ?? me.gameObject.AddComponent<VisEquipment>();
+            me.m_visEquipment = vis;
+            GameObject prefab = HostSession.Item("TestSword", "$item_sword_test", 1, 1f);
+            new GameObject("attach").transform.SetParent(prefab.transform);
+            ItemDrop.ItemData.SharedData shared = prefab.GetComponent<ItemDrop>().m_itemData.m_shared;
+            shared.m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon;
+            shared.m_skillType = Skills.SkillType.Swords;
+            Inventory inv = me.GetInventory();
+            inv.RemoveAll();
+            try
+            {
+                using (With(Cfg.BackWeapons, true))
+                {
+                    inv.AddItem(prefab, 1);
+                    ItemDrop.ItemData sword = inv.GetAllItems()[0];
+                    Assert.True(me.EquipItem(sword));
+                    me.UnequipItem(sword);
+                    HostSession.Frames(1);
+                    Assert.Contains("TestSword", me.m_customData["Cynotix.UQ.BackWeapons"]);
+                    Assert.Equal("TestSword".GetStableHashCode(), vis.m_leftBackItem);
+
+                    // In the hand it is not on the back as well.
+                    me.EquipItem(sword);
+                    HostSession.Frames(1);
+                    Assert.Equal(0, vis.m_leftBackItem);
+                    me.UnequipItem(sword);
+                }
+                HostSession.Frames(1);
+                Assert.Equal(0, vis.m_leftBackItem);
+            }
+            finally { inv.RemoveAll(); me.m_customData.Remove("Cynotix.UQ.BackWeapons"); UnityEngine.Object.Destroy(prefab); HostSession.Frames(1); }
+        }
+
+        // ---- 12. server player rules -------------------------------------------------------
+
+        [Fact]
+        public void PlayerRules_FixedPvpIsForcedAndLocked()
+        {
+            Player me = Me();
+            bool pvp = me.IsPVPEnabled();
+            try
+            {
+                using (With(Cfg.PrPvp, 1))
+                {
+                    HostSession.Frames(Mathf.CeilToInt(1.2f / Time.deltaTime));
+                    Assert.True(me.IsPVPEnabled());
+                    Assert.False(me.CanSwitchPVP());
+                    me.SetPVP(false);
+                    Assert.True(me.IsPVPEnabled());
+                }
+                Assert.True(me.CanSwitchPVP());
+            }
+            finally { me.SetPVP(pvp); }
+        }
+
+        [Fact]
+        public void PlayerRules_SpawnPointFromTheSetting_BadTextIgnored()
+        {
+            Me();
+            Game game = Game.instance;
+            bool after = game.m_respawnAfterDeath;
+            game.m_respawnAfterDeath = true;
+            try
+            {
+                using (With(Cfg.PrSpawn, "100;-250"))
+                {
+                    Vector3 point;
+                    bool used;
+                    Assert.True(game.FindSpawnPoint(out point, out used, 0f));
+                    Assert.Equal(100f, point.x, 2);
+                    Assert.Equal(-250f, point.z, 2);
+                }
+                game.GetPlayerProfile().SetLogoutPoint(new Vector3(5f, 0f, 5f));
+                game.m_respawnAfterDeath = true;
+                using (With(Cfg.PrSpawn, "north of the lake"))
+                {
+                    Vector3 point;
+                    bool used;
+                    game.FindSpawnPoint(out point, out used, 0f);
+                    Assert.NotEqual(-250f, point.z);
+                    Assert.Equal(Translation.T("pr_spawn_bad"), PlayerRules.SpawnSummary("north of the lake"));
+                }
+            }
+            finally { game.m_respawnAfterDeath = after; }
+        }
+
+        // ---- 14. skill rules -----------------------------------------------------------------
+
+        [Fact]
+        public void SkillRules_DeathLossAndProtectedLevel_ZeroGainSkillLearnsNothing()
+        {
+            Player me = Me();
+            Skills skills = me.GetSkills();
+            Skills.Skill axes = skills.GetSkill(Skills.SkillType.Axes);
+            Skills.Skill clubs = skills.GetSkill(Skills.SkillType.Clubs);
+            float a = axes.m_level, c = clubs.m_level;
+            try
+            {
+                using (With(Cfg.SkillsCustom, true, Cfg.SkillDeathLoss, 10, Cfg.SkillLossFloor, 20, SkillRules.Gain[Skills.SkillType.Clubs], 0))
+                {
+                    axes.m_level = 50f;
+                    clubs.m_level = 21f;
+                    MessageHud.instance.m_shown.Clear();
+                    skills.OnDeath();
+                    Assert.Equal(45f, axes.m_level, 3);
+                    Assert.Equal(20f, clubs.m_level, 3);
+                    Assert.True(Shown("msg_skills_lowered"));
+
+                    clubs.m_accumulator = 0f;
+                    me.RaiseSkill(Skills.SkillType.Clubs, 5f);
+                    Assert.Equal(0f, clubs.m_accumulator);
+                }
+            }
+            finally { axes.m_level = a; clubs.m_level = c; }
+        }
+
+        // ---- 17. camera views ----------------------------------------------------------------
+
+        [Fact]
+        public void CameraViews_FartherZoomAndFirstPerson()
+        {
+            Player me = Me();
+            GameCamera cam = GameCamera.instance != null ? null : new GameObject("TestCamera").AddComponent<GameCamera>();
+            GameCamera gc = GameCamera.instance;
+            try
+            {
+                gc.m_distance = 15f;
+                HostSession.Frames(1);
+                Assert.Equal(gc.m_maxDistance, gc.m_distance, 3);
+                Assert.True(gc.m_distance < 15f);
+                using (With(Cfg.ViewFarAllow, true, Cfg.ViewFarMax, 20, Cfg.ViewFarDist, 15))
+                {
+                    gc.m_distance = 15f;
+                    HostSession.Frames(1);
+                    Assert.Equal(15f, gc.m_distance, 3);
+                }
+                using (With(Cfg.ViewFpAllow, true, Cfg.ViewFpOn, true, Cfg.ViewFpKey, ""))
+                {
+                    gc.m_distance = 0f;
+                    HostSession.Frames(2);
+                    Assert.True(PlayerView.InFp);
+                    Assert.True(me.AlwaysRotateCamera());
+                    Assert.Equal(me.transform.position, gc.transform.position);
+                }
+                HostSession.Frames(2);
+                Assert.False(PlayerView.InFp);
+            }
+            finally { if (cam != null) Gone(cam); }
+        }
+
+        // ---- 6. block and parry ------------------------------------------------------------
+
+        [Fact]
+        public void Parry_WindowComesFromTheSetting()
+        {
+            Player me = Me();
+            ItemDrop.ItemData old = me.m_leftItem;
+            me.m_leftItem = Shield();
+            me.m_staggerDamage = 0f;
+            try
+            {
+                using (With(Cfg.ParryWindowMs, 500))
+                {
+                    // 0.4 s after raising the shield: a parry with a 500 ms window (block power doubled).
+                    me.m_blockTimer = 0.4f;
+                    HitData hit = Blunt(14f);
+                    Assert.True(me.BlockAttack(hit, null));
+                    Assert.Equal(0f, hit.GetTotalDamage(), 3);
+                }
+                using (With(Cfg.ParryWindowMs, 250))
+                {
+                    me.m_staggerDamage = 0f;
+                    me.m_blockTimer = 0.4f;
+                    HitData hit = Blunt(14f);
+                    me.BlockAttack(hit, null);
+                    Assert.Equal(4f, hit.GetTotalDamage(), 3);
+                }
+            }
+            finally { me.m_leftItem = old; me.m_staggerDamage = 0f; me.m_stamina = me.m_maxStamina; }
+        }
+
+        [Fact]
+        public void Block_StaggeredByTheHit_StillReducesDamageWhenReliable()
+        {
+            Player me = Me();
+            ItemDrop.ItemData old = me.m_leftItem;
+            me.m_leftItem = Shield();
+            try
+            {
+                // 500 blunt against 10 block power staggers the player (over half its health).
+                me.m_staggerDamage = 0f;
+                me.m_blockTimer = 5f;
+                HitData hit = Blunt(500f);
+                me.BlockAttack(hit, null);
+                Assert.Equal(500f, hit.GetTotalDamage(), 3);
+
+                using (With(Cfg.BlockStaggerReliable, true))
+                {
+                    me.m_staggerDamage = 0f;
+                    me.m_blockTimer = 5f;
+                    hit = Blunt(500f);
+                    me.BlockAttack(hit, null);
+                    Assert.Equal(490f, hit.GetTotalDamage(), 3);
+                }
+            }
+            finally { me.m_leftItem = old; me.m_staggerDamage = 0f; me.m_stamina = me.m_maxStamina; }
+        }
+
+        // ---- 7. combat rules ---------------------------------------------------------------
+
+        [Fact]
+        public void CombatRules_ParryCostsTheSetPercentOfStamina()
+        {
+            Player me = Me();
+            ItemDrop.ItemData old = me.m_leftItem;
+            me.m_leftItem = Shield();
+            try
+            {
+                using (With(Cfg.ParryCostPct, 50))
+                {
+                    me.m_stamina = 40f;
+                    me.m_blockTimer = 0.1f;
+                    me.BlockAttack(Blunt(5f), null);
+                    Assert.Equal(35f, me.m_stamina, 3);
+                    // A plain block (outside the window) keeps the game's cost.
+                    me.m_stamina = 40f;
+                    me.m_blockTimer = 5f;
+                    me.BlockAttack(Blunt(5f), null);
+                    Assert.Equal(30f, me.m_stamina, 3);
+                }
+            }
+            finally { me.m_leftItem = old; me.m_staggerDamage = 0f; me.m_stamina = me.m_maxStamina; }
+        }
+
+        [Fact]
+        public void CombatRules_MeleeKnockbackScaled_RangedAndCreatureHitsKept()
+        {
+            Player me = Me();
+            Character wolf = Creature(new Vector3(30f, 0f, 0f));
+            try
+            {
+                using (With(Cfg.KnockbackPct, 50))
+                {
+                    HitData hit = Blunt(1f);
+                    hit.m_pushForce = 40f;
+                    hit.m_skill = Skills.SkillType.Swords;
+                    hit.SetAttacker(me);
+                    wolf.Damage(hit);
+                    Assert.Equal(20f, wolf.m_lastHit.m_pushForce, 3);
+
+                    HitData arrow = Blunt(1f);
+                    arrow.m_pushForce = 40f;
+                    arrow.m_skill = Skills.SkillType.Bows;
+                    arrow.m_ranged = true;
+                    arrow.SetAttacker(me);
+                    wolf.Damage(arrow);
+                    Assert.Equal(40f, wolf.m_lastHit.m_pushForce, 3);
+
+                    // Not the player's hit: the creature's own knockback is left alone.
+                    HitData other = Blunt(1f);
+                    other.m_pushForce = 40f;
+                    other.m_skill = Skills.SkillType.Swords;
+                    wolf.Damage(other);
+                    Assert.Equal(40f, wolf.m_lastHit.m_pushForce, 3);
+                }
+            }
+            finally { Gone(wolf); }
+        }
+
+        [Fact]
+        public void CombatRules_StaggeredEnemyResistsForTheSetTime_OffAtZero()
+        {
+            Me();
+            Character wolf = Creature(new Vector3(30f, 0f, 10f));
+            try
+            {
+                using (With(Cfg.StaggerResistSec, 2, Cfg.StaggerResistPct, 0))
+                {
+                    // 1000 health, factor 0.5: 500 stagger damage staggers.
+                    Assert.True(wolf.AddStaggerDamage(600f, Vector3.forward));
+                    Assert.False(wolf.AddStaggerDamage(600f, Vector3.forward));
+                    Assert.Equal(0f, wolf.m_staggerDamage, 3);
+                    HostSession.Frames(Mathf.CeilToInt(2.5f / Time.deltaTime));
+                    Assert.True(wolf.AddStaggerDamage(600f, Vector3.forward));
+                }
+                using (With(Cfg.StaggerResistSec, 0, Cfg.StaggerResistPct, 0))
+                {
+                    Assert.True(wolf.AddStaggerDamage(600f, Vector3.forward));
+                    Assert.True(wolf.AddStaggerDamage(600f, Vector3.forward));
+                }
+            }
+            finally { Gone(wolf); }
+        }
+
+        [Fact]
+        public void CombatRules_FreeSprintOnlyWhileNothingTargetsThePlayer()
+        {
+            Player me = Me();
+            Character wolf = Creature(new Vector3(30f, 0f, 20f));
+            // The local player is of the players' faction: a creature that sees or hears it takes it as its target
+            // by itself, so this one starts deaf and blind.
+            wolf.GetComponent<MonsterAI>().m_viewRange = 0f;
+            wolf.GetComponent<MonsterAI>().m_hearRange = 0f;
+            try
+            {
+                using (With(Cfg.FreeSprint, true))
+                {
+                    HostSession.Frames(Mathf.CeilToInt(0.6f / Time.deltaTime));
+                    float drain = 10f;
+                    me.GetSEMan().ModifyRunStaminaDrain(10f, ref drain);
+                    Assert.Equal(0f, drain);
+
+                    wolf.GetComponent<MonsterAI>().m_targetCreature = me;
+                    wolf.GetComponent<MonsterAI>().m_viewRange = 1000f;
+                    HostSession.Frames(Mathf.CeilToInt(0.6f / Time.deltaTime));
+                    drain = 10f;
+                    me.GetSEMan().ModifyRunStaminaDrain(10f, ref drain);
+                    Assert.Equal(10f, drain);
+                }
+            }
+            finally { Gone(wolf); HostSession.Frames(1); }
+        }
+
+        // ---- 16. skill abilities -----------------------------------------------------------
+
+        [Fact]
+        public void SkillAbility_GuardUnlockedByBlocking_LowersBlockStamina()
+        {
+            Player me = Me();
+            ItemDrop.ItemData old = me.m_leftItem;
+            me.m_leftItem = Shield();
+            Skills.Skill blocking = me.GetSkills().GetSkill(Skills.SkillType.Blocking);
+            float level = blocking.m_level;
+            try
+            {
+                using (With(SkillRewards.Guard.On, true, SkillRewards.Guard.Level, 20, SkillRewards.Guard.Power, 50))
+                {
+                    blocking.m_level = 30f;
+                    SkillRewards.ForgetLevels();
+                    me.m_stamina = 40f;
+                    me.m_blockTimer = 5f;
+                    me.BlockAttack(Blunt(5f), null);
+                    Assert.Equal(35f, me.m_stamina, 3);
+
+                    // Below the unlock level the game's cost stays.
+                    blocking.m_level = 10f;
+                    SkillRewards.ForgetLevels();
+                    me.m_stamina = 40f;
+                    me.BlockAttack(Blunt(5f), null);
+                    Assert.Equal(30f, me.m_stamina, 3);
+                }
+            }
+            finally { blocking.m_level = level; SkillRewards.ForgetLevels(); me.m_leftItem = old; me.m_stamina = me.m_maxStamina; }
+        }
+
+        [Fact]
+        public void SkillAbility_ReachingTheUnlockLevelAnnouncesIt_SkillsWindowListsIt()
+        {
+            Player me = Me();
+            Skills.Skill jump = me.GetSkills().GetSkill(Skills.SkillType.Jump);
+            jump.m_info.m_description = "$skill_jump_description";
+            float level = jump.m_level;
+            GameObject window = new GameObject("TestSkillsDialog");
+            try
+            {
+                using (With(SkillRewards.SoftLanding.On, true, SkillRewards.SoftLanding.Level, 5, SkillRewards.SoftLanding.Power, 50))
+                {
+                    jump.m_level = 4f;
+                    jump.m_accumulator = 0f;
+                    MessageHud.instance.m_shown.Clear();
+                    for (int i = 0; i < 100 && jump.m_level < 5f; i++) me.RaiseSkill(Skills.SkillType.Jump, 1f);
+                    Assert.True(Shown(Translation.T("sr_unlocked", SkillRewards.SoftLanding.Name)));
+
+                    float fall = 20f;
+                    me.GetSEMan().ModifyFallDamage(20f, ref fall);
+                    Assert.Equal(10f, fall, 3);
+
+                    SkillsDialog dialog = window.AddComponent<SkillsDialog>();
+                    dialog.Setup(me);
+                    string tip = null;
+                    foreach (GameObject e in dialog.m_elements)
+                    {
+                        string t = e.GetComponent<UITooltip>().m_text;
+                        if (t.StartsWith("$skill_jump_description", StringComparison.Ordinal)) tip = t;
+                    }
+                    Assert.NotNull(tip);
+                    Assert.Contains(SkillRewards.SoftLanding.Name, tip);
+                    // Setting the window up again does not stack the line.
+                    dialog.Setup(me);
+                    foreach (GameObject e in dialog.m_elements)
+                    {
+                        string t = e.GetComponent<UITooltip>().m_text;
+                        if (t.StartsWith("$skill_jump_description", StringComparison.Ordinal)) Assert.Equal(tip, t);
+                    }
+                }
+            }
+            finally
+            {
+                jump.m_level = level;
+                SkillRewards.ForgetLevels();
+                SkillsDialog d = window.GetComponent<SkillsDialog>();
+                if (d != null) foreach (GameObject e in d.m_elements) UnityEngine.Object.Destroy(e);
+                Gone(window.transform);
+            }
+        }
+
+        [Fact]
+        public void SkillAbility_Thrifty_CraftingGivesOneMaterialBack()
+        {
+            Player me = Me();
+            Skills.Skill crafting = me.GetSkills().GetSkill(Skills.SkillType.Crafting);
+            float level = crafting.m_level;
+            ItemDrop wood = ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>();
+            Inventory inv = me.GetInventory();
+            try
+            {
+                using (With(SkillRewards.Thrifty.On, true, SkillRewards.Thrifty.Level, 10, SkillRewards.Thrifty.Power, 100))
+                {
+                    crafting.m_level = 50f;
+                    SkillRewards.ForgetLevels();
+                    inv.RemoveAll();
+                    inv.AddItem(wood.gameObject, 10);
+                    MessageHud.instance.m_shown.Clear();
+                    me.ConsumeResources(new[] { new Piece.Requirement { m_resItem = wood, m_amount = 4 } }, 1, -1, 1);
+                    Assert.Equal(7, inv.CountItems("$item_wood", -1, true));
+                    Assert.True(Shown(Translation.T("sr_thrifty_msg", GameAccess.Localize("$item_wood"))));
+                }
+            }
+            finally { crafting.m_level = level; SkillRewards.ForgetLevels(); inv.RemoveAll(); }
+        }
+
+        [Fact]
+        public void SkillAbility_VeinMining_OneOreHitBreaksTheDeposit_NotWithoutTheAbility()
+        {
+            Player me = Me();
+            Skills.Skill pick = me.GetSkills().GetSkill(Skills.SkillType.Pickaxes);
+            float level = pick.m_level;
+            GameObject ore = HostSession.Item("TestCopperOre", "$item_copperore", 50, 1f);
+            MineRock5 Rock(Vector3 at)
+            {
+                GameObject go = new GameObject("TestCopperDeposit");
+                go.transform.position = at;
+                for (int i = 0; i < 5; i++)
+                {
+                    GameObject part = new GameObject("area" + i);
+                    part.transform.SetParent(go.transform);
+                    part.transform.position = at + Vector3.right * i;
+                    part.AddComponent<BoxCollider>();
+                }
+                MineRock5 r = go.AddComponent<MineRock5>();
+                r.m_dropItems.m_drops.Add(new DropTable.DropData { m_item = ore });
+                return r;
+            }
+            HitData Hit(MineRock5 r)
+            {
+                HitData h = new HitData();
+                h.m_damage.m_pickaxe = 10f;
+                h.m_skill = Skills.SkillType.Pickaxes;
+                h.m_hitCollider = r.m_hitAreas[0].m_collider;
+                h.m_point = h.m_hitCollider.transform.position;
+                h.SetAttacker(me);
+                return h;
+            }
+            MineRock5 rock = Rock(new Vector3(-30f, 0f, -30f));
+            MineRock5 plain = Rock(new Vector3(-30f, 0f, -40f));
+            try
+            {
+                using (With(SkillRewards.Vein.On, true, SkillRewards.Vein.Level, 10, SkillRewards.Vein.Power, 10, Cfg.SrVeinKey, ""))
+                {
+                    pick.m_level = 50f;
+                    SkillRewards.ForgetLevels();
+                    rock.Damage(Hit(rock));
+                    HostSession.Frames(3);
+                    Assert.True(rock.m_hitAreas.TrueForAll(a => a.m_health <= 90f));
+                    Assert.True(rock.m_hitAreas.FindAll(a => a.m_health <= 0f).Count == 4);
+
+                    // Below the unlock level only the struck piece is hit.
+                    pick.m_level = 5f;
+                    SkillRewards.ForgetLevels();
+                    plain.Damage(Hit(plain));
+                    HostSession.Frames(3);
+                    Assert.Equal(1, plain.m_hitAreas.FindAll(a => a.m_health < 100f).Count);
+                }
+            }
+            finally
+            {
+                pick.m_level = level;
+                SkillRewards.ForgetLevels();
+                foreach (ItemDrop d in UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None))
+                    if (d.name.StartsWith("TestCopperOre", StringComparison.Ordinal)) UnityEngine.Object.Destroy(d.gameObject);
+                UnityEngine.Object.Destroy(ore);
+                Gone(rock, plain);
+            }
+        }
+
+        [Fact]
+        public void SkillAbility_SpearReturn_AThrownSpearComesBackAndIsPickedUp()
+        {
+            Player me = Me();
+            Skills.Skill spears = me.GetSkills().GetSkill(Skills.SkillType.Spears);
+            float level = spears.m_level;
+            GameObject prefab = HostSession.Item("TestSpear", "$item_spear_test", 1, 1f);
+            Inventory inv = me.GetInventory();
+            inv.RemoveAll();
+            Projectile Throw()
+            {
+                GameObject go = new GameObject("TestSpearProjectile");
+                go.transform.position = me.transform.position + Vector3.forward * 10f;
+                Projectile pr = go.AddComponent<Projectile>();
+                pr.m_owner = me;
+                pr.m_skill = Skills.SkillType.Spears;
+                pr.m_spawnOnTerrain = true;
+                pr.m_spawnItem = prefab.GetComponent<ItemDrop>().m_itemData;
+                pr.OnHit(null, go.transform.position, false, Vector3.up);
+                return pr;
+            }
+            int frames = Mathf.CeilToInt(2f / Time.deltaTime);
+            try
+            {
+                using (With(SkillRewards.SpearReturn.On, true, SkillRewards.SpearReturn.Level, 10, SkillRewards.SpearReturn.Power, 1))
+                {
+                    spears.m_level = 5f;
+                    SkillRewards.ForgetLevels();
+                    Throw();
+                    HostSession.Frames(frames);
+                    Assert.Equal(0, inv.CountItems("$item_spear_test", -1, true));
+
+                    spears.m_level = 50f;
+                    SkillRewards.ForgetLevels();
+                    Throw();
+                    HostSession.Frames(frames);
+                    Assert.Equal(1, inv.CountItems("$item_spear_test", -1, true));
+                }
+            }
+            finally
+            {
+                spears.m_level = level;
+                SkillRewards.ForgetLevels();
+                inv.RemoveAll();
+                foreach (ItemDrop d in UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None))
+                    if (d.name.StartsWith("TestSpear", StringComparison.Ordinal)) UnityEngine.Object.Destroy(d.gameObject);
+                UnityEngine.Object.Destroy(prefab);
+                HostSession.Frames(1);
+            }
+        }
+
+        // ---- 18. comfort and encumbrance rules ---------------------------------------------
+
+        [Fact]
+        public void ComfortRules_AutoPickupWhileOverweight_OnlyWithTheSetting()
+        {
+            Player me = Me();
+            float max = me.m_maxCarryWeight;
+            Inventory inv = me.GetInventory();
+            GameObject stone = ObjectDB.instance.GetItemPrefab("Stone");
+            inv.RemoveAll();
+            inv.AddItem(stone, 5);
+            me.m_maxCarryWeight = 1f;
+            ItemDrop drop = ItemDrop.DropItem(ObjectDB.instance.GetItemPrefab("Resin").GetComponent<ItemDrop>().m_itemData, 1, me.transform.position, Quaternion.identity);
+            try
+            {
+                Assert.True(me.IsEncumbered());
+                HostSession.Frames(Mathf.CeilToInt(0.6f / Time.deltaTime));
+                Assert.Equal(0, inv.CountItems("$item_resin", -1, true));
+                using (With(Cfg.PickupEncumbered, true))
+                {
+                    Assert.True(me.IsEncumbered());
+                    HostSession.Frames(2);
+                    Assert.Equal(1, inv.CountItems("$item_resin", -1, true));
+                }
+                using (With(Cfg.NoEncumbered, true))
+                    Assert.False(me.IsEncumbered());
+            }
+            finally { me.m_maxCarryWeight = max; inv.RemoveAll(); if (drop != null) Gone(drop); }
+        }
+
+        [Fact]
+        public void ComfortRules_MapRevealRadiusFollowsTheSetting()
+        {
+            Me();
+            HostSession.Frames(1);
+            float game = Minimap.instance.m_exploreRadius;
+            using (With(Cfg.MapRevealPct, 200, Cfg.MapRevealSailPct, 50))
+            {
+                HostSession.Frames(1);
+                Assert.Equal(game * 2f, Minimap.instance.m_exploreRadius, 2);
+
+                // On a boat the sailing percent applies on top: 200 % of 50 %.
+                GameObject go = new GameObject("TestRaft");
+                go.transform.position = Player.m_localPlayer.transform.position;
+                Ship raft = go.AddComponent<Ship>();
+                raft.m_players.Add(Player.m_localPlayer);
+                try
+                {
+                    HostSession.Frames(1);
+                    Assert.Equal(game, Minimap.instance.m_exploreRadius, 2);
+                }
+                finally { Gone(raft); }
+            }
+            HostSession.Frames(1);
+            Assert.Equal(game, Minimap.instance.m_exploreRadius, 2);
+        }
+
+        // ---- 10. food never decays -----------------------------------------------------------
+
+        [Fact]
+        public void FoodNoDecay_EatenFoodKeepsItsFullValues()
+        {
+            Player me = Me();
+            ItemDrop.ItemData food = new ItemDrop.ItemData();
+            food.m_shared.m_name = "$item_test_berries";
+            food.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Consumable;
+            food.m_shared.m_food = 20f;
+            food.m_shared.m_foodStamina = 30f;
+            food.m_shared.m_foodBurnTime = 600f;
+            me.m_foods.Clear();
+            try
+            {
+                Assert.True(me.EatFood(food));
+                me.m_foods[0].m_health = 5f;
+                float hp, stamina, eitr;
+                me.GetTotalFoodValue(out hp, out stamina, out eitr);
+                Assert.Equal(5f, me.m_foods[0].m_health);
+                using (With(Cfg.FoodNoDecay, true))
+                {
+                    me.GetTotalFoodValue(out hp, out stamina, out eitr);
+                    Assert.Equal(20f, me.m_foods[0].m_health);
+                    Assert.Equal(30f, stamina);
+                }
+            }
+            finally { me.m_foods.Clear(); }
+        }
+
+        [Fact]
+        public void GrappleAutoPull_SecondaryThrowPullsAtOnce_PrimaryWaits()
+        {
+            Player me = Me();
+            Rigidbody body = me.m_body != null ? null : me.gameObject.AddComponent<Rigidbody>();
+            if (body != null) me.m_body = body;
+            GameObject go = new GameObject("TestHook");
+            go.transform.position = me.transform.position + new Vector3(0f, 10f, 0f);
+            go.AddComponent<ZNetView>();
+            GrapplingPoint hook = go.AddComponent<GrapplingPoint>();
+            try
+            {
+                using (With(Cfg.GrappleAutoPull, true))
+                {
+                    me.m_body.linearVelocity = Vector3.zero;
+                    hook.Activate(me);
+                    Assert.Equal(Vector3.zero, me.m_body.linearVelocity);
+                    hook.m_secondary = true;
+                    hook.Activate(me);
+                    Assert.True(me.m_body.linearVelocity.y > 5f);
+                }
+            }
+            finally
+            {
+                me.m_body.linearVelocity = Vector3.zero;
+                if (body != null) { me.m_body = null; UnityEngine.Object.Destroy(body); }
+                Gone(hook);
+            }
+        }
+
+        // ---- 11. Njord's Wrath --------------------------------------------------------------
+
+        [Fact]
+        public void Njord_AdminCommandTogglesTheSeaFogForEveryone_UnknownArgumentShowsUse()
+        {
+            Me();
+            List<string> console = global::Console.instance.m_chatBuffer;
+            bool fog = NjordSea.ForceFog;
+            try
+            {
+                using (With(Cfg.NjordWrath, true))
+                {
+                    NjordSea.ForceFog = false;
+                    console.Clear();
+                    HostSession.Command("ultimateqol_njord fog");
+                    HostSession.Frames(1);
+                    Assert.True(NjordSea.ForceFog);
+                    Assert.Contains(console, l => l.Contains("fog on for everyone"));
+                    HostSession.Command("ultimateqol_njord fog");
+                    HostSession.Frames(1);
+                    Assert.False(NjordSea.ForceFog);
+                    Assert.Contains(console, l => l.Contains("fog back to normal"));
+
+                    console.Clear();
+                    HostSession.Command("ultimateqol_njord storm");
+                    Assert.Contains(console, l => l.Contains("ultimateqol_njord fog | bolt"));
+                }
+            }
+            finally { NjordSea.ForceFog = fog; }
+        }
+
+        // ---- 13. shared XP -------------------------------------------------------------------
+
+        [Fact]
+        public void SharedXp_TeammatesCombatXpReachesTheHostInRange_ScaledByThePercent()
+        {
+            Player me = Me();
+            ItemDrop.ItemData sword = new ItemDrop.ItemData();
+            sword.m_shared.m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon;
+            sword.m_shared.m_skillType = Skills.SkillType.Swords;
+            ItemDrop.ItemData old = me.m_rightItem;
+            me.m_rightItem = sword;
+            Skills.Skill swords = me.GetSkills().GetSkill(Skills.SkillType.Swords);
+            float level = swords.m_level, acc = swords.m_accumulator;
+            ZNetPeer near = new ZNetPeer(null, false) { m_uid = 5551, m_refPos = me.transform.position + Vector3.right * 5f };
+            ZNetPeer far = new ZNetPeer(null, false) { m_uid = 5552, m_refPos = me.transform.position + Vector3.right * 500f };
+            ZNet.instance.m_peers.Add(near);
+            ZNet.instance.m_peers.Add(far);
+            try
+            {
+                using (With(Cfg.XpShare, true, Cfg.XpSharePercent, 25, Cfg.XpShareRange, 30))
+                {
+                    swords.m_level = 10f;
+                    swords.m_accumulator = 0f;
+                    ZPackage pkg = new ZPackage();
+                    pkg.Write(2f);
+                    ZRoutedRpc.instance.InvokeRoutedRPCAs(near.m_uid, ZNet.GetUID(), SharedXp.RpcShare, pkg);
+                    Assert.Equal(0.5f, swords.m_accumulator, 3);
+
+                    swords.m_accumulator = 0f;
+                    pkg = new ZPackage();
+                    pkg.Write(2f);
+                    ZRoutedRpc.instance.InvokeRoutedRPCAs(far.m_uid, ZNet.GetUID(), SharedXp.RpcShare, pkg);
+                    Assert.Equal(0f, swords.m_accumulator);
+                }
+            }
+            finally
+            {
+                ZNet.instance.m_peers.Remove(near);
+                ZNet.instance.m_peers.Remove(far);
+                swords.m_level = level;
+                swords.m_accumulator = acc;
+                me.m_rightItem = old;
+            }
+        }
+
+        // ---- 15. skill progress HUD ----------------------------------------------------------
+
+        [Fact]
+        public void SkillProgress_ReplacesTheGameSkillUpMessage()
+        {
+            Player me = Me();
+            Skills.Skill run = me.GetSkills().GetSkill(Skills.SkillType.Run);
+            float level = run.m_level;
+            try
+            {
+                using (With(Cfg.SkillBars, true))
+                {
+                    run.m_level = 3f;
+                    run.m_accumulator = 0f;
+                    MessageHud.instance.m_shown.Clear();
+                    for (int i = 0; i < 100 && run.m_level < 4f; i++) me.RaiseSkill(Skills.SkillType.Run, 1f);
+                    Assert.Equal(4f, run.m_level);
+                    Assert.False(Shown("msg_skillup"));
+                }
+                using (With(Cfg.SkillBars, false))
+                {
+                    MessageHud.instance.m_shown.Clear();
+                    for (int i = 0; i < 100 && run.m_level < 5f; i++) me.RaiseSkill(Skills.SkillType.Run, 1f);
+                    Assert.True(Shown("msg_skillup"));
+                }
+            }
+            finally { run.m_level = level; }
+        }
+    }
+}
