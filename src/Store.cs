@@ -159,7 +159,7 @@ namespace UltimateQOL
             // what gets written.
             Background.Run(() =>
             {
-                try { ModPaths.WriteSafe(path, text, new UTF8Encoding(false)); }
+                try { System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path)); ModPaths.WriteSafe(path, text, new UTF8Encoding(false)); }
                 catch (Exception e) { Plugin.Warn("Boss records: could not write the file: " + e.Message); }
             });
         }

@@ -608,6 +608,40 @@ namespace UltimateQOL.Tests
             }
         }
 
+        [Fact]
+        public void ABossDropsOneOfItsSingleItemsPerPlayerAroundItOnlyWithTheRuleOn()
+        {
+            Player me = Me();
+            GameObject boss = UnityEngine.Object.Instantiate(BossPrefab(), me.transform.position + new Vector3(5f, 0f, 0f), Quaternion.identity);
+            CharacterDrop drop = boss.AddComponent<CharacterDrop>();
+            GameObject trophy = MadeItem("TrophyTestBoss");
+            GameObject resin = MadeItem("Resin");
+            drop.m_drops.Add(new CharacterDrop.Drop { m_prefab = trophy, m_levelMultiplier = false });
+            drop.m_drops.Add(new CharacterDrop.Drop { m_prefab = resin, m_amountMin = 3, m_amountMax = 3, m_levelMultiplier = false });
+            // A second player beside the boss, for as long as the drops are worked out.
+            GameObject friend = new GameObject("friend_player");
+            friend.transform.position = me.transform.position + new Vector3(8f, 0f, 0f);
+            friend.AddComponent<Player>();
+            try
+            {
+                using (With(Cfg.BgDropsPerPlayer, true))
+                {
+                    List<KeyValuePair<GameObject, int>> list = drop.GenerateDropList();
+                    Assert.Equal(2, list.Find(x => x.Key == trophy).Value);
+                    // Rows of more than one keep their amount.
+                    Assert.Equal(3, list.Find(x => x.Key == resin).Value);
+                }
+                using (With(Cfg.BgDropsPerPlayer, false))
+                    Assert.Equal(1, drop.GenerateDropList().Find(x => x.Key == trophy).Value);
+            }
+            finally
+            {
+                UnityEngine.Object.Destroy(friend);
+                ZNetScene.instance.Destroy(boss);
+                HostSession.Frames(1);
+            }
+        }
+
         // ---- 11: health numbers on bars ----------------------------------------------------------------
 
         [Fact]

@@ -1,0 +1,647 @@
+using System;
+using System.Collections.Generic;
+using Host;
+using UnityEngine;
+using Xunit;
+
+namespace UltimateQOL.Tests
+{
+    /// <summary>Area "map": map rules, pins, portals, through the loaded plug-in.</summary>
+    public sealed class MapTests
+    {
+        private static Player Me()
+        {
+            Loaded.Ensure();
+            Player p = Player.m_localPlayer;
+            if (p == null)
+            {
+                Game.instance.SpawnPlayer(Vector3.zero, false);
+                HostSession.Frames(1);
+                p = Player.m_localPlayer;
+            }
+            return p;
+        }
+
+        private sealed class Undo : IDisposable
+        {
+            private readonly List<KeyValuePair<Setting, object>> _old = new List<KeyValuePair<Setting, object>>();
+
+            internal Undo(object[] pairs)
+            {
+                for (int i = 0; i < pairs.Length; i += 2)
+                {
+                    Setting s = (Setting)pairs[i];
+                    _old.Add(new KeyValuePair<Setting, object>(s, s.Entry.BoxedValue));
+                    s.Entry.BoxedValue = pairs[i + 1];
+                }
+            }
+
+            public void Dispose()
+            {
+                for (int i = _old.Count - 1; i >= 0; i--) _old[i].Key.Entry.BoxedValue = _old[i].Value;
+            }
+        }
+
+        private static IDisposable With(params object[] pairs) { return new Undo(pairs); }
+
+        // ---- 3: map rules ------------------------------------------------------------------------
+
+        [Fact]
+        public void DisabledMapRefusesTheLargeMapAndTheSmallMapStays()
+        {
+            Me();
+            Minimap map = Minimap.instance;
+            using (With(Cfg.DisableMap, true))
+            {
+                map.SetMapMode(Minimap.MapMode.Large);
+                HostSession.Frames(1);
+                Assert.Equal(Minimap.MapMode.None, map.m_mode);
+
+                map.SetMapMode(Minimap.MapMode.Small);
+                HostSession.Frames(1);
+                Assert.Equal(Minimap.MapMode.Small, map.m_mode);
+            }
+            map.SetMapMode(Minimap.MapMode.Large);
+            HostSession.Frames(1);
+            Assert.Equal(Minimap.MapMode.Large, map.m_mode);
+            map.SetMapMode(Minimap.MapMode.Small);
+        }
+
+        [Fact]
+        public void DisabledMinimapHidesTheSmallMapRoot()
+        {
+            Me();
+            Minimap map = Minimap.instance;
+            if (map.m_smallRoot == null) map.m_smallRoot = new GameObject("small");
+            map.SetMapMode(Minimap.MapMode.Small);
+            using (With(Cfg.DisableMinimap, true))
+            {
+                HostSession.Frames(1);
+                Assert.False(map.m_smallRoot.activeSelf);
+            }
+            HostSession.Frames(1);
+            Assert.True(map.m_smallRoot.activeSelf);
+        }
+
+        // ---- 13: portal limit ------------------------------------------------------------------
+
+        [Fact]
+        public void PlacingAPortalAtLimitZeroIsRefusedWithACentreMessageAndAWallIsNot()
+        {
+            Player me = Me();
+            GameObject portal = new GameObject("portal_wood");
+            portal.SetActive(false);
+            portal.AddComponent<ZNetView>();
+            Piece portalPiece = portal.AddComponent<Piece>();
+            portal.AddComponent<TeleportWorld>();
+            GameObject wall = new GameObject("wood_wall");
+            wall.SetActive(false);
+            Piece wallPiece = wall.AddComponent<Piece>();
+            using (With(Cfg.PortalLimit, 0, Cfg.PortalLimitAdmins, true))
+            {
+                int before = MessageHud.instance.m_shown.Count;
+                Assert.False(me.TryPlacePiece(portalPiece));
+                Assert.Equal(before + 1, MessageHud.instance.m_shown.Count);
+
+                me.TryPlacePiece(wallPiece);
+                Assert.Equal(before + 1, MessageHud.instance.m_shown.Count);
+            }
+            UnityEngine.Object.Destroy(portal);
+            UnityEngine.Object.Destroy(wall);
+        }
+
+        private static void Seconds(float seconds)
+        {
+            float was = Time.frameStep;
+            Time.frameStep = 0.5f;
+            try { HostSession.Frames(Mathf.CeilToInt(seconds / 0.5f)); }
+            finally { Time.frameStep = was; }
+        }
+
+        private static int Pings(Minimap map)
+        {
+            int n = 0;
+            foreach (Minimap.PinData pin in map.m_pins) if (pin.m_type == Minimap.PinType.Ping) n++;
+            return n;
+        }
+
+        // ---- 8: pings ----------------------------------------------------------------------------
+
+        [Fact]
+        public void WithAntiSpamASecondPingWithinTwoSecondsIsDroppedAndALaterOneGoesOut()
+        {
+            Me();
+            Minimap map = Minimap.instance;
+            using (With(Cfg.PingAntiSpam, true, Cfg.LongPing, false))
+            {
+                Seconds(3f);
+                int before = Pings(map);
+                map.OnMapMiddleClick();
+                HostSession.Frames(5);
+                map.OnMapMiddleClick();
+                Assert.Equal(before + 1, Pings(map));
+
+                Seconds(2.5f);
+                map.OnMapMiddleClick();
+                Assert.Equal(before + 2, Pings(map));
+            }
+            map.m_pins.RemoveAll(p => p.m_type == Minimap.PinType.Ping);
+        }
+
+        // ---- 4: cartography table ----------------------------------------------------------------
+
+        [Fact]
+        public void ReadingATableOpensTheDisabledMapUntilThePlayerWalksAway()
+        {
+            Player me = Me();
+            Minimap map = Minimap.instance;
+            GameObject go = new GameObject("piece_cartographytable");
+            go.transform.position = me.transform.position + new Vector3(1f, 0f, 0f);
+            go.AddComponent<ZNetView>();
+            MapTable table = go.AddComponent<MapTable>();
+            using (With(Cfg.DisableMap, true, Cfg.CtOn, true))
+            {
+                try
+                {
+                    map.SetMapMode(Minimap.MapMode.Small);
+                    table.OnRead(null, me, null);
+                    HostSession.Frames(3);
+                    Assert.Equal(Minimap.MapMode.Large, map.m_mode);
+
+                    go.transform.position = me.transform.position + new Vector3(30f, 0f, 0f);
+                    Seconds(2f);
+                    Assert.NotEqual(Minimap.MapMode.Large, map.m_mode);
+                }
+                finally
+                {
+                    UnityEngine.Object.Destroy(go);
+                    map.SetMapMode(Minimap.MapMode.Small);
+                    HostSession.Frames(1);
+                }
+            }
+        }
+
+        [Fact]
+        public void ReadingATableWithTheOptionOffLeavesTheMapShut()
+        {
+            Player me = Me();
+            Minimap map = Minimap.instance;
+            GameObject go = new GameObject("piece_cartographytable");
+            go.transform.position = me.transform.position;
+            go.AddComponent<ZNetView>();
+            MapTable table = go.AddComponent<MapTable>();
+            using (With(Cfg.DisableMap, true, Cfg.CtOn, false))
+            {
+                map.SetMapMode(Minimap.MapMode.Small);
+                table.OnRead(null, me, null);
+                HostSession.Frames(2);
+                Assert.NotEqual(Minimap.MapMode.Large, map.m_mode);
+            }
+            UnityEngine.Object.Destroy(go);
+            HostSession.Frames(1);
+        }
+
+        // ---- 9: shared portal network -------------------------------------------------------------
+
+        private static TeleportWorld Portal(Vector3 at, string tag)
+        {
+            GameObject prefab = ZNetScene.instance.GetPrefab("portal_wood");
+            if (prefab == null)
+            {
+                prefab = new GameObject("portal_wood");
+                prefab.transform.SetParent(HostSession.Prefabs.transform);
+                prefab.AddComponent<ZNetView>();
+                prefab.AddComponent<Piece>().m_name = "$piece_portal";
+                prefab.AddComponent<TeleportWorld>();
+                ZNetScene.instance.m_prefabs.Add(prefab);
+                ZNetScene.instance.m_namedPrefabs["portal_wood".GetStableHashCode()] = prefab;
+            }
+            if (!Game.instance.PortalPrefabHash.Contains("portal_wood".GetStableHashCode()))
+                Game.instance.PortalPrefabHash.Add("portal_wood".GetStableHashCode());
+            GameObject go = UnityEngine.Object.Instantiate(prefab, at, Quaternion.identity);
+            go.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_tag, tag);
+            return go.GetComponent<TeleportWorld>();
+        }
+
+        private static bool Drawn(string text)
+        {
+            foreach (var c in GuiLog.Controls) if (c.Text != null && c.Text.Contains(text)) return true;
+            return false;
+        }
+
+        [Fact]
+        public void UsingAPortalOpensAPickerThatListsTheOtherPortals()
+        {
+            Player me = Me();
+            TeleportWorld home = Portal(me.transform.position + new Vector3(2f, 0f, 0f), "HomeGate");
+            TeleportWorld mine = Portal(me.transform.position + new Vector3(500f, 0f, 0f), "CopperMine");
+            using (With(Cfg.PortalsEnabled, true))
+            {
+                try
+                {
+                    Seconds(3f);
+                    Assert.True(home.Interact(me, false, false));
+                    HostSession.Frames(3);
+                    Assert.True(Drawn("CopperMine"));
+                }
+                finally
+                {
+                    PortalUi.Close();
+                    UnityEngine.Object.Destroy(home.gameObject);
+                    UnityEngine.Object.Destroy(mine.gameObject);
+                    HostSession.Frames(1);
+                }
+            }
+        }
+            // ---- helpers of the jobs below ---------------------------------------------------------------
+
+        // A prefab of this file's own, registered with the scene so that its objects are rebuilt from their ZDOs.
+        private static GameObject Prefab(string name, params Type[] parts)
+        {
+            GameObject go = ZNetScene.instance.GetPrefab(name);
+            if (go != null) return go;
+            go = new GameObject(name);
+            go.transform.SetParent(HostSession.Prefabs.transform);
+            go.AddComponent<ZNetView>();
+            foreach (Type t in parts) go.AddComponent(t);
+            ZNetScene.instance.m_prefabs.Add(go);
+            ZNetScene.instance.m_namedPrefabs[name.GetStableHashCode()] = go;
+            return go;
+        }
+
+        private static Minimap.PinData PinAt(Vector3 at, float within)
+        {
+            foreach (Minimap.PinData p in Minimap.instance.m_pins)
+            {
+                float dx = p.m_pos.x - at.x, dz = p.m_pos.z - at.z;
+                if (dx * dx + dz * dz < within * within) return p;
+            }
+            return null;
+        }
+
+        // ---- 1: automatic map pins -------------------------------------------------------------------
+
+        [Fact]
+        public void ReadingARunestoneOfALocationPinsItSavesItAndARightClickRemovesIt()
+        {
+            Player me = Me();
+            Minimap map = Minimap.instance;
+            Vector3 at = new Vector3(150f, 0f, -150f);
+            GameObject loc = new GameObject("Runestone_Test");
+            loc.transform.position = at;
+            GameObject stoneGo = new GameObject("runestone");
+            stoneGo.transform.SetParent(loc.transform);
+            stoneGo.transform.position = at;
+            RuneStone stone = stoneGo.AddComponent<RuneStone>();
+            loc.AddComponent<Location>();
+            string folder = ModPaths.Sub("AutoPins");
+            using (With(Cfg.AutoPinsOn, true, Cfg.AutoPinRunestones, true))
+            {
+                try
+                {
+                    Seconds(2f);
+                    Assert.Null(PinAt(at, 2f));
+                    stone.Interact(me, false, false);
+                    HostSession.Frames(1);
+                    Minimap.PinData pin = PinAt(at, 2f);
+                    Assert.NotNull(pin);
+
+                    // Saved in the character's file of discovered places (written in the background).
+                    Seconds(6f);
+                    bool saved = false;
+                    for (int i = 0; i < 100 && !saved; i++)
+                    {
+                        if (System.IO.Directory.Exists(folder))
+                            foreach (string f in System.IO.Directory.GetFiles(folder, "*.txt"))
+                                if (System.IO.File.ReadAllText(f).Contains("Runestone|150|0|-150|")) saved = true;
+                        if (!saved) System.Threading.Thread.Sleep(50);
+                    }
+                    Assert.True(saved);
+
+                    // A right-click on it removes it.
+                    Assert.True(map.RemovePin(at, 2f));
+                    Assert.Null(PinAt(at, 2f));
+                }
+                finally
+                {
+                    Minimap.PinData left = PinAt(at, 2f);
+                    if (left != null) map.RemovePin(left);
+                    UnityEngine.Object.Destroy(loc);
+                    HostSession.Frames(1);
+                }
+            }
+        }
+
+        // ---- 5: map sharing --------------------------------------------------------------------------
+
+        // What the server relays when a player shared explored spots (kind 0) or a pin (kind 1).
+        private static void Relay(long from, Vector3 pos, int kind, Minimap.PinType type, string name)
+        {
+            ZPackage w = new ZPackage();
+            w.Write(from);
+            w.Write(kind);
+            w.Write(1);
+            w.Write(pos);
+            if (kind == 1)
+            {
+                w.Write((int)type);
+                w.Write(name);
+            }
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, MapShare.RpcShare, w);
+        }
+
+        [Fact]
+        public void AnotherPlayersExploredSpotAndPinReachThisMapButThisPlayersOwnRelayDoesNot()
+        {
+            Me();
+            Minimap map = Minimap.instance;
+            Vector3 far = new Vector3(-3000f, 0f, 3000f);
+            Vector3 pinAt = new Vector3(-2500f, 0f, 2500f);
+            System.Collections.BitArray explored = (System.Collections.BitArray)map.m_explored.Clone();
+            using (With(Cfg.MapShareExplore, true, Cfg.MapSharePins, true))
+            {
+                try
+                {
+                    Assert.False(map.IsExplored(far));
+                    Relay(ZNet.GetUID(), far, 0, Minimap.PinType.None, "");
+                    Seconds(2f);
+                    Assert.False(map.IsExplored(far));
+
+                    Relay(90002L, far, 0, Minimap.PinType.None, "");
+                    Seconds(2f);
+                    Assert.True(map.IsExplored(far));
+
+                    Relay(90002L, pinAt, 1, Minimap.PinType.Icon2, "Copper");
+                    HostSession.Frames(1);
+                    Minimap.PinData pin = PinAt(pinAt, 1f);
+                    Assert.NotNull(pin);
+                    Assert.Equal("Copper", pin.m_name);
+
+                    // Only the plain icon pins are taken.
+                    Relay(90002L, pinAt + new Vector3(50f, 0f, 0f), 1, Minimap.PinType.Death, "Grave");
+                    HostSession.Frames(1);
+                    Assert.Null(PinAt(pinAt + new Vector3(50f, 0f, 0f), 1f));
+                }
+                finally
+                {
+                    map.m_explored = explored;
+                    Minimap.PinData pin = PinAt(pinAt, 1f);
+                    if (pin != null) map.RemovePin(pin);
+                }
+            }
+        }
+
+        // ---- 6: ship and cart markers --------------------------------------------------------------------
+
+        [Fact]
+        public void AShipIsMarkedOnTheMapWithItsIconButNotBeyondTheNearOnlyDistance()
+        {
+            Player me = Me();
+            GameObject prefab = Prefab("Karve_test", typeof(Piece), typeof(Ship));
+            Piece piece = prefab.GetComponent<Piece>();
+            if (piece.m_icon == null) piece.m_icon = Sprite.Create(new Texture2D(4, 4), new Rect(0f, 0f, 4f, 4f), Vector2.zero, 100f);
+            Vector3 at = me.transform.position + new Vector3(30f, 0f, 30f);
+            GameObject ship = UnityEngine.Object.Instantiate(prefab, at, Quaternion.identity);
+            try
+            {
+                using (With(Cfg.ShowShipsOnMap, true, Cfg.ShowCartsOnMap, false, Cfg.MapIconsNearOnly, false))
+                {
+                    Seconds(5f);
+                    Minimap.PinData marker = PinAt(at, 1f);
+                    Assert.NotNull(marker);
+                    Assert.Same(piece.m_icon, marker.m_icon);
+
+                    using (With(Cfg.MapIconsNearOnly, true, Cfg.MapIconsDistance, 10))
+                    {
+                        Seconds(2f);
+                        Assert.Null(PinAt(at, 1f));
+                    }
+                }
+                // Switched off: every marker goes.
+                Seconds(2f);
+                Assert.Null(PinAt(at, 1f));
+            }
+            finally
+            {
+                ZNetScene.instance.Destroy(ship);
+                HostSession.Frames(1);
+            }
+        }
+
+        // ---- 7: ward zones on the map ----------------------------------------------------------------------
+
+        [Fact]
+        public void AWardMarkedForTheMapIsListedWhenTheMapOpensAndAnUnmarkedOneIsNot()
+        {
+            Player me = Me();
+            Minimap map = Minimap.instance;
+            GameObject prefab = Prefab("guard_stone_maptest", typeof(Piece), typeof(PrivateArea));
+            Vector3 at = new Vector3(-200f, 0f, -200f);
+            GameObject marked = UnityEngine.Object.Instantiate(prefab, at, Quaternion.identity);
+            GameObject plain = UnityEngine.Object.Instantiate(prefab, at + new Vector3(40f, 0f, 0f), Quaternion.identity);
+            foreach (GameObject w in new[] { marked, plain })
+            {
+                w.GetComponent<Piece>().SetCreator(me.GetPlayerID());
+                w.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_enabled, true);
+            }
+            marked.GetComponent<ZNetView>().GetZDO().Set(WardMap.MapHash, true);
+            using (With(Cfg.WardSystem, true, Cfg.WardMapAreas, true))
+            {
+                try
+                {
+                    map.SetMapMode(Minimap.MapMode.Large);
+                    Seconds(3f);
+                    Assert.Equal(1, WardMap.ShownCount);
+                }
+                finally
+                {
+                    map.SetMapMode(Minimap.MapMode.Small);
+                    ZNetScene.instance.Destroy(marked);
+                    ZNetScene.instance.Destroy(plain);
+                    HostSession.Frames(1);
+                }
+            }
+        }
+
+        // ---- 10: portal pins on the map ----------------------------------------------------------------------
+
+        [Fact]
+        public void ClickingAPortalPinShowsItsCardAndASecondClickOpensThePortalPanel()
+        {
+            Player me = Me();
+            Minimap map = Minimap.instance;
+            TeleportWorld home = Portal(me.transform.position + new Vector3(2f, 0f, 0f), "HomeGate");
+            TeleportWorld amber = Portal(new Vector3(300f, 0f, 300f), "AmberPass");
+            Vector3 amberAt = amber.transform.position;
+            using (With(Cfg.PortalsEnabled, true, Cfg.PortalMapPins, true))
+            {
+                try
+                {
+                    Seconds(3f);
+                    Assert.NotNull(PinAt(amberAt, 1f));
+                    map.SetMapMode(Minimap.MapMode.Large);
+                    HostSession.Frames(1);
+
+                    // A click on no portal pin is the map's own.
+                    map.m_mapCursorPos = new Vector3(-300f, 0f, -300f);
+                    map.OnMapLeftClick();
+                    HostSession.Frames(2);
+                    Assert.False(PortalUi.IsOpen);
+                    Assert.Equal(Minimap.MapMode.Large, map.m_mode);
+
+                    // The first click on the pin shows its card, the second opens the panel.
+                    map.m_mapCursorPos = amberAt;
+                    map.OnMapLeftClick();
+                    HostSession.Frames(2);
+                    Assert.False(PortalUi.IsOpen);
+
+                    map.OnMapLeftClick();
+                    HostSession.Frames(2);
+                    Assert.True(PortalUi.IsOpen);
+                    Assert.Equal(Minimap.MapMode.Small, map.m_mode);
+                    Assert.True(Drawn("AmberPass"));
+                }
+                finally
+                {
+                    PortalUi.Close();
+                    map.SetMapMode(Minimap.MapMode.Small);
+                    ZNetScene.instance.Destroy(home.gameObject);
+                    ZNetScene.instance.Destroy(amber.gameObject);
+                    HostSession.Frames(1);
+                }
+            }
+        }
+
+        // ---- 12: a cart through a portal --------------------------------------------------------------------
+
+        [Fact]
+        public void AHitchedCartGoesThroughThePortalUnlessItCarriesWhatMayNotTravel()
+        {
+            Player me = Me();
+            TeleportWorld from = Portal(me.transform.position + new Vector3(2f, 0f, 0f), "CartGateA");
+            TeleportWorld to = Portal(me.transform.position + new Vector3(40f, 0f, 0f), "CartGateB");
+            from.SetTarget(to);
+            GameObject prefab = Prefab("Cart_test", typeof(Piece), typeof(Container), typeof(Vagon));
+            GameObject cartGo = UnityEngine.Object.Instantiate(prefab, me.transform.position + new Vector3(0f, 0f, -3f), Quaternion.identity);
+            Vagon cart = cartGo.GetComponent<Vagon>();
+            ZDO cartZdo = cartGo.GetComponent<ZNetView>().GetZDO();
+            GameObject ore = HostSession.Item("TestOreNoPortal", "$item_testorenoportal", 50, 1f);
+            ore.GetComponent<ItemDrop>().m_itemData.m_shared.m_teleportable = false;
+            using (With(Cfg.PortalsEnabled, false, Cfg.PtCarts, true))
+            {
+                try
+                {
+                    cart.Interact(me, false, false);
+                    Assert.True(cart.IsAttached(me));
+                    cart.m_container.GetInventory().AddItem(ore, 1);
+
+                    from.Teleport(me);
+                    Seconds(4f);
+                    Assert.True(Vector3.Distance(me.transform.position, to.transform.position) < 5f);
+                    Assert.True(Vector3.Distance(cartZdo.GetPosition(), to.transform.position) > 30f);
+                    Assert.Contains(Translation.T("ptr_cart_items"), MessageHud.instance.m_shown);
+
+                    Loaded.MovePlayer(Vector3.zero);
+                    HostSession.Frames(1);
+                    cart.m_container.GetInventory().RemoveAll();
+                    from.Teleport(me);
+                    Seconds(6f);
+                    Assert.True(Vector3.Distance(me.transform.position, to.transform.position) < 5f);
+                    Assert.True(Vector3.Distance(cartZdo.GetPosition(), me.transform.position) < 5f);
+                }
+                finally
+                {
+                    Loaded.MovePlayer(Vector3.zero);
+                    foreach (GameObject go in new[] { from.gameObject, to.gameObject })
+                        if (go != null) ZNetScene.instance.Destroy(go);
+                    ZNetView live = ZNetScene.instance.FindInstance(cartZdo);
+                    if (live != null) ZNetScene.instance.Destroy(live.gameObject);
+                    else if (ZDOMan.instance.GetZDO(cartZdo.m_uid) != null) ZDOMan.instance.DestroyZDO(cartZdo);
+                    UnityEngine.Object.Destroy(ore);
+                    HostSession.Frames(1);
+                }
+            }
+        }
+
+        // ---- 14: dismantle vehicles ----------------------------------------------------------------------
+
+        [Fact]
+        public void ACartIsDismantledWithTheHammerOnlyNearAWorkbench()
+        {
+            Player me = Me();
+            GameObject prefab = Prefab("Cart_dismantle_test", typeof(Piece), typeof(Vagon));
+            prefab.GetComponent<Piece>().m_canBeRemoved = false;
+            GameObject cartGo = UnityEngine.Object.Instantiate(prefab, me.transform.position + new Vector3(3f, 0f, 0f), Quaternion.identity);
+            Piece cart = cartGo.GetComponent<Piece>();
+            GameObject bench = null;
+            try
+            {
+                me.m_hoveringPiece = cart;
+                using (With(Cfg.DismantleVehicles, false)) Assert.False(me.RemovePiece());
+                using (With(Cfg.DismantleVehicles, true))
+                {
+                    Assert.False(me.RemovePiece());
+                    Assert.Contains(Localization.instance.Localize("$msg_missingstation"), MessageHud.instance.m_shown);
+                    Assert.False(cart.m_canBeRemoved);
+
+                    bench = new GameObject("piece_workbench_test");
+                    bench.transform.position = me.transform.position + new Vector3(-2f, 0f, 0f);
+                    bench.AddComponent<CraftingStation>().m_name = "$piece_workbench";
+                    HostSession.Frames(1);
+                    me.m_hoveringPiece = cart;
+                    Assert.True(me.RemovePiece());
+                    HostSession.Frames(1);
+                    Assert.True(cartGo == null);
+                }
+            }
+            finally
+            {
+                me.m_hoveringPiece = null;
+                if (cartGo != null) ZNetScene.instance.Destroy(cartGo);
+                if (bench != null) UnityEngine.Object.Destroy(bench);
+                HostSession.Frames(1);
+            }
+        }
+            // ---- 11: portal preview photos ----------------------------------------------------------------------
+
+        [Fact]
+        public void APortalNearThePlayerIsPhotographedIntoTheWorldsCacheFolderOnlyWithThePreviewOn()
+        {
+            Player me = Me();
+            GameObject camGo = null;
+            if (Camera.main == null)
+            {
+                camGo = new GameObject("Main Camera");
+                camGo.tag = "MainCamera";
+                camGo.AddComponent<Camera>();
+            }
+            string folder = System.IO.Path.Combine(BepInEx.Paths.CachePath, "UltimateQOL", "PortalPhotos",
+                ZNet.instance.GetWorldUID().ToString(System.Globalization.CultureInfo.InvariantCulture));
+            TeleportWorld gate = Portal(me.transform.position + new Vector3(2f, 0f, 0f), "PhotoGate");
+            TeleportWorld other = Portal(me.transform.position + new Vector3(60f, 0f, 0f), "PhotoGate");
+            Func<int> photos = () => System.IO.Directory.Exists(folder) ? System.IO.Directory.GetFiles(folder, "*.jpg").Length : 0;
+            try
+            {
+                using (With(Cfg.PortalPreview, false))
+                {
+                    Seconds(25f);
+                    Assert.Equal(0, photos());
+                }
+                using (With(Cfg.PortalPreview, true))
+                {
+                    Seconds(25f);
+                    for (int i = 0; i < 100 && photos() == 0; i++) { System.Threading.Thread.Sleep(50); HostSession.Frames(1); }
+                    Assert.True(photos() > 0);
+                }
+            }
+            finally
+            {
+                ZNetScene.instance.Destroy(gate.gameObject);
+                ZNetScene.instance.Destroy(other.gameObject);
+                if (camGo != null) UnityEngine.Object.Destroy(camGo);
+                HostSession.Frames(1);
+                try { if (System.IO.Directory.Exists(folder)) System.IO.Directory.Delete(folder, true); } catch { }
+            }
+        }
+    }
+}
