@@ -28,7 +28,7 @@ namespace UnityEngine
         }
 
         // Called by the frame step before the OnGUI pass: clears the record, arms the presses queued last frame
-        // and starts the pass with a fresh Repaint event and control ids from 1.
+        // and starts the pass with a fresh event (a Repaint, or the MouseDown queued by Click) and control ids from 1.
         public static void BeginFrame()
         {
             Event.current = clickAt.HasValue

@@ -1,0 +1,426 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Host;
+using UnityEngine;
+using Xunit;
+
+namespace UltimateQOL.Tests
+{
+    /// <summary>Area "upkeep", the jobs UpkeepTests leaves: ground piles, floating items, memory cleanup,
+    /// performance profiles, the performance grade, the sleep vote and machine sound volumes.</summary>
+    public sealed class UpkeepWorldTests : IDisposable
+    {
+        private readonly List<KeyValuePair<Setting, object>> _restore = new List<KeyValuePair<Setting, object>>();
+        private readonly List<GameObject> _made = new List<GameObject>();
+        private readonly List<GameObject> _items = new List<GameObject>();
+
+        public UpkeepWorldTests()
+        {
+            Loaded.Ensure();
+        }
+
+        public void Dispose()
+        {
+            for (int i = _restore.Count - 1; i >= 0; i--) _restore[i].Key.Entry.BoxedValue = _restore[i].Value;
+            foreach (GameObject item in _items) ObjectDB.instance.m_items.Remove(item);
+            Loaded.Gone(ItemDrop.s_instances.Where(d => d != null && d.name.StartsWith("Upk", StringComparison.Ordinal)).Cast<UnityEngine.Object>().ToArray());
+            Loaded.Gone(_made.ToArray());
+            Time.frameStep = 0.02f;
+            HostSession.Frames(2);
+        }
+
+        private void Set(Setting s, object value)
+        {
+            _restore.Add(new KeyValuePair<Setting, object>(s, s.Entry.BoxedValue));
+            s.Entry.BoxedValue = value;
+        }
+
+        // An item prefab that lies in the world as the game's do (a body and a collider on the item layer),
+        // known to the object database.
+        private GameObject ItemPrefab(string name, ItemDrop.ItemData.ItemType type)
+        {
+            GameObject go = HostSession.Item(name, "$item_" + name.ToLowerInvariant(), 50, 1f);
+            go.GetComponent<ItemDrop>().m_itemData.m_shared.m_itemType = type;
+            go.AddComponent<Rigidbody>();
+            go.AddComponent<SphereCollider>();
+            go.layer = LayerMask.NameToLayer("item");
+            _made.Add(go);
+            _items.Add(go);
+            ObjectDB.instance.m_items.Add(go);
+            return go;
+        }
+
+        private static ItemDrop Drop(GameObject prefab, Vector3 at, int stack)
+        {
+            ItemDrop d = UnityEngine.Object.Instantiate(prefab, at, Quaternion.identity).GetComponent<ItemDrop>();
+            d.SetStack(stack);
+            return d;
+        }
+
+        private static List<ItemDrop> Lying(string prefab)
+        {
+            return ItemDrop.s_instances.Where(d => d != null && Utils.GetPrefabName(d.gameObject) == prefab).ToList();
+        }
+
+        // ---------------------------------------------------------------- 4. ground piles
+
+        [Fact]
+        public void GroundPiles_NewDropsJoinAPartPileInRange_ABuiltPileNeverTakesOne()
+        {
+            Set(Cfg.GroundStack, true);
+            Set(Cfg.GroundStackRange, 8f);
+            GameObject ore = ItemPrefab("UpkOre", ItemDrop.ItemData.ItemType.Material);
+            ItemDrop a = Drop(ore, new Vector3(20f, 0f, -20f), 45);
+            HostSession.Frames(60);
+            // Two drops fall 6 m away (beyond the game's own 4 m): the first fills the pile, its rest stays,
+            // the next one joins that rest and is gone.
+            ItemDrop b = Drop(ore, new Vector3(26f, 0f, -20f), 10);
+            HostSession.Frames(60);
+            Assert.Equal(50, a.m_itemData.m_stack);
+            Assert.Equal(5, b.m_itemData.m_stack);
+            ItemDrop c = Drop(ore, new Vector3(26f, 0f, -17f), 3);
+            HostSession.Frames(60);
+            Assert.True(c == null);
+            Assert.Equal(8, b.m_itemData.m_stack);
+
+            // A placed material pile keeps its count; the drop next to it stays on its own.
+            ItemDrop pile = Drop(ore, new Vector3(-20f, 0f, -20f), 20);
+            pile.MakePiece();
+            ItemDrop loose = Drop(ore, new Vector3(-26f, 0f, -20f), 4);
+            HostSession.Frames(60);
+            Assert.Equal(20, pile.m_itemData.m_stack);
+            Assert.True(loose != null);
+            Assert.Equal(4, loose.m_itemData.m_stack);
+        }
+
+        [Fact]
+        public void CreatureLoot_FallsAsFullStacks_OrOneByOneWithPilesOff()
+        {
+            Set(Cfg.GroundStack, true);
+            Set(Cfg.GroundStackCreatures, true);
+            GameObject ore = ItemPrefab("UpkLoot", ItemDrop.ItemData.ItemType.Material);
+            CharacterDrop.DropItems(new List<KeyValuePair<GameObject, int>> { new KeyValuePair<GameObject, int>(ore, 120) }, new Vector3(20f, 0f, 25f), 0.5f);
+            Assert.Equal(new[] { 20, 50, 50 }, Lying("UpkLoot").Select(d => d.m_itemData.m_stack).OrderBy(n => n).ToArray());
+            Loaded.Gone(Lying("UpkLoot").ToArray());
+
+            Cfg.GroundStack.Entry.BoxedValue = false;
+            CharacterDrop.DropItems(new List<KeyValuePair<GameObject, int>> { new KeyValuePair<GameObject, int>(ore, 7) }, new Vector3(20f, 0f, 25f), 0.5f);
+            Assert.Equal(7, Lying("UpkLoot").Count(d => d.m_itemData.m_stack == 1));
+        }
+
+        // ---------------------------------------------------------------- 5. floating items
+
+        // The fixture's prefabs lie under an inactive parent, where a collider is not found, so the items here
+        // carry a Floating of their own (switched off where the game would not float them).
+        private GameObject Floater(string name, ItemDrop.ItemData.ItemType type, bool floats)
+        {
+            GameObject go = ItemPrefab(name, type);
+            go.AddComponent<Floating>().enabled = floats;
+            return go;
+        }
+
+        [Fact]
+        public void FloatingItems_ByCategoryAndByName_TheSinkListWins_OffGivesBackWhatWasThere()
+        {
+            Set(Cfg.FlTrophies, true);
+            Set(Cfg.FlFloatList, "upkscale, UpkNails");
+            Set(Cfg.FlSinkList, "upknails");
+            GameObject trophy = Floater("UpkTrophy", ItemDrop.ItemData.ItemType.Trophy, false);
+            GameObject scale = Floater("UpkScale", ItemDrop.ItemData.ItemType.Material, false);
+            GameObject nails = Floater("UpkNails", ItemDrop.ItemData.ItemType.Material, true);
+            GameObject pebble = Floater("UpkPebble", ItemDrop.ItemData.ItemType.Material, false);
+            ItemDrop lying = Drop(nails, new Vector3(12f, 0f, -25f), 1);
+            // A trophy without a body can't float: it is left alone.
+            GameObject bare = HostSession.Item("UpkTrophyBare", "$item_upk", 1, 1f);
+            bare.GetComponent<ItemDrop>().m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Trophy;
+            _made.Add(bare); _items.Add(bare); ObjectDB.instance.m_items.Add(bare);
+
+            Set(Cfg.FlOn, true);
+            HostSession.Frames(1);
+            Assert.True(trophy.GetComponent<Floating>().enabled);
+            Assert.True(scale.GetComponent<Floating>().enabled);
+            Assert.False(nails.GetComponent<Floating>().enabled);
+            Assert.False(lying.GetComponent<Floating>().enabled);
+            Assert.False(pebble.GetComponent<Floating>().enabled);
+            Assert.Null(bare.GetComponent<Floating>());
+
+            Cfg.FlOn.Entry.BoxedValue = false;
+            HostSession.Frames(1);
+            Assert.True(nails.GetComponent<Floating>().enabled);
+            Assert.True(lying.GetComponent<Floating>().enabled);
+        }
+
+        // ---------------------------------------------------------------- 6. memory cleanup
+
+        [Fact]
+        public void MemoryCleanup_ReplacesTheGamesClean_AtMostEveryThreeMinutes_AndHoldsTheHourlyOneBack()
+        {
+            Set(Cfg.LoadingCleanup, true);
+            Game g = Game.instance;
+            // Past the cooldown of anything before.
+            Time.frameStep = 20f;
+            HostSession.Frames(10);
+            Time.frameStep = 0.02f;
+            DateTime hourAgo = DateTime.Now.AddHours(-1);
+
+            // The game frees memory on a black screen (sleep, respawn, pause): the clean runs.
+            g.m_lastCollectResources = hourAgo;
+            g.CollectResourcesCheck();
+            Assert.True(g.m_lastCollectResources > DateTime.Now.AddMinutes(-1));
+
+            // Again right after: the cooldown holds it, and the game's own clean does not run instead;
+            // the game's hourly check in the middle of play waits for two hours without a clean.
+            g.m_lastCollectResources = hourAgo;
+            g.CollectResourcesCheck();
+            HostSession.Frames(5);
+            Assert.Equal(hourAgo, g.m_lastCollectResources);
+
+            // Off: the game's own hourly clean runs again.
+            Cfg.LoadingCleanup.Entry.BoxedValue = false;
+            HostSession.Frames(1);
+            Assert.NotEqual(hourAgo, g.m_lastCollectResources);
+        }
+
+        // ---------------------------------------------------------------- 8. performance profiles
+
+        private static bool Drawn(string text)
+        {
+            return GuiLog.Controls.Exists(c => c.Text == text);
+        }
+
+        [Fact]
+        public void PerformanceProfile_APanelButtonSetsItsValues_DefaultsPutThemBack()
+        {
+            foreach (Setting s in PerfProfiles.All) if (s != null) _restore.Add(new KeyValuePair<Setting, object>(s, s.Entry.BoxedValue));
+            _restore.Add(new KeyValuePair<Setting, object>(Cfg.PfGameSnap, Cfg.PfGameSnap.Entry.BoxedValue));
+            HostSession.Command(Plugin.PanelCommand);
+            HostSession.Frames(2);
+            try
+            {
+                Assert.True(ConfigPanel.IsOpen, "open");
+                if (!Drawn(Translation.T("status_player"))) { GuiLog.Press(Translation.T("pf_switch")); HostSession.Frames(2); }
+                GuiLog.Press(Translation.T("page_pf_general"));
+                HostSession.Frames(2);
+
+                GuiLog.Press(Translation.T("pf_prof_2"));
+                HostSession.Frames(2);
+                Assert.Equal(50, Cfg.PfSunShadow.Value);
+                Assert.True(Cfg.PfSmoke.Value, "smoke " + Cfg.PfSunShadow.Value);
+                Assert.True(Cfg.PfMemClean.Value, "mem");
+                Assert.Equal(2, PerfProfiles.Current());
+
+                // One value changed by hand: no profile any more.
+                Cfg.PfSunShadow.Entry.BoxedValue = 51;
+                HostSession.Frames(2);
+                Assert.Equal(-1, PerfProfiles.Current());
+
+                GuiLog.Press(Translation.T("pf_reset"));
+                HostSession.Frames(2);
+                Assert.Equal(0, PerfProfiles.Current());
+                Assert.Equal(Cfg.PfSunShadow.Default, Cfg.PfSunShadow.Entry.BoxedValue);
+            }
+            finally
+            {
+                // The chosen view survives a re-open: back to the admin view for later opens.
+                ConfigPanel.Close();
+                HostSession.Frames(1);
+                HostSession.Command(Plugin.PanelCommand);
+                HostSession.Frames(2);
+                if (Drawn(Translation.T("status_player"))) { GuiLog.Press(Translation.T("pf_switch")); HostSession.Frames(2); }
+                ConfigPanel.Close();
+                HostSession.Frames(1);
+            }
+        }
+
+        // ---------------------------------------------------------------- 12. performance grade
+
+        private static ZPackage Report(int proto, float score, int fps)
+        {
+            ZPackage pkg = new ZPackage();
+            pkg.Write(proto); pkg.Write(score); pkg.Write(fps);
+            return pkg;
+        }
+
+        [Fact]
+        public void PerformanceGrade_TheHostGradesItsFrames_APlayersReportReachesMonsterOwnership()
+        {
+            Set(Cfg.NetMonsters, true);
+            // 25 frames a second, past the spawn grace and one window.
+            Time.frameStep = 0.04f;
+            HostSession.Frames(420);
+            Assert.Equal(25, PlayerPerformance.LocalFps);
+            Assert.InRange(PlayerPerformance.LocalScore, 0.44f, 0.46f);
+
+            // A player's game reports its grade to the server.
+            ZRoutedRpc.instance.InvokeRoutedRPCAs(9101L, ZNet.GetUID(), PlayerPerformance.RpcName, Report(1, 0.7f, 40));
+            Assert.True(MonsterOwnership.PerfOf(9101L, out float score, out int fps));
+            Assert.Equal(0.7f, score);
+            Assert.Equal(40, fps);
+            // Past the top, not a number, another version, below zero.
+            ZRoutedRpc.instance.InvokeRoutedRPCAs(9102L, ZNet.GetUID(), PlayerPerformance.RpcName, Report(1, float.NaN, 2000));
+            Assert.True(MonsterOwnership.PerfOf(9102L, out score, out fps));
+            Assert.Equal(1f, score);
+            Assert.Equal(999, fps);
+            ZRoutedRpc.instance.InvokeRoutedRPCAs(9103L, ZNet.GetUID(), PlayerPerformance.RpcName, Report(2, 0.5f, 30));
+            Assert.False(MonsterOwnership.PerfOf(9103L, out score, out fps));
+            ZRoutedRpc.instance.InvokeRoutedRPCAs(9104L, ZNet.GetUID(), PlayerPerformance.RpcName, Report(1, -0.3f, 30));
+            Assert.False(MonsterOwnership.PerfOf(9104L, out score, out fps));
+
+            // Off: no figure.
+            Cfg.NetMonsters.Entry.BoxedValue = false;
+            HostSession.Frames(1);
+            Assert.Equal(-1f, PlayerPerformance.LocalScore);
+        }
+
+        // ---------------------------------------------------------------- 13. sleep vote
+
+        // A friend on this server whose character lies in bed (or not).
+        private static ZNetPeer Friend(long uid, bool inBed, out ZDO character)
+        {
+            ZLoopbackSocket.CreatePair("server", "friend" + uid, out ZLoopbackSocket serverEnd, out ZLoopbackSocket clientEnd);
+            ZNetPeer peer = ZNet.instance.Connect(serverEnd);
+            ZRpc client = new ZRpc(clientEnd);
+            ZPackage info = new ZPackage();
+            info.Write(uid); info.Write(ZNet.c_version); info.Write(ZNet.c_networkVersion); info.Write(Vector3.zero); info.Write("friend" + uid); info.Write("");
+            client.Invoke("PeerInfo", info);
+            HostSession.Frames(2);
+            character = new ZDO(new ZDOID(uid, 1), new Vector3(5f, 0f, 5f));
+            ZDOMan.instance.m_objectsByID[character.m_uid] = character;
+            character.Set(ZDOVars.s_inBed, inBed);
+            peer.m_characterID = character.m_uid;
+            return peer;
+        }
+
+        // The game's sleep check on the server, asked each frame for the given time.
+        private static bool SleepChecks(int frames)
+        {
+            bool any = false;
+            for (int i = 0; i < frames; i++)
+            {
+                any |= Game.instance.EverybodyIsTryingToSleep();
+                HostSession.Frames(1);
+            }
+            return any;
+        }
+
+        [Fact]
+        public void SleepVote_AFriendInBedOpensTheVote_YesFromTheHostLetsTheNightPass()
+        {
+            Set(Cfg.RestVote, true);
+            Set(Cfg.RestStartPercent, 50);
+            Set(Cfg.RestApprovePercent, 60);
+            Time.frameStep = 1f;
+            HostSession.Frames(16);
+            Time.frameStep = 0.02f;
+            ZNetPeer friend = Friend(9201L, true, out ZDO bed);
+            try
+            {
+                Assert.False(SleepChecks(60));
+                Assert.True(SleepVote.IsVoting);
+                Assert.True(Drawn(Translation.T("sleep_vote_title")));
+                Input.PressKey(KeyCode.Y);
+                HostSession.Frames(1);
+                Assert.True(SleepChecks(60));
+                Assert.False(SleepVote.IsVoting);
+            }
+            finally
+            {
+                ZNet.instance.Disconnect(friend);
+                ZDOMan.instance.DestroyZDO(bed);
+            }
+        }
+
+        [Fact]
+        public void SleepVote_ANoEndsIt_TooFewInBedStartNone_OffLeavesTheGamesOwnCheck()
+        {
+            Set(Cfg.RestVote, true);
+            Set(Cfg.RestStartPercent, 50);
+            Set(Cfg.RestApprovePercent, 60);
+            Set(Cfg.RestVoteSeconds, 20);
+            Time.frameStep = 1f;
+            HostSession.Frames(16);
+            Time.frameStep = 0.02f;
+            ZNetPeer friend = Friend(9202L, true, out ZDO bed);
+            try
+            {
+                Assert.False(SleepChecks(60));
+                Assert.True(SleepVote.IsVoting);
+                Input.PressKey(KeyCode.N);
+                HostSession.Frames(1);
+                Assert.False(SleepChecks(60));
+                Assert.False(Drawn(Translation.T("sleep_vote_title")));
+
+                // Needing both in bed to start: one is not enough.
+                Cfg.RestStartPercent.Entry.BoxedValue = 100;
+                Time.frameStep = 1f;
+                HostSession.Frames(16);
+                Time.frameStep = 0.02f;
+                Assert.False(SleepChecks(60));
+                Assert.False(SleepVote.IsVoting);
+
+                // Off: the game's own check, which wants everyone in bed.
+                Cfg.RestVote.Entry.BoxedValue = false;
+                Assert.False(Game.instance.EverybodyIsTryingToSleep());
+            }
+            finally
+            {
+                ZNet.instance.Disconnect(friend);
+                ZDOMan.instance.DestroyZDO(bed);
+            }
+        }
+
+        // ---------------------------------------------------------------- 17. machine sound volumes
+
+        [Fact]
+        public void MachineVolume_ScalesItsLoopAndItsEffects_ThePersonalSwitchLeavesEffectsAlone()
+        {
+            IntSetting volume = SoundSystem.VolumeOf("Smelter");
+            Set(volume, 40);
+            GameObject sound = new GameObject("sfx_upk_smelt");
+            sound.transform.SetParent(HostSession.Prefabs.transform);
+            sound.AddComponent<ZSFX>();
+            _made.Add(sound);
+            GameObject proto = new GameObject("smelter");
+            proto.transform.SetParent(HostSession.Prefabs.transform);
+            proto.AddComponent<ZNetView>();
+            proto.AddComponent<Piece>();
+            Smelter smelter = proto.AddComponent<Smelter>();
+            smelter.m_produceEffects.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = sound } };
+            GameObject loop = new GameObject("loop");
+            loop.transform.SetParent(proto.transform);
+            loop.AddComponent<ZSFX>();
+            _made.Add(proto);
+
+            GameObject placed = UnityEngine.Object.Instantiate(proto, new Vector3(-25f, 0f, 25f), Quaternion.identity);
+            _made.Add(placed);
+            ZSFX hum = placed.GetComponentsInChildren<ZSFX>(true).Single();
+            Assert.Equal(0.4f, hum.m_volumeModifier, 3);
+            GameObject[] made = placed.GetComponent<Smelter>().m_produceEffects.Create(placed.transform.position, Quaternion.identity);
+            _made.AddRange(made);
+            Assert.Equal(0.4f, made[0].GetComponent<ZSFX>().m_volumeModifier, 3);
+
+            // A new volume reaches the machine already standing.
+            volume.Entry.BoxedValue = 70;
+            HostSession.Frames(1);
+            Assert.Equal(0.7f, hum.m_volumeModifier, 3);
+
+            // The player's own volume switch: the machine's effects play at the game's volume.
+            Set(Cfg.PoVolume, true);
+            HostSession.Frames(1);
+            made = placed.GetComponent<Smelter>().m_produceEffects.Create(placed.transform.position, Quaternion.identity);
+            _made.AddRange(made);
+            Assert.Equal(1f, made[0].GetComponent<ZSFX>().m_volumeModifier, 3);
+
+            // A piece no machine word matches gets no control.
+            GameObject wall = new GameObject("upk_wall");
+            wall.transform.SetParent(HostSession.Prefabs.transform);
+            wall.AddComponent<ZNetView>();
+            wall.AddComponent<Piece>();
+            _made.Add(wall);
+            GameObject built = UnityEngine.Object.Instantiate(wall, new Vector3(-29f, 0f, 25f), Quaternion.identity);
+            _made.Add(built);
+            Assert.Null(built.GetComponent<SoundScale>());
+        }
+    }
+}
