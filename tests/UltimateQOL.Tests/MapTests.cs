@@ -643,5 +643,43 @@ namespace UltimateQOL.Tests
                 try { if (System.IO.Directory.Exists(folder)) System.IO.Directory.Delete(folder, true); } catch { }
             }
         }
-    }
+
+        // ---- 2: map legend and pin filter ----------------------------------------------------------------------
+
+        [Fact]
+        public void ClickingALegendRowHidesThatPinKindAndASecondClickShowsItAgain()
+        {
+            Me();
+            Minimap map = Minimap.instance;
+            Minimap.PinData bed = map.AddPin(new Vector3(-260f, 0f, 260f), Minimap.PinType.Bed, "", false, false, 0L);
+            using (With(Cfg.PfMapIconLegend, true))
+            {
+                try
+                {
+                    map.SetMapMode(Minimap.MapMode.Large);
+                    Seconds(1f);
+                    Assert.True(MapIcons.IsShown(MapIcons.Beds));
+                    ClickRow(Translation.T("mic_beds"));
+                    Assert.False(MapIcons.IsShown(MapIcons.Beds));
+                    ClickRow(Translation.T("mic_beds"));
+                    Assert.True(MapIcons.IsShown(MapIcons.Beds));
+                }
+                finally
+                {
+                    if (!MapIcons.IsShown(MapIcons.Beds)) MapIcons.Toggle(MapIcons.Beds);
+                    map.RemovePin(bed);
+                    map.SetMapMode(Minimap.MapMode.Small);
+                    HostSession.Frames(1);
+                }
+            }
+        }
+
+        private static void ClickRow(string text)
+        {
+            int row = GuiLog.Controls.FindIndex(c => c.Kind == "Label" && c.Text == text);
+            Assert.True(row >= 0, "legend row not drawn: " + text);
+            GuiLog.Click(GuiLog.RectOf(row).center);
+            HostSession.Frames(2);
+        }
+}
 }

@@ -624,5 +624,46 @@ namespace UltimateQOL.Tests
                 Assert.True(me.CheckCanRemovePiece(piece));
             });
         }
+
+        // ---------------------------------------------------------------- 15. container window helpers
+
+        [Fact]
+        public void ChestIgnore_ClickingTheBoxBesideAnOpenChestTogglesItsFlag()
+        {
+            Loaded.Ensure();
+            InventoryGui gui = InventoryGui.instance;
+            RectTransform was = gui.m_container;
+            Container chest = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("piece_chest_wood"), new Vector3(-7f, 0f, 9f), Quaternion.identity).GetComponent<Container>();
+            chest.gameObject.SetActive(true);
+            try
+            {
+                Set(Cfg.ChestIgnoreOn, true);
+                // The host's inventory has no armor panel, so the box stands above the container panel.
+                RectTransform panel = new GameObject("container", typeof(RectTransform)).GetComponent<RectTransform>();
+                panel.sizeDelta = new Vector2(400f, 200f);
+                panel.position = new Vector3(600f, 400f, 0f);
+                gui.m_container = panel;
+                gui.Show(chest, 1);
+                HostSession.Frames(2);
+                ZDO z = chest.GetComponent<ZNetView>().GetZDO();
+                Assert.False(z.GetBool(ChestIgnore.Key, false));
+
+                for (int n = 0; n < 2; n++)
+                {
+                    int at = GuiLog.Controls.FindLastIndex(c => c.Text == T("chest_ignore_box"));
+                    Assert.True(at >= 0);
+                    GuiLog.Click(GuiLog.RectOf(at).center);
+                    HostSession.Frames(2);
+                    Assert.Equal(n == 0, z.GetBool(ChestIgnore.Key, false));
+                }
+            }
+            finally
+            {
+                gui.Hide();
+                if (gui.m_container != was) UnityEngine.Object.Destroy(gui.m_container.gameObject);
+                gui.m_container = was;
+                Loaded.Gone(chest);
+            }
+        }
     }
 }
