@@ -91,5 +91,31 @@ namespace UltimateQOL.Tests
             }
             HostSession.Frames(1);
         }
+
+        // Sets settings the way the file does (setting, value, ...); Dispose puts the old values back.
+        internal static System.IDisposable With(params object[] pairs)
+        {
+            return new Undo(pairs);
+        }
+
+        private sealed class Undo : System.IDisposable
+        {
+            private readonly List<KeyValuePair<Setting, object>> _old = new List<KeyValuePair<Setting, object>>();
+
+            internal Undo(object[] pairs)
+            {
+                for (int i = 0; i < pairs.Length; i += 2)
+                {
+                    Setting s = (Setting)pairs[i];
+                    _old.Add(new KeyValuePair<Setting, object>(s, s.Entry.BoxedValue));
+                    s.Entry.BoxedValue = pairs[i + 1];
+                }
+            }
+
+            public void Dispose()
+            {
+                for (int i = _old.Count - 1; i >= 0; i--) _old[i].Key.Entry.BoxedValue = _old[i].Value;
+            }
+        }
     }
 }

@@ -18,28 +18,8 @@ namespace UltimateQOL.Tests
             return Player.m_localPlayer;
         }
 
-        private sealed class Undo : IDisposable
-        {
-            private readonly List<KeyValuePair<Setting, object>> _old = new List<KeyValuePair<Setting, object>>();
-
-            internal Undo(object[] pairs)
-            {
-                for (int i = 0; i < pairs.Length; i += 2)
-                {
-                    Setting s = (Setting)pairs[i];
-                    _old.Add(new KeyValuePair<Setting, object>(s, s.Entry.BoxedValue));
-                    s.Entry.BoxedValue = pairs[i + 1];
-                }
-            }
-
-            public void Dispose()
-            {
-                for (int i = _old.Count - 1; i >= 0; i--) _old[i].Key.Entry.BoxedValue = _old[i].Value;
-            }
-        }
-
         /// <summary>Sets settings the way the file does (setting, value, setting, value...), undone on Dispose.</summary>
-        private static IDisposable With(params object[] pairs) { return new Undo(pairs); }
+        private static IDisposable With(params object[] pairs) { return Loaded.With(pairs); }
 
         private static ItemDrop.ItemData Shield()
         {
