@@ -126,13 +126,20 @@ namespace UltimateQOL.Tests
             return i < 0 ? t : t.Substring(0, i);
         }
 
+        // The coming full minute of the wall clock, at least 4 s away and never more than a minute: close to a minute's
+        // end, the next one is waited for, so the restart set for it is inside its last minute.
+        private static DateTime NextMinuteWithinTheLast()
+        {
+            DateTime now = DateTime.UtcNow;
+            if (now.Second >= 56) { System.Threading.Thread.Sleep((61 - now.Second) * 1000); now = DateTime.UtcNow; }
+            return now.Date.AddHours(now.Hour).AddMinutes(now.Minute + 1);
+        }
+
         [Fact]
         public void ScheduledRestart_WarnsCountsDownRefusesNewPlayers_ThenSavesAndQuits()
         {
             ZNet.m_isDedicated = true;
-            DateTime now = DateTime.UtcNow;
-            DateTime at = now.Date.AddHours(now.Hour).AddMinutes(now.Minute + 1);
-            if ((at - now).TotalSeconds < 4) at = at.AddMinutes(1);
+            DateTime at = NextMinuteWithinTheLast();
             Set(Cfg.RsWarn1, true);
             Set(Cfg.RsSkip, "");
             Set(Cfg.RsTimes, at.ToString("HH:mm", CultureInfo.InvariantCulture));
@@ -205,9 +212,7 @@ namespace UltimateQOL.Tests
         [Fact]
         public void RestartCancelledInTheLastMinute_StopsTheCountdown_AndNothingHappensOnADedicatedlessHost()
         {
-            DateTime now = DateTime.UtcNow;
-            DateTime at = now.Date.AddHours(now.Hour).AddMinutes(now.Minute + 1);
-            if ((at - now).TotalSeconds < 4) at = at.AddMinutes(1);
+            DateTime at = NextMinuteWithinTheLast();
             Set(Cfg.RsSkip, "");
             Set(Cfg.RsTimes, at.ToString("HH:mm", CultureInfo.InvariantCulture));
             Set(Cfg.RsEnabled, true);
