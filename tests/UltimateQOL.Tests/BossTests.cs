@@ -14,15 +14,8 @@ namespace UltimateQOL.Tests
         private static Player Me()
         {
             Loaded.Ensure();
-            Player p = Player.m_localPlayer;
-            if (p == null)
-            {
-                Game.instance.SpawnPlayer(Vector3.zero, false);
-                HostSession.Frames(1);
-                p = Player.m_localPlayer;
-            }
-            if (p.m_nview == null) p.m_nview = p.gameObject.AddComponent<ZNetView>();
-            return p;
+            // Ensure leaves a living, networked local player.
+            return Player.m_localPlayer;
         }
 
         /// <summary>Sets settings the way the file does (setting, value, ...), undone on Dispose.</summary>

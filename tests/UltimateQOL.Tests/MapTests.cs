@@ -12,14 +12,8 @@ namespace UltimateQOL.Tests
         private static Player Me()
         {
             Loaded.Ensure();
-            Player p = Player.m_localPlayer;
-            if (p == null)
-            {
-                Game.instance.SpawnPlayer(Vector3.zero, false);
-                HostSession.Frames(1);
-                p = Player.m_localPlayer;
-            }
-            return p;
+            // Ensure leaves a living, networked local player.
+            return Player.m_localPlayer;
         }
 
         private static IDisposable With(params object[] pairs) { return Loaded.With(pairs); }
