@@ -154,6 +154,8 @@ namespace UltimateQOL
                 if (found != null)
                 {
                     if (_wear && !me.IsItemEquiped(found)) me.EquipItem(found, true);
+                    // Taken: a second dropped piece of the same name must be found on its own.
+                    Before.Add(found);
                     Wanted.RemoveAt(i);
                     continue;
                 }

@@ -23,6 +23,17 @@ public class ArmorStand : MonoBehaviour
     public void Awake()
     {
         m_nview = GetComponent<ZNetView>();
+        if (m_nview != null && m_nview.IsValid()) m_nview.Register<int>("RPC_DropItem", RPC_DropItem);
+    }
+
+    // Drops what hangs on one slot at the drop point and empties the slot.
+    public void RPC_DropItem(long sender, int index)
+    {
+        GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(GetAttachedItem(index)) : null;
+        if (prefab == null) return;
+        Transform at = m_dropSpawnPoint != null ? m_dropSpawnPoint : transform;
+        ItemDrop.DropItem(prefab.GetComponent<ItemDrop>().m_itemData, 1, at.position, at.rotation);
+        m_nview.GetZDO().Set(index + "_item", "");
     }
 
     public bool HaveAttachment(int index)

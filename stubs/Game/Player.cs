@@ -77,7 +77,7 @@ public class Player : Humanoid
     public bool m_isLoading;
     public static bool m_enableAutoPickup = true;
     public bool m_autoRun;
-    public float m_lookYaw;
+    public Quaternion m_lookYaw = Quaternion.identity;
     public float m_lookPitch;
     public bool m_attached;
     public bool m_sleeping;
@@ -278,13 +278,13 @@ public class Player : Humanoid
 
     public void SetMouseLook(Vector2 mouseLook)
     {
-        m_lookYaw += mouseLook.x;
+        m_lookYaw *= Quaternion.Euler(0f, mouseLook.x, 0f);
         m_lookPitch = Mathf.Clamp(m_lookPitch - mouseLook.y, -89f, 89f);
     }
 
     public void FaceLookDirection()
     {
-        transform.rotation = Quaternion.Euler(0f, m_lookYaw, 0f);
+        transform.rotation = m_lookYaw;
     }
 
     // Picks up the loose items within reach, the ones the game lets be picked up and that fit.

@@ -35,6 +35,8 @@ namespace UnityEngine
                 ? new Event { type = EventType.MouseDown, mousePosition = clickAt.Value, button = 0 }
                 : new Event { type = EventType.Repaint };
             clickAt = null;
+            if (queuedEvent != null) Event.current = queuedEvent;
+            queuedEvent = null;
             GUIUtility.ResetControlIds();
             Controls.Clear();
             rects.Clear();
@@ -44,6 +46,14 @@ namespace UnityEngine
         }
 
         static Vector2? clickAt;
+
+        static Event queuedEvent;
+
+        // Queues any other input event (a right or shift click, a key): the next frame's OnGUI pass is this event.
+        public static void Queue(Event e)
+        {
+            queuedEvent = e;
+        }
 
         // Queues a left click: the next frame's OnGUI pass is a MouseDown at this GUI point instead of a Repaint.
         public static void Click(Vector2 at)

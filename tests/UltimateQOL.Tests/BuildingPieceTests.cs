@@ -336,6 +336,51 @@ namespace UltimateQOL.Tests
             }
         }
 
+        // ---- 7. "added by <mod>" lines --------------------------------------------------------
+
+        [Fact]
+        public void AddedBy_ModdedPieceAndItemNameTheirPlugin_TheGamesPieceNone()
+        {
+            Loaded.Ensure();
+            // Another plug-in, loaded by the loader, lists a piece and an item of its own.
+            BepInEx.BaseUnityPlugin addons = BepInEx.Bootstrap.Chainloader.LoadPlugin(typeof(TestAddons).Assembly.Location)[0];
+            GameObject piece = new GameObject("uq_addon_piece");
+            piece.transform.SetParent(HostSession.Prefabs.transform);
+            piece.AddComponent<Piece>().m_description = "A test piece";
+            GameObject item = HostSession.Item("uq_addon_item", "$uq_addon_item", 1, 1f);
+            PieceManager.BuildPiece.Added.AddRange(new[] { piece, item });
+            GameObject hammer = HostSession.Item("uq_addon_hammer", "$item_hammer", 1, 1f);
+            PieceTable table = hammer.AddComponent<PieceTable>();
+            GameObject chest = ZNetScene.instance.GetPrefab("piece_chest_wood");
+            table.m_pieces.AddRange(new[] { chest, piece });
+            hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = table;
+            ObjectDB.instance.m_items.AddRange(new[] { hammer, item });
+            TMPro.TMP_Text desc = new GameObject("uq_piece_desc").AddComponent<TMPro.TextMeshProUGUI>();
+            Hud.instance.m_pieceDescription = desc;
+            string line = "<color=white>" + Translation.T("build_added_by", "<color=orange>Test Addons</color>") + "</color>";
+            Action[] undo = { Set(Cfg.BuildPieceMod, true), Set(Cfg.ItemMod, true) };
+            try
+            {
+                Hud.instance.SetupPieceInfo(piece.GetComponent<Piece>());
+                Assert.Equal("A test piece\n" + line, desc.text);
+                string tip = ItemDrop.ItemData.GetTooltip(item.GetComponent<ItemDrop>().m_itemData, 1, false, 0f, -1, false);
+                Assert.EndsWith("\n" + line, tip);
+
+                Hud.instance.SetupPieceInfo(chest.GetComponent<Piece>());
+                Assert.DoesNotContain("\n", desc.text);
+            }
+            finally
+            {
+                Undo(undo);
+                Hud.instance.m_pieceDescription = null;
+                ObjectDB.instance.m_items.Remove(hammer);
+                ObjectDB.instance.m_items.Remove(item);
+                PieceManager.BuildPiece.Added.Clear();
+                BepInEx.Bootstrap.Chainloader.PluginInfos.Remove("uq.test.addons");
+                Loaded.Gone(addons.gameObject, desc.gameObject, piece, item, hammer);
+            }
+        }
+
         // ---- 11. station and device panel --------------------------------------------------
 
         // Holds the panel key for this frame and uses the object, as the player does.
@@ -447,6 +492,39 @@ namespace UltimateQOL.Tests
                 ObjectDB.instance.m_items.Remove(sword);
                 Undo(undo);
                 Loaded.Gone(stand, prefab, sword);
+            }
+        }
+
+        [Fact]
+        public void StandSwap_KeyOnAFullStand_TakesItsSwordsBackAndWearsOne_HangsTheWornSword()
+        {
+            Loaded.Ensure();
+            ArmorStand stand = Stand(new Vector3(0f, 0f, -3f), out GameObject prefab);
+            GameObject old = Sword("uq_full_old");
+            GameObject worn = Sword("uq_full_worn");
+            Action[] undo = { Set(Cfg.StandSwap, true), Set(Cfg.StandSwapKey, "G") };
+            try
+            {
+                for (int i = 0; i < 2; i++) Assert.True(stand.UseItem(stand.m_slots[i].m_switch, Me, Give(old)));
+                ItemDrop.ItemData item = Give(worn);
+                Me.EquipItem(item);
+                Me.m_hovering = stand.gameObject;
+                Input.PressKey(KeyCode.G);
+                HostSession.Frames(10);
+                Assert.False(StandSwap.Busy);
+                Assert.Equal("uq_full_worn", stand.GetAttachedItem(0));
+                Assert.False(stand.HaveAttachment(1));
+                List<ItemDrop.ItemData> back = Me.GetInventory().GetAllItems().FindAll(i => i.m_dropPrefab == old);
+                Assert.Equal(2, back.Count);
+                Assert.Contains(back, i => Me.IsItemEquiped(i));
+            }
+            finally
+            {
+                Me.m_hovering = null;
+                ObjectDB.instance.m_items.Remove(old);
+                ObjectDB.instance.m_items.Remove(worn);
+                Undo(undo);
+                Loaded.Gone(stand, prefab, old, worn);
             }
         }
 
@@ -582,5 +660,19 @@ namespace UltimateQOL.Tests
                 HostSession.Frames(1);
             }
         }
+    }
+}
+
+// Another mod's plug-in, and the piece manager list it keeps its pieces and items in.
+[BepInEx.BepInPlugin("uq.test.addons", "Test Addons", "1.0.0")]
+public sealed class TestAddons : BepInEx.BaseUnityPlugin
+{
+}
+
+namespace PieceManager
+{
+    public static class BuildPiece
+    {
+        public static List<GameObject> Added = new List<GameObject>();
     }
 }

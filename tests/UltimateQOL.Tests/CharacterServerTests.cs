@@ -525,18 +525,6 @@ namespace UltimateQOL.Tests
 
         // ---------------------------------------------------------------- admin page: archive and resume
 
-        private static List<ZPackage> Capture(string rpc, Action act)
-        {
-            ZRoutedRpc r = ZRoutedRpc.instance;
-            int hash = rpc.GetStableHashCode();
-            Delegate real = r.m_functions[hash];
-            List<ZPackage> got = new List<ZPackage>();
-            r.m_functions[hash] = (Action<long, ZPackage>)((sender, pkg) => got.Add(pkg));
-            try { act(); }
-            finally { r.m_functions[hash] = real; }
-            return got;
-        }
-
         [Fact]
         public void AdminPage_ArchivePutsEveryCharacterAside_TheNextJoinRegistersAgain()
         {
@@ -602,7 +590,7 @@ namespace UltimateQOL.Tests
             {
                 ZPackage op = new ZPackage();
                 op.Write(1);
-                List<ZPackage> res = Capture(CdNet.RpcAdminRes, () => ZRoutedRpc.instance.InvokeRoutedRPCAs(admin.Peer.m_uid, ZNet.GetUID(), CdNet.RpcAdmin, op));
+                List<ZPackage> res = Loaded.Capture(CdNet.RpcAdminRes, () => ZRoutedRpc.instance.InvokeRoutedRPCAs(admin.Peer.m_uid, ZNet.GetUID(), CdNet.RpcAdmin, op));
                 Assert.Equal("mg_denied_master_only", Assert.Single(res).ReadString());
                 Assert.Equal(generation, CdServer.Store.Generation);
                 Assert.Null(CdServer.AdminBlock(1));

@@ -67,19 +67,6 @@ namespace UltimateQOL.Tests
             return peer;
         }
 
-        // What this process sends under a routed RPC name while act runs (the handler is held back meanwhile).
-        private static List<ZPackage> Capture(string rpc, Action act)
-        {
-            ZRoutedRpc r = ZRoutedRpc.instance;
-            int hash = rpc.GetStableHashCode();
-            Delegate real = r.m_functions[hash];
-            List<ZPackage> got = new List<ZPackage>();
-            r.m_functions[hash] = (Action<long, ZPackage>)((sender, pkg) => got.Add(pkg));
-            try { act(); }
-            finally { r.m_functions[hash] = real; }
-            return got;
-        }
-
         // This game as a client of the server ServerUid, for the length of act.
         private static void AsClient(Action act)
         {
@@ -120,7 +107,7 @@ namespace UltimateQOL.Tests
         {
             Set(Cfg.StorageRange, 31f);
             ZNetPeer astrid = null;
-            List<ZPackage> full = Capture(RpcFull, () => astrid = Join("Astrid", 71001, true));
+            List<ZPackage> full = Loaded.Capture(RpcFull, () => astrid = Join("Astrid", 71001, true));
             Assert.Single(full);
 
             // On the player's side: its own file says 12, the server's snapshot says 31 and that it is an admin.
@@ -132,7 +119,7 @@ namespace UltimateQOL.Tests
                 FromServer(RpcFull, full[0]);
                 Assert.Equal(31f, Cfg.StorageRange.Value);
                 Assert.True(ConfigSync.ServerSaysAdmin && ConfigSync.LocalCanEdit);
-                set = Capture(RpcSet, () => Assert.True(ConfigSync.RequestChange(Cfg.StorageRange, 44f) > 0));
+                set = Loaded.Capture(RpcSet, () => Assert.True(ConfigSync.RequestChange(Cfg.StorageRange, 44f) > 0));
             });
             Assert.Single(set);
             ConfigSync.ResetSession();
@@ -164,10 +151,10 @@ namespace UltimateQOL.Tests
             Assert.True(Cfg.TombOwnerOnly.Value);
 
             // The host's edit goes out as a delta; a personal setting's does not.
-            List<ZPackage> delta = Capture(RpcDelta, () => Set(Cfg.StorageRange, 37f));
+            List<ZPackage> delta = Loaded.Capture(RpcDelta, () => Set(Cfg.StorageRange, 37f));
             Assert.Single(delta);
-            Assert.Empty(Capture(RpcDelta, () => Set(Cfg.PanelKey, "F4")));
-            List<ZPackage> full = Capture(RpcFull, () => Join("Dagny", 71003, false));
+            Assert.Empty(Loaded.Capture(RpcDelta, () => Set(Cfg.PanelKey, "F4")));
+            List<ZPackage> full = Loaded.Capture(RpcFull, () => Join("Dagny", 71003, false));
             full[0].SetPos(0);
             string snapshot = System.Text.Encoding.UTF8.GetString(full[0].GetArray());
             Assert.Contains(Cfg.StorageRange.Key, snapshot);
@@ -195,7 +182,7 @@ namespace UltimateQOL.Tests
         {
             Time.frameStep = 0.5f;
             List<ZPackage> hellos = null;
-            AsClient(() => hellos = Capture(RpcHello, () => HostSession.Frames(130)));
+            AsClient(() => hellos = Loaded.Capture(RpcHello, () => HostSession.Frames(130)));
             Assert.Equal(4, hellos.Count);
         }
 
@@ -307,9 +294,9 @@ namespace UltimateQOL.Tests
             ZNetPeer plain = Join("Jarl", 71022, false);
             ZPackage ask = new ZPackage();
             ask.Write(1);
-            List<ZPackage> toAdmin = Capture(Diag.RpcRes, () => ZRoutedRpc.instance.InvokeRoutedRPCAs(admin.m_uid, ZNet.GetUID(), Diag.RpcReq, ask));
+            List<ZPackage> toAdmin = Loaded.Capture(Diag.RpcRes, () => ZRoutedRpc.instance.InvokeRoutedRPCAs(admin.m_uid, ZNet.GetUID(), Diag.RpcReq, ask));
             ask.SetPos(0);
-            List<ZPackage> toPlain = Capture(Diag.RpcRes, () => ZRoutedRpc.instance.InvokeRoutedRPCAs(plain.m_uid, ZNet.GetUID(), Diag.RpcReq, ask));
+            List<ZPackage> toPlain = Loaded.Capture(Diag.RpcRes, () => ZRoutedRpc.instance.InvokeRoutedRPCAs(plain.m_uid, ZNet.GetUID(), Diag.RpcReq, ask));
             toAdmin[0].SetPos(0); toAdmin[0].ReadInt();
             toPlain[0].SetPos(0); toPlain[0].ReadInt();
             Assert.Contains("core test warning", toAdmin[0].ReadString());
@@ -325,7 +312,7 @@ namespace UltimateQOL.Tests
             AsClient(() =>
             {
                 FromServer(RpcFull, full);
-                List<ZPackage> asked = Capture(Diag.RpcReq, () => HostSession.Command(Plugin.CheckCommand));
+                List<ZPackage> asked = Loaded.Capture(Diag.RpcReq, () => HostSession.Command(Plugin.CheckCommand));
                 Assert.Single(asked);
                 Assert.Equal(Translation.T("diag_server_wait"), console.m_chatBuffer.Last());
                 FromServer(Diag.RpcRes, toPlain[0]);
@@ -389,9 +376,9 @@ namespace UltimateQOL.Tests
             try
             {
                 Set(Cfg.AdminAllowedCommands, "Core_Cheat");
-                List<ZPackage> full = Capture(RpcFull, () => Join("Knut", 71031, true));
+                List<ZPackage> full = Loaded.Capture(RpcFull, () => Join("Knut", 71031, true));
                 Set(Cfg.DevAllCommands, true);
-                List<ZPackage> all = Capture(RpcFull, () => Join("Leif", 71032, true));
+                List<ZPackage> all = Loaded.Capture(RpcFull, () => Join("Leif", 71032, true));
                 Terminal.m_cheat = true;
                 AsClient(() =>
                 {
@@ -623,7 +610,7 @@ namespace UltimateQOL.Tests
                 // A player who is no admin sends a text of his own: nothing changes.
                 ZNetPeer plain = Join("Olaf", 71051, false);
                 put["core_word"] = new ModText { Text = "Core forged" };
-                List<ZPackage> sent = Capture(ModTexts.RpcPut, () => ModTexts.Send("English", put, false));
+                List<ZPackage> sent = Loaded.Capture(ModTexts.RpcPut, () => ModTexts.Send("English", put, false));
                 sent[0].SetPos(0);
                 ZRoutedRpc.instance.InvokeRoutedRPCAs(plain.m_uid, ZNet.GetUID(), ModTexts.RpcPut, sent[0]);
                 Assert.Equal("Core hello", Localization.instance.Localize("$core_word"));
@@ -762,7 +749,7 @@ namespace UltimateQOL.Tests
             set.Write(2);
             set.Write(777);
             body(set);
-            List<ZPackage> replies = Capture("Cynotix.UQ.CfgReply",
+            List<ZPackage> replies = Loaded.Capture("Cynotix.UQ.CfgReply",
                 () => ZRoutedRpc.instance.InvokeRoutedRPCAs(from.m_uid, ZNet.GetUID(), RpcSet, set));
             Assert.Single(replies);
             replies[0].SetPos(0);
@@ -829,9 +816,9 @@ namespace UltimateQOL.Tests
             ZNetPeer peer = Join("Sigurd", 71071, false);
             ZPackage ask = new ZPackage();
             ask.Write(1);
-            Assert.Single(Capture(Diag.RpcRes, () => ZRoutedRpc.instance.InvokeRoutedRPCAs(peer.m_uid, ZNet.GetUID(), Diag.RpcReq, ask)));
+            Assert.Single(Loaded.Capture(Diag.RpcRes, () => ZRoutedRpc.instance.InvokeRoutedRPCAs(peer.m_uid, ZNet.GetUID(), Diag.RpcReq, ask)));
             ask.SetPos(0);
-            Assert.Empty(Capture(Diag.RpcRes, () => ZRoutedRpc.instance.InvokeRoutedRPCAs(peer.m_uid, ZNet.GetUID(), Diag.RpcReq, ask)));
+            Assert.Empty(Loaded.Capture(Diag.RpcRes, () => ZRoutedRpc.instance.InvokeRoutedRPCAs(peer.m_uid, ZNet.GetUID(), Diag.RpcReq, ask)));
 
             try
             {

@@ -92,6 +92,19 @@ namespace UltimateQOL.Tests
             HostSession.Frames(1);
         }
 
+        // What this process sends under a routed RPC name while act runs (the handler is held back meanwhile).
+        internal static List<ZPackage> Capture(string rpc, System.Action act)
+        {
+            ZRoutedRpc r = ZRoutedRpc.instance;
+            int hash = rpc.GetStableHashCode();
+            System.Delegate real = r.m_functions[hash];
+            List<ZPackage> got = new List<ZPackage>();
+            r.m_functions[hash] = (System.Action<long, ZPackage>)((sender, pkg) => got.Add(pkg));
+            try { act(); }
+            finally { r.m_functions[hash] = real; }
+            return got;
+        }
+
         // Sets settings the way the file does (setting, value, ...); Dispose puts the old values back.
         internal static System.IDisposable With(params object[] pairs)
         {

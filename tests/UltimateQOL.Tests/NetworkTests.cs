@@ -57,25 +57,12 @@ namespace UltimateQOL.Tests
             return Join(name, uid, admin, out ZLoopbackSocket _);
         }
 
-        // What this process sends under a routed RPC name while act runs (the handler is held back meanwhile).
-        private static List<ZPackage> Capture(string rpc, Action act)
-        {
-            ZRoutedRpc r = ZRoutedRpc.instance;
-            int hash = rpc.GetStableHashCode();
-            Delegate real = r.m_functions[hash];
-            List<ZPackage> got = new List<ZPackage>();
-            r.m_functions[hash] = (Action<long, ZPackage>)((sender, pkg) => got.Add(pkg));
-            try { act(); }
-            finally { r.m_functions[hash] = real; }
-            return got;
-        }
-
         // A management action as the peer's game sends it; the result key it gets back.
         private static string Act(ZNetPeer actor, int action, string id, string text)
         {
             ZPackage p = new ZPackage();
             p.Write(action); p.Write(id); p.Write(text);
-            List<ZPackage> res = Capture(Management.RpcResult, () => ZRoutedRpc.instance.InvokeRoutedRPCAs(actor.m_uid, ZNet.GetUID(), Management.RpcDo, p));
+            List<ZPackage> res = Loaded.Capture(Management.RpcResult, () => ZRoutedRpc.instance.InvokeRoutedRPCAs(actor.m_uid, ZNet.GetUID(), Management.RpcDo, p));
             Assert.Single(res);
             return res[0].ReadString();
         }
@@ -96,7 +83,7 @@ namespace UltimateQOL.Tests
             ZNetPeer ulf = Join("Ulf", 72002, false);
             string reason = "griefing-" + Guid.NewGuid().ToString("N").Substring(0, 6);
             string result = null;
-            List<ZPackage> notice = Capture(Management.RpcNotice, () => result = Act(ragna, Management.ActKick, "ulf-net", reason));
+            List<ZPackage> notice = Loaded.Capture(Management.RpcNotice, () => result = Act(ragna, Management.ActKick, "ulf-net", reason));
 
             Assert.Equal("mg_kicked", result);
             Assert.Single(notice);
@@ -172,7 +159,7 @@ namespace UltimateQOL.Tests
             mods[0] = new MgEntry { Id = ours.Id, Name = ours.Name, Extra = "0.0.1" };
             mods.Add(new MgEntry { Id = "someone.else.mod", Name = "Else", Extra = "1.0" });
 
-            List<ZPackage> notice = Capture(Management.RpcNotice,
+            List<ZPackage> notice = Loaded.Capture(Management.RpcNotice,
                 () => ZRoutedRpc.instance.InvokeRoutedRPCAs(erik.m_uid, ZNet.GetUID(), Management.RpcMods, ModList(mods)));
 
             Assert.Single(notice);
@@ -196,14 +183,14 @@ namespace UltimateQOL.Tests
             List<MgEntry> same = Management.LocalMods();
             List<MgEntry> none = new List<MgEntry>();
             // Off: even a client with nothing stays.
-            Assert.Empty(Capture(Management.RpcNotice, () => ZRoutedRpc.instance.InvokeRoutedRPCAs(astrid.m_uid, ZNet.GetUID(), Management.RpcMods, ModList(none))));
+            Assert.Empty(Loaded.Capture(Management.RpcNotice, () => ZRoutedRpc.instance.InvokeRoutedRPCAs(astrid.m_uid, ZNet.GetUID(), Management.RpcMods, ModList(none))));
             Set(Cfg.MgModCheck, true);
-            Assert.Empty(Capture(Management.RpcNotice, () => ZRoutedRpc.instance.InvokeRoutedRPCAs(astrid.m_uid, ZNet.GetUID(), Management.RpcMods, ModList(same))));
+            Assert.Empty(Loaded.Capture(Management.RpcNotice, () => ZRoutedRpc.instance.InvokeRoutedRPCAs(astrid.m_uid, ZNet.GetUID(), Management.RpcMods, ModList(same))));
             // A harmless mistake: a list cut short is not read as "no mods".
             ZPackage cut = new ZPackage();
             cut.Write(3);
             cut.Write("only.one");
-            Assert.Empty(Capture(Management.RpcNotice, () => ZRoutedRpc.instance.InvokeRoutedRPCAs(astrid.m_uid, ZNet.GetUID(), Management.RpcMods, cut)));
+            Assert.Empty(Loaded.Capture(Management.RpcNotice, () => ZRoutedRpc.instance.InvokeRoutedRPCAs(astrid.m_uid, ZNet.GetUID(), Management.RpcMods, cut)));
             HostSession.Frames(100);
             Assert.Contains(astrid, ZNet.instance.GetPeers());
         }
@@ -221,7 +208,7 @@ namespace UltimateQOL.Tests
             yrsaEnd.m_queuedBytes = 3072;
             ZPackage ask = new ZPackage();
             ask.Write(ConnectionStats.Proto);
-            List<ZPackage> got = Capture(ConnectionStats.RpcData,
+            List<ZPackage> got = Loaded.Capture(ConnectionStats.RpcData,
                 () => ZRoutedRpc.instance.InvokeRoutedRPCAs(yrsa.m_uid, ZNet.GetUID(), ConnectionStats.RpcReq, ask));
 
             CnSnapshot snap = CnSnapshot.Read(Assert.Single(got));
@@ -239,9 +226,9 @@ namespace UltimateQOL.Tests
             ZNetPeer plain = Join("Dagny", 72072, false);
             ZPackage Ask() { ZPackage p = new ZPackage(); p.Write(ConnectionStats.Proto); return p; }
             // A player who is not an admin asks (a harmless mistake): no answer.
-            Assert.Empty(Capture(ConnectionStats.RpcData, () => ZRoutedRpc.instance.InvokeRoutedRPCAs(plain.m_uid, ZNet.GetUID(), ConnectionStats.RpcReq, Ask())));
+            Assert.Empty(Loaded.Capture(ConnectionStats.RpcData, () => ZRoutedRpc.instance.InvokeRoutedRPCAs(plain.m_uid, ZNet.GetUID(), ConnectionStats.RpcReq, Ask())));
             // An admin asking twice in the same second is answered once.
-            Assert.Single(Capture(ConnectionStats.RpcData, () =>
+            Assert.Single(Loaded.Capture(ConnectionStats.RpcData, () =>
             {
                 ZRoutedRpc.instance.InvokeRoutedRPCAs(admin.m_uid, ZNet.GetUID(), ConnectionStats.RpcReq, Ask());
                 ZRoutedRpc.instance.InvokeRoutedRPCAs(admin.m_uid, ZNet.GetUID(), ConnectionStats.RpcReq, Ask());

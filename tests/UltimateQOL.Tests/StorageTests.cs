@@ -86,6 +86,16 @@ namespace UltimateQOL.Tests
             HostSession.Frames(frames);
         }
 
+        // Queues a press on the list row that shows this item's name, as the next frame's GUI event.
+        static void ClickRow(string token, int button = 0, bool shift = false)
+        {
+            ChestSearch.LocalName(token, out string name, out _);
+            int row = GuiLog.Controls.FindIndex(c => c.Kind == "Label" && c.Text == name);
+            Assert.True(row >= 0, "no row for " + name);
+            GuiLog.Queue(new Event { type = EventType.MouseDown, mousePosition = GuiLog.RectOf(row).center, button = button, shift = shift });
+            HostSession.Frames(1);
+        }
+
         // A message shown from the key's text (up to its first placeholder), in whatever language is loaded.
         static bool Said(string key)
         {
@@ -293,6 +303,56 @@ namespace UltimateQOL.Tests
             finally { ChestTake.Cancel(); Gone(a, b); Undo(back, keep); }
         }
 
+        [Fact]
+        public void NearbyPanelRowsTakeAStackOneOrAPickedAmount()
+        {
+            Loaded.Ensure();
+            Vector3 at = new Vector3(1650f, 0f, 0f);
+            Action back = Spot(at);
+            Action on = Set(Cfg.NearbyChests, true);
+            Container chest = Chest(at + Vector3.right * 3f);
+            InventoryGui gui = InventoryGui.instance;
+            RectTransform was = gui.m_player;
+            try
+            {
+                RectTransform window = new GameObject("player", typeof(RectTransform)).GetComponent<RectTransform>();
+                window.sizeDelta = new Vector2(400f, 300f);
+                window.position = new Vector3(500f, 500f, 0f);
+                gui.m_player = window;
+                HostSession.Frames(1);
+                chest.GetInventory().AddItem(Stack("Stone", 50));
+                chest.GetInventory().AddItem(Stack("Stone", 10));
+                gui.Show(null);
+                HostSession.Frames(2);
+                Inventory own = Me.GetInventory();
+
+                ClickRow("$item_stone");
+                HostSession.Frames(30);
+                Assert.Equal(50, own.CountItems("$item_stone"));
+
+                ClickRow("$item_stone", 1);
+                HostSession.Frames(30);
+                Assert.Equal(51, own.CountItems("$item_stone"));
+
+                ClickRow("$item_stone", 0, true);
+                Assert.True(TakeAmount.IsOpen);
+                GuiLog.Type("uq_take_amount", "4");
+                GuiLog.Press(Translation.T("ta_take"));
+                HostSession.Frames(30);
+                Assert.Equal(55, own.CountItems("$item_stone"));
+                Assert.Equal(5, chest.GetInventory().CountItems("$item_stone"));
+            }
+            finally
+            {
+                TakeAmount.CloseFor();
+                gui.Hide();
+                if (gui.m_player != was) UnityEngine.Object.Destroy(gui.m_player.gameObject);
+                gui.m_player = was;
+                Gone(chest);
+                Undo(back, on);
+            }
+        }
+
         // ---- 4. chest finder ---------------------------------------------------------------
 
         [Fact]
@@ -310,6 +370,66 @@ namespace UltimateQOL.Tests
                 Assert.True(ChestSearch.Open);
             }
             finally { Input.PressKey(KeyCode.Escape); HostSession.Frames(2); ChestSearch.CloseKeepTake(); Undo(back, on); }
+        }
+
+        [Fact]
+        public void LocateMakesMatchingChestsGlowAndTurnsToTheNearestAndTakePulls()
+        {
+            Loaded.Ensure();
+            Vector3 at = new Vector3(1750f, 0f, 0f);
+            Action back = Spot(at);
+            Action[] set = { Set(Cfg.ChestFinder, true), Set(Cfg.ChestFinderTake, true) };
+            Container near = Chest(at + Vector3.right * 3f);
+            Container far = Chest(at + Vector3.forward * 10f);
+            Container other = Chest(at + Vector3.left * 3f);
+            float step = Time.frameStep;
+            try
+            {
+                HostSession.Frames(1);
+                near.GetInventory().AddItem(Stack("Stone", 3));
+                far.GetInventory().AddItem(Stack("Stone", 4));
+                other.GetInventory().AddItem(Stack("Wood", 5));
+                Input.PressKey(Cfg.ChestFinderModifier.Value);
+                Press(Cfg.ChestFinderKey.Value);
+
+                ClickRow("$item_stone");
+                GuiLog.Press(Translation.T("find_locate"));
+                HostSession.Frames(30);
+
+                Assert.False(ChestSearch.Open);
+                Assert.NotNull(near.GetComponent<ChestFindPulse>());
+                Assert.NotNull(far.GetComponent<ChestFindPulse>());
+                Assert.Null(other.GetComponent<ChestFindPulse>());
+                Assert.True((Me.m_lookYaw * Vector3.forward - Vector3.right).magnitude < 0.01f);
+                Time.frameStep = 1f;
+                HostSession.Frames(31);
+                Time.frameStep = step;
+                Assert.True(near.GetComponent<ChestFindPulse>() == null);
+
+                // Take: the amount picker opens over the finder, Enter takes what it offers (all 7).
+                Input.PressKey(Cfg.ChestFinderModifier.Value);
+                Press(Cfg.ChestFinderKey.Value);
+                ClickRow("$item_stone");
+                GuiLog.Press(Translation.T("ta_take"));
+                HostSession.Frames(1);
+                Assert.True(TakeAmount.IsOpen);
+                GuiLog.Queue(new Event { type = EventType.KeyDown, keyCode = KeyCode.Return });
+                HostSession.Frames(30);
+
+                Assert.Equal(7, Me.GetInventory().CountItems("$item_stone"));
+                Assert.Equal(0, near.GetInventory().CountItems("$item_stone") + far.GetInventory().CountItems("$item_stone"));
+                Assert.False(ChestSearch.Open);
+            }
+            finally
+            {
+                Time.frameStep = step;
+                TakeAmount.CloseFor(ChestTake.FromSearch);
+                ChestSearch.CloseKeepTake();
+                ChestTake.Cancel(ChestTake.FromSearch);
+                Me.m_lookYaw = Quaternion.identity;
+                Gone(near, far, other);
+                Undo(back, set[0], set[1]);
+            }
         }
 
         // ---- 5. chest contents on hover ----------------------------------------------------
