@@ -12,6 +12,7 @@ public class FejdStartup : MonoBehaviour
     public GameObject m_mainMenu;
     public GameObject m_connectionFailedPanel;
     public TMP_Text m_connectionFailedError;
+    private ServerJoinData m_joinServer;
 
     public void Awake()
     {
@@ -31,6 +32,13 @@ public class FejdStartup : MonoBehaviour
     public void JoinServer()
     {
         Debug.Log("Joining server");
+    }
+
+    // A join asked for from the menu: the server is kept, then joined.
+    private void ProceedJoinRequest(ServerJoinData joinData)
+    {
+        m_joinServer = joinData;
+        JoinServer();
     }
 
     public void OnJoinServer()

@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
+using HarmonyLib;
 using Host;
+using Steamworks;
 using UnityEngine;
 using Xunit;
 
@@ -149,6 +152,82 @@ namespace UltimateQOL.Tests
         private static int Shown(string text)
         {
             return MessageHud.instance.m_shown.FindAll(m => m == text).Count;
+        }
+
+        // The main menu on screen, recent_servers.txt holding these lines and no servers.txt; the game reads both once a run,
+        // so the quick connect reads them afresh.
+        private FejdStartup MainMenu(string recent)
+        {
+            string file = Path.Combine(ModPaths.Root, "recent_servers.txt");
+            string pinned = Path.Combine(ModPaths.Root, "servers.txt");
+            FieldInfo loaded = AccessTools.Field(typeof(QuickConnect), "_loaded");
+            Directory.CreateDirectory(ModPaths.Root);
+            File.Delete(pinned);
+            File.WriteAllText(file, recent);
+            loaded.SetValue(null, false);
+            _undo.Add(() =>
+            {
+                QuickConnect.OnSessionEnd();
+                Background.Wait(5000);
+                File.Delete(file);
+                File.Delete(pinned);
+                loaded.SetValue(null, false);
+            });
+            GameObject menu = new GameObject("panel_menu");
+            _made.Add(menu);
+            GameObject main = new GameObject("main");
+            main.transform.SetParent(menu.transform);
+            FejdStartup start = menu.AddComponent<FejdStartup>();
+            start.m_mainMenu = main;
+            _undo.Add(() => { if (FejdStartup.instance == start) FejdStartup.instance = null; });
+            HostSession.Frames(2);
+            return start;
+        }
+
+        // A server at the other end of mine that asks for a password, notes the one it gets and refuses it.
+        private static ZRpc PasswordServer(out ZLoopbackSocket mine, List<string> got)
+        {
+            ZLoopbackSocket.CreatePair("me", "play.example", out mine, out ZLoopbackSocket theirs);
+            ZRpc server = new ZRpc(theirs);
+            server.Register("ServerHandshake", rpc => rpc.Invoke("ClientHandshake", true));
+            server.Register<ZPackage>("PeerInfo", (rpc, pkg) =>
+            {
+                pkg.ReadLong(); pkg.ReadString(); pkg.ReadUInt(); pkg.ReadVector3(); pkg.ReadString();
+                got.Add(pkg.ReadString());
+                rpc.Invoke("Error", (int)ZNet.ConnectionStatus.ErrorPassword);
+            });
+            return server;
+        }
+
+        // This game joins that server as a client for the length of act, then the session ends as the engine ends it
+        // (ZNet destroyed); the world is put back as the server it was.
+        private static void Session(ZRpc server, ZLoopbackSocket mine, Action act)
+        {
+            ZNet net = ZNet.instance;
+            ZDOMan zdos = ZDOMan.s_instance;
+            ZRoutedRpc routed = ZRoutedRpc.s_instance;
+            MgRole role = Management.LocalRole;
+            MgData data = Management.Data;
+            string name = Management.ServerName;
+            ZNet.m_isServer = false;
+            try
+            {
+                net.Connect(mine);
+                for (int i = 0; i < 3; i++) { server.Update(0f); HostSession.Frames(1); }
+                act();
+                AccessTools.Method(typeof(ZNet), "OnDestroy").Invoke(net, null);
+            }
+            finally
+            {
+                ZNet.m_instance = net;
+                ZDOMan.s_instance = zdos;
+                ZRoutedRpc.s_instance = routed;
+                ZNet.m_isServer = true;
+                ZNet.m_connectionStatus = ZNet.ConnectionStatus.Connected;
+                Management.LocalRole = role;
+                Management.Data = data;
+                Management.ServerName = name;
+            }
         }
 
         // ---------------------------------------------------------------- 1. open and close
@@ -513,25 +592,76 @@ namespace UltimateQOL.Tests
         [Fact]
         public void QuickConnect_TheMainMenuListsTheLastServer_AndWritesTheServersTemplate()
         {
-            string pinned = Path.Combine(ModPaths.Root, "servers.txt");
-            string recent = Path.Combine(ModPaths.Root, "recent_servers.txt");
-            Directory.CreateDirectory(ModPaths.Root);
-            if (File.Exists(pinned)) File.Delete(pinned);
-            File.WriteAllText(recent, "d\tplay.example\t2456\t\tsecret\tPanel Town\t0\n");
-            _undo.Add(() => { File.Delete(recent); File.Delete(pinned); });
-
-            GameObject menu = new GameObject("panel_menu");
-            _made.Add(menu);
-            GameObject main = new GameObject("main");
-            main.transform.SetParent(menu.transform);
-            FejdStartup start = menu.AddComponent<FejdStartup>();
-            start.m_mainMenu = main;
-            _undo.Add(() => { if (FejdStartup.instance == start) FejdStartup.instance = null; });
-            HostSession.Frames(2);
-
+            MainMenu("d\tplay.example\t2456\t\tsecret\tPanel Town\t0\n");
             AssertDrawn(T("qc_title"));
             AssertDrawn("Panel Town");
-            Assert.Contains("NAME:IP:PORT:PASSWORD", File.ReadAllText(pinned));
+            Assert.Contains("NAME:IP:PORT:PASSWORD", File.ReadAllText(Path.Combine(ModPaths.Root, "servers.txt")));
+        }
+
+        [Fact]
+        public void QuickConnect_ConnectSendsTheSavedPasswordAtTheHandshake_AndARefusalForgetsIt()
+        {
+            MainMenu("d\tplay.example\t2456\t\tsecret\tPanel Town\t0\n");
+            List<string> got = new List<string>();
+            ZRpc server = PasswordServer(out ZLoopbackSocket mine, got);
+            Click(T("qc_connect"));
+            Session(server, mine, () =>
+            {
+                Assert.Equal(new[] { "secret" }, got.ToArray());
+                Assert.Equal(ZNet.ConnectionStatus.ErrorPassword, ZNet.GetConnectionStatus());
+            });
+            Assert.True(Background.Wait(5000));
+            string saved = File.ReadAllText(Path.Combine(ModPaths.Root, "recent_servers.txt"));
+            Assert.Contains("play.example\t2456", saved);
+            Assert.DoesNotContain("secret", saved);
+        }
+
+        [Fact]
+        public void QuickConnect_APasswordTypedByHandGoesInsteadOfTheSavedOne_AndItsRefusalForgetsNothing()
+        {
+            MainMenu("d\tplay.example\t2456\t\tsecret\tPanel Town\t0\n");
+            FejdStartup.ServerPassword = "guess";
+            _undo.Add(() => FejdStartup.ServerPassword = null);
+            List<string> got = new List<string>();
+            ZRpc server = PasswordServer(out ZLoopbackSocket mine, got);
+            Click(T("qc_connect"));
+            Session(server, mine, () =>
+            {
+                Assert.Empty(got);
+                // The game's password prompt answers with what was typed.
+                AccessTools.Method(typeof(ZNet), "OnPasswordEntered").Invoke(ZNet.instance, new object[] { "guess" });
+                server.Update(0f);
+                HostSession.Frames(2);
+                Assert.Equal(new[] { "guess" }, got.ToArray());
+            });
+            Assert.True(Background.Wait(5000));
+            Assert.Contains("\tsecret\t", File.ReadAllText(Path.Combine(ModPaths.Root, "recent_servers.txt")));
+        }
+
+        [Fact]
+        public void QuickConnect_AFriendOnAServerIsListedWithAJoinButton_AKickNoticeIsCopiedWithItsButton()
+        {
+            SteamFriends.Friend astrid = new SteamFriends.Friend { Id = new CSteamID(76561190000000042UL), PersonaName = "Astrid", GameId = 892970UL };
+            astrid.RichPresence["uq_join"] = "d|friend.example|2457";
+            astrid.RichPresence["uq_name"] = "Astrid's hall";
+            SteamFriends.Friends.Add(astrid);
+            _undo.Add(() => SteamFriends.Friends.Remove(astrid));
+            // The friends list is read every 10 s: now.
+            AccessTools.Field(typeof(SteamBridge), "_nextRefresh").SetValue(null, 0f);
+            FejdStartup start = MainMenu("");
+            Assert.Contains(GuiLog.Controls, c => c.Text != null && c.Text.StartsWith("Astrid\n", StringComparison.Ordinal) && c.Text.Contains("Astrid's hall"));
+            Click(T("qc_join_friend"));
+            ServerJoinData joined = (ServerJoinData)AccessTools.Field(typeof(FejdStartup), "m_joinServer").GetValue(start);
+            Assert.Equal("friend.example", joined.Dedicated.GetHost());
+            Assert.Equal(2457, joined.Dedicated.m_port);
+
+            // A kick notice takes the menu's place; its copy button puts it on the clipboard.
+            MenuPanels.Notice = new DisconnectNotice { Server = "Astrid's hall", By = "Astrid", Reason = "afk", When = new DateTime(2026, 1, 2, 3, 4, 0) };
+            HostSession.Frames(1);
+            Assert.False(Drawn(T("qc_title")));
+            Click(T("dn_copy"));
+            Assert.Contains(T("dn_kicked", "Astrid's hall"), GUIUtility.systemCopyBuffer);
+            Assert.Equal(MenuPanels.Notice.Text(true), GUIUtility.systemCopyBuffer);
         }
 
         // ---------------------------------------------------------------- 14. host protection
@@ -662,6 +792,54 @@ namespace UltimateQOL.Tests
                 gui.Hide();
                 if (gui.m_container != was) UnityEngine.Object.Destroy(gui.m_container.gameObject);
                 gui.m_container = was;
+                Loaded.Gone(chest);
+            }
+        }
+
+        [Fact]
+        public void ChestIgnore_TheLockBesideTheArmourPanelTogglesTheFlagOfTheOpenChest()
+        {
+            InventoryGui gui = InventoryGui.instance;
+            RectTransform was = gui.m_container, wasPlayer = gui.m_player;
+            Container chest = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("piece_chest_wood"), new Vector3(-7f, 0f, 11f), Quaternion.identity).GetComponent<Container>();
+            chest.gameObject.SetActive(true);
+            try
+            {
+                Set(Cfg.ChestIgnoreOn, true);
+                // The player panel with its armour panel right of it, the container panel below.
+                RectTransform player = new GameObject("player", typeof(RectTransform)).GetComponent<RectTransform>();
+                player.sizeDelta = new Vector2(400f, 300f);
+                player.position = new Vector3(600f, 750f, 0f);
+                RectTransform armor = new GameObject("Armor", typeof(RectTransform)).GetComponent<RectTransform>();
+                armor.SetParent(player, false);
+                armor.position = new Vector3(850f, 650f, 0f);
+                RectTransform panel = new GameObject("container", typeof(RectTransform)).GetComponent<RectTransform>();
+                panel.sizeDelta = new Vector2(400f, 200f);
+                panel.position = new Vector3(600f, 400f, 0f);
+                _made.Add(player.gameObject);
+                _made.Add(panel.gameObject);
+                gui.m_player = player;
+                gui.m_container = panel;
+                gui.Show(chest, 1);
+                HostSession.Frames(2);
+                ZDO z = chest.GetComponent<ZNetView>().GetZDO();
+                Transform lockPanel = player.Find("UQ_Ignore");
+                Assert.True(lockPanel != null && lockPanel.gameObject.activeSelf);
+                Assert.False(Drawn(T("chest_ignore_box")));
+
+                for (int n = 0; n < 2; n++)
+                {
+                    Assert.True(QolUi.ScreenRect(lockPanel, out Rect at));
+                    GuiLog.Click(at.center);
+                    HostSession.Frames(2);
+                    Assert.Equal(n == 0, z.GetBool(ChestIgnore.Key, false));
+                }
+            }
+            finally
+            {
+                gui.Hide();
+                gui.m_container = was;
+                gui.m_player = wasPlayer;
                 Loaded.Gone(chest);
             }
         }
