@@ -869,6 +869,8 @@ public class Player : Humanoid
         if (m_teleportTimer < 2f) return;
         transform.position = m_teleportTargetPos;
         transform.rotation = m_teleportTargetRot;
+        // A distant teleport (the loading screen) ends on a later update, once the target's area is loaded.
+        if (m_distantTeleport && (m_teleportTimer - dt < 2f || (ZNetScene.instance != null && !ZNetScene.instance.IsAreaReady(m_teleportTargetPos)))) return;
         m_teleporting = false;
     }
 

@@ -542,6 +542,17 @@ namespace UltimateQOL.Tests
 
 
 
+        // The game's black marble column and Dvergr demister (its radius of 20 on its force field) the post is built from.
+        private static void MistPostTemplates()
+        {
+            if (ZNetScene.instance.GetPrefab("blackmarble_column_1") == null) NewPrefab("blackmarble_column_1");
+            if (ZNetScene.instance.GetPrefab("dverger_demister") != null) return;
+            GameObject lamp = NewPrefab("dverger_demister");
+            ParticleSystemForceField field = lamp.AddComponent<ParticleSystemForceField>();
+            field.endRange = 20f;
+            lamp.AddComponent<Demister>().m_forceField = field;
+        }
+
         // Job 14: with the mist post on, a network prefab built from the black marble column and the Dvergr demister
         // is registered and offered on the Hammer for 20 black marble and 10 wisps.
         [Fact]
@@ -553,8 +564,7 @@ namespace UltimateQOL.Tests
             GameObject tableGo = new GameObject("_HammerPieceTable");
             tableGo.transform.SetParent(HostSession.Prefabs.transform);
             PieceTable table = hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces ??= tableGo.AddComponent<PieceTable>();
-            if (ZNetScene.instance.GetPrefab("blackmarble_column_1") == null) NewPrefab("blackmarble_column_1");
-            if (ZNetScene.instance.GetPrefab("dverger_demister") == null) NewPrefab("dverger_demister");
+            MistPostTemplates();
             Set(Cfg.DemisterPostEnabled, true);
 
             HostSession.Frames(3 * 60);
@@ -571,6 +581,29 @@ namespace UltimateQOL.Tests
             Cfg.DemisterPostEnabled.Entry.BoxedValue = false;
             HostSession.Frames(3 * 60);
             Assert.DoesNotContain(post, table.m_pieces);
+        }
+
+        // Job 14: a placed post's mist radius is the setting's share of the demister's, following its changes; at 0
+        // the lamp is off.
+        [Fact]
+        public void MistPost_RadiusFollowsTheRangeSetting()
+        {
+            MistPostTemplates();
+            Set(Cfg.DemisterPostRange, 150);
+            HostSession.Frames(3 * 60);
+            GameObject post = Place(ZNetScene.instance.GetPrefab(DemisterPostSystem.PrefabName), new Vector3(-30f, 0f, 30f));
+            HostSession.Frames(2);
+            Demister lamp = post.GetComponentInChildren<Demister>(true);
+            Assert.Equal(30f, lamp.m_forceField.endRange);
+
+            Cfg.DemisterPostRange.Entry.BoxedValue = 50;
+            HostSession.Frames(3 * 60);
+            Assert.Equal(10f, lamp.m_forceField.endRange);
+            Assert.True(lamp.enabled);
+
+            Cfg.DemisterPostRange.Entry.BoxedValue = 0;
+            HostSession.Frames(3 * 60);
+            Assert.False(lamp.enabled);
         }
 
 

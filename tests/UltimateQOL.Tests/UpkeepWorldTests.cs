@@ -182,6 +182,25 @@ namespace UltimateQOL.Tests
             Assert.NotEqual(hourAgo, g.m_lastCollectResources);
         }
 
+        [Fact]
+        public void MemoryCleanup_RunsOnADistantTeleport()
+        {
+            Set(Cfg.LoadingCleanup, true);
+            Game g = Game.instance;
+            Player me = Player.m_localPlayer;
+            // Past the cooldown of anything before.
+            Time.frameStep = 20f;
+            HostSession.Frames(10);
+            Time.frameStep = 0.02f;
+            g.m_lastCollectResources = DateTime.Now.AddHours(-1);
+
+            // A portal trip: the clean runs on its loading screen, once it is past its move.
+            Assert.True(me.TeleportTo(new Vector3(0f, 0f, 40f), Quaternion.identity, true));
+            HostSession.Frames(150);
+            Assert.False(me.IsTeleporting());
+            Assert.True(g.m_lastCollectResources > DateTime.Now.AddMinutes(-1));
+        }
+
         // ---------------------------------------------------------------- 8. performance profiles
 
         private static bool Drawn(string text)
