@@ -241,7 +241,7 @@ namespace UltimateQOL.Tests
             Action[] undo =
             {
                 Set(Cfg.BuildCamEnabled, true), Set(Cfg.BuildCamRequireSanct, false), Set(Cfg.BuildCamKey, "F8"),
-                Set(Cfg.BuildCamCooldown, 10)
+                Set(Cfg.BuildCamCooldown, 10), Set(Cfg.BuildCamCombatSeconds, 5)
             };
             GameObject cam = null;
             if (GameCamera.instance == null)
@@ -263,6 +263,8 @@ namespace UltimateQOL.Tests
             {
                 Me.GetInventory().AddItem(hammer);
                 Me.EquipItem(hammer);
+                // A hit taken in an earlier test may still hold the combat lock: wait it out.
+                HostSession.Frames(260);
                 MessageHud.instance.m_shown.Clear();
                 Input.PressKey(KeyCode.F8);
                 HostSession.Frames(1);
