@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using HarmonyLib;
 using Host;
@@ -596,6 +597,27 @@ namespace UltimateQOL.Tests
             AssertDrawn(T("qc_title"));
             AssertDrawn("Panel Town");
             Assert.Contains("NAME:IP:PORT:PASSWORD", File.ReadAllText(Path.Combine(ModPaths.Root, "servers.txt")));
+        }
+
+        [Fact]
+        public void QuickConnect_PinnedServersComeFirst_NamedOrNot_BadLinesAndRepeatsSkipped_SixAtMost()
+        {
+            MainMenu("d\tplay.example\t2456\t\t\tPanel Town\t0\nd\tother.example\t2460\t\t\tOld Hall\t0\n");
+            File.WriteAllLines(Path.Combine(ModPaths.Root, "servers.txt"), new[]
+            {
+                "# mine", "MY_HALL:hall.example:2456:pw:with:colons", "play.example:2456", "nohost", "bad.example:PORT",
+                "hall.example:2456:again", "a.example:1", "b.example:2", "c.example:3", "d.example:4", "e.example:5"
+            });
+            AccessTools.Field(typeof(QuickConnect), "_loaded").SetValue(null, false);
+            HostSession.Frames(1);
+
+            Assert.Equal(new[] { "hall.example", "play.example", "a.example", "b.example", "c.example", "d.example", "other.example" },
+                QuickConnect.Shown.Select(x => x.Host).ToArray());
+            Assert.Equal("MY HALL", QuickConnect.Shown[0].Name);
+            Assert.Equal("pw:with:colons", QuickConnect.Shown[0].Password);
+            // A pinned line without a name takes the name of the same server among the recent ones.
+            Assert.Equal("Panel Town", QuickConnect.Shown[1].Name);
+            AssertDrawn("MY HALL");
         }
 
         [Fact]
