@@ -552,6 +552,100 @@ namespace UltimateQOL.Tests
             }
         }
 
+        // An effect area of the given kind with a 1 m sphere, listing the local player as standing in it.
+        private EffectArea Area(Vector3 at, EffectArea.Type type)
+        {
+            GameObject go = new GameObject("core_area");
+            _made.Add(go);
+            go.SetActive(false);
+            go.transform.position = at;
+            go.AddComponent<SphereCollider>().radius = 1f;
+            EffectArea ea = go.AddComponent<EffectArea>();
+            ea.m_type = type;
+            go.SetActive(true);
+            ea.m_collidedWithCharacter.Add(Player.m_localPlayer);
+            return ea;
+        }
+
+        private GameObject Made(string name, Vector3 at)
+        {
+            GameObject go = new GameObject(name);
+            _made.Add(go);
+            go.transform.position = at;
+            return go;
+        }
+
+        [Fact]
+        public void Fixes_LeftoverFireWarmthIsDropped_StationsResolveTheirExtensionsAt3sAnd12sAfterLoad()
+        {
+            Set(Cfg.FxWarmth, true);
+            Set(Cfg.FxStationRange, true);
+            Time.frameStep = 0.1f;
+            HostSession.Frames(12);
+            Player me = Player.m_localPlayer;
+            // The game still lists the player in a fire 40 m away; a fire whose edge is 1 m off and a far base area stay.
+            EffectArea far = Area(new Vector3(40f, 0f, 0f), EffectArea.Type.Heat);
+            EffectArea near = Area(new Vector3(2f, 0f, 0f), EffectArea.Type.Heat);
+            EffectArea home = Area(new Vector3(0f, 0f, 40f), EffectArea.Type.PlayerBase);
+
+            // A workbench loads beside its chopping block; its own extension check is far off (no player near).
+            StationExtension block = Made("core_block", new Vector3(-30f, 0f, 0f)).AddComponent<StationExtension>();
+            CraftingStation bench = Made("core_bench", new Vector3(-32f, 0f, 0f)).AddComponent<CraftingStation>();
+            HostSession.Frames(1);
+            bench.m_updateExtensionTimer = -100f;
+            HostSession.Frames(12);
+            Assert.DoesNotContain(me, far.m_collidedWithCharacter);
+            Assert.Contains(me, near.m_collidedWithCharacter);
+            Assert.Contains(me, home.m_collidedWithCharacter);
+            Assert.Empty(bench.m_attachedExtensions);
+
+            HostSession.Frames(35);
+            Assert.Equal(new[] { block }, bench.m_attachedExtensions);
+            Assert.Equal(bench.m_rangeBuild + bench.m_extraRangePerLevel, bench.m_buildRange);
+            // A second block built later is found by the check at 12 s.
+            Made("core_block", new Vector3(-34f, 0f, 0f)).AddComponent<StationExtension>();
+            bench.m_updateExtensionTimer = -100f;
+            HostSession.Frames(40);
+            Assert.Single(bench.m_attachedExtensions);
+            HostSession.Frames(50);
+            Assert.Equal(2, bench.m_attachedExtensions.Count);
+        }
+
+        [Fact]
+        public void Fixes_GroundDropsMergeOnlyWhenTheNonFishCountIsOverTheLimit()
+        {
+            Set(Cfg.FxGroundFish, true);
+            HostSession.Frames(60);
+            ItemDrop[] pebbles = new ItemDrop[2];
+            for (int i = 0; i < 2; i++)
+            {
+                pebbles[i] = Made("core_pebble", new Vector3(40f + 10f * i, 0f, 40f)).AddComponent<ItemDrop>();
+                pebbles[i].m_itemData.m_shared.m_name = "$item_core_pebble";
+                pebbles[i].m_itemData.m_shared.m_maxStackSize = 10;
+            }
+            // 201 fish that can be picked up swim nearby: 203 drops, 2 of them not fish.
+            List<Fish> fish = new List<Fish>();
+            for (int i = 0; i < 201; i++)
+            {
+                GameObject go = Made("core_fish", new Vector3(70f, 0f, 70f));
+                go.AddComponent<ItemDrop>();
+                fish.Add(go.AddComponent<Fish>());
+            }
+            HostSession.Frames(60);
+            pebbles[1].transform.position = new Vector3(41f, 0f, 40f);
+            pebbles[1].m_haveAutoStacked = false;
+            HostSession.Frames(60);
+            Assert.NotNull(pebbles[1]);
+            Assert.False(pebbles[1].m_haveAutoStacked);
+            Assert.Equal(1, pebbles[0].m_itemData.m_stack);
+
+            // Without the fish, the 203 drops are over the limit: the drop merges into its neighbour.
+            foreach (Fish f in fish) f.enabled = false;
+            HostSession.Frames(110);
+            Assert.True(pebbles[1] == null);
+            Assert.Equal(2, pebbles[0].m_itemData.m_stack);
+        }
+
         // ---------------------------------------------------------------- 10. HUD cosmetics
 
         [Fact]
