@@ -3,7 +3,6 @@ public class ServerJoinData
 {
     public enum Type
     {
-        None,
         Dedicated,
         PlayFabUser
     }

@@ -28,14 +28,10 @@ namespace UnityEngine
         }
 
         // Called by the frame step before the OnGUI pass: clears the record, arms the presses queued last frame
-        // and starts the pass with a fresh event (a Repaint, or the MouseDown queued by Click) and control ids from 1.
+        // and starts the pass with a fresh event (a Repaint, or the event queued by Queue or Click) and control ids from 1.
         public static void BeginFrame()
         {
-            Event.current = clickAt.HasValue
-                ? new Event { type = EventType.MouseDown, mousePosition = clickAt.Value, button = 0 }
-                : new Event { type = EventType.Repaint };
-            clickAt = null;
-            if (queuedEvent != null) Event.current = queuedEvent;
+            Event.current = queuedEvent ?? new Event { type = EventType.Repaint };
             queuedEvent = null;
             GUIUtility.ResetControlIds();
             Controls.Clear();
@@ -45,11 +41,9 @@ namespace UnityEngine
             queued.Clear();
         }
 
-        static Vector2? clickAt;
-
         static Event queuedEvent;
 
-        // Queues any other input event (a right or shift click, a key): the next frame's OnGUI pass is this event.
+        // Queues any input event (a right or shift click, a key): the next frame's OnGUI pass is this event.
         public static void Queue(Event e)
         {
             queuedEvent = e;
@@ -58,7 +52,7 @@ namespace UnityEngine
         // Queues a left click: the next frame's OnGUI pass is a MouseDown at this GUI point instead of a Repaint.
         public static void Click(Vector2 at)
         {
-            clickAt = at;
+            Queue(new Event { type = EventType.MouseDown, mousePosition = at, button = 0 });
         }
 
         // Where the control at this index of Controls was drawn.
