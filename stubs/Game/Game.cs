@@ -104,6 +104,7 @@ public class Game : MonoBehaviour
     {
         if (m_playerProfile == null) return;
         if (Player.m_localPlayer != null) m_playerProfile.SavePlayerData(Player.m_localPlayer);
+        if (Minimap.instance != null) Minimap.instance.SaveMapData();
         m_playerProfile.Save();
     }
 

@@ -1,4 +1,4 @@
-// Stands in for the game's ZDO: a networked object's id, owner, prefab, position and typed values by hash key.
+// Stands in for the game's ZDO: a networked object's id, owner, prefab, position and typed values by hash key (kept in ZDOExtraData).
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -17,13 +17,6 @@ public class ZDO
     private Vector3 m_position;
     private Quaternion m_rotation = Quaternion.identity;
 
-    private Dictionary<int, float> m_floats = new Dictionary<int, float>();
-    private Dictionary<int, Vector3> m_vec3 = new Dictionary<int, Vector3>();
-    private Dictionary<int, Quaternion> m_quats = new Dictionary<int, Quaternion>();
-    private Dictionary<int, int> m_ints = new Dictionary<int, int>();
-    private Dictionary<int, long> m_longs = new Dictionary<int, long>();
-    private Dictionary<int, string> m_strings = new Dictionary<int, string>();
-    private Dictionary<int, byte[]> m_byteArrays = new Dictionary<int, byte[]>();
     private Dictionary<ZDOExtraData.ConnectionType, ZDOID> m_connections = new Dictionary<ZDOExtraData.ConnectionType, ZDOID>();
 
     public ZDO()
@@ -36,23 +29,12 @@ public class ZDO
         m_position = position;
     }
 
+    // The values stay in ZDOExtraData under the same id; a save copies them there.
     public ZDO Clone()
     {
         ZDO copy = (ZDO)MemberwiseClone();
-        CopyInto(copy);
-        return copy;
-    }
-
-    private void CopyInto(ZDO copy)
-    {
-        copy.m_floats = new Dictionary<int, float>(m_floats);
-        copy.m_vec3 = new Dictionary<int, Vector3>(m_vec3);
-        copy.m_quats = new Dictionary<int, Quaternion>(m_quats);
-        copy.m_ints = new Dictionary<int, int>(m_ints);
-        copy.m_longs = new Dictionary<int, long>(m_longs);
-        copy.m_strings = new Dictionary<int, string>(m_strings);
-        copy.m_byteArrays = new Dictionary<int, byte[]>(m_byteArrays);
         copy.m_connections = new Dictionary<ZDOExtraData.ConnectionType, ZDOID>(m_connections);
+        return copy;
     }
 
     public bool IsValid() { return m_valid; }
@@ -110,21 +92,36 @@ public class ZDO
     public void Set(string name, Quaternion value) { Set(name.GetStableHashCode(), value); }
     public void Set(string name, byte[] value) { Set(name.GetStableHashCode(), value); }
 
-    public void Set(int hash, float value) { Put(m_floats, hash, value); }
-    public void Set(int hash, Vector3 value) { Put(m_vec3, hash, value); }
-    public void Set(int hash, Quaternion value) { Put(m_quats, hash, value); }
-    public void Set(int hash, int value, bool okForNotOwner = false) { Put(m_ints, hash, value); }
-    public void Set(int hash, long value) { Put(m_longs, hash, value); }
-    public void Set(int hash, bool value) { Put(m_ints, hash, value ? 1 : 0); }
-    public void Set(int hash, string value) { Put(m_strings, hash, value); }
-    public void Set(int hash, byte[] value) { Put(m_byteArrays, hash, value); }
+    public void Set(int hash, float value) { Put(ZDOExtraData.s_floats, hash, value); }
+    public void Set(int hash, Vector3 value) { Put(ZDOExtraData.s_vec3, hash, value); }
+    public void Set(int hash, Quaternion value) { Put(ZDOExtraData.s_quats, hash, value); }
+    public void Set(int hash, int value, bool okForNotOwner = false) { Put(ZDOExtraData.s_ints, hash, value); }
+    public void Set(int hash, long value) { Put(ZDOExtraData.s_longs, hash, value); }
+    public void Set(int hash, bool value) { Put(ZDOExtraData.s_ints, hash, value ? 1 : 0); }
+    public void Set(int hash, string value) { Put(ZDOExtraData.s_strings, hash, value); }
+    public void Set(int hash, byte[] value) { Put(ZDOExtraData.s_byteArrays, hash, value); }
 
-    private void Put<T>(Dictionary<int, T> table, int hash, T value)
+    private void Put<T>(Dictionary<ZDOID, BinarySearchDictionary<int, T>> tables, int hash, T value)
     {
+        BinarySearchDictionary<int, T> table;
+        if (!tables.TryGetValue(m_uid, out table)) tables[m_uid] = table = new BinarySearchDictionary<int, T>();
         T old;
         if (table.TryGetValue(hash, out old) && EqualityComparer<T>.Default.Equals(old, value)) return;
         table[hash] = value;
         IncreaseDataRevision();
+    }
+
+    private T Get<T>(Dictionary<ZDOID, BinarySearchDictionary<int, T>> tables, int hash, T defaultValue)
+    {
+        BinarySearchDictionary<int, T> table;
+        T v;
+        return tables.TryGetValue(m_uid, out table) && table.TryGetValue(hash, out v) ? v : defaultValue;
+    }
+
+    private void Remove<T>(Dictionary<ZDOID, BinarySearchDictionary<int, T>> tables, int hash)
+    {
+        BinarySearchDictionary<int, T> table;
+        if (tables.TryGetValue(m_uid, out table) && table.Remove(hash)) IncreaseDataRevision();
     }
 
     // ---- get ----
@@ -137,20 +134,20 @@ public class ZDO
     public Quaternion GetQuaternion(string name, Quaternion defaultValue) { return GetQuaternion(name.GetStableHashCode(), defaultValue); }
     public byte[] GetByteArray(string name, byte[] defaultValue = null) { return GetByteArray(name.GetStableHashCode(), defaultValue); }
 
-    public float GetFloat(int hash, float defaultValue = 0f) { float v; return m_floats.TryGetValue(hash, out v) ? v : defaultValue; }
-    public int GetInt(int hash, int defaultValue = 0) { int v; return m_ints.TryGetValue(hash, out v) ? v : defaultValue; }
-    public long GetLong(int hash, long defaultValue = 0L) { long v; return m_longs.TryGetValue(hash, out v) ? v : defaultValue; }
-    public bool GetBool(int hash, bool defaultValue = false) { int v; return m_ints.TryGetValue(hash, out v) ? v != 0 : defaultValue; }
-    public string GetString(int hash, string defaultValue = "") { string v; return m_strings.TryGetValue(hash, out v) ? v : defaultValue; }
-    public Vector3 GetVec3(int hash, Vector3 defaultValue) { Vector3 v; return m_vec3.TryGetValue(hash, out v) ? v : defaultValue; }
-    public Quaternion GetQuaternion(int hash, Quaternion defaultValue) { Quaternion v; return m_quats.TryGetValue(hash, out v) ? v : defaultValue; }
-    public byte[] GetByteArray(int hash, byte[] defaultValue = null) { byte[] v; return m_byteArrays.TryGetValue(hash, out v) ? v : defaultValue; }
+    public float GetFloat(int hash, float defaultValue = 0f) { return Get(ZDOExtraData.s_floats, hash, defaultValue); }
+    public int GetInt(int hash, int defaultValue = 0) { return Get(ZDOExtraData.s_ints, hash, defaultValue); }
+    public long GetLong(int hash, long defaultValue = 0L) { return Get(ZDOExtraData.s_longs, hash, defaultValue); }
+    public bool GetBool(int hash, bool defaultValue = false) { return Get(ZDOExtraData.s_ints, hash, defaultValue ? 1 : 0) != 0; }
+    public string GetString(int hash, string defaultValue = "") { return Get(ZDOExtraData.s_strings, hash, defaultValue); }
+    public Vector3 GetVec3(int hash, Vector3 defaultValue) { return Get(ZDOExtraData.s_vec3, hash, defaultValue); }
+    public Quaternion GetQuaternion(int hash, Quaternion defaultValue) { return Get(ZDOExtraData.s_quats, hash, defaultValue); }
+    public byte[] GetByteArray(int hash, byte[] defaultValue = null) { return Get(ZDOExtraData.s_byteArrays, hash, defaultValue); }
 
     // ---- remove ----
-    public void RemoveInt(int hash) { if (m_ints.Remove(hash)) IncreaseDataRevision(); }
-    public void RemoveFloat(int hash) { if (m_floats.Remove(hash)) IncreaseDataRevision(); }
-    public void RemoveLong(int hash) { if (m_longs.Remove(hash)) IncreaseDataRevision(); }
-    public void RemoveByteArray(int hash) { if (m_byteArrays.Remove(hash)) IncreaseDataRevision(); }
+    public void RemoveInt(int hash) { Remove(ZDOExtraData.s_ints, hash); }
+    public void RemoveFloat(int hash) { Remove(ZDOExtraData.s_floats, hash); }
+    public void RemoveLong(int hash) { Remove(ZDOExtraData.s_longs, hash); }
+    public void RemoveByteArray(int hash) { Remove(ZDOExtraData.s_byteArrays, hash); }
 
     // ---- connections ----
     public ZDOID GetConnectionZDOID(ZDOExtraData.ConnectionType type)
@@ -166,28 +163,36 @@ public class ZDO
         IncreaseDataRevision();
     }
 
-    // ---- network form (ZDOMan sends and reads ZDOs this way) ----
+    // ---- network form (ZDOMan sends and reads ZDOs this way; the world save writes its save copies so) ----
     public void Serialize(ZPackage pkg)
+    {
+        Serialize(pkg, false);
+    }
+
+    public void Serialize(ZPackage pkg, bool saved)
     {
         pkg.Write(m_prefab);
         pkg.Write(m_position);
         pkg.Write(m_rotation);
-        pkg.Write(m_floats.Count);
-        foreach (KeyValuePair<int, float> kv in m_floats) { pkg.Write(kv.Key); pkg.Write(kv.Value); }
-        pkg.Write(m_vec3.Count);
-        foreach (KeyValuePair<int, Vector3> kv in m_vec3) { pkg.Write(kv.Key); pkg.Write(kv.Value); }
-        pkg.Write(m_quats.Count);
-        foreach (KeyValuePair<int, Quaternion> kv in m_quats) { pkg.Write(kv.Key); pkg.Write(kv.Value); }
-        pkg.Write(m_ints.Count);
-        foreach (KeyValuePair<int, int> kv in m_ints) { pkg.Write(kv.Key); pkg.Write(kv.Value); }
-        pkg.Write(m_longs.Count);
-        foreach (KeyValuePair<int, long> kv in m_longs) { pkg.Write(kv.Key); pkg.Write(kv.Value); }
-        pkg.Write(m_strings.Count);
-        foreach (KeyValuePair<int, string> kv in m_strings) { pkg.Write(kv.Key); pkg.Write(kv.Value); }
-        pkg.Write(m_byteArrays.Count);
-        foreach (KeyValuePair<int, byte[]> kv in m_byteArrays) { pkg.Write(kv.Key); pkg.Write(kv.Value); }
-        pkg.Write(m_connections.Count);
-        foreach (KeyValuePair<ZDOExtraData.ConnectionType, ZDOID> kv in m_connections) { pkg.Write((int)kv.Key); pkg.Write(kv.Value); }
+        Write(pkg, saved ? ZDOExtraData.s_saveFloats : ZDOExtraData.s_floats, (p, v) => p.Write(v));
+        Write(pkg, saved ? ZDOExtraData.s_saveVec3s : ZDOExtraData.s_vec3, (p, v) => p.Write(v));
+        Write(pkg, saved ? ZDOExtraData.s_saveQuats : ZDOExtraData.s_quats, (p, v) => p.Write(v));
+        Write(pkg, saved ? ZDOExtraData.s_saveInts : ZDOExtraData.s_ints, (p, v) => p.Write(v));
+        Write(pkg, saved ? ZDOExtraData.s_saveLongs : ZDOExtraData.s_longs, (p, v) => p.Write(v));
+        Write(pkg, saved ? ZDOExtraData.s_saveStrings : ZDOExtraData.s_strings, (p, v) => p.Write(v));
+        Write(pkg, saved ? ZDOExtraData.s_saveByteArrays : ZDOExtraData.s_byteArrays, (p, v) => p.Write(v));
+        Dictionary<ZDOExtraData.ConnectionType, ZDOID> connections = m_connections;
+        if (saved && !ZDOExtraData.s_saveConnections.TryGetValue(m_uid, out connections)) connections = new Dictionary<ZDOExtraData.ConnectionType, ZDOID>();
+        pkg.Write(connections.Count);
+        foreach (KeyValuePair<ZDOExtraData.ConnectionType, ZDOID> kv in connections) { pkg.Write((int)kv.Key); pkg.Write(kv.Value); }
+    }
+
+    private void Write<T>(ZPackage pkg, Dictionary<ZDOID, BinarySearchDictionary<int, T>> tables, Action<ZPackage, T> write)
+    {
+        BinarySearchDictionary<int, T> table;
+        if (!tables.TryGetValue(m_uid, out table)) table = new BinarySearchDictionary<int, T>();
+        pkg.Write(table.Count);
+        foreach (KeyValuePair<int, T> kv in table) { pkg.Write(kv.Key); write(pkg, kv.Value); }
     }
 
     public void Deserialize(ZPackage pkg)
@@ -195,16 +200,22 @@ public class ZDO
         m_prefab = pkg.ReadInt();
         m_position = pkg.ReadVector3();
         m_rotation = pkg.ReadQuaternion();
-        m_floats.Clear(); m_vec3.Clear(); m_quats.Clear(); m_ints.Clear();
-        m_longs.Clear(); m_strings.Clear(); m_byteArrays.Clear(); m_connections.Clear();
-        for (int n = pkg.ReadInt(); n > 0; n--) { int k = pkg.ReadInt(); m_floats[k] = pkg.ReadSingle(); }
-        for (int n = pkg.ReadInt(); n > 0; n--) { int k = pkg.ReadInt(); m_vec3[k] = pkg.ReadVector3(); }
-        for (int n = pkg.ReadInt(); n > 0; n--) { int k = pkg.ReadInt(); m_quats[k] = pkg.ReadQuaternion(); }
-        for (int n = pkg.ReadInt(); n > 0; n--) { int k = pkg.ReadInt(); m_ints[k] = pkg.ReadInt(); }
-        for (int n = pkg.ReadInt(); n > 0; n--) { int k = pkg.ReadInt(); m_longs[k] = pkg.ReadLong(); }
-        for (int n = pkg.ReadInt(); n > 0; n--) { int k = pkg.ReadInt(); m_strings[k] = pkg.ReadString(); }
-        for (int n = pkg.ReadInt(); n > 0; n--) { int k = pkg.ReadInt(); m_byteArrays[k] = pkg.ReadByteArray(); }
+        Read(pkg, ZDOExtraData.s_floats, p => p.ReadSingle());
+        Read(pkg, ZDOExtraData.s_vec3, p => p.ReadVector3());
+        Read(pkg, ZDOExtraData.s_quats, p => p.ReadQuaternion());
+        Read(pkg, ZDOExtraData.s_ints, p => p.ReadInt());
+        Read(pkg, ZDOExtraData.s_longs, p => p.ReadLong());
+        Read(pkg, ZDOExtraData.s_strings, p => p.ReadString());
+        Read(pkg, ZDOExtraData.s_byteArrays, p => p.ReadByteArray());
+        m_connections.Clear();
         for (int n = pkg.ReadInt(); n > 0; n--) { int k = pkg.ReadInt(); m_connections[(ZDOExtraData.ConnectionType)k] = pkg.ReadZDOID(); }
+    }
+
+    private void Read<T>(ZPackage pkg, Dictionary<ZDOID, BinarySearchDictionary<int, T>> tables, Func<ZPackage, T> read)
+    {
+        BinarySearchDictionary<int, T> table = new BinarySearchDictionary<int, T>();
+        for (int n = pkg.ReadInt(); n > 0; n--) { int k = pkg.ReadInt(); table[k] = read(pkg); }
+        tables[m_uid] = table;
     }
 
     public override string ToString()

@@ -20,6 +20,19 @@ public class ZDOMan
         public HashSet<ZDOID> m_forceSend = new HashSet<ZDOID>();
     }
 
+    // What one world save writes: copies of the saved ZDOs, zone by zone (the portals as one chunk of their own).
+    public class SaveData
+    {
+        public List<Tuple<Vector2s, List<ZDO>>> m_objectsByChunk;
+    }
+
+    // Where a save stands: a copy taken and not yet written stays Writing until the write has ended.
+    public enum SaveState
+    {
+        Idle,
+        Writing
+    }
+
     // The sector grid: s_sectorWidth zones a side, centred on zone (0, 0).
     public const int s_sectorWidth = 128;
 
@@ -33,6 +46,15 @@ public class ZDOMan
     public List<ZDOPeer> m_peers = new List<ZDOPeer>();
     public Action<ZDO> m_onZDODestroyed;
     private uint m_nextUid = 1u;
+
+    // The save being written; the chunks marked changed ([0]) and those the running save took ([1]), and so for the portals
+    // (the stand-in saves every chunk each time and marks none).
+    public SaveData m_saveData;
+    public HashSet<Vector2s>[] m_dirtyChunks = { new HashSet<Vector2s>(), new HashSet<Vector2s>() };
+    public bool[] m_dirtyPortalObjects = new bool[2];
+    public SaveState m_currentSaveState;
+    // Set by the save thread when the write has ended (true when it went well); the next Update ends the save.
+    public bool? m_endSave;
 
     public ZDOMan(long sessionID)
     {
@@ -87,6 +109,7 @@ public class ZDOMan
         RemoveFromSector(zdo);
         m_portals.Remove(zdo);
         if (m_onZDODestroyed != null) m_onZDODestroyed(zdo);
+        ZDOExtraData.Release(zdo.m_uid);
         zdo.m_valid = false;
     }
 
@@ -184,6 +207,7 @@ public class ZDOMan
 
     public void Update(float dt)
     {
+        if (m_endSave != null) EndSave(m_endSave.Value);
         foreach (ZDOPeer peer in m_peers) SendZDOs(peer, false);
     }
 
@@ -244,9 +268,101 @@ public class ZDOMan
         }
     }
 
-    // Runs before the world is written; the stand-in keeps every ZDO in memory, so there is nothing to gather.
+    // ---- world save: copies taken on the main thread, written by ZNet's save thread ----
     public void PrepareSave()
     {
-        Debug.Log("ZDOMan: " + m_objectsByID.Count + " objects ready to save");
+        if (m_endSave != null) EndSave(m_endSave.Value);
+        m_saveData = new SaveData();
+        m_saveData.m_objectsByChunk = GetSaveClonePerChunk();
+        List<ZDO> saved = new List<ZDO>();
+        foreach (Tuple<Vector2s, List<ZDO>> chunk in m_saveData.m_objectsByChunk) saved.AddRange(chunk.Item2);
+        ZDOExtraData.PrepareSave(saved);
+        ZDOExtraData.RegenerateConnectionHashData();
+        ZDOExtraData.s_saveConnections = ZDOHelper.Clone(ZDOExtraData.s_connectionsHashData);
+        BeginSave();
+        Debug.Log("ZDOMan: " + saved.Count + " objects ready to save");
+    }
+
+    // Copies of the persistent ZDOs, one list per zone, the portals in the chunk ZoneSystem.ChunkPortal.
+    public List<Tuple<Vector2s, List<ZDO>>> GetSaveClonePerChunk()
+    {
+        Dictionary<Vector2s, List<ZDO>> byChunk = new Dictionary<Vector2s, List<ZDO>>();
+        List<ZDO> portals = new List<ZDO>();
+        foreach (ZDO zdo in m_objectsByID.Values)
+        {
+            if (!zdo.Persistent) continue;
+            if (m_portals.Contains(zdo))
+            {
+                portals.Add(zdo.Clone());
+                continue;
+            }
+            Vector2s chunk = ZoneSystem.GetZone(zdo.GetPosition());
+            List<ZDO> list;
+            if (!byChunk.TryGetValue(chunk, out list)) byChunk[chunk] = list = new List<ZDO>();
+            list.Add(zdo.Clone());
+        }
+        List<Tuple<Vector2s, List<ZDO>>> result = new List<Tuple<Vector2s, List<ZDO>>>();
+        foreach (KeyValuePair<Vector2s, List<ZDO>> kv in byChunk) result.Add(new Tuple<Vector2s, List<ZDO>>(kv.Key, kv.Value));
+        result.Add(new Tuple<Vector2s, List<ZDO>>(ZoneSystem.ChunkPortal, portals));
+        return result;
+    }
+
+    // The marked chunks become the running save's.
+    public void BeginSave()
+    {
+        m_dirtyChunks[1].UnionWith(m_dirtyChunks[0]);
+        m_dirtyChunks[0].Clear();
+        m_dirtyPortalObjects[1] |= m_dirtyPortalObjects[0];
+        m_dirtyPortalObjects[0] = false;
+        m_currentSaveState = SaveState.Writing;
+    }
+
+    // After the write: its chunks are saved, or marked again when it failed.
+    public void EndSave(bool ok)
+    {
+        if (!ok)
+        {
+            m_dirtyChunks[0].UnionWith(m_dirtyChunks[1]);
+            m_dirtyPortalObjects[0] |= m_dirtyPortalObjects[1];
+        }
+        m_dirtyChunks[1].Clear();
+        m_dirtyPortalObjects[1] = false;
+        m_currentSaveState = SaveState.Idle;
+        m_saveData = null;
+        m_endSave = null;
+    }
+
+    // Writes the save copies (the values and connections from ZDOExtraData's save tables).
+    public void Write(ZPackage pkg)
+    {
+        SaveData data = m_saveData;
+        int count = 0;
+        foreach (Tuple<Vector2s, List<ZDO>> chunk in data.m_objectsByChunk) count += chunk.Item2.Count;
+        pkg.Write(count);
+        foreach (Tuple<Vector2s, List<ZDO>> chunk in data.m_objectsByChunk)
+        {
+            foreach (ZDO zdo in chunk.Item2)
+            {
+                pkg.Write(zdo.m_uid);
+                pkg.Write(zdo.GetOwner());
+                zdo.Serialize(pkg, true);
+            }
+        }
+    }
+
+    // Reads a written world back into this ZDOMan.
+    public void Load(ZPackage pkg)
+    {
+        for (int n = pkg.ReadInt(); n > 0; n--)
+        {
+            ZDOID id = pkg.ReadZDOID();
+            long owner = pkg.ReadLong();
+            ZDO zdo = new ZDO(id, Vector3.zero);
+            zdo.Deserialize(pkg);
+            zdo.SetOwnerInternal(owner);
+            m_objectsByID[id] = zdo;
+            AddToSector(zdo);
+            AddIfPortal(zdo, zdo.GetPrefab());
+        }
     }
 }

@@ -436,22 +436,21 @@ public class ZNet : MonoBehaviour
         m_saveThread.Start();
     }
 
-    // Writes every ZDO to <persistent data>/worlds/<world name>.db.
+    // Writes the ZDOs' save copies to <persistent data>/worlds/<world name>.db, then tells ZDOMan the save has ended.
     public void SaveWorldThread()
     {
-        string dir = Path.Combine(Application.persistentDataPath, "worlds");
-        Directory.CreateDirectory(dir);
-        ZPackage pkg = new ZPackage();
-        List<ZDO> zdos = new List<ZDO>(m_zdoMan.m_objectsByID.Values);
-        pkg.Write(m_netTime);
-        pkg.Write(zdos.Count);
-        foreach (ZDO zdo in zdos)
+        bool ok = false;
+        try
         {
-            pkg.Write(zdo.m_uid);
-            pkg.Write(zdo.GetOwner());
-            zdo.Serialize(pkg);
+            string dir = Path.Combine(Application.persistentDataPath, "worlds");
+            Directory.CreateDirectory(dir);
+            ZPackage pkg = new ZPackage();
+            pkg.Write(m_netTime);
+            m_zdoMan.Write(pkg);
+            string name = GetWorldName();
+            File.WriteAllBytes(Path.Combine(dir, (name.Length > 0 ? name : "world") + ".db"), pkg.GetArray());
+            ok = true;
         }
-        string name = GetWorldName();
-        File.WriteAllBytes(Path.Combine(dir, (name.Length > 0 ? name : "world") + ".db"), pkg.GetArray());
+        finally { m_zdoMan.m_endSave = ok; }
     }
 }

@@ -27,6 +27,9 @@ public class ZoneSystem : MonoBehaviour
         public override int GetHashCode() { return m_index; }
     }
 
+    // The save chunk of the portals, apart from the zones (ZDOMan.GetSaveClonePerChunk).
+    public static readonly Vector2s ChunkPortal = new Vector2s(short.MaxValue, short.MaxValue);
+
     public class ZoneVegetation
     {
         public string m_name = "veg";

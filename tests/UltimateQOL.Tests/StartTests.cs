@@ -26,7 +26,7 @@ namespace UltimateQOL.Tests
         }
 
         [Fact]
-        public void CheckCommand_WritesTheReportWithVersionChangedSettingsAndSkippedPatches()
+        public void CheckCommand_WritesTheReportWithVersionAndChangedSettings_NoPatchSkipped()
         {
             Loaded.Ensure();
             string path = Path.Combine(Paths.ConfigPath, "UltimateQOL_check.txt");
@@ -41,10 +41,8 @@ namespace UltimateQOL.Tests
                 string text = File.ReadAllText(path);
                 Assert.Contains(Plugin.Version, text);
                 Assert.Contains("StorageRange = 33", text);
-                // Only the two patch classes whose game targets are not rebuilt (README) are skipped.
-                Assert.Contains("SKIPPED SmoothSaveSelectPatch", text);
-                Assert.Contains("SKIPPED PlayerCapacityCrossplayPatch", text);
-                Assert.Equal(2, text.Split("SKIPPED ").Length - 1);
+                // Every patch class finds its game target.
+                Assert.DoesNotContain("SKIPPED", text);
             }
             finally { Cfg.StorageRange.Entry.BoxedValue = old; }
         }

@@ -399,6 +399,66 @@ namespace UltimateQOL.Tests
         }
 
         [Fact]
+        public void SaveWithoutFreezing_TheAutosaveWritesTheWorldOverFrames_ItLoadsBack_TheMapIsInTheCharacter()
+        {
+            Set(Cfg.SmoothSave, true);
+            ZDO portal = ZDOMan.instance.CreateNewZDO(new Vector3(7300f, 0f, 7300f), "Stone".GetStableHashCode());
+            ZDO target = ZDOMan.instance.CreateNewZDO(new Vector3(7400f, 0f, 7300f), "Stone".GetStableHashCode());
+            portal.Set("note", "kept in the world");
+            portal.SetConnection(ZDOExtraData.ConnectionType.Portal, target.m_uid);
+            Minimap.PinData pin = Minimap.instance.AddPin(new Vector3(30f, 0f, 40f), Minimap.PinType.Icon0, "smooth", true, false);
+            string world = ZNet.m_world.GetDBPath();
+            string character = Game.instance.GetPlayerProfile().GetPath();
+            if (ZNet.instance.m_saveThread != null) ZNet.instance.m_saveThread.Join();
+            if (File.Exists(world)) File.Delete(world);
+            if (File.Exists(character)) File.Delete(character);
+            try
+            {
+                // The game's autosave comes due: the world is not written in that frame.
+                Game.instance.m_saveTimer = Game.instance.m_saveInterval;
+                HostSession.Frames(1);
+                if (ZNet.instance.m_saveThread != null) ZNet.instance.m_saveThread.Join();
+                Assert.False(File.Exists(world));
+                for (int i = 0; i < 200 && !(File.Exists(world) && File.Exists(character)); i++)
+                {
+                    System.Threading.Thread.Sleep(5);
+                    HostSession.Frames(1);
+                    if (ZNet.instance.m_saveThread != null) ZNet.instance.m_saveThread.Join();
+                }
+                PlayerProfile saved = new PlayerProfile(Game.instance.GetPlayerProfile().m_filename, FileHelpers.FileSource.Local);
+                Assert.True(saved.Load());
+                Assert.Equal(Minimap.instance.GetMapData(), saved.GetMapData());
+
+                // The objects are gone from the world, then read back from the file into a world of its own.
+                ZDOID portalId = portal.m_uid, targetId = target.m_uid;
+                ZDOMan.instance.DestroyZDO(portal);
+                ZDOMan.instance.DestroyZDO(target);
+                ZDOMan live = ZDOMan.instance;
+                long session = ZDOMan.GetSessionID();
+                ZDOMan back = new ZDOMan(1L);
+                ZPackage file = new ZPackage(File.ReadAllBytes(world));
+                try
+                {
+                    file.ReadDouble();             // the world's clock, then its objects
+                    back.Load(file);
+                }
+                finally { ZDOMan.s_instance = live; ZDOMan.s_sessionID = session; }
+                ZDO loaded = back.GetZDO(portalId);
+                Assert.Equal("kept in the world", loaded.GetString("note"));
+                Assert.Equal(targetId, loaded.GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal));
+                Assert.NotNull(back.GetZDO(targetId));
+                back.DestroyZDO(loaded);
+                back.DestroyZDO(back.GetZDO(targetId));
+            }
+            finally
+            {
+                Minimap.instance.RemovePin(pin);
+                ZDOMan.instance.DestroyZDO(portal);
+                ZDOMan.instance.DestroyZDO(target);
+            }
+        }
+
+        [Fact]
         public void ServerMonitor_TheHostWatching_GetsAReadingEveryTwoSeconds_WithTheCleanupFigures()
         {
             ServerMonitor.Watch();
@@ -425,6 +485,16 @@ namespace UltimateQOL.Tests
             Join("second", 802L, out ZNetPeer admitted);
             try { Assert.True(admitted.IsReady()); }
             finally { ZNet.instance.Disconnect(admitted); ZNet.instance.Disconnect(refused); }
+        }
+
+        [Fact]
+        public void PlayerLimit_ReachesTheCrossplayLobby()
+        {
+            Set(Cfg.PlayerLimit, 24);
+            Set(Cfg.PlayerLimitEnabled, true);
+            // A server on the cross-play backend opens its lobby.
+            ZPlayFabMatchmaking.CreateLobby();
+            Assert.Equal(24, ZPlayFabMatchmaking.s_lobby.MaxPlayers);
         }
 
         // ---------------------------------------------------------------- 16. obliterator
