@@ -26,6 +26,7 @@ internal static class PerfSystem
     {
         SunShadow,
         SunLayers,
+        FireShadows,
         Lod,
         Grass,
         Animations,
@@ -42,6 +43,7 @@ internal static class PerfSystem
     {
         "sun shadows",
         "shadow layers",
+        "fire light shadows",
         "automatic detail",
         "grass",
         "creature animations",
@@ -58,7 +60,7 @@ internal static class PerfSystem
     /// Failed, Parts and PartNames share one index, so all three must keep the same length and
     /// order.
     /// </summary>
-    private static readonly bool[] Failed = new bool[12];
+    private static readonly bool[] Failed = new bool[13];
 
     internal static bool Active => !Headless && Cfg.PfOn != null && Cfg.PfOn.Value;
 
@@ -88,6 +90,11 @@ internal static class PerfSystem
     internal static bool MemClean => B(Cfg.PfMemClean);
 
     internal static int FireShadow => I(Cfg.PfFireShadow, 0);
+
+    /// <summary>
+    /// A dust effect is known by its prefab's name, so sounds and other effects stay.
+    /// </summary>
+    internal static bool IsDust(GameObject prefab) => prefab != null && prefab.name.IndexOf("dust", StringComparison.OrdinalIgnoreCase) >= 0;
 
     internal static void Frame()
     {
@@ -193,6 +200,85 @@ internal static class PerfSystem
             QualitySettings.shadowDistance = v;
             _shadowSet = v;
         }
+    }
+
+    // The server's distance and the player's own both limit fire lights' shadows, so the shorter one
+    // is used. The game's own distance of each light is kept and given back when both are 0.
+    private static readonly Dictionary<LightLod, float> FireShadowOrig = new Dictionary<LightLod, float>();
+    private static int _fireShadowSet;
+    private static float _fireShadowFull;
+
+    private static void FireShadows()
+    {
+        var d = FireShadow;
+        var server = Cfg.FireShadowDist != null ? Cfg.FireShadowDist.Value : 0;
+        if (server > 0 && (d <= 0 || server < d))
+        {
+            d = server;
+        }
+
+        if (d <= 0)
+        {
+            foreach (var kv in FireShadowOrig)
+            {
+                if (kv.Key != null)
+                {
+                    kv.Key.m_shadowDistance = kv.Value;
+                }
+            }
+
+            FireShadowOrig.Clear();
+            _fireShadowSet = 0;
+            return;
+        }
+
+        if (_lightSet == null && LightsField != null)
+        {
+            _lightSet = LightsField.GetValue(null) as HashSet<LightLod>;
+        }
+
+        var now = Time.unscaledTime;
+        // A fire lit later is found by the pass every 5 seconds.
+        if (_lightSet == null || (d == _fireShadowSet && now < _fireShadowFull))
+        {
+            return;
+        }
+
+        _fireShadowSet = d;
+        _fireShadowFull = now + 5f;
+        foreach (var l in _lightSet)
+        {
+            if (l == null || l.GetComponentInParent<Fireplace>() == null)
+            {
+                continue;
+            }
+
+            if (!FireShadowOrig.TryGetValue(l, out var orig))
+            {
+                orig = l.m_shadowDistance;
+                FireShadowOrig[l] = orig;
+            }
+
+            // This only lowers the distance: a light of 10 m with a limit of 30 keeps 10.
+            l.m_shadowDistance = Mathf.Min(orig, d);
+        }
+
+        // Lights come and go with their structures, so destroyed ones are dropped on each pass.
+        DeadLights.Clear();
+        foreach (var kv in FireShadowOrig)
+        {
+            if (kv.Key == null)
+            {
+                DeadLights.Add(kv.Key);
+            }
+        }
+
+        for (var i = 0; i < DeadLights.Count; i++)
+        {
+            FireShadowOrig.Remove(DeadLights[i]);
+        }
+
+        DeadLights.Clear();
     }
 
     private static readonly string[] SmallLayers = { "item", "Default_small", "piece_nonsolid" };
@@ -1267,6 +1353,72 @@ internal static class PerfSystem
 
         _others = string.Join(", ", found.ToArray());
         return _others;
+    }
+}
+
+/// <summary>The dust of a step is left out while the server's or the player's switch for that kind of
+/// character is on; the step's other prefabs (its sound) are played.</summary>
+[HarmonyPatch(typeof(FootStep), "DoEffect")]
+internal static class PerfStepDustPatch
+{
+    private static void Prefix(FootStep __instance, FootStep.StepEffect effect, out GameObject[] __state)
+    {
+        __state = null;
+        var c = __instance.GetComponent<Character>();
+        var player = c != null && c.IsPlayer();
+        var server = player ? Cfg.DustPlayerSteps : Cfg.DustCreatureSteps;
+        if (!(player ? PerfSystem.DustPlayer : PerfSystem.DustCreature) && (server == null || !server.Value))
+        {
+            return;
+        }
+
+        var all = effect.m_effectPrefabs;
+        var kept = all != null ? Array.FindAll(all, p => !PerfSystem.IsDust(p)) : null;
+        if (kept != null && kept.Length < all.Length)
+        {
+            __state = all;
+            effect.m_effectPrefabs = kept;
+        }
+    }
+
+    // Runs even when the game's method throws, so the step keeps its full list.
+    private static void Finalizer(FootStep.StepEffect effect, GameObject[] __state)
+    {
+        if (__state != null)
+        {
+            effect.m_effectPrefabs = __state;
+        }
+    }
+}
+
+/// <summary>The dust of hits, falls, building and the like is left out the same way; footsteps do not
+/// come through here.</summary>
+[HarmonyPatch(typeof(EffectList), "Create")]
+internal static class PerfImpactDustPatch
+{
+    private static void Prefix(EffectList __instance, out EffectList.EffectData[] __state)
+    {
+        __state = null;
+        if (!PerfSystem.DustFx && (Cfg.DustEffects == null || !Cfg.DustEffects.Value))
+        {
+            return;
+        }
+
+        var all = __instance.m_effectPrefabs;
+        var kept = all != null ? Array.FindAll(all, e => e == null || !PerfSystem.IsDust(e.m_prefab)) : null;
+        if (kept != null && kept.Length < all.Length)
+        {
+            __state = all;
+            __instance.m_effectPrefabs = kept;
+        }
+    }
+
+    private static void Finalizer(EffectList __instance, EffectList.EffectData[] __state)
+    {
+        if (__state != null)
+        {
+            __instance.m_effectPrefabs = __state;
+        }
     }
 }
 

@@ -8,6 +8,7 @@ public class LightLod : MonoBehaviour
     public static HashSet<LightLod> m_lights = new HashSet<LightLod>();
 
     public float m_lightDistance = 40f;
+    public float m_shadowDistance = 20f;
     public Light m_light;
 
     public void Awake()

@@ -9,6 +9,7 @@ public class MineRock : MonoBehaviour
     public float m_health = 100f;
     public int m_minToolTier;
     public DropTable m_dropItems = new DropTable();
+    public EffectList m_hitEffect = new EffectList();
 
     public ZNetView m_nview;
 
@@ -26,6 +27,7 @@ public class MineRock : MonoBehaviour
 
     public void RPC_Hit(long sender, HitData hit)
     {
+        m_hitEffect.Create(hit.m_point, Quaternion.identity);
         m_health -= hit.m_damage.m_pickaxe;
         if (m_health > 0f) return;
         foreach (GameObject item in m_dropItems.GetDropList())

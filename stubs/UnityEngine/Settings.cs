@@ -12,9 +12,9 @@ namespace UnityEngine
 
     public static class SystemInfo
     {
-        // No graphics device here: the program runs headless.
-        public static Rendering.GraphicsDeviceType graphicsDeviceType => Rendering.GraphicsDeviceType.Null;
-        public static string graphicsDeviceName => "Null Device";
+        // A device is reported, so the code takes its rendering branches; nothing is drawn here.
+        public static Rendering.GraphicsDeviceType graphicsDeviceType => Rendering.GraphicsDeviceType.Vulkan;
+        public static string graphicsDeviceName => "Stand-in Device";
         public static int graphicsMemorySize => 0;
         public static string operatingSystem => Environment.OSVersion.ToString();
         public static string processorType => Environment.Is64BitProcess ? "x64" : "x86";
@@ -46,6 +46,7 @@ namespace UnityEngine.Rendering
 {
     public enum GraphicsDeviceType
     {
-        Null = 4
+        Null = 4,
+        Vulkan = 21
     }
 }

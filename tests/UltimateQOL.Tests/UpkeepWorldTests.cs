@@ -8,7 +8,7 @@ using Xunit;
 namespace UltimateQOL.Tests
 {
     /// <summary>Area "upkeep", the jobs UpkeepTests leaves: ground piles, floating items, memory cleanup,
-    /// performance profiles, the performance grade, the sleep vote and machine sound volumes.</summary>
+    /// the performance tuning and profiles, the performance grade, the sleep vote and machine sound volumes.</summary>
     public sealed class UpkeepWorldTests : IDisposable
     {
         private readonly List<KeyValuePair<Setting, object>> _restore = new List<KeyValuePair<Setting, object>>();
@@ -201,6 +201,151 @@ namespace UltimateQOL.Tests
             Assert.True(g.m_lastCollectResources > DateTime.Now.AddMinutes(-1));
         }
 
+        [Fact]
+        public void MemoryCleanup_PersonalSwitchHoldsTheHourlyCleanBack_ALongVoyageRunsIt()
+        {
+            Set(Cfg.PfOn, true);
+            Set(Cfg.PfMemClean, true);
+            Set(Cfg.PfVoyageClean, true);
+            Set(Cfg.PfVoyageKm, 1);
+            Game g = Game.instance;
+            // Past the cooldown of anything before.
+            Time.frameStep = 20f;
+            HostSession.Frames(10);
+            Time.frameStep = 0.5f;
+            DateTime hourAgo = DateTime.Now.AddHours(-1);
+            g.m_lastCollectResources = hourAgo;
+            Ship ship = new GameObject("UpkVoyage").AddComponent<Ship>();
+            _made.Add(ship.gameObject);
+            // The boat with the player on deck sails 100 m every second and a half.
+            Action<int, int> sail = (from, to) =>
+            {
+                for (int m = from; m <= to; m += 100)
+                {
+                    ship.transform.position = new Vector3(m, 0f, 0f);
+                    Loaded.MovePlayer(ship.transform.position);
+                    HostSession.Frames(3);
+                }
+            };
+
+            sail(0, 600);
+            Assert.Equal(hourAgo, g.m_lastCollectResources);
+            sail(700, 1200);
+            Assert.True(g.m_lastCollectResources > DateTime.Now.AddMinutes(-1));
+        }
+
+        // ---------------------------------------------------------------- 7. performance tuning
+
+        [Fact]
+        public void PerformanceTuning_LowersTheSunShadowDistance_AndGivesItBackWhenOff()
+        {
+            float game = QualitySettings.shadowDistance;
+            Set(Cfg.PfOn, true);
+            Set(Cfg.PfSunShadow, 40);
+            HostSession.Frames(30);
+            Assert.Equal(40f, QualitySettings.shadowDistance);
+
+            Cfg.PfOn.Entry.BoxedValue = false;
+            HostSession.Frames(30);
+            Assert.Equal(game, QualitySettings.shadowDistance);
+        }
+
+        // An effect prefab of the game, as its scene holds it.
+        private GameObject Fx(string name)
+        {
+            GameObject go = new GameObject(name);
+            go.transform.SetParent(HostSession.Prefabs.transform);
+            _made.Add(go);
+            return go;
+        }
+
+        private static Transform[] Played(string prefab)
+        {
+            return UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Where(t => t.name.StartsWith(prefab, StringComparison.Ordinal)).ToArray();
+        }
+
+        [Fact]
+        public void StepAndHitDust_IsLeftOutWhileItsSwitchIsOn_TheSoundsStay()
+        {
+            GameObject sound = Fx("sfx_UpkStep"), dust = Fx("vfx_UpkStep_dust");
+            Func<GameObject, FootStep> walker = go =>
+            {
+                FootStep f = go.AddComponent<FootStep>();
+                f.m_effects.Add(new FootStep.StepEffect { m_effectPrefabs = new[] { sound, dust } });
+                _made.Add(go);
+                return f;
+            };
+            FootStep boar = walker(new GameObject("UpkBoar").AddComponent<Character>().gameObject);
+            FootStep friend = walker(new GameObject("UpkFriend").AddComponent<Player>().gameObject);
+            MineRock rock = new GameObject("UpkRock").AddComponent<MineRock>();
+            _made.Add(rock.gameObject);
+            rock.m_hitEffect.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = sound }, new EffectList.EffectData { m_prefab = dust } };
+            HostSession.Frames(1);
+            // A step of the creature and of the other player, and a pickaxe hit on the rock.
+            Action play = () =>
+            {
+                boar.transform.position += Vector3.forward * 2f;
+                friend.transform.position += Vector3.forward * 2f;
+                HostSession.Frames(1);
+                rock.Damage(new HitData());
+            };
+            try
+            {
+                // The server hides creatures' step dust, the player his own kind.
+                Set(Cfg.DustCreatureSteps, true);
+                Set(Cfg.PfOn, true);
+                Set(Cfg.PfDustP, true);
+                play();
+                Assert.Equal(3, Played("sfx_UpkStep").Length);
+                Assert.Single(Played("vfx_UpkStep_dust"));
+                Set(Cfg.DustEffects, true);
+                play();
+                Assert.Equal(6, Played("sfx_UpkStep").Length);
+                Assert.Single(Played("vfx_UpkStep_dust"));
+
+                Cfg.DustCreatureSteps.Entry.BoxedValue = false;
+                Cfg.PfOn.Entry.BoxedValue = false;
+                Cfg.DustEffects.Entry.BoxedValue = false;
+                play();
+                Assert.Equal(4, Played("vfx_UpkStep_dust").Length);
+            }
+            finally
+            {
+                Loaded.Gone(Played("sfx_UpkStep").Concat(Played("vfx_UpkStep_dust")).ToArray());
+            }
+        }
+
+        [Fact]
+        public void FireLightShadows_GoNoFartherThanTheShorterOfTheServersAndThePlayersDistance()
+        {
+            Func<string, bool, LightLod> light = (name, fire) =>
+            {
+                GameObject go = new GameObject(name);
+                _made.Add(go);
+                if (fire) go.AddComponent<Fireplace>();
+                GameObject l = new GameObject("Light");
+                l.transform.SetParent(go.transform);
+                l.AddComponent<Light>();
+                LightLod lod = l.AddComponent<LightLod>();
+                lod.m_shadowDistance = 40f;
+                return lod;
+            };
+            LightLod torch = light("UpkTorch", true), lamp = light("UpkLamp", false);
+            Set(Cfg.FireShadowDist, 30);
+            Set(Cfg.PfOn, true);
+            Set(Cfg.PfFireShadow, 12);
+            HostSession.Frames(30);
+            Assert.Equal(12f, torch.m_shadowDistance);
+            Assert.Equal(40f, lamp.m_shadowDistance);
+
+            Cfg.PfOn.Entry.BoxedValue = false;
+            HostSession.Frames(30);
+            Assert.Equal(30f, torch.m_shadowDistance);
+            Cfg.FireShadowDist.Entry.BoxedValue = 0;
+            HostSession.Frames(30);
+            Assert.Equal(40f, torch.m_shadowDistance);
+        }
+
         // ---------------------------------------------------------------- 8. performance profiles
 
         private static bool Drawn(string text)
@@ -213,6 +358,14 @@ namespace UltimateQOL.Tests
         {
             foreach (Setting s in PerfProfiles.All) if (s != null) _restore.Add(new KeyValuePair<Setting, object>(s, s.Entry.BoxedValue));
             _restore.Add(new KeyValuePair<Setting, object>(Cfg.PfGameSnap, Cfg.PfGameSnap.Entry.BoxedValue));
+            // The player's own choices in the game's graphics options; the plug-in reads them at most every half second.
+            GraphicsSettingsManager gm = GraphicsSettingsManager.Instance;
+            GraphicsSettingsState before = gm.GetCurrentSettingsWithCurrentPresetApplied(false, false);
+            GraphicsSettingsState mine = before.Clone();
+            mine.SetValue(GraphicsSettingBool.HighQualityInterior, true);
+            mine.SetValue(GraphicsSettingInt.DistantLightFading, 3);
+            gm.SaveAndApplyGraphicsSettingsCustom(ref mine);
+            HostSession.Frames(30);
             HostSession.Command(Plugin.PanelCommand);
             HostSession.Frames(2);
             try
@@ -228,6 +381,11 @@ namespace UltimateQOL.Tests
                 Assert.True(Cfg.PfSmoke.Value, "smoke " + Cfg.PfSunShadow.Value);
                 Assert.True(Cfg.PfMemClean.Value, "mem");
                 Assert.Equal(2, PerfProfiles.Current());
+                // The game's options of the profile go off or lowest; what they were is kept.
+                GraphicsSettingsState now = gm.GetCurrentSettingsWithCurrentPresetApplied(false, false);
+                Assert.False(now.GetValue(GraphicsSettingBool.HighQualityInterior));
+                Assert.Equal(0, now.GetValue(GraphicsSettingInt.DistantLightFading));
+                Assert.Contains("b" + (int)GraphicsSettingBool.HighQualityInterior + "=1;", Cfg.PfGameSnap.Value);
 
                 // One value changed by hand: no profile any more.
                 Cfg.PfSunShadow.Entry.BoxedValue = 51;
@@ -238,9 +396,15 @@ namespace UltimateQOL.Tests
                 HostSession.Frames(2);
                 Assert.Equal(0, PerfProfiles.Current());
                 Assert.Equal(Cfg.PfSunShadow.Default, Cfg.PfSunShadow.Entry.BoxedValue);
+                // The game's options are given back and the snapshot is let go.
+                now = gm.GetCurrentSettingsWithCurrentPresetApplied(false, false);
+                Assert.True(now.GetValue(GraphicsSettingBool.HighQualityInterior));
+                Assert.Equal(3, now.GetValue(GraphicsSettingInt.DistantLightFading));
+                Assert.Equal("", Cfg.PfGameSnap.Value);
             }
             finally
             {
+                gm.SaveAndApplyGraphicsSettingsCustom(ref before);
                 // The chosen view survives a re-open: back to the admin view for later opens.
                 ConfigPanel.Close();
                 HostSession.Frames(1);
