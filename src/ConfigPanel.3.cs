@@ -219,9 +219,9 @@ namespace UltimateQOL
         private static void IeApply(ItemEdits.FieldSpec s, float value, float orig)
         {
             value = Mathf.Clamp(value, s.Min, s.Max);
-            // Norm fields count as unchanged within 0.0005; every other kind within 0.5. Example:
-            // orig 10 and a non-Norm value of 10.3 drops the draft entry.
-            float eps = s.Kind == ItemEdits.FKind.Norm ? 0.0005f : 0.5f;
+            // Norm and Mult fields (stepped by 0.1 below 2) count as unchanged within 0.0005; every
+            // other kind within 0.5. Example: orig 10 and a Float value of 10.3 drops the draft entry.
+            float eps = s.Kind == ItemEdits.FKind.Norm || s.Kind == ItemEdits.FKind.Mult ? 0.0005f : 0.5f;
             // The version moves on every call, even when the draft ends up as it was.
             _ieVer++;
             if (Mathf.Abs(value - orig) < eps)

@@ -240,6 +240,11 @@ namespace UltimateQOL
                     // It had a Floating of its own that we switched off before: it is its own again.
                     had = 0;
                 }
+                else if (had == 0 && !f.enabled)
+                {
+                    // Its own Floating was off: switched on here, it is undone as an added one.
+                    had = Added;
+                }
                 f.enabled = true;
                 // Only states that need undoing are remembered.
                 if (had != 0)

@@ -37,6 +37,7 @@ namespace UltimateQOL
         private volatile bool _fileChanged;
         private float _fileChangedAt;
         private static string _lastOwnHash;
+        private float _lastOwnHashed = -100f;
 
         private void Awake()
         {
@@ -165,6 +166,9 @@ namespace UltimateQOL
         private void Update()
         {
             ModProfile.Start();
+            // The frame after each own change, that save is on disk: its content is remembered, so
+            // the check below compares with the latest own save.
+            if (Cfg.LastOwnChange != _lastOwnHashed) { _lastOwnHashed = Cfg.LastOwnChange; _lastOwnHash = FileHash(Config.ConfigFilePath); }
             // The watcher only raises a flag from its own thread; all reload work happens here on
             // the main thread. The first frame that sees the flag starts a half-second wait, so a
             // burst of write events causes one reload instead of many.
@@ -182,9 +186,6 @@ namespace UltimateQOL
                     // in that window, so it is reloaded after all. A null hash (file unreadable)
                     // or no earlier own hash keeps the own decision.
                     if (own && hash != null && _lastOwnHash != null && hash != _lastOwnHash) own = false;
-                    // Remembers the content of this own save, so a later outside edit inside the 3
-                    // s window can be told apart.
-                    if (own) _lastOwnHash = hash;
                     _fileChanged = false;
                     _fileChangedAt = 0f;
                     if (!own)
@@ -426,9 +427,9 @@ namespace UltimateQOL
             if (Player.m_localPlayer == null || GameAccess.KeyboardBusy()) return;
             Translation.Refresh();
             string answer = ConfigPanel.RequestOpen();
-            // Only the "server has no mod" refusal is also shown in the center of the screen;
-            // other answers stay silent here.
-            if (!ConfigPanel.IsOpen && answer == Translation.T("console_server_no_mod")) GameAccess.Center(answer);
+            // Only the "server has no mod" answer (the panel opens read-only) is also shown in the
+            // center of the screen; other answers stay silent here.
+            if (answer == Translation.T("console_server_no_mod")) GameAccess.Center(answer);
         }
 
         private readonly Dictionary<string, float> _lastStepWarn = new Dictionary<string, float>();

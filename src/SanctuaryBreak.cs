@@ -236,7 +236,7 @@ namespace UltimateQOL
             {
                 WardState ws = Gone[i];
                 BrokenUntil.Remove(ws); BrokenBy.Remove(ws);
-                if (on && ws != null && IsSanctuaryBase(ws) && you != null && ws.Contains(you.transform.position, 0f)) GameAccess.Center(Translation.T(""));
+                if (on && ws != null && IsSanctuaryBase(ws) && you != null && ws.Contains(you.transform.position, 0f)) GameAccess.Center(Translation.T("wd_back_msg"));
             }
         }
 

@@ -23,7 +23,7 @@ namespace UltimateQOL
             if (hold || character == null || CanInteract == null || HaveKey == null) return false;
             if (!(bool)CanInteract.Invoke(door, null)) return false;
             if (door.m_checkGuardStone && !PrivateArea.CheckAccess(door.transform.position, 0f, false, false)) return false;
-            return (bool)HaveKey.Invoke(door, new object[] { character, true });
+            return (bool)HaveKey.Invoke(door, new object[] { character, false });
         }
 
         private static void Prefix(Door __instance, Humanoid character, bool hold, out bool __state)

@@ -46,7 +46,7 @@ namespace Host
         public static void StartWorld()
         {
             Prefabs = new GameObject("_Prefabs");
-            Prefabs.SetActive(false);
+            EngineLoop.HoldAsAsset(Prefabs);
             List<GameObject> items = new List<GameObject>
             {
                 Item("Wood", "$item_wood", 50, 2f),

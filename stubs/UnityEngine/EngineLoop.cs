@@ -13,6 +13,7 @@ namespace UnityEngine
         private static readonly List<Coroutine> s_Coroutines = new List<Coroutine>();
         private static readonly List<InvokeEntry> s_Invokes = new List<InvokeEntry>();
         private static readonly Dictionary<(Type, string), MethodInfo> s_Messages = new Dictionary<(Type, string), MethodInfo>();
+        private static readonly HashSet<GameObject> s_Assets = new HashSet<GameObject>();
 
         private sealed class InvokeEntry
         {
@@ -62,6 +63,7 @@ namespace UnityEngine
             s_DestroyQueue.Clear();
             s_Coroutines.Clear();
             s_Invokes.Clear();
+            s_Assets.Clear();
             Time.Reset();
             Input.Reset();
             Application.Reset();
@@ -75,7 +77,7 @@ namespace UnityEngine
             List<Behaviour> list = new List<Behaviour>();
             foreach (GameObject go in s_Objects)
             {
-                if (!go.activeInHierarchy) continue;
+                if (!Live(go)) continue;
                 foreach (Component c in go.m_Components)
                 {
                     if (c is Behaviour b) list.Add(b);
@@ -136,13 +138,26 @@ namespace UnityEngine
 
         internal static IEnumerable<GameObject> Objects() => s_Objects.ToArray();
 
+        // Holds the object and its children as assets, as the game's prefabs are: active objects that lookups on them
+        // find, but outside the scene, so they are never woken, updated or found in the scene.
+        public static void HoldAsAsset(GameObject root) => s_Assets.Add(root);
+
+        internal static bool InScene(GameObject go)
+        {
+            for (Transform t = go.transform; t != null; t = t.m_Parent) if (s_Assets.Contains(t.m_GameObject)) return false;
+            return true;
+        }
+
+        // Active in the scene: what the frame loop runs and the scene searches find.
+        internal static bool Live(GameObject go) => go.activeInHierarchy && InScene(go);
+
         // Objects of active GameObjects (disabled components included), as Object.FindObjectsByType finds them.
         internal static List<T> FindInScene<T>() where T : Object
         {
             List<T> list = new List<T>();
             foreach (GameObject go in s_Objects)
             {
-                if (!go.activeInHierarchy) continue;
+                if (!Live(go)) continue;
                 if (go is T g) list.Add(g);
                 foreach (Component c in go.m_Components)
                 {
@@ -155,7 +170,7 @@ namespace UnityEngine
         // Awake once the object is active, then OnEnable for an enabled behaviour.
         internal static void Activate(Component c)
         {
-            if (c.m_Destroyed || !c.m_GameObject.activeInHierarchy) return;
+            if (c.m_Destroyed || !Live(c.m_GameObject)) return;
             if (!c.m_Awoken)
             {
                 c.m_Awoken = true;
@@ -186,7 +201,7 @@ namespace UnityEngine
 
         internal static void SetActive(GameObject go, bool value)
         {
-            bool was = go.activeInHierarchy;
+            bool was = Live(go);
             go.m_ActiveSelf = value;
             HierarchyChanged(go, was);
         }
@@ -194,7 +209,7 @@ namespace UnityEngine
         // After a SetActive or SetParent: wakes or disables the subtree when its activeInHierarchy changed.
         internal static void HierarchyChanged(GameObject go, bool wasActive)
         {
-            bool now = go.activeInHierarchy;
+            bool now = Live(go);
             if (now == wasActive) return;
             List<Component> all = new List<Component>();
             CollectTree(go, all);
@@ -386,7 +401,7 @@ namespace UnityEngine
 
         private static void HierarchyWake(GameObject root)
         {
-            if (!root.activeInHierarchy) return;
+            if (!Live(root)) return;
             List<Component> all = new List<Component>();
             CollectTree(root, all);
             foreach (Component c in all) Activate(c);

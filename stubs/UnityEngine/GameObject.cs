@@ -83,7 +83,7 @@ namespace UnityEngine
         {
             foreach (GameObject go in EngineLoop.Objects())
             {
-                if (go.activeInHierarchy && go.name == name) return go;
+                if (EngineLoop.Live(go) && go.name == name) return go;
             }
             return null;
         }

@@ -9,7 +9,7 @@ namespace UnityEngine.SceneManagement
         public GameObject[] GetRootGameObjects()
         {
             List<GameObject> roots = new List<GameObject>();
-            foreach (GameObject go in EngineLoop.Objects()) if (go.transform.parent == null) roots.Add(go);
+            foreach (GameObject go in EngineLoop.Objects()) if (go.transform.parent == null && EngineLoop.InScene(go)) roots.Add(go);
             return roots.ToArray();
         }
     }

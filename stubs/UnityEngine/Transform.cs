@@ -166,7 +166,7 @@ namespace UnityEngine
             Quaternion rot = rotation;
             Vector3 scale = lossyScale;
             if (m_Parent != null) m_Parent.m_Children.Remove(this);
-            bool wasActive = m_GameObject.activeInHierarchy;
+            bool wasActive = EngineLoop.Live(m_GameObject);
             m_Parent = parent;
             if (parent != null) parent.m_Children.Add(this);
             if (worldPositionStays)

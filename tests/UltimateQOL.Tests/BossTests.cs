@@ -561,7 +561,7 @@ namespace UltimateQOL.Tests
                     Seconds(1.5f);
                     // The world's kill is not this player's: the key stays off and its offer hidden.
                     Assert.False(me.EquipItem(key));
-                    Assert.Contains(Translation.T("bg_msg_keyitem", BossRules.Name(BossRules.ByKey("TheElder"))), MessageHud.instance.m_shown);
+                    Assert.Contains("You must defeat " + BossRules.Name(BossRules.ByKey("TheElder")) + " before you can use this.", MessageHud.instance.m_shown);
                     Assert.Single(trader.GetAvailableItems());
 
                     // Knowing the boss's trophy counts as having killed it.
@@ -576,6 +576,43 @@ namespace UltimateQOL.Tests
                     me.GetInventory().RemoveAll();
                     ZoneSystem.instance.RemoveGlobalKey("defeated_gdking");
                     UnityEngine.Object.Destroy(traderGo);
+                    HostSession.Frames(1);
+                }
+            }
+        }
+
+        [Fact]
+        public void ABossStonesPowerWaitsForThePlayersOwnKill()
+        {
+            Player me = Me();
+            foreach (string k in new List<string>(me.GetUniqueKeys())) me.RemoveUniqueKey(k);
+            BossInfo eikthyr = BossRules.ByKey("Eikthyr");
+            GameObject trophyPrefab = MadeItem(eikthyr.Trophy);
+            string trophy = trophyPrefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
+            me.m_knownMaterial.Remove(trophy);
+            GameObject stoneGo = new GameObject("bossstone_test");
+            ItemStand stone = stoneGo.AddComponent<ItemStand>();
+            stone.m_supportedItems.Add(trophyPrefab.GetComponent<ItemDrop>());
+            stone.m_guardianPower = ScriptableObject.CreateInstance<StatusEffect>();
+            stone.m_guardianPower.name = "GP_Eikthyr";
+            StatusEffect held = me.m_guardianSE;
+            using (With(Cfg.BgPowers, true))
+            {
+                try
+                {
+                    Assert.False(stone.Interact(me, false, false));
+                    Assert.Contains("You must defeat " + BossRules.Name(eikthyr) + " before you can take this power.", MessageHud.instance.m_shown);
+                    Assert.Same(held, me.m_guardianSE);
+
+                    me.m_knownMaterial.Add(trophy);
+                    Assert.True(stone.Interact(me, false, false));
+                    Assert.Same(stone.m_guardianPower, me.m_guardianSE);
+                }
+                finally
+                {
+                    me.m_guardianSE = held;
+                    me.m_knownMaterial.Remove(trophy);
+                    UnityEngine.Object.Destroy(stoneGo);
                     HostSession.Frames(1);
                 }
             }
@@ -987,6 +1024,7 @@ namespace UltimateQOL.Tests
                     ZNetScene.instance.Destroy(boss);
                     Seconds(25f);
                     Assert.True(WardSystem.IsSanctuary(ws));
+                    Assert.Contains(Translation.T("wd_back_msg"), MessageHud.instance.m_shown);
                 }
                 finally
                 {

@@ -467,18 +467,32 @@ namespace UltimateQOL.Tests
             Assert.NotEqual(0, door.GetState());
         }
 
-        // Without a key the door stays shut and nothing is taken; a held press takes nothing either.
+        // Without a key the door stays shut with the game's one need-key message; a held press takes nothing, nor
+        // does a press inside another's ward, which the game answers without opening.
         [Fact]
-        public void CryptDoor_WithoutKeyOrHeld_TakesNothing()
+        public void CryptDoor_WithoutKeyHeldOrWarded_TakesNothing()
         {
             Set(Cfg.ConsumeSwampKey, true);
             Door door = CryptDoor();
             Give("CryptKey", 0);
+            List<string> shown = MessageHud.instance.m_shown;
+            int before = shown.Count;
             door.Interact(Player.m_localPlayer, false, false);
             Assert.Equal(0, door.GetState());
+            Assert.Single(shown.Skip(before));
 
             Give("CryptKey", 1);
             door.Interact(Player.m_localPlayer, true, false);
+            Assert.Equal(1, Carried("$item_cryptkey"));
+
+            GameObject wardPrefab = ZNetScene.instance.GetPrefab("guard_stone_crypt_test") ?? NewPrefab("guard_stone_crypt_test");
+            if (wardPrefab.GetComponent<PrivateArea>() == null) wardPrefab.AddComponent<PrivateArea>();
+            GameObject ward = Place(wardPrefab, door.transform.position);
+            ward.GetComponent<Piece>().SetCreator(Player.m_localPlayer.GetPlayerID() + 1);
+            ward.GetComponent<PrivateArea>().SetEnabled(true);
+            door.m_checkGuardStone = true;
+            Assert.True(door.Interact(Player.m_localPlayer, false, false));
+            Assert.Equal(0, door.GetState());
             Assert.Equal(1, Carried("$item_cryptkey"));
         }
 
@@ -498,6 +512,7 @@ namespace UltimateQOL.Tests
             HostSession.Frames(2 * 60);
 
             string toast = Assert.Single(shown.Skip(before));
+            Assert.StartsWith("New recipes (by hand): 3", toast);
             foreach (Recipe r in learnt) Assert.Contains(r.m_item.m_itemData.m_shared.m_name, toast);
         }
 

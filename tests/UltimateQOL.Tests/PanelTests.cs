@@ -284,7 +284,8 @@ namespace UltimateQOL.Tests
         {
             AsClient(() =>
             {
-                // No mod on the server: the personal pages open at once, with the reason in the middle of the screen.
+                // No mod on the server: the personal pages open at once, with the reason in the console, and
+                // from the panel key in the middle of the screen.
                 List<string> said = global::Console.instance.m_chatBuffer;
                 int before = said.Count;
                 HostSession.Command(Plugin.PanelCommand);
@@ -293,6 +294,13 @@ namespace UltimateQOL.Tests
                 Assert.Contains(T("console_server_no_mod"), said.GetRange(before, said.Count - before));
                 AssertDrawn(T("status_player"));
                 Assert.False(Drawn(T("page_defaults")) && Drawn("Storage"));
+                ConfigPanel.Close();
+                HostSession.Frames(1);
+                int noMod = Shown(T("console_server_no_mod"));
+                Input.PressKey(KeyCode.F3);
+                HostSession.Frames(2);
+                Assert.True(ConfigPanel.IsOpen);
+                Assert.Equal(noMod + 1, Shown(T("console_server_no_mod")));
                 ConfigPanel.Close();
                 HostSession.Frames(1);
 
@@ -431,6 +439,32 @@ namespace UltimateQOL.Tests
             AssertDrawn(T("mm_import_nothing"));
         }
 
+        [Fact]
+        public void ItemEditor_OnePlusClickOnAMultiplierBelowTwo_IsApplied()
+        {
+            Keep(Cfg.ItemChanges);
+            Set(Cfg.MmOn, true);
+            // Wood given a swing, so its attack fields show; its attack speed is 0.2, stepped by 0.1.
+            Attack swing = ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>().m_itemData.m_shared.m_attack;
+            swing.m_attackAnimation = "swing";
+            _undo.Add(() => swing.m_attackAnimation = "");
+            GameObject wood = Place(ObjectDB.instance.GetItemPrefab("Wood"), new Vector3(3f, 0f, 3f));
+            Player.m_localPlayer.m_hovering = wood;
+            _undo.Add(() => Player.m_localPlayer.m_hovering = null);
+            OpenPanel();
+            Click("Mod texts");
+            Click(T("mm_look"));
+            // A press goes to the first "+" not yet pressed in the frame: one click each, down to the attack speed's.
+            int row = GuiLog.Controls.FindIndex(c => c.Text == T("ie_at_spd"));
+            int plus = GuiLog.Controls.FindIndex(row, c => c.Kind == "Button" && c.Text == "+");
+            for (int i = 0; i <= plus; i++) if (GuiLog.Controls[i].Kind == "Button" && GuiLog.Controls[i].Text == "+") GuiLog.Press("+");
+            HostSession.Frames(2);
+            Click(T("rc_apply"));
+            Assert.Contains("a1_spd=0.3", (string)Cfg.ItemChanges.Value);
+            // Restored, so no edit is left open in the editor for later tests.
+            Click(T("rc_restore"));
+        }
+
         // ---------------------------------------------------------------- 6. server management
 
         [Fact]
@@ -488,17 +522,23 @@ namespace UltimateQOL.Tests
         // ---------------------------------------------------------------- 7. monitor and connection
 
         [Fact]
-        public void Monitor_TheHostsOwnReadingsReplaceTheWait_ConnectionPageListsTheHost()
+        public void Monitor_TheHostsOwnReadingsReplaceTheWait_ConnectionPageListsTheHostAndAPlayer()
         {
+            Join("Ylva", 72011, false, out ZNetPeer ylva);
             OpenPanel();
             Click("Server monitor");
             HostSession.Frames(300);
             Assert.False(Drawn(T("mon_wait")));
             Assert.True(Drawn(T("mon_ok")) || Drawn(T("mon_busy")) || Drawn(T("mon_bad")));
             Assert.True(ServerMonitor.HistoryCount > 0);
+            AssertDrawn("Abandoned monsters");
 
             Click("Connection");
+            HostSession.Frames(60);
             AssertDrawn(Player.m_localPlayer.GetPlayerName());
+            AssertDrawn("Ylva");
+            // The player's row: each reading once, with its unit (the loopback reports no ping).
+            Assert.Matches(@"^Ping - · 100 % · stalls \d+\.\d s · queue \d+(\.\d)? KB$", GuiLog.Controls.Find(c => c.Text != null && c.Text.StartsWith("Ping ")).Text);
         }
 
         // ---------------------------------------------------------------- 8. personal performance
@@ -552,21 +592,34 @@ namespace UltimateQOL.Tests
         [Fact]
         public void Bosses_TheTableReadsTheDayRule()
         {
+            int today = BossRules.CurrentDay();
+            Set(BossRules.ByKey("Eikthyr").Day, today + 1);
             OpenPanel();
             Click("Bosses");
             AssertDrawn("Eikthyr");
+            AssertDrawn(T("bg_st_until", today + 1, 1));
+
+            // A day later the world has reached it.
+            ZNet.instance.m_netTime += EnvMan.instance.m_dayLengthSec;
+            HostSession.Frames(60);
+            Assert.False(Drawn(T("bg_st_until", today + 1, 1)));
             AssertDrawn(T("bg_st_open"));
         }
 
         // ---------------------------------------------------------------- 11. integrations
 
         [Fact]
-        public void Integrations_NoOtherModIsInstalledHere()
+        public void Integrations_NoOtherModIsInstalledHere_GetOpensTheModsPage()
         {
+            Application.lastOpenedUrl = null;
             OpenPanel();
             Click("Other mods");
-            Assert.True(Count(T("ig_not_installed")) >= 1);
+            // The two recommended mods, each not installed; the first one's Get opens its page.
+            AssertDrawn("OdinBet ForgeOfPotential");
+            Assert.Equal(2, Count(T("ig_not_installed")));
             Assert.False(Drawn(T("ig_open")));
+            Click(T("ig_get"));
+            Assert.Equal(IntegrationHub.OdinBetUrl, Application.lastOpenedUrl);
         }
 
         // ---------------------------------------------------------------- 12. map places

@@ -73,5 +73,31 @@ namespace UltimateQOL.Tests
             }
             finally { Cfg.StorageRange.Entry.BoxedValue = old; }
         }
+
+        [Fact]
+        public void SettingsFile_EachOwnSaveIsNotReadBack()
+        {
+            Loaded.Ensure();
+            BepInEx.Configuration.ConfigFile file = Plugin.Instance.Config;
+            object old = Cfg.StorageRange.Entry.BoxedValue;
+            try
+            {
+                Cfg.StorageRange.Entry.BoxedValue = 5f;
+                Thread.Sleep(150);
+                HostSession.Frames(30);
+                // A second own save, then a value not yet written: a read-back would bring the 6 back.
+                Cfg.StorageRange.Entry.BoxedValue = 6f;
+                file.SaveOnConfigSet = false;
+                Cfg.StorageRange.Entry.BoxedValue = 9f;
+                Thread.Sleep(150);
+                HostSession.Frames(30);
+                Assert.Equal(9f, Cfg.StorageRange.Value);
+            }
+            finally
+            {
+                file.SaveOnConfigSet = true;
+                Cfg.StorageRange.Entry.BoxedValue = old;
+            }
+        }
     }
 }

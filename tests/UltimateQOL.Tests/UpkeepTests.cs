@@ -149,8 +149,8 @@ namespace UltimateQOL.Tests
             HostSession.Frames(3);
 
             // Inside the last minute: the chat warning, the message in the middle, the countdown at the bottom.
-            Assert.Contains(Translation.T("rs_msg_warn", 1), Chat.instance.m_chatBuffer);
-            Assert.Contains(Translation.T("rs_msg_last"), MessageHud.instance.m_shown);
+            Assert.Contains("The server restarts in 1 min.", Chat.instance.m_chatBuffer);
+            Assert.Contains("The server restarts within a minute. Save your work!", MessageHud.instance.m_shown);
             Assert.Contains(GuiLog.Controls, c => c.Text != null && c.Text.StartsWith(Lead("rs_countdown"), StringComparison.Ordinal));
 
             // A player who tries to join now is turned away.

@@ -111,25 +111,20 @@ namespace UltimateQOL.Tests
 
         // ---------------------------------------------------------------- 5. floating items
 
-        // The fixture's prefabs lie under an inactive parent, where a collider is not found, so the items here
-        // carry a Floating of their own (switched off where the game would not float them).
-        private GameObject Floater(string name, ItemDrop.ItemData.ItemType type, bool floats)
-        {
-            GameObject go = ItemPrefab(name, type);
-            go.AddComponent<Floating>().enabled = floats;
-            return go;
-        }
-
         [Fact]
         public void FloatingItems_ByCategoryAndByName_TheSinkListWins_OffGivesBackWhatWasThere()
         {
             Set(Cfg.FlTrophies, true);
-            Set(Cfg.FlFloatList, "upkscale, UpkNails");
+            Set(Cfg.FlFloatList, "upkscale, UpkNails, UpkCork");
             Set(Cfg.FlSinkList, "upknails");
-            GameObject trophy = Floater("UpkTrophy", ItemDrop.ItemData.ItemType.Trophy, false);
-            GameObject scale = Floater("UpkScale", ItemDrop.ItemData.ItemType.Material, false);
-            GameObject nails = Floater("UpkNails", ItemDrop.ItemData.ItemType.Material, true);
-            GameObject pebble = Floater("UpkPebble", ItemDrop.ItemData.ItemType.Material, false);
+            GameObject trophy = ItemPrefab("UpkTrophy", ItemDrop.ItemData.ItemType.Trophy);
+            GameObject scale = ItemPrefab("UpkScale", ItemDrop.ItemData.ItemType.Material);
+            GameObject pebble = ItemPrefab("UpkPebble", ItemDrop.ItemData.ItemType.Material);
+            // Two items with a Floating of their own: one that floats, one switched off.
+            GameObject nails = ItemPrefab("UpkNails", ItemDrop.ItemData.ItemType.Material);
+            nails.AddComponent<Floating>();
+            GameObject cork = ItemPrefab("UpkCork", ItemDrop.ItemData.ItemType.Material);
+            cork.AddComponent<Floating>().enabled = false;
             ItemDrop lying = Drop(nails, new Vector3(12f, 0f, -25f), 1);
             // A trophy without a body can't float: it is left alone.
             GameObject bare = HostSession.Item("UpkTrophyBare", "$item_upk", 1, 1f);
@@ -140,13 +135,16 @@ namespace UltimateQOL.Tests
             HostSession.Frames(1);
             Assert.True(trophy.GetComponent<Floating>().enabled);
             Assert.True(scale.GetComponent<Floating>().enabled);
+            Assert.True(cork.GetComponent<Floating>().enabled);
             Assert.False(nails.GetComponent<Floating>().enabled);
             Assert.False(lying.GetComponent<Floating>().enabled);
-            Assert.False(pebble.GetComponent<Floating>().enabled);
+            Assert.Null(pebble.GetComponent<Floating>());
             Assert.Null(bare.GetComponent<Floating>());
 
             Cfg.FlOn.Entry.BoxedValue = false;
             HostSession.Frames(1);
+            Assert.False(trophy.GetComponent<Floating>().enabled);
+            Assert.False(cork.GetComponent<Floating>().enabled);
             Assert.True(nails.GetComponent<Floating>().enabled);
             Assert.True(lying.GetComponent<Floating>().enabled);
         }
