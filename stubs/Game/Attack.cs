@@ -36,6 +36,15 @@ public class Attack
     {
         m_character = character;
         m_weapon = weapon;
+        // A player's attack costs stamina as its effects make it; without enough there is no attack.
+        Player player = character as Player;
+        if (player != null && m_attackStamina > 0f)
+        {
+            float staminaUse = m_attackStamina;
+            player.GetSEMan().ModifyAttackStaminaUsage(m_attackStamina, ref staminaUse);
+            if (!player.HaveStamina(staminaUse)) return false;
+            player.UseStamina(staminaUse);
+        }
         if (!string.IsNullOrEmpty(weapon.m_shared.m_ammoType))
         {
             m_ammoItem = character.GetInventory().GetAmmoItem(weapon.m_shared.m_ammoType);

@@ -152,14 +152,22 @@ public class Character : MonoBehaviour
     public void RPC_Damage(long sender, HitData hit)
     {
         if (m_dead) return;
+        Character attacker = hit.GetAttacker();
+        // A player's hit is noted on the victim's ZDO, one flag per player name.
+        Player byPlayer = attacker as Player;
+        if (byPlayer != null && m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_attackers.ToString() + byPlayer.GetPlayerName(), true);
+        // A blockable hit on a raised block loses what the block stops.
+        Humanoid humanoid = this as Humanoid;
+        if (hit.m_blockable && humanoid != null && humanoid.IsBlocking()) humanoid.BlockAttack(hit, attacker);
         ApplyDamage(hit, true, true, HitData.DamageModifier.Normal);
+        // Death is checked once the hit is applied.
+        if (m_currentHealth <= 0f) OnDeath();
     }
 
     public void ApplyDamage(HitData hit, bool showDamageText, bool triggerEffects, HitData.DamageModifier mod = HitData.DamageModifier.Normal)
     {
         m_lastHit = hit;
         SetHealth(m_currentHealth - hit.GetTotalDamage());
-        if (m_currentHealth <= 0f) OnDeath();
     }
 
     /// <summary>Adds up stagger damage; true when it crosses the stagger threshold.</summary>
@@ -176,6 +184,8 @@ public class Character : MonoBehaviour
         m_dead = true;
         CharacterDrop drop = GetComponent<CharacterDrop>();
         if (drop != null) drop.OnDeath();
-        Destroy(gameObject);
+        // A networked creature goes with its ZDO, so the scene does not build it again.
+        if (m_nview != null && m_nview.IsValid() && ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);
+        else Destroy(gameObject);
     }
 }

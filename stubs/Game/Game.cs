@@ -125,9 +125,18 @@ public class Game : MonoBehaviour
         if (!m_requestRespawn) return;
         m_respawnWait -= dt;
         if (m_respawnWait > 0f) return;
+        // The dead body is saved and taken away before the new player comes.
+        if (Player.m_localPlayer != null && Player.m_localPlayer.IsDead())
+        {
+            m_playerProfile.SavePlayerData(Player.m_localPlayer);
+            ZNetScene.instance.Destroy(Player.m_localPlayer.gameObject);
+            Player.m_localPlayer = null;
+        }
         if (!FindSpawnPoint(out Vector3 point, out bool usedLogoutPoint, dt)) return;
         m_requestRespawn = false;
         SpawnPlayer(point, !usedLogoutPoint && !m_respawnAfterDeath);
+        // The arrival shout.
+        if (Chat.instance != null) Chat.instance.SendText(Talker.Type.Shout, "$text_player_arrived");
         CollectResourcesCheck();
     }
 
@@ -160,6 +169,7 @@ public class Game : MonoBehaviour
             m_playerProfile.LoadPlayerData(player);
         }
         Player.m_localPlayer.transform.position = spawnPoint;
+        Player.m_localPlayer.OnSpawned(spawnValkyrie);
         if (spawnValkyrie) ShowIntro();
         return Player.m_localPlayer;
     }

@@ -16,6 +16,8 @@ public class Humanoid : Character
     public ItemDrop.ItemData m_hiddenLeftItem;
     public Attack m_currentAttack;
     public float m_blockTimer = 9999f;
+    public bool m_blocking;
+    public bool m_run;
     public float m_blockStaminaDrain = 10f;
     public float m_attackDrawTime;
 
@@ -99,7 +101,9 @@ public class Humanoid : Character
         item.m_pickedUp = true;
         if (!m_inventory.AddItem(item)) return false;
         ShowPickupMessage(drop.m_itemData, amount);
-        Destroy(go);
+        // A networked drop goes with its ZDO, so the scene does not build it again.
+        if (go.GetComponent<ZNetView>() != null && ZNetScene.instance != null) ZNetScene.instance.Destroy(go);
+        else Destroy(go);
         return true;
     }
 
@@ -115,10 +119,17 @@ public class Humanoid : Character
 
     public bool InAttack() { return m_currentAttack != null; }
 
+    // A player's run drains stamina as its effects make it; a drawn bow, a still stand or no stamina ends the run.
     public void CheckRun(Vector3 moveDir, float dt)
     {
-        if (IsDrawingBow()) m_attackDrawTime += dt;
+        Player player = this as Player;
+        if (!m_run || player == null || moveDir.magnitude <= 0.5f || IsDrawingBow() || !player.HaveStamina()) return;
+        float drain = player.m_runStaminaDrain;
+        player.GetSEMan().ModifyRunStaminaDrain(player.m_runStaminaDrain, ref drain);
+        player.UseStamina(drain * dt);
     }
+
+    public bool IsBlocking() { return m_blocking; }
 
     public override bool IsDrawingBow()
     {

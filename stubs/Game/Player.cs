@@ -58,6 +58,8 @@ public class Player : Humanoid
     public float m_autoPickupRange = 2f;
     public float m_crouchSpeed = 2f;
     public float m_baseStamina = 50f;
+    public float m_runStaminaDrain = 10f;
+    public float m_dodgeStaminaUsage = 10f;
     public float m_maxCarryWeight = 300f;
     public float m_guardianPowerCooldown;
     public StatusEffect m_guardianSE;
@@ -83,6 +85,8 @@ public class Player : Humanoid
     public bool m_sleeping;
     public bool m_inBed;
     public bool m_crouching;
+    public Vector3 m_moveDir;
+    public bool m_queuedDodge;
     public Ship m_controlledShip;
     public CraftingStation m_currentStation;
 
@@ -240,6 +244,13 @@ public class Player : Humanoid
             }
         }
         UpdatePlacement(takeInput, dt);
+        // The block timer runs while the block is held.
+        m_blockTimer = m_blocking ? m_blockTimer + dt : 9999f;
+        ItemDrop.ItemData weapon = GetCurrentWeapon();
+        if (weapon != null && weapon.m_shared.m_attack != null && weapon.m_shared.m_attack.m_bowDraw) UpdateAttackBowDraw(weapon, dt);
+        CheckRun(m_moveDir, dt);
+        UpdateDodge(dt);
+        UpdateGroundContact(dt);
         UpdateStats(dt);
         UpdateFood(dt, false);
         UpdateTeleport(dt);
@@ -272,8 +283,46 @@ public class Player : Humanoid
         bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge)
     {
         m_crouching = crouch;
+        m_moveDir = movedir;
+        m_run = run;
+        m_attackHold = attackHold;
+        // Raising the block starts its timer (the parry window counts from here).
+        if (blockHold && !m_blocking) m_blockTimer = 0f;
+        m_blocking = blockHold;
+        // Jump with the block held dodges.
+        if (dodge || (jump && blockHold)) m_queuedDodge = true;
         if (autoRun) m_autoRun = !m_autoRun;
         if (attack && !InPlaceMode()) StartAttack(null, false);
+    }
+
+    // A dodge costs stamina as the effects make it; without enough there is no dodge.
+    public void UpdateDodge(float dt)
+    {
+        if (!m_queuedDodge) return;
+        m_queuedDodge = false;
+        float staminaUse = m_dodgeStaminaUsage;
+        m_seman.ModifyDodgeStaminaUsage(m_dodgeStaminaUsage, ref staminaUse);
+        if (HaveStamina(staminaUse)) UseStamina(staminaUse);
+    }
+
+    // Landing after a drop of more than four metres hurts as the effects make it; the ground is the flat terrain
+    // (an interior counts as ground).
+    public void UpdateGroundContact(float dt)
+    {
+        float y = transform.position.y;
+        if (!InInterior() && ZoneSystem.instance != null && y > ZoneSystem.instance.GetGroundHeight(transform.position) + 0.1f)
+        {
+            m_maxAirAltitude = Mathf.Max(m_maxAirAltitude, y);
+            return;
+        }
+        float fall = m_maxAirAltitude - y;
+        m_maxAirAltitude = -10000f;
+        if (fall <= 4f) return;
+        float damage = Mathf.Clamp01((fall - 4f) / 16f) * 100f;
+        m_seman.ModifyFallDamage(damage, ref damage);
+        HitData hit = new HitData { m_hitType = HitData.HitType.Fall, m_point = transform.position, m_dir = Vector3.down };
+        hit.m_damage.m_damage = damage;
+        Damage(hit);
     }
 
     public void SetMouseLook(Vector2 mouseLook)
@@ -825,9 +874,10 @@ public class Player : Humanoid
 
     public ItemDrop.ItemData m_ammoItem;
 
+    // The bow draws while the attack is held and lets go when it is released.
     public void UpdateAttackBowDraw(ItemDrop.ItemData weapon, float dt)
     {
-        if (IsDrawingBow()) m_attackDrawTime += dt;
+        m_attackDrawTime = m_attackHold ? m_attackDrawTime + dt : 0f;
     }
 
     public void SetWeaponLoaded(ItemDrop.ItemData weapon)
@@ -878,12 +928,15 @@ public class Player : Humanoid
     {
     }
 
+    // The body stays where it fell until the respawn takes it away.
     public override void OnDeath()
     {
-        if (m_skills != null) m_skills.OnDeath();
-        m_foods.Clear();
+        m_dead = true;
+        Game.instance.GetPlayerProfile().SetDeathPoint(transform.position);
         CreateTombStone();
-        base.OnDeath();
+        m_foods.Clear();
+        if (m_skills != null) m_skills.OnDeath();
+        Game.instance.RequestRespawn(10f, true);
     }
 
     // The inventory moves into a tomb stone where the player died.

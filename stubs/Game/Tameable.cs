@@ -17,11 +17,8 @@ public class Tameable : MonoBehaviour
     {
         m_nview = GetComponent<ZNetView>();
         m_character = GetComponent<Character>();
-    }
-
-    public void Update()
-    {
-        TamingUpdate();
+        // The taming step runs every three seconds.
+        InvokeRepeating("TamingUpdate", 3f, 3f);
     }
 
     public string GetHoverText()
@@ -37,9 +34,11 @@ public class Tameable : MonoBehaviour
         return !hold && IsTamed();
     }
 
-    // Feeding food the creature likes resets its feeding timer.
+    // Feeding food the creature likes (its AI's consume list) resets its feeding timer.
     public bool UseItem(Humanoid user, ItemDrop.ItemData item)
     {
+        MonsterAI ai = GetComponent<MonsterAI>();
+        if (ai == null || !ai.m_consumeItems.Exists(food => food != null && food.m_itemData.m_shared.m_name == item.m_shared.m_name)) return false;
         if (m_nview == null || !m_nview.IsValid() || !IsHungry()) return false;
         if (!user.GetInventory().RemoveOneItem(item)) return false;
         ResetFeedingTimer();
@@ -74,11 +73,11 @@ public class Tameable : MonoBehaviour
         m_nview.GetZDO().Set(ZDOVars.s_tamed, remaining);
     }
 
-    // While fed, the taming time runs down; at zero the creature is tame.
+    // While fed, the taming time runs down by the three seconds of a step; at zero the creature is tame.
     public void TamingUpdate()
     {
         if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner() || IsTamed() || IsHungry()) return;
-        DecreaseRemainingTime(Time.deltaTime);
+        DecreaseRemainingTime(3f);
         if (GetRemainingTime() <= 0f) Tame();
     }
 

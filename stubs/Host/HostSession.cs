@@ -80,6 +80,7 @@ namespace Host
             player.AddComponent<ZNetView>();
             player.AddComponent<ZSyncTransform>();
             player.AddComponent<Player>().m_faction = Character.Faction.Players;
+            player.AddComponent<PlayerController>();
             Game.instance.m_playerPrefab = player;
             Game.instance.SpawnPlayer(Vector3.zero, false);
             EngineLoop.Step();

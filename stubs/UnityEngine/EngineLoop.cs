@@ -366,6 +366,9 @@ namespace UnityEngine
                 }
                 return c;
             }
+            // Unity does not copy a dictionary or set: the copy has the empty one its own field starts with.
+            if (t.IsGenericType && (t.GetGenericTypeDefinition() == typeof(Dictionary<,>) || t.GetGenericTypeDefinition() == typeof(HashSet<>)))
+                return Activator.CreateInstance(t);
             if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>))
             {
                 IList src = (IList)v;

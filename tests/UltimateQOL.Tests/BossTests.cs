@@ -252,19 +252,32 @@ namespace UltimateQOL.Tests
             return false;
         }
 
+        // A killing hit on the boss, the player's own or (attacker null) the world's.
+        private static void Kill(Character boss, Player attacker)
+        {
+            HitData hit = new HitData();
+            hit.m_damage.m_blunt = 100000f;
+            if (attacker != null) hit.SetAttacker(attacker);
+            boss.Damage(hit);
+            HostSession.Frames(2);
+        }
+
         [Fact]
-        public void ABossDyingNearbyCreditsThePlayerAndOneFarAwayDoesNot()
+        public void ABossCreditsThePlayerWhoHitItOrStoodNearbyButNotOneFarAwayThatNeverHitIt()
         {
             Player me = Me();
             foreach (string k in new List<string>(me.GetUniqueKeys())) me.RemoveUniqueKey(k);
             Vector3 here = me.transform.position;
 
-            Boss(here + new Vector3(100f, 0f, 0f)).OnDeath();
-            HostSession.Frames(2);
+            Kill(Boss(here + new Vector3(100f, 0f, 0f)), null);
             Assert.False(HasCredit(me));
 
-            Boss(here + new Vector3(10f, 0f, 0f)).OnDeath();
-            HostSession.Frames(2);
+            Kill(Boss(here + new Vector3(10f, 0f, 0f)), null);
+            Assert.True(HasCredit(me));
+            foreach (string k in new List<string>(me.GetUniqueKeys())) me.RemoveUniqueKey(k);
+
+            // Beyond the range, the player's own hit earns the credit.
+            Kill(Boss(here + new Vector3(100f, 0f, 0f)), me);
             Assert.True(HasCredit(me));
             foreach (string k in new List<string>(me.GetUniqueKeys())) me.RemoveUniqueKey(k);
         }
@@ -420,12 +433,16 @@ namespace UltimateQOL.Tests
                     me.GetInventory().AddItem(helmetPrefab, 1);
                     ItemDrop.ItemData helmet = me.GetInventory().GetAllItems().Find(x => x.m_shared.m_name == shared.m_name);
                     me.EquipItem(helmet);
-                    // What the game's death does with the inventory.
-                    me.CreateTombStone();
-                    HostSession.Frames(1);
+                    HitData hit = new HitData();
+                    hit.m_damage.m_damage = 100000f;
+                    me.Damage(hit);
+                    Assert.True(me.IsDead());
                     grave = UnityEngine.Object.FindObjectsByType<TombStone>(FindObjectsSortMode.None)[0];
+                    // The game brings the player back ten seconds later.
+                    for (int i = 0; i < 1000 && Player.m_localPlayer == me; i++) HostSession.Frames(1);
 
-                    Player again = Me();
+                    Player again = Player.m_localPlayer;
+                    Assert.NotSame(me, again);
                     Assert.Equal(0, again.GetInventory().CountItems(shared.m_name));
                     grave.m_container.TakeAll(again);
                     HostSession.Frames(1);
@@ -753,33 +770,27 @@ namespace UltimateQOL.Tests
         }
             // ---- 7 and 8: boss scoreboard and records ------------------------------------------------------
 
-        // A boss of this test's own, hit twice by the local player: the second hit kills it.
-        private static ZDO KillBossByHand(Player me, Vector3 at)
+        // A boss of 1000 health of this test's own, hit by the local player with these hits: the last one kills it.
+        private static void KillBoss(Player me, Vector3 at, params float[] hits)
         {
             GameObject boss = UnityEngine.Object.Instantiate(BossPrefab(), at, Quaternion.identity);
             Character c = boss.GetComponent<Character>();
             c.SetMaxHealth(1000f);
             c.SetHealth(1000f);
-            ZDO zdo = boss.GetComponent<ZNetView>().GetZDO();
-            HitData first = new HitData { m_attacker = me.GetZDOID() };
-            first.m_damage.m_blunt = 400f;
-            c.Damage(first);
+            foreach (float damage in hits)
+            {
+                HitData hit = new HitData { m_attacker = me.GetZDOID() };
+                hit.m_damage.m_blunt = damage;
+                c.Damage(hit);
+                HostSession.Frames(1);
+            }
             HostSession.Frames(1);
-            HitData last = new HitData { m_attacker = me.GetZDOID() };
-            last.m_damage.m_blunt = 600f;
-            c.Damage(last);
-            HostSession.Frames(2);
-            return zdo;
         }
 
-        // The stand-in's death is a plain Destroy: the boss's record goes too, so the scene does not build it again.
-        private static void Bury(ZDO zdo)
+        private static bool DrawnExactly(string text)
         {
-            if (zdo == null || ZDOMan.instance.GetZDO(zdo.m_uid) == null) return;
-            ZNetView live = ZNetScene.instance.FindInstance(zdo);
-            if (live != null) ZNetScene.instance.Destroy(live.gameObject);
-            else ZDOMan.instance.DestroyZDO(zdo);
-            HostSession.Frames(1);
+            foreach (var c in GuiLog.Controls) if (c.Text == text) return true;
+            return false;
         }
 
         [Fact]
@@ -787,20 +798,18 @@ namespace UltimateQOL.Tests
         {
             Player me = Me();
             string name = me.GetPlayerName();
-            ZDO zdo = null;
             using (With(Cfg.BossScoreboard, true, Cfg.BossRecords, false, Cfg.BossScoreboardKey, "Backspace"))
             {
-                try
-                {
-                    zdo = KillBossByHand(me, me.transform.position + new Vector3(5f, 0f, 0f));
-                    Assert.True(Drawn(name));
-                    Assert.True(Drawn("100"));
+                KillBoss(me, me.transform.position + new Vector3(5f, 0f, 0f), 400f, 600f);
+                Assert.True(Drawn(name));
+                // All 1000 damage in the damage column (a kill within half a second shows the damage itself), the
+                // killing hit the biggest.
+                Assert.True(DrawnExactly("1000"));
+                Assert.True(DrawnExactly(Translation.T("boss_biggest", name, "600")));
 
-                    Input.PressKey(KeyCode.Backspace);
-                    HostSession.Frames(2);
-                    Assert.False(Drawn(name));
-                }
-                finally { Bury(zdo); }
+                Input.PressKey(KeyCode.Backspace);
+                HostSession.Frames(2);
+                Assert.False(Drawn(name));
             }
         }
 
@@ -813,12 +822,12 @@ namespace UltimateQOL.Tests
             altarGo.transform.position = me.transform.position + new Vector3(2f, 0f, 0f);
             OfferingBowl altar = altarGo.AddComponent<OfferingBowl>();
             altar.m_bossPrefab = BossPrefab();
-            ZDO zdo = null;
             using (With(Cfg.BossScoreboard, false, Cfg.BossRecords, true, Cfg.BossRecordsKey, "LeftAlt"))
             {
                 try
                 {
-                    zdo = KillBossByHand(me, me.transform.position + new Vector3(5f, 0f, 0f));
+                    // One hit kills it.
+                    KillBoss(me, me.transform.position + new Vector3(5f, 0f, 0f), 1000f);
 
                     // Using the altar without the key is the altar's own business.
                     me.Interact(altarGo, false, false);
@@ -835,7 +844,6 @@ namespace UltimateQOL.Tests
                 finally
                 {
                     BossRecordsPanel.Close();
-                    Bury(zdo);
                     UnityEngine.Object.Destroy(altarGo);
                     HostSession.Frames(1);
                 }

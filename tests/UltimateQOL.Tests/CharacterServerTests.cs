@@ -504,22 +504,12 @@ namespace UltimateQOL.Tests
                 Game.instance.Start();
                 Assert.True(CdServer.HostActive);
                 Player me = Player.m_localPlayer;
-                ZDO body = me.GetComponent<ZNetView>().GetZDO();
                 HitData hit = new HitData();
                 hit.m_damage.m_damage = 100000f;
                 me.Damage(hit);
                 Assert.True(me.IsDead());
-                // The game brings the player back a moment later.
-                Game.instance.RequestRespawn(1f, true);
-                try
-                {
-                    Until(() => CdServer.Store.Probe(id.ToString(), id, out CdSnapshot s) == CdProbe.Valid && s.Revision == 2, null, 1000);
-                }
-                finally
-                {
-                    if (body != null && ZDOMan.instance.GetZDO(body.m_uid) != null && (Player.m_localPlayer == null || Player.m_localPlayer.GetComponent<ZNetView>().GetZDO() != body))
-                        ZDOMan.instance.DestroyZDO(body);
-                }
+                // The game brings the player back ten seconds later.
+                Until(() => CdServer.Store.Probe(id.ToString(), id, out CdSnapshot s) == CdProbe.Valid && s.Revision == 2, null, 1000);
             });
         }
 

@@ -24,6 +24,11 @@ namespace UltimateQOL.Tests
             if (HostSession.Plugin == null && Directory.Exists(Root)) Directory.Delete(Root, true);
             HostSession.Start(Root, typeof(UltimateQOL.Plugin).Assembly.Location);
             if (s_startZdos == null) s_startZdos = new HashSet<ZDOID>(ZDOMan.instance.m_objectsByID.Keys);
+            // A dead player comes back through the game's respawn, ten seconds after the death.
+            float step = UnityEngine.Time.frameStep;
+            UnityEngine.Time.frameStep = 0.5f;
+            try { for (int i = 0; i < 40 && Game.instance.m_requestRespawn; i++) HostSession.Frames(1); }
+            finally { UnityEngine.Time.frameStep = step; }
             Player p = Player.m_localPlayer;
             ZNetView view = p != null ? p.GetComponent<ZNetView>() : null;
             if (p == null || p.IsDead() || view == null || !view.IsValid())

@@ -240,6 +240,9 @@ namespace UltimateQOL.Tests
                 HostSession.Frames(2);
                 Assert.True(tamed == null || tamed.IsDead());
                 Assert.False(wild == null || wild.IsDead());
+                // It does not come back: the scene builds no fresh wolf in its place.
+                HostSession.Frames(2);
+                Assert.Single(Character.GetAllCharacters().FindAll(c => c != null && c.m_name == wild.m_name));
             }
             finally
             {

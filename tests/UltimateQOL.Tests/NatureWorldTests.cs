@@ -391,6 +391,13 @@ namespace UltimateQOL.Tests
                 Assert.True(hare.UseItem(player, player.GetInventory().GetAllItems()[0]));
                 Assert.Equal(1, player.GetInventory().CountItems("$item_carrotx"));
                 Assert.Contains(Translation.T("an_not_hungry", "Harex"), MessageHud.instance.m_shown);
+
+                // Fed, it tames by the game's taming step: three seconds every three seconds, so 6 s left take 6 s.
+                hare.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_tamed, 6f);
+                HostSession.Frames(Mathf.CeilToInt(2f / Time.deltaTime));
+                Assert.False(hare.IsTamed());
+                HostSession.Frames(Mathf.CeilToInt(5f / Time.deltaTime));
+                Assert.True(hare.IsTamed());
             }
             finally
             {

@@ -50,6 +50,16 @@ namespace UltimateQOL.Tests
 
         private static void Gone(params UnityEngine.Object[] objects) { Loaded.Gone(objects); }
 
+        // Holds these keys down for so many seconds of frames, as a user does.
+        private static void Hold(float seconds, params KeyCode[] keys)
+        {
+            for (int i = Mathf.CeilToInt(seconds / Time.deltaTime); i > 0; i--)
+            {
+                foreach (KeyCode key in keys) Input.PressKey(key);
+                HostSession.Frames(1);
+            }
+        }
+
         private static bool Shown(string key)
         {
             foreach (string m in MessageHud.instance.m_shown)
@@ -261,6 +271,38 @@ namespace UltimateQOL.Tests
             finally { me.m_currentAttack = null; me.m_rightItem = old; Gone(shot, arrow.transform); }
         }
 
+        [Fact]
+        public void Archery_RunWhileDrawingTheBow_OnlyWithTheSetting()
+        {
+            Player me = Me();
+            ItemDrop.ItemData bow = new ItemDrop.ItemData();
+            bow.m_shared.m_name = "$item_bow_test";
+            bow.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Bow;
+            bow.m_shared.m_skillType = Skills.SkillType.Bows;
+            bow.m_shared.m_attack = new Attack { m_bowDraw = true, m_attackStamina = 0f };
+            ItemDrop.ItemData old = me.m_rightItem;
+            me.m_rightItem = bow;
+            try
+            {
+                // Drawing stops the run: a second of it costs nothing, stamina only regenerates.
+                me.m_stamina = 20f;
+                Hold(1f, KeyCode.Mouse0, KeyCode.LeftShift, KeyCode.W);
+                Assert.True(me.IsDrawingBow());
+                Assert.True(me.m_stamina > 20f);
+
+                HostSession.Frames(1);
+                me.m_currentAttack = null;
+                using (With(Cfg.Bow.Run, true))
+                {
+                    me.m_stamina = 20f;
+                    Hold(1f, KeyCode.Mouse0, KeyCode.LeftShift, KeyCode.W);
+                    Assert.True(me.IsDrawingBow());
+                    Assert.True(me.m_stamina < 20f);
+                }
+            }
+            finally { HostSession.Frames(1); me.m_currentAttack = null; me.m_rightItem = old; me.m_stamina = me.m_maxStamina; }
+        }
+
         // ---- 5. weapons on the back --------------------------------------------------------
 
         [Fact]
@@ -353,6 +395,42 @@ namespace UltimateQOL.Tests
             finally { game.m_respawnAfterDeath = after; }
         }
 
+        // Kills the local player where it stands, then waits for the game to bring it back (ten seconds later).
+        private static Player DieAndRespawn(Player me)
+        {
+            HitData hit = new HitData();
+            hit.m_damage.m_damage = 100000f;
+            me.Damage(hit);
+            Assert.True(me.IsDead());
+            for (int i = 0; i < 1000 && Player.m_localPlayer == me; i++) HostSession.Frames(1);
+            Assert.NotSame(me, Player.m_localPlayer);
+            return Player.m_localPlayer;
+        }
+
+        [Fact]
+        public void PlayerRules_RespawnAtTheDeathPlace()
+        {
+            Player me = Me();
+            Vector3 at = new Vector3(30f, 0f, 30f);
+            Loaded.MovePlayer(at);
+            using (With(Cfg.PrRespawn, 1))
+            {
+                Player again = DieAndRespawn(me);
+                Assert.Equal(at, again.transform.position);
+            }
+        }
+
+        [Fact]
+        public void PlayerRules_ArrivalShoutAfterTheRespawnIsTheSetText()
+        {
+            Player me = Me();
+            using (With(Cfg.PrArrival, 3, Cfg.PrArrivalText, "Back from the dead"))
+            {
+                DieAndRespawn(me);
+                Assert.EndsWith(": Back from the dead", Chat.instance.m_chatBuffer[Chat.instance.m_chatBuffer.Count - 1]);
+            }
+        }
+
         // ---- 14. skill rules -----------------------------------------------------------------
 
         [Fact]
@@ -430,22 +508,21 @@ namespace UltimateQOL.Tests
             {
                 using (With(Cfg.ParryWindowMs, 500))
                 {
-                    // 0.4 s after raising the shield: a parry with a 500 ms window (block power doubled).
-                    me.m_blockTimer = 0.4f;
-                    HitData hit = Blunt(14f);
-                    Assert.True(me.BlockAttack(hit, null));
-                    Assert.Equal(0f, hit.GetTotalDamage(), 3);
+                    // Hit 0.4 s after raising the shield: a parry with a 500 ms window (block power doubled).
+                    Hold(0.4f, KeyCode.Mouse1);
+                    me.Damage(Blunt(14f));
+                    Assert.Equal(me.GetMaxHealth(), me.GetHealth(), 3);
                 }
+                HostSession.Frames(1);
                 using (With(Cfg.ParryWindowMs, 250))
                 {
                     me.m_staggerDamage = 0f;
-                    me.m_blockTimer = 0.4f;
-                    HitData hit = Blunt(14f);
-                    me.BlockAttack(hit, null);
-                    Assert.Equal(4f, hit.GetTotalDamage(), 3);
+                    Hold(0.4f, KeyCode.Mouse1);
+                    me.Damage(Blunt(14f));
+                    Assert.Equal(me.GetMaxHealth() - 4f, me.GetHealth(), 3);
                 }
             }
-            finally { me.m_leftItem = old; me.m_staggerDamage = 0f; me.m_stamina = me.m_maxStamina; }
+            finally { HostSession.Frames(1); me.m_leftItem = old; me.m_staggerDamage = 0f; me.m_stamina = me.m_maxStamina; }
         }
 
         [Fact]
@@ -487,18 +564,19 @@ namespace UltimateQOL.Tests
             {
                 using (With(Cfg.ParryCostPct, 50))
                 {
+                    Hold(0.1f, KeyCode.Mouse1);
                     me.m_stamina = 40f;
-                    me.m_blockTimer = 0.1f;
-                    me.BlockAttack(Blunt(5f), null);
+                    me.Damage(Blunt(5f));
                     Assert.Equal(35f, me.m_stamina, 3);
                     // A plain block (outside the window) keeps the game's cost.
+                    HostSession.Frames(1);
+                    Hold(0.5f, KeyCode.Mouse1);
                     me.m_stamina = 40f;
-                    me.m_blockTimer = 5f;
-                    me.BlockAttack(Blunt(5f), null);
+                    me.Damage(Blunt(5f));
                     Assert.Equal(30f, me.m_stamina, 3);
                 }
             }
-            finally { me.m_leftItem = old; me.m_staggerDamage = 0f; me.m_stamina = me.m_maxStamina; }
+            finally { HostSession.Frames(1); me.m_leftItem = old; me.m_staggerDamage = 0f; me.m_stamina = me.m_maxStamina; }
         }
 
         [Fact]
@@ -574,20 +652,22 @@ namespace UltimateQOL.Tests
             {
                 using (With(Cfg.FreeSprint, true))
                 {
+                    // Running for a second with nothing after the player costs nothing: stamina only regenerates.
                     HostSession.Frames(Mathf.CeilToInt(0.6f / Time.deltaTime));
-                    float drain = 10f;
-                    me.GetSEMan().ModifyRunStaminaDrain(10f, ref drain);
-                    Assert.Equal(0f, drain);
+                    me.m_stamina = 20f;
+                    Hold(1f, KeyCode.LeftShift, KeyCode.W);
+                    Assert.True(me.m_stamina > 20f);
 
+                    // Targeted, the run drains it.
                     wolf.GetComponent<MonsterAI>().m_targetCreature = me;
                     wolf.GetComponent<MonsterAI>().m_viewRange = 1000f;
                     HostSession.Frames(Mathf.CeilToInt(0.6f / Time.deltaTime));
-                    drain = 10f;
-                    me.GetSEMan().ModifyRunStaminaDrain(10f, ref drain);
-                    Assert.Equal(10f, drain);
+                    me.m_stamina = 20f;
+                    Hold(1f, KeyCode.LeftShift, KeyCode.W);
+                    Assert.True(me.m_stamina < 20f);
                 }
             }
-            finally { Gone(wolf); HostSession.Frames(1); }
+            finally { Gone(wolf); HostSession.Frames(1); me.m_stamina = me.m_maxStamina; }
         }
 
         // ---- 16. skill abilities -----------------------------------------------------------
@@ -606,20 +686,70 @@ namespace UltimateQOL.Tests
                 {
                     blocking.m_level = 30f;
                     SkillRewards.ForgetLevels();
+                    Hold(0.5f, KeyCode.Mouse1);
                     me.m_stamina = 40f;
-                    me.m_blockTimer = 5f;
-                    me.BlockAttack(Blunt(5f), null);
+                    me.Damage(Blunt(5f));
                     Assert.Equal(35f, me.m_stamina, 3);
 
                     // Below the unlock level the game's cost stays.
                     blocking.m_level = 10f;
                     SkillRewards.ForgetLevels();
+                    Hold(0.1f, KeyCode.Mouse1);
                     me.m_stamina = 40f;
-                    me.BlockAttack(Blunt(5f), null);
+                    me.Damage(Blunt(5f));
                     Assert.Equal(30f, me.m_stamina, 3);
                 }
             }
-            finally { blocking.m_level = level; SkillRewards.ForgetLevels(); me.m_leftItem = old; me.m_stamina = me.m_maxStamina; }
+            finally { HostSession.Frames(1); blocking.m_level = level; SkillRewards.ForgetLevels(); me.m_leftItem = old; me.m_stamina = me.m_maxStamina; }
+        }
+
+        [Fact]
+        public void SkillAbility_RunDodgeAndFallCostLessOnceUnlocked()
+        {
+            Player me = Me();
+            Skills.Skill run = me.GetSkills().GetSkill(Skills.SkillType.Run);
+            Skills.Skill dodge = me.GetSkills().GetSkill(Skills.SkillType.Dodge);
+            Skills.Skill jump = me.GetSkills().GetSkill(Skills.SkillType.Jump);
+            float[] levels = { run.m_level, dodge.m_level, jump.m_level };
+            float ground = ZoneSystem.instance.m_groundHeight;
+            try
+            {
+                using (With(SkillRewards.Breath.On, true, SkillRewards.Breath.Level, 20, SkillRewards.Breath.Power, 50,
+                    SkillRewards.LightStep.On, true, SkillRewards.LightStep.Level, 20, SkillRewards.LightStep.Power, 50,
+                    SkillRewards.SoftLanding.On, true, SkillRewards.SoftLanding.Level, 20, SkillRewards.SoftLanding.Power, 50))
+                {
+                    run.m_level = dodge.m_level = jump.m_level = 30f;
+                    SkillRewards.ForgetLevels();
+
+                    // A second's run costs 5 of the game's 10 (while 6 come back).
+                    me.m_stamina = 20f;
+                    Hold(1f, KeyCode.LeftShift, KeyCode.W);
+                    Assert.Equal(21f, me.m_stamina, 1);
+
+                    // A dodge (jump with the block held) costs 5 of 10.
+                    HostSession.Frames(1);
+                    me.m_stamina = 40f;
+                    Hold(Time.deltaTime, KeyCode.Mouse1, KeyCode.Space);
+                    Assert.Equal(35f, me.m_stamina, 0);
+
+                    // A drop of five metres onto the ground hurts half its 6.25.
+                    HostSession.Frames(1);
+                    Loaded.MovePlayer(new Vector3(0f, ground + 5f, 0f));
+                    HostSession.Frames(1);
+                    Loaded.MovePlayer(new Vector3(0f, ground, 0f));
+                    HostSession.Frames(1);
+                    Assert.Equal(me.GetMaxHealth() - 3.125f, me.GetHealth(), 2);
+                }
+            }
+            finally
+            {
+                run.m_level = levels[0];
+                dodge.m_level = levels[1];
+                jump.m_level = levels[2];
+                SkillRewards.ForgetLevels();
+                Loaded.MovePlayer(Vector3.zero);
+                me.m_stamina = me.m_maxStamina;
+            }
         }
 
         [Fact]
@@ -639,10 +769,6 @@ namespace UltimateQOL.Tests
                     MessageHud.instance.m_shown.Clear();
                     for (int i = 0; i < 100 && jump.m_level < 5f; i++) me.RaiseSkill(Skills.SkillType.Jump, 1f);
                     Assert.True(Shown(Translation.T("sr_unlocked", SkillRewards.SoftLanding.Name)));
-
-                    float fall = 20f;
-                    me.GetSEMan().ModifyFallDamage(20f, ref fall);
-                    Assert.Equal(10f, fall, 3);
 
                     SkillsDialog dialog = window.AddComponent<SkillsDialog>();
                     dialog.Setup(me);
@@ -834,7 +960,8 @@ namespace UltimateQOL.Tests
                 using (With(Cfg.PickupEncumbered, true))
                 {
                     Assert.True(me.IsEncumbered());
-                    HostSession.Frames(2);
+                    // Picked up once: the drop is gone for good, so a second passes without another.
+                    HostSession.Frames(Mathf.CeilToInt(1f / Time.deltaTime));
                     Assert.Equal(1, inv.CountItems("$item_resin", -1, true));
                 }
                 using (With(Cfg.NoEncumbered, true))

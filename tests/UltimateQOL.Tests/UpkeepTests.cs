@@ -532,9 +532,9 @@ namespace UltimateQOL.Tests
             Door door = Place(new Vector3(-60f, 0f, 60f));
             Door blocked = Place(new Vector3(0.5f, 0f, 0.5f));
             HostSession.Frames(2);
-            // Someone opens both (the game's door call).
-            door.RPC_UseDoor(0L, true);
-            blocked.RPC_UseDoor(0L, true);
+            // The player opens both.
+            Assert.True(door.Interact(Player.m_localPlayer, false, false));
+            Assert.True(blocked.Interact(Player.m_localPlayer, false, false));
             HostSession.Frames(2);
             Assert.NotEqual(0, door.GetState());
             HostSession.Frames(6 * 50);
