@@ -720,6 +720,8 @@ namespace UltimateQOL.Tests
         [Fact]
         public void ModCatalog_TheGamesOwnContentIsTheGames_ContentAddedLaterBelongsToAnotherMod()
         {
+            // The catalog is rebuilt when the item count changes: read it once first, so the item added below changes it.
+            ModCatalog.GroupOf("Boar");
             GameObject troll = new GameObject("core_modtroll");
             troll.transform.SetParent(HostSession.Prefabs.transform);
             troll.AddComponent<ZNetView>();
