@@ -76,6 +76,8 @@ public class EnvMan : MonoBehaviour
     public void SetEnv(EnvSetup env, float dayInt, float nightInt, float morningInt, float eveningInt, float dt)
     {
         m_currentEnv = env;
+        // The fog is the environment's own, set afresh each update.
+        if (env != null) RenderSettings.fogDensity = env.m_fogDensityDay * dayInt + env.m_fogDensityNight * nightInt;
         SetTargetWind(m_windDir, m_windIntensity);
     }
 

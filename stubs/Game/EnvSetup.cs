@@ -11,6 +11,8 @@ public class EnvSetup
     public bool m_isFreezingAtNight;
     public bool m_alwaysDark;
     public float m_snowBuildup;
+    public float m_fogDensityDay = 0.01f;
+    public float m_fogDensityNight = 0.01f;
     public GameObject[] m_psystems = new GameObject[0];
     public GameObject m_envObject;
 }

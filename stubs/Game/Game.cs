@@ -71,7 +71,16 @@ public class Game : MonoBehaviour
     {
         m_playerDamageRate = 1f;
         m_enemyDamageRate = 1f;
+        m_enemyLevelUpRate = 1f;
         m_resourceRate = 1f;
+        m_eventRate = 1f;
+        m_staminaRate = 1f;
+        m_moveStaminaRate = 1f;
+        m_staminaRegenRate = 1f;
+        m_eitrRate = 1f;
+        m_foodRate = 1f;
+        m_carryWeightRate = 1f;
+        m_durabilityRate = 1f;
     }
 
     public int ScaleDrops(ItemDrop.ItemData item, int amount)

@@ -4,4 +4,6 @@ using UnityEngine;
 
 public interface Hoverable
 {
+    string GetHoverText();
+    string GetHoverName();
 }

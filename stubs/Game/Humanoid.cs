@@ -12,6 +12,7 @@ public class Humanoid : Character
     public ItemDrop.ItemData m_rightItem;
     public ItemDrop.ItemData m_leftItem;
     public ItemDrop.ItemData m_utilityItem;
+    public ItemDrop.ItemData m_ammoItem;
     public ItemDrop.ItemData m_hiddenRightItem;
     public ItemDrop.ItemData m_hiddenLeftItem;
     public Attack m_currentAttack;
@@ -36,7 +37,7 @@ public class Humanoid : Character
 
     public bool IsItemEquiped(ItemDrop.ItemData item)
     {
-        return item != null && (item == m_rightItem || item == m_leftItem || item == m_utilityItem);
+        return item != null && (item == m_rightItem || item == m_leftItem || item == m_utilityItem || item == m_ammoItem);
     }
 
     public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
@@ -44,17 +45,26 @@ public class Humanoid : Character
         if (item == null || !item.IsEquipable()) return false;
         if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Utility) m_utilityItem = item;
         else if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Shield) m_leftItem = item;
+        else if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Ammo) m_ammoItem = item;
         else m_rightItem = item;
         item.m_equipped = true;
+        // A player holding a build tool is in build mode with the tool's pieces.
+        Player player = this as Player;
+        if (player != null && item == m_rightItem) player.SetPlaceMode(item.m_shared.m_buildPieces);
         return true;
     }
 
     public void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
         if (item == null) return;
+        Player player = this as Player;
+        // A weapon put away loses its loaded bolt; a build tool put away ends build mode.
+        if (player != null && IsItemEquiped(item) && item.IsWeapon()) player.SetWeaponLoaded(null);
+        if (player != null && m_rightItem == item && player.InPlaceMode()) player.SetPlaceMode(null);
         if (m_rightItem == item) m_rightItem = null;
         if (m_leftItem == item) m_leftItem = null;
         if (m_utilityItem == item) m_utilityItem = null;
+        if (m_ammoItem == item) m_ammoItem = null;
         item.m_equipped = false;
     }
 
@@ -80,11 +90,15 @@ public class Humanoid : Character
     {
         if (inventory == null) inventory = m_inventory;
         if (!inventory.ContainsItem(item)) return;
+        // Used outside the inventory window, the item goes first to what the player looks at.
+        Player player = this as Player;
+        GameObject hover = player != null && !fromInventoryGui ? player.GetHoverObject() : null;
+        Interactable target = hover != null && hover.GetComponentInParent<Hoverable>() != null ? hover.GetComponentInParent<Interactable>() : null;
+        if (target != null && target.UseItem(this, item)) return;
         if (item.IsEquipable()) EquipItem(item, true);
         else if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable)
         {
             // A player eats food; what it cannot eat stays in the inventory.
-            Player player = this as Player;
             if (player != null && item.m_shared.m_food > 0f && !player.EatFood(item)) return;
             inventory.RemoveOneItem(item);
         }

@@ -335,13 +335,22 @@ public class Player : Humanoid
         if (m_seman != null) m_seman.Update(dt);
     }
 
-    // Foods run out as their time passes.
+    // Foods run out as their time passes, their values falling with the time left.
     public void UpdateFood(float dt, bool forceUpdate)
     {
         for (int i = m_foods.Count - 1; i >= 0; i--)
         {
-            m_foods[i].m_time -= dt;
-            if (m_foods[i].m_time <= 0f) m_foods.RemoveAt(i);
+            Food food = m_foods[i];
+            food.m_time -= dt;
+            if (food.m_time <= 0f)
+            {
+                m_foods.RemoveAt(i);
+                continue;
+            }
+            float left = Mathf.Clamp01(food.m_time / food.m_item.m_shared.m_foodBurnTime);
+            food.m_health = food.m_item.m_shared.m_food * left;
+            food.m_stamina = food.m_item.m_shared.m_foodStamina * left;
+            food.m_eitr = food.m_item.m_shared.m_foodEitr * left;
         }
     }
 
@@ -363,11 +372,12 @@ public class Player : Humanoid
         }
     }
 
+    // A food already eaten can be eaten again once less than half its time is left.
     public bool CanEat(ItemDrop.ItemData item, bool showMessages)
     {
         foreach (Food food in m_foods)
         {
-            if (food.m_item.m_shared.m_name == item.m_shared.m_name) return false;
+            if (food.m_item.m_shared.m_name == item.m_shared.m_name) return food.m_time < food.m_item.m_shared.m_foodBurnTime / 2f;
         }
         return m_foods.Count < 3;
     }
@@ -375,15 +385,15 @@ public class Player : Humanoid
     public bool EatFood(ItemDrop.ItemData item)
     {
         if (!CanEat(item, true)) return false;
-        m_foods.Add(new Food
-        {
-            m_name = item.m_dropPrefab != null ? item.m_dropPrefab.name : item.m_shared.m_name,
-            m_item = item,
-            m_time = item.m_shared.m_foodBurnTime,
-            m_health = item.m_shared.m_food,
-            m_stamina = item.m_shared.m_foodStamina,
-            m_eitr = item.m_shared.m_foodEitr
-        });
+        // Eaten again, a food is renewed in its slot.
+        Food eaten = m_foods.Find(food => food.m_item.m_shared.m_name == item.m_shared.m_name);
+        if (eaten == null) m_foods.Add(eaten = new Food());
+        eaten.m_name = item.m_dropPrefab != null ? item.m_dropPrefab.name : item.m_shared.m_name;
+        eaten.m_item = item;
+        eaten.m_time = item.m_shared.m_foodBurnTime;
+        eaten.m_health = item.m_shared.m_food;
+        eaten.m_stamina = item.m_shared.m_foodStamina;
+        eaten.m_eitr = item.m_shared.m_foodEitr;
         return true;
     }
 
@@ -508,9 +518,10 @@ public class Player : Humanoid
         return false;
     }
 
+    // Something solid straight above the head counts as shelter.
     public bool InShelter()
     {
-        return false;
+        return Physics.Raycast(GetCenterPoint(), Vector3.up, out RaycastHit hit, 30f);
     }
 
     public bool InBed()
@@ -697,7 +708,16 @@ public class Player : Humanoid
     {
     }
 
-    // The ghost is a copy of the selected piece that follows the aim point.
+    // Build mode with a tool's pieces, the first one selected; null leaves build mode.
+    public void SetPlaceMode(PieceTable buildPieces)
+    {
+        m_buildPieces = buildPieces;
+        GameObject first = buildPieces != null ? buildPieces.m_pieces.Find(prefab => prefab != null && prefab.GetComponent<Piece>() != null) : null;
+        m_selectedPiece = first != null ? first.GetComponent<Piece>() : null;
+        SetupPlacementGhost();
+    }
+
+    // The ghost is a copy of the selected piece that follows the aim point; it is no network object.
     public void SetupPlacementGhost()
     {
         if (m_placementGhost != null)
@@ -706,15 +726,23 @@ public class Player : Humanoid
             m_placementGhost = null;
         }
         if (m_selectedPiece == null) return;
+        ZNetView.m_forceDisableInit = true;
         m_placementGhost = UnityEngine.Object.Instantiate(m_selectedPiece.gameObject);
+        ZNetView.m_forceDisableInit = false;
         m_placementGhost.name = m_selectedPiece.gameObject.name;
     }
 
+    // In build mode the attack button places the selected piece that the player can pay for, at the tool's stamina.
     public void UpdatePlacement(bool takeInput, float dt)
     {
         UpdateWearNTearHover();
         if (!InPlaceMode()) return;
         UpdatePlacementGhost(false);
+        if (!takeInput || !ZInput.GetButtonDown("Attack")) return;
+        Piece piece = GetSelectedPiece();
+        if (piece == null || m_placementGhost == null || !HaveStamina(GetBuildStamina())) return;
+        if (!m_noPlacementCost && !HaveRequirements(piece, RequirementMode.CanBuild)) return;
+        if (TryPlacePiece(piece)) UseStamina(GetBuildStamina());
     }
 
     public void UpdatePlacementGhost(bool flashGuardStone)
@@ -727,10 +755,22 @@ public class Player : Humanoid
         Piece piece = m_placementGhost.GetComponent<Piece>();
         m_placementGhost.transform.position = transform.position + transform.forward * 2f;
         m_placementGhost.transform.rotation = transform.rotation;
+        SnapPlacementGhost();
         Heightmap.Biome biome = Heightmap.FindBiome(m_placementGhost.transform.position);
+        StationExtension extension = m_placementGhost.GetComponent<StationExtension>();
         if (piece.m_onlyInBiome != Heightmap.Biome.None && (piece.m_onlyInBiome & biome) == 0)
         {
             m_placementStatus = PlacementStatus.WrongBiome;
+        }
+        else if (extension != null && !CraftingStation.m_allStations.Exists(station => extension.m_craftingStation != null
+            && station.m_name == extension.m_craftingStation.m_name
+            && Vector3.Distance(station.transform.position, m_placementGhost.transform.position) < extension.m_maxStationDistance))
+        {
+            m_placementStatus = PlacementStatus.ExtensionMissingStation;
+        }
+        else if (extension != null && extension.OtherExtensionInRange(piece.m_spaceRequirement))
+        {
+            m_placementStatus = PlacementStatus.MoreSpace;
         }
         else if (!PrivateArea.CheckAccess(m_placementGhost.transform.position, 0f, flashGuardStone, false))
         {
@@ -747,6 +787,37 @@ public class Player : Humanoid
     {
     }
 
+    // The ghost's snap point nearest to a snap point of a piece near it, within half a metre, is moved onto that point.
+    private void SnapPlacementGhost()
+    {
+        List<Transform> own = new List<Transform>();
+        m_placementGhost.GetComponent<Piece>().GetSnapPoints(own);
+        if (own.Count == 0) return;
+        List<Piece> near = new List<Piece>();
+        Piece.GetAllPiecesInRadius(m_placementGhost.transform.position, 10f, near);
+        List<Transform> others = new List<Transform>();
+        foreach (Piece other in near)
+        {
+            if (other.gameObject != m_placementGhost) other.GetSnapPoints(others);
+        }
+        Transform from = null, to = null;
+        float best = 0.5f;
+        foreach (Transform a in own)
+        {
+            foreach (Transform b in others)
+            {
+                float distance = Vector3.Distance(a.position, b.position);
+                if (distance < best)
+                {
+                    best = distance;
+                    from = a;
+                    to = b;
+                }
+            }
+        }
+        if (from != null) m_placementGhost.transform.position += to.position - from.position;
+    }
+
     public void UpdateWearNTearHover()
     {
     }
@@ -755,7 +826,6 @@ public class Player : Humanoid
     {
         UpdatePlacementGhost(false);
         if (m_placementStatus != PlacementStatus.Valid || m_placementGhost == null) return false;
-        if (!HaveRequirements(piece, RequirementMode.CanBuild)) return false;
         PlacePiece(piece, m_placementGhost.transform.position, m_placementGhost.transform.rotation, true);
         if (!m_noPlacementCost) ConsumeResources(piece.m_resources, 0, -1, 1);
         return true;
@@ -822,8 +892,6 @@ public class Player : Humanoid
     {
         return m_ammoItem;
     }
-
-    public ItemDrop.ItemData m_ammoItem;
 
     public void UpdateAttackBowDraw(ItemDrop.ItemData weapon, float dt)
     {

@@ -19,12 +19,12 @@ public class StationExtension : MonoBehaviour
         m_allExtensions.Remove(this);
     }
 
-    // Two extensions of one kind may not stand closer than the given distance.
+    // Two extensions of one kind (a placement ghost bears the prefab's name, a placed copy the clone's) may not stand closer than the given distance.
     public bool OtherExtensionInRange(float radius)
     {
         foreach (StationExtension other in m_allExtensions)
         {
-            if (other == this || other.name != name) continue;
+            if (other == this || other.name.Replace("(Clone)", "") != name.Replace("(Clone)", "")) continue;
             if (Vector3.Distance(other.transform.position, transform.position) < radius) return true;
         }
         return false;

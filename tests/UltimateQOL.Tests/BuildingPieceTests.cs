@@ -590,7 +590,9 @@ namespace UltimateQOL.Tests
 
                 Me.GetInventory().AddItem(ZNetScene.instance.GetPrefab("Resin"), 3);
                 ItemDrop.ItemData resin = Me.GetInventory().GetAllItems().Find(i => i.m_shared.m_name == "$item_resin");
-                Assert.True(stone.UseItem(Me, resin));
+                // Resin used while looking at the stone goes into it.
+                Me.m_hovering = stone.gameObject;
+                Me.UseItem(null, resin, false);
                 HostSession.Frames(15);
                 Assert.Equal(2, Me.GetInventory().CountItems("$item_resin"));
                 Assert.True(UStone.Left1x(zdo) > 0f);
@@ -604,6 +606,7 @@ namespace UltimateQOL.Tests
             }
             finally
             {
+                Me.m_hovering = null;
                 Undo(undo);
                 Loaded.Gone(found.ToArray());
                 ZNetScene.instance.m_prefabs.Remove(pillar);

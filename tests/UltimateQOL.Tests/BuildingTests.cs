@@ -58,29 +58,28 @@ namespace UltimateQOL.Tests
         // ---- 1. smart snap points ---------------------------------------------------------
 
         [Fact]
-        public void SmartSnap_ChestGetsEightCornersAndTwoCentres_SwitchedOffNone()
+        public void SmartSnap_ABuiltChestSnapsCornerToCornerOfTheNextOne_SwitchedOffNot()
         {
             Ready();
             Piece chest = PiecePrefab("uq_snap_chest", true, typeof(Container));
             BoxCollider box = chest.gameObject.AddComponent<BoxCollider>();
             box.center = new Vector3(0f, 0.5f, 0f);
             box.size = new Vector3(1.6f, 1f, 0.8f);
-            Piece placed = Place(chest, new Vector3(300f, 0f, 300f));
+            // The ghost stands 2 m ahead of the player; this chest's corners lie 0.1 m right and ahead of its corners.
+            Piece placed = Place(chest, new Vector3(1.7f, 0f, 2.1f));
             Action[] undo = { Set(Cfg.SmartSnap, true), Set(Cfg.SnapContainers, true) };
+            List<Piece> built = new List<Piece>();
             try
             {
-                List<Transform> points = new List<Transform>();
-                placed.GetSnapPoints(points);
-                Assert.Equal(10, points.Count);
-                Assert.Contains(points, p => (p.localPosition - new Vector3(0.8f, 1f, 0.4f)).sqrMagnitude < 1e-6f);
-                Assert.Contains(points, p => p.localPosition.sqrMagnitude < 1e-6f);
-
+                using (Loaded.Building(chest)) Loaded.Place();
                 Cfg.SnapContainers.Entry.BoxedValue = false;
-                points.Clear();
-                placed.GetSnapPoints(points);
-                Assert.Empty(points);
+                using (Loaded.Building(chest)) Loaded.Place();
+                built.AddRange(Piece.s_allPieces.FindAll(p => p.name == "uq_snap_chest(Clone)" && p != placed));
+                Assert.Equal(2, built.Count);
+                Assert.True((built[0].transform.position - new Vector3(0.1f, 0f, 2.1f)).sqrMagnitude < 1e-6f);
+                Assert.True((built[1].transform.position - new Vector3(0f, 0f, 2f)).sqrMagnitude < 1e-6f);
             }
-            finally { Undo(undo); Gone(placed, chest); }
+            finally { Undo(undo); Gone(built.ToArray()); Gone(placed, chest); }
         }
 
         // ---- 3. keep the placed pose -----------------------------------------------------
@@ -94,15 +93,14 @@ namespace UltimateQOL.Tests
             List<Piece> found = new List<Piece>();
             try
             {
-                Vector3 at = new Vector3(320f, 0f, 320f);
-                Me.PlacePiece(prefab, at, Quaternion.Euler(0f, 30f, 0f), false);
-                Piece.GetAllPiecesInRadius(at, 1f, found);
-                Piece placed = found.Find(p => p.name.StartsWith("uq_keep_piece"));
-                Assert.NotNull(placed);
+                Me.transform.rotation = Quaternion.Euler(0f, 30f, 0f);
+                using (Loaded.Building(prefab)) Loaded.Place();
+                found.AddRange(Piece.s_allPieces.FindAll(p => p.name == "uq_keep_piece(Clone)"));
+                Piece placed = Assert.Single(found);
                 Assert.Equal(30f, placed.transform.rotation.eulerAngles.y, 2);
                 Assert.True(placed.GetComponent<ZNetView>().GetZDO().GetBool(PlacedKeep.RotationMark));
             }
-            finally { Undo(undo); Gone(found.ToArray()); Gone(prefab); }
+            finally { Me.transform.rotation = Quaternion.identity; Undo(undo); Gone(found.ToArray()); Gone(prefab); }
         }
 
         // ---- 6. build-station range --------------------------------------------------------
@@ -239,6 +237,37 @@ namespace UltimateQOL.Tests
         // ---- 16. torch warmth -----------------------------------------------------------------
 
         [Fact]
+        public void TorchWarmth_ALitTorchUnderARoofAddsComfort_NotInTheOpen()
+        {
+            Ready();
+            Vector3 was = Me.transform.position;
+            Vector3 at = new Vector3(420f, 0f, 420f);
+            Loaded.MovePlayer(at);
+            ItemDrop.ItemData torch = new ItemDrop.ItemData();
+            torch.m_shared.m_name = "$item_torch";
+            torch.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Torch;
+            Me.GetInventory().AddItem(torch);
+            Me.EquipItem(torch);
+            GameObject roof = null;
+            Action[] undo = { Set(Cfg.TorchWarmth, true) };
+            try
+            {
+                int open = Me.GetComfortLevel();
+                roof = new GameObject("uq_roof");
+                roof.transform.position = at + new Vector3(0f, 3f, 0f);
+                roof.AddComponent<BoxCollider>().size = new Vector3(4f, 0.2f, 4f);
+                Assert.Equal(open + 1, Me.GetComfortLevel());
+            }
+            finally
+            {
+                Me.UnequipItem(torch);
+                Loaded.MovePlayer(was);
+                Undo(undo);
+                if (roof != null) Loaded.Gone(roof);
+            }
+        }
+
+        [Fact]
         public void PlacedFire_BlocksColdNearby_NotOnceItIsOut()
         {
             Ready();
@@ -285,48 +314,44 @@ namespace UltimateQOL.Tests
             Player me = Me;
             Vector3 was = me.transform.position;
             Quaternion turn = me.transform.rotation;
-            // The ghost stands where the player builds, inside the area the scene keeps loaded.
-            Piece ghost = Place(prefab, new Vector3(420f, 0f, 422f));
             Action[] undo =
             {
                 Set(Cfg.AbEnabled, true), Set(Cfg.AbKey, "Insert"), Set(Cfg.AbGrid, 0f), Set(Cfg.AbMoveStep, 0.5f)
             };
+            // The ghost stands where the player builds, inside the area the scene keeps loaded.
+            Loaded.MovePlayer(new Vector3(420f, 0f, 420f));
+            me.transform.rotation = Quaternion.identity;
+            IDisposable tool = Loaded.Building(prefab);
             try
             {
-                Loaded.MovePlayer(new Vector3(420f, 0f, 420f));
-                me.transform.rotation = Quaternion.identity;
-                me.m_placementGhost = ghost.gameObject;
-                me.UpdatePlacementGhost(false);
+                GameObject ghost = me.m_placementGhost;
+                HostSession.Frames(1);
                 Vector3 held = ghost.transform.position;
                 Assert.Equal(Player.PlacementStatus.Valid, me.GetPlacementStatus());
 
                 Input.PressKey(KeyCode.Insert);
                 HostSession.Frames(1);
-                me.UpdatePlacementGhost(false);
                 // Frozen: the player steps aside, the ghost stays.
                 Loaded.MovePlayer(me.transform.position + new Vector3(1f, 0f, 0f));
                 HostSession.Frames(1);
-                me.UpdatePlacementGhost(false);
                 Assert.Equal(held, ghost.transform.position);
 
                 Input.PressKey(KeyCode.UpArrow);
                 HostSession.Frames(1);
-                me.UpdatePlacementGhost(false);
                 Assert.Equal(held.z + 0.5f, ghost.transform.position.z, 3);
                 Assert.Equal(Player.PlacementStatus.Valid, me.GetPlacementStatus());
 
                 Input.PressKey(KeyCode.Insert);
                 HostSession.Frames(1);
-                me.UpdatePlacementGhost(false);
                 Assert.Equal(held.x + 1f, ghost.transform.position.x, 3);
             }
             finally
             {
-                me.m_placementGhost = null;
+                tool.Dispose();
                 Loaded.MovePlayer(was);
                 me.transform.rotation = turn;
                 Undo(undo);
-                Gone(ghost, prefab);
+                Gone(prefab);
             }
         }
     }

@@ -211,6 +211,26 @@ namespace UltimateQOL.Tests
             Assert.Equal(7, chest.GetInventory().CountItems("$item_stone"));
         }
 
+        // Job 4: a piece placed with the attack button is paid from the inventory first, then from the chest in range.
+        [Fact]
+        public void Build_TakesMissingMaterialsFromNearbyChest()
+        {
+            Set(Cfg.BuildFromContainers, true);
+            Give("Wood", 1);
+            Container chest = Chest(new Vector3(-4f, 0f, 0f), ("Wood", 10));
+            Piece wall = (ZNetScene.instance.GetPrefab("piece_buildtest") ?? NewPrefab("piece_buildtest")).GetComponent<Piece>();
+            wall.m_resources = new[] { new Piece.Requirement { m_resItem = Drop("Wood"), m_amount = 5 } };
+            using (Loaded.Building(wall))
+            {
+                HostSession.Frames(3 * 60);
+                Loaded.Place();
+            }
+
+            GameObject built = Assert.Single(Piece.s_allPieces, p => p.name == "piece_buildtest(Clone)").gameObject;
+            _made.Add(built);
+            Assert.Equal(0, Carried("$item_wood"));
+            Assert.Equal(6, chest.GetInventory().CountItems("$item_wood"));
+        }
 
         // Job 5: right-clicking a piece in the build menu pulls its materials from the chests in range.
         [Fact]
@@ -436,6 +456,37 @@ namespace UltimateQOL.Tests
             Assert.True(InventoryGui.IsVisible());
             // The station keeps needing a roof for everything else.
             Assert.True(bench.m_craftRequireRoof);
+        }
+
+        // Job 15: a station upgrade built beyond the game's reach of its station and close to another is refused; the
+        // reach and spacing settings let the same one be built.
+        [Fact]
+        public void StationUpgrade_ReachAndSpacingSettingsLetAFarAndCloseOneBeBuilt()
+        {
+            GameObject bench = ZNetScene.instance.GetPrefab("piece_workbenchtest") ?? NewPrefab("piece_workbenchtest");
+            CraftingStation station = bench.GetComponent<CraftingStation>() ?? bench.AddComponent<CraftingStation>();
+            station.m_name = "$piece_workbench";
+            GameObject block = ZNetScene.instance.GetPrefab("piece_chopblocktest") ?? NewPrefab("piece_chopblocktest");
+            Piece upgrade = block.GetComponent<Piece>();
+            upgrade.m_spaceRequirement = 2f;
+            (block.GetComponent<StationExtension>() ?? block.AddComponent<StationExtension>()).m_craftingStation = station;
+            // The next upgrade goes 2 m ahead of the player: 7 m from the bench, 1 m from the other upgrade.
+            Place(bench, new Vector3(0f, 0f, 9f));
+            Place(block, new Vector3(0f, 0f, 3f));
+            HostSession.Frames(1);
+            int Built() => Piece.s_allPieces.Count(p => p.name == "piece_chopblocktest(Clone)");
+
+            using (Loaded.Building(upgrade)) Loaded.Place();
+            Assert.Equal(1, Built());
+            Set(Cfg.StationReach, 200);
+            using (Loaded.Building(upgrade)) Loaded.Place();
+            Assert.Equal(1, Built());
+
+            Set(Cfg.StationSpacingOn, true);
+            Set(Cfg.StationSpacing, 5);
+            using (Loaded.Building(upgrade)) Loaded.Place();
+            _made.AddRange(Piece.s_allPieces.Where(p => p.name == "piece_chopblocktest(Clone)").Select(p => p.gameObject));
+            Assert.Equal(2, Built());
         }
 
         private Door CryptDoor()

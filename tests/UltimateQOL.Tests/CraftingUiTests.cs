@@ -235,8 +235,10 @@ namespace UltimateQOL.Tests
             PieceTable oldTable = shared.m_buildPieces;
             shared.m_buildPieces = table;
             me.m_knownRecipes.Add(piece.m_name);
-            ItemDrop.ItemData oldRight = me.m_rightItem;
-            me.m_rightItem = hammer.GetComponent<ItemDrop>().m_itemData;
+            ItemDrop.ItemData held = hammer.GetComponent<ItemDrop>().m_itemData.Clone();
+            held.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Tool;
+            me.GetInventory().AddItem(held);
+            me.EquipItem(held);
 
             // The build menu open, the pointer on the piece's card.
             Hud hud = Hud.instance;
@@ -254,7 +256,7 @@ namespace UltimateQOL.Tests
             _undo.Add(() =>
             {
                 hud.m_buildUi = oldUi;
-                me.m_rightItem = oldRight;
+                me.UnequipItem(held);
                 me.m_knownRecipes.Remove(piece.m_name);
                 shared.m_buildPieces = oldTable;
             });

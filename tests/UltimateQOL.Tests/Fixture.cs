@@ -111,6 +111,36 @@ namespace UltimateQOL.Tests
             return new Undo(pairs);
         }
 
+        // Puts a build tool that offers these pieces into the local player's hands: the game's build mode, the first
+        // piece selected. Dispose puts the tool away, which ends build mode.
+        internal static System.IDisposable Building(params Piece[] pieces)
+        {
+            Player p = Player.m_localPlayer;
+            ItemDrop.ItemData tool = new ItemDrop.ItemData();
+            tool.m_shared.m_name = "$item_testhammer";
+            tool.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Tool;
+            UnityEngine.GameObject table = new UnityEngine.GameObject("_TestPieces");
+            tool.m_shared.m_buildPieces = table.AddComponent<PieceTable>();
+            foreach (Piece piece in pieces) tool.m_shared.m_buildPieces.m_pieces.Add(piece.gameObject);
+            p.GetInventory().AddItem(tool);
+            p.EquipItem(tool);
+            return new Done(() => { p.UnequipItem(tool); p.GetInventory().RemoveItem(tool); Gone(table); });
+        }
+
+        // Presses the attack button for one frame: in build mode the game places the selected piece at its ghost.
+        internal static void Place()
+        {
+            UnityEngine.Input.PressKey(UnityEngine.KeyCode.Mouse0);
+            HostSession.Frames(1);
+        }
+
+        private sealed class Done : System.IDisposable
+        {
+            private readonly System.Action _undo;
+            internal Done(System.Action undo) { _undo = undo; }
+            public void Dispose() { _undo(); }
+        }
+
         private sealed class Undo : System.IDisposable
         {
             private readonly List<KeyValuePair<Setting, object>> _old = new List<KeyValuePair<Setting, object>>();

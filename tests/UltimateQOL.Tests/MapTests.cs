@@ -64,24 +64,25 @@ namespace UltimateQOL.Tests
         {
             Player me = Me();
             GameObject portal = new GameObject("portal_wood");
-            portal.SetActive(false);
+            portal.transform.SetParent(HostSession.Prefabs.transform);
             portal.AddComponent<ZNetView>();
             Piece portalPiece = portal.AddComponent<Piece>();
             portal.AddComponent<TeleportWorld>();
             GameObject wall = new GameObject("wood_wall");
-            wall.SetActive(false);
+            wall.transform.SetParent(HostSession.Prefabs.transform);
             Piece wallPiece = wall.AddComponent<Piece>();
+            List<Piece> placed = new List<Piece>();
             using (With(Cfg.PortalLimit, 0, Cfg.PortalLimitAdmins, true))
             {
                 int before = MessageHud.instance.m_shown.Count;
-                Assert.False(me.TryPlacePiece(portalPiece));
-                Assert.Equal(before + 1, MessageHud.instance.m_shown.Count);
-
-                me.TryPlacePiece(wallPiece);
+                using (Loaded.Building(portalPiece)) Loaded.Place();
+                using (Loaded.Building(wallPiece)) Loaded.Place();
+                placed.AddRange(Piece.s_allPieces.FindAll(p => p.name.EndsWith("(Clone)") && (p.name.StartsWith("portal_wood") || p.name.StartsWith("wood_wall"))));
+                Assert.Equal("wood_wall(Clone)", Assert.Single(placed).name);
                 Assert.Equal(before + 1, MessageHud.instance.m_shown.Count);
             }
-            UnityEngine.Object.Destroy(portal);
-            UnityEngine.Object.Destroy(wall);
+            Loaded.Gone(placed.ToArray());
+            Loaded.Gone(portal, wall);
         }
 
         private static void Seconds(float seconds)

@@ -568,20 +568,28 @@ namespace UltimateQOL.Tests
         [Fact]
         public void CustomDifficulty_ScalesWorldRates_AndRestoresWhenOff()
         {
-            float enemy = Game.m_enemyDamageRate, food = Game.m_foodRate;
+            float enemy = Game.m_enemyDamageRate, food = Game.m_foodRate, stamina = Game.m_staminaRate, regen = Game.m_staminaRegenRate;
             Set(Cfg.DfEnemyDamage, 150);
             Set(Cfg.DfFood, 200);
+            Set(Cfg.DfStamina, 50);
+            Set(Cfg.DfStaminaRegen, 300);
             Set(Cfg.DifficultyCustom, true);
+            // The game reads its world rates again (as when a world modifier changes): the scaling is not applied twice.
+            Game.instance.UpdateWorldRates();
             HostSession.Frames(1);
             Assert.Equal(enemy * 1.5f, Game.m_enemyDamageRate, 3);
             // Food is divided: 200 % halves the rate.
             Assert.Equal(food / 2f, Game.m_foodRate, 3);
+            Assert.Equal(stamina / 2f, Game.m_staminaRate, 3);
+            Assert.Equal(regen * 3f, Game.m_staminaRegenRate, 3);
             Assert.Equal(enemy, Difficulty.WorldEnemyDamage);
 
             Set(Cfg.DifficultyCustom, false);
             HostSession.Frames(1);
             Assert.Equal(enemy, Game.m_enemyDamageRate);
             Assert.Equal(food, Game.m_foodRate);
+            Assert.Equal(stamina, Game.m_staminaRate);
+            Assert.Equal(regen, Game.m_staminaRegenRate);
         }
 
         [Fact]

@@ -124,6 +124,50 @@ namespace UltimateQOL.Tests
             }
         }
 
+        // ---- planting grid ---------------------------------------------------------------------------
+
+        [Fact]
+        public void PlantingGrid_CtrlArrowWidensIt_OneClickPlantsEveryCell_PaidWithSeeds()
+        {
+            GameObject seeds = KnownItem("UqGridSeeds");
+            GameObject sapling = Prefab("UqGridSapling") ?? Known("UqGridSapling", typeof(Piece), typeof(Plant));
+            Piece piece = sapling.GetComponent<Piece>();
+            piece.m_name = "$piece_uqgridsapling";
+            piece.m_resources = new[] { new Piece.Requirement { m_resItem = seeds.GetComponent<ItemDrop>(), m_amount = 1 } };
+            Plant plant = sapling.GetComponent<Plant>();
+            plant.m_biome = Heightmap.Biome.Meadows;
+            plant.m_growRadius = 0.5f;
+            Player player = Player.m_localPlayer;
+            GameObject field = new GameObject("Heightmap_uqgrid");
+            field.layer = LayerMask.NameToLayer("terrain");
+            field.transform.position = new Vector3(0f, -0.5f, 0f);
+            field.AddComponent<BoxCollider>().size = new Vector3(40f, 1f, 40f);
+            field.AddComponent<Heightmap>().m_biome = Heightmap.Biome.Meadows;
+            try
+            {
+                Set(Cfg.GridEnabled, true);
+                player.GetInventory().AddItem(seeds, 10);
+                using (Loaded.Building(piece))
+                {
+                    player.m_buildPieces.m_skill = Skills.SkillType.Farming;
+                    HostSession.Frames(2);
+                    Input.PressKey(KeyCode.LeftControl);
+                    Input.PressKey(KeyCode.RightArrow);
+                    HostSession.Frames(5);
+                    Loaded.Place();
+                    HostSession.Frames(5);
+                }
+                Assert.Equal(2, Live<Plant>("UqGridSapling").Count);
+                Assert.Equal(8, player.GetInventory().CountItems("$item_uqgridseeds"));
+            }
+            finally
+            {
+                Loaded.Gone(Live<Plant>("UqGridSapling").ToArray());
+                Loaded.Gone(field);
+                player.GetInventory().RemoveAll();
+            }
+        }
+
         // ---- 15: wild plants in the cultivator ------------------------------------------------------
 
         [Fact]
@@ -133,6 +177,7 @@ namespace UltimateQOL.Tests
             if (cultivator == null)
             {
                 cultivator = KnownItem("Cultivator");
+                cultivator.GetComponent<ItemDrop>().m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Tool;
                 GameObject table = new GameObject("_CultivatorPieces");
                 table.transform.SetParent(HostSession.Prefabs.transform);
                 cultivator.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = table.AddComponent<PieceTable>();
@@ -150,6 +195,7 @@ namespace UltimateQOL.Tests
             Player player = Player.m_localPlayer;
             GameObject land = null;
             GameObject wild = null;
+            ItemDrop.ItemData tool = null;
             try
             {
                 Set(Cfg.ExtraCultivatorPlants, true);
@@ -162,17 +208,19 @@ namespace UltimateQOL.Tests
                 Assert.Equal(5, cost.m_amount);
                 Assert.Same(berry, cost.m_resItem.gameObject);
 
-                player.m_buildPieces = pieces;
-                player.m_selectedPiece = piece;
+                player.GetInventory().AddItem(cultivator, 1);
+                tool = player.GetInventory().GetAllItems().Find(i => i.m_shared.m_buildPieces == pieces);
+                player.EquipItem(tool);
+                Assert.Same(piece, player.GetSelectedPiece());
                 player.GetInventory().AddItem(berry, 5);
-                player.SetupPlacementGhost();
                 // Raspberries grow in the Meadows only: no land there yet, no bush.
                 Assert.Equal(Heightmap.Biome.Meadows, piece.m_onlyInBiome);
-                Assert.False(player.TryPlacePiece(piece));
+                Loaded.Place();
+                Assert.Equal(5, player.GetInventory().CountItems("$item_raspberry"));
 
                 land = new GameObject("Heightmap_meadows_wild");
                 land.AddComponent<Heightmap>().m_biome = Heightmap.Biome.Meadows;
-                Assert.True(player.TryPlacePiece(piece));
+                Loaded.Place();
                 Assert.Equal(0, player.GetInventory().CountItems("$item_raspberry"));
                 Pickable planted = Assert.Single(Live<Pickable>("RaspberryBush").FindAll(x => x.gameObject != player.m_placementGhost));
                 Assert.True(planted.GetPicked());
@@ -188,10 +236,7 @@ namespace UltimateQOL.Tests
             }
             finally
             {
-                if (player.m_placementGhost != null) Loaded.Gone(player.m_placementGhost);
-                player.m_placementGhost = null;
-                player.m_buildPieces = null;
-                player.m_selectedPiece = null;
+                player.UnequipItem(tool);
                 player.GetInventory().RemoveAll();
                 if (wild != null) Loaded.Gone(wild);
                 if (land != null) Loaded.Gone(land);

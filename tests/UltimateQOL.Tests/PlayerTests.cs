@@ -159,7 +159,7 @@ namespace UltimateQOL.Tests
         // ---- 4. auto eat -------------------------------------------------------------------
 
         [Fact]
-        public void AutoEat_FoodThatRanOutIsEatenAgainFromTheInventory_NotWithThePersonalOptOut()
+        public void AutoEat_FoodBelowTheSetTimeIsEatenAgain_NotWithThePersonalOptOut()
         {
             Player me = Me();
             GameObject prefab = HostSession.Item("TestHoney", "$item_honey", 50, 0.2f);
@@ -167,35 +167,37 @@ namespace UltimateQOL.Tests
             shared.m_itemType = ItemDrop.ItemData.ItemType.Consumable;
             shared.m_food = 8f;
             shared.m_foodStamina = 35f;
-            shared.m_foodBurnTime = 900f;
+            shared.m_foodBurnTime = 40f;
             Inventory inv = me.GetInventory();
             inv.RemoveAll();
             me.m_foods.Clear();
             inv.AddItem(prefab, 3);
-            int frames = Mathf.CeilToInt(1.2f / Time.deltaTime);
+            float step = Time.frameStep;
+            Time.frameStep = 0.5f;
             try
             {
-                using (With(Cfg.AutoEat, true, Cfg.AutoEatSeconds, 0))
+                using (With(Cfg.AutoEat, true, Cfg.AutoEatSeconds, 10))
                 {
                     me.UseItem(inv, inv.GetAllItems()[0], false);
+                    // 25 s in, 15 s are left: not yet.
+                    HostSession.Frames(50);
+                    Assert.Equal(2, inv.CountItems("$item_honey", -1, true));
+                    // Below 10 s left the honey is eaten again.
+                    HostSession.Frames(14);
                     Assert.Single(me.m_foods);
-                    HostSession.Frames(frames);
-                    me.m_foods[0].m_time = 0f;
-                    HostSession.Frames(frames * 2);
-                    Assert.Single(me.m_foods);
+                    Assert.True(me.m_foods[0].m_time > 30f);
                     Assert.Equal(1, inv.CountItems("$item_honey", -1, true));
 
+                    // With the personal opt-out it runs out.
                     using (With(Cfg.PoAutoEat, true))
                     {
-                        HostSession.Frames(frames);
-                        me.m_foods[0].m_time = 0f;
-                        HostSession.Frames(frames * 2);
+                        HostSession.Frames(90);
                         Assert.Empty(me.m_foods);
                         Assert.Equal(1, inv.CountItems("$item_honey", -1, true));
                     }
                 }
             }
-            finally { inv.RemoveAll(); me.m_foods.Clear(); UnityEngine.Object.Destroy(prefab); }
+            finally { Time.frameStep = step; inv.RemoveAll(); me.m_foods.Clear(); UnityEngine.Object.Destroy(prefab); }
         }
 
         // ---- 8. boats ------------------------------------------------------------------------
@@ -259,6 +261,42 @@ namespace UltimateQOL.Tests
                 }
             }
             finally { me.m_currentAttack = null; me.m_rightItem = old; Gone(shot, arrow.transform); }
+        }
+
+        [Fact]
+        public void Archery_AmmoSwitchKeyEquipsTheNextArrowsAndKeepsTheBow()
+        {
+            Player me = Me();
+            ItemDrop.ItemData bow = new ItemDrop.ItemData();
+            bow.m_shared.m_name = "$item_bow_test";
+            bow.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Bow;
+            bow.m_shared.m_skillType = Skills.SkillType.Bows;
+            bow.m_shared.m_ammoType = "$ammo_arrows";
+            Inventory inv = me.GetInventory();
+            inv.AddItem(bow);
+            foreach (string name in new[] { "$item_arrow_wood", "$item_arrow_flint" })
+            {
+                ItemDrop.ItemData arrows = new ItemDrop.ItemData();
+                arrows.m_shared.m_name = name;
+                arrows.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Ammo;
+                arrows.m_shared.m_ammoType = "$ammo_arrows";
+                inv.AddItem(arrows);
+            }
+            try
+            {
+                using (With(Cfg.Bow.Cycle, true))
+                {
+                    me.EquipItem(bow);
+                    Input.PressKey(KeyCode.B);
+                    HostSession.Frames(1);
+                    Assert.Equal("$item_arrow_flint", me.GetAmmoItem().m_shared.m_name);
+                    Input.PressKey(KeyCode.B);
+                    HostSession.Frames(1);
+                    Assert.Equal("$item_arrow_wood", me.GetAmmoItem().m_shared.m_name);
+                    Assert.Same(bow, me.GetCurrentWeapon());
+                }
+            }
+            finally { me.UnequipItem(me.GetAmmoItem()); me.UnequipItem(bow); inv.RemoveAll(); }
         }
 
         // ---- 5. weapons on the back --------------------------------------------------------
@@ -883,21 +921,21 @@ namespace UltimateQOL.Tests
             food.m_shared.m_foodStamina = 30f;
             food.m_shared.m_foodBurnTime = 600f;
             me.m_foods.Clear();
+            float step = Time.frameStep;
+            Time.frameStep = 1f;
             try
             {
                 Assert.True(me.EatFood(food));
-                me.m_foods[0].m_health = 5f;
-                float hp, stamina, eitr;
-                me.GetTotalFoodValue(out hp, out stamina, out eitr);
-                Assert.Equal(5f, me.m_foods[0].m_health);
+                // Half its time gone, the food gives less stamina.
+                HostSession.Frames(300);
+                Assert.True(me.m_maxStamina < me.m_baseStamina + 30f);
                 using (With(Cfg.FoodNoDecay, true))
                 {
-                    me.GetTotalFoodValue(out hp, out stamina, out eitr);
-                    Assert.Equal(20f, me.m_foods[0].m_health);
-                    Assert.Equal(30f, stamina);
+                    HostSession.Frames(1);
+                    Assert.Equal(me.m_baseStamina + 30f, me.m_maxStamina);
                 }
             }
-            finally { me.m_foods.Clear(); }
+            finally { Time.frameStep = step; me.m_foods.Clear(); }
         }
 
         [Fact]
@@ -933,11 +971,15 @@ namespace UltimateQOL.Tests
         // ---- 11. Njord's Wrath --------------------------------------------------------------
 
         [Fact]
-        public void Njord_AdminCommandTogglesTheSeaFogForEveryone_UnknownArgumentShowsUse()
+        public void Njord_AdminCommandTogglesTheSeaFogForEveryone_ItFadesInAndOut_UnknownArgumentShowsUse()
         {
             Me();
             List<string> console = global::Console.instance.m_chatBuffer;
             bool fog = NjordSea.ForceFog;
+            EnvSetup weather = EnvMan.instance.m_currentEnv;
+            EnvMan.instance.m_currentEnv = new EnvSetup { m_name = "Clear", m_fogDensityDay = 0.002f, m_fogDensityNight = 0.002f };
+            float step = Time.frameStep;
+            Time.frameStep = 0.5f;
             try
             {
                 using (With(Cfg.NjordWrath, true))
@@ -945,20 +987,22 @@ namespace UltimateQOL.Tests
                     NjordSea.ForceFog = false;
                     console.Clear();
                     HostSession.Command("ultimateqol_njord fog");
-                    HostSession.Frames(1);
+                    HostSession.Frames(14);
                     Assert.True(NjordSea.ForceFog);
                     Assert.Contains(console, l => l.Contains("fog on for everyone"));
+                    Assert.True(RenderSettings.fogDensity > 0.005f);
                     HostSession.Command("ultimateqol_njord fog");
-                    HostSession.Frames(1);
+                    HostSession.Frames(14);
                     Assert.False(NjordSea.ForceFog);
                     Assert.Contains(console, l => l.Contains("fog back to normal"));
+                    Assert.Equal(0.002f, RenderSettings.fogDensity, 4);
 
                     console.Clear();
                     HostSession.Command("ultimateqol_njord storm");
                     Assert.Contains(console, l => l.Contains("ultimateqol_njord fog | bolt"));
                 }
             }
-            finally { NjordSea.ForceFog = fog; }
+            finally { Time.frameStep = step; NjordSea.ForceFog = fog; EnvMan.instance.m_currentEnv = weather; }
         }
 
         // ---- 13. shared XP -------------------------------------------------------------------

@@ -557,14 +557,12 @@ namespace UltimateQOL.Tests
                 p.EquipItem(bow);
                 p.SetWeaponLoaded(bow);
                 p.UnequipItem(bow);
-                p.SetWeaponLoaded(null);
                 p.EquipItem(bow);
                 Assert.True(p.IsWeaponLoaded());
             }
             finally
             {
                 p.UnequipItem(bow);
-                p.SetWeaponLoaded(null);
                 p.GetInventory().RemoveItem(bow);
             }
         }
