@@ -11,6 +11,7 @@ public class GameCamera : MonoBehaviour
     public float m_maxDistance = 6f;
     public float m_maxDistanceBoat = 6f;
     public float m_fov = 65f;
+    public float m_zoomSens = 10f;
     public bool m_smoothYTilt;
     public LayerMask m_blockCameraMask;
 
@@ -65,6 +66,8 @@ public class GameCamera : MonoBehaviour
 
     public void UpdateCamera(float dt)
     {
+        // The wheel zooms while no window takes the mouse.
+        if (m_mouseCapture) m_distance -= ZInput.GetMouseScrollWheel() * m_zoomSens;
         m_distance = Mathf.Clamp(m_distance, m_minDistance, Player.m_localPlayer != null && Player.m_localPlayer.GetControlledShip() != null ? m_maxDistanceBoat : m_maxDistance);
         if (m_tempFovTime > 0f)
         {

@@ -25,6 +25,7 @@ public class Hud : MonoBehaviour
     public RectTransform m_statusEffectTemplate;
     public float m_statusEffectSpacing = 55f;
     public List<RectTransform> m_statusEffects = new List<RectTransform>();
+    public List<StatusEffect> m_tempStatusEffects = new List<StatusEffect>();
     public Piece m_hoveredPiece;
     public bool m_userHidden;
     public bool m_radialOpen;
@@ -53,7 +54,9 @@ public class Hud : MonoBehaviour
         Player player = Player.m_localPlayer;
         if (player == null) return;
         UpdateFood(player);
-        UpdateStatusEffects(player.GetSEMan().m_statusEffects);
+        m_tempStatusEffects.Clear();
+        m_tempStatusEffects.AddRange(player.GetSEMan().m_statusEffects);
+        UpdateStatusEffects(m_tempStatusEffects);
     }
 
     public void UpdateFood(Player player)

@@ -179,6 +179,8 @@ public class Minimap : MonoBehaviour
             m_checked = isChecked,
             m_ownerID = ownerID
         };
+        pin.m_uiElement = (RectTransform)new GameObject("pin", typeof(RectTransform)).transform;
+        pin.m_uiElement.SetParent(transform, false);
         m_pins.Add(pin);
         m_pinUpdateRequired = true;
         return pin;
@@ -186,6 +188,7 @@ public class Minimap : MonoBehaviour
 
     public void RemovePin(PinData pin)
     {
+        if (pin.m_uiElement != null) Destroy(pin.m_uiElement.gameObject);
         m_pins.Remove(pin);
         m_pinUpdateRequired = true;
     }

@@ -77,6 +77,7 @@ public class ZNet : MonoBehaviour
         m_routedRpc = new ZRoutedRpc(m_isServer);
         m_routedRpc.SetUID(uid);
         m_connectionStatus = m_isServer ? ConnectionStatus.Connected : ConnectionStatus.None;
+        if (m_isServer) WorldGenerator.Initialize(m_world);
     }
 
     private void OnDestroy()

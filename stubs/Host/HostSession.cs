@@ -54,7 +54,9 @@ namespace Host
                 Item("Resin", "$item_resin", 50, 0.3f),
                 Item("Coins", "$item_coins", 999, 0.01f)
             };
+            items.Add(Hammer());
             List<GameObject> prefabs = new List<GameObject>(items) { Chest(), Creature("Boar", "$enemy_boar") };
+            prefabs.AddRange(BuildSources());
 
             ZNet.SetServer(true, false, "Local", "", new World { m_name = "Local", m_uid = 1 });
             Main = new GameObject("_GameMain");
@@ -73,11 +75,16 @@ namespace Host
             Main.AddComponent<InventoryGui>();
             Main.AddComponent<Chat>();
             Main.AddComponent<Console>();
+            Main.AddComponent<EnemyHud>();
+            Main.AddComponent<Menu>();
+            Main.AddComponent<DamageText>();
+            SceneParts();
             Main.SetActive(true);
             EngineLoop.Step();
             GameObject player = new GameObject("Player");
             player.transform.SetParent(Prefabs.transform);
             player.AddComponent<ZNetView>();
+            SkillDefs(player.AddComponent<Skills>());
             player.AddComponent<ZSyncTransform>();
             player.AddComponent<Player>().m_faction = Character.Faction.Players;
             Game.instance.m_playerPrefab = player;
@@ -106,6 +113,7 @@ namespace Host
             drop.m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Material;
             drop.m_itemData.m_shared.m_maxStackSize = stack;
             drop.m_itemData.m_shared.m_weight = weight;
+            drop.m_itemData.m_shared.m_icons = new[] { Blank() };
             drop.m_itemData.m_dropPrefab = go;
             return go;
         }
@@ -132,6 +140,129 @@ namespace Host
             go.AddComponent<Character>().m_name = token;
             go.AddComponent<MonsterAI>();
             return go;
+        }
+
+        // A blank placeholder for art the host does not have (item icons).
+        private static Sprite Blank()
+        {
+            return Sprite.Create(new Texture2D(1, 1), new Rect(0f, 0f, 1f, 1f), new Vector2(0.5f, 0.5f), 100f);
+        }
+
+        // The hammer with its piece table, the game's build menu for pieces.
+        private static GameObject Hammer()
+        {
+            GameObject go = Item("Hammer", "$item_hammer", 1, 2f);
+            GameObject table = new GameObject("_HammerPieceTable");
+            table.transform.SetParent(Prefabs.transform);
+            ItemDrop.ItemData.SharedData shared = go.GetComponent<ItemDrop>().m_itemData.m_shared;
+            shared.m_itemType = ItemDrop.ItemData.ItemType.Tool;
+            shared.m_buildPieces = table.AddComponent<PieceTable>();
+            return go;
+        }
+
+        // The game's pieces that the plug-in copies: a black marble column and a Dvergr demister (mist post), a stone
+        // pillar (Ultimate Stone).
+        private static List<GameObject> BuildSources()
+        {
+            GameObject lamp = Piece("dverger_demister", "$piece_demister");
+            ParticleSystemForceField field = lamp.AddComponent<ParticleSystemForceField>();
+            field.endRange = 20f;
+            lamp.AddComponent<Demister>().m_forceField = field;
+            return new List<GameObject> { Piece("blackmarble_column_1", "$piece_blackmarble_column"), lamp, Piece("stone_pillar", "$piece_stonepillar") };
+        }
+
+        private static GameObject Piece(string name, string token)
+        {
+            GameObject go = new GameObject(name);
+            go.transform.SetParent(Prefabs.transform);
+            go.AddComponent<ZNetView>();
+            go.AddComponent<Piece>().m_name = token;
+            go.AddComponent<WearNTear>();
+            return go;
+        }
+
+        // One definition a skill, with the description key the skills window shows.
+        private static void SkillDefs(Skills skills)
+        {
+            foreach (Skills.SkillType type in Enum.GetValues(typeof(Skills.SkillType)))
+            {
+                if (type == Skills.SkillType.None || type == Skills.SkillType.All) continue;
+                skills.m_skills.Add(new Skills.SkillDef { m_skill = type, m_description = "$skill_" + type.ToString().ToLowerInvariant() + "_description" });
+            }
+        }
+
+        // The windows and HUD parts the game's scene holds that the plug-in reads: the status-effect list, the food
+        // slots and the guardian power texts of the HUD, the enemy plates with their star rows, the pause menu's save
+        // button, the large map's image, the chat's world text, the camera.
+        private static void SceneParts()
+        {
+            Hud hud = Main.GetComponent<Hud>();
+            hud.m_statusEffectListRoot = Rect("StatusEffects", Main.transform);
+            hud.m_statusEffectTemplate = Rect("StatusEffect", Prefabs.transform);
+            Text("Name", hud.m_statusEffectTemplate);
+            Text("TimeText", hud.m_statusEffectTemplate);
+            hud.m_gpName = Text("GuardianPowerName", Main.transform);
+            hud.m_gpCooldown = Text("GuardianPowerCooldown", Main.transform);
+            hud.m_foodBarRoot = Rect("FoodBar", Main.transform);
+            hud.m_foodIcons = new UnityEngine.UI.Image[3];
+            hud.m_foodTime = new TMPro.TMP_Text[3];
+            for (int i = 0; i < 3; i++)
+            {
+                RectTransform slot = Rect("food" + i, hud.m_foodBarRoot);
+                slot.sizeDelta = new Vector2(40f, 40f);
+                hud.m_foodIcons[i] = Rect("foodicon", slot).gameObject.AddComponent<UnityEngine.UI.Image>();
+                hud.m_foodTime[i] = Text("foodtime", slot);
+            }
+
+            EnemyHud enemies = Main.GetComponent<EnemyHud>();
+            enemies.m_baseHud = Plate("BaseHud");
+            enemies.m_baseHudBoss = Plate("BaseHudBoss");
+
+            Menu menu = Main.GetComponent<Menu>();
+            menu.m_root = Rect("Menu", Main.transform).gameObject;
+            menu.m_root.SetActive(false);
+            RectTransform save = Rect("save", Rect("MenuEntries", menu.m_root.transform));
+            menu.m_saveButton = save.gameObject.AddComponent<UnityEngine.UI.Button>();
+            Text("Text", save).text = "$menu_save";
+
+            Minimap map = Main.GetComponent<Minimap>();
+            map.m_largeRoot = Rect("large", Main.transform).gameObject;
+            map.m_largeRoot.SetActive(false);
+            RectTransform image = Rect("map", map.m_largeRoot.transform);
+            image.sizeDelta = new Vector2(800f, 800f);
+            image.position = new Vector3(960f, 540f, 0f);
+            map.m_mapImageLarge = image.gameObject.AddComponent<UnityEngine.UI.RawImage>();
+
+            Chat chat = Main.GetComponent<Chat>();
+            chat.m_worldTextBase = Rect("WorldText", Prefabs.transform).gameObject;
+            Text("Text", chat.m_worldTextBase.transform);
+
+            new GameObject("_GameCamera").AddComponent<GameCamera>();
+        }
+
+        // An enemy plate: its health bar, and the game's star rows of level 2 (one star) and level 3 (two).
+        private static GameObject Plate(string name)
+        {
+            RectTransform plate = Rect(name, Prefabs.transform);
+            RectTransform health = Rect("Health", plate);
+            health.sizeDelta = new Vector2(100f, 8f);
+            Rect("health_slow", health).gameObject.AddComponent<GuiBar>();
+            Rect("star", Rect("level_2", plate));
+            RectTransform level3 = Rect("level_3", plate);
+            for (int i = 0; i < 2; i++) Rect("star", level3).localPosition = new Vector3(-10f + 20f * i, 0f, 0f);
+            return plate.gameObject;
+        }
+
+        private static RectTransform Rect(string name, Transform parent)
+        {
+            GameObject go = new GameObject(name, typeof(RectTransform));
+            go.transform.SetParent(parent, false);
+            return (RectTransform)go.transform;
+        }
+
+        private static TMPro.TMP_Text Text(string name, Transform parent)
+        {
+            return Rect(name, parent).gameObject.AddComponent<TMPro.TextMeshProUGUI>();
         }
     }
 }

@@ -302,6 +302,10 @@ namespace UltimateQOL.Tests
 
                     near = Grave(me.transform.position + new Vector3(2f, 0f, 0f), me);
                     HostSession.Frames(2);
+                    // The hint shows on the HUD, frame after frame, but never joins the player's own effects.
+                    HostSession.Frames(3);
+                    Assert.Equal(me.GetSEMan().m_statusEffects.Count + 1, Hud.instance.m_statusEffects.Count);
+                    Assert.DoesNotContain(me.GetSEMan().m_statusEffects, se => se is TombHint);
                     // The key alone, without the modifier, does nothing.
                     Input.PressKey(KeyCode.L);
                     HostSession.Frames(2);
@@ -621,15 +625,6 @@ namespace UltimateQOL.Tests
         public void TheBossBarShowsItsHealthWithoutTheExtraHealthFactor()
         {
             Player me = Me();
-            GameObject hudGo = new GameObject("EnemyHud_boss_test");
-            EnemyHud hud = hudGo.AddComponent<EnemyHud>();
-            GameObject template = new GameObject("boss_hud");
-            template.transform.SetParent(HostSession.Prefabs.transform);
-            GameObject bar = new GameObject("health", typeof(RectTransform));
-            bar.transform.SetParent(template.transform);
-            ((RectTransform)bar.transform).sizeDelta = new Vector2(300f, 20f);
-            bar.AddComponent<GuiBar>();
-            hud.m_baseHudBoss = template;
             GameObject boss = UnityEngine.Object.Instantiate(BossPrefab(), me.transform.position + new Vector3(3f, 0f, 0f), Quaternion.identity);
             Character c = boss.GetComponent<Character>();
             c.SetMaxHealth(1000f);
@@ -651,8 +646,6 @@ namespace UltimateQOL.Tests
                 finally
                 {
                     ZNetScene.instance.Destroy(boss);
-                    UnityEngine.Object.Destroy(hudGo);
-                    UnityEngine.Object.Destroy(template);
                     HostSession.Frames(1);
                 }
             }

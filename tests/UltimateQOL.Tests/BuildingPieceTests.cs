@@ -243,12 +243,6 @@ namespace UltimateQOL.Tests
                 Set(Cfg.BuildCamEnabled, true), Set(Cfg.BuildCamRequireSanct, false), Set(Cfg.BuildCamKey, "F8"),
                 Set(Cfg.BuildCamCooldown, 10), Set(Cfg.BuildCamCombatSeconds, 5)
             };
-            GameObject cam = null;
-            if (GameCamera.instance == null)
-            {
-                cam = new GameObject("uq_camera");
-                cam.AddComponent<GameCamera>();
-            }
             GameObject bench = Prefab("piece_workbench_uq5", typeof(Piece), typeof(CraftingStation));
             bench.GetComponent<CraftingStation>().m_name = "$piece_workbench";
             GameObject placed = Place(bench, new Vector3(2f, 0f, -2f));
@@ -290,7 +284,7 @@ namespace UltimateQOL.Tests
                 if (BuildCam.Active) { Input.PressKey(KeyCode.F8); HostSession.Frames(1); }
                 Me.UnequipItem(hammer);
                 Undo(undo);
-                Loaded.Gone(boar, placed, bench, hammerPrefab, tableGo, cam);
+                Loaded.Gone(boar, placed, bench, hammerPrefab, tableGo);
             }
         }
 
@@ -564,17 +558,14 @@ namespace UltimateQOL.Tests
         public void UltimateStone_PlacedFueledAndLitByUse_EmptyOneStaysOut()
         {
             Loaded.Ensure();
+            // Built from the world's stone pillar as soon as the world started.
+            GameObject prefab = UStonePrefab.Prefab;
+            Assert.NotNull(prefab);
             Action[] undo = { Set(Cfg.StoneEnabled, true), Set(Cfg.StoneFuelItem, "Resin"), Set(Cfg.StoneInfinite, false) };
             List<Piece> found = new List<Piece>();
-            // The game's stone piece the stone is built from.
-            GameObject pillar = Prefab("stone_pillar", typeof(Piece), typeof(WearNTear));
-            ZNetScene.instance.m_prefabs.Add(pillar);
-            ZNetScene.instance.m_namedPrefabs[pillar.name.GetStableHashCode()] = pillar;
             try
             {
                 HostSession.Frames(120);
-                GameObject prefab = UStonePrefab.Prefab;
-                Assert.NotNull(prefab);
                 Vector3 at = new Vector3(3f, 0f, -3f);
                 Me.PlacePiece(prefab.GetComponent<Piece>(), at, Quaternion.identity, false);
                 HostSession.Frames(15);
@@ -606,9 +597,6 @@ namespace UltimateQOL.Tests
             {
                 Undo(undo);
                 Loaded.Gone(found.ToArray());
-                ZNetScene.instance.m_prefabs.Remove(pillar);
-                ZNetScene.instance.m_namedPrefabs.Remove(pillar.name.GetStableHashCode());
-                Loaded.Gone(pillar);
             }
         }
 

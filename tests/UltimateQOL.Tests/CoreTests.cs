@@ -652,9 +652,6 @@ namespace UltimateQOL.Tests
         public void Hud_StatusEffectsAreScaledAndMoved_BackWhenTheSettingsGoBack()
         {
             Hud hud = Hud.instance;
-            GameObject root = new GameObject("StatusEffects", typeof(RectTransform));
-            _made.Add(root);
-            hud.m_statusEffectListRoot = root.transform as RectTransform;
             Player me = Player.m_localPlayer;
             List<StatusEffect> added = new List<StatusEffect>();
             try
@@ -682,8 +679,62 @@ namespace UltimateQOL.Tests
             finally
             {
                 foreach (StatusEffect se in added) me.GetSEMan().m_statusEffects.Remove(se);
-                hud.m_statusEffectListRoot = null;
             }
+        }
+
+        [Fact]
+        public void Hud_TextColourTintsTheStatusRowsButNotTheirTimer_OriginalBackWhenReset()
+        {
+            Player me = Player.m_localPlayer;
+            StatusEffect se = ScriptableObject.CreateInstance<StatusEffect>();
+            se.name = "core_tint";
+            se.m_ttl = 500f;
+            se = me.GetSEMan().AddStatusEffect(se);
+            try
+            {
+                HostSession.Frames(2);
+                Transform row = Hud.instance.m_statusEffectListRoot.GetChild(0);
+                TMPro.TMP_Text name = row.Find("Name").GetComponent<TMPro.TMP_Text>();
+                TMPro.TMP_Text timer = row.Find("TimeText").GetComponent<TMPro.TMP_Text>();
+                Color was = name.color;
+                Set(Cfg.PfHudR, 255);
+                Set(Cfg.PfHudG, 0);
+                Set(Cfg.PfHudB, 0);
+                HostSession.Frames(30);
+                Assert.Equal(new Color(1f, 0f, 0f, was.a), name.color);
+                Assert.Equal(was, timer.color);
+                Assert.Equal(new Color(1f, 0f, 0f, 1f), Hud.instance.m_gpName.color);
+                Cfg.PfHudG.Entry.BoxedValue = 250;
+                Cfg.PfHudB.Entry.BoxedValue = 240;
+                HostSession.Frames(30);
+                Assert.Equal(was, name.color);
+            }
+            finally { me.GetSEMan().m_statusEffects.Remove(se); }
+        }
+
+        [Fact]
+        public void Hud_FoodSlotsTakeTheColourOfWhatTheFoodMainlyFills()
+        {
+            Player me = Player.m_localPlayer;
+            GameObject prefab = HostSession.Item("core_meat", "$item_core_meat", 10, 0.5f);
+            _made.Add(prefab);
+            ItemDrop.ItemData.SharedData meat = prefab.GetComponent<ItemDrop>().m_itemData.m_shared;
+            meat.m_itemType = ItemDrop.ItemData.ItemType.Consumable;
+            meat.m_food = 50f;
+            meat.m_foodStamina = 10f;
+            meat.m_foodBurnTime = 600f;
+            Set(Cfg.FoodColors, true);
+            Set(Cfg.PoFood, false);
+            try
+            {
+                Assert.True(me.EatFood(prefab.GetComponent<ItemDrop>().m_itemData.Clone()));
+                HostSession.Frames(2);
+                Color health = FoodHudColors.Health;
+                Assert.Equal(new Color(health.r, health.g, health.b, 1f), Hud.instance.m_foodTime[0].color);
+                Assert.True(Hud.instance.m_foodIcons[0].transform.parent.Find("uq_food_edge").gameObject.activeSelf);
+                Assert.False(Hud.instance.m_foodIcons[1].gameObject.activeSelf);
+            }
+            finally { me.m_foods.Clear(); }
         }
 
         // ---------------------------------------------------------------- 11. mod texts and conflicts

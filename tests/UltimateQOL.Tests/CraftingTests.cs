@@ -542,35 +542,21 @@ namespace UltimateQOL.Tests
 
 
 
-        // The game's black marble column and Dvergr demister (its radius of 20 on its force field) the post is built from.
-        private static void MistPostTemplates()
-        {
-            if (ZNetScene.instance.GetPrefab("blackmarble_column_1") == null) NewPrefab("blackmarble_column_1");
-            if (ZNetScene.instance.GetPrefab("dverger_demister") != null) return;
-            GameObject lamp = NewPrefab("dverger_demister");
-            ParticleSystemForceField field = lamp.AddComponent<ParticleSystemForceField>();
-            field.endRange = 20f;
-            lamp.AddComponent<Demister>().m_forceField = field;
-        }
-
         // Job 14: with the mist post on, a network prefab built from the black marble column and the Dvergr demister
         // is registered and offered on the Hammer for 20 black marble and 10 wisps.
         [Fact]
-        public void MistPost_IsRegistered_AndOfferedOnTheHammer()
+        public void MistPost_IsRegisteredFromTheStart_AndOfferedOnTheHammer()
         {
+            // Built from the world's own column and demister as soon as the world started, though still off.
+            GameObject post = ZNetScene.instance.GetPrefab(DemisterPostSystem.PrefabName);
+            Assert.NotNull(post);
             ItemPrefab("BlackMarble", "$item_blackmarble");
             ItemPrefab("Wisp", "$item_wisp");
-            GameObject hammer = ItemPrefab("Hammer", "$item_hammer", 1);
-            GameObject tableGo = new GameObject("_HammerPieceTable");
-            tableGo.transform.SetParent(HostSession.Prefabs.transform);
-            PieceTable table = hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces ??= tableGo.AddComponent<PieceTable>();
-            MistPostTemplates();
+            PieceTable table = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
             Set(Cfg.DemisterPostEnabled, true);
 
             HostSession.Frames(3 * 60);
 
-            GameObject post = ZNetScene.instance.GetPrefab(DemisterPostSystem.PrefabName);
-            Assert.NotNull(post);
             Assert.Contains(post, table.m_pieces);
             Piece piece = post.GetComponent<Piece>();
             Assert.True(piece.m_enabled);
@@ -588,7 +574,6 @@ namespace UltimateQOL.Tests
         [Fact]
         public void MistPost_RadiusFollowsTheRangeSetting()
         {
-            MistPostTemplates();
             Set(Cfg.DemisterPostRange, 150);
             HostSession.Frames(3 * 60);
             GameObject post = Place(ZNetScene.instance.GetPrefab(DemisterPostSystem.PrefabName), new Vector3(-30f, 0f, 30f));

@@ -60,6 +60,7 @@ namespace UltimateQOL.Tests
             if (ConfigPanel.IsOpen) ConfigPanel.Close();
             if (Minimap.IsOpen()) Minimap.instance.SetMapMode(Minimap.MapMode.None);
             if (InventoryGui.IsVisible()) InventoryGui.instance.Hide();
+            if (Menu.IsVisible()) Menu.instance.Hide();
             Game.m_paused = false;
             // The world is the server: values a test replayed as a client's must not outlive it.
             ZNet.m_isServer = true;

@@ -122,6 +122,31 @@ namespace UltimateQOL.Tests
             map.m_pins.RemoveAll(p => p.m_type == Minimap.PinType.Ping);
         }
 
+        [Fact]
+        public void AFriendsPingTextShowsHowFarAwayItIs_UpdatedAsThePlayerMoves()
+        {
+            Me();
+            using (With(Cfg.PingDistance, true, Cfg.LongPing, false))
+            {
+                Chat chat = Chat.instance;
+                chat.OnNewChatMessage(null, 77L, new Vector3(0f, 0f, 120f), Talker.Type.Ping, new UserInfo { Name = "Friend" }, "Ping");
+                Chat.WorldTextInstance ping = chat.m_worldTexts.Find(t => t.m_talkerID == 77L);
+                try
+                {
+                    HostSession.Frames(1);
+                    Assert.Equal("Friend: Ping\n120m", ping.m_textMeshField.text);
+                    Loaded.MovePlayer(new Vector3(0f, 0f, 20f));
+                    HostSession.Frames(1);
+                    Assert.Equal("Friend: Ping\n100m", ping.m_textMeshField.text);
+                }
+                finally
+                {
+                    ping.m_timer = chat.m_worldTextTTL;
+                    HostSession.Frames(1);
+                }
+            }
+        }
+
         // ---- 4: cartography table ----------------------------------------------------------------
 
         [Fact]
@@ -426,12 +451,41 @@ namespace UltimateQOL.Tests
                     map.SetMapMode(Minimap.MapMode.Large);
                     Seconds(3f);
                     Assert.Equal(1, WardMap.ShownCount);
+                    // Drawn over the large map's image.
+                    Assert.True(WardMap.MapView(out Rect view, out Rect uv));
+                    Assert.Equal(800f, view.width, 1);
                 }
                 finally
                 {
                     map.SetMapMode(Minimap.MapMode.Small);
                     ZNetScene.instance.Destroy(marked);
                     ZNetScene.instance.Destroy(plain);
+                    HostSession.Frames(1);
+                }
+            }
+        }
+
+        [Fact]
+        public void TheStarRingsChipShowsOnTheLargeMapOnlyWhileDistanceStarsAreOn()
+        {
+            Me();
+            Minimap map = Minimap.instance;
+            using (With(Cfg.DifficultyCustom, true, Cfg.DsOn, true, Cfg.DsMapRings, true))
+            {
+                try
+                {
+                    map.SetMapMode(Minimap.MapMode.Large);
+                    HostSession.Frames(2);
+                    Assert.Contains(GuiLog.Controls, c => c.Kind == "Label" && c.Text == Translation.T("ds_map_hide"));
+                    using (With(Cfg.DsOn, false))
+                    {
+                        HostSession.Frames(2);
+                        Assert.DoesNotContain(GuiLog.Controls, c => c.Text == Translation.T("ds_map_hide"));
+                    }
+                }
+                finally
+                {
+                    map.SetMapMode(Minimap.MapMode.Small);
                     HostSession.Frames(1);
                 }
             }
@@ -635,8 +689,12 @@ namespace UltimateQOL.Tests
                     Assert.True(MapIcons.IsShown(MapIcons.Beds));
                     ClickRow(Translation.T("mic_beds"));
                     Assert.False(MapIcons.IsShown(MapIcons.Beds));
+                    Seconds(1f);
+                    Assert.False(bed.m_uiElement.gameObject.activeSelf);
                     ClickRow(Translation.T("mic_beds"));
                     Assert.True(MapIcons.IsShown(MapIcons.Beds));
+                    Seconds(1f);
+                    Assert.True(bed.m_uiElement.gameObject.activeSelf);
                 }
                 finally
                 {

@@ -63,7 +63,6 @@ namespace UltimateQOL.Tests
         public void FreeCamera_KeyFliesTheCamera_BodyHiddenInvulnerable_KeyAgainRestores()
         {
             Player me = Me();
-            GameCamera cam = GameCamera.instance != null ? null : new GameObject("TestCamera").AddComponent<GameCamera>();
             bool god = me.InGodMode();
             try
             {
@@ -88,25 +87,20 @@ namespace UltimateQOL.Tests
                     Assert.Equal(god, me.InGodMode());
                 }
             }
-            finally { if (cam != null) Gone(cam); }
+            finally { if (AdminFreecam.Active) { Input.PressKey(KeyCode.F10); HostSession.Frames(1); } }
         }
 
         [Fact]
         public void FreeCamera_OffInTheSettings_KeyDoesNothing()
         {
             Player me = Me();
-            GameCamera cam = GameCamera.instance != null ? null : new GameObject("TestCamera").AddComponent<GameCamera>();
-            try
+            using (With(Cfg.FreecamEnabled, false))
             {
-                using (With(Cfg.FreecamEnabled, false))
-                {
-                    Input.PressKey(KeyCode.F10);
-                    HostSession.Frames(1);
-                    Assert.False(AdminFreecam.Active);
-                    Assert.False(me.InGhostMode());
-                }
+                Input.PressKey(KeyCode.F10);
+                HostSession.Frames(1);
+                Assert.False(AdminFreecam.Active);
+                Assert.False(me.InGhostMode());
             }
-            finally { if (cam != null) Gone(cam); }
         }
 
         // ---- 2. sleep in any bed -------------------------------------------------------------
@@ -261,6 +255,34 @@ namespace UltimateQOL.Tests
             finally { me.m_currentAttack = null; me.m_rightItem = old; Gone(shot, arrow.transform); }
         }
 
+        [Fact]
+        public void Archery_ACriticalArrowShowsItsTextOverTheCreatureItHits()
+        {
+            Player me = Me();
+            GameObject arrow = new GameObject("TestArrowProjectile");
+            arrow.transform.SetParent(HostSession.Prefabs.transform);
+            arrow.AddComponent<Projectile>();
+            ItemDrop.ItemData bow = new ItemDrop.ItemData();
+            bow.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Bow;
+            bow.m_shared.m_skillType = Skills.SkillType.Bows;
+            bow.m_shared.m_attack = new Attack { m_attackProjectile = arrow, m_projectileVel = 20f, m_projectileAccuracy = 0f, m_attackStamina = 0f };
+            ItemDrop.ItemData old = me.m_rightItem;
+            me.m_rightItem = bow;
+            GameObject boar = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Boar"), new Vector3(0f, 0f, 6f), Quaternion.identity);
+            boar.AddComponent<BoxCollider>().size = new Vector3(3f, 3f, 1f);
+            DamageText.instance.m_worldTexts.Clear();
+            try
+            {
+                using (With(Cfg.Bow.CritChance, 100))
+                {
+                    Assert.True(me.StartAttack(null, false));
+                    HostSession.Frames(30);
+                    Assert.Contains(DamageText.instance.m_worldTexts, t => t.m_text == Translation.T("arc_crit"));
+                }
+            }
+            finally { me.m_currentAttack = null; me.m_rightItem = old; Gone(boar, arrow.transform); }
+        }
+
         // ---- 5. weapons on the back --------------------------------------------------------
 
         [Fact]
@@ -385,28 +407,32 @@ namespace UltimateQOL.Tests
 
         // ---- 17. camera views ----------------------------------------------------------------
 
+        // Turns the mouse wheel for one frame (negative: out).
+        private static void Wheel(float turn)
+        {
+            ZInput.m_mouseScrollWheel = turn;
+            try { HostSession.Frames(1); }
+            finally { ZInput.m_mouseScrollWheel = 0f; }
+        }
+
         [Fact]
         public void CameraViews_FartherZoomAndFirstPerson()
         {
             Player me = Me();
-            GameCamera cam = GameCamera.instance != null ? null : new GameObject("TestCamera").AddComponent<GameCamera>();
             GameCamera gc = GameCamera.instance;
             try
             {
-                gc.m_distance = 15f;
-                HostSession.Frames(1);
+                Wheel(-2f);
                 Assert.Equal(gc.m_maxDistance, gc.m_distance, 3);
-                Assert.True(gc.m_distance < 15f);
                 using (With(Cfg.ViewFarAllow, true, Cfg.ViewFarMax, 20, Cfg.ViewFarDist, 15))
                 {
-                    gc.m_distance = 15f;
-                    HostSession.Frames(1);
+                    Wheel(-2f);
                     Assert.Equal(15f, gc.m_distance, 3);
                 }
                 using (With(Cfg.ViewFpAllow, true, Cfg.ViewFpOn, true, Cfg.ViewFpKey, ""))
                 {
-                    gc.m_distance = 0f;
-                    HostSession.Frames(2);
+                    Wheel(2f);
+                    HostSession.Frames(1);
                     Assert.True(PlayerView.InFp);
                     Assert.True(me.AlwaysRotateCamera());
                     Assert.Equal(me.transform.position, gc.transform.position);
@@ -414,7 +440,31 @@ namespace UltimateQOL.Tests
                 HostSession.Frames(2);
                 Assert.False(PlayerView.InFp);
             }
-            finally { if (cam != null) Gone(cam); }
+            finally { gc.m_distance = 4f; }
+        }
+
+        [Fact]
+        public void BoatCamera_AtTheHelmTheWheelZoomsOutToTheSetDistance_BackOnLand()
+        {
+            Player me = Me();
+            GameCamera gc = GameCamera.instance;
+            GameObject go = new GameObject("TestKarve");
+            go.transform.position = new Vector3(0f, 0f, -60f);
+            go.AddComponent<ZNetView>();
+            Ship ship = go.AddComponent<Ship>();
+            try
+            {
+                using (With(Cfg.BoatCameraDistance, 12))
+                {
+                    me.m_controlledShip = ship;
+                    Wheel(-2f);
+                    Assert.Equal(12f, gc.m_distance, 3);
+                    me.m_controlledShip = null;
+                    HostSession.Frames(1);
+                    Assert.Equal(gc.m_maxDistance, gc.m_distance, 3);
+                }
+            }
+            finally { me.m_controlledShip = null; gc.m_distance = 4f; Gone(ship); }
         }
 
         // ---- 6. block and parry ------------------------------------------------------------
@@ -627,7 +677,6 @@ namespace UltimateQOL.Tests
         {
             Player me = Me();
             Skills.Skill jump = me.GetSkills().GetSkill(Skills.SkillType.Jump);
-            jump.m_info.m_description = "$skill_jump_description";
             float level = jump.m_level;
             GameObject window = new GameObject("TestSkillsDialog");
             try
@@ -959,6 +1008,51 @@ namespace UltimateQOL.Tests
                 }
             }
             finally { NjordSea.ForceFog = fog; }
+        }
+
+        [Fact]
+        public void Njord_TestCommandsPutAWhirlpoolPoisonedWaterAndTheGhostShipOnTheDeepSea_NotOnLand()
+        {
+            Me();
+            List<string> console = global::Console.instance.m_chatBuffer;
+            ZoneSystem zones = ZoneSystem.instance;
+            float ground = zones.m_groundHeight;
+            GameObject sea = new GameObject("Heightmap_ocean");
+            Heightmap hm = sea.AddComponent<Heightmap>();
+            hm.m_biome = Heightmap.Biome.Ocean;
+            hm.m_width = 1500;
+            // The game's longship, which the ghost ship is a copy of.
+            GameObject longship = new GameObject("VikingShip");
+            longship.transform.SetParent(HostSession.Prefabs.transform);
+            longship.AddComponent<Ship>();
+            ZNetScene.instance.m_namedPrefabs[longship.name.GetStableHashCode()] = longship;
+            try
+            {
+                using (With(Cfg.NjordWrath, true))
+                {
+                    console.Clear();
+                    HostSession.Command("ultimateqol_njord whirl");
+                    Assert.Contains(console, l => l.Contains("no open deep sea here"));
+
+                    zones.m_groundHeight = zones.m_waterLevel - 40f;
+                    console.Clear();
+                    HostSession.Command("ultimateqol_njord whirl");
+                    HostSession.Command("ultimateqol_njord poison");
+                    HostSession.Command("ultimateqol_njord ghost");
+                    HostSession.Frames(2);
+                    Assert.Contains(console, l => l.Contains("Njord test: a whirlpool"));
+                    Assert.Contains(console, l => l.Contains("Njord test: poisoned water"));
+                    Assert.Contains(console, l => l.Contains("a ghost ship rises"));
+                    Assert.True(NjordGhost.Active);
+                }
+            }
+            finally
+            {
+                HostSession.Command("ultimateqol_njord clear");
+                zones.m_groundHeight = ground;
+                ZNetScene.instance.m_namedPrefabs.Remove(longship.name.GetStableHashCode());
+                Gone(sea, longship);
+            }
         }
 
         // ---- 13. shared XP -------------------------------------------------------------------

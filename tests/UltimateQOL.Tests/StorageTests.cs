@@ -435,12 +435,12 @@ namespace UltimateQOL.Tests
         // ---- 5. chest contents on hover ----------------------------------------------------
 
         [Fact]
-        public void HoverTextListsTheChestContents()
+        public void HoverTextListsTheChestContents_TheIconStripCountsEachKind()
         {
             Loaded.Ensure();
             Vector3 at = new Vector3(1800f, 0f, 0f);
             Action back = Spot(at);
-            Action on = Set(Cfg.ChestPeek, true);
+            Action on = Set(Cfg.ChestPeek, true), icons = Set(Cfg.ChestPeekIcons, false);
             Container chest = Chest(at + Vector3.right * 2f);
             try
             {
@@ -452,8 +452,14 @@ namespace UltimateQOL.Tests
 
                 Assert.Contains("x3", text);
                 Assert.Contains("x2", text);
+                // As icons: one cell a kind, under the crosshair.
+                Cfg.ChestPeekIcons.Entry.BoxedValue = true;
+                chest.GetHoverText();
+                HostSession.Frames(1);
+                Assert.Contains(GuiLog.Controls, c => c.Kind == "Label" && c.Text == "3");
+                Assert.Contains(GuiLog.Controls, c => c.Kind == "Label" && c.Text == "2");
             }
-            finally { Gone(chest); Undo(back, on); }
+            finally { Gone(chest); Undo(back, on, icons); }
         }
 
         // ---- 6. chest names -----------------------------------------------------------------

@@ -382,20 +382,30 @@ namespace UltimateQOL.Tests
             if (File.Exists(world)) File.Delete(world);
             MessageHud.instance.m_shown.Clear();
             HostSession.Frames(100);
-            WorldSaveAction.Request();
-            // The world is written on the save thread, as the game does.
-            if (ZNet.instance.m_saveThread != null) ZNet.instance.m_saveThread.Join();
-            Assert.True(File.Exists(world));
-            Assert.Contains(Translation.T("world_save_accepted"), MessageHud.instance.m_shown);
-            // A click within 1.5 s is not even a request; a later one meets the cooldown.
-            WorldSaveAction.Request();
-            Assert.Single(MessageHud.instance.m_shown);
-            // Two and a half seconds, in steps the clock adds exactly however long the shared world has run.
-            Time.frameStep = 0.5f;
-            HostSession.Frames(5);
-            Time.frameStep = 0.02f;
-            WorldSaveAction.Request();
-            Assert.Equal(Translation.T("world_save_cooldown", WorldSaveAction.Clock(900 - 2)), MessageHud.instance.m_shown.Last());
+            // The pause menu gets the button beside its own save button.
+            Input.PressKey(KeyCode.Escape);
+            HostSession.Frames(1);
+            Transform entries = Menu.instance.m_saveButton.transform.parent;
+            UnityEngine.UI.Button button = entries.Find("UltimateQOL_SaveServer").GetComponent<UnityEngine.UI.Button>();
+            try
+            {
+                Assert.Equal(Menu.instance.m_saveButton.transform.GetSiblingIndex() + 1, button.transform.GetSiblingIndex());
+                button.onClick.Invoke();
+                // The world is written on the save thread, as the game does.
+                if (ZNet.instance.m_saveThread != null) ZNet.instance.m_saveThread.Join();
+                Assert.True(File.Exists(world));
+                Assert.Contains(Translation.T("world_save_accepted"), MessageHud.instance.m_shown);
+                // A click within 1.5 s is not even a request; a later one meets the cooldown.
+                button.onClick.Invoke();
+                Assert.Single(MessageHud.instance.m_shown);
+                // Two and a half seconds, in steps the clock adds exactly however long the shared world has run.
+                Time.frameStep = 0.5f;
+                HostSession.Frames(5);
+                Time.frameStep = 0.02f;
+                button.onClick.Invoke();
+                Assert.Equal(Translation.T("world_save_cooldown", WorldSaveAction.Clock(900 - 2)), MessageHud.instance.m_shown.Last());
+            }
+            finally { Menu.instance.Hide(); }
         }
 
         [Fact]
@@ -605,15 +615,7 @@ namespace UltimateQOL.Tests
         public void HealthBars_OfCreaturesAreHidden_AndComeBackWhenTheOptionIsOff()
         {
             Set(Cfg.HudHideEnemyBars, true);
-            GameObject hudGo = new GameObject("EnemyHud");
-            _made.Add(hudGo);
-            EnemyHud hud = hudGo.AddComponent<EnemyHud>();
-            GameObject template = new GameObject("enemy_hud_u");
-            template.transform.SetParent(HostSession.Prefabs.transform);
-            GameObject bar = new GameObject("health");
-            bar.transform.SetParent(template.transform);
-            bar.AddComponent<GuiBar>();
-            hud.m_baseHud = template;
+            EnemyHud hud = EnemyHud.instance;
             GameObject boar = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Boar"), new Vector3(2f, 0f, -2f), Quaternion.identity);
             _made.Add(boar);
             HostSession.Frames(3);
@@ -622,6 +624,25 @@ namespace UltimateQOL.Tests
             Cfg.HudHideEnemyBars.Entry.BoxedValue = false;
             HostSession.Frames(2);
             Assert.Equal(Vector3.one, shown.localScale);
+        }
+
+        [Fact]
+        public void StarRow_ACreatureAboveThreeStarsGetsARowOfItsLevel_TheGameRowsServeTwoAndThree()
+        {
+            EnemyHud hud = EnemyHud.instance;
+            GameObject high = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Boar"), new Vector3(2f, 0f, -2f), Quaternion.identity);
+            GameObject low = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Boar"), new Vector3(-2f, 0f, -2f), Quaternion.identity);
+            _made.Add(high);
+            _made.Add(low);
+            high.GetComponent<Character>().SetLevel(5);
+            low.GetComponent<Character>().SetLevel(3);
+            HostSession.Frames(3);
+            Transform row = hud.m_huds[high.GetComponent<Character>()].m_gui.transform.Find("UQ_Stars");
+            int shown = 0;
+            for (int i = 0; i < row.childCount; i++) if (row.GetChild(i).gameObject.activeSelf) shown++;
+            Assert.Equal(4, shown);
+            Transform none = hud.m_huds[low.GetComponent<Character>()].m_gui.transform.Find("UQ_Stars");
+            Assert.True(none == null || !none.gameObject.activeSelf);
         }
     }
 }
