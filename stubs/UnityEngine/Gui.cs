@@ -53,16 +53,18 @@ namespace UnityEngine
 
         public static string TextField(Rect position, string text, int maxLength, GUIStyle style)
         {
-            if (GuiLog.TakeTyped(_nextName, out string typedText)) text = typedText;
-            TextControl();
+            bool typed = GuiLog.TakeTyped(_nextName, out string typedText);
+            if (typed) text = typedText;
+            TextControl(typed);
             GuiLog.Draw("TextField", text, false, position);
             return text;
         }
 
         public static string TextArea(Rect position, string text, int maxLength, GUIStyle style)
         {
-            if (GuiLog.TakeTyped(_nextName, out string typedText)) text = typedText;
-            TextControl();
+            bool typed = GuiLog.TakeTyped(_nextName, out string typedText);
+            if (typed) text = typedText;
+            TextControl(typed);
             GuiLog.Draw("TextArea", text, false, position);
             return text;
         }
@@ -137,10 +139,11 @@ namespace UnityEngine
             return GUIUtility.keyboardControl != 0 && GUIUtility.keyboardControl == _focusId ? _focusName : "";
         }
 
-        // A text control takes an id; the one named in FocusControl gets the keyboard focus.
-        static void TextControl()
+        // A text control takes an id; the one named in FocusControl, or the one typed into, gets the keyboard focus.
+        static void TextControl(bool typed)
         {
             int id = GUIUtility.GetControlID(FocusType.Keyboard);
+            if (typed && _nextName != null) FocusControl(_nextName);
             if (_focusAsked && _nextName == _focusName)
             {
                 _focusAsked = false;

@@ -44,7 +44,7 @@ namespace UltimateQOL.Tests
             internal long CharacterId;
             internal byte[] Profile;
             internal readonly List<(CdStateCode Code, CdReason Reason, long Revision)> States = new List<(CdStateCode, CdReason, long)>();
-            internal readonly List<(long Id, bool Ok, long Revision)> SaveResults = new List<(long, bool, long)>();
+            internal readonly List<(long Id, bool Ok, long Revision, CdSaveResult Code)> SaveResults = new List<(long, bool, long, CdSaveResult)>();
             internal readonly CdAssembler Restore = new CdAssembler();
             internal byte[] Restored;
             internal int Generation;
@@ -94,7 +94,7 @@ namespace UltimateQOL.Tests
                 c.AskedRevision = rev;
                 if (c.AnswerSaves) c.Sending = new CdSender(CdBlobKind.Snapshot, DateTime.UtcNow.Ticks, gen, rev, id, c.Profile);
             });
-            c.Rpc.Register<ZPackage>(CdNet.RpcSaveRes, (rpc, p) => c.SaveResults.Add((p.ReadLong(), p.ReadBool(), p.ReadLong())));
+            c.Rpc.Register<ZPackage>(CdNet.RpcSaveRes, (rpc, p) => c.SaveResults.Add((p.ReadLong(), p.ReadBool(), p.ReadLong(), (CdSaveResult)p.ReadInt())));
             c.Rpc.Register<int>("Error", (rpc, e) => c.Errored = true);
             if (hello)
             {
@@ -196,14 +196,21 @@ namespace UltimateQOL.Tests
         {
             string account = Account("gunnar");
             long id = 81021;
-            Client c = Join(account, "Gunnar", id, ProfileBytes(id, "Gunnar", false));
+            byte[] profile = ProfileBytes(id, "Gunnar", false);
+            Client c = Join(account, "Gunnar", id, profile);
             Until(() => c.Peer.IsReady(), c);
+            c.AnswerSaves = false;
+            // The player's game sends versions: an old one and one that skips a revision are refused, the next is kept.
+            foreach (long rev in new long[] { 1, 3, 2 })
+            {
+                int had = c.SaveResults.Count;
+                c.Sending = new CdSender(CdBlobKind.Snapshot, DateTime.UtcNow.Ticks, c.Generation, rev, 0, profile);
+                Until(() => c.SaveResults.Count > had, c);
+            }
+            Assert.Equal(new[] { CdSaveResult.StaleRevision, CdSaveResult.RevisionGap, CdSaveResult.Ok }, c.SaveResults.Select(r => r.Code));
+            Assert.Equal(CdProbe.Valid, CdServer.Store.Probe(account, id, out CdSnapshot stored));
+            Assert.Equal(2, stored.Revision);
             Leave(c);
-            CdWorldStore store = CdServer.Store;
-            CdSnapshot snap(long rev) => new CdSnapshot { WorldUid = store.WorldUid, CharacterId = id, AccountId = account, Generation = store.Generation, Revision = rev, Payload = new byte[] { 1, 2, 3 } };
-            Assert.Equal(CdSaveResult.StaleRevision, store.Save(snap(1)));
-            Assert.Equal(CdSaveResult.RevisionGap, store.Save(snap(3)));
-            Assert.Equal(CdSaveResult.Ok, store.Save(snap(2)));
 
             // A stored file damaged on disk is refused, never sent.
             string file = Directory.GetFiles(CdWorldStore.RootFolder(), "current.cdc", SearchOption.AllDirectories)

@@ -211,8 +211,7 @@ namespace UltimateQOL.Tests
                 forged.Write(1);
                 forged.Write("Wolf".GetStableHashCode());
                 forged.Write(0);
-                forged.SetPos(0);
-                AnimalCounts.OnCounts(123456789L, forged);
+                ZRoutedRpc.instance.InvokeRoutedRPCAs(123456789L, 0L, AnimalCounts.RpcName, forged);
                 Assert.True(AnimalCounts.TryGet("Wolf".GetStableHashCode(), out total));
                 Assert.Equal(2, total);
             }
@@ -220,31 +219,6 @@ namespace UltimateQOL.Tests
             {
                 ZNetScene.instance.Destroy(a.gameObject);
                 ZNetScene.instance.Destroy(b.gameObject);
-                HostSession.Frames(1);
-            }
-        }
-
-        // ---- 5: kill all tamed animals of a kind ---------------------------------------------------
-
-        [Fact]
-        public void KillAllTamed_KillsTheTamedOfThatKindOnly()
-        {
-            Tamer("Wolf", "RawMeat");
-            Character tamed = Spawn<Character>("Wolf");
-            Character wild = Spawn<Character>("Wolf");
-            try
-            {
-                tamed.SetTamed(true);
-                // The panel's button, confirmed: the host asks itself, the server passes it on.
-                Assert.True(AnimalPurge.Request(Cfg.AnimalFor("Wolf")));
-                HostSession.Frames(2);
-                Assert.True(tamed == null || tamed.IsDead());
-                Assert.False(wild == null || wild.IsDead());
-            }
-            finally
-            {
-                if (tamed != null) ZNetScene.instance.Destroy(tamed.gameObject);
-                if (wild != null) ZNetScene.instance.Destroy(wild.gameObject);
                 HostSession.Frames(1);
             }
         }

@@ -65,10 +65,15 @@ namespace UltimateQOL.Tests
             Player me = Me();
             GameCamera cam = GameCamera.instance != null ? null : new GameObject("TestCamera").AddComponent<GameCamera>();
             bool god = me.InGodMode();
+            bool shared = ZNet.instance.IsReferencePositionPublic();
+            // The player list the server sends to everyone: my row's map position.
+            bool OnOthersMaps() => ZNet.instance.GetPlayerList().Find(i => i.m_characterID == me.GetZDOID()).m_publicPosition;
             try
             {
                 using (With(Cfg.FreecamEnabled, true))
                 {
+                    // The player shows their position on the map, as the map's checkbox does.
+                    ZNet.instance.SetPublicReferencePosition(true);
                     Input.PressKey(KeyCode.F10);
                     HostSession.Frames(1);
                     Assert.True(AdminFreecam.Active);
@@ -76,19 +81,20 @@ namespace UltimateQOL.Tests
                     Assert.True(me.InGhostMode());
                     Assert.True(GameCamera.instance.InFreeFly());
                     Assert.True(me.m_nview.GetZDO().GetBool(AdminFreecam.HiddenHash));
-                    Assert.True(AdminFreecam.IsHidden(me));
+                    Assert.False(OnOthersMaps());
 
                     Input.PressKey(KeyCode.F10);
                     HostSession.Frames(1);
                     Assert.False(AdminFreecam.Active);
                     Assert.False(GameCamera.instance.InFreeFly());
                     Assert.False(me.InGhostMode());
+                    Assert.True(OnOthersMaps());
                     // God mode stays 3 s after leaving, then goes back to what it was.
                     HostSession.Frames(Mathf.CeilToInt(3.5f / Time.deltaTime));
                     Assert.Equal(god, me.InGodMode());
                 }
             }
-            finally { if (cam != null) Gone(cam); }
+            finally { ZNet.instance.SetPublicReferencePosition(shared); if (cam != null) Gone(cam); }
         }
 
         [Fact]

@@ -247,44 +247,60 @@ namespace UltimateQOL.Tests
         // ---- 2. deposit effects from the server --------------------------------------------
 
         [Fact]
-        public void ServerDepositEffectPulsesTheChestAndOneFromAPeerIsRefused()
+        public void SweptItemPulsesTheChestItWentIntoAndAnEffectFromAPeerIsRefused()
         {
             Loaded.Ensure();
             Vector3 at = new Vector3(1500f, 0f, 0f);
             Action back = Spot(at);
-            Action on = Set(Cfg.DepositFeedback, true);
+            Action[] set = { Set(Cfg.DepositFeedback, true), Set(Cfg.SweepRange, 10f), Set(Cfg.SweepMinutes, 1f), Set(Cfg.SweepEnabled, true) };
             Container chest = Chest(at + new Vector3(0f, 0f, 3f));
             Container other = Chest(at + new Vector3(0f, 0f, 4f));
             GameObject camGo = new GameObject("cam");
+            GameObject stone = null;
+            float step = Time.frameStep;
             try
             {
                 camGo.tag = "MainCamera";
                 camGo.AddComponent<Camera>();
                 camGo.transform.position = at + Vector3.up * 0.5f;
                 HostSession.Frames(1);
+                chest.GetInventory().AddItem(Stack("Stone", 1));
+                stone = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Stone"), at + new Vector3(3f, 0f, 3f), Quaternion.identity);
+
+                // The stone lies its minute, then the server's sweep puts it into the chest that holds stone.
+                Time.frameStep = 1f;
+                HostSession.Frames(61);
+                Time.frameStep = step;
+                HostSession.Frames(100);
+
+                Assert.NotNull(chest.GetComponent<DepositPulse>());
+
                 ZPackage forged = new ZPackage();
                 forged.Write(other.GetComponent<ZNetView>().GetZDO().m_uid);
                 forged.Write("$item_stone");
                 forged.Write(4);
                 ZRoutedRpc.instance.InvokeRoutedRPCAs(123456789L, 0L, DepositFeedback.RpcName, forged);
-
-                DepositFeedback.Broadcast(chest, "$item_stone", 4);
-
-                Assert.NotNull(chest.GetComponent<DepositPulse>());
                 Assert.Null(other.GetComponent<DepositPulse>());
             }
-            finally { UnityEngine.Object.Destroy(camGo); Gone(chest, other); Undo(back, on); }
+            finally
+            {
+                Time.frameStep = step;
+                UnityEngine.Object.Destroy(camGo);
+                if (stone != null) Loaded.Gone(stone);
+                Gone(chest, other);
+                Undo(back, set[0], set[1], set[2], set[3]);
+            }
         }
 
         // ---- 3. taking from nearby chests ---------------------------------------------------
 
         [Fact]
-        public void TakingFromChestsPullsTheAmountAndKeepOneLeavesOnePerChest()
+        public void TakingFromChestsWithKeepOneLeavesOnePerChest()
         {
             Loaded.Ensure();
             Vector3 at = new Vector3(1600f, 0f, 0f);
             Action back = Spot(at);
-            Action keep = Set(Cfg.CraftKeepOne, true);
+            Action[] set = { Set(Cfg.CraftKeepOne, true), Set(Cfg.ChestFinder, true), Set(Cfg.ChestFinderTake, true) };
             Container a = Chest(at + Vector3.right * 2f);
             Container b = Chest(at + Vector3.left * 2f);
             try
@@ -293,14 +309,20 @@ namespace UltimateQOL.Tests
                 a.GetInventory().AddItem(Stack("Stone", 3));
                 b.GetInventory().AddItem(Stack("Stone", 4));
 
-                ChestTake.Begin("$item_stone", 10);
+                // The finder's take: the amount picker offers what may be taken, Enter takes it.
+                Input.PressKey(Cfg.ChestFinderModifier.Value);
+                Press(Cfg.ChestFinderKey.Value);
+                ClickRow("$item_stone");
+                GuiLog.Press(Translation.T("ta_take"));
+                HostSession.Frames(1);
+                GuiLog.Queue(new Event { type = EventType.KeyDown, keyCode = KeyCode.Return });
                 HostSession.Frames(30);
 
                 Assert.Equal(5, Me.GetInventory().CountItems("$item_stone"));
                 Assert.Equal(1, a.GetInventory().CountItems("$item_stone"));
                 Assert.Equal(1, b.GetInventory().CountItems("$item_stone"));
             }
-            finally { ChestTake.Cancel(); Gone(a, b); Undo(back, keep); }
+            finally { TakeAmount.CloseFor(ChestTake.FromSearch); ChestSearch.CloseKeepTake(); ChestTake.Cancel(); Gone(a, b); Undo(back, set[0], set[1], set[2]); }
         }
 
         [Fact]

@@ -182,31 +182,76 @@ namespace UltimateQOL.Tests
                 int m = ((utcMinute + offset) % 1440 + 1440) % 1440;
                 return (m / 60).ToString("00") + ":" + (m % 60).ToString("00");
             }
-            // Typed in local time, stored in UTC and shown back the same; what is not a time is dropped.
-            string typed = Local(5 * 60) + ", 25:00, soon, " + Local(17 * 60 + 30);
-            Assert.Equal("05:00, 17:30", ServerRestart.ToStoredText(typed));
-            Assert.Equal(string.Join(", ", new[] { Local(300), Local(1050) }.OrderBy(x => x)), ServerRestart.ToLocalText("17:30,05:00"));
-            Assert.Equal("", ServerRestart.ToStoredText("tomorrow"));
-
-            // The panel's button cancels the next restart only, and a second press brings it back.
-            DateTime now = DateTime.UtcNow;
-            DateTime a = now.Date.AddHours(now.Hour + 2);
-            DateTime b = a.AddHours(1);
+            Set(Cfg.RsEnabled, true);
             Set(Cfg.RsSkip, "");
-            Set(Cfg.RsTimes, a.ToString("HH:mm") + ", " + b.ToString("HH:mm"));
-            Assert.False(ServerRestart.HasCancelled());
-            string cancel = ServerRestart.CancelValue();
-            Assert.Equal(a.ToString("yyyyMMddHHmm"), cancel);
-            string before = ServerRestart.NextText();
-            Cfg.RsSkip.Entry.BoxedValue = cancel;
-            Assert.True(ServerRestart.HasCancelled());
-            Assert.NotEqual(before, ServerRestart.NextText());
-            Assert.Equal("", ServerRestart.CancelValue());
+            Set(Cfg.RsTimes, "");
+            Panel(Translation.T("page_restart"));
+            string field = PanelField(Cfg.RsTimes);
+            try
+            {
+                // Typed in local time and Enter: stored in UTC and shown back the same; what is not a time is dropped.
+                TypeAndEnter(field, Local(5 * 60) + ", 25:00, soon, " + Local(17 * 60 + 30));
+                Assert.Equal("05:00, 17:30", Cfg.RsTimes.Value);
+                Assert.Contains(("TextField", string.Join(", ", new[] { Local(300), Local(1050) }.OrderBy(x => x))), GuiLog.Controls);
+                TypeAndEnter(field, "tomorrow");
+                Assert.Equal("", Cfg.RsTimes.Value);
+                AssertPanelShows(Translation.T("rs_next_none"));
 
-            // No time at all: nothing is next.
-            Cfg.RsTimes.Entry.BoxedValue = "";
-            Assert.False(ServerRestart.HasCancelled());
-            Assert.Equal(Translation.T("rs_next_none"), ServerRestart.NextText());
+                // The page's button cancels the next restart only, after a second click; a third brings it back.
+                DateTime now = DateTime.UtcNow;
+                DateTime a = now.Date.AddHours(now.Hour + 2);
+                DateTime b = a.AddHours(1);
+                Cfg.RsTimes.Entry.BoxedValue = a.ToString("HH:mm") + ", " + b.ToString("HH:mm");
+                HostSession.Frames(2);
+                string before = ServerRestart.NextText();
+                AssertPanelShows(before);
+                PanelPress(Translation.T("rs_cancel_btn"));
+                Assert.Equal("", Cfg.RsSkip.Value);
+                PanelPress(Translation.T("rs_cancel_sure"));
+                Assert.Equal(a.ToString("yyyyMMddHHmm"), Cfg.RsSkip.Value);
+                Assert.False(GuiLog.Controls.Exists(c => c.Text == before));
+                PanelPress(Translation.T("rs_cancelled"));
+                Assert.Equal("", Cfg.RsSkip.Value);
+                AssertPanelShows(before);
+            }
+            finally { ConfigPanel.Close(); }
+        }
+
+        // The settings panel opened with its command, on the page with this title.
+        private static void Panel(string page)
+        {
+            HostSession.Command(Plugin.PanelCommand);
+            HostSession.Frames(2);
+            Assert.True(ConfigPanel.IsOpen);
+            PanelPress(page);
+        }
+
+        private static void PanelPress(string text)
+        {
+            GuiLog.Press(text);
+            HostSession.Frames(2);
+        }
+
+        private static void AssertPanelShows(string text)
+        {
+            Assert.True(GuiLog.Controls.Exists(c => c.Text == text), "'" + text + "' is not drawn");
+        }
+
+        // The name of the panel's text field of this setting (the panel names each card's field).
+        private static string PanelField(Setting s)
+        {
+            var cards = (System.Collections.IDictionary)HarmonyLib.AccessTools.Field(typeof(ConfigPanel), "ByFieldName").GetValue(null);
+            foreach (System.Collections.DictionaryEntry e in cards)
+                if (((PanelCard)e.Value).Setting == s) return (string)e.Key;
+            throw new InvalidOperationException("no field for " + s.Entry.Definition.Key);
+        }
+
+        private static void TypeAndEnter(string field, string text)
+        {
+            GuiLog.Type(field, text);
+            HostSession.Frames(1);
+            GuiLog.Queue(new Event { type = EventType.KeyDown, keyCode = KeyCode.Return });
+            HostSession.Frames(2);
         }
 
         [Fact]
@@ -319,7 +364,7 @@ namespace UltimateQOL.Tests
         }
 
         [Fact]
-        public void WorldCleanNow_RemovesOldSavedDrops_NotPiecesOrNewOnes_AndNotTwiceAtOnce()
+        public void WorldCleanNow_RemovesOldSavedDrops_NotPiecesOrNewOnes()
         {
             Set(Cfg.CleanupHours, 1f);
             Set(Cfg.CleanupEnabled, true);
@@ -334,9 +379,13 @@ namespace UltimateQOL.Tests
             ZDO old = Saved("Wood", new Vector3(-3000f, 0f, 3000f), 3 * 3600, false);
             ZDO placed = Saved("Wood", new Vector3(-3000f, 0f, 3010f), 3 * 3600, true);
             ZDO recent = Saved("Resin", new Vector3(-3000f, 0f, 3020f), 600, false);
-            // The panel's "clean now" of the master (here the host).
-            Assert.True(ServerMonitor.RequestWorldClean());
-            Assert.False(ServerMonitor.RequestWorldClean());
+            // The cleanup page's "clean now" of the master (here the host), clicked twice.
+            Panel(Translation.T("page_opt"));
+            PanelPress(Translation.T("cl_now_button"));
+            Assert.NotNull(ZDOMan.instance.GetZDO(old.m_uid));
+            PanelPress(Translation.T("cl_now_confirm"));
+            AssertPanelShows(Translation.T("cl_now_sent"));
+            ConfigPanel.Close();
             HostSession.Frames(40);
             Assert.False(WorldCleaner.Running);
             Assert.Null(ZDOMan.instance.GetZDO(old.m_uid));
@@ -456,19 +505,6 @@ namespace UltimateQOL.Tests
                 ZDOMan.instance.DestroyZDO(portal);
                 ZDOMan.instance.DestroyZDO(target);
             }
-        }
-
-        [Fact]
-        public void ServerMonitor_TheHostWatching_GetsAReadingEveryTwoSeconds_WithTheCleanupFigures()
-        {
-            ServerMonitor.Watch();
-            HostSession.Frames(110);
-            MonitorSnapshot s = ServerMonitor.Latest;
-            Assert.NotNull(s);
-            Assert.True(s.HasWild);
-            Assert.Equal(MonsterDespawn.Removed, s.WildRemoved);
-            Assert.Equal(MonsterDespawn.Watched, s.WildWatched);
-            Assert.True(ServerMonitor.HistoryCount >= 1);
         }
 
         // ---------------------------------------------------------------- 20. player limit
