@@ -412,6 +412,9 @@ namespace UltimateQOL.Tests
             AssertDrawn(T("an_purge_sent"));
             Assert.True(c == null || c.IsDead());
             Assert.False(wild.GetComponent<Character>().IsDead());
+            // It does not come back: the scene builds no fresh boar in its place.
+            HostSession.Frames(2);
+            Assert.Single(Character.GetAllCharacters().FindAll(x => x != null && x.m_name == wild.GetComponent<Character>().m_name));
         }
 
         // ---------------------------------------------------------------- 5. mod manager
