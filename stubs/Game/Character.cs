@@ -29,6 +29,8 @@ public class Character : MonoBehaviour
     public bool m_boss;
     public string m_defeatSetGlobalKey = "";
     public float m_health = 10f;
+    // Played where the creature dies; a ragdoll among them takes the creature's loot.
+    public EffectList m_deathEffects = new EffectList();
     public float m_walkSpeed = 1.6f;
     public float m_speed = 4f;
     public float m_runSpeed = 7f;
@@ -175,7 +177,15 @@ public class Character : MonoBehaviour
     {
         m_dead = true;
         CharacterDrop drop = GetComponent<CharacterDrop>();
-        if (drop != null) drop.OnDeath();
+        bool body = false;
+        foreach (GameObject effect in m_deathEffects.Create(transform.position, transform.rotation, transform))
+        {
+            Ragdoll ragdoll = effect.GetComponent<Ragdoll>();
+            if (ragdoll == null) continue;
+            ragdoll.Setup(drop);
+            body = true;
+        }
+        if (drop != null && !body) drop.OnDeath();
         Destroy(gameObject);
     }
 }

@@ -23,12 +23,15 @@ public class DungeonGenerator : MonoBehaviour
 
     public void Generate(ZoneSystem.SpawnMode mode)
     {
+        // Rooms of an earlier build go first.
+        foreach (Room room in GetComponentsInChildren<Room>(true)) DestroyImmediate(room.gameObject);
         m_placedRooms.Clear();
         int seed = (int)transform.position.x * 10000 + (int)transform.position.z;
         GenerateRooms(mode, seed);
     }
 
-    /// <summary>Places the required rooms first, then plain rooms up to a seeded count between min and max.</summary>
+    /// <summary>Places the required rooms first, then plain rooms up to a seeded count between min and max, each a
+    /// child object named after its room.</summary>
     public void GenerateRooms(ZoneSystem.SpawnMode mode, int seed)
     {
         System.Random random = new System.Random(seed);
@@ -36,5 +39,12 @@ public class DungeonGenerator : MonoBehaviour
         int required = Mathf.Min(m_minRequiredRooms, m_requiredRooms.Count);
         for (int i = 0; i < required; i++) m_placedRooms.Add(m_requiredRooms[i]);
         while (m_placedRooms.Count < count) m_placedRooms.Add("room" + m_placedRooms.Count);
+        foreach (string name in m_placedRooms)
+        {
+            GameObject room = new GameObject(name);
+            room.transform.SetParent(transform);
+            room.transform.position = transform.position;
+            room.AddComponent<Room>();
+        }
     }
 }

@@ -20,6 +20,9 @@ public class ItemDrop : MonoBehaviour
     {
         m_nview = GetComponent<ZNetView>();
         m_spawnTime = Time.time;
+        // The world time of the first spawn stays on the ZDO, so a drop loaded again keeps its age.
+        if (m_nview != null && m_nview.IsOwner() && ZNet.instance != null && m_nview.GetZDO().GetLong(ZDOVars.s_spawnTime, 0L) == 0L)
+            m_nview.GetZDO().Set(ZDOVars.s_spawnTime, ZNet.instance.GetTime().Ticks);
         // The item's prefab is the database's, found by this object's prefab name.
         GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(gameObject)) : null;
         if (prefab != null) m_itemData.m_dropPrefab = prefab;
@@ -57,12 +60,17 @@ public class ItemDrop : MonoBehaviour
         m_haveAutoStacked = true;
         foreach (ItemDrop other in s_instances)
         {
-            if (other == this || other == null || other.m_itemData.m_shared.m_name != m_itemData.m_shared.m_name) continue;
+            // A drop already merged away this frame has lost its ZDO and takes no more.
+            if (other == this || other == null || (other.m_nview != null && !other.m_nview.IsValid())
+                || other.m_itemData.m_shared.m_name != m_itemData.m_shared.m_name
+                || other.m_itemData.m_quality != m_itemData.m_quality) continue;
             if (Vector3.Distance(other.transform.position, transform.position) > 4f) continue;
             int room = other.m_itemData.m_shared.m_maxStackSize - other.m_itemData.m_stack;
             if (room < m_itemData.m_stack) continue;
             other.SetStack(other.m_itemData.m_stack + m_itemData.m_stack);
-            Destroy(gameObject);
+            // Through the scene, so the merged drop's ZDO goes too and the scene does not build it again.
+            if (ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);
+            else Destroy(gameObject);
             return;
         }
     }
@@ -87,6 +95,7 @@ public class ItemDrop : MonoBehaviour
     public void MakePiece(bool destroyOnPickup = false)
     {
         m_isPiece = true;
+        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_piece, true);
     }
 
     public void OnPlayerDrop()

@@ -47,7 +47,7 @@ public class Pickable : MonoBehaviour
         return m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool("picked");
     }
 
-    // Drops the items and marks the pickable picked until it grows back.
+    // Drops the items and marks the pickable picked until it grows back; one that never grows back is removed.
     public void RPC_Pick(long sender, int bonus)
     {
         if (GetPicked() || m_itemPrefab == null) return;
@@ -55,7 +55,8 @@ public class Pickable : MonoBehaviour
         {
             UnityEngine.Object.Instantiate(m_itemPrefab, transform.position + Vector3.up * (0.5f + i * 0.2f), Quaternion.identity);
         }
-        SetPicked(true);
+        if (m_respawnTimeMinutes > 0f) SetPicked(true);
+        else m_nview.Destroy();
     }
 
     public void SetPicked(bool picked)

@@ -61,6 +61,18 @@ public class Smelter : MonoBehaviour
         return null;
     }
 
+    public ItemDrop.ItemData FindCookableItem(Inventory inventory)
+    {
+        foreach (ItemConversion conversion in m_conversion)
+        {
+            foreach (ItemDrop.ItemData item in inventory.GetAllItems())
+            {
+                if (item.m_shared.m_name == conversion.m_from.m_itemData.m_shared.m_name) return item;
+            }
+        }
+        return null;
+    }
+
     public string OnHoverAddOre()
     {
         return m_name + " (" + GetQueueSize() + "/" + m_maxOre + ")";
@@ -71,8 +83,10 @@ public class Smelter : MonoBehaviour
         return m_name + " (" + Mathf.CeilToInt(GetFuel()) + "/" + m_maxFuel + ")";
     }
 
+    // With no item given (a plain use), the first ore the user carries goes in.
     public bool OnAddOre(Switch sw, Humanoid user, ItemDrop.ItemData item)
     {
+        if (item == null) item = FindCookableItem(user.GetInventory());
         if (item == null || GetItemConversion(item.m_shared.m_name) == null || GetQueueSize() >= m_maxOre) return false;
         if (!user.GetInventory().RemoveOneItem(item)) return false;
         RPC_AddOre(0L, item.m_dropPrefab != null ? item.m_dropPrefab.name : item.m_shared.m_name);

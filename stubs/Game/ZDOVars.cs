@@ -12,6 +12,7 @@ public static class ZDOVars
     public static readonly int s_creator = "creator".GetStableHashCode();
     public static readonly int s_creatorName = "creatorName".GetStableHashCode();
     public static readonly int s_dead = "dead".GetStableHashCode();
+    public static readonly int s_drops = "drops".GetStableHashCode();
     public static readonly int s_enabled = "enabled".GetStableHashCode();
     public static readonly int s_follow = "follow".GetStableHashCode();
     public static readonly int s_fuel = "fuel".GetStableHashCode();

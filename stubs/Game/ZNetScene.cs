@@ -15,6 +15,8 @@ public class ZNetScene : MonoBehaviour
     public List<ZDO> m_tempCurrentObjects = new List<ZDO>();
     public List<ZDO> m_tempCurrentDistantObjects = new List<ZDO>();
     public List<ZDO> m_tempRemoved = new List<ZDO>();
+    // The ZDOs in range that had no object at the last pass, each given one then.
+    public List<ZDO> m_tempCurrentObjects2 = new List<ZDO>();
 
     private void Awake()
     {
@@ -121,6 +123,12 @@ public class ZNetScene : MonoBehaviour
         return ZNet.instance == null || !InActiveArea(ZoneSystem.GetZone(point), ZNet.instance.GetReferencePosition());
     }
 
+    // The loading screen is up while there is no local player yet or it is teleporting.
+    public bool InLoadingScreen()
+    {
+        return Player.m_localPlayer == null || Player.m_localPlayer.IsTeleporting();
+    }
+
     public bool IsAreaReady(Vector3 point)
     {
         Vector2s zone = ZoneSystem.GetZone(point);
@@ -135,10 +143,12 @@ public class ZNetScene : MonoBehaviour
         m_tempCurrentObjects.Clear();
         m_tempCurrentDistantObjects.Clear();
         ZDOMan.instance.FindSectorObjects(zone, ZNet.instance.GetSyncedSimulationDistance(), m_tempCurrentObjects, m_tempCurrentDistantObjects);
+        m_tempCurrentObjects2.Clear();
         foreach (ZDO zdo in m_tempCurrentObjects)
-            if (!m_instances.ContainsKey(zdo)) CreateObject(zdo);
+            if (!m_instances.ContainsKey(zdo)) m_tempCurrentObjects2.Add(zdo);
         foreach (ZDO zdo in m_tempCurrentDistantObjects)
-            if (!m_instances.ContainsKey(zdo)) CreateObject(zdo);
+            if (!m_instances.ContainsKey(zdo)) m_tempCurrentObjects2.Add(zdo);
+        foreach (ZDO zdo in m_tempCurrentObjects2) CreateObject(zdo);
         RemoveObjects(m_tempCurrentObjects, m_tempCurrentDistantObjects);
     }
 

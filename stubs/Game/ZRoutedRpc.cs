@@ -1,4 +1,4 @@
-// Stands in for the game's ZRoutedRpc: calls routed by peer id (or to an object's ZDO), delivered to the handlers registered in this process.
+// Stands in for the game's ZRoutedRpc: calls routed by peer id (or to an object's ZDO), handled by the handlers registered in this process when they are for it, sent over the peers' connections otherwise.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -95,9 +95,25 @@ public class ZRoutedRpc
         InvokeRoutedRPC(targetPeerID, ZDOID.None, methodName, parameters);
     }
 
+    // Handled here when it is for this peer or everybody; sent on over the connections when it is for others.
     public void InvokeRoutedRPC(long targetPeerID, ZDOID targetZDO, string methodName, params object[] parameters)
     {
-        HandleRoutedRPC(MakeData(m_id, targetPeerID, targetZDO, methodName, parameters));
+        RoutedRPCData data = MakeData(m_id, targetPeerID, targetZDO, methodName, parameters);
+        if (targetPeerID == m_id || targetPeerID == Everybody) HandleRoutedRPC(data);
+        if (targetPeerID != m_id) RouteRPC(data);
+    }
+
+    // The server sends a call to its target peer (or to every peer but the sender); a client sends it to the server.
+    private void RouteRPC(RoutedRPCData data)
+    {
+        ZPackage pkg = new ZPackage();
+        data.Serialize(pkg);
+        foreach (ZNetPeer peer in m_peers)
+        {
+            if (!peer.IsReady() || peer.m_uid == data.m_senderPeerID) continue;
+            if (m_server && data.m_targetPeerID != Everybody && peer.m_uid != data.m_targetPeerID) continue;
+            peer.m_rpc.Invoke("RoutedRPC", pkg);
+        }
     }
 
     // Stand-in only: a call as the peer with the given id sends it. When that peer is connected, the call arrives
@@ -140,7 +156,8 @@ public class ZRoutedRpc
     {
         RoutedRPCData data = new RoutedRPCData();
         data.Deserialize(pkg);
-        HandleRoutedRPC(data);
+        if (data.m_targetPeerID == m_id || data.m_targetPeerID == Everybody) HandleRoutedRPC(data);
+        if (m_server && data.m_targetPeerID != m_id) RouteRPC(data);
     }
 
     public void HandleRoutedRPC(RoutedRPCData data)

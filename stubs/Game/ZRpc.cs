@@ -14,6 +14,8 @@ public class ZRpc
     public Dictionary<int, Type[]> m_types = new Dictionary<int, Type[]>();
     // Seconds since the other side was last heard from.
     public float m_timeSinceLastData;
+    public float m_pingTimer;
+    public float m_pingInterval = 1f;
 
     public ZRpc(ISocket socket)
     {
@@ -79,11 +81,39 @@ public class ZRpc
             m_timeSinceLastData = 0f;
             HandlePackage(pkg);
         }
+        UpdatePing(dt);
     }
 
+    // Pings the other side every second; a side silent past the time limit is closed, and ZNet drops its peer.
+    public void UpdatePing(float dt)
+    {
+        m_pingTimer += dt;
+        if (m_pingTimer > m_pingInterval)
+        {
+            m_pingTimer = 0f;
+            SendPing(true);
+        }
+        if (m_timeSinceLastData > m_timeout && m_socket != null) m_socket.Close();
+    }
+
+    private void SendPing(bool ping)
+    {
+        if (!IsConnected()) return;
+        ZPackage pkg = new ZPackage();
+        pkg.Write(0);
+        pkg.Write(ping);
+        m_socket.Send(pkg);
+    }
+
+    // Method hash 0 is a ping (answered) or its answer.
     public void HandlePackage(ZPackage pkg)
     {
         int hash = pkg.ReadInt();
+        if (hash == 0)
+        {
+            if (pkg.ReadBool()) SendPing(false);
+            return;
+        }
         Delegate f;
         Type[] types;
         if (!m_functions.TryGetValue(hash, out f) || !m_types.TryGetValue(hash, out types)) return;

@@ -5,9 +5,24 @@ public class ZSteamSocket : ZLoopbackSocket
 {
     public HSteamNetConnection m_con;
 
+    private static bool s_registered;
+
     public ZSteamSocket(string hostName, uint handle) : base(hostName)
     {
         m_con = new HSteamNetConnection(handle);
+        RegisterGlobalCallbacks();
+    }
+
+    // The game sets Steam's global send rates (150 KB/s both) once, with its first Steam connection.
+    private static void RegisterGlobalCallbacks()
+    {
+        if (s_registered) return;
+        s_registered = true;
+        System.IntPtr rate = System.Runtime.InteropServices.Marshal.AllocHGlobal(4);
+        System.Runtime.InteropServices.Marshal.WriteInt32(rate, 153600);
+        SteamNetworkingUtils.SetConfigValue(ESteamNetworkingConfigValue.k_ESteamNetworkingConfig_SendRateMin, ESteamNetworkingConfigScope.k_ESteamNetworkingConfig_Global, System.IntPtr.Zero, ESteamNetworkingConfigDataType.k_ESteamNetworkingConfig_Int32, rate);
+        SteamNetworkingUtils.SetConfigValue(ESteamNetworkingConfigValue.k_ESteamNetworkingConfig_SendRateMax, ESteamNetworkingConfigScope.k_ESteamNetworkingConfig_Global, System.IntPtr.Zero, ESteamNetworkingConfigDataType.k_ESteamNetworkingConfig_Int32, rate);
+        System.Runtime.InteropServices.Marshal.FreeHGlobal(rate);
     }
 
     public override void Close()

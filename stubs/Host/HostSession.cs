@@ -73,6 +73,7 @@ namespace Host
             Main.AddComponent<InventoryGui>();
             Main.AddComponent<Chat>();
             Main.AddComponent<Console>();
+            Main.AddComponent<StoreGui>().m_coinPrefab = items[3].GetComponent<ItemDrop>();
             Main.SetActive(true);
             EngineLoop.Step();
             GameObject player = new GameObject("Player");

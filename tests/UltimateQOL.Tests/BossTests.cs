@@ -371,17 +371,26 @@ namespace UltimateQOL.Tests
 
         // ---- 12: dungeon reset command --------------------------------------------------------------
 
+        // A dungeon's instance high above the world, the way a location places it, with loot lying in it.
+        private static DungeonGenerator Dungeon(string name, Vector3 at, out GameObject loot)
+        {
+            GameObject go = new GameObject(name);
+            go.transform.position = at;
+            go.AddComponent<ZNetView>();
+            DungeonGenerator dg = go.AddComponent<DungeonGenerator>();
+            loot = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Resin"), at + new Vector3(2f, 0f, 0f), Quaternion.identity);
+            return dg;
+        }
+
         [Fact]
-        public void ResetDungeonsCommandAsksTheDungeonsWithinRangeOnly()
+        public void ResetDungeonsCommandRebuildsTheDungeonsWithinRangeOnly()
         {
             Player me = Me();
             HostSession.Command(Plugin.ResetDungeonsCommand + " 30");
             Assert.Equal("No loaded dungeon within 30 m.", LastConsoleLine());
 
-            GameObject go = new GameObject("Crypt2");
-            go.transform.position = me.transform.position + new Vector3(20f, 5000f, 0f);
-            go.AddComponent<ZNetView>();
-            go.AddComponent<DungeonGenerator>();
+            DungeonGenerator near = Dungeon("Crypt2", me.transform.position + new Vector3(20f, 5000f, 0f), out GameObject nearLoot);
+            DungeonGenerator far = Dungeon("Crypt3", me.transform.position + new Vector3(100f, 5000f, 0f), out GameObject farLoot);
             try
             {
                 HostSession.Frames(1);
@@ -390,13 +399,36 @@ namespace UltimateQOL.Tests
                 // A range that can't be read falls back to 50 m.
                 HostSession.Command(Plugin.ResetDungeonsCommand + " far");
                 Assert.StartsWith("1 dungeon(s) within 50 m", LastConsoleLine());
-                Assert.NotNull(go.GetComponent<DungeonResetWatcher>());
+                // Within the next two seconds, once its zone is loaded.
+                HostSession.Frames(100);
+                // The near one is cleared and built again; the far one is left as it was.
+                Assert.True(nearLoot == null);
+                Assert.NotEmpty(near.GetComponentsInChildren<Room>());
+                Assert.False(farLoot == null);
+                Assert.Empty(far.GetComponentsInChildren<Room>());
             }
-            finally
+            finally { Loaded.Gone(near, far, nearLoot, farLoot); }
+        }
+
+        [Fact]
+        public void ADungeonBuiltWithFewerRoomsThanNowExpectedIsRebuiltWhenThePlayerComesNear()
+        {
+            Player me = Me();
+            DungeonGenerator crypt = Dungeon("DG_ForestCrypt", me.transform.position + new Vector3(30f, 5000f, 0f), out GameObject loot);
+            float step = Time.frameStep;
+            try
             {
-                UnityEngine.Object.Destroy(go);
-                HostSession.Frames(1);
+                // Built by the game's own counts before the room counts were raised.
+                crypt.Generate(ZoneSystem.SpawnMode.Full);
+                Assert.InRange(crypt.GetComponentsInChildren<Room>().Length, 3, 20);
+                using (With(Cfg.DgEnabled, true, Cfg.DgBurialMin, 40, Cfg.DgBurialMax, 45, Cfg.DgrEnabled, true))
+                {
+                    Time.frameStep = 1f;
+                    HostSession.Frames(40);
+                    Assert.InRange(crypt.GetComponentsInChildren<Room>().Length, 40, 45);
+                }
             }
+            finally { Time.frameStep = step; Loaded.Gone(crypt, loot); }
         }
 
         // ---- 20: grave gear re-equipped -----------------------------------------------------------

@@ -48,7 +48,7 @@ namespace UltimateQOL.Tests
         // ---- 4. big-base performance ---------------------------------------------------------
 
         [Fact]
-        public void BigBase_RoofAnswerKeptUntilAPieceIsPlacedNearby_OffAsksEachTime()
+        public void BigBase_RoofAnswerKeptUntilAPieceIsPlacedNearby_OffAsksEachTime_ScenePassSkipped()
         {
             Loaded.Ensure();
             GameObject prefab = Prefab("uq_bigbase_wall", typeof(Piece), typeof(WearNTear));
@@ -76,6 +76,20 @@ namespace UltimateQOL.Tests
                 Cfg.BuildBigBase.Entry.BoxedValue = false;
                 Loaded.Gone(found.ToArray());
                 Assert.False(w.HaveRoof());
+
+                // On, the scene's pass is skipped while nothing it rests on changed: an object gone without its ZDO
+                // comes back only at the next full pass, half a second on.
+                GameObject chest = Place(ZNetScene.instance.GetPrefab("piece_chest_wood"), at + new Vector3(3f, 0f, 0f));
+                ZDO zdo = chest.GetComponent<ZNetView>().GetZDO();
+                Cfg.BuildBigBase.Entry.BoxedValue = true;
+                HostSession.Frames(1);
+                UnityEngine.Object.Destroy(chest);
+                HostSession.Frames(2);
+                Assert.Null(ZNetScene.instance.FindInstance(zdo));
+                HostSession.Frames(30);
+                ZNetView back = ZNetScene.instance.FindInstance(zdo);
+                Assert.NotNull(back);
+                Loaded.Gone(back);
             }
             finally { Undo(undo); Loaded.Gone(found.ToArray()); Loaded.Gone(roof, wall, prefab); }
         }
@@ -235,7 +249,7 @@ namespace UltimateQOL.Tests
         // ---- 5. build camera -------------------------------------------------------------------
 
         [Fact]
-        public void BuildCam_KeyWithHammerAtABench_FreeCamera_EnemyEndsIt_ThenCooldown()
+        public void BuildCam_KeyWithHammerAtABench_FreeCamera_EnemyEndsIt_ThenCooldown_AFarPlayerIsAnsweredAlone()
         {
             Loaded.Ensure();
             Action[] undo =
@@ -259,6 +273,7 @@ namespace UltimateQOL.Tests
             hammer.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Tool;
             hammer.m_shared.m_buildPieces = tableGo.AddComponent<PieceTable>();
             GameObject boar = null;
+            ZNetPeer far = null;
             try
             {
                 Me.GetInventory().AddItem(hammer);
@@ -284,9 +299,24 @@ namespace UltimateQOL.Tests
                 HostSession.Frames(1);
                 Assert.False(BuildCam.Active);
                 Assert.Contains(Translation.T("bc_why_wait"), MessageHud.instance.m_shown);
+
+                // A player far from any bench asks for it: the refusal goes to that player's game, not the host's.
+                far = Knock("uq-bcfar", "Farin", 7151);
+                far.m_refPos = new Vector3(500f, 0f, 500f);
+                ZPackage ask = new ZPackage();
+                ask.Write(true);
+                ZPackage answer = Assert.Single(Loaded.Capture(BuildCam.RpcAns, () => ZRoutedRpc.instance.InvokeRoutedRPCAs(far.m_uid, ZNet.GetUID(), BuildCam.RpcReq, ask)));
+                Assert.False(answer.ReadBool());
+                Assert.Equal("bc_why_bench", answer.ReadString());
+                MessageHud.instance.m_shown.Clear();
+                ask.SetPos(0);
+                ZRoutedRpc.instance.InvokeRoutedRPCAs(far.m_uid, ZNet.GetUID(), BuildCam.RpcReq, ask);
+                HostSession.Frames(1);
+                Assert.DoesNotContain(Translation.T("bc_why_bench"), MessageHud.instance.m_shown);
             }
             finally
             {
+                if (far != null) ZNet.instance.Disconnect(far);
                 if (BuildCam.Active) { Input.PressKey(KeyCode.F8); HostSession.Frames(1); }
                 Me.UnequipItem(hammer);
                 Undo(undo);

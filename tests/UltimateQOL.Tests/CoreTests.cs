@@ -55,7 +55,7 @@ namespace UltimateQOL.Tests
             ZLoopbackSocket.CreatePair("server", host, out ZLoopbackSocket serverEnd, out ZLoopbackSocket clientEnd);
             ZNetPeer peer = ZNet.instance.Connect(serverEnd);
             _peers.Add(peer);
-            ZRpc client = new ZRpc(clientEnd);
+            ZRpc client = Loaded.Remote(clientEnd);
             int error = -1;
             client.Register<int>("Error", (rpc, e) => error = e);
             ZPackage info = new ZPackage();
@@ -74,12 +74,22 @@ namespace UltimateQOL.Tests
             ZNetPeer server = new ZNetPeer(a, true) { m_uid = ServerUid, m_playerName = "Server" };
             ZNet.m_isServer = false;
             ZNet.instance.m_peers.Add(server);
-            // What the ZNet.Awake patch does when a client session starts.
+            ZRoutedRpc.instance.AddPeer(server);
+            Loaded.Remote(b);
+            // What the ZNet.OnDestroy patch does when the host's session ends, and the ZNet.Awake patch when a client
+            // session starts.
+            MgRole role = Management.LocalRole;
+            bool trusted = Management.LocalTrusted;
+            Management.ResetClient();
             ConfigSync.ResetSession();
             try { act(); }
             finally
             {
+                Management.LocalRole = role;
+                Management.LocalTrusted = trusted;
                 ZNet.instance.m_peers.Remove(server);
+                ZRoutedRpc.instance.RemovePeer(server);
+                a.Close();
                 ZNet.m_isServer = true;
             }
         }

@@ -634,6 +634,33 @@ namespace UltimateQOL.Tests
             Assert.All(swords, sw => Assert.Equal(100f, sw.m_durability));
         }
 
+        // Job 3: pressing E on a smelter's ore slot with no ore on hand feeds one from a nearby chest.
+        [Fact]
+        public void Smelter_UseWithoutOreFeedsOneFromANearbyChest()
+        {
+            ItemPrefab("CopperOre", "$item_copperore");
+            ItemPrefab("Copper", "$item_copper");
+            Set(Cfg.StationFromContainers, true);
+            GameObject prefab = ZNetScene.instance.GetPrefab("smelter_pull");
+            if (prefab == null)
+            {
+                prefab = NewPrefab("smelter_pull");
+                GameObject slot = new GameObject("add_ore");
+                slot.transform.SetParent(prefab.transform);
+                Smelter sp = prefab.AddComponent<Smelter>();
+                sp.m_addOreSwitch = slot.AddComponent<Switch>();
+                sp.m_conversion = new List<Smelter.ItemConversion> { new Smelter.ItemConversion { m_from = Drop("CopperOre"), m_to = Drop("Copper") } };
+            }
+            Container chest = Chest(new Vector3(3f, 0f, 4f), ("CopperOre", 5));
+            Smelter s = Place(prefab, new Vector3(0f, 0f, 4f)).GetComponent<Smelter>();
+            HostSession.Frames(2);
+
+            Assert.True(s.m_addOreSwitch.Interact(Player.m_localPlayer, false, false));
+            Assert.Equal(1, s.GetQueueSize());
+            Assert.Equal(4, chest.GetInventory().CountItems("$item_copperore"));
+            Assert.Equal(0, Player.m_localPlayer.GetInventory().CountItems("$item_copperore"));
+        }
+
         // ---- rules, branches and error paths the jobs rest on ----
 
         private Smelter SmelterWithChest(Vector3 at, out Container chest, int ore, int coal)

@@ -92,17 +92,72 @@ namespace UltimateQOL.Tests
             HostSession.Frames(1);
         }
 
-        // What this process sends under a routed RPC name while act runs (the handler is held back meanwhile).
+        // What this process sends under a routed RPC name while act runs (the handler is held back meanwhile): the
+        // calls it handles itself and those it sends over its connections, read at the far end of each.
         internal static List<ZPackage> Capture(string rpc, System.Action act)
         {
             ZRoutedRpc r = ZRoutedRpc.instance;
             int hash = rpc.GetStableHashCode();
             System.Delegate real = r.m_functions[hash];
             List<ZPackage> got = new List<ZPackage>();
+            HashSet<byte[]> before = new HashSet<byte[]>(Arrived(r));
+            int heard = s_heard.Count;
             r.m_functions[hash] = (System.Action<long, ZPackage>)((sender, pkg) => got.Add(pkg));
             try { act(); }
             finally { r.m_functions[hash] = real; }
+            int routed = "RoutedRPC".GetStableHashCode();
+            List<byte[]> arrived = s_heard.GetRange(heard, s_heard.Count - heard);
+            arrived.AddRange(Arrived(r));
+            foreach (byte[] bytes in new HashSet<byte[]>(arrived))
+            {
+                if (before.Contains(bytes)) continue;
+                ZPackage pkg = new ZPackage(bytes);
+                if (pkg.ReadInt() != routed) continue;
+                ZRoutedRpc.RoutedRPCData data = new ZRoutedRpc.RoutedRPCData();
+                data.Deserialize(pkg.ReadPackage());
+                if (data.m_methodHash != hash) continue;
+                data.m_parameters.SetPos(0);
+                got.Add(data.m_parameters.ReadPackage());
+            }
             return got;
+        }
+
+        // What lies unread at the far end of each connection.
+        private static List<byte[]> Arrived(ZRoutedRpc r)
+        {
+            List<byte[]> all = new List<byte[]>();
+            foreach (ZNetPeer peer in r.m_peers)
+                if (peer.m_socket is ZLoopbackSocket end && end.m_other != null) all.AddRange(end.m_other.m_received);
+            return all;
+        }
+
+        // The game at the other end of a test's connection: its side is read every frame, as its own frame loop
+        // would, so it answers the pings and stays connected. The test registers what it listens to on the ZRpc.
+        internal static ZRpc Remote(ZLoopbackSocket end)
+        {
+            if (s_remotes == null) s_remotes = new UnityEngine.GameObject("_RemoteGames").AddComponent<RemoteGames>();
+            ZRpc rpc = new ZRpc(end);
+            s_remotes.All.Add(rpc);
+            return rpc;
+        }
+
+        private static RemoteGames s_remotes;
+        // Every package those games took in, for Capture.
+        private static readonly List<byte[]> s_heard = new List<byte[]>();
+
+        private sealed class RemoteGames : UnityEngine.MonoBehaviour
+        {
+            internal readonly List<ZRpc> All = new List<ZRpc>();
+
+            private void Update()
+            {
+                All.RemoveAll(r => !r.IsConnected());
+                foreach (ZRpc r in All.ToArray())
+                {
+                    s_heard.AddRange(((ZLoopbackSocket)r.GetSocket()).m_received);
+                    r.Update(UnityEngine.Time.deltaTime);
+                }
+            }
         }
 
         // Sets settings the way the file does (setting, value, ...); Dispose puts the old values back.

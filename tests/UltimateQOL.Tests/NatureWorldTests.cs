@@ -434,14 +434,28 @@ namespace UltimateQOL.Tests
             // ---- 14: farming: area harvest --------------------------------------------------------------
 
         [Fact]
-        public void ShiftE_HarvestsTheAimedKindAround_ShiftR_WithoutAKnownSeedSaysSo()
+        public void ShiftE_HarvestsTheAimedKindAround_ShiftR_ReplantsWhereTheCropWasPicked()
         {
             GameObject turnip = KnownItem("Turnipx");
+            GameObject seeds = KnownItem("TurnipSeedsx");
             if (Prefab("Pickable_Turnipx") == null)
             {
                 GameObject p = Known("Pickable_Turnipx", typeof(Pickable), typeof(BoxCollider));
                 p.GetComponent<Pickable>().m_itemPrefab = turnip;
+                // On the item layer: on a planting-space layer the picked crop's collider, which stays until the frame
+                // ends, would refuse the replant made in the frame it is picked.
+                p.layer = LayerMask.NameToLayer("item");
+                GameObject sapling = Known("sapling_turnipx", typeof(Piece), typeof(Plant));
+                sapling.GetComponent<Plant>().m_grownPrefabs = new[] { p };
+                sapling.GetComponent<Plant>().m_growRadius = 0.5f;
+                sapling.GetComponent<Plant>().m_biome = Heightmap.Biome.Meadows;
+                sapling.GetComponent<Piece>().m_resources = new[] { new Piece.Requirement { m_resItem = seeds.GetComponent<ItemDrop>(), m_amount = 1 } };
             }
+            // Meadows ground under all the crops.
+            GameObject land = new GameObject("Heightmap_turnipx");
+            land.layer = LayerMask.NameToLayer("terrain");
+            land.AddComponent<Heightmap>().m_width = 100;
+            land.AddComponent<BoxCollider>().size = new Vector3(100f, 0.1f, 100f);
             Player player = Player.m_localPlayer;
             List<Pickable> crops = new List<Pickable>();
             foreach (Vector3 at in new[] { new Vector3(1f, 0f, 2f), new Vector3(-1f, 0f, 2f), new Vector3(0f, 0f, 3f), new Vector3(30f, 0f, 0f) })
@@ -455,19 +469,24 @@ namespace UltimateQOL.Tests
                 Input.PressKey(KeyCode.LeftShift);
                 Input.PressKey(KeyCode.E);
                 HostSession.Frames(3);
-                Assert.True(crops[0].GetPicked() && crops[1].GetPicked() && crops[2].GetPicked());
-                // Outside the harvest radius.
-                Assert.False(crops[3].GetPicked());
+                // Picked crops that do not grow back are gone; the one outside the harvest radius stands.
+                Assert.True(crops[0] == null && crops[1] == null && crops[2] == null);
+                Assert.False(crops[3] == null);
                 Assert.Contains(Translation.T("fmu_msg_harvest_done", 3), MessageHud.instance.m_shown);
 
-                // Replanting needs a seed that grows this crop; none is known here.
+                // Replanting pays a seed and plants where the picked crop stood.
                 Loaded.MovePlayer(new Vector3(29f, 0f, 0f));
+                player.GetInventory().AddItem(seeds, 1);
                 player.m_hovering = crops[3].gameObject;
                 HostSession.Frames(1);
                 Input.PressKey(KeyCode.LeftShift);
                 Input.PressKey(KeyCode.R);
                 HostSession.Frames(3);
-                Assert.Contains(Translation.T("fmu_msg_no_replant"), MessageHud.instance.m_shown);
+                Assert.True(crops[3] == null);
+                Plant planted = Assert.Single(Live<Plant>("sapling_turnipx"));
+                Assert.Equal(30f, planted.transform.position.x, 2);
+                Assert.Equal(0, player.GetInventory().CountItems("$item_turnipseedsx"));
+                Assert.Contains(Translation.T("fmu_msg_harvest_replant", 1, 1), MessageHud.instance.m_shown);
             }
             finally
             {
@@ -475,6 +494,8 @@ namespace UltimateQOL.Tests
                 Loaded.MovePlayer(Vector3.zero);
                 foreach (Pickable c in crops) if (c != null) ZNetScene.instance.Destroy(c.gameObject);
                 foreach (ItemDrop d in Live<ItemDrop>("Turnipx")) ZNetScene.instance.Destroy(d.gameObject);
+                foreach (Plant pl in Live<Plant>("sapling_turnipx")) ZNetScene.instance.Destroy(pl.gameObject);
+                UnityEngine.Object.Destroy(land);
                 HostSession.Frames(1);
             }
         }

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection.Emit;
-using HarmonyLib;
 using Host;
 using UnityEngine;
 using Xunit;
@@ -37,11 +35,18 @@ namespace UltimateQOL.Tests
         }
 
         // A player's game connecting to this server over the network stand-in; its peer on the server.
-        private ZNetPeer Join(string name, long uid, bool admin, out ZLoopbackSocket clientEnd)
+        // A player's game connecting to this server over the network stand-in (over Steam with a connection handle);
+        // its peer on the server.
+        private ZNetPeer Join(string name, long uid, bool admin, out ZLoopbackSocket clientEnd, uint steam = 0)
         {
             string host = name.ToLowerInvariant() + "-net";
             if (admin) ZNet.instance.m_adminList.m_list.Add(host);
             ZLoopbackSocket.CreatePair("server", host, out ZLoopbackSocket serverEnd, out clientEnd);
+            if (steam != 0)
+            {
+                serverEnd = new ZSteamSocket(host, steam) { m_other = clientEnd };
+                clientEnd.m_other = serverEnd;
+            }
             ZNetPeer peer = ZNet.instance.Connect(serverEnd);
             _peers.Add(peer);
             ZRpc client = new ZRpc(clientEnd);
@@ -49,6 +54,8 @@ namespace UltimateQOL.Tests
             info.Write(uid); info.Write(ZNet.c_version); info.Write(ZNet.c_networkVersion); info.Write(Vector3.zero); info.Write(name); info.Write("");
             client.Invoke("PeerInfo", info);
             HostSession.Frames(2);
+            // The player's game takes in what the server sent it on joining.
+            client.Update(0.02f);
             return peer;
         }
 
@@ -397,32 +404,72 @@ namespace UltimateQOL.Tests
 
         // ---------------------------------------------------------------- 5. send queue limit
 
-        [Fact]
-        public void SendQueue_TheGamesFixedLimitIsReplacedByThePerPeerLimit()
+        // Steam's send rate for one connection, as Steam holds it.
+        private static int SteamSendRateMax(uint handle)
         {
-            var method = AccessTools.Method(typeof(ZDOMan), "SendZDOs");
-            List<CodeInstruction> code = PatchProcessor.GetCurrentInstructions(method);
-            Assert.DoesNotContain(code, c => c.opcode == OpCodes.Ldc_I4 && c.operand is int v && v == 10240);
-            Assert.Equal(2, code.Count(c => c.opcode == OpCodes.Call && Equals(c.operand, AccessTools.Method(typeof(NetSteam), nameof(NetSteam.QueueLimitFor)))));
-            // Off, or for a connection that is not Steam's, the limit stays the game's.
-            Assert.Equal(10240, NetSteam.QueueLimitFor(null));
-            ZLoopbackSocket.CreatePair("a", "b", out ZLoopbackSocket a, out ZLoopbackSocket _);
-            Assert.Equal(10240, NetSteam.QueueLimit(a));
+            IntPtr value = System.Runtime.InteropServices.Marshal.AllocHGlobal(4);
+            try
+            {
+                ulong size = 4;
+                Steamworks.SteamNetworkingUtils.GetConfigValue(Steamworks.ESteamNetworkingConfigValue.k_ESteamNetworkingConfig_SendRateMax,
+                    Steamworks.ESteamNetworkingConfigScope.k_ESteamNetworkingConfig_Connection, new IntPtr(handle), out _, value, ref size);
+                return System.Runtime.InteropServices.Marshal.ReadInt32(value);
+            }
+            finally { System.Runtime.InteropServices.Marshal.FreeHGlobal(value); }
         }
-   
+
+        [Fact]
+        public void SendQueue_ASteamPlayersSendRateIsRaised_AndItsWorldDataGoesPastTheGamesFixedLimit()
+        {
+            Set(Cfg.NetCapacity, true);
+            ZNetPeer plain = Join("Sigrun", 72081, false, out ZLoopbackSocket plainEnd);
+            ZNetPeer steam = Join("Torvi", 72082, false, out ZLoopbackSocket steamEnd, 7208);
+            Steamworks.SteamGameServerNetworkingSockets.Status[7208] = new Steamworks.SteamNetConnectionRealTimeStatus_t { m_flConnectionQualityLocal = 1f, m_flConnectionQualityRemote = 1f };
+            float step = Time.frameStep;
+            try
+            {
+                // The capacity is looked at every 2 s: the Steam connection starts at 256 KB/s, up from the game's 150.
+                Time.frameStep = 0.5f;
+                HostSession.Frames(6);
+                Time.frameStep = step;
+                Assert.Equal(262144, SteamSendRateMax(7208));
+
+                // Both have 12000 bytes not yet sent: only the Steam player's queue may take more world data.
+                foreach (ZLoopbackSocket end in new[] { plainEnd, steamEnd })
+                {
+                    end.m_received.Clear();
+                    end.m_queuedBytes = 12000;
+                }
+                ZDO z = ZDOMan.instance.CreateNewZDO(new Vector3(7300f, 0f, 7300f), "Stone".GetStableHashCode());
+                HostSession.Frames(1);
+                ZDOMan.instance.DestroyZDO(z);
+                int data = "ZDOData".GetStableHashCode();
+                Assert.Contains(steamEnd.m_received, b => new ZPackage(b).ReadInt() == data);
+                Assert.DoesNotContain(plainEnd.m_received, b => new ZPackage(b).ReadInt() == data);
+            }
+            finally { Time.frameStep = step; Steamworks.SteamGameServerNetworkingSockets.Status.Remove(7208); }
+        }
+
         // ---------------------------------------------------------------- 6. connection time limit
 
         [Fact]
-        public void Timeout_SettingRaisesTheGamesLimit_AndKeepsItWhenTheGameResetsIt()
+        public void Timeout_ASilentPlayerIsDroppedAfterTheSetTime_NotTheGames30_EvenWhenTheGameSetsItsOwnAgain()
         {
             Set(Cfg.NetTimeout, 120);
-            Assert.Equal(120f, ZRpc.m_timeout);
             // The game sets its own value again (e.g. after loading): raised back.
             ZRpc.SetLongTimeout(false);
-            Assert.Equal(120f, ZRpc.m_timeout);
-            // Back at the game's value, the game's 30 s return.
-            Cfg.NetTimeout.Entry.BoxedValue = 30;
-            Assert.Equal(30f, ZRpc.m_timeout);
+            // A player whose game stops answering.
+            ZNetPeer silent = Join("Ulf", 72091, false);
+            float step = Time.frameStep;
+            try
+            {
+                Time.frameStep = 1f;
+                HostSession.Frames(60);
+                Assert.Contains(silent, ZNet.instance.GetPeers());
+                HostSession.Frames(70);
+                Assert.DoesNotContain(silent, ZNet.instance.GetPeers());
+            }
+            finally { Time.frameStep = step; }
         }
     }
 }

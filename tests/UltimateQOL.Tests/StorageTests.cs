@@ -533,12 +533,14 @@ namespace UltimateQOL.Tests
         // ---- 12. coin pouch -------------------------------------------------------------------
 
         [Fact]
-        public void PickedUpCoinsGoIntoThePouch()
+        public void PickedUpCoinsGoIntoThePouch_TheTraderIsPaidFromItAndPaysIntoIt()
         {
             Loaded.Ensure();
             Vector3 at = new Vector3(2200f, 0f, 0f);
             Action back = Spot(at);
             Action on = Set(Cfg.CoinPouchEnabled, true);
+            StoreGui store = StoreGui.instance;
+            Trader trader = new GameObject("Haldor_test").AddComponent<Trader>();
             try
             {
                 GameObject coins = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Coins"), at, Quaternion.identity);
@@ -551,8 +553,23 @@ namespace UltimateQOL.Tests
 
                 Assert.Equal(before + 25, CoinPouch.Amount(Me));
                 Assert.Equal(0, Me.GetInventory().CountItems("$item_coins"));
+
+                // At the trader: buying 3 resin for 20 is paid from the pouch.
+                store.m_trader = trader;
+                store.m_selectedItem = new Trader.TradeItem { m_prefab = ZNetScene.instance.GetPrefab("Resin").GetComponent<ItemDrop>(), m_stack = 3, m_price = 20 };
+                store.BuySelectedItem();
+                Assert.Equal(3, Me.GetInventory().CountItems("$item_resin"));
+                Assert.Equal(before + 5, CoinPouch.Amount(Me));
+                // Selling a trinket worth 7 puts the coins into the pouch.
+                ItemDrop.ItemData amber = Gear("$item_amber_test", ItemType.Trinket);
+                amber.m_shared.m_value = 7;
+                Assert.True(Me.GetInventory().AddItem(amber));
+                store.SellItem();
+                Assert.Equal(0, Me.GetInventory().CountItems("$item_amber_test"));
+                Assert.Equal(before + 12, CoinPouch.Amount(Me));
+                Assert.Equal(0, Me.GetInventory().CountItems("$item_coins"));
             }
-            finally { CoinPouch.SetAmount(Me, 0); Undo(back, on); }
+            finally { store.m_trader = null; store.m_selectedItem = null; UnityEngine.Object.Destroy(trader.gameObject); CoinPouch.SetAmount(Me, 0); Undo(back, on); }
         }
 
         // ---- 11. extra slots: rules ----------------------------------------------------------

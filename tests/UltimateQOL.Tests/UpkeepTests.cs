@@ -105,7 +105,7 @@ namespace UltimateQOL.Tests
         {
             ZLoopbackSocket.CreatePair("server", name, out ZLoopbackSocket serverEnd, out ZLoopbackSocket clientEnd);
             peer = ZNet.instance.Connect(serverEnd);
-            ZRpc client = new ZRpc(clientEnd);
+            ZRpc client = Loaded.Remote(clientEnd);
             int error = -1;
             client.Register<int>("Error", (rpc, e) => error = e);
             ZPackage info = new ZPackage();
@@ -295,13 +295,12 @@ namespace UltimateQOL.Tests
             if (ZNet.instance.m_netTime < 100000.0) ZNet.instance.m_netTime += 100000.0;
         }
 
-        // A drop of a registered item, with the spawn stamp the game gives it on its ZDO.
-        private GameObject Drop(string prefab, Vector3 pos, double ageSeconds)
+        // A drop of a registered item; the game stamps its spawn time on its ZDO.
+        private GameObject Drop(string prefab, Vector3 pos)
         {
             WorldIsDaysOld();
             GameObject go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), pos, Quaternion.identity);
             _made.Add(go);
-            go.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_spawnTime, ZNet.instance.GetTime().AddSeconds(-ageSeconds).Ticks);
             return go;
         }
 
@@ -310,8 +309,10 @@ namespace UltimateQOL.Tests
         {
             Set(Cfg.CleanupHours, 1f);
             Set(Cfg.CleanupEnabled, true);
-            GameObject old = Drop("Wood", new Vector3(40f, 0f, -40f), 2 * 3600);
-            GameObject fresh = Drop("Stone", new Vector3(50f, 0f, -40f), 60);
+            GameObject old = Drop("Wood", new Vector3(40f, 0f, -40f));
+            // Two hours of world time pass before the next drop falls.
+            ZNet.instance.m_netTime += 2 * 3600;
+            GameObject fresh = Drop("Stone", new Vector3(50f, 0f, -40f));
             Time.frameStep = 0.1f;
             HostSession.Frames(80);
             Assert.True(old == null);
@@ -323,17 +324,18 @@ namespace UltimateQOL.Tests
         {
             Set(Cfg.CleanupHours, 1f);
             Set(Cfg.CleanupEnabled, true);
-            WorldIsDaysOld();
-            ZDO Saved(string prefab, Vector3 pos, double age, bool piece)
+            // Drops that fell far away: the scene unloads them, their saved ZDOs stay.
+            ZDO Saved(string prefab, Vector3 pos, bool piece)
             {
-                ZDO z = ZDOMan.instance.CreateNewZDO(pos, prefab.GetStableHashCode());
-                z.Set(ZDOVars.s_spawnTime, ZNet.instance.GetTime().AddSeconds(-age).Ticks);
-                if (piece) z.Set(ZDOVars.s_piece, true);
-                return z;
+                ItemDrop drop = Drop(prefab, pos).GetComponent<ItemDrop>();
+                if (piece) drop.MakePiece();
+                return drop.GetComponent<ZNetView>().GetZDO();
             }
-            ZDO old = Saved("Wood", new Vector3(-3000f, 0f, 3000f), 3 * 3600, false);
-            ZDO placed = Saved("Wood", new Vector3(-3000f, 0f, 3010f), 3 * 3600, true);
-            ZDO recent = Saved("Resin", new Vector3(-3000f, 0f, 3020f), 600, false);
+            ZDO old = Saved("Wood", new Vector3(-3000f, 0f, 3000f), false);
+            ZDO placed = Saved("Wood", new Vector3(-3000f, 0f, 3010f), true);
+            ZNet.instance.m_netTime += 3 * 3600;
+            ZDO recent = Saved("Resin", new Vector3(-3000f, 0f, 3020f), false);
+            HostSession.Frames(1);
             // The panel's "clean now" of the master (here the host).
             Assert.True(ServerMonitor.RequestWorldClean());
             Assert.False(ServerMonitor.RequestWorldClean());
@@ -359,9 +361,11 @@ namespace UltimateQOL.Tests
             HostSession.Frames(2);
             Inventory inv = chestGo.GetComponent<Container>().GetInventory();
             inv.AddItem(ZNetScene.instance.GetPrefab("Resin"), 5);
-            GameObject drop = Drop("Resin", new Vector3(72f, 0f, 70f), 600);
+            GameObject drop = Drop("Resin", new Vector3(72f, 0f, 70f));
             drop.GetComponent<ItemDrop>().m_itemData.m_stack = 7;
-            GameObject other = Drop("Stone", new Vector3(68f, 0f, 72f), 600);
+            GameObject other = Drop("Stone", new Vector3(68f, 0f, 72f));
+            // Ten minutes of world time pass.
+            ZNet.instance.m_netTime += 600.0;
             Time.frameStep = 0.05f;
             HostSession.Frames(400);
             Assert.True(drop == null);

@@ -109,6 +109,52 @@ namespace UltimateQOL.Tests
             Assert.Equal(7, Lying("UpkLoot").Count(d => d.m_itemData.m_stack == 1));
         }
 
+        // ---------------------------------------------------------------- faster loot
+
+        [Fact]
+        public void FasterLoot_TheBodyDropsTheLootAfterTheSetSeconds_OffAfterTheGamesOwn()
+        {
+            GameObject body = new GameObject("UpkBoar_ragdoll");
+            body.transform.SetParent(HostSession.Prefabs.transform);
+            body.AddComponent<ZNetView>();
+            body.AddComponent<Ragdoll>();
+            GameObject boar = new GameObject("UpkBoar");
+            boar.transform.SetParent(HostSession.Prefabs.transform);
+            boar.AddComponent<ZNetView>();
+            boar.AddComponent<Character>().m_deathEffects.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = body } };
+            boar.AddComponent<CharacterDrop>().m_drops.Add(new CharacterDrop.Drop { m_prefab = ZNetScene.instance.GetPrefab("Resin"), m_amountMin = 2, m_amountMax = 2 });
+            _made.Add(body);
+            _made.Add(boar);
+            int Loot() => Lying("Resin").Where(d => Vector3.Distance(d.transform.position, new Vector3(30f, 0f, 30f)) < 3f).Sum(d => d.m_itemData.m_stack);
+            void Kill()
+            {
+                Character c = UnityEngine.Object.Instantiate(boar, new Vector3(30f, 0f, 30f), Quaternion.identity).GetComponent<Character>();
+                HitData hit = new HitData();
+                hit.m_damage.m_blunt = 1000f;
+                c.Damage(hit);
+                HostSession.Frames(1);
+            }
+            try
+            {
+                Set(Cfg.QuickLoot, true);
+                Set(Cfg.QuickLootSeconds, 1f);
+                Kill();
+                Assert.Equal(0, Loot());
+                HostSession.Frames(60);
+                Assert.Equal(2, Loot());
+                Loaded.Gone(Lying("Resin").ToArray());
+
+                // Off: the body keeps the loot for the game's 8 seconds.
+                Cfg.QuickLoot.Entry.BoxedValue = false;
+                Kill();
+                HostSession.Frames(300);
+                Assert.Equal(0, Loot());
+                HostSession.Frames(120);
+                Assert.Equal(2, Loot());
+            }
+            finally { Loaded.Gone(Lying("Resin").ToArray()); }
+        }
+
         // ---------------------------------------------------------------- 5. floating items
 
         // The fixture's prefabs lie under an inactive parent, where a collider is not found, so the items here
