@@ -78,6 +78,7 @@ namespace Host
             Main.AddComponent<EnemyHud>();
             Main.AddComponent<Menu>();
             Main.AddComponent<DamageText>();
+            Main.AddComponent<StoreGui>().m_coinPrefab = items[3].GetComponent<ItemDrop>();
             SceneParts();
             Main.SetActive(true);
             EngineLoop.Step();
