@@ -266,9 +266,10 @@ namespace UltimateQOL
                     return false;
                 }
                 // We do not take away what the game gave this item on its own: only switch it off, and remember.
+                // One that was off already stays off when undone.
                 if (had == 0)
                 {
-                    had = Disabled;
+                    had = f.enabled ? Disabled : Added;
                 }
                 f.enabled = false;
                 Done[name] = had;

@@ -162,7 +162,7 @@ namespace UltimateQOL.Tests
         {
             Set(Cfg.FlTrophies, true);
             Set(Cfg.FlFloatList, "upkscale, UpkNails, UpkCork");
-            Set(Cfg.FlSinkList, "upknails");
+            Set(Cfg.FlSinkList, "upknails, UpkPlank");
             GameObject trophy = ItemPrefab("UpkTrophy", ItemDrop.ItemData.ItemType.Trophy);
             GameObject scale = ItemPrefab("UpkScale", ItemDrop.ItemData.ItemType.Material);
             GameObject pebble = ItemPrefab("UpkPebble", ItemDrop.ItemData.ItemType.Material);
@@ -171,6 +171,8 @@ namespace UltimateQOL.Tests
             nails.AddComponent<Floating>();
             GameObject cork = ItemPrefab("UpkCork", ItemDrop.ItemData.ItemType.Material);
             cork.AddComponent<Floating>().enabled = false;
+            GameObject plank = ItemPrefab("UpkPlank", ItemDrop.ItemData.ItemType.Material);
+            plank.AddComponent<Floating>().enabled = false;
             ItemDrop lying = Drop(nails, new Vector3(12f, 0f, -25f), 1);
             // A trophy without a body can't float: it is left alone.
             GameObject bare = HostSession.Item("UpkTrophyBare", "$item_upk", 1, 1f);
@@ -193,6 +195,7 @@ namespace UltimateQOL.Tests
             Assert.False(cork.GetComponent<Floating>().enabled);
             Assert.True(nails.GetComponent<Floating>().enabled);
             Assert.True(lying.GetComponent<Floating>().enabled);
+            Assert.False(plank.GetComponent<Floating>().enabled);
         }
 
         // ---------------------------------------------------------------- 6. memory cleanup
