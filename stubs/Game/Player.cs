@@ -779,6 +779,8 @@ public class Player : Humanoid
         m_placementGhost = UnityEngine.Object.Instantiate(m_selectedPiece.gameObject);
         ZNetView.m_forceDisableInit = false;
         m_placementGhost.name = m_selectedPiece.gameObject.name;
+        // The ghost is no built piece: it counts for no comfort.
+        Piece.s_allComfortPieces.Remove(m_placementGhost.GetComponent<Piece>());
     }
 
     // In build mode the attack button places the selected piece that the player can pay for, at the tool's stamina.

@@ -211,18 +211,26 @@ namespace UltimateQOL.Tests
             Set(Cfg.ComfortHelper, true);
             Player me = Player.m_localPlayer;
 
-            // A comfort piece the player knows, offered by the hammer in hand.
-            GameObject piecePrefab = new GameObject("uqc_bench");
-            piecePrefab.transform.SetParent(HostSession.Prefabs.transform);
-            _made.Add(piecePrefab);
-            Piece piece = piecePrefab.AddComponent<Piece>();
-            piece.m_name = "$piece_uqcbench";
-            piece.m_comfort = 2;
+            // Comfort pieces the player knows, offered by the hammer in hand: a bench, and a chair of a group.
+            Piece Prefab(string name, int comfort, Piece.ComfortGroup group)
+            {
+                GameObject go = new GameObject(name);
+                go.transform.SetParent(HostSession.Prefabs.transform);
+                _made.Add(go);
+                Piece p = go.AddComponent<Piece>();
+                p.m_name = "$piece_" + name;
+                p.m_comfort = comfort;
+                p.m_comfortGroup = group;
+                return p;
+            }
+            Piece piece = Prefab("uqcbench", 2, Piece.ComfortGroup.None);
+            Piece chair = Prefab("uqcchair", 1, Piece.ComfortGroup.Chair);
             GameObject tableGo = new GameObject("uqc_table");
             tableGo.transform.SetParent(HostSession.Prefabs.transform);
             _made.Add(tableGo);
             PieceTable table = tableGo.AddComponent<PieceTable>();
-            table.m_pieces.Add(piecePrefab);
+            table.m_pieces.Add(piece.gameObject);
+            table.m_pieces.Add(chair.gameObject);
             GameObject hammer = ObjectDB.instance.GetItemPrefab("Hammer");
             if (hammer == null)
             {
@@ -235,6 +243,7 @@ namespace UltimateQOL.Tests
             PieceTable oldTable = shared.m_buildPieces;
             shared.m_buildPieces = table;
             me.m_knownRecipes.Add(piece.m_name);
+            me.m_knownRecipes.Add(chair.m_name);
             ItemDrop.ItemData held = hammer.GetComponent<ItemDrop>().m_itemData.Clone();
             held.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Tool;
             me.GetInventory().AddItem(held);
@@ -251,6 +260,11 @@ namespace UltimateQOL.Tests
             BuildUiPieceButton button = card.gameObject.AddComponent<BuildUiPieceButton>();
             button.Piece = piece;
             ui.m_pieceButtons.Add(button);
+            RectTransform chairCard = UiRect("piece", new Vector2(64f, 64f), new Vector3(780f, 600f, 0f));
+            chairCard.SetParent(menu, true);
+            BuildUiPieceButton chairButton = chairCard.gameObject.AddComponent<BuildUiPieceButton>();
+            chairButton.Piece = chair;
+            ui.m_pieceButtons.Add(chairButton);
             ui.m_currentHoveredPieceButton = button;
             hud.m_buildUi = ui;
             _undo.Add(() =>
@@ -258,6 +272,7 @@ namespace UltimateQOL.Tests
                 hud.m_buildUi = oldUi;
                 me.UnequipItem(held);
                 me.m_knownRecipes.Remove(piece.m_name);
+                me.m_knownRecipes.Remove(chair.m_name);
                 shared.m_buildPieces = oldTable;
             });
             HostSession.Frames(2);
@@ -269,6 +284,23 @@ namespace UltimateQOL.Tests
             string now = Translation.T("ca_tip_now", 1, "\u0001").Split('\u0001')[0];
             Assert.Contains(texts, t => t != null && t.StartsWith(now, StringComparison.Ordinal));
             Assert.DoesNotContain("+2", texts);
+
+            // Under a roof, by a built throne of the chair's group: the bench not built yet is a gain (its chip and
+            // line, though its ghost stands before the player); the lesser chair is the same as the throne.
+            GameObject roof = new GameObject("uqc_roof");
+            _made.Add(roof);
+            roof.transform.position = me.transform.position + new Vector3(0f, 3f, 0f);
+            roof.AddComponent<BoxCollider>().size = new Vector3(4f, 0.2f, 4f);
+            Piece throne = UnityEngine.Object.Instantiate(Prefab("uqcthrone", 2, Piece.ComfortGroup.Chair), me.transform.position + Vector3.right, Quaternion.identity);
+            _made.Add(throne.gameObject);
+            HostSession.Frames(15);
+            texts = GuiLog.Controls.Select(c => c.Text).ToList();
+            Assert.Contains("+2", texts);
+            string gain = Translation.T("ca_g_gain", 2, "\u0001").Split('\u0001')[0];
+            Assert.Contains(texts, t => t != null && t.StartsWith(gain, StringComparison.Ordinal));
+            ui.m_currentHoveredPieceButton = chairButton;
+            HostSession.Frames(2);
+            Assert.Contains(Translation.T("ca_g_same", GameAccess.Localize(throne.m_name), 2), GuiLog.Controls.Select(c => c.Text));
 
             // The personal opt-out hides it.
             Set(Cfg.PoComfort, true);
