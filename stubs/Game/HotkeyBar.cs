@@ -29,7 +29,8 @@ public class HotkeyBar : MonoBehaviour
         while (m_elements.Count < 8)
         {
             GameObject go = m_elementPrefab != null ? Instantiate(m_elementPrefab, transform) : new GameObject("slot");
-            m_elements.Add(new ElementData { m_go = go });
+            Transform amount = go.transform.Find("amount");
+            m_elements.Add(new ElementData { m_go = go, m_amount = amount != null ? amount.GetComponent<TMP_Text>() : null });
         }
         foreach (ElementData element in m_elements) element.m_used = false;
         foreach (ItemDrop.ItemData item in m_items)

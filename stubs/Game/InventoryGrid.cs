@@ -6,6 +6,7 @@ using UnityEngine;
 public class InventoryGrid : MonoBehaviour
 {
     public GameObject m_elementPrefab;
+    public float m_elementSpace = 70f;
     public List<InventoryElement> m_elements = new List<InventoryElement>();
     public Inventory m_inventory;
 
@@ -23,7 +24,8 @@ public class InventoryGrid : MonoBehaviour
         UpdateGui(player, dragItem);
     }
 
-    /// <summary>Keeps one element per cell, row by row, and marks the cells that hold an item.</summary>
+    /// <summary>Keeps one element per cell, row by row m_elementSpace apart, and marks the cells that hold an item and
+    /// those whose item may not travel through a portal.</summary>
     public void UpdateGui(Player player, ItemDrop.ItemData dragItem)
     {
         if (m_inventory == null) return;
@@ -35,11 +37,15 @@ public class InventoryGrid : MonoBehaviour
             InventoryElement element = go.GetComponent<InventoryElement>();
             if (element == null) element = go.AddComponent<InventoryElement>();
             element.m_pos = new Vector2i(m_elements.Count % width, m_elements.Count / width);
+            RectTransform rt = go.transform as RectTransform;
+            if (rt != null) rt.anchoredPosition = new Vector2(element.m_pos.x * m_elementSpace, -element.m_pos.y * m_elementSpace);
             m_elements.Add(element);
         }
         foreach (InventoryElement element in m_elements)
         {
-            element.m_used = m_inventory.GetItemAt(element.m_pos.x, element.m_pos.y) != null;
+            ItemDrop.ItemData item = m_inventory.GetItemAt(element.m_pos.x, element.m_pos.y);
+            element.m_used = item != null;
+            if (element.m_noteleport != null) element.m_noteleport.enabled = item != null && !item.m_shared.m_teleportable;
         }
     }
 }

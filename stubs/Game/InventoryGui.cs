@@ -81,6 +81,7 @@ public class InventoryGui : MonoBehaviour
         m_visible = true;
         m_currentContainer = container;
         if (container != null) container.SetInUse(true);
+        if (m_container != null) m_container.gameObject.SetActive(container != null);
     }
 
     public void Hide()
@@ -88,7 +89,21 @@ public class InventoryGui : MonoBehaviour
         if (m_currentContainer != null) m_currentContainer.SetInUse(false);
         m_currentContainer = null;
         m_visible = false;
-        m_dragItem = null;
+        if (m_container != null) m_container.gameObject.SetActive(false);
+        SetupDragItem(null, null, 1);
+    }
+
+    // Starts or ends dragging an item: the picture under the pointer exists only while an item is dragged.
+    public void SetupDragItem(ItemDrop.ItemData item, Inventory inventory, int amount)
+    {
+        if (m_dragGo != null) Destroy(m_dragGo);
+        m_dragGo = null;
+        m_dragItem = item;
+        m_dragInventory = inventory;
+        m_dragAmount = amount;
+        if (item == null) return;
+        m_dragGo = new GameObject("DragItem", typeof(RectTransform));
+        m_dragGo.transform.SetParent(transform, false);
     }
 
     public void Update()
@@ -174,17 +189,14 @@ public class InventoryGui : MonoBehaviour
         if (m_dragItem == null)
         {
             if (item == null) return;
-            m_dragItem = item;
-            m_dragInventory = grid.GetInventory();
-            m_dragAmount = item.m_stack;
+            SetupDragItem(item, grid.GetInventory(), item.m_stack);
             return;
         }
         if (grid.DropItem(m_dragInventory, m_dragItem, m_dragAmount, pos))
         {
             m_moveItemEffects.Create(transform.position, Quaternion.identity, null, 1f);
         }
-        m_dragItem = null;
-        m_dragInventory = null;
+        SetupDragItem(null, null, 1);
     }
 
     public void OnRightClickItem(InventoryGrid grid, ItemDrop.ItemData item, Vector2i pos)
@@ -200,8 +212,7 @@ public class InventoryGui : MonoBehaviour
         Transform at = Player.m_localPlayer.transform;
         ItemDrop.DropItem(m_dragItem, m_dragAmount, at.position + at.forward + Vector3.up, at.rotation);
         m_dragInventory.RemoveItem(m_dragItem, m_dragAmount);
-        m_dragItem = null;
-        m_dragInventory = null;
+        SetupDragItem(null, null, 1);
     }
 
     public bool HaveRepairableItems()

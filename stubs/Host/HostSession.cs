@@ -55,6 +55,7 @@ namespace Host
                 Item("Coins", "$item_coins", 999, 0.01f)
             };
             List<GameObject> prefabs = new List<GameObject>(items) { Chest(), Creature("Boar", "$enemy_boar") };
+            prefabs.Add(Creature("Neck", "$enemy_neck"));
 
             ZNet.SetServer(true, false, "Local", "", new World { m_name = "Local", m_uid = 1 });
             Main = new GameObject("_GameMain");
@@ -73,6 +74,7 @@ namespace Host
             Main.AddComponent<InventoryGui>();
             Main.AddComponent<Chat>();
             Main.AddComponent<Console>();
+            Windows();
             Main.SetActive(true);
             EngineLoop.Step();
             GameObject player = new GameObject("Player");
@@ -83,6 +85,54 @@ namespace Host
             Game.instance.m_playerPrefab = player;
             Game.instance.SpawnPlayer(Vector3.zero, false);
             EngineLoop.Step();
+        }
+
+        // The scene's windows on a 1920x1080 screen: the inventory (the player panel with its grid of cells and the
+        // Armor and Weight panels over its right edge, the container panel below it, shown while a container is
+        // open), the text input dialog and the hotbar with its cells' amount texts.
+        private static void Windows()
+        {
+            InventoryGui gui = Main.GetComponent<InventoryGui>();
+            gui.m_player = Panel("Player", Main.transform, new Vector2(700f, 820f), new Vector2(690f, 320f));
+            gui.m_armor = SidePanel("Armor", gui.m_player, 90f);
+            gui.m_weight = SidePanel("Weight", gui.m_player, -90f);
+            RectTransform cell = Panel("InventoryElement", Prefabs.transform, Vector2.zero, new Vector2(64f, 64f));
+            cell.anchorMin = cell.anchorMax = cell.pivot = new Vector2(0f, 1f);
+            cell.gameObject.AddComponent<InventoryElement>().m_noteleport = Panel("noteleport", cell, Vector2.zero, new Vector2(20f, 20f)).gameObject.AddComponent<UnityEngine.UI.Image>();
+            RectTransform grid = Panel("PlayerGrid", gui.m_player, new Vector2(-330f, 145f), new Vector2(560f, 280f));
+            grid.pivot = new Vector2(0f, 1f);
+            gui.m_playerGrid = grid.gameObject.AddComponent<InventoryGrid>();
+            gui.m_playerGrid.m_elementPrefab = cell.gameObject;
+            gui.m_container = Panel("Container", Main.transform, new Vector2(700f, 470f), new Vector2(690f, 300f));
+            gui.m_container.gameObject.SetActive(false);
+
+            TextInput input = Main.AddComponent<TextInput>();
+            input.m_panel = Panel("TextInput", Main.transform, new Vector2(960f, 540f), new Vector2(600f, 200f)).gameObject;
+            input.m_inputField = Panel("InputField", input.m_panel.transform, Vector2.zero, new Vector2(500f, 40f)).gameObject.AddComponent<TMPro.TMP_InputField>();
+            input.m_panel.SetActive(false);
+
+            GameObject slot = Panel("HotkeyElement", Prefabs.transform, Vector2.zero, new Vector2(64f, 64f)).gameObject;
+            Panel("amount", slot.transform, new Vector2(0f, -20f), new Vector2(60f, 20f)).gameObject.AddComponent<TMPro.TextMeshProUGUI>();
+            Panel("HotKeyBar", Main.transform, new Vector2(300f, 1000f), new Vector2(560f, 70f)).gameObject.AddComponent<HotkeyBar>().m_elementPrefab = slot;
+        }
+
+        // A window part at this offset from its parent's centre.
+        private static RectTransform Panel(string name, Transform parent, Vector2 at, Vector2 size)
+        {
+            RectTransform rt = (RectTransform)new GameObject(name, typeof(RectTransform)).transform;
+            rt.SetParent(parent, false);
+            rt.sizeDelta = size;
+            rt.anchoredPosition = at;
+            return rt;
+        }
+
+        // The Armor or Weight panel: its picture, icon and text, straddling the player panel's right edge.
+        private static TMPro.TMP_Text SidePanel(string name, RectTransform player, float y)
+        {
+            RectTransform panel = Panel(name, player, new Vector2(345f, y), new Vector2(80f, 80f));
+            panel.gameObject.AddComponent<UnityEngine.UI.Image>();
+            Panel("icon", panel, new Vector2(0f, 10f), new Vector2(40f, 40f)).gameObject.AddComponent<UnityEngine.UI.Image>();
+            return Panel("text", panel, new Vector2(0f, -25f), new Vector2(70f, 24f)).gameObject.AddComponent<TMPro.TextMeshProUGUI>();
         }
 
         // Runs one line as the game's console does.

@@ -43,12 +43,21 @@ namespace UnityEngine
 
         public static bool Button(Rect position, string text, GUIStyle style)
         {
-            return GuiLog.Draw("Button", text, enabled, position);
+            return GuiLog.Draw("Button", text, enabled, position) | Clicked(position);
         }
 
         public static bool Button(Rect position, GUIContent content, GUIStyle style)
         {
-            return GuiLog.Draw("Button", content?.text, enabled, position);
+            return GuiLog.Draw("Button", content?.text, enabled, position) | Clicked(position);
+        }
+
+        // A left mouse press inside an enabled button clicks it and is used up.
+        static bool Clicked(Rect position)
+        {
+            Event e = Event.current;
+            if (!enabled || e == null || e.type != EventType.MouseDown || e.button != 0 || !position.Contains(e.mousePosition)) return false;
+            e.Use();
+            return true;
         }
 
         public static string TextField(Rect position, string text, int maxLength, GUIStyle style)
@@ -93,12 +102,15 @@ namespace UnityEngine
         {
         }
 
+        // Inside a group, rects and the mouse are measured from the group's top left corner.
         public static void BeginGroup(Rect position)
         {
+            GuiLog.BeginGroup(position.position);
         }
 
         public static void EndGroup()
         {
+            GuiLog.EndGroup();
         }
 
         public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect)

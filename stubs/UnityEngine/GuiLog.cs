@@ -11,6 +11,9 @@ namespace UnityEngine
         static readonly List<string> queued = new List<string>();
         static readonly List<string> armed = new List<string>();
         static readonly List<Rect> rects = new List<Rect>();
+        static readonly List<int> blank = new List<int>();
+        static readonly Stack<Vector2> groups = new Stack<Vector2>();
+        static Vector2 origin;
 
         static readonly Dictionary<string, string> typed = new Dictionary<string, string>();
 
@@ -36,6 +39,9 @@ namespace UnityEngine
             GUIUtility.ResetControlIds();
             Controls.Clear();
             rects.Clear();
+            blank.Clear();
+            groups.Clear();
+            origin = Vector2.zero;
             armed.Clear();
             armed.AddRange(queued);
             queued.Clear();
@@ -55,13 +61,31 @@ namespace UnityEngine
             Queue(new Event { type = EventType.MouseDown, mousePosition = at, button = 0 });
         }
 
-        // Where the control at this index of Controls was drawn.
+        // GUI.BeginGroup and EndGroup: controls are recorded where they are on screen, and the event's mouse is
+        // moved into the group while it is drawn.
+        internal static void BeginGroup(Vector2 at)
+        {
+            groups.Push(at);
+            origin += at;
+            Event.current.mousePosition -= at;
+        }
+
+        internal static void EndGroup()
+        {
+            if (groups.Count == 0) return;
+            Vector2 at = groups.Pop();
+            origin -= at;
+            Event.current.mousePosition += at;
+        }
+
+        // Where the control at this index of Controls was drawn, on screen.
         public static Rect RectOf(int index)
         {
             return rects[index];
         }
 
-        // Queues a press: on the next frame, the first pressable control whose text equals it answers as clicked.
+        // Queues a press: on the next frame, the first pressable control whose text equals it answers as clicked (a
+        // button drawn before its label answers to the click that the press becomes, on the frame after).
         public static void Press(string text)
         {
             queued.Add(text);
@@ -69,11 +93,13 @@ namespace UnityEngine
 
         // Records a control; for a pressable one, true when an armed press matches its text (the press is used up).
         // A button without text (an invisible hit area over a drawn label) goes by the text of the latest
-        // control drawn this frame whose centre lies inside its rect.
+        // control drawn this frame whose centre lies inside its rect, or of a label drawn over it afterwards.
         public static bool Draw(string kind, string text, bool pressable, Rect rect)
         {
+            rect.position += origin;
             if (string.IsNullOrEmpty(text) && kind == "Button")
             {
+                blank.Add(Controls.Count);
                 for (int i = Controls.Count - 1; i >= 0; i--)
                 {
                     if (!string.IsNullOrEmpty(Controls[i].Text) && rect.Contains(rects[i].center))
@@ -85,6 +111,22 @@ namespace UnityEngine
             }
             Controls.Add((kind, text));
             rects.Add(rect);
+            if (kind == "Label" && !string.IsNullOrEmpty(text) && armed.Contains(text))
+            {
+                // A label over a button without text drawn before it (a row that draws its hit area first): the
+                // button goes by the label's text, and the press becomes a click there on the next frame.
+                for (int b = blank.Count - 1; b >= 0; b--)
+                {
+                    int i = blank[b];
+                    if (rects[i].Contains(rect.center))
+                    {
+                        Controls[i] = (Controls[i].Kind, text);
+                        armed.Remove(text);
+                        Click(rect.center);
+                        break;
+                    }
+                }
+            }
             if (!pressable || string.IsNullOrEmpty(text))
             {
                 return false;

@@ -62,6 +62,39 @@ namespace UltimateQOL.Tests
             finally { ZoneSystem.instance.RemoveGlobalKey("NoBuildCost"); }
         }
 
+        [Fact]
+        public void ALockedFoodShowsTheQuestionChipInItsInventoryCellUntilTheFirstBossIsBeaten()
+        {
+            Player me = Me();
+            GameObject carrot = MadeItem("Carrot");
+            carrot.GetComponent<ItemDrop>().m_itemData.m_shared.m_food = 10f;
+            ZoneSystem.instance.RemoveGlobalKey("defeated_eikthyr");
+            using (With(Cfg.PlUse, true))
+            {
+                try
+                {
+                    me.GetInventory().AddItem(carrot, 1);
+                    InventoryGui.instance.Show(null);
+                    HostSession.Frames(1);
+                    Vector2i at = me.GetInventory().GetAllItems()[0].m_gridPos;
+                    InventoryElement cell = InventoryGui.instance.m_playerGrid.m_elements.Find(e => e.m_pos.x == at.x && e.m_pos.y == at.y);
+                    Assert.True(QolUi.ScreenRect(cell.transform, out Rect box));
+                    int chip = GuiLog.Controls.FindIndex(c => c.Text == "?");
+                    Assert.True(chip >= 0 && box.Contains(GuiLog.RectOf(chip).center));
+
+                    ZoneSystem.instance.SetGlobalKey("defeated_eikthyr");
+                    Seconds(1.5f);
+                    Assert.DoesNotContain(GuiLog.Controls, c => c.Text == "?");
+                }
+                finally
+                {
+                    InventoryGui.instance.Hide();
+                    ZoneSystem.instance.RemoveGlobalKey("defeated_eikthyr");
+                    me.GetInventory().RemoveAll();
+                }
+            }
+        }
+
         // ---- 17: join and leave lines -------------------------------------------------------------
 
         [Fact]
@@ -460,12 +493,18 @@ namespace UltimateQOL.Tests
                 try
                 {
                     inv.AddItem(ore, 5);
+                    InventoryGui.instance.Show(null);
                     Seconds(1.5f);
                     Assert.False(inv.IsTeleportable());
+                    // The ore's cell in the inventory window carries the no-teleport mark until the ore may travel.
+                    Vector2i at = inv.GetAllItems()[0].m_gridPos;
+                    UnityEngine.UI.Image mark = InventoryGui.instance.m_playerGrid.m_elements.Find(e => e.m_pos.x == at.x && e.m_pos.y == at.y).m_noteleport;
+                    Assert.True(mark.enabled);
 
                     ZoneSystem.instance.SetGlobalKey("defeated_gdking");
                     Seconds(1.5f);
                     Assert.True(inv.IsTeleportable());
+                    Assert.False(mark.enabled);
 
                     // An item that no boss releases keeps the whole inventory back.
                     inv.AddItem(relic, 1);
@@ -474,6 +513,7 @@ namespace UltimateQOL.Tests
                 }
                 finally
                 {
+                    InventoryGui.instance.Hide();
                     ZoneSystem.instance.RemoveGlobalKey("defeated_gdking");
                     inv.RemoveAll();
                 }
@@ -805,7 +845,7 @@ namespace UltimateQOL.Tests
         }
 
         [Fact]
-        public void ABossKillIsRecordedAndTheAltarShowsTheBoardOnlyWithTheKeyHeld()
+        public void ABossKillIsRecordedAndTheAltarShowsTheBoardOnlyWithTheKeyHeldUntilTheHostResetsIt()
         {
             Player me = Me();
             string name = me.GetPlayerName();
@@ -831,6 +871,21 @@ namespace UltimateQOL.Tests
                     HostSession.Frames(2);
                     Assert.True(Drawn(Translation.T("boss_rec_c_time")));
                     Assert.True(Drawn(name));
+
+                    // The host's reset, confirmed, empties the board the altar shows.
+                    GuiLog.Press(Translation.T("boss_rec_reset"));
+                    HostSession.Frames(2);
+                    GuiLog.Press(Translation.T("boss_rec_reset_yes"));
+                    HostSession.Frames(2);
+                    GuiLog.Press(Translation.T("close"));
+                    HostSession.Frames(15);
+                    Assert.False(BossRecordsPanel.IsOpen);
+                    Input.PressKey(KeyCode.LeftAlt);
+                    HostSession.Frames(1);
+                    me.Interact(altarGo, false, false);
+                    HostSession.Frames(2);
+                    Assert.True(Drawn(Translation.T("boss_rec_none")));
+                    Assert.False(Drawn(name));
                 }
                 finally
                 {

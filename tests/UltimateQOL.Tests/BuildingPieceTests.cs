@@ -156,12 +156,6 @@ namespace UltimateQOL.Tests
         {
             Loaded.Ensure();
             GameObject prefab = Prefab("uq_sign", typeof(Sign));
-            GameObject input = null;
-            if (TextInput.instance == null)
-            {
-                input = new GameObject("uq_textinput");
-                input.AddComponent<TextInput>();
-            }
             GameObject go = Place(prefab, new Vector3(1f, 0f, 1f));
             Action[] undo = { Set(Cfg.SignStylesEnabled, true), Set(Cfg.SignMaxChars, 5) };
             try
@@ -188,7 +182,7 @@ namespace UltimateQOL.Tests
             {
                 if (SignEditor.IsOpen) { Input.PressKey(KeyCode.Escape); HostSession.Frames(1); }
                 Undo(undo);
-                Loaded.Gone(go, prefab, input);
+                Loaded.Gone(go, prefab);
             }
         }
 
@@ -197,12 +191,6 @@ namespace UltimateQOL.Tests
         {
             Loaded.Ensure();
             GameObject prefab = Prefab("uq_sign_off", typeof(Sign));
-            GameObject input = null;
-            if (TextInput.instance == null)
-            {
-                input = new GameObject("uq_textinput_off");
-                input.AddComponent<TextInput>();
-            }
             GameObject go = Place(prefab, new Vector3(-1f, 0f, 1f));
             Action[] undo = { Set(Cfg.SignStylesEnabled, false) };
             try
@@ -225,10 +213,10 @@ namespace UltimateQOL.Tests
             }
             finally
             {
-                if (TextInput.instance != null) TextInput.instance.Hide();
+                TextInput.instance.Hide();
                 if (SignEditor.IsOpen) { Input.PressKey(KeyCode.Escape); HostSession.Frames(1); }
                 Undo(undo);
-                Loaded.Gone(go, prefab, input);
+                Loaded.Gone(go, prefab);
             }
         }
 

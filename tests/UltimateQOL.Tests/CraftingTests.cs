@@ -283,29 +283,21 @@ namespace UltimateQOL.Tests
         }
 
 
-        // The player's inventory grid with one slot element, under the pointer, for the slot at.
-        private InventoryGrid PlayerGrid(Vector2i at)
+        // Opens the inventory and puts the pointer over the cell of the player's grid that shows the slot at.
+        private void PointAt(Vector2i at)
         {
             InventoryGui gui = InventoryGui.instance;
-            GameObject go = new GameObject("PlayerGrid", typeof(RectTransform));
-            _made.Add(go);
-            InventoryGrid grid = go.AddComponent<InventoryGrid>();
-            grid.m_inventory = Player.m_localPlayer.GetInventory();
-            GameObject slot = new GameObject("Slot", typeof(RectTransform));
-            slot.transform.SetParent(go.transform, false);
-            ((RectTransform)slot.transform).sizeDelta = new Vector2(64f, 64f);
-            ((RectTransform)slot.transform).anchoredPosition = new Vector2(300f, 300f);
-            InventoryElement e = slot.AddComponent<InventoryElement>();
-            e.m_pos = at;
-            grid.m_elements.Add(e);
-            gui.m_playerGrid = grid;
             gui.Show(null);
-            _undo.Add(() => { gui.Hide(); gui.m_playerGrid = null; ZInput.pointerPosition = Vector3.zero; });
-            ZInput.pointerPosition = new Vector3(300f, 300f, 0f);
-            return grid;
+            _undo.Add(() => { gui.Hide(); ZInput.pointerPosition = Vector3.zero; });
+            HostSession.Frames(1);
+            InventoryElement cell = gui.m_playerGrid.m_elements.First(e => e.m_pos.x == at.x && e.m_pos.y == at.y);
+            Vector3[] corners = new Vector3[4];
+            cell.GetElementRectTransform().GetWorldCorners(corners);
+            ZInput.pointerPosition = (corners[0] + corners[2]) * 0.5f;
         }
 
-        // Job 9: the recycle key over an item removes it and gives back half of its recipe's cost, with a centre message.
+        // Job 9: the recycle key over an item removes it and gives back half of its recipe's cost, with a centre message;
+        // so does dropping a dragged item on the trash slot.
         [Fact]
         public void RecycleKey_OverItem_RemovesIt_AndReturnsHalfTheRecipe()
         {
@@ -318,7 +310,7 @@ namespace UltimateQOL.Tests
             Give("KnifeTest", 0);
             Inventory inv = Player.m_localPlayer.GetInventory();
             inv.AddItem(ObjectDB.instance.GetItemPrefab("KnifeTest"), 1);
-            PlayerGrid(inv.GetAllItems().First(i => i.m_shared.m_name == "$item_knifetest").m_gridPos);
+            PointAt(inv.GetAllItems().First(i => i.m_shared.m_name == "$item_knifetest").m_gridPos);
             int shown = MessageHud.instance.m_shown.Count;
             HostSession.Frames(1);
 
@@ -329,6 +321,21 @@ namespace UltimateQOL.Tests
             Assert.Equal(2, Carried("$item_stone"));
             Assert.Equal(1, Carried("$item_wood"));
             Assert.True(MessageHud.instance.m_shown.Count > shown);
+
+            // A knife picked up and dropped on the trash slot beside the armour panel goes the same way, and the drag ends.
+            InventoryGui gui = InventoryGui.instance;
+            inv.AddItem(ObjectDB.instance.GetItemPrefab("KnifeTest"), 1);
+            ItemDrop.ItemData knife = inv.GetAllItems().First(i => i.m_shared.m_name == "$item_knifetest");
+            gui.OnSelectedItem(gui.m_playerGrid, knife, knife.m_gridPos);
+            Assert.True(QolUi.ScreenRect(gui.m_player.Find("UQ_Trash"), out Rect trash));
+            ZInput.pointerPosition = new Vector3(trash.xMax - 4f, Screen.height - trash.center.y, 0f);
+            HostSession.Frames(1);
+            Input.PressKey(KeyCode.Mouse0);
+            HostSession.Frames(1);
+
+            Assert.Equal(0, Carried("$item_knifetest"));
+            Assert.Equal(4, Carried("$item_stone"));
+            Assert.Null(gui.m_dragItem);
         }
 
 
@@ -729,7 +736,7 @@ namespace UltimateQOL.Tests
             prefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_questItem = true;
             Give("QuestTest", 1);
             Inventory inv = Player.m_localPlayer.GetInventory();
-            PlayerGrid(inv.GetAllItems().First(i => i.m_shared.m_name == "$item_questtest").m_gridPos);
+            PointAt(inv.GetAllItems().First(i => i.m_shared.m_name == "$item_questtest").m_gridPos);
             int shown = MessageHud.instance.m_shown.Count;
             HostSession.Frames(1);
 

@@ -406,6 +406,20 @@ namespace UltimateQOL.Tests
             Assert.False(wild.GetComponent<Character>().IsDead());
         }
 
+        [Fact]
+        public void Animals_AWildCreaturePickedOnTheAddPageGetsItsOwnPage()
+        {
+            Keep(Cfg.AnimalExtra);
+            OpenPanel();
+            Click(T("an_add_title"));
+            Click(T("an_pick_none") + "   v");
+            Click("Neck   [" + T("an_wild_tag") + "]");
+            Click(T("an_add_button"));
+
+            Assert.Equal("Neck", Cfg.AnimalExtra.Value);
+            Assert.NotNull(Cfg.AnimalFor("Neck"));
+        }
+
         // ---------------------------------------------------------------- 5. mod manager
 
         [Fact]
@@ -429,6 +443,31 @@ namespace UltimateQOL.Tests
             // Importing the file as exported adds nothing.
             Click(T("mm_import"));
             AssertDrawn(T("mm_import_nothing"));
+        }
+
+        [Fact]
+        public void ModManager_ARowOfTheListOrOfTheChangesOpensItsCreature()
+        {
+            Set(Cfg.MmOn, true);
+            Set(Cfg.CreatureChanges, "Boar|500|200|,,3||");
+            OpenPanel();
+            Click("Mod texts");
+            AssertDrawn(T("mm_pick_one"));
+
+            // A row of the list: its text is drawn over the row's button.
+            Click("Neck");
+            HostSession.Frames(1);
+            Assert.False(Drawn(T("mm_pick_one")));
+            Assert.False(Drawn("500"));
+
+            // A row of the changes opens the changed boar.
+            Click(T("mm_sum_btn", 1));
+            Click("Boar   · " + T("mm_k_creature"));
+            HostSession.Frames(1);
+            AssertDrawn("500");
+            Assert.False(Drawn("Boar   · " + T("mm_k_creature")));
+            // Closed again, so that the entry does not outlive the changes put back after the test.
+            Click("X");
         }
 
         // ---------------------------------------------------------------- 6. server management
@@ -784,17 +823,15 @@ namespace UltimateQOL.Tests
         {
             Loaded.Ensure();
             InventoryGui gui = InventoryGui.instance;
-            RectTransform was = gui.m_container;
+            Transform armor = gui.m_player.Find("Armor"), weight = gui.m_player.Find("Weight");
             Container chest = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("piece_chest_wood"), new Vector3(-7f, 0f, 9f), Quaternion.identity).GetComponent<Container>();
             chest.gameObject.SetActive(true);
             try
             {
                 Set(Cfg.ChestIgnoreOn, true);
-                // The host's inventory has no armor panel, so the box stands above the container panel.
-                RectTransform panel = new GameObject("container", typeof(RectTransform)).GetComponent<RectTransform>();
-                panel.sizeDelta = new Vector2(400f, 200f);
-                panel.position = new Vector3(600f, 400f, 0f);
-                gui.m_container = panel;
+                // Without the armour and weight panels to copy, the box stands above the container panel.
+                armor.gameObject.SetActive(false);
+                weight.gameObject.SetActive(false);
                 gui.Show(chest, 1);
                 HostSession.Frames(2);
                 ZDO z = chest.GetComponent<ZNetView>().GetZDO();
@@ -812,8 +849,8 @@ namespace UltimateQOL.Tests
             finally
             {
                 gui.Hide();
-                if (gui.m_container != was) UnityEngine.Object.Destroy(gui.m_container.gameObject);
-                gui.m_container = was;
+                armor.gameObject.SetActive(true);
+                weight.gameObject.SetActive(true);
                 Loaded.Gone(chest);
             }
         }
@@ -821,38 +858,24 @@ namespace UltimateQOL.Tests
         [Fact]
         public void ChestIgnore_TheLockBesideTheArmourPanelTogglesTheFlagOfTheOpenChest()
         {
+            Loaded.Ensure();
             InventoryGui gui = InventoryGui.instance;
-            RectTransform was = gui.m_container, wasPlayer = gui.m_player;
             Container chest = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("piece_chest_wood"), new Vector3(-7f, 0f, 11f), Quaternion.identity).GetComponent<Container>();
             chest.gameObject.SetActive(true);
             try
             {
                 Set(Cfg.ChestIgnoreOn, true);
-                // The player panel with its armour panel right of it, the container panel below.
-                RectTransform player = new GameObject("player", typeof(RectTransform)).GetComponent<RectTransform>();
-                player.sizeDelta = new Vector2(400f, 300f);
-                player.position = new Vector3(600f, 750f, 0f);
-                RectTransform armor = new GameObject("Armor", typeof(RectTransform)).GetComponent<RectTransform>();
-                armor.SetParent(player, false);
-                armor.position = new Vector3(850f, 650f, 0f);
-                RectTransform panel = new GameObject("container", typeof(RectTransform)).GetComponent<RectTransform>();
-                panel.sizeDelta = new Vector2(400f, 200f);
-                panel.position = new Vector3(600f, 400f, 0f);
-                _made.Add(player.gameObject);
-                _made.Add(panel.gameObject);
-                gui.m_player = player;
-                gui.m_container = panel;
                 gui.Show(chest, 1);
                 HostSession.Frames(2);
                 ZDO z = chest.GetComponent<ZNetView>().GetZDO();
-                Transform lockPanel = player.Find("UQ_Ignore");
+                Transform lockPanel = gui.m_player.Find("UQ_Ignore");
                 Assert.True(lockPanel != null && lockPanel.gameObject.activeSelf);
                 Assert.False(Drawn(T("chest_ignore_box")));
 
                 for (int n = 0; n < 2; n++)
                 {
                     Assert.True(QolUi.ScreenRect(lockPanel, out Rect at));
-                    GuiLog.Click(at.center);
+                    GuiLog.Click(new Vector2(at.xMax - 4f, at.center.y));
                     HostSession.Frames(2);
                     Assert.Equal(n == 0, z.GetBool(ChestIgnore.Key, false));
                 }
@@ -860,8 +883,6 @@ namespace UltimateQOL.Tests
             finally
             {
                 gui.Hide();
-                gui.m_container = was;
-                gui.m_player = wasPlayer;
                 Loaded.Gone(chest);
             }
         }

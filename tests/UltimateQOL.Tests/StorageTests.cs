@@ -143,23 +143,23 @@ namespace UltimateQOL.Tests
             Loaded.Ensure();
             Action back = Spot(new Vector3(1100f, 0f, 0f));
             Action[] set = { Set(Cfg.ExtraSlotsEnabled, true), Set(Cfg.ExtraSlotsCtrlEquip, true) };
-            InventoryGrid grid = new GameObject("grid").AddComponent<InventoryGrid>();
+            InventoryGui gui = InventoryGui.instance;
             try
             {
                 Inventory own = Me.GetInventory();
-                grid.m_inventory = own;
                 ItemDrop.ItemData helmet = At(own, Gear("$item_helmet_test", ItemType.Helmet), 2, 1);
+                gui.Show(null);
 
                 Input.PressKey(KeyCode.LeftControl);
                 HostSession.Frames(1);
-                InventoryGui.instance.OnSelectedItem(grid, helmet, helmet.m_gridPos);
+                gui.OnSelectedItem(gui.m_playerGrid, helmet, helmet.m_gridPos);
 
                 Assert.Equal(new Vector2i(0, own.GetHeight()), helmet.m_gridPos);
                 Assert.Equal("0", helmet.m_customData[ExtraSlots.TagKey]);
                 Assert.True(helmet.m_equipped);
                 Assert.Null(InventoryGui.instance.m_dragItem);
             }
-            finally { Gone(grid); Undo(back, set[0], set[1]); }
+            finally { gui.Hide(); Undo(back, set[0], set[1]); }
         }
 
         [Fact]
@@ -184,6 +184,27 @@ namespace UltimateQOL.Tests
         }
 
         [Fact]
+        public void TheHotbarCellOfABowCountsTheArrowsCarried()
+        {
+            Loaded.Ensure();
+            Action on = Set(Cfg.AmmoCounter, true);
+            try
+            {
+                Inventory own = Me.GetInventory();
+                ItemDrop.ItemData bow = At(own, Gear("$item_bow_test", ItemType.Bow), 0, 0);
+                bow.m_shared.m_ammoType = "$ammo_arrows";
+                ItemDrop.ItemData arrows = At(own, Gear("$item_arrow_test", ItemType.Ammo, 37, 100), 4, 2);
+                arrows.m_shared.m_ammoType = "$ammo_arrows";
+                HostSession.Frames(10);
+
+                HotkeyBar bar = Hud.instance.GetComponentInChildren<HotkeyBar>();
+                Transform label = bar.m_elements[0].m_go.transform.Find("uq_ammo");
+                Assert.Equal("37", label.GetComponent<TMPro.TMP_Text>().text);
+            }
+            finally { Undo(on); }
+        }
+
+        [Fact]
         public void DepositSkipsEquippedProtectedAndSlotItems()
         {
             Loaded.Ensure();
@@ -201,12 +222,11 @@ namespace UltimateQOL.Tests
                 slot.m_customData[ExtraSlots.TagKey] = "9";
                 ItemDrop.ItemData loose = At(own, Stack("Stone", 2), 5, 3);
                 // Ctrl + right click protects the cell of the first stack.
-                InventoryGrid grid = new GameObject("grid").AddComponent<InventoryGrid>();
-                grid.m_inventory = own;
+                InventoryGui.instance.Show(null);
                 Input.PressKey(KeyCode.LeftControl);
                 HostSession.Frames(1);
-                InventoryGui.instance.OnRightClickItem(grid, kept, kept.m_gridPos);
-                Gone(grid);
+                InventoryGui.instance.OnRightClickItem(InventoryGui.instance.m_playerGrid, kept, kept.m_gridPos);
+                InventoryGui.instance.Hide();
                 Assert.Contains("3,2", Me.m_customData["Cynotix.UQ.ProtectedSlots"]);
 
                 Deposit();
@@ -312,13 +332,8 @@ namespace UltimateQOL.Tests
             Action on = Set(Cfg.NearbyChests, true);
             Container chest = Chest(at + Vector3.right * 3f);
             InventoryGui gui = InventoryGui.instance;
-            RectTransform was = gui.m_player;
             try
             {
-                RectTransform window = new GameObject("player", typeof(RectTransform)).GetComponent<RectTransform>();
-                window.sizeDelta = new Vector2(400f, 300f);
-                window.position = new Vector3(500f, 500f, 0f);
-                gui.m_player = window;
                 HostSession.Frames(1);
                 chest.GetInventory().AddItem(Stack("Stone", 50));
                 chest.GetInventory().AddItem(Stack("Stone", 10));
@@ -346,8 +361,6 @@ namespace UltimateQOL.Tests
             {
                 TakeAmount.CloseFor();
                 gui.Hide();
-                if (gui.m_player != was) UnityEngine.Object.Destroy(gui.m_player.gameObject);
-                gui.m_player = was;
                 Gone(chest);
                 Undo(back, on);
             }
@@ -466,21 +479,22 @@ namespace UltimateQOL.Tests
             Action back = Spot(at);
             Action on = Set(Cfg.RenameContainers, true);
             Container chest = Chest(at + Vector3.right * 2f);
-            TextInput input = new GameObject("input").AddComponent<TextInput>();
+            TextInput input = TextInput.instance;
             try
             {
                 HostSession.Frames(1);
                 At(Me.GetInventory(), Gear("$item_hammer", ItemType.Tool), 0, 0);
 
-                Assert.True(chest.Interact(Me, false, true));
-                Assert.NotNull(input.m_queuedSign);
-                input.m_queuedSign.SetText("Ore <b>box</b>");
+                Assert.True(Me.Interact(chest.gameObject, false, true));
+                Assert.True(input.m_panel.activeSelf);
+                input.m_inputField.text = "Ore <b>box</b>";
+                input.OnEnter();
 
                 Assert.Equal("Ore bbox/b", chest.GetComponent<ZNetView>().GetZDO().GetString("Cynotix.UQ.ChestName", ""));
                 Assert.Contains("Ore bbox/b", chest.GetHoverText());
                 Assert.False(InventoryGui.IsVisible());
             }
-            finally { Gone(chest, input); Undo(back, on); }
+            finally { input.Hide(); Gone(chest); Undo(back, on); }
         }
 
         [Fact]
@@ -490,15 +504,22 @@ namespace UltimateQOL.Tests
             Vector3 at = new Vector3(2000f, 0f, 0f);
             Action back = Spot(at);
             Action on = Set(Cfg.RenameContainers, true);
-            Container chest = Chest(at + Vector3.right * 10f);
+            Container chest = Chest(at + Vector3.right * 2f);
+            TextInput input = TextInput.instance;
             try
             {
                 HostSession.Frames(1);
-                chest.GetComponent<ChestLabel>().SetText("Far");
+                At(Me.GetInventory(), Gear("$item_hammer", ItemType.Tool), 0, 0);
+
+                // The rename box is opened beside the chest, but OK is pressed 10 m away from it.
+                Assert.True(Me.Interact(chest.gameObject, false, true));
+                Loaded.MovePlayer(at + Vector3.left * 8f);
+                input.m_inputField.text = "Far";
+                input.OnEnter();
 
                 Assert.Equal("", chest.GetComponent<ZNetView>().GetZDO().GetString("Cynotix.UQ.ChestName", ""));
             }
-            finally { Gone(chest); Undo(back, on); }
+            finally { input.Hide(); Gone(chest); Undo(back, on); }
         }
 
         // ---- 8. auto-stack and sort ---------------------------------------------------------
@@ -551,8 +572,18 @@ namespace UltimateQOL.Tests
 
                 Assert.Equal(before + 25, CoinPouch.Amount(Me));
                 Assert.Equal(0, Me.GetInventory().CountItems("$item_coins"));
+
+                // A click on the pouch panel beside the armour panel takes them back out.
+                InventoryGui gui = InventoryGui.instance;
+                gui.Show(null);
+                HostSession.Frames(2);
+                Assert.True(QolUi.ScreenRect(gui.m_player.Find("UQ_CoinPouch"), out Rect pouch));
+                GuiLog.Click(new Vector2(pouch.xMax - 4f, pouch.center.y));
+                HostSession.Frames(1);
+                Assert.Equal(0, CoinPouch.Amount(Me));
+                Assert.Equal(before + 25, Me.GetInventory().CountItems("$item_coins"));
             }
-            finally { CoinPouch.SetAmount(Me, 0); Undo(back, on); }
+            finally { InventoryGui.instance.Hide(); CoinPouch.SetAmount(Me, 0); Undo(back, on); }
         }
 
         // ---- 11. extra slots: rules ----------------------------------------------------------
@@ -584,12 +615,13 @@ namespace UltimateQOL.Tests
             Loaded.Ensure();
             Action back = Spot(new Vector3(2400f, 0f, 0f));
             Action on = Set(Cfg.ExtraSlotsEnabled, true);
-            InventoryGrid grid = new GameObject("grid").AddComponent<InventoryGrid>();
             InventoryGui gui = InventoryGui.instance;
             try
             {
                 Inventory own = Me.GetInventory();
-                grid.m_inventory = own;
+                gui.Show(null);
+                HostSession.Frames(1);
+                InventoryGrid grid = gui.m_playerGrid;
                 ItemDrop.ItemData helmet = At(own, Gear("$item_helmet_a", ItemType.Helmet), 0, own.GetHeight());
                 helmet.m_customData[ExtraSlots.TagKey] = "0";
                 ItemDrop.ItemData wood = At(own, Stack("Wood", 3), 1, 1);
@@ -597,14 +629,14 @@ namespace UltimateQOL.Tests
                 MessageHud.instance.m_shown.Clear();
 
                 // Onto wood: refused, nothing moves.
-                gui.m_dragItem = helmet; gui.m_dragInventory = own; gui.m_dragAmount = 1;
+                gui.SetupDragItem(helmet, own, 1);
                 gui.OnSelectedItem(grid, wood, wood.m_gridPos);
                 Assert.Equal(new Vector2i(0, own.GetHeight()), helmet.m_gridPos);
                 Assert.Equal(new Vector2i(1, 1), wood.m_gridPos);
                 Assert.True(Said("es_wrong"));
 
                 // Onto another helmet: the two swap, and the new one is worn.
-                gui.m_dragItem = helmet; gui.m_dragInventory = own; gui.m_dragAmount = 1;
+                gui.SetupDragItem(helmet, own, 1);
                 gui.OnSelectedItem(grid, other, other.m_gridPos);
                 Assert.Equal(new Vector2i(2, 1), helmet.m_gridPos);
                 Assert.Equal(new Vector2i(0, own.GetHeight()), other.m_gridPos);
@@ -612,7 +644,7 @@ namespace UltimateQOL.Tests
                 Assert.False(helmet.m_customData.ContainsKey(ExtraSlots.TagKey));
                 Assert.True(other.m_equipped);
             }
-            finally { gui.m_dragItem = null; gui.m_dragInventory = null; Gone(grid); Undo(back, on); }
+            finally { gui.Hide(); Undo(back, on); }
         }
 
         [Fact]
@@ -751,14 +783,14 @@ namespace UltimateQOL.Tests
                 Assert.False(box.CanAddItem(wood));
                 grid.m_inventory = box;
                 InventoryGui gui = InventoryGui.instance;
-                gui.m_dragItem = wood; gui.m_dragInventory = own; gui.m_dragAmount = 3;
+                gui.SetupDragItem(wood, own, 3);
                 gui.OnSelectedItem(grid, null, new Vector2i(box.GetWidth() - 1, 0));
 
                 Assert.Equal(0, box.CountItems("$item_wood"));
                 Assert.True(own.ContainsItem(wood));
                 Assert.True(box.CanAddItem(Stack("Stone", 1)));
             }
-            finally { InventoryGui.instance.m_dragItem = null; Loaded.Gone(drawer); Gone(grid); Undo(back, on); }
+            finally { InventoryGui.instance.SetupDragItem(null, null, 1); Loaded.Gone(drawer); Gone(grid); Undo(back, on); }
         }
 
         // ---- 13. auto-pickup modes ------------------------------------------------------------
@@ -815,14 +847,9 @@ namespace UltimateQOL.Tests
             Container cart = Chest(at + Vector3.right * 2f);
             Container chest = Chest(at + Vector3.left * 3f);
             InventoryGui gui = InventoryGui.instance;
-            RectTransform was = gui.m_container;
             try
             {
                 cart.m_wagon = cart.gameObject.AddComponent<Vagon>();
-                RectTransform panel = new GameObject("container", typeof(RectTransform)).GetComponent<RectTransform>();
-                panel.sizeDelta = new Vector2(400f, 200f);
-                panel.position = new Vector3(600f, 400f, 0f);
-                gui.m_container = panel;
                 HostSession.Frames(1);
                 cart.GetInventory().AddItem(Stack("Stone", 6));
                 cart.GetInventory().AddItem(Stack("Wood", 2));
@@ -830,7 +857,9 @@ namespace UltimateQOL.Tests
                 gui.Show(cart, 1);
                 HostSession.Frames(30);
 
-                GuiLog.Press(Translation.T("cu_send"));
+                // The send button is the copy of the armour panel beside the open cart.
+                Assert.True(QolUi.ScreenRect(gui.m_player.Find("UQ_Unload"), out Rect send));
+                GuiLog.Click(new Vector2(send.xMax - 4f, send.center.y));
                 HostSession.Frames(2);
 
                 Assert.Equal(7, chest.GetInventory().CountItems("$item_stone"));
@@ -840,8 +869,6 @@ namespace UltimateQOL.Tests
             finally
             {
                 gui.Hide();
-                if (gui.m_container != was) UnityEngine.Object.Destroy(gui.m_container.gameObject);
-                gui.m_container = was;
                 Gone(cart, chest);
                 Undo(back, on);
             }
