@@ -350,10 +350,10 @@ namespace UltimateQOL
                     if (FitButton(new Rect(x, y, btnW, btnH), Translation.T("boss_rec_reset_yes"),
                                   KindDanger, true, false))
                     {
-                        BossScore.ResetRecords(_bossHash);
-                        // The board is cleared so the loading text shows until Show delivers the
-                        // new board for this boss hash.
+                        // The board is cleared first so the loading text shows until Show delivers
+                        // the new board for this boss hash (on a host, within the call).
                         _confirmReset = false; _board = null;
+                        BossScore.ResetRecords(_bossHash);
                     }
                     if (FitButton(new Rect(x + btnW + 8f * s, y, btnW, btnH), Translation.T("boss_rec_cancel"),
                                   KindNeutral, true, false)) _confirmReset = false;

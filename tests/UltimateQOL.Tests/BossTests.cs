@@ -947,14 +947,7 @@ namespace UltimateQOL.Tests
                     GuiLog.Press(Translation.T("boss_rec_reset"));
                     HostSession.Frames(2);
                     GuiLog.Press(Translation.T("boss_rec_reset_yes"));
-                    HostSession.Frames(2);
-                    GuiLog.Press(Translation.T("close"));
-                    HostSession.Frames(15);
-                    Assert.False(BossRecordsPanel.IsOpen);
-                    Input.PressKey(KeyCode.LeftAlt);
-                    HostSession.Frames(1);
-                    me.Interact(altarGo, false, false);
-                    HostSession.Frames(2);
+                    HostSession.Frames(3);
                     Assert.True(Drawn(Translation.T("boss_rec_none")));
                     Assert.False(Drawn(name));
                 }
