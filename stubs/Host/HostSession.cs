@@ -266,6 +266,13 @@ namespace Host
                 hud.m_foodTime[i] = Text("foodtime", slot);
             }
 
+            // One weather, clear, in every biome.
+            EnvMan env = Main.GetComponent<EnvMan>();
+            EnvSetup clear = new EnvSetup { m_name = "Clear", m_fogDensityDay = 0.002f, m_fogDensityNight = 0.002f };
+            env.m_environments.Add(clear);
+            foreach (Heightmap.Biome biome in Enum.GetValues(typeof(Heightmap.Biome)))
+                env.m_biomes.Add(new BiomeSector { Biome = biome, m_environments = { new EnvEntry { m_environment = "Clear", m_env = clear } } });
+
             EnemyHud enemies = Main.GetComponent<EnemyHud>();
             enemies.m_baseHud = Plate("BaseHud");
             enemies.m_baseHudBoss = Plate("BaseHudBoss");

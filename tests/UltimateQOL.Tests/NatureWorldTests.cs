@@ -86,8 +86,7 @@ namespace UltimateQOL.Tests
             EnvSetup rain = new EnvSetup { m_name = "Rain", m_isWet = true };
             EnvSetup misty = new EnvSetup { m_name = "Misty" };
             EnvSetup snow = new EnvSetup { m_name = "Snow", m_isFreezing = true, m_snowBuildup = 1f };
-            EnvSetup clear = new EnvSetup { m_name = "Clear" };
-            EnvMan.instance.m_environments.Add(clear);
+            EnvSetup clear = EnvMan.instance.m_environments.Find(e => e.m_name == "Clear");
             BiomeSector swamp = new BiomeSector { Biome = Heightmap.Biome.Swamp };
             swamp.m_environments.Add(new EnvEntry { m_environment = "Rain", m_env = rain });
             swamp.m_environments.Add(new EnvEntry { m_environment = "Misty", m_env = misty });
@@ -118,7 +117,6 @@ namespace UltimateQOL.Tests
                 ZoneSystem.instance.RemoveGlobalKey("defeated_queen");
                 ZoneSystem.instance.RemoveGlobalKey("defeated_bonemass");
                 ZoneSystem.instance.RemoveGlobalKey("defeated_frozenking_p3");
-                EnvMan.instance.m_environments.Remove(clear);
                 UnityEngine.Object.Destroy(mistGo);
                 HostSession.Frames(1);
             }

@@ -1158,8 +1158,6 @@ namespace UltimateQOL.Tests
             Me();
             List<string> console = global::Console.instance.m_chatBuffer;
             bool fog = NjordSea.ForceFog;
-            EnvSetup weather = EnvMan.instance.m_currentEnv;
-            EnvMan.instance.m_currentEnv = new EnvSetup { m_name = "Clear", m_fogDensityDay = 0.002f, m_fogDensityNight = 0.002f };
             float step = Time.frameStep;
             Time.frameStep = 0.5f;
             try
@@ -1177,6 +1175,7 @@ namespace UltimateQOL.Tests
                     HostSession.Frames(14);
                     Assert.False(NjordSea.ForceFog);
                     Assert.Contains(console, l => l.Contains("fog back to normal"));
+                    // Back to the host's clear weather's own fog.
                     Assert.Equal(0.002f, RenderSettings.fogDensity, 4);
 
                     console.Clear();
@@ -1184,7 +1183,7 @@ namespace UltimateQOL.Tests
                     Assert.Contains(console, l => l.Contains("ultimateqol_njord fog | bolt"));
                 }
             }
-            finally { Time.frameStep = step; NjordSea.ForceFog = fog; EnvMan.instance.m_currentEnv = weather; }
+            finally { Time.frameStep = step; NjordSea.ForceFog = fog; }
         }
 
         [Fact]
