@@ -30,6 +30,16 @@ namespace UltimateQOL.Tests
             return shield;
         }
 
+        private static ItemDrop.ItemData Bow(Attack attack)
+        {
+            ItemDrop.ItemData bow = new ItemDrop.ItemData();
+            bow.m_shared.m_name = "$item_bow_test";
+            bow.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Bow;
+            bow.m_shared.m_skillType = Skills.SkillType.Bows;
+            if (attack != null) bow.m_shared.m_attack = attack;
+            return bow;
+        }
+
         private static HitData Blunt(float damage)
         {
             HitData hit = new HitData();
@@ -248,11 +258,7 @@ namespace UltimateQOL.Tests
             GameObject arrow = new GameObject("TestArrowProjectile");
             arrow.transform.SetParent(HostSession.Prefabs.transform);
             arrow.AddComponent<Projectile>().m_gravity = 2f;
-            ItemDrop.ItemData bow = new ItemDrop.ItemData();
-            bow.m_shared.m_name = "$item_bow_test";
-            bow.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Bow;
-            bow.m_shared.m_skillType = Skills.SkillType.Bows;
-            bow.m_shared.m_attack = new Attack { m_attackProjectile = arrow, m_projectileVel = 20f, m_attackStamina = 0f };
+            ItemDrop.ItemData bow = Bow(new Attack { m_attackProjectile = arrow, m_projectileVel = 20f, m_attackStamina = 0f });
             ItemDrop.ItemData old = me.m_rightItem;
             me.m_rightItem = bow;
             Projectile shot = null;
@@ -277,11 +283,7 @@ namespace UltimateQOL.Tests
         public void Archery_RunWhileDrawingTheBow_OnlyWithTheSetting()
         {
             Player me = Me();
-            ItemDrop.ItemData bow = new ItemDrop.ItemData();
-            bow.m_shared.m_name = "$item_bow_test";
-            bow.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Bow;
-            bow.m_shared.m_skillType = Skills.SkillType.Bows;
-            bow.m_shared.m_attack = new Attack { m_bowDraw = true, m_attackStamina = 0f };
+            ItemDrop.ItemData bow = Bow(new Attack { m_bowDraw = true, m_attackStamina = 0f });
             ItemDrop.ItemData old = me.m_rightItem;
             me.m_rightItem = bow;
             try
@@ -309,10 +311,7 @@ namespace UltimateQOL.Tests
         public void Archery_AmmoSwitchKeyEquipsTheNextArrowsAndKeepsTheBow()
         {
             Player me = Me();
-            ItemDrop.ItemData bow = new ItemDrop.ItemData();
-            bow.m_shared.m_name = "$item_bow_test";
-            bow.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Bow;
-            bow.m_shared.m_skillType = Skills.SkillType.Bows;
+            ItemDrop.ItemData bow = Bow(null);
             bow.m_shared.m_ammoType = "$ammo_arrows";
             Inventory inv = me.GetInventory();
             inv.AddItem(bow);
@@ -348,10 +347,7 @@ namespace UltimateQOL.Tests
             GameObject arrow = new GameObject("TestArrowProjectile");
             arrow.transform.SetParent(HostSession.Prefabs.transform);
             arrow.AddComponent<Projectile>();
-            ItemDrop.ItemData bow = new ItemDrop.ItemData();
-            bow.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Bow;
-            bow.m_shared.m_skillType = Skills.SkillType.Bows;
-            bow.m_shared.m_attack = new Attack { m_attackProjectile = arrow, m_projectileVel = 20f, m_projectileAccuracy = 0f, m_attackStamina = 0f };
+            ItemDrop.ItemData bow = Bow(new Attack { m_attackProjectile = arrow, m_projectileVel = 20f, m_projectileAccuracy = 0f, m_attackStamina = 0f });
             ItemDrop.ItemData old = me.m_rightItem;
             me.m_rightItem = bow;
             GameObject boar = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Boar"), new Vector3(0f, 0f, 6f), Quaternion.identity);
