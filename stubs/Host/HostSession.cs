@@ -97,8 +97,9 @@ namespace Host
         }
 
         // The scene's windows on a 1920x1080 screen: the inventory (the player panel with its grid of cells and the
-        // Armor and Weight panels over its right edge, the container panel below it, shown while a container is
-        // open), the text input dialog and the hotbar with its cells' amount texts.
+        // Armor and Weight panels over its right edge, the container panel with its grid below it, shown while a
+        // container is open, and the crafting panel on their left), the text input dialog and the hotbar with its
+        // cells' amount texts.
         private static void Windows()
         {
             InventoryGui gui = Main.GetComponent<InventoryGui>();
@@ -113,7 +114,12 @@ namespace Host
             gui.m_playerGrid = grid.gameObject.AddComponent<InventoryGrid>();
             gui.m_playerGrid.m_elementPrefab = cell.gameObject;
             gui.m_container = Panel("Container", Main.transform, new Vector2(700f, 470f), new Vector2(690f, 300f));
+            RectTransform chest = Panel("ContainerGrid", gui.m_container, new Vector2(-330f, 125f), new Vector2(560f, 210f));
+            chest.pivot = new Vector2(0f, 1f);
+            gui.m_containerGrid = chest.gameObject.AddComponent<InventoryGrid>();
+            gui.m_containerGrid.m_elementPrefab = cell.gameObject;
             gui.m_container.gameObject.SetActive(false);
+            gui.m_crafting = Panel("Crafting", Main.transform, new Vector2(180f, 650f), new Vector2(330f, 660f));
 
             TextInput input = Main.AddComponent<TextInput>();
             input.m_panel = Panel("TextInput", Main.transform, new Vector2(960f, 540f), new Vector2(600f, 200f)).gameObject;

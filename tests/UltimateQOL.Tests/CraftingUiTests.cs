@@ -62,16 +62,12 @@ namespace UltimateQOL.Tests
             return r;
         }
 
-        // The inventory open on the craft tab, with a crafting panel on screen.
+        // The inventory open on its craft tab, as the game opens it.
         private InventoryGui CraftPanel()
         {
             InventoryGui gui = InventoryGui.instance;
-            RectTransform was = gui.m_crafting;
-            bool upgrade = gui.m_upgradeTab;
-            gui.m_crafting = UiRect("Crafting", new Vector2(500f, 600f), new Vector3(900f, 500f, 0f));
-            gui.m_upgradeTab = false;
             gui.Show(null);
-            _undo.Add(() => { gui.Hide(); gui.m_crafting = was; gui.m_upgradeTab = upgrade; });
+            _undo.Add(gui.Hide);
             return gui;
         }
 

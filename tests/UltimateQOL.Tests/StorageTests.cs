@@ -811,7 +811,7 @@ namespace UltimateQOL.Tests
             Action back = Spot(at);
             Action on = Set(Cfg.DrawersOn, true);
             GameObject drawer = null;
-            InventoryGrid grid = new GameObject("grid").AddComponent<InventoryGrid>();
+            InventoryGui gui = InventoryGui.instance;
             try
             {
                 HostSession.Frames(200);
@@ -824,18 +824,19 @@ namespace UltimateQOL.Tests
                 Assert.True(box.AddItem(Stack("Stone", 5)));
                 Inventory own = Me.GetInventory();
                 ItemDrop.ItemData wood = At(own, Stack("Wood", 3), 0, 1);
-
                 Assert.False(box.CanAddItem(wood));
-                grid.m_inventory = box;
-                InventoryGui gui = InventoryGui.instance;
-                gui.SetupDragItem(wood, own, 3);
-                gui.OnSelectedItem(grid, null, new Vector2i(box.GetWidth() - 1, 0));
+
+                // Opened as the use key opens it, then the wood picked up and dropped on a free cell of the drawer's grid.
+                Assert.True(Me.Interact(drawer, false, false));
+                HostSession.Frames(1);
+                gui.OnSelectedItem(gui.m_playerGrid, wood, wood.m_gridPos);
+                gui.OnSelectedItem(gui.m_containerGrid, null, new Vector2i(box.GetWidth() - 1, 0));
 
                 Assert.Equal(0, box.CountItems("$item_wood"));
                 Assert.True(own.ContainsItem(wood));
                 Assert.True(box.CanAddItem(Stack("Stone", 1)));
             }
-            finally { InventoryGui.instance.SetupDragItem(null, null, 1); Loaded.Gone(drawer); Gone(grid); Undo(back, on); }
+            finally { gui.Hide(); Loaded.Gone(drawer); Undo(back, on); }
         }
 
         // ---- 13. auto-pickup modes ------------------------------------------------------------
