@@ -473,6 +473,9 @@ namespace UltimateQOL.Tests
             Click(T("mm_look"));
             // A press goes to the first "+" not yet pressed in the frame: one click each, down to the attack speed's.
             int row = GuiLog.Controls.FindIndex(c => c.Text == T("ie_at_spd"));
+            // The attack rows stand under their own group's header.
+            int head = GuiLog.Controls.FindLastIndex(row, c => c.Kind == "Label" && c.Text != null && c.Text.Any(char.IsLetter) && c.Text == c.Text.ToUpperInvariant());
+            Assert.Equal("PRIMARY ATTACK", GuiLog.Controls[head].Text);
             int plus = GuiLog.Controls.FindIndex(row, c => c.Kind == "Button" && c.Text == "+");
             for (int i = 0; i <= plus; i++) if (GuiLog.Controls[i].Kind == "Button" && GuiLog.Controls[i].Text == "+") GuiLog.Press("+");
             HostSession.Frames(2);
