@@ -246,25 +246,28 @@ public class ZDOMan
     {
         int count = pkg.ReadInt();
         ZPackage body = pkg.ReadPackage();
-        for (int i = 0; i < count; i++)
+        for (int i = 0; i < count; i++) ReadZDO(body);
+    }
+
+    // One ZDO as sent or saved (id, owner, values): a new one joins this ZDOMan, a known one takes the values.
+    private void ReadZDO(ZPackage body)
+    {
+        ZDOID id = body.ReadZDOID();
+        long owner = body.ReadLong();
+        ZDO zdo = GetZDO(id);
+        bool isNew = zdo == null;
+        if (isNew) zdo = new ZDO(id, Vector3.zero);
+        zdo.Deserialize(body);
+        zdo.SetOwnerInternal(owner);
+        if (isNew)
         {
-            ZDOID id = body.ReadZDOID();
-            long owner = body.ReadLong();
-            ZDO zdo = GetZDO(id);
-            bool isNew = zdo == null;
-            if (isNew) zdo = new ZDO(id, Vector3.zero);
-            zdo.Deserialize(body);
-            zdo.SetOwnerInternal(owner);
-            if (isNew)
-            {
-                m_objectsByID[id] = zdo;
-                AddToSector(zdo);
-                AddIfPortal(zdo, zdo.GetPrefab());
-            }
-            else
-            {
-                ZDOSectorInvalidated(zdo);
-            }
+            m_objectsByID[id] = zdo;
+            AddToSector(zdo);
+            AddIfPortal(zdo, zdo.GetPrefab());
+        }
+        else
+        {
+            ZDOSectorInvalidated(zdo);
         }
     }
 
@@ -353,16 +356,6 @@ public class ZDOMan
     // Reads a written world back into this ZDOMan.
     public void Load(ZPackage pkg)
     {
-        for (int n = pkg.ReadInt(); n > 0; n--)
-        {
-            ZDOID id = pkg.ReadZDOID();
-            long owner = pkg.ReadLong();
-            ZDO zdo = new ZDO(id, Vector3.zero);
-            zdo.Deserialize(pkg);
-            zdo.SetOwnerInternal(owner);
-            m_objectsByID[id] = zdo;
-            AddToSector(zdo);
-            AddIfPortal(zdo, zdo.GetPrefab());
-        }
+        for (int n = pkg.ReadInt(); n > 0; n--) ReadZDO(pkg);
     }
 }
