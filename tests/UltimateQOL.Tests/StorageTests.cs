@@ -500,7 +500,7 @@ namespace UltimateQOL.Tests
         // ---- 6. chest names -----------------------------------------------------------------
 
         [Fact]
-        public void ShiftUseWithAHammerRenamesTheChestThroughTheServer()
+        public void ShiftUseWithAHammerRenamesTheChestThroughTheServer_NotFromFarAway()
         {
             Loaded.Ensure();
             Vector3 at = new Vector3(1900f, 0f, 0f);
@@ -521,31 +521,13 @@ namespace UltimateQOL.Tests
                 Assert.Equal("Ore bbox/b", chest.GetComponent<ZNetView>().GetZDO().GetString("Cynotix.UQ.ChestName", ""));
                 Assert.Contains("Ore bbox/b", chest.GetHoverText());
                 Assert.False(InventoryGui.IsVisible());
-            }
-            finally { input.Hide(); Gone(chest); Undo(back, on); }
-        }
 
-        [Fact]
-        public void RenameFromFarAwayIsRefused()
-        {
-            Loaded.Ensure();
-            Vector3 at = new Vector3(2000f, 0f, 0f);
-            Action back = Spot(at);
-            Action on = Set(Cfg.RenameContainers, true);
-            Container chest = Chest(at + Vector3.right * 2f);
-            TextInput input = TextInput.instance;
-            try
-            {
-                HostSession.Frames(1);
-                At(Me.GetInventory(), Gear("$item_hammer", ItemType.Tool), 0, 0);
-
-                // The rename box is opened beside the chest, but OK is pressed 10 m away from it.
+                // The rename box is opened beside the chest, but OK pressed 10 m away from it is refused.
                 Assert.True(Me.Interact(chest.gameObject, false, true));
                 Loaded.MovePlayer(at + Vector3.left * 8f);
                 input.m_inputField.text = "Far";
                 input.OnEnter();
-
-                Assert.Equal("", chest.GetComponent<ZNetView>().GetZDO().GetString("Cynotix.UQ.ChestName", ""));
+                Assert.Equal("Ore bbox/b", chest.GetComponent<ZNetView>().GetZDO().GetString("Cynotix.UQ.ChestName", ""));
             }
             finally { input.Hide(); Gone(chest); Undo(back, on); }
         }
