@@ -1927,7 +1927,8 @@ namespace UltimateQOL
             while (_waitNext < Waiting.Count && (handled == 0 || Now() - start < budget))
             {
                 HarvestJob job = Waiting[_waitNext];
-                bool gone = job.Pick == null || job.View == null || !job.View.IsValid();
+                // The picked object itself: its collider stands until it is gone, and would refuse the replant.
+                bool gone = job.Pick == null;
                 if (!gone && Time.time - job.PickedAt < ReplantWait) break;
                 _waitNext++;
                 handled++;

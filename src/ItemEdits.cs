@@ -870,6 +870,10 @@ namespace UltimateQOL
             }
         }
 
+        // Whether the list changes this setting of the item now
+        internal static bool Changes(ItemDrop.ItemData.SharedData sh, string code)
+            { Dictionary<string, float> original; return Original.TryGetValue(sh, out original) && original.ContainsKey(code); }
+
         // The game's own value of a setting, even while it is changed
         internal static float OriginalValue(ItemDrop.ItemData.SharedData sh, FieldSpec s)
         {

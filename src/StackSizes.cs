@@ -53,7 +53,9 @@ namespace UltimateQOL
                 GameObject prefab = db.m_items[i];
                 ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
                 ItemDrop.ItemData.SharedData shared = drop != null && drop.m_itemData != null ? drop.m_itemData.m_shared : null;
-                if (shared == null) continue;
+                // An item given its own stack size in the item editor keeps it while that edit stands. It is
+                // skipped before its size is first recorded, so an edit applied at the start is not taken as the game's.
+                if (shared == null || ItemEdits.Changes(shared, "stk")) continue;
                 int vanilla;
                 if (!Original.TryGetValue(shared, out vanilla)) { vanilla = shared.m_maxStackSize; Original[shared] = vanilla; }
                 if (vanilla <= 1) continue;

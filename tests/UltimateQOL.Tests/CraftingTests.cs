@@ -396,27 +396,34 @@ namespace UltimateQOL.Tests
         }
 
         // Job 11: the item list changes an item's shared data (a weight, a stack size, a yes/no) and
-        // puts the game's values back when the entry is removed.
+        // puts the game's values back when the entry is removed; an edited stack size holds beside the stack size setting.
         [Fact]
         public void ItemChanges_ChangeSharedItemData_ThenRestore()
         {
             Set(Cfg.MmOn, true);
-            ItemDrop.ItemData.SharedData stone = Drop("Stone").m_itemData.m_shared;
+            ItemDrop.ItemData.SharedData stone = Drop("Stone").m_itemData.m_shared, wood = Drop("Wood").m_itemData.m_shared;
             float weight = stone.m_weight;
-            int stack = stone.m_maxStackSize;
+            int stack = stone.m_maxStackSize, woodStack = wood.m_maxStackSize;
             bool teleport = stone.m_teleportable;
 
             Set(Cfg.ItemChanges, "Stone|wt=5.5,stk=120,tp=0,nope=3");
-            HostSession.Frames(1);
+            // The materials' stack size setting, changed meanwhile, scales the other items and leaves the edited one.
+            Set(Cfg.StackMaterials, 200);
+            HostSession.Frames(3 * 60);
             Assert.Equal(5.5f, stone.m_weight);
             Assert.Equal(120, stone.m_maxStackSize);
             Assert.False(stone.m_teleportable);
+            Assert.Equal(2 * woodStack, wood.m_maxStackSize);
 
+            // Without the edit, the setting's stack size comes back.
             Cfg.ItemChanges.Entry.BoxedValue = "";
-            HostSession.Frames(1);
+            HostSession.Frames(3 * 60);
             Assert.Equal(weight, stone.m_weight);
-            Assert.Equal(stack, stone.m_maxStackSize);
+            Assert.Equal(2 * stack, stone.m_maxStackSize);
             Assert.Equal(teleport, stone.m_teleportable);
+            // The game's stacks again for later tests.
+            Cfg.StackMaterials.Entry.BoxedValue = 100;
+            HostSession.Frames(3 * 60);
         }
 
 

@@ -492,9 +492,8 @@ namespace UltimateQOL.Tests
             {
                 GameObject p = Known("Pickable_Turnipx", typeof(Pickable), typeof(BoxCollider));
                 p.GetComponent<Pickable>().m_itemPrefab = turnip;
-                // On the item layer: on a planting-space layer the picked crop's collider, which stays until the frame
-                // ends, would refuse the replant made in the frame it is picked.
-                p.layer = LayerMask.NameToLayer("item");
+                // On the Default layer, where a crop stands among the planting-space layers.
+                p.layer = LayerMask.NameToLayer("Default");
                 GameObject sapling = Known("sapling_turnipx", typeof(Piece), typeof(Plant));
                 sapling.GetComponent<Plant>().m_grownPrefabs = new[] { p };
                 sapling.GetComponent<Plant>().m_growRadius = 0.5f;

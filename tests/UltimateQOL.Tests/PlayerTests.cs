@@ -1111,6 +1111,9 @@ namespace UltimateQOL.Tests
                 {
                     HostSession.Frames(1);
                     Assert.Equal(me.m_baseStamina + 30f, me.m_maxStamina);
+                    float hp, stamina, eitr;
+                    me.GetTotalFoodValue(out hp, out stamina, out eitr);
+                    Assert.Equal(me.m_health + 20f, hp);
                 }
             }
             finally { Time.frameStep = step; me.m_foods.Clear(); }

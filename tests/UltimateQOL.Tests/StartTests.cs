@@ -68,6 +68,17 @@ namespace UltimateQOL.Tests
                 }
                 Assert.Equal(27f, Cfg.StorageRange.Value);
                 Assert.True(Cfg.Version > version);
+
+                // An outside edit within the 3 s after an own save differs from that save, so it is read too.
+                Cfg.StorageRange.Entry.BoxedValue = 21f;
+                HostSession.Frames(2);
+                File.WriteAllText(path, File.ReadAllText(path).Replace("StorageRange = 21\n", "StorageRange = 24\n"));
+                for (int i = 0; i < 40 && Cfg.StorageRange.Value != 24f; i++)
+                {
+                    Thread.Sleep(20);
+                    HostSession.Frames(2);
+                }
+                Assert.Equal(24f, Cfg.StorageRange.Value);
             }
             finally { Cfg.StorageRange.Entry.BoxedValue = old; }
         }

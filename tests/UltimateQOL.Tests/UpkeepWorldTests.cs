@@ -391,6 +391,13 @@ namespace UltimateQOL.Tests
             Cfg.FireShadowDist.Entry.BoxedValue = 0;
             HostSession.Frames(30);
             Assert.Equal(40f, torch.m_shadowDistance);
+
+            // The other way round: the server's distance is the shorter one.
+            Cfg.FireShadowDist.Entry.BoxedValue = 15;
+            Cfg.PfFireShadow.Entry.BoxedValue = 30;
+            Cfg.PfOn.Entry.BoxedValue = true;
+            HostSession.Frames(30);
+            Assert.Equal(15f, torch.m_shadowDistance);
         }
 
         // ---------------------------------------------------------------- 8. performance profiles
