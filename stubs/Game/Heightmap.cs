@@ -65,10 +65,12 @@ public class Heightmap : MonoBehaviour
         return null;
     }
 
+    // Where no tile lies, the world generator's biome (the game has a tile everywhere near the player).
     public static Biome FindBiome(Vector3 point)
     {
         Heightmap hm = FindHeightmap(point);
-        return hm != null ? hm.GetBiome(point, 0.02f, false) : Biome.None;
+        if (hm != null) return hm.GetBiome(point, 0.02f, false);
+        return WorldGenerator.instance != null ? WorldGenerator.instance.GetBiome(point) : Biome.None;
     }
 
     public Biome GetBiome(Vector3 point, float oceanLevel = 0.02f, bool waterAlwaysOcean = false)

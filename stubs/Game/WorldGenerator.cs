@@ -1,4 +1,5 @@
-// Stand-in for the game's WorldGenerator: answers the biome and ground height of any point of the world.
+// Stand-in for the game's WorldGenerator: answers the biome and ground height of any point of the world: flat land,
+// and one sea east of the start.
 using UnityEngine;
 
 public class WorldGenerator
@@ -6,6 +7,10 @@ public class WorldGenerator
     public static WorldGenerator instance;
 
     public World m_world;
+
+    // Stand-in world shape: the sea, a square of open deep water (centre and half its side).
+    public Vector3 m_seaCenter = new Vector3(600f, 0f, 0f);
+    public float m_seaHalfSize = 350f;
 
     public WorldGenerator(World world)
     {
@@ -17,16 +22,25 @@ public class WorldGenerator
         instance = new WorldGenerator(world);
     }
 
-    // The biome of the terrain tile at the point; open land counts as meadows.
+    // The biome of the terrain tile at the point; elsewhere the sea is ocean and open land counts as meadows.
     public Heightmap.Biome GetBiome(Vector3 point)
     {
-        Heightmap.Biome biome = Heightmap.FindBiome(point);
-        return biome != Heightmap.Biome.None ? biome : Heightmap.Biome.Meadows;
+        Heightmap hm = Heightmap.FindHeightmap(point);
+        if (hm != null) return hm.GetBiome(point);
+        return InSea(point.x, point.z) ? Heightmap.Biome.Ocean : Heightmap.Biome.Meadows;
     }
 
+    // The land lies at the zone system's ground height, the sea floor 40 m under the water.
     public float GetHeight(float x, float z)
     {
-        return ZoneSystem.instance != null ? ZoneSystem.instance.GetGroundHeight(new Vector3(x, 0f, z)) : 0f;
+        ZoneSystem zones = ZoneSystem.instance;
+        if (zones == null) return 0f;
+        return InSea(x, z) ? zones.m_waterLevel - 40f : zones.m_groundHeight;
+    }
+
+    private bool InSea(float x, float z)
+    {
+        return Mathf.Abs(x - m_seaCenter.x) <= m_seaHalfSize && Mathf.Abs(z - m_seaCenter.z) <= m_seaHalfSize;
     }
 
     public static bool IsAshlands(float x, float z)

@@ -45,6 +45,8 @@ public class ZoneSystem : MonoBehaviour
         public string m_icon;
         public Vector3 m_position;
         public bool m_placed = true;
+        // What the zone spawns there when it first loads (unplaced until then).
+        public GameObject m_prefab;
     }
 
     public const float c_ZoneSize = 64f;
@@ -109,32 +111,43 @@ public class ZoneSystem : MonoBehaviour
         return false;
     }
 
-    // Loads one zone if it is not yet loaded; true when it was loaded now.
+    // Loads one zone if it is not yet loaded; true when it was loaded now. The locations not yet placed in it spawn.
     public bool PokeLocalZone(Vector2s zone)
     {
-        return m_loadedZones.Add(zone);
+        if (!m_loadedZones.Add(zone)) return false;
+        foreach (LocationInstance loc in m_locationInstances)
+            if (!loc.m_placed && loc.m_prefab != null && GetZone(loc.m_position) == zone) SpawnLocation(loc);
+        return true;
     }
 
-    // ---- height (flat ground at m_groundHeight) ----
+    // The location's objects at its place; a dungeon among them builds its rooms.
+    public void SpawnLocation(LocationInstance loc)
+    {
+        loc.m_placed = true;
+        GameObject go = Instantiate(loc.m_prefab, loc.m_position, Quaternion.identity);
+        foreach (DungeonGenerator dg in go.GetComponentsInChildren<DungeonGenerator>()) dg.Generate(SpawnMode.Full);
+    }
+
+    // ---- height (the world generator's: flat ground at m_groundHeight, the sea floor under the sea) ----
     public float GetGroundHeight(Vector3 p)
     {
-        return m_groundHeight;
+        return WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(p.x, p.z) : m_groundHeight;
     }
 
     public bool GetGroundHeight(Vector3 p, out float height)
     {
-        height = m_groundHeight;
+        height = GetGroundHeight(p);
         return true;
     }
 
     public float GetSolidHeight(Vector3 p)
     {
-        return m_groundHeight;
+        return GetGroundHeight(p);
     }
 
     public bool FindFloor(Vector3 p, out float height)
     {
-        height = m_groundHeight;
+        height = GetGroundHeight(p);
         return true;
     }
 

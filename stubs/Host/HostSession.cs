@@ -58,6 +58,7 @@ namespace Host
             List<GameObject> prefabs = new List<GameObject>(items) { Chest(), Creature("Boar", "$enemy_boar") };
             prefabs.AddRange(BuildSources());
             prefabs.Add(Creature("Neck", "$enemy_neck"));
+            WorldParts(items, prefabs);
 
             ZNet.SetServer(true, false, "Local", "", new World { m_name = "Local", m_uid = 1 });
             Main = new GameObject("_GameMain");
@@ -82,8 +83,11 @@ namespace Host
             Main.AddComponent<StoreGui>().m_coinPrefab = items[3].GetComponent<ItemDrop>();
             SceneParts();
             Windows();
+            Land();
             Main.SetActive(true);
             EngineLoop.Step();
+            // The start's area loads before the player comes, as behind the game's loading screen.
+            while (ZoneSystem.instance.CreateLocalZones()) { }
             GameObject player = new GameObject("Player");
             player.transform.SetParent(Prefabs.transform);
             player.AddComponent<ZNetView>();
@@ -91,9 +95,84 @@ namespace Host
             player.AddComponent<ZSyncTransform>();
             player.AddComponent<Player>().m_faction = Character.Faction.Players;
             player.AddComponent<PlayerController>();
+            PlayerParts(player);
             Game.instance.m_playerPrefab = player;
             Game.instance.SpawnPlayer(Vector3.zero, false);
             EngineLoop.Step();
+        }
+
+        // The world's prefabs around the creatures: the boar's body (a ragdoll that drops its loot), its loot (raw meat,
+        // leather scraps), its steps; the player's grave.
+        private static void WorldParts(List<GameObject> items, List<GameObject> prefabs)
+        {
+            GameObject meat = Item("RawMeat", "$item_meat_raw", 20, 0.5f), leather = Item("LeatherScraps", "$item_leatherscraps", 50, 0.5f);
+            items.AddRange(new[] { meat, leather });
+            GameObject body = new GameObject("boar_ragdoll");
+            body.transform.SetParent(Prefabs.transform);
+            body.AddComponent<ZNetView>();
+            body.AddComponent<Ragdoll>();
+            GameObject boar = prefabs.Find(p => p.name == "Boar");
+            boar.GetComponent<Character>().m_deathEffects.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = body } };
+            CharacterDrop drop = boar.AddComponent<CharacterDrop>();
+            drop.m_drops.Add(new CharacterDrop.Drop { m_prefab = meat, m_amountMin = 1, m_amountMax = 2 });
+            drop.m_drops.Add(new CharacterDrop.Drop { m_prefab = leather, m_amountMin = 1, m_amountMax = 2 });
+            boar.AddComponent<FootStep>().m_effects.Add(Steps());
+
+            GameObject grave = new GameObject("Player_tombstone");
+            grave.transform.SetParent(Prefabs.transform);
+            grave.AddComponent<ZNetView>();
+            Container chest = grave.AddComponent<Container>();
+            chest.m_name = "$piece_tombstone";
+            chest.m_width = 8;
+            chest.m_height = 4;
+            grave.AddComponent<TombStone>();
+
+            prefabs.AddRange(new[] { meat, leather, body, grave });
+        }
+
+        // A step: its sound and its dust.
+        private static FootStep.StepEffect Steps()
+        {
+            GameObject sound = new GameObject("sfx_footstep"), dust = new GameObject("vfx_footstep_dust");
+            sound.transform.SetParent(Prefabs.transform);
+            dust.transform.SetParent(Prefabs.transform);
+            return new FootStep.StepEffect { m_effectPrefabs = new[] { sound, dust } };
+        }
+
+        // The parts of the player's body: what it shows in its hands and on its back, its steps, its physics body, the
+        // grave it leaves.
+        private static void PlayerParts(GameObject player)
+        {
+            player.AddComponent<VisEquipment>();
+            player.AddComponent<FootStep>().m_effects.Add(Steps());
+            player.AddComponent<Rigidbody>();
+            player.GetComponent<Player>().m_tombstone = ZNetScene.instance.GetPrefab("Player_tombstone");
+        }
+
+        // The land: flat ground (a terrain collider) at the start's height over the area loaded around it, and one small
+        // dungeon location 80 m east of the start (an entrance, its rooms high above), spawned as its zone loads. The sea
+        // lies farther east (the world generator's).
+        private static void Land()
+        {
+            GameObject ground = new GameObject("Terrain");
+            ground.layer = LayerMask.NameToLayer("terrain");
+            BoxCollider box = ground.AddComponent<BoxCollider>();
+            box.size = new Vector3(320f, 1f, 320f);
+            box.center = new Vector3(0f, -0.5f, 0f);
+
+            GameObject crypt = new GameObject("Crypt2");
+            crypt.transform.SetParent(Prefabs.transform);
+            crypt.AddComponent<Location>();
+            GameObject interior = new GameObject("DG_ForestCrypt");
+            interior.transform.SetParent(crypt.transform);
+            interior.transform.localPosition = new Vector3(0f, 5000f, 0f);
+            interior.AddComponent<ZNetView>();
+            DungeonGenerator dg = interior.AddComponent<DungeonGenerator>();
+            dg.m_minRooms = 3;
+            dg.m_maxRooms = 6;
+            // The scene builds the dungeon again from its ZDO when the player comes back.
+            Main.GetComponent<ZNetScene>().m_prefabs.Add(interior);
+            Main.GetComponent<ZoneSystem>().m_locationInstances.Add(new ZoneSystem.LocationInstance { m_name = "Crypt2", m_position = new Vector3(80f, 0f, 0f), m_placed = false, m_prefab = crypt });
         }
 
         // The scene's windows on a 1920x1080 screen: the inventory (the player panel with its grid of cells and the
@@ -302,7 +381,9 @@ namespace Host
             chat.m_worldTextBase = Rect("WorldText", Prefabs.transform).gameObject;
             Text("Text", chat.m_worldTextBase.transform);
 
-            new GameObject("_GameCamera").AddComponent<GameCamera>();
+            GameObject camera = new GameObject("_GameCamera") { tag = "MainCamera" };
+            camera.AddComponent<Camera>();
+            camera.AddComponent<GameCamera>();
         }
 
         // An enemy plate: its health bar, and the game's star rows of level 2 (one star) and level 3 (two).

@@ -439,7 +439,12 @@ namespace UltimateQOL.Tests
             HostSession.Command(Plugin.ResetDungeonsCommand + " 30");
             Assert.Equal("No loaded dungeon within 30 m.", LastConsoleLine());
 
-            DungeonGenerator near = Dungeon("Crypt2", me.transform.position + new Vector3(20f, 5000f, 0f), out GameObject nearLoot);
+            // The world's dungeon, 80 m east of the start, built as its zone loaded; another 100 m beyond it.
+            DungeonGenerator near = Array.Find(UnityEngine.Object.FindObjectsByType<DungeonGenerator>(FindObjectsSortMode.None), d => d.transform.position == new Vector3(80f, 5000f, 0f));
+            Room[] built = near.GetComponentsInChildren<Room>();
+            Assert.NotEmpty(built);
+            GameObject nearLoot = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Resin"), near.transform.position + new Vector3(2f, 0f, 0f), Quaternion.identity);
+            Loaded.MovePlayer(new Vector3(60f, 0f, 0f));
             DungeonGenerator far = Dungeon("Crypt3", me.transform.position + new Vector3(100f, 5000f, 0f), out GameObject farLoot);
             try
             {
@@ -453,11 +458,12 @@ namespace UltimateQOL.Tests
                 HostSession.Frames(100);
                 // The near one is cleared and built again; the far one is left as it was.
                 Assert.True(nearLoot == null);
+                Assert.All(built, r => Assert.True(r == null));
                 Assert.NotEmpty(near.GetComponentsInChildren<Room>());
                 Assert.False(farLoot == null);
                 Assert.Empty(far.GetComponentsInChildren<Room>());
             }
-            finally { Loaded.Gone(near, far, nearLoot, farLoot); }
+            finally { Loaded.Gone(far, nearLoot, farLoot); }
         }
 
         [Fact]
@@ -502,17 +508,26 @@ namespace UltimateQOL.Tests
                     me.GetInventory().AddItem(helmetPrefab, 1);
                     ItemDrop.ItemData helmet = me.GetInventory().GetAllItems().Find(x => x.m_shared.m_name == shared.m_name);
                     me.EquipItem(helmet);
+                    // Dead far from the start: the grave is left behind when the player comes back there.
+                    Vector3 died = new Vector3(1000f, 0f, 0f);
+                    Loaded.MovePlayer(died);
+                    HostSession.Frames(1);
                     HitData hit = new HitData();
                     hit.m_damage.m_damage = 100000f;
                     me.Damage(hit);
                     Assert.True(me.IsDead());
-                    grave = UnityEngine.Object.FindObjectsByType<TombStone>(FindObjectsSortMode.None)[0];
                     // The game brings the player back ten seconds later.
                     for (int i = 0; i < 1000 && Player.m_localPlayer == me; i++) HostSession.Frames(1);
 
                     Player again = Player.m_localPlayer;
                     Assert.NotSame(me, again);
                     Assert.Equal(0, again.GetInventory().CountItems(shared.m_name));
+                    HostSession.Frames(1);
+                    Assert.Empty(UnityEngine.Object.FindObjectsByType<TombStone>(FindObjectsSortMode.None));
+                    // Back there, the scene builds the grave again with what it holds.
+                    Loaded.MovePlayer(died);
+                    HostSession.Frames(1);
+                    grave = UnityEngine.Object.FindObjectsByType<TombStone>(FindObjectsSortMode.None)[0];
                     grave.m_container.TakeAll(again);
                     HostSession.Frames(1);
                     ItemDrop.ItemData back = again.GetInventory().GetAllItems().Find(x => x.m_shared.m_name == shared.m_name);
@@ -524,7 +539,7 @@ namespace UltimateQOL.Tests
                     Player p = Me();
                     foreach (ItemDrop.ItemData it in p.GetInventory().GetAllItems()) if (it.m_shared.m_name == shared.m_name) p.UnequipItem(it);
                     p.GetInventory().RemoveItem(shared.m_name, 10);
-                    if (grave != null) UnityEngine.Object.Destroy(grave.gameObject);
+                    if (grave != null) Loaded.Gone(grave);
                     HostSession.Frames(1);
                 }
             }

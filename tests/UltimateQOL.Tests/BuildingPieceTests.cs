@@ -584,8 +584,10 @@ namespace UltimateQOL.Tests
             try
             {
                 HostSession.Frames(120);
-                Vector3 at = new Vector3(3f, 0f, -3f);
-                Me.PlacePiece(prefab.GetComponent<Piece>(), at, Quaternion.identity, false);
+                // Placed with the hammer on the flat ground 2 m in front of the player.
+                Vector3 at = new Vector3(0f, 0f, 2f);
+                foreach (Piece.Requirement r in prefab.GetComponent<Piece>().m_resources) Me.GetInventory().AddItem(r.m_resItem.gameObject, r.m_amount);
+                using (Loaded.Building(prefab.GetComponent<Piece>())) Loaded.Place();
                 HostSession.Frames(15);
                 Piece.GetAllPiecesInRadius(at, 0.5f, found);
                 UStoneMono stone = found.Count > 0 ? found[0].GetComponent<UStoneMono>() : null;

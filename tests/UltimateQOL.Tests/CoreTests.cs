@@ -450,13 +450,7 @@ namespace UltimateQOL.Tests
 
         private TombStone Tomb(Vector3 at, long owner)
         {
-            GameObject prefab = new GameObject("core_tombstone");
-            prefab.transform.SetParent(HostSession.Prefabs.transform);
-            prefab.AddComponent<ZNetView>();
-            prefab.AddComponent<Container>();
-            prefab.AddComponent<TombStone>();
-            _made.Add(prefab);
-            GameObject go = UnityEngine.Object.Instantiate(prefab, at, Quaternion.identity);
+            GameObject go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Player_tombstone"), at, Quaternion.identity);
             _made.Add(go);
             TombStone t = go.GetComponent<TombStone>();
             t.Setup("someone", owner);

@@ -637,13 +637,6 @@ namespace UltimateQOL.Tests
         public void APortalNearThePlayerIsPhotographedIntoTheWorldsCacheFolderOnlyWithThePreviewOn()
         {
             Player me = Me();
-            GameObject camGo = null;
-            if (Camera.main == null)
-            {
-                camGo = new GameObject("Main Camera");
-                camGo.tag = "MainCamera";
-                camGo.AddComponent<Camera>();
-            }
             string folder = System.IO.Path.Combine(BepInEx.Paths.CachePath, "UltimateQOL", "PortalPhotos",
                 ZNet.instance.GetWorldUID().ToString(System.Globalization.CultureInfo.InvariantCulture));
             TeleportWorld gate = Portal(me.transform.position + new Vector3(2f, 0f, 0f), "PhotoGate");
@@ -667,7 +660,6 @@ namespace UltimateQOL.Tests
             {
                 ZNetScene.instance.Destroy(gate.gameObject);
                 ZNetScene.instance.Destroy(other.gameObject);
-                if (camGo != null) UnityEngine.Object.Destroy(camGo);
                 HostSession.Frames(1);
                 try { if (System.IO.Directory.Exists(folder)) System.IO.Directory.Delete(folder, true); } catch { }
             }

@@ -123,7 +123,7 @@ namespace UltimateQOL.Tests
                 for (int i = 0; i < 30 && zdo.GetLong(ZDOVars.s_tameLastFeeding, 0L) == 0L; i++) Seconds(5f);
 
                 Assert.NotEqual(0L, zdo.GetLong(ZDOVars.s_tameLastFeeding, 0L));
-                Assert.Equal(2, chest.GetInventory().CountItems("$item_rawmeat"));
+                Assert.Equal(2, chest.GetInventory().CountItems(Food("RawMeat").GetComponent<ItemDrop>().m_itemData.m_shared.m_name));
             }
             finally
             {
@@ -383,12 +383,9 @@ namespace UltimateQOL.Tests
                 p.AddComponent<BoxCollider>();
                 Known(p);
             }
+            // The game's camera, 4 m behind the player, looks at it.
             Pickable flower = Spawn<Pickable>("Pickable_Dandelion");
-            GameObject eye = new GameObject("Camera_test");
-            eye.tag = "MainCamera";
-            eye.AddComponent<Camera>();
-            eye.transform.position = flower.transform.position - new Vector3(0f, 0f, 2f);
-            eye.transform.rotation = Quaternion.identity;
+            Loaded.MovePlayer(flower.transform.position - new Vector3(0f, 0f, 2f));
             try
             {
                 Set(Cfg.RemoveNaturalPlants, true);
@@ -400,6 +397,7 @@ namespace UltimateQOL.Tests
 
                 // A plant not on the list stays.
                 Pickable branch = Spawn<Pickable>("Pickable_Branch");
+                Loaded.MovePlayer(branch.transform.position - new Vector3(0f, 0f, 2f));
                 Seconds(1f, 0.5f);
                 Input.PressKey(KeyCode.Delete);
                 HostSession.Frames(2);
@@ -409,7 +407,6 @@ namespace UltimateQOL.Tests
             finally
             {
                 if (flower != null) ZNetScene.instance.Destroy(flower.gameObject);
-                UnityEngine.Object.Destroy(eye);
                 HostSession.Frames(1);
             }
         }

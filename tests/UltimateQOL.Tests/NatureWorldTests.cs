@@ -211,13 +211,14 @@ namespace UltimateQOL.Tests
                 player.EquipItem(tool);
                 Assert.Same(piece, player.GetSelectedPiece());
                 player.GetInventory().AddItem(berry, 5);
-                // Raspberries grow in the Meadows only: no land there yet, no bush.
+                // Raspberries grow in the Meadows only: none in the Black Forest.
                 Assert.Equal(Heightmap.Biome.Meadows, piece.m_onlyInBiome);
+                land = new GameObject("Heightmap_forest_wild");
+                land.AddComponent<Heightmap>().m_biome = Heightmap.Biome.BlackForest;
                 Loaded.Place();
                 Assert.Equal(5, player.GetInventory().CountItems("$item_raspberry"));
 
-                land = new GameObject("Heightmap_meadows_wild");
-                land.AddComponent<Heightmap>().m_biome = Heightmap.Biome.Meadows;
+                land.GetComponent<Heightmap>().m_biome = Heightmap.Biome.Meadows;
                 Loaded.Place();
                 Assert.Equal(0, player.GetInventory().CountItems("$item_raspberry"));
                 Pickable planted = Assert.Single(Live<Pickable>("RaspberryBush").FindAll(x => x.gameObject != player.m_placementGhost));

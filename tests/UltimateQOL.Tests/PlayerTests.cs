@@ -371,8 +371,7 @@ namespace UltimateQOL.Tests
         public void BackWeapons_LastUsedWeaponShowsOnTheBack_RememberedInCustomData()
         {
             Player me = Me();
-            VisEquipment vis = me.GetComponent<VisEquipment>() ?? me.gameObject.AddComponent<VisEquipment>();
-            me.m_visEquipment = vis;
+            VisEquipment vis = me.m_visEquipment;
             GameObject prefab = HostSession.Item("TestSword", "$item_sword_test", 1, 1f);
             new GameObject("attach").transform.SetParent(prefab.transform);
             ItemDrop.ItemData.SharedData shared = prefab.GetComponent<ItemDrop>().m_itemData.m_shared;
@@ -1120,8 +1119,6 @@ namespace UltimateQOL.Tests
         public void GrappleAutoPull_SecondaryThrowPullsAtOnce_PrimaryWaits()
         {
             Player me = Me();
-            Rigidbody body = me.m_body != null ? null : me.gameObject.AddComponent<Rigidbody>();
-            if (body != null) me.m_body = body;
             GameObject go = new GameObject("TestHook");
             go.transform.position = me.transform.position + new Vector3(0f, 10f, 0f);
             go.AddComponent<ZNetView>();
@@ -1141,7 +1138,6 @@ namespace UltimateQOL.Tests
             finally
             {
                 me.m_body.linearVelocity = Vector3.zero;
-                if (body != null) { me.m_body = null; UnityEngine.Object.Destroy(body); }
                 Gone(hook);
             }
         }
@@ -1187,12 +1183,6 @@ namespace UltimateQOL.Tests
         {
             Me();
             List<string> console = global::Console.instance.m_chatBuffer;
-            ZoneSystem zones = ZoneSystem.instance;
-            float ground = zones.m_groundHeight;
-            GameObject sea = new GameObject("Heightmap_ocean");
-            Heightmap hm = sea.AddComponent<Heightmap>();
-            hm.m_biome = Heightmap.Biome.Ocean;
-            hm.m_width = 1500;
             // The game's longship, which the ghost ship is a copy of.
             GameObject longship = new GameObject("VikingShip");
             longship.transform.SetParent(HostSession.Prefabs.transform);
@@ -1206,7 +1196,8 @@ namespace UltimateQOL.Tests
                     HostSession.Command("ultimateqol_njord whirl");
                     Assert.Contains(console, l => l.Contains("no open deep sea here"));
 
-                    zones.m_groundHeight = zones.m_waterLevel - 40f;
+                    // Out on the world's sea, east of the start.
+                    Loaded.MovePlayer(new Vector3(500f, 0f, 0f));
                     console.Clear();
                     HostSession.Command("ultimateqol_njord whirl");
                     HostSession.Command("ultimateqol_njord poison");
@@ -1221,9 +1212,8 @@ namespace UltimateQOL.Tests
             finally
             {
                 HostSession.Command("ultimateqol_njord clear");
-                zones.m_groundHeight = ground;
                 ZNetScene.instance.m_namedPrefabs.Remove(longship.name.GetStableHashCode());
-                Gone(sea, longship);
+                Gone(longship);
             }
         }
 

@@ -275,15 +275,10 @@ namespace UltimateQOL.Tests
             Action[] set = { Set(Cfg.DepositFeedback, true), Set(Cfg.SweepRange, 10f), Set(Cfg.SweepMinutes, 1f), Set(Cfg.SweepEnabled, true) };
             Container chest = Chest(at + new Vector3(0f, 0f, 3f));
             Container other = Chest(at + new Vector3(0f, 0f, 4f));
-            GameObject camGo = new GameObject("cam");
             GameObject stone = null;
             float step = Time.frameStep;
             try
             {
-                camGo.tag = "MainCamera";
-                camGo.AddComponent<Camera>();
-                camGo.transform.position = at + Vector3.up * 0.5f;
-                HostSession.Frames(1);
                 chest.GetInventory().AddItem(Stack("Stone", 1));
                 stone = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Stone"), at + new Vector3(3f, 0f, 3f), Quaternion.identity);
 
@@ -305,7 +300,6 @@ namespace UltimateQOL.Tests
             finally
             {
                 Time.frameStep = step;
-                UnityEngine.Object.Destroy(camGo);
                 if (stone != null) Loaded.Gone(stone);
                 Gone(chest, other);
                 Undo(back, set[0], set[1], set[2], set[3]);

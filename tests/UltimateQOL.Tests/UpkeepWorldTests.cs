@@ -114,18 +114,9 @@ namespace UltimateQOL.Tests
         [Fact]
         public void FasterLoot_TheBodyDropsTheLootAfterTheSetSeconds_OffAfterTheGamesOwn()
         {
-            GameObject body = new GameObject("UpkBoar_ragdoll");
-            body.transform.SetParent(HostSession.Prefabs.transform);
-            body.AddComponent<ZNetView>();
-            body.AddComponent<Ragdoll>();
-            GameObject boar = new GameObject("UpkBoar");
-            boar.transform.SetParent(HostSession.Prefabs.transform);
-            boar.AddComponent<ZNetView>();
-            boar.AddComponent<Character>().m_deathEffects.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = body } };
-            boar.AddComponent<CharacterDrop>().m_drops.Add(new CharacterDrop.Drop { m_prefab = ZNetScene.instance.GetPrefab("Resin"), m_amountMin = 2, m_amountMax = 2 });
-            _made.Add(body);
-            _made.Add(boar);
-            int Loot() => Lying("Resin").Where(d => Vector3.Distance(d.transform.position, new Vector3(30f, 0f, 30f)) < 3f).Sum(d => d.m_itemData.m_stack);
+            // The world's boar: its body drops one or two raw meat and leather scraps.
+            GameObject boar = ZNetScene.instance.GetPrefab("Boar");
+            int Loot() => Lying("RawMeat").Concat(Lying("LeatherScraps")).Where(d => Vector3.Distance(d.transform.position, new Vector3(30f, 0f, 30f)) < 3f).Sum(d => d.m_itemData.m_stack);
             void Kill()
             {
                 Character c = UnityEngine.Object.Instantiate(boar, new Vector3(30f, 0f, 30f), Quaternion.identity).GetComponent<Character>();
@@ -141,8 +132,8 @@ namespace UltimateQOL.Tests
                 Kill();
                 Assert.Equal(0, Loot());
                 HostSession.Frames(60);
-                Assert.Equal(2, Loot());
-                Loaded.Gone(Lying("Resin").ToArray());
+                Assert.InRange(Loot(), 2, 4);
+                Loaded.Gone(Lying("RawMeat").Concat(Lying("LeatherScraps")).ToArray());
 
                 // Off: the body keeps the loot for the game's 8 seconds.
                 Cfg.QuickLoot.Entry.BoxedValue = false;
@@ -150,9 +141,9 @@ namespace UltimateQOL.Tests
                 HostSession.Frames(300);
                 Assert.Equal(0, Loot());
                 HostSession.Frames(120);
-                Assert.Equal(2, Loot());
+                Assert.InRange(Loot(), 2, 4);
             }
-            finally { Loaded.Gone(Lying("Resin").ToArray()); }
+            finally { Loaded.Gone(Lying("RawMeat").Concat(Lying("LeatherScraps")).ToArray()); }
         }
 
         // ---------------------------------------------------------------- 5. floating items
