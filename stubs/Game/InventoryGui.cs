@@ -20,6 +20,11 @@ public class InventoryGui : MonoBehaviour
     public RectTransform m_crafting;
     public RectTransform m_infoPanel;
     public RectTransform m_recipeListRoot;
+    public GameObject m_recipeElementPrefab;
+    public float m_recipeListSpace = 30f;
+    public List<GameObject> m_recipeList = new List<GameObject>();
+    public List<RecipeDataPair> m_availableRecipes = new List<RecipeDataPair>();
+    public GameObject[] m_recipeRequirementList = new GameObject[0];
     public RectTransform m_repairPanel;
     public InventoryGrid m_playerGrid;
     public InventoryGrid m_containerGrid;
@@ -82,6 +87,7 @@ public class InventoryGui : MonoBehaviour
         m_currentContainer = container;
         if (container != null) container.SetInUse(true);
         if (m_container != null) m_container.gameObject.SetActive(container != null);
+        UpdateCraftingPanel();
     }
 
     public void Hide()
@@ -90,6 +96,7 @@ public class InventoryGui : MonoBehaviour
         m_currentContainer = null;
         m_visible = false;
         if (m_container != null) m_container.gameObject.SetActive(false);
+        if (m_skillsDialog != null) m_skillsDialog.SetActive(false);
         SetupDragItem(null, null, 1);
     }
 
@@ -109,6 +116,12 @@ public class InventoryGui : MonoBehaviour
     public void Update()
     {
         if (!m_visible) return;
+        // The inventory key closes the window.
+        if (ZInput.GetButtonDown("Inventory"))
+        {
+            Hide();
+            return;
+        }
         Player player = Player.m_localPlayer;
         if (player == null) return;
         float dt = Time.deltaTime;
@@ -126,6 +139,7 @@ public class InventoryGui : MonoBehaviour
 
     public void UpdateRecipe(Player player, float dt)
     {
+        SetupRequirementList(player);
         if (m_craftTimer < 0f || m_selectedRecipe == null) return;
         m_craftTimer += dt;
         if (m_craftTimer < m_craftDuration) return;
@@ -133,9 +147,43 @@ public class InventoryGui : MonoBehaviour
         m_craftTimer = -1f;
     }
 
+    // One row a recipe, under the list's root, m_recipeListSpace apart; pressing a row selects its recipe. A selected
+    // recipe no longer listed is dropped.
     public void UpdateRecipeList(List<Recipe> recipes)
     {
-        if (recipes.Count == 0) m_selectedRecipe = null;
+        foreach (GameObject row in m_recipeList) Destroy(row);
+        m_recipeList.Clear();
+        m_availableRecipes.Clear();
+        foreach (Recipe recipe in recipes)
+        {
+            if (m_recipeElementPrefab == null || m_recipeListRoot == null) break;
+            if (recipe.m_item == null) continue;
+            GameObject row = Instantiate(m_recipeElementPrefab, m_recipeListRoot);
+            ((RectTransform)row.transform).anchoredPosition = new Vector2(0f, -m_recipeList.Count * m_recipeListSpace);
+            row.transform.Find("name").GetComponent<TMP_Text>().text = Localization.instance.Localize(recipe.m_item.m_itemData.m_shared.m_name);
+            row.GetComponent<Button>().onClick.AddListener(() => OnSelectedRecipe(row));
+            m_recipeList.Add(row);
+            m_availableRecipes.Add(new RecipeDataPair { Recipe = recipe });
+        }
+        if (m_selectedRecipe != null && !recipes.Contains(m_selectedRecipe.Recipe)) m_selectedRecipe = null;
+    }
+
+    public void OnSelectedRecipe(GameObject button)
+    {
+        int index = m_recipeList.IndexOf(button);
+        if (index >= 0) m_selectedRecipe = m_availableRecipes[index];
+    }
+
+    // The selected recipe's requirements, one row each; rows beyond them are hidden.
+    public void SetupRequirementList(Player player)
+    {
+        Piece.Requirement[] resources = m_selectedRecipe != null ? m_selectedRecipe.Recipe.m_resources : new Piece.Requirement[0];
+        int quality = m_selectedRecipe != null && m_selectedRecipe.ItemData != null ? m_selectedRecipe.ItemData.m_quality + 1 : 1;
+        for (int i = 0; i < m_recipeRequirementList.Length; i++)
+        {
+            if (i < resources.Length) SetupRequirement(m_recipeRequirementList[i].transform, resources[i], player, true, quality, m_multiCraftAmount);
+            else m_recipeRequirementList[i].SetActive(false);
+        }
     }
 
     public void UpdateCraftingPanel(bool focusView = false)
@@ -238,5 +286,13 @@ public class InventoryGui : MonoBehaviour
     public void OnRepairPressed()
     {
         RepairOneItem();
+    }
+
+    // The skills button: the skills dialog opens, set up for the player.
+    public void OnOpenSkills()
+    {
+        if (m_skillsDialog == null || Player.m_localPlayer == null) return;
+        m_skillsDialog.SetActive(true);
+        m_skillsDialog.GetComponent<SkillsDialog>().Setup(Player.m_localPlayer);
     }
 }

@@ -118,6 +118,12 @@ public class Minimap : MonoBehaviour
         if (instance == this) instance = null;
     }
 
+    // The small map shows when the world starts.
+    public void Start()
+    {
+        SetMapMode(MapMode.Small);
+    }
+
     public void Update()
     {
         float dt = Time.deltaTime;

@@ -14,6 +14,7 @@ public class SkillsDialog : MonoBehaviour
         foreach (Skills.Skill skill in player.GetSkills().GetSkillList())
         {
             GameObject element = new GameObject("SkillElement");
+            element.transform.SetParent(transform, false);
             element.AddComponent<UITooltip>().m_text = skill.m_info.m_description;
             m_elements.Add(element);
         }

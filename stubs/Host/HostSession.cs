@@ -108,7 +108,11 @@ namespace Host
             gui.m_weight = SidePanel("Weight", gui.m_player, -90f);
             RectTransform cell = Panel("InventoryElement", Prefabs.transform, Vector2.zero, new Vector2(64f, 64f));
             cell.anchorMin = cell.anchorMax = cell.pivot = new Vector2(0f, 1f);
-            cell.gameObject.AddComponent<InventoryElement>().m_noteleport = Panel("noteleport", cell, Vector2.zero, new Vector2(20f, 20f)).gameObject.AddComponent<UnityEngine.UI.Image>();
+            InventoryElement element = cell.gameObject.AddComponent<InventoryElement>();
+            element.m_icon = Panel("icon", cell, Vector2.zero, new Vector2(56f, 56f)).gameObject.AddComponent<UnityEngine.UI.Image>();
+            element.m_queued = Panel("queued", cell, Vector2.zero, new Vector2(64f, 64f)).gameObject.AddComponent<UnityEngine.UI.Image>();
+            element.m_queued.enabled = false;
+            element.m_noteleport = Panel("noteleport", cell, Vector2.zero, new Vector2(20f, 20f)).gameObject.AddComponent<UnityEngine.UI.Image>();
             RectTransform grid = Panel("PlayerGrid", gui.m_player, new Vector2(-330f, 145f), new Vector2(560f, 280f));
             grid.pivot = new Vector2(0f, 1f);
             gui.m_playerGrid = grid.gameObject.AddComponent<InventoryGrid>();
@@ -120,6 +124,7 @@ namespace Host
             gui.m_containerGrid.m_elementPrefab = cell.gameObject;
             gui.m_container.gameObject.SetActive(false);
             gui.m_crafting = Panel("Crafting", Main.transform, new Vector2(180f, 650f), new Vector2(330f, 660f));
+            CraftingParts(gui);
 
             TextInput input = Main.AddComponent<TextInput>();
             input.m_panel = Panel("TextInput", Main.transform, new Vector2(960f, 540f), new Vector2(600f, 200f)).gameObject;
@@ -129,6 +134,53 @@ namespace Host
             GameObject slot = Panel("HotkeyElement", Prefabs.transform, Vector2.zero, new Vector2(64f, 64f)).gameObject;
             Panel("amount", slot.transform, new Vector2(0f, -20f), new Vector2(60f, 20f)).gameObject.AddComponent<TMPro.TextMeshProUGUI>();
             Panel("HotKeyBar", Main.transform, new Vector2(300f, 1000f), new Vector2(560f, 70f)).gameObject.AddComponent<HotkeyBar>().m_elementPrefab = slot;
+            TextFont();
+        }
+
+        // The game's TextMeshPro font, loaded with the game, with its material.
+        private static void TextFont()
+        {
+            TMPro.TMP_FontAsset font = ScriptableObject.CreateInstance<TMPro.TMP_FontAsset>();
+            font.name = "AveriaSerifLibre-Bold SDF";
+            font.material = new Material(new Shader("TextMeshPro/Distance Field")) { name = font.name + " Material" };
+        }
+
+        // The crafting panel's recipe list (one row a recipe, its name on it), its requirement rows, the craft button
+        // and, in its top left corner, the repair button; the skills button on the player panel opens the skills dialog.
+        private static void CraftingParts(InventoryGui gui)
+        {
+            RectTransform list = Panel("RecipeList", gui.m_crafting, new Vector2(0f, 40f), new Vector2(310f, 420f));
+            gui.m_recipeListRoot = Panel("Content", list, new Vector2(0f, 195f), new Vector2(300f, 30f));
+            RectTransform row = Panel("RecipeElement", Prefabs.transform, Vector2.zero, new Vector2(300f, 28f));
+            row.gameObject.AddComponent<UnityEngine.UI.Button>();
+            Panel("name", row, Vector2.zero, new Vector2(280f, 24f)).gameObject.AddComponent<TMPro.TextMeshProUGUI>();
+            gui.m_recipeElementPrefab = row.gameObject;
+            gui.m_recipeRequirementList = new GameObject[4];
+            for (int i = 0; i < 4; i++)
+            {
+                RectTransform req = Panel("res" + i, gui.m_crafting, new Vector2(-120f + 80f * i, -215f), new Vector2(70f, 70f));
+                Panel("res_amount", req, new Vector2(0f, -25f), new Vector2(70f, 20f)).gameObject.AddComponent<TMPro.TextMeshProUGUI>();
+                gui.m_recipeRequirementList[i] = req.gameObject;
+            }
+            gui.m_craftButton = Button("Craft", gui.m_crafting, new Vector2(0f, -280f), new Vector2(200f, 50f), "$inventory_craftbutton", gui.OnCraftPressed);
+            gui.m_repairPanel = Panel("RepairPanel", gui.m_crafting, new Vector2(-125f, 290f), new Vector2(60f, 60f));
+            gui.m_repairPanel.gameObject.AddComponent<UnityEngine.UI.Image>();
+            gui.m_repairButton = Button("RepairButton", gui.m_repairPanel, Vector2.zero, new Vector2(50f, 50f), "", gui.OnRepairPressed);
+            gui.m_skillsDialog = Panel("SkillsDialog", Main.transform, new Vector2(960f, 540f), new Vector2(600f, 700f)).gameObject;
+            gui.m_skillsDialog.AddComponent<SkillsDialog>();
+            gui.m_skillsDialog.SetActive(false);
+            Button("Skills", gui.m_player, new Vector2(290f, 0f), new Vector2(80f, 40f), "$skills_button", gui.OnOpenSkills);
+        }
+
+        // A button with its image and label, running this step when pressed.
+        private static UnityEngine.UI.Button Button(string name, Transform parent, Vector2 at, Vector2 size, string text, UnityEngine.Events.UnityAction pressed)
+        {
+            RectTransform rt = Panel(name, parent, at, size);
+            UnityEngine.UI.Button button = rt.gameObject.AddComponent<UnityEngine.UI.Button>();
+            button.image = rt.gameObject.AddComponent<UnityEngine.UI.Image>();
+            button.onClick.AddPersistentListener(pressed);
+            if (text.Length > 0) Panel("Text", rt, Vector2.zero, size).gameObject.AddComponent<TMPro.TextMeshProUGUI>().text = text;
+            return button;
         }
 
         // A window part at this offset from its parent's centre.
@@ -187,7 +239,23 @@ namespace Host
             c.m_width = 5;
             c.m_height = 2;
             go.AddComponent<WearNTear>();
+            // Its model: a box 1.6 wide, 0.9 high and 0.9 deep standing on the ground.
+            GameObject model = new GameObject("model");
+            model.transform.SetParent(go.transform, false);
+            model.AddComponent<MeshFilter>().sharedMesh = Box(new Vector3(1.6f, 0.9f, 0.9f));
+            model.AddComponent<MeshRenderer>();
             return go;
+        }
+
+        // A box mesh of this size standing on its origin: eight corners, two triangles a side.
+        private static Mesh Box(Vector3 size)
+        {
+            Mesh mesh = new Mesh();
+            Vector3[] corners = new Vector3[8];
+            for (int i = 0; i < 8; i++) corners[i] = new Vector3(((i & 1) - 0.5f) * size.x, ((i >> 1) & 1) * size.y, ((i >> 2) - 0.5f) * size.z);
+            mesh.vertices = corners;
+            mesh.triangles = new[] { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 };
+            return mesh;
         }
 
         private static GameObject Creature(string name, string token)
@@ -297,6 +365,14 @@ namespace Host
             image.sizeDelta = new Vector2(800f, 800f);
             image.position = new Vector3(960f, 540f, 0f);
             map.m_mapImageLarge = image.gameObject.AddComponent<UnityEngine.UI.RawImage>();
+            // The small map in the top right corner.
+            RectTransform small = Rect("small", Main.transform);
+            small.sizeDelta = new Vector2(260f, 260f);
+            small.position = new Vector3(1780f, 930f, 0f);
+            map.m_smallRoot = small.gameObject;
+            RectTransform smallImage = Rect("map", small);
+            smallImage.sizeDelta = new Vector2(250f, 250f);
+            map.m_mapImageSmall = smallImage.gameObject.AddComponent<UnityEngine.UI.RawImage>();
 
             Chat chat = Main.GetComponent<Chat>();
             chat.m_worldTextBase = Rect("WorldText", Prefabs.transform).gameObject;

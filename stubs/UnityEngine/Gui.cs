@@ -115,18 +115,21 @@ namespace UnityEngine
             GuiLog.EndGroup();
         }
 
+        // The view is a group at the area's corner moved back by the scroll position.
         public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect)
         {
+            GuiLog.BeginGroup(position.position - scrollPosition);
             return scrollPosition;
         }
 
         public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect, bool alwaysShowHorizontal, bool alwaysShowVertical, GUIStyle horizontalScrollbar, GUIStyle verticalScrollbar)
         {
-            return scrollPosition;
+            return BeginScrollView(position, scrollPosition, viewRect);
         }
 
         public static void EndScrollView()
         {
+            GuiLog.EndGroup();
         }
 
         // Names the next text control, so that FocusControl can reach it.

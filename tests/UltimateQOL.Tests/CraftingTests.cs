@@ -186,6 +186,18 @@ namespace UltimateQOL.Tests
 
         private static int Carried(string token) { return Player.m_localPlayer.GetInventory().CountItems(token); }
 
+        // Opens the inventory with the recipe listed in its crafting panel and presses the recipe's row.
+        private InventoryGui Choose(Recipe recipe)
+        {
+            InventoryGui gui = InventoryGui.instance;
+            ObjectDB.instance.m_recipes.Add(recipe);
+            _undo.Add(() => { gui.Hide(); ObjectDB.instance.m_recipes.Remove(recipe); });
+            gui.Show(null);
+            string name = Localization.instance.Localize(recipe.m_item.m_itemData.m_shared.m_name);
+            gui.m_recipeList.Single(r => r.GetComponentInChildren<TMPro.TMP_Text>().text == name).GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+            return gui;
+        }
+
         // Job 4: a craft the own inventory can't pay is paid from the inventory first, then from the chest in range.
         [Fact]
         public void Craft_TakesMissingMaterialsFromNearbyChest()
@@ -196,13 +208,12 @@ namespace UltimateQOL.Tests
             Give("Wood", 3);
             Give("AxeTest", 0);
             Container chest = Chest(new Vector3(4f, 0f, 0f), ("Stone", 10));
-            InventoryGui gui = InventoryGui.instance;
-            gui.Show(null);
-            _undo.Add(() => { gui.Hide(); gui.m_selectedRecipe = null; gui.m_craftRecipe = null; });
-            gui.m_selectedRecipe = new InventoryGui.RecipeDataPair { Recipe = recipe };
+            InventoryGui gui = Choose(recipe);
             HostSession.Frames(1);
+            // The requirement rows count the chest's stone with the carried.
+            Assert.Equal("<color=#FFFFFF>12/5</color>", gui.m_recipeRequirementList[0].transform.Find("res_amount").GetComponent<TMPro.TMP_Text>().text);
 
-            gui.OnCraftPressed();
+            gui.m_craftButton.onClick.Invoke();
             HostSession.Frames(3 * 60);
 
             Assert.Equal(1, Carried("$item_axetest"));
@@ -266,22 +277,12 @@ namespace UltimateQOL.Tests
             Recipe recipe = NewRecipe("ArrowTest", "$item_arrowtest", ("Wood", 2));
             Give("Wood", 14);
             Give("ArrowTest", 0);
-            InventoryGui gui = InventoryGui.instance;
-            GameObject button = new GameObject("Craft", typeof(RectTransform));
-            _made.Add(button);
-            ((RectTransform)button.transform).sizeDelta = new Vector2(200f, 40f);
-            ((RectTransform)button.transform).anchoredPosition = new Vector2(500f, 300f);
-            gui.m_craftButton = button.AddComponent<UnityEngine.UI.Button>();
-            GameObject label = new GameObject("Text", typeof(RectTransform));
-            label.transform.SetParent(button.transform, false);
-            label.AddComponent<TMPro.TextMeshProUGUI>().text = "CRAFT";
-            gui.Show(null);
-            gui.m_selectedRecipe = new InventoryGui.RecipeDataPair { Recipe = recipe };
-            _undo.Add(() => { gui.Hide(); gui.m_selectedRecipe = null; gui.m_craftRecipe = null; gui.m_craftButton = null; ZInput.m_mouseScrollWheel = 0f; });
+            InventoryGui gui = Choose(recipe);
+            _undo.Add(() => ZInput.m_mouseScrollWheel = 0f);
             HostSession.Frames(2);
 
             // The pointer rests on the button; three turns of the wheel ask for 4, the wood is enough for 7.
-            ZInput.pointerPosition = new Vector3(500f, 300f, 0f);
+            ZInput.pointerPosition = gui.m_craftButton.transform.position;
             ZInput.m_mouseScrollWheel = 1f;
             HostSession.Frames(3);
             ZInput.m_mouseScrollWheel = 0f;
@@ -296,7 +297,7 @@ namespace UltimateQOL.Tests
             Assert.Equal(7, gui.m_multiCraftAmount);
 
             ZInput.pointerPosition = new Vector3(-1000f, -1000f, 0f);
-            gui.OnCraftPressed();
+            gui.m_craftButton.onClick.Invoke();
             HostSession.Frames(3 * 60);
             Assert.Equal(7, Carried("$item_arrowtest"));
             Assert.Equal(0, Carried("$item_wood"));
@@ -778,11 +779,7 @@ namespace UltimateQOL.Tests
             Give("Stone", 2);
             Give("AxeTest", 0);
             Container chest = Chest(new Vector3(4f, 0f, -6f), ("Stone", 10));
-            InventoryGui gui = InventoryGui.instance;
-            gui.Show(null);
-            _undo.Add(() => { gui.Hide(); gui.m_selectedRecipe = null; gui.m_craftRecipe = null; });
-            gui.m_selectedRecipe = new InventoryGui.RecipeDataPair { Recipe = recipe };
-            gui.OnCraftPressed();
+            Choose(recipe).m_craftButton.onClick.Invoke();
             HostSession.Frames(3 * 60);
             Assert.Equal(0, Carried("$item_axetest"));
             Assert.Equal(2, Carried("$item_stone"));

@@ -46,7 +46,6 @@ namespace UltimateQOL.Tests
         {
             Me();
             Minimap map = Minimap.instance;
-            if (map.m_smallRoot == null) map.m_smallRoot = new GameObject("small");
             map.SetMapMode(Minimap.MapMode.Small);
             using (With(Cfg.DisableMinimap, true))
             {

@@ -848,7 +848,8 @@ namespace UltimateQOL.Tests
             Player me = Me();
             Skills.Skill jump = me.GetSkills().GetSkill(Skills.SkillType.Jump);
             float level = jump.m_level;
-            GameObject window = new GameObject("TestSkillsDialog");
+            InventoryGui gui = InventoryGui.instance;
+            UnityEngine.UI.Button skills = gui.m_player.Find("Skills").GetComponent<UnityEngine.UI.Button>();
             try
             {
                 using (With(SkillRewards.SoftLanding.On, true, SkillRewards.SoftLanding.Level, 5, SkillRewards.SoftLanding.Power, 50))
@@ -859,8 +860,11 @@ namespace UltimateQOL.Tests
                     for (int i = 0; i < 100 && jump.m_level < 5f; i++) me.RaiseSkill(Skills.SkillType.Jump, 1f);
                     Assert.True(Shown(Translation.T("sr_unlocked", SkillRewards.SoftLanding.Name)));
 
-                    SkillsDialog dialog = window.AddComponent<SkillsDialog>();
-                    dialog.Setup(me);
+                    // The skills button of the inventory window opens the skills dialog.
+                    gui.Show(null);
+                    skills.onClick.Invoke();
+                    Assert.True(gui.IsSkillsPanelOpen);
+                    SkillsDialog dialog = gui.m_skillsDialog.GetComponent<SkillsDialog>();
                     string tip = null;
                     foreach (GameObject e in dialog.m_elements)
                     {
@@ -869,8 +873,8 @@ namespace UltimateQOL.Tests
                     }
                     Assert.NotNull(tip);
                     Assert.Contains(SkillRewards.SoftLanding.Name, tip);
-                    // Setting the window up again does not stack the line.
-                    dialog.Setup(me);
+                    // Opening the window again does not stack the line.
+                    skills.onClick.Invoke();
                     foreach (GameObject e in dialog.m_elements)
                     {
                         string t = e.GetComponent<UITooltip>().m_text;
@@ -882,9 +886,7 @@ namespace UltimateQOL.Tests
             {
                 jump.m_level = level;
                 SkillRewards.ForgetLevels();
-                SkillsDialog d = window.GetComponent<SkillsDialog>();
-                if (d != null) foreach (GameObject e in d.m_elements) UnityEngine.Object.Destroy(e);
-                Gone(window.transform);
+                gui.Hide();
             }
         }
 

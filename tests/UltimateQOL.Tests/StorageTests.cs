@@ -226,6 +226,10 @@ namespace UltimateQOL.Tests
                 Input.PressKey(KeyCode.LeftControl);
                 HostSession.Frames(1);
                 InventoryGui.instance.OnRightClickItem(InventoryGui.instance.m_playerGrid, kept, kept.m_gridPos);
+                HostSession.Frames(1);
+                // The cell wears the gold mark, a copy of its own queued highlight.
+                InventoryElement cell = InventoryGui.instance.m_playerGrid.m_elements.Find(e => e.m_pos.x == 3 && e.m_pos.y == 2);
+                Assert.True(cell.transform.Find("UQ_Protected").GetComponent<UnityEngine.UI.Image>().enabled);
                 InventoryGui.instance.Hide();
                 Assert.Contains("3,2", Me.m_customData["Cynotix.UQ.ProtectedSlots"]);
 
@@ -505,7 +509,7 @@ namespace UltimateQOL.Tests
             Loaded.Ensure();
             Vector3 at = new Vector3(1900f, 0f, 0f);
             Action back = Spot(at);
-            Action on = Set(Cfg.RenameContainers, true);
+            Action on = Set(Cfg.RenameContainers, true), tags = Set(Cfg.ChestNameTags, true);
             Container chest = Chest(at + Vector3.right * 2f);
             TextInput input = TextInput.instance;
             try
@@ -521,6 +525,9 @@ namespace UltimateQOL.Tests
                 Assert.Equal("Ore bbox/b", chest.GetComponent<ZNetView>().GetZDO().GetString("Cynotix.UQ.ChestName", ""));
                 Assert.Contains("Ore bbox/b", chest.GetHoverText());
                 Assert.False(InventoryGui.IsVisible());
+                // The name is written on the chest's model.
+                HostSession.Frames(3);
+                Assert.Equal("Ore bbox/b", chest.transform.Find("UQ_ChestTag").GetComponentInChildren<TMPro.TextMeshPro>().text);
 
                 // The rename box is opened beside the chest, but OK pressed 10 m away from it is refused.
                 Assert.True(Me.Interact(chest.gameObject, false, true));
@@ -529,7 +536,7 @@ namespace UltimateQOL.Tests
                 input.OnEnter();
                 Assert.Equal("Ore bbox/b", chest.GetComponent<ZNetView>().GetZDO().GetString("Cynotix.UQ.ChestName", ""));
             }
-            finally { input.Hide(); Gone(chest); Undo(back, on); }
+            finally { input.Hide(); Gone(chest); Undo(back, on, tags); }
         }
 
         // ---- 8. auto-stack and sort ---------------------------------------------------------
@@ -804,6 +811,9 @@ namespace UltimateQOL.Tests
                 HostSession.Frames(2);
                 Inventory box = drawer.GetComponent<Container>().GetInventory();
                 Assert.True(box.AddItem(Stack("Stone", 5)));
+                // Its front shows the count in the game's font (redrawn every 0.25 s).
+                HostSession.Frames(15);
+                Assert.Equal("5", drawer.GetComponentInChildren<TMPro.TextMeshPro>().text);
                 Inventory own = Me.GetInventory();
                 ItemDrop.ItemData wood = At(own, Stack("Wood", 3), 0, 1);
                 Assert.False(box.CanAddItem(wood));
