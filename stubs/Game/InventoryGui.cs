@@ -115,8 +115,12 @@ public class InventoryGui : MonoBehaviour
 
     public void Update()
     {
-        if (!m_visible) return;
-        // The inventory key closes the window.
+        // The inventory key opens the window, and closes it.
+        if (!m_visible)
+        {
+            if (ZInput.GetButtonDown("Inventory") && Player.m_localPlayer != null && !Console.IsVisible() && !TextInput.IsVisible()) Show(null);
+            return;
+        }
         if (ZInput.GetButtonDown("Inventory"))
         {
             Hide();

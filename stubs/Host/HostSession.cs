@@ -287,6 +287,18 @@ namespace Host
             if (global::Console.instance != null) global::Console.instance.TryRunCommand(line);
         }
 
+        // A mouse click on what shows this text: a control of the panels drawn each frame, or a window's button
+        // (by the label on it).
+        public static void Press(string text)
+        {
+            GuiLog.Press(text);
+            foreach (UnityEngine.UI.Button button in UnityEngine.Object.FindObjectsByType<UnityEngine.UI.Button>(FindObjectsSortMode.None))
+            {
+                TMPro.TMP_Text label = button.GetComponentInChildren<TMPro.TMP_Text>();
+                if (button.gameObject.activeInHierarchy && label != null && label.text == text) { button.onClick.Invoke(); return; }
+            }
+        }
+
         public static void Frames(int count)
         {
             for (int i = 0; i < count; i++) EngineLoop.Step();

@@ -1,5 +1,6 @@
 // Stand-in for the game's executable: starts a world with the plug-in loaded, then runs standard input as console
-// commands ("key NAME" presses a key for one frame) and steps frames.
+// commands ("key NAME" presses a key for one frame; "press TEXT", "type FIELD TEXT" and "screen" stand for the mouse
+// and the eyes on the windows) and steps frames.
 using System;
 using System.IO;
 using UnityEngine;
@@ -13,7 +14,7 @@ namespace Host
             string root = args.Length > 0 ? args[0] : Path.Combine(Directory.GetCurrentDirectory(), "host-data");
             string dll = Path.Combine(AppContext.BaseDirectory, "UltimateQOL.dll");
             HostSession.Start(root, dll);
-            System.Console.WriteLine("World started. Type a console command, 'key NAME', or 'quit'.");
+            System.Console.WriteLine("World started. Type a console command, 'key NAME', 'press TEXT', 'type FIELD TEXT', 'screen', or 'quit'.");
             string line;
             while ((line = System.Console.ReadLine()) != null)
             {
@@ -24,6 +25,20 @@ namespace Host
                     KeyCode key;
                     if (Enum.TryParse(line.Substring(4).Trim(), true, out key)) Input.PressKey(key);
                     else System.Console.WriteLine("Unknown key " + line.Substring(4).Trim());
+                }
+                else if (line.StartsWith("press ", StringComparison.Ordinal))
+                {
+                    HostSession.Press(line.Substring(6).Trim());
+                }
+                else if (line.StartsWith("type ", StringComparison.Ordinal))
+                {
+                    string[] field = line.Substring(5).Trim().Split(' ', 2);
+                    GuiLog.Type(field[0], field.Length > 1 ? field[1] : "");
+                }
+                else if (line == "screen")
+                {
+                    foreach (var control in GuiLog.Controls) System.Console.WriteLine("[" + control.Kind + "] " + control.Text);
+                    continue;
                 }
                 else if (line.Length > 0)
                 {
