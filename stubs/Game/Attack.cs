@@ -60,20 +60,43 @@ public class Attack
         else DoMeleeAttack();
     }
 
+    // Hits every creature in range and every piece or rock within reach, with the weapon's damage and push force;
+    // a hit that lands raises the weapon's skill.
     public void DoMeleeAttack()
     {
         Vector3 origin = m_character.transform.position;
+        bool landed = false;
         foreach (Character other in Character.GetAllCharacters().ToArray())
         {
             if (other == m_character || other.IsDead()) continue;
             if (Vector3.Distance(other.transform.position, origin) > m_attackRange) continue;
-            HitData hit = new HitData();
-            hit.m_damage = m_weapon.m_shared.m_damages;
-            hit.m_point = other.GetCenterPoint();
-            hit.m_skill = m_weapon.m_shared.m_skillType;
-            hit.SetAttacker(m_character);
-            other.Damage(hit);
+            other.Damage(MeleeHit(other.GetCenterPoint(), null));
+            landed = true;
         }
+        List<IDestructible> done = new List<IDestructible>();
+        foreach (Collider collider in Physics.OverlapSphere(origin, m_attackRange))
+        {
+            IDestructible target = collider.GetComponentInParent<IDestructible>();
+            if (target == null || done.Contains(target)) continue;
+            done.Add(target);
+            target.Damage(MeleeHit(collider.ClosestPointOnBounds(origin), collider));
+            landed = true;
+        }
+        Player player = m_character as Player;
+        if (landed && player != null) player.RaiseSkill(m_weapon.m_shared.m_skillType, 1f);
+    }
+
+    public HitData MeleeHit(Vector3 point, Collider collider)
+    {
+        HitData hit = new HitData();
+        hit.m_damage = m_weapon.m_shared.m_damages;
+        hit.m_point = point;
+        hit.m_dir = m_character.transform.forward;
+        hit.m_pushForce = m_weapon.m_shared.m_attackForce;
+        hit.m_skill = m_weapon.m_shared.m_skillType;
+        hit.m_hitCollider = collider;
+        hit.SetAttacker(m_character);
+        return hit;
     }
 
     public void FireProjectileBurst()

@@ -170,6 +170,8 @@ public class Character : MonoBehaviour
     {
         m_lastHit = hit;
         SetHealth(m_currentHealth - hit.GetTotalDamage());
+        // The hit staggers by its stagger damage.
+        AddStaggerDamage(hit.m_damage.GetTotalStaggerDamage() * hit.m_staggerMultiplier, hit.m_dir);
     }
 
     /// <summary>Adds up stagger damage; true when it crosses the stagger threshold.</summary>
@@ -184,6 +186,8 @@ public class Character : MonoBehaviour
     public virtual void OnDeath()
     {
         m_dead = true;
+        // A boss moves the world's progress on (the server keeps the world keys).
+        if (!string.IsNullOrEmpty(m_defeatSetGlobalKey) && ZoneSystem.instance != null) ZoneSystem.instance.SetGlobalKey(m_defeatSetGlobalKey);
         CharacterDrop drop = GetComponent<CharacterDrop>();
         bool body = false;
         foreach (GameObject effect in m_deathEffects.Create(transform.position, transform.rotation, transform))

@@ -2,7 +2,7 @@
 using System;
 using UnityEngine;
 
-public class Destructible : MonoBehaviour
+public class Destructible : MonoBehaviour, IDestructible
 {
     public float m_health = 10f;
     public GameObject m_spawnWhenDestroyed;

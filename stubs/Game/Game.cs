@@ -159,7 +159,8 @@ public class Game : MonoBehaviour
             point = m_playerProfile.GetCustomSpawnPoint();
             return true;
         }
-        if (m_playerProfile != null && m_playerProfile.HaveLogoutPoint())
+        // The logout point is for a fresh start only, not for a respawn after a death.
+        if (!m_respawnAfterDeath && m_playerProfile != null && m_playerProfile.HaveLogoutPoint())
         {
             point = m_playerProfile.GetLogoutPoint();
             usedLogoutPoint = true;

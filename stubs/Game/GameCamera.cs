@@ -19,6 +19,7 @@ public class GameCamera : MonoBehaviour
     public float m_fovBase = 65f;
     public float m_tempFov;
     public float m_tempFovTime;
+    public bool m_haveTempFov;
     public bool m_freeFly;
     public float m_freeFlyYaw;
     public float m_freeFlyPitch;
@@ -69,15 +70,9 @@ public class GameCamera : MonoBehaviour
         // The wheel zooms while no window takes the mouse.
         if (m_mouseCapture) m_distance -= ZInput.GetMouseScrollWheel() * m_zoomSens;
         m_distance = Mathf.Clamp(m_distance, m_minDistance, Player.m_localPlayer != null && Player.m_localPlayer.GetControlledShip() != null ? m_maxDistanceBoat : m_maxDistance);
-        if (m_tempFovTime > 0f)
-        {
-            m_tempFovTime -= dt;
-            m_fov = m_tempFov;
-        }
-        else
-        {
-            m_fov = m_fovBase;
-        }
+        // A temporary field of view holds until it is reset; its time is how long the change to it (or back) takes.
+        float want = m_haveTempFov ? m_tempFov : m_fovBase;
+        m_fov = m_tempFovTime > 0f ? Mathf.MoveTowards(m_fov, want, Mathf.Abs(m_tempFov - m_fovBase) * dt / m_tempFovTime) : want;
         GetCameraPosition(dt, out Vector3 pos, out Quaternion rot);
         transform.position = pos;
         transform.rotation = rot;
@@ -113,11 +108,12 @@ public class GameCamera : MonoBehaviour
     {
         m_tempFov = fov;
         m_tempFovTime = time;
+        m_haveTempFov = true;
     }
 
     public void ResetTempFOV()
     {
-        m_tempFovTime = 0f;
+        m_haveTempFov = false;
     }
 
     public void AddShake(Vector3 point, float range, float strength, bool continous)

@@ -85,6 +85,12 @@ public class HitData
                 + m_poison + m_spirit;
         }
 
+        // The physical and lightning damage stagger.
+        public float GetTotalStaggerDamage()
+        {
+            return m_blunt + m_slash + m_pierce + m_lightning;
+        }
+
         public void Modify(float multiplier)
         {
             m_damage *= multiplier;

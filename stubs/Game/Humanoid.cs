@@ -45,13 +45,16 @@ public class Humanoid : Character
     public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
         if (item == null || !item.IsEquipable()) return false;
+        // A new utility item takes the place of the one worn before.
+        if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Utility && m_utilityItem != null && m_utilityItem != item) UnequipItem(m_utilityItem, triggerEquipEffects);
         if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Utility) m_utilityItem = item;
         else if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Shield) m_leftItem = item;
         else if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Ammo) m_ammoItem = item;
         else m_rightItem = item;
         item.m_equipped = true;
-        // A player holding a build tool is in build mode with the tool's pieces.
+        // A player holding a build tool is in build mode with the tool's pieces; a worn item's effect starts.
         Player player = this as Player;
+        if (player != null && item.m_shared.m_equipStatusEffect != null) player.GetSEMan().AddStatusEffect(item.m_shared.m_equipStatusEffect);
         if (player != null && item == m_rightItem) player.SetPlaceMode(item.m_shared.m_buildPieces);
         return true;
     }
@@ -60,8 +63,9 @@ public class Humanoid : Character
     {
         if (item == null) return;
         Player player = this as Player;
-        // A weapon put away loses its loaded bolt; a build tool put away ends build mode.
+        // A weapon put away loses its loaded bolt; a build tool put away ends build mode; a worn item's effect ends.
         if (player != null && IsItemEquiped(item) && item.IsWeapon()) player.SetWeaponLoaded(null);
+        if (player != null && IsItemEquiped(item) && item.m_shared.m_equipStatusEffect != null) player.GetSEMan().RemoveStatusEffect(item.m_shared.m_equipStatusEffect.NameHash());
         if (player != null && m_rightItem == item && player.InPlaceMode()) player.SetPlaceMode(null);
         if (m_rightItem == item) m_rightItem = null;
         if (m_leftItem == item) m_leftItem = null;
@@ -97,7 +101,9 @@ public class Humanoid : Character
         GameObject hover = player != null && !fromInventoryGui ? player.GetHoverObject() : null;
         Interactable target = hover != null && hover.GetComponentInParent<Hoverable>() != null ? hover.GetComponentInParent<Interactable>() : null;
         if (target != null && target.UseItem(this, item)) return;
-        if (item.IsEquipable()) EquipItem(item, true);
+        // Using an equipped item takes it off.
+        if (item.IsEquipable() && IsItemEquiped(item)) UnequipItem(item, true);
+        else if (item.IsEquipable()) EquipItem(item, true);
         else if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable)
         {
             // A player eats food; what it cannot eat stays in the inventory.
@@ -115,6 +121,9 @@ public class Humanoid : Character
         item.m_pickedUp = true;
         if (!m_inventory.AddItem(item)) return false;
         ShowPickupMessage(drop.m_itemData, amount);
+        // A picked item becomes known to the player.
+        Player player = this as Player;
+        if (player != null) player.AddKnownItem(item);
         // A networked drop goes with its ZDO, so the scene does not build it again.
         if (go.GetComponent<ZNetView>() != null && ZNetScene.instance != null) ZNetScene.instance.Destroy(go);
         else Destroy(go);
@@ -126,9 +135,23 @@ public class Humanoid : Character
         ItemDrop.ItemData weapon = GetCurrentWeapon();
         if (weapon == null || weapon.m_shared.m_attack == null || InAttack()) return false;
         Attack attack = weapon.m_shared.m_attack.Clone();
+        // An unloaded crossbow is loaded instead (over its load time); a loaded one fires and is empty again.
+        Player player = this as Player;
+        if (player != null && attack.m_requiresReload && !player.IsWeaponLoaded())
+        {
+            player.StartWeaponLoading(weapon);
+            return false;
+        }
         if (!attack.Start(this, weapon)) return false;
+        if (player != null && attack.m_requiresReload) player.SetWeaponLoaded(null);
         m_currentAttack = attack;
         return true;
+    }
+
+    // The attack strikes as it starts: it is done by the character's next update.
+    public void UpdateAttack(float dt)
+    {
+        m_currentAttack = null;
     }
 
     public bool InAttack() { return m_currentAttack != null; }

@@ -281,6 +281,7 @@ public class ItemDrop : MonoBehaviour
             public int m_value;
             public float m_blockPower = 10f;
             public HitData.DamageTypes m_damages;
+            public float m_attackForce;
         }
     }
 }

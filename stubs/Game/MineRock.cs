@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public class MineRock : MonoBehaviour
+public class MineRock : MonoBehaviour, IDestructible
 {
     public string m_name = "";
     public float m_health = 100f;

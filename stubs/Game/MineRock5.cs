@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public class MineRock5 : MonoBehaviour
+public class MineRock5 : MonoBehaviour, IDestructible
 {
     public class HitArea
     {

@@ -100,6 +100,8 @@ public class Player : Humanoid
     public int m_buildRemoveDebt;
     public int m_removeRayMask;
     public ItemDrop.ItemData m_weaponLoaded;
+    public ItemDrop.ItemData m_weaponLoading;
+    public float m_weaponLoadingTime;
 
     public bool m_teleporting;
     public bool m_distantTeleport;
@@ -248,6 +250,8 @@ public class Player : Humanoid
         m_blockTimer = m_blocking ? m_blockTimer + dt : 9999f;
         ItemDrop.ItemData weapon = GetCurrentWeapon();
         if (weapon != null && weapon.m_shared.m_attack != null && weapon.m_shared.m_attack.m_bowDraw) UpdateAttackBowDraw(weapon, dt);
+        UpdateAttack(dt);
+        UpdateWeaponLoading(weapon, dt);
         CheckRun(m_moveDir, dt);
         UpdateDodge(dt);
         UpdateGroundContact(dt);
@@ -960,6 +964,27 @@ public class Player : Humanoid
         return m_weaponLoaded != null;
     }
 
+    public void StartWeaponLoading(ItemDrop.ItemData weapon)
+    {
+        if (m_weaponLoading != weapon) m_weaponLoadingTime = 0f;
+        m_weaponLoading = weapon;
+    }
+
+    // The weapon being loaded is loaded once its load time has passed in hand.
+    public void UpdateWeaponLoading(ItemDrop.ItemData weapon, float dt)
+    {
+        if (m_weaponLoading == null) return;
+        if (weapon != m_weaponLoading)
+        {
+            m_weaponLoading = null;
+            return;
+        }
+        m_weaponLoadingTime += dt;
+        if (m_weaponLoadingTime < weapon.GetWeaponLoadingTime()) return;
+        m_weaponLoading = null;
+        SetWeaponLoaded(weapon);
+    }
+
     public bool IsTeleporting()
     {
         return m_teleporting;
@@ -1003,6 +1028,8 @@ public class Player : Humanoid
     {
         m_dead = true;
         Game.instance.GetPlayerProfile().SetDeathPoint(transform.position);
+        // The map marks the place with a death pin.
+        if (Minimap.instance != null) Minimap.instance.AddPin(transform.position, Minimap.PinType.Death, "", true, false);
         CreateTombStone();
         m_foods.Clear();
         if (m_skills != null) m_skills.OnDeath();
@@ -1046,6 +1073,7 @@ public class Player : Humanoid
         pkg.Write(m_uniques.Count);
         foreach (string key in m_uniques) pkg.Write(key);
         m_inventory.Save(pkg);
+        m_skills.Save(pkg);
     }
 
     public void Load(ZPackage pkg)
@@ -1061,6 +1089,7 @@ public class Player : Humanoid
         count = pkg.ReadInt();
         for (int i = 0; i < count; i++) m_uniques.Add(pkg.ReadString());
         m_inventory.Load(pkg);
+        m_skills.Load(pkg);
         m_isLoading = false;
     }
 }

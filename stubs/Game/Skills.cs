@@ -120,6 +120,30 @@ public class Skills : MonoBehaviour
         }
     }
 
+    // Each skill's type, level and progress towards the next level.
+    public void Save(ZPackage pkg)
+    {
+        pkg.Write(m_skillData.Count);
+        foreach (Skill skill in m_skillData.Values)
+        {
+            pkg.Write((int)skill.m_info.m_skill);
+            pkg.Write(skill.m_level);
+            pkg.Write(skill.m_accumulator);
+        }
+    }
+
+    public void Load(ZPackage pkg)
+    {
+        m_skillData.Clear();
+        int count = pkg.ReadInt();
+        for (int i = 0; i < count; i++)
+        {
+            Skill skill = GetSkill((SkillType)pkg.ReadInt());
+            skill.m_level = pkg.ReadSingle();
+            skill.m_accumulator = pkg.ReadSingle();
+        }
+    }
+
     public List<Skill> GetSkillList()
     {
         return new List<Skill>(m_skillData.Values);

@@ -85,6 +85,18 @@ public class Terminal : MonoBehaviour
         if (m_terminalInitialized) return;
         m_terminalInitialized = true;
         new ConsoleCommand("spawn", "[prefab] [count] Spawns something near you", Spawn);
+        new ConsoleCommand("devcommands", "Switches the cheat commands on and off (admins only)", DevCommands);
+    }
+
+    public static void DevCommands(ConsoleEventArgs args)
+    {
+        if (ZNet.instance == null || !ZNet.instance.LocalPlayerIsAdminOrHost())
+        {
+            args.Context.AddString("Only admins can switch on the dev commands");
+            return;
+        }
+        m_cheat = !m_cheat;
+        args.Context.AddString("Dev commands: " + m_cheat);
     }
 
     public static void Spawn(ConsoleEventArgs args)

@@ -1,7 +1,7 @@
 // Stand-in for the game's TreeBase: a standing tree; chopped down, it leaves its stub and falls as a log.
 using UnityEngine;
 
-public class TreeBase : MonoBehaviour
+public class TreeBase : MonoBehaviour, IDestructible
 {
     public float m_health = 100f;
     public GameObject m_stubPrefab;

@@ -1,7 +1,7 @@
 // Stand-in for the game's TreeLog: a fallen log; chopped up, it splits into smaller logs or drops its wood.
 using UnityEngine;
 
-public class TreeLog : MonoBehaviour
+public class TreeLog : MonoBehaviour, IDestructible
 {
     public float m_health = 60f;
     public GameObject m_subLogPrefab;

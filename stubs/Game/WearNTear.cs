@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public class WearNTear : MonoBehaviour
+public class WearNTear : MonoBehaviour, IDestructible
 {
     public enum MaterialType
     {

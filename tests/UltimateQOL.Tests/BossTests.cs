@@ -82,7 +82,7 @@ namespace UltimateQOL.Tests
                     int chip = GuiLog.Controls.FindIndex(c => c.Text == "?");
                     Assert.True(chip >= 0 && box.Contains(GuiLog.RectOf(chip).center));
 
-                    ZoneSystem.instance.SetGlobalKey("defeated_eikthyr");
+                    Kill(Boss(me.transform.position + new Vector3(5f, 0f, 0f)), null);
                     Seconds(1.5f);
                     Assert.DoesNotContain(GuiLog.Controls, c => c.Text == "?");
                 }
@@ -313,6 +313,7 @@ namespace UltimateQOL.Tests
             Kill(Boss(here + new Vector3(100f, 0f, 0f)), me);
             Assert.True(HasCredit(me));
             foreach (string k in new List<string>(me.GetUniqueKeys())) me.RemoveUniqueKey(k);
+            ZoneSystem.instance.RemoveGlobalKey("defeated_eikthyr");
         }
 
         // ---- 19: tombstone within reach ---------------------------------------------------------
@@ -657,8 +658,9 @@ namespace UltimateQOL.Tests
                     Assert.Contains("You must defeat " + BossRules.Name(BossRules.ByKey("TheElder")) + " before you can use this.", MessageHud.instance.m_shown);
                     Assert.Single(trader.GetAvailableItems());
 
-                    // Knowing the boss's trophy counts as having killed it.
-                    me.m_knownMaterial.Add(trophy);
+                    // Knowing the boss's trophy (picked up once) counts as having killed it.
+                    ItemDrop.DropItem(MadeItem("TrophyTheElder").GetComponent<ItemDrop>().m_itemData, 1, me.transform.position, Quaternion.identity);
+                    Seconds(1.5f);
                     Assert.True(me.EquipItem(key));
                     Assert.Equal(2, trader.GetAvailableItems().Count);
                 }
@@ -697,7 +699,8 @@ namespace UltimateQOL.Tests
                     Assert.Contains("You must defeat " + BossRules.Name(eikthyr) + " before you can take this power.", MessageHud.instance.m_shown);
                     Assert.Same(held, me.m_guardianSE);
 
-                    me.m_knownMaterial.Add(trophy);
+                    ItemDrop.DropItem(trophyPrefab.GetComponent<ItemDrop>().m_itemData, 1, me.transform.position, Quaternion.identity);
+                    Seconds(1.5f);
                     Assert.True(stone.Interact(me, false, false));
                     Assert.Same(stone.m_guardianPower, me.m_guardianSE);
                 }

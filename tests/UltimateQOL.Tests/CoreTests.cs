@@ -369,7 +369,7 @@ namespace UltimateQOL.Tests
             console.updateCommandList();
             Assert.DoesNotContain("spawn", console.m_commandList);
 
-            Terminal.m_cheat = true;
+            HostSession.Command("devcommands");
             console.updateCommandList();
             Assert.Contains("spawn", console.m_commandList);
             Assert.Equal(new List<string> { "kill", "god" }, CommandBlock.Parse("kill, /God ,god,spawn x,,"));
@@ -389,7 +389,7 @@ namespace UltimateQOL.Tests
                 List<ZPackage> full = Loaded.Capture(RpcFull, () => Join("Knut", 71031, true));
                 Set(Cfg.DevAllCommands, true);
                 List<ZPackage> all = Loaded.Capture(RpcFull, () => Join("Leif", 71032, true));
-                Terminal.m_cheat = true;
+                HostSession.Command("devcommands");
                 AsClient(() =>
                 {
                     FromServer(RpcFull, full[0]);
@@ -402,7 +402,7 @@ namespace UltimateQOL.Tests
                     Assert.Equal(11, ran);
                 });
                 // Without devcommands typed, nothing is given.
-                Terminal.m_cheat = false;
+                HostSession.Command("devcommands");
                 AsClient(() =>
                 {
                     FromServer(RpcFull, all[0]);
@@ -433,7 +433,7 @@ namespace UltimateQOL.Tests
         {
             PlayerProfile profile = Game.instance.GetPlayerProfile();
             bool used = profile.m_usedCheats;
-            Terminal.m_cheat = true;
+            HostSession.Command("devcommands");
             try
             {
                 Assert.False(Achievements.CanGetAchievements());

@@ -62,6 +62,7 @@ namespace UltimateQOL.Tests
             p.transform.rotation = UnityEngine.Quaternion.identity;
             p.SetHealth(p.GetMaxHealth());
             p.GetInventory().RemoveAll();
+            Minimap.instance.m_pins.RemoveAll(pin => pin.m_type == Minimap.PinType.Death);
             if (ConfigPanel.IsOpen) ConfigPanel.Close();
             if (Minimap.IsOpen()) Minimap.instance.SetMapMode(Minimap.MapMode.None);
             if (InventoryGui.IsVisible()) InventoryGui.instance.Hide();

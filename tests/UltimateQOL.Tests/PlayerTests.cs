@@ -40,6 +40,15 @@ namespace UltimateQOL.Tests
             return bow;
         }
 
+        private static ItemDrop.ItemData Weapon(Skills.SkillType skill)
+        {
+            ItemDrop.ItemData weapon = new ItemDrop.ItemData();
+            weapon.m_shared.m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon;
+            weapon.m_shared.m_skillType = skill;
+            weapon.m_shared.m_damages.m_blunt = 1f;
+            return weapon;
+        }
+
         private static HitData Blunt(float damage)
         {
             HitData hit = new HitData();
@@ -276,7 +285,7 @@ namespace UltimateQOL.Tests
                     Assert.Equal(20f, me.m_currentAttack.m_projectileVel, 3);
                 }
             }
-            finally { me.m_currentAttack = null; me.m_rightItem = old; Gone(shot, arrow.transform); }
+            finally { me.m_rightItem = old; Gone(shot, arrow.transform); }
         }
 
         [Fact]
@@ -295,7 +304,6 @@ namespace UltimateQOL.Tests
                 Assert.True(me.m_stamina > 20f);
 
                 HostSession.Frames(1);
-                me.m_currentAttack = null;
                 using (With(Cfg.Bow.Run, true))
                 {
                     me.m_stamina = 20f;
@@ -304,7 +312,28 @@ namespace UltimateQOL.Tests
                     Assert.True(me.m_stamina < 20f);
                 }
             }
-            finally { HostSession.Frames(1); me.m_currentAttack = null; me.m_rightItem = old; me.m_stamina = me.m_maxStamina; }
+            finally { HostSession.Frames(1); me.m_rightItem = old; me.m_stamina = me.m_maxStamina; }
+        }
+
+        [Fact]
+        public void Archery_DrawingTheBowZoomsUntilItIsLetGo()
+        {
+            Player me = Me();
+            GameCamera gc = GameCamera.instance;
+            ItemDrop.ItemData old = me.m_rightItem;
+            me.m_rightItem = Bow(new Attack { m_bowDraw = true, m_attackStamina = 0f });
+            try
+            {
+                using (With(Cfg.Bow.Zoom, true, Cfg.Bow.ZoomKey, "", Cfg.Bow.ZoomAmount, 200))
+                {
+                    // Drawn for a second: the view is half as wide, and stays so while drawn.
+                    Hold(1f, KeyCode.Mouse0);
+                    Assert.Equal(gc.m_fovBase / 2f, gc.m_fov, 3);
+                    HostSession.Frames(Mathf.CeilToInt(0.5f / Time.deltaTime));
+                    Assert.Equal(gc.m_fovBase, gc.m_fov, 3);
+                }
+            }
+            finally { me.m_rightItem = old; HostSession.Frames(1); }
         }
 
         [Fact]
@@ -362,7 +391,7 @@ namespace UltimateQOL.Tests
                     Assert.Contains(DamageText.instance.m_worldTexts, t => t.m_text == Translation.T("arc_crit"));
                 }
             }
-            finally { me.m_currentAttack = null; me.m_rightItem = old; Gone(boar, arrow.transform); }
+            finally { me.m_rightItem = old; Gone(boar, arrow.transform); }
         }
 
         // ---- 5. weapons on the back --------------------------------------------------------
@@ -510,13 +539,21 @@ namespace UltimateQOL.Tests
                     axes.m_level = 50f;
                     clubs.m_level = 21f;
                     MessageHud.instance.m_shown.Clear();
-                    skills.OnDeath();
+                    // The respawned player comes back with the lowered skills.
+                    me = DieAndRespawn(me);
+                    axes = me.GetSkills().GetSkill(Skills.SkillType.Axes);
+                    clubs = me.GetSkills().GetSkill(Skills.SkillType.Clubs);
                     Assert.Equal(45f, axes.m_level, 3);
                     Assert.Equal(20f, clubs.m_level, 3);
                     Assert.True(Shown("msg_skills_lowered"));
 
+                    // A club's hit that lands teaches nothing.
                     clubs.m_accumulator = 0f;
-                    me.RaiseSkill(Skills.SkillType.Clubs, 5f);
+                    me.m_rightItem = Weapon(Skills.SkillType.Clubs);
+                    Character boar = Creature(me.transform.position + Vector3.right);
+                    Input.PressKey(KeyCode.Mouse0);
+                    HostSession.Frames(1);
+                    Gone(boar);
                     Assert.Equal(0f, clubs.m_accumulator);
                 }
             }
@@ -673,17 +710,22 @@ namespace UltimateQOL.Tests
         public void CombatRules_MeleeKnockbackScaled_RangedAndCreatureHitsKept()
         {
             Player me = Me();
-            Character wolf = Creature(new Vector3(30f, 0f, 0f));
+            Character wolf = Creature(new Vector3(1f, 0f, 0f));
+            ItemDrop.ItemData old = me.m_rightItem;
+            me.m_rightItem = Weapon(Skills.SkillType.Swords);
+            me.m_rightItem.m_shared.m_attackForce = 40f;
             try
             {
                 using (With(Cfg.KnockbackPct, 50))
                 {
-                    HitData hit = Blunt(1f);
-                    hit.m_pushForce = 40f;
-                    hit.m_skill = Skills.SkillType.Swords;
-                    hit.SetAttacker(me);
-                    wolf.Damage(hit);
-                    Assert.Equal(20f, wolf.m_lastHit.m_pushForce, 3);
+                    // Two swings with the attack button: each lands with half the sword's push.
+                    for (int swing = 0; swing < 2; swing++)
+                    {
+                        wolf.m_lastHit = null;
+                        Input.PressKey(KeyCode.Mouse0);
+                        HostSession.Frames(1);
+                        Assert.Equal(20f, wolf.m_lastHit.m_pushForce, 3);
+                    }
 
                     HitData arrow = Blunt(1f);
                     arrow.m_pushForce = 40f;
@@ -701,7 +743,7 @@ namespace UltimateQOL.Tests
                     Assert.Equal(40f, wolf.m_lastHit.m_pushForce, 3);
                 }
             }
-            finally { Gone(wolf); }
+            finally { me.m_rightItem = old; Gone(wolf); }
         }
 
         [Fact]
@@ -935,16 +977,16 @@ namespace UltimateQOL.Tests
                 r.m_dropItems.m_drops.Add(new DropTable.DropData { m_item = ore });
                 return r;
             }
-            HitData Hit(MineRock5 r)
+            // A pickaxe swing in front of the deposit's first part.
+            void Swing(MineRock5 r)
             {
-                HitData h = new HitData();
-                h.m_damage.m_pickaxe = 10f;
-                h.m_skill = Skills.SkillType.Pickaxes;
-                h.m_hitCollider = r.m_hitAreas[0].m_collider;
-                h.m_point = h.m_hitCollider.transform.position;
-                h.SetAttacker(me);
-                return h;
+                Loaded.MovePlayer(r.m_hitAreas[0].m_collider.transform.position + Vector3.back);
+                Input.PressKey(KeyCode.Mouse0);
+                HostSession.Frames(1);
             }
+            ItemDrop.ItemData old = me.m_rightItem;
+            me.m_rightItem = Weapon(Skills.SkillType.Pickaxes);
+            me.m_rightItem.m_shared.m_damages = new HitData.DamageTypes { m_pickaxe = 10f };
             MineRock5 rock = Rock(new Vector3(-30f, 0f, -30f));
             MineRock5 plain = Rock(new Vector3(-30f, 0f, -40f));
             try
@@ -953,7 +995,7 @@ namespace UltimateQOL.Tests
                 {
                     pick.m_level = 50f;
                     SkillRewards.ForgetLevels();
-                    rock.Damage(Hit(rock));
+                    Swing(rock);
                     HostSession.Frames(3);
                     Assert.True(rock.m_hitAreas.TrueForAll(a => a.m_health <= 90f));
                     Assert.True(rock.m_hitAreas.FindAll(a => a.m_health <= 0f).Count == 4);
@@ -961,13 +1003,14 @@ namespace UltimateQOL.Tests
                     // Below the unlock level only the struck piece is hit.
                     pick.m_level = 5f;
                     SkillRewards.ForgetLevels();
-                    plain.Damage(Hit(plain));
+                    Swing(plain);
                     HostSession.Frames(3);
                     Assert.Equal(1, plain.m_hitAreas.FindAll(a => a.m_health < 100f).Count);
                 }
             }
             finally
             {
+                me.m_rightItem = old;
                 pick.m_level = level;
                 SkillRewards.ForgetLevels();
                 foreach (ItemDrop d in UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None))

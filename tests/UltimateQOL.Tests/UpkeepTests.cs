@@ -671,11 +671,14 @@ namespace UltimateQOL.Tests
             bow.m_shared.m_name = "$item_crossbow_u";
             bow.m_shared.m_itemType = ItemDrop.ItemData.ItemType.TwoHandedWeapon;
             bow.m_shared.m_skillType = Skills.SkillType.Crossbows;
+            bow.m_shared.m_attack.m_requiresReload = true;
             p.GetInventory().AddItem(bow);
             try
             {
                 p.EquipItem(bow);
-                p.SetWeaponLoaded(bow);
+                // The attack button loads it over its load time (two seconds).
+                Input.PressKey(KeyCode.Mouse0);
+                HostSession.Frames(Mathf.CeilToInt(2.5f / Time.deltaTime));
                 p.UnequipItem(bow);
                 p.EquipItem(bow);
                 Assert.True(p.IsWeaponLoaded());
