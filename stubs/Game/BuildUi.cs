@@ -13,6 +13,10 @@ public class BuildUi : MonoBehaviour
     public void Update()
     {
         if (!gameObject.activeInHierarchy || Hud.instance == null) return;
+        // The button under the pointer is hovered; a click (the attack button) chooses its piece.
+        m_currentHoveredPieceButton = m_pieceButtons.Find(button => button != null && UnderPointer(button.transform as RectTransform));
+        if (m_currentHoveredPieceButton != null && ZInput.GetButtonDown("Attack") && Player.m_localPlayer != null)
+            Player.m_localPlayer.SetSelectedPiece(m_currentHoveredPieceButton.Piece);
         Hud.instance.m_hoveredPiece = m_currentHoveredPieceButton != null ? m_currentHoveredPieceButton.Piece : null;
     }
 
@@ -38,6 +42,15 @@ public class BuildUi : MonoBehaviour
             }
         }
         ConfigureButtonNavigation();
+    }
+
+    private static bool UnderPointer(RectTransform rt)
+    {
+        if (rt == null) return false;
+        Vector3[] corners = new Vector3[4];
+        rt.GetWorldCorners(corners);
+        Vector3 p = ZInput.pointerPosition;
+        return p.x >= corners[0].x && p.x <= corners[2].x && p.y >= corners[0].y && p.y <= corners[2].y;
     }
 
     /// <summary>Lays the buttons out in rows that fit the view's width.</summary>

@@ -20,8 +20,10 @@ public class CraftingStation : MonoBehaviour
 
     public void Start()
     {
-        m_allStations.Add(this);
         m_buildRange = m_rangeBuild;
+        // A placement ghost (a network view with no record) is no station.
+        ZNetView nview = GetComponent<ZNetView>();
+        if (nview == null || nview.IsValid()) m_allStations.Add(this);
     }
 
     public void OnDestroy()

@@ -53,10 +53,20 @@ public class Hud : MonoBehaviour
     {
         Player player = Player.m_localPlayer;
         if (player == null) return;
+        UpdateBuild(player);
         UpdateFood(player);
         m_tempStatusEffects.Clear();
         m_tempStatusEffects.AddRange(player.GetSEMan().m_statusEffects);
         UpdateStatusEffects(m_tempStatusEffects);
+    }
+
+    // In build mode the build menu button opens and closes the build menu; out of build mode it is closed.
+    public void UpdateBuild(Player player)
+    {
+        if (m_buildUi == null) return;
+        bool open = m_buildUi.gameObject.activeSelf;
+        if (open && (!player.InPlaceMode() || ZInput.GetButtonDown("BuildMenu"))) m_buildUi.gameObject.SetActive(false);
+        else if (!open && player.InPlaceMode() && ZInput.GetButtonDown("BuildMenu")) m_buildUi.OpenBuildMenu();
     }
 
     public void UpdateFood(Player player)

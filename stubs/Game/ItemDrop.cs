@@ -32,7 +32,7 @@ public class ItemDrop : MonoBehaviour
 
     public void Start()
     {
-        AutoStackItems();
+        Load();
     }
 
     public void OnDestroy()
@@ -51,7 +51,8 @@ public class ItemDrop : MonoBehaviour
     public void SlowUpdate()
     {
         TimedDestruction();
-        if (!m_haveAutoStacked) AutoStackItems();
+        // The game joins drops into stacks only while more than 200 are loaded.
+        if (!m_haveAutoStacked && s_instances.Count > 200) AutoStackItems();
     }
 
     /// <summary>Merges this drop into a like drop lying close by.</summary>
@@ -77,7 +78,10 @@ public class ItemDrop : MonoBehaviour
 
     public void TimedDestruction()
     {
-        if (m_autoDestroy && !IsPiece() && Time.time - m_spawnTime > 3600f) Destroy(gameObject);
+        if (!m_autoDestroy || IsPiece() || Time.time - m_spawnTime <= 3600f) return;
+        // Through the network view, so the record goes too and the scene does not build the drop again.
+        if (m_nview != null && m_nview.IsValid()) m_nview.Destroy();
+        else Destroy(gameObject);
     }
 
     public bool CanPickup(bool autoPickupDelay = true)

@@ -128,7 +128,8 @@ public class Minimap : MonoBehaviour
             Explore(Player.m_localPlayer.transform.position, m_exploreRadius);
         }
         UpdateDynamicPins(dt);
-        if (m_pinUpdateRequired)
+        // While a map is shown its pins are updated each frame.
+        if (m_pinUpdateRequired || m_mode != MapMode.None)
         {
             m_pinUpdateRequired = false;
             UpdatePins();

@@ -98,7 +98,7 @@ public class Player : Humanoid
     public GameObject m_hovering;
     public Character m_hoveringCreature;
     public int m_buildRemoveDebt;
-    public int m_removeRayMask;
+    public int m_removeRayMask = LayerMask.GetMask("Default", "piece", "piece_nonsolid");
     public ItemDrop.ItemData m_weaponLoaded;
 
     public bool m_teleporting;
@@ -712,6 +712,9 @@ public class Player : Humanoid
     {
         if (mode == RequirementMode.IsKnown) return m_knownRecipes.Contains(piece.m_name);
         if (m_noPlacementCost) return true;
+        // Building needs the piece's crafting station in range.
+        if (mode == RequirementMode.CanBuild && piece.m_craftingStation != null
+            && CraftingStation.HaveBuildStationInRange(piece.m_craftingStation.m_name, transform.position) == null) return false;
         foreach (Piece.Requirement requirement in piece.m_resources)
         {
             if (requirement.m_resItem == null) continue;
@@ -766,7 +769,15 @@ public class Player : Humanoid
         SetupPlacementGhost();
     }
 
-    // The ghost is a copy of the selected piece that follows the aim point; it is no network object.
+    // The build menu's choice: another piece of the tool's table.
+    public void SetSelectedPiece(Piece piece)
+    {
+        m_selectedPiece = piece;
+        SetupPlacementGhost();
+    }
+
+    // The ghost is a copy of the selected piece that follows the aim point (the repair tool has none); it is no network
+    // object.
     public void SetupPlacementGhost()
     {
         if (m_placementGhost != null)
@@ -774,7 +785,7 @@ public class Player : Humanoid
             UnityEngine.Object.Destroy(m_placementGhost);
             m_placementGhost = null;
         }
-        if (m_selectedPiece == null) return;
+        if (m_selectedPiece == null || m_selectedPiece.m_repairPiece) return;
         ZNetView.m_forceDisableInit = true;
         m_placementGhost = UnityEngine.Object.Instantiate(m_selectedPiece.gameObject);
         ZNetView.m_forceDisableInit = false;
@@ -783,14 +794,23 @@ public class Player : Humanoid
         Piece.s_allComfortPieces.Remove(m_placementGhost.GetComponent<Piece>());
     }
 
-    // In build mode the attack button places the selected piece that the player can pay for, at the tool's stamina.
+    // In build mode the attack button places the selected piece that the player can pay for, at the tool's stamina, or,
+    // with the repair piece selected, repairs the hovered piece; the remove button removes the hovered piece. The open
+    // build menu takes the clicks.
     public void UpdatePlacement(bool takeInput, float dt)
     {
         UpdateWearNTearHover();
         if (!InPlaceMode()) return;
         UpdatePlacementGhost(false);
-        if (!takeInput || !ZInput.GetButtonDown("Attack")) return;
+        if (!takeInput || Hud.IsPieceSelectionVisible()) return;
+        if (ZInput.GetButtonDown("Remove")) RemovePiece();
+        if (!ZInput.GetButtonDown("Attack")) return;
         Piece piece = GetSelectedPiece();
+        if (piece != null && piece.m_repairPiece)
+        {
+            Repair(RightItem, piece);
+            return;
+        }
         if (piece == null || m_placementGhost == null || !HaveStamina(GetBuildStamina())) return;
         if (!m_noPlacementCost && !HaveRequirements(piece, RequirementMode.CanBuild)) return;
         if (TryPlacePiece(piece)) UseStamina(GetBuildStamina());
@@ -822,6 +842,11 @@ public class Player : Humanoid
         else if (extension != null && extension.OtherExtensionInRange(piece.m_spaceRequirement))
         {
             m_placementStatus = PlacementStatus.MoreSpace;
+        }
+        else if (Location.IsInsideNoBuildLocation(m_placementGhost.transform.position)
+            || (InInterior(m_placementGhost.transform.position) && (EnvMan.instance == null || !EnvMan.instance.CheckInteriorBuildingOverride())))
+        {
+            m_placementStatus = PlacementStatus.NoBuildZone;
         }
         else if (!PrivateArea.CheckAccess(m_placementGhost.transform.position, 0f, flashGuardStone, false))
         {
@@ -869,8 +894,21 @@ public class Player : Humanoid
         if (from != null) m_placementGhost.transform.position += to.position - from.position;
     }
 
+    // In build mode the hovered piece is the first one the aim hits within reach (the remove ray's layers).
     public void UpdateWearNTearHover()
     {
+        m_hoveringPiece = null;
+        if (!InPlaceMode()) return;
+        Transform eye = m_eye != null ? m_eye : transform;
+        RaycastHit[] hits = new RaycastHit[8];
+        int count = Physics.RaycastNonAlloc(eye.position, eye.forward, hits, m_maxPlaceDistance, m_removeRayMask);
+        for (int i = 0; i < count; i++)
+        {
+            Piece piece = hits[i].collider.GetComponentInParent<Piece>();
+            if (piece == null || piece.gameObject == m_placementGhost) continue;
+            m_hoveringPiece = piece;
+            return;
+        }
     }
 
     public bool TryPlacePiece(Piece piece)
@@ -887,6 +925,8 @@ public class Player : Humanoid
         GameObject placed = UnityEngine.Object.Instantiate(piece.gameObject, pos, rot);
         Piece placedPiece = placed.GetComponent<Piece>();
         placedPiece.SetCreator(GetPlayerID());
+        ZNetView placedView = placed.GetComponent<ZNetView>();
+        if (placedView != null && placedView.IsValid()) placedView.GetZDO().Set(ZDOVars.s_creatorName, GetPlayerName());
         placedPiece.OnPlaced();
         WearNTear wear = placed.GetComponent<WearNTear>();
         if (wear != null) wear.OnPlaced();

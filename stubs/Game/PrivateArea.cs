@@ -18,7 +18,8 @@ public class PrivateArea : MonoBehaviour
         m_nview = GetComponent<ZNetView>();
         m_piece = GetComponent<Piece>();
         if (m_areaMarker != null) m_areaMarker.m_radius = m_radius;
-        m_allAreas.Add(this);
+        // A placement ghost (a network view with no record) is no ward.
+        if (m_nview == null || m_nview.IsValid()) m_allAreas.Add(this);
     }
 
     public void OnDestroy()

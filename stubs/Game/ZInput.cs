@@ -22,6 +22,8 @@ public class ZInput
         { "Inventory", KeyCode.Tab },
         { "Map", KeyCode.M },
         { "AutoPickup", KeyCode.V },
+        { "Remove", KeyCode.Mouse2 },
+        { "BuildMenu", KeyCode.Mouse1 },
     };
 
     // Mouse and gamepad state for the current frame (stand-in: set by the host or a test; the engine has no mouse).

@@ -82,6 +82,7 @@ namespace Host
             Main.AddComponent<StoreGui>().m_coinPrefab = items[3].GetComponent<ItemDrop>();
             SceneParts();
             Windows();
+            BuildMenu(items[4], prefabs);
             Main.SetActive(true);
             EngineLoop.Step();
             GameObject player = new GameObject("Player");
@@ -129,6 +130,31 @@ namespace Host
             GameObject slot = Panel("HotkeyElement", Prefabs.transform, Vector2.zero, new Vector2(64f, 64f)).gameObject;
             Panel("amount", slot.transform, new Vector2(0f, -20f), new Vector2(60f, 20f)).gameObject.AddComponent<TMPro.TextMeshProUGUI>();
             Panel("HotKeyBar", Main.transform, new Vector2(300f, 1000f), new Vector2(560f, 70f)).gameObject.AddComponent<HotkeyBar>().m_elementPrefab = slot;
+        }
+
+        // The hammer's pieces (the repair tool, then the chest) and the build menu: its window 'bar/SelectionWindow'
+        // with the view that holds one 64x64 button a piece, shut until the build menu button opens it in build mode.
+        private static void BuildMenu(GameObject hammer, List<GameObject> prefabs)
+        {
+            PieceTable table = hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
+            GameObject repair = new GameObject("Repair");
+            repair.transform.SetParent(Prefabs.transform);
+            Piece tool = repair.AddComponent<Piece>();
+            tool.m_name = "$piece_repair";
+            tool.m_repairPiece = true;
+            table.m_pieces.Add(repair);
+            table.m_pieces.Add(prefabs.Find(p => p.name == "piece_chest_wood"));
+
+            RectTransform root = Panel("BuildHud", Main.transform, new Vector2(960f, 540f), new Vector2(1920f, 1080f));
+            RectTransform window = Panel("SelectionWindow", Panel("bar", root, new Vector2(0f, 150f), new Vector2(760f, 460f)), Vector2.zero, new Vector2(700f, 420f));
+            BuildUi ui = root.gameObject.AddComponent<BuildUi>();
+            ui.m_pieceView = Panel("Pieces", window, new Vector2(0f, -20f), new Vector2(660f, 360f));
+            RectTransform button = Panel("BuildUiPieceButton", Prefabs.transform, Vector2.zero, new Vector2(64f, 64f));
+            button.anchorMin = button.anchorMax = button.pivot = new Vector2(0f, 1f);
+            button.gameObject.AddComponent<BuildUiPieceButton>();
+            ui.m_pieceButtonPrefab = button.gameObject;
+            Main.GetComponent<Hud>().m_buildUi = ui;
+            root.gameObject.SetActive(false);
         }
 
         // A window part at this offset from its parent's centre.
@@ -186,7 +212,7 @@ namespace Host
             c.m_name = "$piece_chestwood";
             c.m_width = 5;
             c.m_height = 2;
-            go.AddComponent<WearNTear>();
+            go.AddComponent<WearNTear>().m_supports = false;
             return go;
         }
 

@@ -1,5 +1,5 @@
 // Stand-in for the game's executable: starts a world with the plug-in loaded, then runs standard input as console
-// commands ("key NAME" presses a key for one frame) and steps frames.
+// commands ("key NAME" presses a key for one frame, "pointer X Y" moves the mouse pointer) and steps frames.
 using System;
 using System.IO;
 using UnityEngine;
@@ -24,6 +24,16 @@ namespace Host
                     KeyCode key;
                     if (Enum.TryParse(line.Substring(4).Trim(), true, out key)) Input.PressKey(key);
                     else System.Console.WriteLine("Unknown key " + line.Substring(4).Trim());
+                }
+                else if (line.StartsWith("pointer ", StringComparison.Ordinal))
+                {
+                    // The mouse pointer's screen position (pixels from the bottom left), for the menus' buttons.
+                    string[] xy = line.Substring(8).Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                    float x, y;
+                    if (xy.Length == 2 && float.TryParse(xy[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out x)
+                        && float.TryParse(xy[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out y))
+                        ZInput.pointerPosition = new Vector3(x, y, 0f);
+                    else System.Console.WriteLine("Usage: pointer X Y");
                 }
                 else if (line.Length > 0)
                 {

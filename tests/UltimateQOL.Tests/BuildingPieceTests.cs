@@ -247,13 +247,14 @@ namespace UltimateQOL.Tests
             };
             GameObject bench = Prefab("piece_workbench_uq5", typeof(Piece), typeof(CraftingStation));
             bench.GetComponent<CraftingStation>().m_name = "$piece_workbench";
-            GameObject placed = Place(bench, new Vector3(2f, 0f, -2f));
+            GameObject placed = null;
             GameObject tableGo = new GameObject("Hammer");
             tableGo.transform.SetParent(HostSession.Prefabs.transform);
             GameObject hammerPrefab = HostSession.Item("uq_hammer", "$item_hammer", 1, 1f);
             ItemDrop.ItemData hammer = hammerPrefab.GetComponent<ItemDrop>().m_itemData.Clone();
             hammer.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Tool;
             hammer.m_shared.m_buildPieces = tableGo.AddComponent<PieceTable>();
+            hammer.m_shared.m_buildPieces.m_pieces.Add(bench);
             GameObject boar = null;
             ZNetPeer far = null;
             try
@@ -262,6 +263,12 @@ namespace UltimateQOL.Tests
                 Me.EquipItem(hammer);
                 // A hit taken in an earlier test may still hold the combat lock: wait it out.
                 HostSession.Frames(260);
+                // The bench's ghost before the player is no bench.
+                Input.PressKey(KeyCode.F8);
+                HostSession.Frames(1);
+                Assert.False(BuildCam.Active);
+                placed = Place(bench, new Vector3(2f, 0f, -2f));
+                HostSession.Frames(1);
                 MessageHud.instance.m_shown.Clear();
                 Input.PressKey(KeyCode.F8);
                 HostSession.Frames(1);
@@ -315,38 +322,44 @@ namespace UltimateQOL.Tests
             string file = System.IO.Path.Combine(ModPaths.Root, "build_panel.txt");
             string before = System.IO.File.Exists(file) ? System.IO.File.ReadAllText(file) : null;
             System.IO.File.WriteAllText(file, "40 -30 0 0");
-            GameObject go = new GameObject("uq_buildui");
-            BuildUi ui = go.AddComponent<BuildUi>();
-            GameObject bar = new GameObject("bar", typeof(RectTransform));
-            bar.transform.SetParent(go.transform, false);
-            GameObject window = new GameObject("SelectionWindow", typeof(RectTransform));
-            window.transform.SetParent(bar.transform, false);
-            RectTransform win = window.GetComponent<RectTransform>();
-            win.anchoredPosition = new Vector2(100f, 50f);
-            win.sizeDelta = new Vector2(600f, 400f);
+            // The world's build menu window, opened with its button while the world's hammer is in hand.
+            RectTransform win = (RectTransform)Hud.instance.m_buildUi.transform.Find("bar/SelectionWindow");
+            Vector2 home = win.anchoredPosition;
+            ItemDrop.ItemData hammer = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.Clone();
+            Me.GetInventory().AddItem(hammer);
+            Me.EquipItem(hammer);
+            void MenuButton() { Input.PressKey(KeyCode.Mouse1); HostSession.Frames(1); }
             Action[] undo = { Set(Cfg.BuildPanelMove, true), Set(Cfg.BuildPanelResize, false) };
             try
             {
-                ui.OpenBuildMenu();
-                Assert.Equal(new Vector2(140f, 20f), win.anchoredPosition);
+                MenuButton();
+                Assert.Equal(home + new Vector2(40f, -30f), win.anchoredPosition);
 
-                BuildPanelDragger grab = window.transform.Find("UQOLGrab").GetComponent<BuildPanelDragger>();
+                BuildPanelDragger grab = win.Find("UQOLGrab").GetComponent<BuildPanelDragger>();
                 UnityEngine.EventSystems.PointerEventData drag = new UnityEngine.EventSystems.PointerEventData { delta = new Vector2(10f, 5f) };
                 grab.OnDrag(drag);
                 grab.OnEndDrag(drag);
-                Assert.Equal(new Vector2(150f, 25f), win.anchoredPosition);
+                Assert.Equal(home + new Vector2(50f, -25f), win.anchoredPosition);
                 string[] saved = System.IO.File.ReadAllText(file).Split(' ');
                 Assert.Equal(new[] { "50", "-25", "0", "0" }, saved);
+                // The moved window's buttons still choose: a click on the hammer's second piece, the chest.
+                Loaded.PointAtPiece(1);
+                Input.PressKey(KeyCode.Mouse0);
+                HostSession.Frames(1);
+                Assert.Equal("$piece_chestwood", Me.GetSelectedPiece().m_name);
 
                 Cfg.BuildPanelMove.Entry.BoxedValue = false;
-                ui.OpenBuildMenu();
-                Assert.Equal(new Vector2(100f, 50f), win.anchoredPosition);
+                MenuButton();
+                MenuButton();
+                Assert.Equal(home, win.anchoredPosition);
             }
             finally
             {
+                // Out of build mode the menu shuts at the next frame.
+                Me.UnequipItem(hammer);
+                HostSession.Frames(1);
                 Undo(undo);
                 if (before != null) System.IO.File.WriteAllText(file, before); else System.IO.File.Delete(file);
-                Loaded.Gone(go);
             }
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Host;
 using UnityEngine;
 using Xunit;
@@ -46,6 +47,12 @@ namespace UltimateQOL.Tests
             if (wear) go.AddComponent<WearNTear>();
             foreach (Type t in extra) go.AddComponent(t);
             return piece;
+        }
+
+        // How many of this piece the world holds built (the prefab and the placement ghost have no ZDO).
+        static int Built(Piece prefab)
+        {
+            return UnityEngine.Object.FindObjectsByType<Piece>(FindObjectsSortMode.None).Count(p => p.m_name == prefab.m_name && p.GetComponent<ZNetView>().IsValid());
         }
 
         static Piece Place(Piece prefab, Vector3 at)
@@ -109,17 +116,23 @@ namespace UltimateQOL.Tests
         public void BuildRadiusZero_NoStationNeeded_HundredIsVanilla()
         {
             Ready();
-            Vector3 far = new Vector3(5000f, 0f, 5000f);
+            // A wall that needs a workbench, built far from any.
+            Piece wall = PiecePrefab("uq_range_wall", false);
+            wall.m_craftingStation = PiecePrefab("uq_range_bench", false, typeof(CraftingStation)).GetComponent<CraftingStation>();
+            wall.m_craftingStation.m_name = "$piece_workbench";
             Action[] undo = { Set(Cfg.BuildRadius, 100) };
+            Vector3 was = Me.transform.position;
+            IDisposable building = Loaded.Building(wall);
             try
             {
-                Assert.Null(CraftingStation.HaveBuildStationInRange("$piece_workbench", far));
+                Loaded.MovePlayer(new Vector3(-300f, 0f, 300f));
+                Loaded.Place();
+                Assert.Equal(0, Built(wall));
                 Cfg.BuildRadius.Entry.BoxedValue = 0;
-                CraftingStation s = CraftingStation.HaveBuildStationInRange("$piece_workbench", far);
-                Assert.NotNull(s);
-                Assert.Equal("$piece_workbench", s.m_name);
+                Loaded.Place();
+                Assert.Equal(1, Built(wall));
             }
-            finally { Undo(undo); }
+            finally { building.Dispose(); Loaded.MovePlayer(was); Undo(undo); Gone(wall, wall.m_craftingStation); }
         }
 
         // ---- 8. build in no-build zones ----------------------------------------------------
@@ -131,22 +144,31 @@ namespace UltimateQOL.Tests
             GameObject go = new GameObject("Vendor_BlackForest");
             go.transform.position = new Vector3(-400f, 0f, -400f);
             go.AddComponent<Location>();
-            Vector3 inside = new Vector3(-395f, 0f, -400f);
+            Piece prefab = PiecePrefab("uq_nobuild_wall", false);
             Action[] undo = { Set(Cfg.BuildTraders, false), Set(Cfg.BuildDungeon, false) };
+            Vector3 was = Me.transform.position;
+            IDisposable building = Loaded.Building(prefab);
             try
             {
-                Assert.True(Location.IsInsideNoBuildLocation(inside));
+                // The ghost stands two metres before the player, 5 m from the trader.
+                Loaded.MovePlayer(new Vector3(-395f, 0f, -402f));
+                Loaded.Place();
+                Assert.Equal(0, Built(prefab));
                 Cfg.BuildTraders.Entry.BoxedValue = true;
-                Assert.False(Location.IsInsideNoBuildLocation(inside));
+                Loaded.Place();
+                Assert.Equal(1, Built(prefab));
 
+                // At dungeon height (an interior), also by a location: only the dungeon option frees both.
                 go.transform.position = new Vector3(-400f, 5000f, -400f);
-                Vector3 dungeon = new Vector3(-395f, 5000f, -400f);
+                Loaded.MovePlayer(new Vector3(-395f, 5000f, -402f));
                 Cfg.BuildTraders.Entry.BoxedValue = false;
-                Assert.True(Location.IsInsideNoBuildLocation(dungeon));
+                Loaded.Place();
+                Assert.Equal(1, Built(prefab));
                 Cfg.BuildDungeon.Entry.BoxedValue = true;
-                Assert.False(Location.IsInsideNoBuildLocation(dungeon));
+                Loaded.Place();
+                Assert.Equal(2, Built(prefab));
             }
-            finally { Undo(undo); UnityEngine.Object.Destroy(go); HostSession.Frames(1); }
+            finally { building.Dispose(); Loaded.MovePlayer(was); Undo(undo); Loaded.Gone(go, prefab); }
         }
 
         // ---- 9. area repair -----------------------------------------------------------------
@@ -155,24 +177,28 @@ namespace UltimateQOL.Tests
         public void AreaRepair_OneHammerRepairFixesTheDamagedPiecesAround()
         {
             Ready();
-            Piece prefab = PiecePrefab("uq_repair_wall", true);
+            Piece prefab = PiecePrefab("uq_repair_wall", true, typeof(BoxCollider));
             Vector3 at = new Vector3(340f, 0f, 340f);
             Piece a = Place(prefab, at), b = Place(prefab, at + new Vector3(3f, 0f, 0f)), c = Place(prefab, at + new Vector3(40f, 0f, 0f));
             WearNTear wa = a.GetComponent<WearNTear>(), wb = b.GetComponent<WearNTear>(), wc = c.GetComponent<WearNTear>();
             Action[] undo = { Set(Cfg.RepairAllEnabled, true), Set(Cfg.RepairAllRange, 10f) };
             Vector3 was = Me.transform.position;
+            // The world's hammer in hand, its first piece the repair tool.
+            ItemDrop.ItemData hammer = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.Clone();
+            Me.GetInventory().AddItem(hammer);
+            Me.EquipItem(hammer);
             try
             {
-                Loaded.MovePlayer(at);
+                // Aiming at a, two metres before it, the attack button repairs it.
+                Loaded.MovePlayer(at - new Vector3(0f, 0f, 2f));
                 wa.SetHealth(40f); wb.SetHealth(50f); wc.SetHealth(60f);
-                Me.m_hoveringPiece = a;
-                Me.Repair(null, a);
+                Loaded.Place();
                 Assert.Equal(1f, wa.GetHealthPercentage());
                 Assert.Equal(1f, wb.GetHealthPercentage());
                 // Beyond RepairAllRange.
                 Assert.Equal(0.6f, wc.GetHealthPercentage(), 3);
             }
-            finally { Me.m_hoveringPiece = null; Loaded.MovePlayer(was); Undo(undo); Gone(a, b, c, prefab); }
+            finally { Me.UnequipItem(hammer); Loaded.MovePlayer(was); Undo(undo); Gone(a, b, c, prefab); }
         }
 
         // ---- 10. structure rules -------------------------------------------------------------
@@ -213,14 +239,16 @@ namespace UltimateQOL.Tests
             Piece prefab = PiecePrefab("guard_stone_uq", true, typeof(PrivateArea));
             Action[] undo = { Set(Cfg.WardSystem, true) };
             Vector3 at = new Vector3(380f, 0f, 380f);
-            Piece mine = Place(prefab, at), theirs = Place(prefab, at + new Vector3(30f, 0f, 0f));
-            mine.SetCreator(Me.GetPlayerID());
-            theirs.SetCreator(Me.GetPlayerID() + 1);
             Vector3 was = Me.transform.position;
-            Loaded.MovePlayer(at);
+            // Mine built with the hammer from two metres before it; its hover text names the builder.
+            Loaded.MovePlayer(at - new Vector3(0f, 0f, 2f));
+            using (Loaded.Building(prefab)) Loaded.Place();
+            Piece mine = PrivateArea.m_allAreas.Single(a => a.transform.position == at).m_piece, theirs = Place(prefab, at + new Vector3(30f, 0f, 0f));
+            theirs.SetCreator(Me.GetPlayerID() + 1);
             try
             {
                 PrivateArea area = mine.GetComponent<PrivateArea>();
+                Assert.Contains(Translation.T("wd_owner", Me.GetPlayerName()), area.GetHoverText());
                 Assert.NotNull(mine.GetComponent<WardState>());
                 Assert.False(area.IsEnabled());
                 Assert.True(area.Interact(Me, false, false));

@@ -626,14 +626,9 @@ namespace UltimateQOL.Tests
         {
             Set(Cfg.FxGroundFish, true);
             HostSession.Frames(60);
-            ItemDrop[] pebbles = new ItemDrop[2];
-            for (int i = 0; i < 2; i++)
-            {
-                pebbles[i] = Made("core_pebble", new Vector3(40f + 10f * i, 0f, 40f)).AddComponent<ItemDrop>();
-                pebbles[i].m_itemData.m_shared.m_name = "$item_core_pebble";
-                pebbles[i].m_itemData.m_shared.m_maxStackSize = 10;
-            }
-            // 201 fish that can be picked up swim nearby: 203 drops, 2 of them not fish.
+            GameObject stone = ObjectDB.instance.GetItemPrefab("Stone");
+            ItemDrop[] pebbles = { UnityEngine.Object.Instantiate(stone, new Vector3(40f, 0f, 40f), Quaternion.identity).GetComponent<ItemDrop>(), null };
+            // 201 fish that can be picked up swim nearby: with a second stone beside the first, 203 drops, 2 not fish.
             List<Fish> fish = new List<Fish>();
             for (int i = 0; i < 201; i++)
             {
@@ -642,18 +637,17 @@ namespace UltimateQOL.Tests
                 fish.Add(go.AddComponent<Fish>());
             }
             HostSession.Frames(60);
-            pebbles[1].transform.position = new Vector3(41f, 0f, 40f);
-            pebbles[1].m_haveAutoStacked = false;
+            pebbles[1] = UnityEngine.Object.Instantiate(stone, new Vector3(41f, 0f, 40f), Quaternion.identity).GetComponent<ItemDrop>();
             HostSession.Frames(60);
             Assert.NotNull(pebbles[1]);
             Assert.False(pebbles[1].m_haveAutoStacked);
             Assert.Equal(1, pebbles[0].m_itemData.m_stack);
 
-            // Without the fish, the 203 drops are over the limit: the drop merges into its neighbour.
+            // Without the fish, the 203 drops are over the limit: the two merge into one.
             foreach (Fish f in fish) f.enabled = false;
             HostSession.Frames(110);
-            Assert.True(pebbles[1] == null);
-            Assert.Equal(2, pebbles[0].m_itemData.m_stack);
+            Assert.True(pebbles[0] == null ^ pebbles[1] == null);
+            Assert.Equal(2, (pebbles[0] != null ? pebbles[0] : pebbles[1]).m_itemData.m_stack);
         }
 
         // ---------------------------------------------------------------- 10. HUD cosmetics

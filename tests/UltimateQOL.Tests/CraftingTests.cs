@@ -242,15 +242,12 @@ namespace UltimateQOL.Tests
             Container chest = Chest(new Vector3(-4f, 0f, 0f), ("Wood", 10));
             Piece wall = NewPrefab("piece_walltest").GetComponent<Piece>();
             wall.m_resources = new[] { new Piece.Requirement { m_resItem = Drop("Wood"), m_amount = 4 }, new Piece.Requirement { m_resItem = Drop("Stone"), m_amount = 2 } };
-            Hud hud = Hud.instance;
-            GameObject menu = new GameObject("BuildUi");
-            _made.Add(menu);
-            hud.m_buildUi = menu.AddComponent<BuildUi>();
-            _undo.Add(() => { hud.m_buildUi = null; hud.m_hoveredPiece = null; });
-            HostSession.Frames(1);
-            hud.m_hoveredPiece = wall;
-
-            hud.OnRightClickPiece();
+            // The build menu open, the pointer on the wall's button.
+            using (Loaded.Building(wall))
+            {
+                Loaded.PointAtPiece(0);
+                Hud.instance.OnRightClickPiece();
+            }
 
             Assert.Equal(4, Carried("$item_wood"));
             Assert.Equal(6, chest.GetInventory().CountItems("$item_wood"));

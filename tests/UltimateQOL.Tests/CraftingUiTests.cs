@@ -245,33 +245,16 @@ namespace UltimateQOL.Tests
             me.GetInventory().AddItem(held);
             me.EquipItem(held);
 
-            // The build menu open, the pointer on the piece's card.
-            Hud hud = Hud.instance;
-            BuildUi oldUi = hud.m_buildUi;
-            RectTransform menu = UiRect("BuildUi", new Vector2(600f, 400f), new Vector3(900f, 500f, 0f));
-            BuildUi ui = menu.gameObject.AddComponent<BuildUi>();
-            ui.m_pieceView = menu;
-            RectTransform card = UiRect("piece", new Vector2(64f, 64f), new Vector3(700f, 600f, 0f));
-            card.SetParent(menu, true);
-            BuildUiPieceButton button = card.gameObject.AddComponent<BuildUiPieceButton>();
-            button.Piece = piece;
-            ui.m_pieceButtons.Add(button);
-            RectTransform chairCard = UiRect("piece", new Vector2(64f, 64f), new Vector3(780f, 600f, 0f));
-            chairCard.SetParent(menu, true);
-            BuildUiPieceButton chairButton = chairCard.gameObject.AddComponent<BuildUiPieceButton>();
-            chairButton.Piece = chair;
-            ui.m_pieceButtons.Add(chairButton);
-            ui.m_currentHoveredPieceButton = button;
-            hud.m_buildUi = ui;
             _undo.Add(() =>
             {
-                hud.m_buildUi = oldUi;
                 me.UnequipItem(held);
                 me.m_knownRecipes.Remove(piece.m_name);
                 me.m_knownRecipes.Remove(chair.m_name);
                 shared.m_buildPieces = oldTable;
             });
-            HostSession.Frames(2);
+            // The build menu open, the pointer on the piece's card.
+            Loaded.PointAtPiece(0);
+            HostSession.Frames(15);
 
             // The card: the piece's comfort, and (no shelter here) what it needs to count; no gain chip on the menu.
             List<string> texts = GuiLog.Controls.Select(c => c.Text).ToList();
@@ -294,8 +277,8 @@ namespace UltimateQOL.Tests
             Assert.Contains("+2", texts);
             string gain = Translation.T("ca_g_gain", 2, "\u0001").Split('\u0001')[0];
             Assert.Contains(texts, t => t != null && t.StartsWith(gain, StringComparison.Ordinal));
-            ui.m_currentHoveredPieceButton = chairButton;
-            HostSession.Frames(2);
+            Loaded.PointAtPiece(1);
+            HostSession.Frames(1);
             Assert.Contains(Translation.T("ca_g_same", GameAccess.Localize(throne.m_name), 2), GuiLog.Controls.Select(c => c.Text));
 
             // The personal opt-out hides it.

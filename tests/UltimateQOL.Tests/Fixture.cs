@@ -61,6 +61,7 @@ namespace UltimateQOL.Tests
             MovePlayer(UnityEngine.Vector3.zero);
             p.transform.rotation = UnityEngine.Quaternion.identity;
             p.SetHealth(p.GetMaxHealth());
+            p.m_stamina = p.m_maxStamina;
             p.GetInventory().RemoveAll();
             if (ConfigPanel.IsOpen) ConfigPanel.Close();
             if (Minimap.IsOpen()) Minimap.instance.SetMapMode(Minimap.MapMode.None);
@@ -193,6 +194,23 @@ namespace UltimateQOL.Tests
         {
             UnityEngine.Input.PressKey(UnityEngine.KeyCode.Mouse0);
             HostSession.Frames(1);
+        }
+
+        // In build mode: opens the build menu with its button if it is shut, and rests the pointer on the button of the
+        // tool's piece at this index (one frame, so the menu sees the pointer).
+        internal static BuildUiPieceButton PointAtPiece(int index)
+        {
+            BuildUi ui = Hud.instance.m_buildUi;
+            if (!ui.gameObject.activeSelf)
+            {
+                UnityEngine.Input.PressKey(UnityEngine.KeyCode.Mouse1);
+                HostSession.Frames(1);
+            }
+            UnityEngine.Vector3[] c = new UnityEngine.Vector3[4];
+            ((UnityEngine.RectTransform)ui.m_pieceButtons[index].transform).GetWorldCorners(c);
+            ZInput.pointerPosition = (c[0] + c[2]) * 0.5f;
+            HostSession.Frames(1);
+            return ui.m_pieceButtons[index];
         }
 
         private sealed class Done : System.IDisposable

@@ -124,6 +124,24 @@ namespace UltimateQOL.Tests
         }
 
         [Fact]
+        public void ALongPingShowsOnTheOpenMapAtOnce()
+        {
+            Me();
+            Minimap map = Minimap.instance;
+            using (With(Cfg.LongPing, true, Cfg.PingAntiSpam, false))
+            {
+                map.SetMapMode(Minimap.MapMode.Large);
+                HostSession.Frames(2);
+                map.m_mapCursorPos = new Vector3(30f, 0f, 40f);
+                // Three quick middle clicks on the open map send a long ping.
+                for (int i = 0; i < 3; i++) { map.OnMapMiddleClick(); HostSession.Frames(1); }
+                HostSession.Frames(2);
+                Assert.Contains(map.m_pins, p => p.m_pos == map.m_mapCursorPos && p.m_name.Contains("PING"));
+            }
+            map.SetMapMode(Minimap.MapMode.None);
+        }
+
+        [Fact]
         public void AFriendsPingTextShowsHowFarAwayItIs_UpdatedAsThePlayerMoves()
         {
             Me();
@@ -598,34 +616,38 @@ namespace UltimateQOL.Tests
         public void ACartIsDismantledWithTheHammerOnlyNearAWorkbench()
         {
             Player me = Me();
-            GameObject prefab = Prefab("Cart_dismantle_test", typeof(Piece), typeof(Vagon));
+            GameObject prefab = Prefab("Cart_dismantle_test", typeof(Piece), typeof(Vagon), typeof(BoxCollider));
             prefab.GetComponent<Piece>().m_canBeRemoved = false;
-            GameObject cartGo = UnityEngine.Object.Instantiate(prefab, me.transform.position + new Vector3(3f, 0f, 0f), Quaternion.identity);
+            prefab.layer = LayerMask.NameToLayer("vehicle");
+            // The cart before the player, the hammer in hand; the remove button (middle mouse) aims at the cart.
+            GameObject cartGo = UnityEngine.Object.Instantiate(prefab, me.transform.position + new Vector3(0f, 0f, 3f), Quaternion.identity);
             Piece cart = cartGo.GetComponent<Piece>();
             GameObject bench = null;
+            ItemDrop.ItemData hammer = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.Clone();
+            me.GetInventory().AddItem(hammer);
+            me.EquipItem(hammer);
+            void Remove() { Input.PressKey(KeyCode.Mouse2); HostSession.Frames(2); }
             try
             {
-                me.m_hoveringPiece = cart;
-                using (With(Cfg.DismantleVehicles, false)) Assert.False(me.RemovePiece());
+                using (With(Cfg.DismantleVehicles, false)) Remove();
+                Assert.True(cartGo != null);
                 using (With(Cfg.DismantleVehicles, true))
                 {
-                    Assert.False(me.RemovePiece());
+                    Remove();
+                    Assert.True(cartGo != null);
                     Assert.Contains(Localization.instance.Localize("$msg_missingstation"), MessageHud.instance.m_shown);
                     Assert.False(cart.m_canBeRemoved);
 
                     bench = new GameObject("piece_workbench_test");
                     bench.transform.position = me.transform.position + new Vector3(-2f, 0f, 0f);
                     bench.AddComponent<CraftingStation>().m_name = "$piece_workbench";
-                    HostSession.Frames(1);
-                    me.m_hoveringPiece = cart;
-                    Assert.True(me.RemovePiece());
-                    HostSession.Frames(1);
+                    Remove();
                     Assert.True(cartGo == null);
                 }
             }
             finally
             {
-                me.m_hoveringPiece = null;
+                me.UnequipItem(hammer);
                 if (cartGo != null) ZNetScene.instance.Destroy(cartGo);
                 if (bench != null) UnityEngine.Object.Destroy(bench);
                 HostSession.Frames(1);

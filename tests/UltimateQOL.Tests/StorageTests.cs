@@ -915,7 +915,7 @@ namespace UltimateQOL.Tests
             try
             {
                 WearNTear wear = chest.GetComponent<WearNTear>();
-                wear.m_supports = false;
+                Assert.False(wear.m_supports);
 
                 on = Set(Cfg.StackableChests, true);
                 HostSession.Frames(1);
