@@ -1,6 +1,6 @@
 // Stand-in for the game's executable: starts a world with the plug-in loaded, then runs standard input as console
-// commands ("key NAME" presses a key for one frame; "press TEXT", "type FIELD TEXT" and "screen" stand for the mouse
-// and the eyes on the windows) and steps frames.
+// commands ("key NAME" presses a key for one frame, "pointer X Y" moves the mouse pointer; "press TEXT", "type FIELD
+// TEXT" and "screen" stand for the mouse and the eyes on the panels) and steps frames.
 using System;
 using System.IO;
 using UnityEngine;
@@ -39,6 +39,16 @@ namespace Host
                 {
                     foreach (var control in GuiLog.Controls) System.Console.WriteLine("[" + control.Kind + "] " + control.Text);
                     continue;
+                }
+                else if (line.StartsWith("pointer ", StringComparison.Ordinal))
+                {
+                    // The mouse pointer's screen position (pixels from the bottom left), for the menus' buttons.
+                    string[] xy = line.Substring(8).Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                    float x, y;
+                    if (xy.Length == 2 && float.TryParse(xy[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out x)
+                        && float.TryParse(xy[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out y))
+                        ZInput.pointerPosition = new Vector3(x, y, 0f);
+                    else System.Console.WriteLine("Usage: pointer X Y");
                 }
                 else if (line.Length > 0)
                 {
