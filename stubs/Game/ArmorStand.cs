@@ -24,6 +24,11 @@ public class ArmorStand : MonoBehaviour
     {
         m_nview = GetComponent<ZNetView>();
         if (m_nview != null && m_nview.IsValid()) m_nview.Register<int>("RPC_DropItem", RPC_DropItem);
+        // Each slot's switch hands what is used on it to the stand.
+        foreach (ArmorStandSlot slot in m_slots)
+        {
+            if (slot.m_switch != null) slot.m_switch.m_onUse = UseItem;
+        }
     }
 
     // Drops what hangs on one slot at the drop point and empties the slot.

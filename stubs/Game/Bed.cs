@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public class Bed : MonoBehaviour
+public class Bed : MonoBehaviour, Hoverable, Interactable
 {
     public Transform m_spawnPoint;
 
@@ -85,5 +85,15 @@ public class Bed : MonoBehaviour
         }
         player.AttachStart(m_spawnPoint, gameObject, true, true, false, "attach_bed", new Vector3(0f, 0.5f, 0f));
         return true;
+    }
+
+    public string GetHoverName()
+    {
+        return "$piece_bed";
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item)
+    {
+        return false;
     }
 }

@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public class Beehive : MonoBehaviour
+public class Beehive : MonoBehaviour, Hoverable, Interactable
 {
     public string m_name = "";
     public int m_maxHoney = 4;
@@ -76,5 +76,15 @@ public class Beehive : MonoBehaviour
     public string GetHoverText()
     {
         return m_name;
+    }
+
+    public string GetHoverName()
+    {
+        return m_name;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item)
+    {
+        return false;
     }
 }

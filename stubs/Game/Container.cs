@@ -23,6 +23,7 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     public GameObject m_open;
     public GameObject m_closed;
     public bool m_autoDestroyEmpty;
+    public Action m_onTakeAllSuccess;
 
     public ZNetView m_nview;
     public Piece m_piece;
@@ -121,7 +122,8 @@ public class Container : MonoBehaviour, Hoverable, Interactable
 
     public bool TakeAll(Humanoid character)
     {
-        if (m_nview != null && m_nview.IsValid()) m_nview.InvokeRPC("RequestTakeAll", 0L);
+        long playerID = character is Player ? ((Player)character).GetPlayerID() : 0L;
+        if (m_nview != null && m_nview.IsValid()) m_nview.InvokeRPC("RequestTakeAll", playerID);
         else RPC_TakeAllResponse(0L, true);
         return true;
     }
@@ -140,6 +142,8 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         {
             own.MoveItemToThis(m_inventory, item);
         }
+        // Emptied, the container tells its owner (a grave goes away).
+        if (m_inventory.NrOfItems() == 0 && m_onTakeAllSuccess != null) m_onTakeAllSuccess();
     }
 
     public void OnContainerChanged()

@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public class CraftingStation : MonoBehaviour
+public class CraftingStation : MonoBehaviour, Hoverable, Interactable
 {
     public static List<CraftingStation> m_allStations = new List<CraftingStation>();
 
@@ -98,7 +98,19 @@ public class CraftingStation : MonoBehaviour
         if (repeat) return false;
         Player player = user as Player;
         if (player == null || !CheckUsable(player, true)) return false;
+        // The player crafts at this station until the inventory window closes.
+        player.m_currentStation = this;
         if (InventoryGui.instance != null) InventoryGui.instance.Show(null, 3);
         return true;
+    }
+
+    public string GetHoverName()
+    {
+        return m_name;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item)
+    {
+        return false;
     }
 }

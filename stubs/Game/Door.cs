@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public class Door : MonoBehaviour
+public class Door : MonoBehaviour, Hoverable, Interactable
 {
     public string m_name = "door";
     public ItemDrop m_keyItem;
@@ -73,5 +73,15 @@ public class Door : MonoBehaviour
         if (!m_nview.IsOwner()) return;
         m_nview.GetZDO().Set(ZDOVars.s_state, GetState() == 0 ? (forward ? 1 : -1) : 0);
         UpdateState();
+    }
+
+    public string GetHoverText()
+    {
+        return GetHoverName();
+    }
+
+    public string GetHoverName()
+    {
+        return m_name;
     }
 }

@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public class Fermenter : MonoBehaviour
+public class Fermenter : MonoBehaviour, Hoverable, Interactable
 {
     [Serializable]
     public class ItemConversion
@@ -104,5 +104,15 @@ public class Fermenter : MonoBehaviour
     public string GetHoverText()
     {
         return m_name;
+    }
+
+    public string GetHoverName()
+    {
+        return m_name;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item)
+    {
+        return AddItem(user, item);
     }
 }

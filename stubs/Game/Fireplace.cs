@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public class Fireplace : MonoBehaviour
+public class Fireplace : MonoBehaviour, Hoverable, Interactable
 {
     public string m_name = "Fire";
     public float m_startFuel = 3f;
@@ -119,5 +119,15 @@ public class Fireplace : MonoBehaviour
     public string GetHoverText()
     {
         return m_name;
+    }
+
+    public string GetHoverName()
+    {
+        return m_name;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item)
+    {
+        return false;
     }
 }

@@ -36,6 +36,7 @@ public class Game : MonoBehaviour
     public float m_respawnWait;
     public bool m_requestRespawn;
     public bool m_inIntro;
+    public bool m_sleeping;
     public static bool m_paused;
 
     public void Awake()
@@ -59,7 +60,26 @@ public class Game : MonoBehaviour
         float dt = Time.deltaTime;
         UpdateSaving(dt);
         UpdateRespawn(dt);
+        UpdateSleeping();
         CollectResourcesCheckPeriodic();
+    }
+
+    // On the server: once every player lies in bed when sleeping is allowed, the night is skipped to morning; when the
+    // skip ends, the local sleeper gets up.
+    public void UpdateSleeping()
+    {
+        if (ZNet.instance == null || !ZNet.instance.IsServer() || EnvMan.instance == null) return;
+        if (m_sleeping)
+        {
+            if (EnvMan.instance.m_skipTime) return;
+            m_sleeping = false;
+            if (Player.m_localPlayer != null && Player.m_localPlayer.InBed()) Player.m_localPlayer.AttachStop();
+        }
+        else if (EnvMan.CanSleep() && EverybodyIsTryingToSleep())
+        {
+            EnvMan.instance.SkipToMorning();
+            m_sleeping = true;
+        }
     }
 
     public static bool IsPaused() { return m_paused; }

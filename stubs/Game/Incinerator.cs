@@ -7,6 +7,7 @@ using UnityEngine;
 public class Incinerator : MonoBehaviour
 {
     public Container m_container;
+    public Switch m_incinerateSwitch;
     public float m_effectDelayMin = 1f;
 
     public ZNetView m_nview;
@@ -15,6 +16,9 @@ public class Incinerator : MonoBehaviour
     {
         m_nview = GetComponent<ZNetView>();
         if (m_container == null) m_container = GetComponentInChildren<Container>();
+        // Pulling the lever burns the contents.
+        if (m_incinerateSwitch == null) m_incinerateSwitch = GetComponentInChildren<Switch>();
+        if (m_incinerateSwitch != null) m_incinerateSwitch.m_onUse = OnIncinerate;
         if (m_nview != null && m_nview.IsValid()) m_nview.Register<long>("RPC_RequestIncinerate", RPC_RequestIncinerate);
     }
 

@@ -88,6 +88,7 @@ public class InventoryGui : MonoBehaviour
     {
         if (m_currentContainer != null) m_currentContainer.SetInUse(false);
         m_currentContainer = null;
+        if (Player.m_localPlayer != null) Player.m_localPlayer.m_currentStation = null;
         m_visible = false;
         if (m_container != null) m_container.gameObject.SetActive(false);
         SetupDragItem(null, null, 1);

@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public class ItemDrop : MonoBehaviour
+public class ItemDrop : MonoBehaviour, Hoverable, Interactable
 {
     public static List<ItemDrop> s_instances = new List<ItemDrop>();
 
@@ -137,6 +137,27 @@ public class ItemDrop : MonoBehaviour
     public static void OnCreateNew(ItemDrop item, bool save)
     {
         item.m_itemData.m_durability = Mathf.Min(item.m_itemData.m_durability, item.m_itemData.GetMaxDurability());
+    }
+
+    // Used, a loose item is picked up.
+    public bool Interact(Humanoid character, bool repeat, bool alt)
+    {
+        return !repeat && character.Pickup(gameObject, true, false);
+    }
+
+    public bool UseItem(Humanoid user, ItemData item)
+    {
+        return false;
+    }
+
+    public string GetHoverText()
+    {
+        return GetHoverName();
+    }
+
+    public string GetHoverName()
+    {
+        return m_itemData.m_shared.m_name;
     }
 
     // Copied with each spawned drop, as the engine copies serialized data; the shared data stays shared.

@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public class ItemStand : MonoBehaviour
+public class ItemStand : MonoBehaviour, Hoverable, Interactable
 {
     public List<ItemDrop> m_supportedItems = new List<ItemDrop>();
     public StatusEffect m_guardianPower;
@@ -35,5 +35,20 @@ public class ItemStand : MonoBehaviour
         if (prefab != null) user.GetInventory().AddItem(prefab, 1);
         m_nview.GetZDO().Set("item", "");
         return true;
+    }
+
+    public string GetHoverText()
+    {
+        return GetAttachedItem();
+    }
+
+    public string GetHoverName()
+    {
+        return name;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item)
+    {
+        return false;
     }
 }

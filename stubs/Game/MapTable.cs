@@ -13,6 +13,8 @@ public class MapTable : MonoBehaviour
     public void Awake()
     {
         m_nview = GetComponent<ZNetView>();
+        if (m_readSwitch != null) m_readSwitch.m_onUse = OnRead;
+        if (m_writeSwitch != null) m_writeSwitch.m_onUse = OnWrite;
     }
 
     public bool OnRead(Switch caller, Humanoid user, ItemDrop.ItemData item)

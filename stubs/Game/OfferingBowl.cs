@@ -1,7 +1,7 @@
 // Stand-in for the game's OfferingBowl: the altar that takes an offering and summons a boss.
 using UnityEngine;
 
-public class OfferingBowl : MonoBehaviour
+public class OfferingBowl : MonoBehaviour, Hoverable, Interactable
 {
     public string m_name = "";
     public ItemDrop m_bossItem;
@@ -28,5 +28,10 @@ public class OfferingBowl : MonoBehaviour
         inventory.RemoveItem(item.m_shared.m_name, m_bossItems);
         Object.Instantiate(m_bossPrefab, transform.position + transform.forward * 5f, Quaternion.identity);
         return true;
+    }
+
+    public string GetHoverName()
+    {
+        return m_name;
     }
 }

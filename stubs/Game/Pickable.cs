@@ -2,7 +2,7 @@
 using System;
 using UnityEngine;
 
-public class Pickable : MonoBehaviour
+public class Pickable : MonoBehaviour, Hoverable, Interactable
 {
     public GameObject m_itemPrefab;
     public int m_amount = 1;
@@ -69,5 +69,10 @@ public class Pickable : MonoBehaviour
             m_pickedTime = ZNet.instance.GetTime().Ticks;
             zdo.Set(ZDOVars.s_pickedTime, m_pickedTime);
         }
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item)
+    {
+        return false;
     }
 }

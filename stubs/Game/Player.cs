@@ -97,6 +97,7 @@ public class Player : Humanoid
     public Piece m_hoveringPiece;
     public GameObject m_hovering;
     public Character m_hoveringCreature;
+    public bool m_useHeld;
     public int m_buildRemoveDebt;
     public int m_removeRayMask;
     public ItemDrop.ItemData m_weaponLoaded;
@@ -243,6 +244,8 @@ public class Player : Humanoid
                 else ShowHandItems();
             }
         }
+        UpdateHover();
+        if (takeInput) UpdateUse();
         UpdatePlacement(takeInput, dt);
         // The block timer runs while the block is held.
         m_blockTimer = m_blocking ? m_blockTimer + dt : 9999f;
@@ -348,6 +351,32 @@ public class Player : Humanoid
             if (!m_inventory.CanAddItem(item.m_itemData, -1)) continue;
             Pickup(item.gameObject, true, true);
         }
+    }
+
+    // The hover: the nearest thing that can be hovered or used within reach, at most 45 degrees off where the player
+    // faces (its piece too).
+    public void UpdateHover()
+    {
+        m_hovering = null;
+        float best = m_maxInteractDistance;
+        foreach (MonoBehaviour thing in UnityEngine.Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None))
+        {
+            if (!(thing is Hoverable) && !(thing is Interactable)) continue;
+            Vector3 to = thing.transform.position - GetEyePoint();
+            Vector3 flat = new Vector3(to.x, 0f, to.z);
+            if (to.magnitude >= best || flat.magnitude < 0.01f || Vector3.Dot(flat.normalized, transform.forward) < 0.7f) continue;
+            best = to.magnitude;
+            m_hovering = thing.gameObject;
+        }
+        m_hoveringPiece = m_hovering != null ? m_hovering.GetComponentInParent<Piece>() : null;
+    }
+
+    // The Use key uses what is hovered: held on from the last frame it is a hold, with the alternative key an alt use.
+    public void UpdateUse()
+    {
+        bool use = ZInput.GetButton("Use");
+        if (use) Interact(m_hovering, m_useHeld, ZInput.GetButton("AltPlace"));
+        m_useHeld = use;
     }
 
     public bool Interact(GameObject go, bool hold, bool alt)
@@ -599,12 +628,15 @@ public class Player : Humanoid
         m_attached = true;
         m_inBed = isBed;
         transform.position = attachPoint.position;
+        // The server reads who lies in bed from the players' ZDOs.
+        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_inBed, isBed);
     }
 
     public void AttachStop()
     {
         m_attached = false;
         m_inBed = false;
+        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_inBed, false);
     }
 
     public bool IsAttachedToShip()
@@ -1020,11 +1052,14 @@ public class Player : Humanoid
         }
         else
         {
+            // The grave is what is used (before its container), so it wakes once both are on.
             tomb = new GameObject("Player_tombstone");
+            tomb.SetActive(false);
             tomb.transform.position = transform.position;
             tomb.AddComponent<ZNetView>();
-            tomb.AddComponent<Container>();
             tomb.AddComponent<TombStone>();
+            tomb.AddComponent<Container>();
+            tomb.SetActive(true);
         }
         Container container = tomb.GetComponent<Container>();
         TombStone stone = tomb.GetComponent<TombStone>();

@@ -2,7 +2,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-public class PrivateArea : MonoBehaviour
+public class PrivateArea : MonoBehaviour, Hoverable, Interactable
 {
     public static List<PrivateArea> m_allAreas = new List<PrivateArea>();
 
@@ -97,5 +97,15 @@ public class PrivateArea : MonoBehaviour
             access = false;
         }
         return access;
+    }
+
+    public string GetHoverName()
+    {
+        return m_name;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item)
+    {
+        return false;
     }
 }

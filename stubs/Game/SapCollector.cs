@@ -1,7 +1,7 @@
 // Stand-in for the game's SapCollector: the sap extractor on an ancient root; fills one unit every m_secPerUnit while the root has sap.
 using UnityEngine;
 
-public class SapCollector : MonoBehaviour
+public class SapCollector : MonoBehaviour, Hoverable, Interactable
 {
     public string m_name = "Sap extractor";
     public float m_secPerUnit = 10f;
@@ -56,5 +56,15 @@ public class SapCollector : MonoBehaviour
     public string GetHoverText()
     {
         return m_name;
+    }
+
+    public string GetHoverName()
+    {
+        return m_name;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item)
+    {
+        return false;
     }
 }

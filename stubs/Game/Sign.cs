@@ -2,7 +2,7 @@
 using TMPro;
 using UnityEngine;
 
-public class Sign : MonoBehaviour, TextReceiver
+public class Sign : MonoBehaviour, Hoverable, Interactable, TextReceiver
 {
     public TMP_Text m_textWidget;
     public string m_name = "Sign";
@@ -43,5 +43,15 @@ public class Sign : MonoBehaviour, TextReceiver
     public void UpdateText()
     {
         if (m_textWidget != null) m_textWidget.text = GetText();
+    }
+
+    public string GetHoverName()
+    {
+        return m_name;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item)
+    {
+        return false;
     }
 }

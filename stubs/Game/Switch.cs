@@ -1,7 +1,7 @@
 // Stand-in for the game's Switch: a spot on a station that takes an item or an interaction (add ore, add fuel, ...).
 using UnityEngine;
 
-public class Switch : MonoBehaviour
+public class Switch : MonoBehaviour, Hoverable, Interactable
 {
     public delegate bool Callback(Switch caller, Humanoid user, ItemDrop.ItemData item);
 
@@ -23,5 +23,10 @@ public class Switch : MonoBehaviour
     public string GetHoverText()
     {
         return m_onHover != null ? m_onHover() : "";
+    }
+
+    public string GetHoverName()
+    {
+        return name;
     }
 }

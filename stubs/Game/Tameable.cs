@@ -1,7 +1,7 @@
 // Stand-in for the game's Tameable: a creature that becomes tame when fed long enough, and then gets hungry again.
 using UnityEngine;
 
-public class Tameable : MonoBehaviour
+public class Tameable : MonoBehaviour, Hoverable, Interactable
 {
     public float m_tamingTime = 1800f;
     public float m_fedDuration = 30f;
@@ -29,9 +29,24 @@ public class Tameable : MonoBehaviour
         return text + " ($hud_tameness " + left + "%)";
     }
 
+    // Using a tame that takes commands makes it follow the user; using it again makes it stay where it stands.
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
-        return !hold && IsTamed();
+        if (hold || !IsTamed()) return false;
+        MonsterAI ai = GetComponent<MonsterAI>();
+        if (!m_commandable || ai == null) return true;
+        if (ai.GetFollowTarget() == user.gameObject)
+        {
+            ai.SetFollowTarget(null);
+            ai.SetPatrolPoint(transform.position);
+            user.Message(MessageHud.MessageType.Center, GetHoverName() + " $hud_tamestay");
+        }
+        else
+        {
+            ai.SetFollowTarget(user.gameObject);
+            user.Message(MessageHud.MessageType.Center, GetHoverName() + " $hud_tamefollow");
+        }
+        return true;
     }
 
     // Feeding food the creature likes (its AI's consume list) resets its feeding timer.
@@ -86,5 +101,10 @@ public class Tameable : MonoBehaviour
         if (m_character == null || IsTamed()) return;
         m_character.SetTamed(true);
         m_tamedEffect.Create(transform.position, transform.rotation, null, 1f);
+    }
+
+    public string GetHoverName()
+    {
+        return m_character != null ? m_character.GetHoverName() : name;
     }
 }

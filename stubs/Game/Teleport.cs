@@ -1,7 +1,7 @@
 // Stand-in for the game's Teleport: a dungeon entrance or exit that moves the player to its target point.
 using UnityEngine;
 
-public class Teleport : MonoBehaviour
+public class Teleport : MonoBehaviour, Hoverable, Interactable
 {
     public Teleport m_targetPoint;
 
@@ -16,5 +16,20 @@ public class Teleport : MonoBehaviour
     {
         Player player = collider.GetComponent<Player>();
         if (player != null && player == Player.m_localPlayer) Interact(player, false, false);
+    }
+
+    public string GetHoverText()
+    {
+        return GetHoverName();
+    }
+
+    public string GetHoverName()
+    {
+        return name;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item)
+    {
+        return false;
     }
 }

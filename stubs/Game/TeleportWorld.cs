@@ -1,16 +1,26 @@
 // Stand-in for the game's TeleportWorld: a portal, linked to the portal with the same tag, that sends a player there.
 using UnityEngine;
 
-public class TeleportWorld : MonoBehaviour
+public class TeleportWorld : MonoBehaviour, Hoverable, Interactable
 {
     public float m_activationRange = 5f;
     public float m_exitDistance = 1f;
     public bool m_allowAllItems;
     public ZNetView m_nview;
+    public bool m_playerInside;
 
     public void Awake()
     {
         m_nview = GetComponent<ZNetView>();
+    }
+
+    // The local player stepping into the portal (within a metre of it) is sent through it.
+    public void Update()
+    {
+        Player player = Player.m_localPlayer;
+        bool inside = player != null && Vector3.Distance(player.transform.position, transform.position) < 1f;
+        if (inside && !m_playerInside) Teleport(player);
+        m_playerInside = inside;
     }
 
     public string GetHoverText()
@@ -49,14 +59,30 @@ public class TeleportWorld : MonoBehaviour
         m_nview.GetZDO().SetConnection(ZDOExtraData.ConnectionType.Portal, target.m_nview.GetZDO().m_uid);
     }
 
-    // Sends the player to the linked portal, in front of it.
+    // Sends the player to the linked portal, in front of it; one carrying what may not travel stays, unless the portal
+    // takes all items.
     public void Teleport(Player player)
     {
         if (!HaveTarget()) return;
+        if (!m_allowAllItems && !player.IsTeleportable())
+        {
+            player.Message(MessageHud.MessageType.Center, "$msg_noteleport");
+            return;
+        }
         ZDO target = ZDOMan.instance.GetZDO(m_nview.GetZDO().GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal));
         if (target == null) return;
         Quaternion rotation = target.GetRotation();
         Vector3 position = target.GetPosition() + rotation * Vector3.forward * m_exitDistance + Vector3.up;
         player.TeleportTo(position, rotation, true);
+    }
+
+    public string GetHoverName()
+    {
+        return name;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item)
+    {
+        return false;
     }
 }

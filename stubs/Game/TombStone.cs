@@ -1,7 +1,7 @@
 // Stand-in for the game's TombStone: the grave that holds a dead player's items until the owner takes them.
 using UnityEngine;
 
-public class TombStone : MonoBehaviour
+public class TombStone : MonoBehaviour, Hoverable, Interactable
 {
     public ZNetView m_nview;
     public Container m_container;
@@ -10,6 +10,7 @@ public class TombStone : MonoBehaviour
     {
         m_nview = GetComponent<ZNetView>();
         m_container = GetComponent<Container>();
+        if (m_container != null) m_container.m_onTakeAllSuccess = OnTakeAllSuccess;
     }
 
     public void Setup(string ownerName, long ownerUID)
@@ -31,25 +32,32 @@ public class TombStone : MonoBehaviour
         return Player.m_localPlayer != null && owner == Player.m_localPlayer.GetPlayerID();
     }
 
-    // The owner takes everything back at once.
+    // The owner takes everything back at once, through the container's take all.
     public bool Interact(Humanoid character, bool hold, bool alt)
     {
         if (hold || m_container == null) return false;
         if (!IsOwner()) return m_container.Interact(character, false, false);
-        Inventory from = m_container.GetInventory();
-        Inventory to = character.GetInventory();
-        foreach (ItemDrop.ItemData item in from.GetAllItems().ToArray())
-        {
-            if (!to.AddItem(item)) return false;
-            from.RemoveItem(item);
-        }
-        OnTakeAllSuccess();
-        return true;
+        return m_container.TakeAll(character);
     }
 
     public void OnTakeAllSuccess()
     {
         if (m_nview != null && m_nview.IsValid()) m_nview.Destroy();
         else Destroy(gameObject);
+    }
+
+    public string GetHoverText()
+    {
+        return GetHoverName();
+    }
+
+    public string GetHoverName()
+    {
+        return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetString("ownerName", "") : "";
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item)
+    {
+        return false;
     }
 }

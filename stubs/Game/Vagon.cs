@@ -2,7 +2,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-public class Vagon : MonoBehaviour
+public class Vagon : MonoBehaviour, Hoverable, Interactable
 {
     public static List<Vagon> m_instances = new List<Vagon>();
 
@@ -49,5 +49,20 @@ public class Vagon : MonoBehaviour
     public void Detach()
     {
         m_attachedTo = null;
+    }
+
+    public string GetHoverText()
+    {
+        return GetHoverName();
+    }
+
+    public string GetHoverName()
+    {
+        return name;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item)
+    {
+        return false;
     }
 }

@@ -1,7 +1,7 @@
 // Stand-in for the game's Vegvisir: the boss stone that marks a boss altar on the map when read.
 using UnityEngine;
 
-public class Vegvisir : MonoBehaviour
+public class Vegvisir : MonoBehaviour, Hoverable, Interactable
 {
     public string m_name = "$piece_vegvisir";
     public string m_pinName = "";

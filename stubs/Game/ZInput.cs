@@ -8,6 +8,7 @@ public class ZInput
     public static Dictionary<string, KeyCode> m_buttons = new Dictionary<string, KeyCode>
     {
         { "Use", KeyCode.E },
+        { "AltPlace", KeyCode.LeftShift },
         { "Forward", KeyCode.W },
         { "Backward", KeyCode.S },
         { "Left", KeyCode.A },

@@ -58,6 +58,7 @@ namespace Host
             List<GameObject> prefabs = new List<GameObject>(items) { Chest(), Creature("Boar", "$enemy_boar") };
             prefabs.AddRange(BuildSources());
             prefabs.Add(Creature("Neck", "$enemy_neck"));
+            prefabs.AddRange(Usables());
 
             ZNet.SetServer(true, false, "Local", "", new World { m_name = "Local", m_uid = 1 });
             Main = new GameObject("_GameMain");
@@ -227,6 +228,41 @@ namespace Host
             field.endRange = 20f;
             lamp.AddComponent<Demister>().m_forceField = field;
             return new List<GameObject> { Piece("blackmarble_column_1", "$piece_blackmarble_column"), lamp, Piece("stone_pillar", "$piece_stonepillar") };
+        }
+
+        // Things the player uses by looking at them and pressing Use, their parts on the side facing the spawner: a bed, a
+        // workbench, a boat with its helm, an armor stand with two slots, an obliterator with its lever and a
+        // cartography table with its read and write switches.
+        private static List<GameObject> Usables()
+        {
+            GameObject bed = Piece("bed", "$piece_bed");
+            bed.AddComponent<Bed>();
+            GameObject bench = Piece("piece_workbench", "$piece_workbench");
+            bench.AddComponent<CraftingStation>().m_name = "$piece_workbench";
+            GameObject karve = Piece("Karve", "$ship_karve");
+            karve.AddComponent<Ship>();
+            Part("helm", karve, new Vector3(0f, 0f, -1f)).AddComponent<ShipControlls>();
+            GameObject stand = Piece("ArmorStand", "$piece_armorstand");
+            ArmorStand slots = stand.AddComponent<ArmorStand>();
+            for (int i = 0; i < 2; i++)
+                slots.m_slots.Add(new ArmorStand.ArmorStandSlot { m_switch = Part("slot" + i, stand, new Vector3(i - 0.5f, 0f, -0.5f)).AddComponent<Switch>() });
+            GameObject burner = Piece("incinerator", "$piece_incinerator");
+            burner.AddComponent<Container>().m_name = "$piece_incinerator";
+            burner.AddComponent<Incinerator>();
+            Part("lever", burner, new Vector3(0f, 0f, -1f)).AddComponent<Switch>();
+            GameObject table = Piece("piece_cartographytable", "$piece_cartographytable");
+            MapTable map = table.AddComponent<MapTable>();
+            map.m_readSwitch = Part("read", table, new Vector3(-0.5f, 0f, -0.5f)).AddComponent<Switch>();
+            map.m_writeSwitch = Part("write", table, new Vector3(0.5f, 0f, -0.5f)).AddComponent<Switch>();
+            return new List<GameObject> { bed, bench, karve, stand, burner, table };
+        }
+
+        private static GameObject Part(string name, GameObject parent, Vector3 at)
+        {
+            GameObject go = new GameObject(name);
+            go.transform.SetParent(parent.transform, false);
+            go.transform.localPosition = at;
+            return go;
         }
 
         private static GameObject Piece(string name, string token)

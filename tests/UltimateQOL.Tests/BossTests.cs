@@ -207,6 +207,7 @@ namespace UltimateQOL.Tests
             GameObject elder = new GameObject("gd_king");
             elder.SetActive(false);
             GameObject altarGo = new GameObject("altar");
+            altarGo.transform.position = me.transform.position + new Vector3(0f, 0f, 2f);
             OfferingBowl altar = altarGo.AddComponent<OfferingBowl>();
             altar.m_bossItem = seed.GetComponent<ItemDrop>();
             altar.m_bossPrefab = elder;
@@ -217,14 +218,16 @@ namespace UltimateQOL.Tests
             {
                 try
                 {
+                    // The seed is used while looking at the altar.
+                    Loaded.Face(altarGo.transform.position);
                     Seconds(2f);
-                    Assert.True(altar.UseItem(me, offered));
+                    me.UseItem(null, offered, false);
                     Assert.Equal(1, me.GetInventory().CountItems("$item_ancientseed"));
                     Assert.Contains(Translation.T("bg_msg_previous"), MessageHud.instance.m_shown);
 
                     ZoneSystem.instance.SetGlobalKey("defeated_eikthyr");
                     Seconds(2f);
-                    Assert.True(altar.UseItem(me, offered));
+                    me.UseItem(null, offered, false);
                     Assert.Equal(0, me.GetInventory().CountItems("$item_ancientseed"));
                 }
                 finally
@@ -513,8 +516,8 @@ namespace UltimateQOL.Tests
                     Player again = Player.m_localPlayer;
                     Assert.NotSame(me, again);
                     Assert.Equal(0, again.GetInventory().CountItems(shared.m_name));
-                    grave.m_container.TakeAll(again);
-                    HostSession.Frames(1);
+                    Loaded.MovePlayer(grave.transform.position + new Vector3(0f, 0f, -2f));
+                    Loaded.Use(grave);
                     ItemDrop.ItemData back = again.GetInventory().GetAllItems().Find(x => x.m_shared.m_name == shared.m_name);
                     Assert.NotNull(back);
                     Assert.True(again.IsItemEquiped(back));
@@ -684,6 +687,7 @@ namespace UltimateQOL.Tests
             string trophy = trophyPrefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
             me.m_knownMaterial.Remove(trophy);
             GameObject stoneGo = new GameObject("bossstone_test");
+            stoneGo.transform.position = me.transform.position + new Vector3(0f, 0f, 2f);
             ItemStand stone = stoneGo.AddComponent<ItemStand>();
             stone.m_supportedItems.Add(trophyPrefab.GetComponent<ItemDrop>());
             stone.m_guardianPower = ScriptableObject.CreateInstance<StatusEffect>();
@@ -693,12 +697,12 @@ namespace UltimateQOL.Tests
             {
                 try
                 {
-                    Assert.False(stone.Interact(me, false, false));
+                    Loaded.Use(stone);
                     Assert.Contains("You must defeat " + BossRules.Name(eikthyr) + " before you can take this power.", MessageHud.instance.m_shown);
                     Assert.Same(held, me.m_guardianSE);
 
                     me.m_knownMaterial.Add(trophy);
-                    Assert.True(stone.Interact(me, false, false));
+                    Loaded.Use(stone);
                     Assert.Same(stone.m_guardianPower, me.m_guardianSE);
                 }
                 finally
@@ -932,14 +936,13 @@ namespace UltimateQOL.Tests
                     KillBoss(me, me.transform.position + new Vector3(5f, 0f, 0f), 1000f);
 
                     // Using the altar without the key is the altar's own business.
-                    me.Interact(altarGo, false, false);
-                    HostSession.Frames(2);
+                    Loaded.Use(altar);
+                    HostSession.Frames(1);
                     Assert.False(Drawn(Translation.T("boss_rec_c_time")));
 
                     Input.PressKey(KeyCode.LeftAlt);
-                    HostSession.Frames(1);
-                    me.Interact(altarGo, false, false);
-                    HostSession.Frames(2);
+                    Input.PressKey(KeyCode.E);
+                    HostSession.Frames(3);
                     Assert.True(Drawn(Translation.T("boss_rec_c_time")));
                     Assert.True(Drawn(name));
 
@@ -977,8 +980,7 @@ namespace UltimateQOL.Tests
             {
                 try
                 {
-                    Assert.True(door.Interact(me, false, false));
-                    HostSession.Frames(2);
+                    Loaded.Use(door);
                     Assert.True(me.IsTeleporting());
                     Seconds(3f);
                     Assert.False(me.IsTeleporting());
@@ -986,8 +988,7 @@ namespace UltimateQOL.Tests
                     Loaded.MovePlayer(Vector3.zero);
                     using (With(Cfg.FastDungeons, true))
                     {
-                        Assert.True(door.Interact(me, false, false));
-                        HostSession.Frames(2);
+                        Loaded.Use(door);
                         Assert.False(me.IsTeleporting());
                         Assert.Equal(target.transform.position, me.transform.position);
                     }

@@ -175,7 +175,7 @@ namespace UltimateQOL.Tests
             try
             {
                 Sign sign = go.GetComponent<Sign>();
-                Assert.True(sign.Interact(Me, false, false));
+                Loaded.Use(sign);
                 Assert.True(SignEditor.IsOpen);
                 Assert.False(TextInput.IsVisible());
                 HostSession.Frames(1);
@@ -210,14 +210,13 @@ namespace UltimateQOL.Tests
             try
             {
                 Sign sign = go.GetComponent<Sign>();
-                Assert.True(sign.Interact(Me, false, false));
+                Loaded.Use(sign);
                 Assert.False(SignEditor.IsOpen);
                 Assert.True(TextInput.IsVisible());
                 TextInput.instance.Hide();
 
                 Cfg.SignStylesEnabled.Entry.BoxedValue = true;
-                Assert.True(sign.Interact(Me, false, false));
-                HostSession.Frames(1);
+                Loaded.Use(sign);
                 GuiLog.Type("sg_text", "Nope");
                 GuiLog.Press(Translation.T("sg_cancel"));
                 HostSession.Frames(1);
@@ -458,7 +457,7 @@ namespace UltimateQOL.Tests
             for (int i = 0; i < 2; i++)
             {
                 GameObject sw = new GameObject("slot" + i);
-                sw.transform.SetParent(go.transform);
+                sw.transform.SetParent(go.transform, false);
                 ArmorStand.ArmorStandSlot slot = new ArmorStand.ArmorStandSlot { m_switch = sw.AddComponent<Switch>() };
                 slot.m_supportedTypes.Add(ItemDrop.ItemData.ItemType.OneHandedWeapon);
                 stand.m_slots.Add(slot);
@@ -493,7 +492,7 @@ namespace UltimateQOL.Tests
             {
                 ItemDrop.ItemData item = Give(sword);
                 Me.EquipItem(item);
-                Me.m_hovering = stand.gameObject;
+                Loaded.Face(stand.transform.position);
                 Input.PressKey(KeyCode.G);
                 HostSession.Frames(5);
                 Assert.False(StandSwap.Busy);
@@ -502,7 +501,6 @@ namespace UltimateQOL.Tests
             }
             finally
             {
-                Me.m_hovering = null;
                 ObjectDB.instance.m_items.Remove(sword);
                 Undo(undo);
                 Loaded.Gone(stand, prefab, sword);
@@ -522,7 +520,7 @@ namespace UltimateQOL.Tests
                 for (int i = 0; i < 2; i++) Assert.True(stand.UseItem(stand.m_slots[i].m_switch, Me, Give(old)));
                 ItemDrop.ItemData item = Give(worn);
                 Me.EquipItem(item);
-                Me.m_hovering = stand.gameObject;
+                Loaded.Face(stand.transform.position);
                 Input.PressKey(KeyCode.G);
                 HostSession.Frames(10);
                 Assert.False(StandSwap.Busy);
@@ -534,7 +532,6 @@ namespace UltimateQOL.Tests
             }
             finally
             {
-                Me.m_hovering = null;
                 ObjectDB.instance.m_items.Remove(old);
                 ObjectDB.instance.m_items.Remove(worn);
                 Undo(undo);
@@ -593,29 +590,27 @@ namespace UltimateQOL.Tests
                 ZDO zdo = stone.GetComponent<ZNetView>().GetZDO();
 
                 // Without fuel it does not light.
-                Assert.True(stone.Interact(Me, false, false));
+                Loaded.Use(stone);
                 HostSession.Frames(15);
                 Assert.False(zdo.GetBool(UStone.KOn));
 
                 Me.GetInventory().AddItem(ZNetScene.instance.GetPrefab("Resin"), 3);
                 ItemDrop.ItemData resin = Me.GetInventory().GetAllItems().Find(i => i.m_shared.m_name == "$item_resin");
                 // Resin used while looking at the stone goes into it.
-                Me.m_hovering = stone.gameObject;
                 Me.UseItem(null, resin, false);
                 HostSession.Frames(15);
                 Assert.Equal(2, Me.GetInventory().CountItems("$item_resin"));
                 Assert.True(UStone.Left1x(zdo) > 0f);
 
-                Assert.True(stone.Interact(Me, false, false));
+                Loaded.Use(stone);
                 HostSession.Frames(15);
                 Assert.True(zdo.GetBool(UStone.KOn));
-                Assert.True(stone.Interact(Me, false, false));
+                Loaded.Use(stone);
                 HostSession.Frames(15);
                 Assert.False(zdo.GetBool(UStone.KOn));
             }
             finally
             {
-                Me.m_hovering = null;
                 Undo(undo);
                 Loaded.Gone(found.ToArray());
             }

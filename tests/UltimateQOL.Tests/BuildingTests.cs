@@ -217,18 +217,19 @@ namespace UltimateQOL.Tests
             mine.SetCreator(Me.GetPlayerID());
             theirs.SetCreator(Me.GetPlayerID() + 1);
             Vector3 was = Me.transform.position;
-            Loaded.MovePlayer(at);
+            Loaded.MovePlayer(at - new Vector3(0f, 0f, 2f));
             try
             {
                 PrivateArea area = mine.GetComponent<PrivateArea>();
                 Assert.NotNull(mine.GetComponent<WardState>());
                 Assert.False(area.IsEnabled());
-                Assert.True(area.Interact(Me, false, false));
+                Loaded.Use(area);
                 Assert.True(area.IsEnabled());
 
                 PrivateArea other = theirs.GetComponent<PrivateArea>();
                 HostSession.Frames(10);
-                Assert.False(other.Interact(Me, false, false));
+                Loaded.MovePlayer(theirs.transform.position - new Vector3(0f, 0f, 2f));
+                Loaded.Use(other);
                 Assert.False(other.IsEnabled());
             }
             finally { Loaded.MovePlayer(was); Undo(undo); Gone(mine, theirs, prefab); }

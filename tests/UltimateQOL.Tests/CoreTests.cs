@@ -453,8 +453,8 @@ namespace UltimateQOL.Tests
             GameObject prefab = new GameObject("core_tombstone");
             prefab.transform.SetParent(HostSession.Prefabs.transform);
             prefab.AddComponent<ZNetView>();
-            prefab.AddComponent<Container>();
             prefab.AddComponent<TombStone>();
+            prefab.AddComponent<Container>();
             _made.Add(prefab);
             GameObject go = UnityEngine.Object.Instantiate(prefab, at, Quaternion.identity);
             _made.Add(go);
@@ -482,7 +482,9 @@ namespace UltimateQOL.Tests
             Minimap.PinData far = map.AddPin(new Vector3(714f, 0f, 700f), Minimap.PinType.Death, "", true, false);
             try
             {
-                Assert.True(mine.Interact(Player.m_localPlayer, false, false));
+                Loaded.MovePlayer(new Vector3(700f, 0f, 698f));
+                Loaded.Use(mine);
+                Assert.True(mine == null);
                 Assert.DoesNotContain(nearer, map.m_pins);
                 Assert.Contains(near, map.m_pins);
                 Assert.Contains(far, map.m_pins);

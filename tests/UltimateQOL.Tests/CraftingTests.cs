@@ -454,12 +454,13 @@ namespace UltimateQOL.Tests
             sp.m_craftRequireRoof = true;
             CraftingStation bench = Place(prefab, new Vector3(20f, 0f, 20f)).GetComponent<CraftingStation>();
             _undo.Add(() => InventoryGui.instance.Hide());
+            Loaded.MovePlayer(new Vector3(20f, 0f, 18f));
 
-            Assert.False(bench.Interact(Player.m_localPlayer, false, false));
+            Loaded.Use(bench);
             Assert.False(InventoryGui.IsVisible());
 
             Set(Cfg.StationNoRoof, true);
-            Assert.True(bench.Interact(Player.m_localPlayer, false, false));
+            Loaded.Use(bench);
             Assert.True(InventoryGui.IsVisible());
             // The station keeps needing a roof for everything else.
             Assert.True(bench.m_craftRequireRoof);
@@ -507,6 +508,7 @@ namespace UltimateQOL.Tests
                 d.m_keyItem = Drop("CryptKey");
                 d.m_checkGuardStone = false;
             }
+            Loaded.MovePlayer(new Vector3(0f, 0f, 23f));
             return Place(prefab, new Vector3(0f, 0f, 25f)).GetComponent<Door>();
         }
 
@@ -518,8 +520,7 @@ namespace UltimateQOL.Tests
             Door door = CryptDoor();
             Give("CryptKey", 2);
 
-            Assert.True(door.Interact(Player.m_localPlayer, false, false));
-            HostSession.Frames(1);
+            Loaded.Use(door);
 
             Assert.Equal(1, Carried("$item_cryptkey"));
             Assert.NotEqual(0, door.GetState());
@@ -535,7 +536,7 @@ namespace UltimateQOL.Tests
             Give("CryptKey", 0);
             List<string> shown = MessageHud.instance.m_shown;
             int before = shown.Count;
-            door.Interact(Player.m_localPlayer, false, false);
+            Loaded.Use(door);
             Assert.Equal(0, door.GetState());
             Assert.Single(shown.Skip(before));
 
@@ -549,7 +550,7 @@ namespace UltimateQOL.Tests
             ward.GetComponent<Piece>().SetCreator(Player.m_localPlayer.GetPlayerID() + 1);
             ward.GetComponent<PrivateArea>().SetEnabled(true);
             door.m_checkGuardStone = true;
-            Assert.True(door.Interact(Player.m_localPlayer, false, false));
+            Loaded.Use(door);
             Assert.Equal(0, door.GetState());
             Assert.Equal(1, Carried("$item_cryptkey"));
         }
@@ -683,13 +684,19 @@ namespace UltimateQOL.Tests
             foreach (ItemDrop.ItemData sword in swords) sword.m_durability = 10f;
             GameObject benchPrefab = ZNetScene.instance.GetPrefab("piece_workbenchtest") ?? NewPrefab("piece_workbenchtest");
             CraftingStation sp = benchPrefab.GetComponent<CraftingStation>() ?? benchPrefab.AddComponent<CraftingStation>();
-            player.m_currentStation = Place(benchPrefab, new Vector3(20f, 0f, -20f)).GetComponent<CraftingStation>();
-            _undo.Add(() => { player.m_currentStation = null; InventoryGui.instance.Hide(); });
+            sp.m_craftRequireRoof = false;
+            CraftingStation bench = Place(benchPrefab, new Vector3(20f, 0f, -20f)).GetComponent<CraftingStation>();
+            _undo.Add(() => InventoryGui.instance.Hide());
+            Loaded.MovePlayer(new Vector3(20f, 0f, -22f));
 
-            InventoryGui.instance.Show(null);
+            // Used, the bench opens the inventory as the player's station until the window closes.
+            Loaded.Use(bench);
+            Assert.Same(bench, player.GetCurrentCraftingStation());
             HostSession.Frames(5);
 
             Assert.All(swords, sw => Assert.Equal(100f, sw.m_durability));
+            InventoryGui.instance.Hide();
+            Assert.Null(player.GetCurrentCraftingStation());
         }
 
         // Job 3: pressing E on a smelter's ore slot with no ore on hand feeds one from a nearby chest.
@@ -713,7 +720,7 @@ namespace UltimateQOL.Tests
             Smelter s = Place(prefab, new Vector3(0f, 0f, 4f)).GetComponent<Smelter>();
             HostSession.Frames(2);
 
-            Assert.True(s.m_addOreSwitch.Interact(Player.m_localPlayer, false, false));
+            Loaded.Use(s.m_addOreSwitch);
             Assert.Equal(1, s.GetQueueSize());
             Assert.Equal(4, chest.GetInventory().CountItems("$item_copperore"));
             Assert.Equal(0, Player.m_localPlayer.GetInventory().CountItems("$item_copperore"));

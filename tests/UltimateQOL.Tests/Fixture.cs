@@ -83,6 +83,23 @@ namespace UltimateQOL.Tests
             if (view != null && view.IsValid()) view.GetZDO().SetPosition(at);
         }
 
+        // Turns the local player to face a point, as the mouse does, for a frame: the game's hover finds what stands there.
+        internal static void Face(UnityEngine.Vector3 at)
+        {
+            UnityEngine.Vector3 to = at - Player.m_localPlayer.transform.position;
+            Player.m_localPlayer.transform.rotation = UnityEngine.Quaternion.LookRotation(new UnityEngine.Vector3(to.x, 0f, to.z));
+            HostSession.Frames(1);
+        }
+
+        // Faces the thing and presses the Use key for one frame (with the alternative key for alt).
+        internal static void Use(UnityEngine.Component thing, bool alt = false)
+        {
+            Face(thing.transform.position);
+            UnityEngine.Input.PressKey(UnityEngine.KeyCode.E);
+            if (alt) UnityEngine.Input.PressKey(UnityEngine.KeyCode.LeftShift);
+            HostSession.Frames(1);
+        }
+
         // Removes what a test made, then one frame: networked objects through the scene, so that their ZDO goes too
         // and the scene does not build them again; others plainly.
         internal static void Gone(params UnityEngine.Object[] all)

@@ -155,17 +155,15 @@ namespace UltimateQOL.Tests
         {
             Player me = Me();
             Minimap map = Minimap.instance;
-            GameObject go = new GameObject("piece_cartographytable");
-            go.transform.position = me.transform.position + new Vector3(1f, 0f, 0f);
-            go.AddComponent<ZNetView>();
-            MapTable table = go.AddComponent<MapTable>();
+            MapTable table = Table(me.transform.position + new Vector3(1f, 0f, 0f));
+            GameObject go = table.gameObject;
             using (With(Cfg.DisableMap, true, Cfg.CtOn, true))
             {
                 try
                 {
                     map.SetMapMode(Minimap.MapMode.Small);
-                    table.OnRead(null, me, null);
-                    HostSession.Frames(3);
+                    Loaded.Use(table.m_readSwitch);
+                    HostSession.Frames(1);
                     Assert.Equal(Minimap.MapMode.Large, map.m_mode);
 
                     go.transform.position = me.transform.position + new Vector3(30f, 0f, 0f);
@@ -186,19 +184,30 @@ namespace UltimateQOL.Tests
         {
             Player me = Me();
             Minimap map = Minimap.instance;
-            GameObject go = new GameObject("piece_cartographytable");
-            go.transform.position = me.transform.position;
-            go.AddComponent<ZNetView>();
-            MapTable table = go.AddComponent<MapTable>();
+            MapTable table = Table(me.transform.position + new Vector3(1f, 0f, 0f));
             using (With(Cfg.DisableMap, true, Cfg.CtOn, false))
             {
                 map.SetMapMode(Minimap.MapMode.Small);
-                table.OnRead(null, me, null);
-                HostSession.Frames(2);
+                Loaded.Use(table.m_readSwitch);
                 Assert.NotEqual(Minimap.MapMode.Large, map.m_mode);
             }
-            UnityEngine.Object.Destroy(go);
+            UnityEngine.Object.Destroy(table.gameObject);
             HostSession.Frames(1);
+        }
+
+        // A cartography table with its read switch, which the table hooks up as it wakes.
+        private static MapTable Table(Vector3 at)
+        {
+            GameObject go = new GameObject("piece_cartographytable");
+            go.SetActive(false);
+            go.transform.position = at;
+            go.AddComponent<ZNetView>();
+            MapTable table = go.AddComponent<MapTable>();
+            GameObject read = new GameObject("read");
+            read.transform.SetParent(go.transform, false);
+            table.m_readSwitch = read.AddComponent<Switch>();
+            go.SetActive(true);
+            return table;
         }
 
         // ---- 9: shared portal network -------------------------------------------------------------
@@ -240,8 +249,8 @@ namespace UltimateQOL.Tests
                 try
                 {
                     Seconds(3f);
-                    Assert.True(home.Interact(me, false, false));
-                    HostSession.Frames(3);
+                    Loaded.Use(home);
+                    HostSession.Frames(2);
                     Assert.True(Drawn("CopperMine"));
                 }
                 finally
@@ -301,8 +310,8 @@ namespace UltimateQOL.Tests
                 {
                     Seconds(2f);
                     Assert.Null(PinAt(at, 2f));
-                    stone.Interact(me, false, false);
-                    HostSession.Frames(1);
+                    Loaded.MovePlayer(at - new Vector3(0f, 0f, 2f));
+                    Loaded.Use(stone);
                     Minimap.PinData pin = PinAt(at, 2f);
                     Assert.NotNull(pin);
 
@@ -550,7 +559,7 @@ namespace UltimateQOL.Tests
             TeleportWorld from = Portal(me.transform.position + new Vector3(2f, 0f, 0f), "CartGateA");
             TeleportWorld to = Portal(me.transform.position + new Vector3(40f, 0f, 0f), "CartGateB");
             from.SetTarget(to);
-            GameObject prefab = Prefab("Cart_test", typeof(Piece), typeof(Container), typeof(Vagon));
+            GameObject prefab = Prefab("Cart_test", typeof(Piece), typeof(Vagon), typeof(Container));
             GameObject cartGo = UnityEngine.Object.Instantiate(prefab, me.transform.position + new Vector3(0f, 0f, -3f), Quaternion.identity);
             Vagon cart = cartGo.GetComponent<Vagon>();
             ZDO cartZdo = cartGo.GetComponent<ZNetView>().GetZDO();
@@ -560,11 +569,20 @@ namespace UltimateQOL.Tests
             {
                 try
                 {
-                    cart.Interact(me, false, false);
+                    // Carrying what may not travel, the player stepping into the portal is refused.
+                    me.GetInventory().AddItem(ore, 1);
+                    Loaded.MovePlayer(from.transform.position);
+                    HostSession.Frames(1);
+                    Assert.False(me.IsTeleporting());
+                    Assert.Contains(Localization.instance.Localize("$msg_noteleport"), MessageHud.instance.m_shown);
+                    me.GetInventory().RemoveAll();
+                    Loaded.MovePlayer(Vector3.zero);
+
+                    Loaded.Use(cart);
                     Assert.True(cart.IsAttached(me));
                     cart.m_container.GetInventory().AddItem(ore, 1);
 
-                    from.Teleport(me);
+                    Loaded.MovePlayer(from.transform.position);
                     Seconds(4f);
                     Assert.True(Vector3.Distance(me.transform.position, to.transform.position) < 5f);
                     Assert.True(Vector3.Distance(cartZdo.GetPosition(), to.transform.position) > 30f);
@@ -573,7 +591,7 @@ namespace UltimateQOL.Tests
                     Loaded.MovePlayer(Vector3.zero);
                     HostSession.Frames(1);
                     cart.m_container.GetInventory().RemoveAll();
-                    from.Teleport(me);
+                    Loaded.MovePlayer(from.transform.position);
                     Seconds(6f);
                     Assert.True(Vector3.Distance(me.transform.position, to.transform.position) < 5f);
                     Assert.True(Vector3.Distance(cartZdo.GetPosition(), me.transform.position) < 5f);

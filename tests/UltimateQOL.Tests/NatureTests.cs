@@ -289,13 +289,16 @@ namespace UltimateQOL.Tests
         public void DisabledVegvisir_CannotBeRead()
         {
             GameObject go = new GameObject("Vegvisir_test");
+            go.transform.position = new Vector3(0f, 0f, 2f);
             Vegvisir stone = go.AddComponent<Vegvisir>();
             int pins = Minimap.instance.m_pins.Count;
             try
             {
-                Assert.True(stone.Interact(Player.m_localPlayer, false, false));
+                Loaded.Use(stone);
+                Assert.Equal(pins + 1, Minimap.instance.m_pins.Count);
                 Set(Cfg.BgNoVegvisir, true);
-                Assert.False(stone.Interact(Player.m_localPlayer, false, false));
+                Loaded.Use(stone);
+                Assert.Equal(pins + 1, Minimap.instance.m_pins.Count);
                 Assert.Equal("", stone.GetHoverText());
             }
             finally
@@ -518,19 +521,22 @@ namespace UltimateQOL.Tests
             try
             {
                 wolf.GetComponent<Character>().SetTamed(true);
-                Set(Cfg.AllTamesFollow, true);
-                wolf.GetHoverText();
-                Assert.True(wolf.m_commandable);
-                Set(Cfg.AllTamesFollow, false);
-                wolf.GetHoverText();
-                Assert.False(wolf.m_commandable);
-
                 MonsterAI ai = wolf.GetComponent<MonsterAI>();
-                Vector3 home = new Vector3(40f, 0f, 40f);
-                ai.SetPatrolPoint(home);
+                // Used, a wolf (not commandable in the game) follows only with the option.
+                Loaded.Use(wolf);
+                Assert.Null(ai.GetFollowTarget());
+                Set(Cfg.AllTamesFollow, true);
+                Loaded.Use(wolf);
+                Assert.Same(Player.m_localPlayer.gameObject, ai.GetFollowTarget());
+
+                // Used again where it followed to, it stays there: that spot becomes its home only with the option.
+                Vector3 home = wolf.transform.position = new Vector3(1f, 0f, 3f);
+                Loaded.Use(wolf);
+                Assert.Null(ai.GetFollowTarget());
                 Assert.NotEqual(home, ai.m_spawnPoint);
                 Set(Cfg.TameHome, true);
-                ai.SetPatrolPoint(home);
+                Loaded.Use(wolf);
+                Loaded.Use(wolf);
                 Assert.Equal(home, ai.m_spawnPoint);
                 Assert.Equal(home, wolf.GetComponent<ZNetView>().GetZDO().GetVec3(ZDOVars.s_spawnPoint, Vector3.zero));
             }

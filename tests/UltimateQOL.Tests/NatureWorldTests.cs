@@ -426,12 +426,15 @@ namespace UltimateQOL.Tests
                 HostSession.Frames(1);
                 player.GetInventory().AddItem(carrot, 2);
                 ItemDrop.ItemData held = player.GetInventory().GetAllItems()[0];
-                Assert.True(hare.UseItem(player, held));
+                // Fed by hand: the carrot used while looking at the hare.
+                Loaded.MovePlayer(new Vector3(-15f, 0f, 13f));
+                Loaded.Face(hare.transform.position);
+                player.UseItem(null, held, false);
                 Assert.Equal(1, player.GetInventory().CountItems("$item_carrotx"));
                 Assert.NotEqual(0L, hare.GetComponent<ZNetView>().GetZDO().GetLong(ZDOVars.s_tameLastFeeding, 0L));
 
                 // Fed already: the second carrot stays in the pack and the player is told.
-                Assert.True(hare.UseItem(player, player.GetInventory().GetAllItems()[0]));
+                player.UseItem(null, player.GetInventory().GetAllItems()[0], false);
                 Assert.Equal(1, player.GetInventory().CountItems("$item_carrotx"));
                 Assert.Contains(Translation.T("an_not_hungry", "Harex"), MessageHud.instance.m_shown);
 
@@ -514,7 +517,7 @@ namespace UltimateQOL.Tests
             {
                 Set(Cfg.HarvestEnabled, true);
                 HostSession.Frames(1);
-                player.m_hovering = crops[0].gameObject;
+                Loaded.Face(crops[0].transform.position);
                 HostSession.Frames(1);
                 Input.PressKey(KeyCode.LeftShift);
                 Input.PressKey(KeyCode.E);
@@ -522,12 +525,13 @@ namespace UltimateQOL.Tests
                 // Picked crops that do not grow back are gone; the one outside the harvest radius stands.
                 Assert.True(crops[0] == null && crops[1] == null && crops[2] == null);
                 Assert.False(crops[3] == null);
-                Assert.Contains(Translation.T("fmu_msg_harvest_done", 3), MessageHud.instance.m_shown);
+                // The game's own Use picks the aimed crop; the harvest takes the two around it.
+                Assert.Contains(Translation.T("fmu_msg_harvest_done", 2), MessageHud.instance.m_shown);
 
                 // Replanting pays a seed and plants where the picked crop stood.
                 Loaded.MovePlayer(new Vector3(29f, 0f, 0f));
                 player.GetInventory().AddItem(seeds, 1);
-                player.m_hovering = crops[3].gameObject;
+                Loaded.Face(crops[3].transform.position);
                 HostSession.Frames(1);
                 Input.PressKey(KeyCode.LeftShift);
                 Input.PressKey(KeyCode.R);
@@ -540,7 +544,6 @@ namespace UltimateQOL.Tests
             }
             finally
             {
-                player.m_hovering = null;
                 Loaded.MovePlayer(Vector3.zero);
                 foreach (Pickable c in crops) if (c != null) ZNetScene.instance.Destroy(c.gameObject);
                 foreach (ItemDrop d in Live<ItemDrop>("Turnipx")) ZNetScene.instance.Destroy(d.gameObject);

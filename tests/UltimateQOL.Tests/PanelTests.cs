@@ -466,8 +466,7 @@ namespace UltimateQOL.Tests
             swing.m_attackAnimation = "swing";
             _undo.Add(() => swing.m_attackAnimation = "");
             GameObject wood = Place(ObjectDB.instance.GetItemPrefab("Wood"), new Vector3(3f, 0f, 3f));
-            Player.m_localPlayer.m_hovering = wood;
-            _undo.Add(() => Player.m_localPlayer.m_hovering = null);
+            Loaded.Face(wood.transform.position);
             OpenPanel();
             Click("Mod texts");
             Click(T("mm_look"));

@@ -147,29 +147,35 @@ namespace UltimateQOL.Tests
             double time = ZNet.instance.m_netTime;
             Vector3 pos = me.transform.position;
             ZNet.instance.m_netTime = EnvMan.instance.m_dayLengthSec * 10.0 + 1.0;
+            Loaded.MovePlayer(at + new Vector3(0f, 0f, -2f));
             try
             {
-                Assert.False(bed.Interact(me, false, false));
+                Loaded.Use(bed);
                 Assert.False(me.InBed());
                 using (With(Cfg.SleepAnyBed, true))
                 {
                     me.GetSEMan().m_statusEffects.Add(new StatusEffect { m_nameHash = SEMan.s_statusEffectWet });
                     MessageHud.instance.m_shown.Clear();
-                    bed.Interact(me, false, false);
+                    Loaded.Use(bed);
                     Assert.False(me.InBed());
                     Assert.True(Shown("msg_bedwet"));
                     me.GetSEMan().m_statusEffects.Clear();
 
-                    bed.Interact(me, false, false);
+                    Loaded.Use(bed);
                     Assert.True(me.InBed());
                     Assert.Equal(424242L, bed.GetOwner());
+                    // The server reads the player in bed from its ZDO: everybody sleeps, so the night is skipped.
+                    Assert.True(me.GetComponent<ZNetView>().GetZDO().GetBool(ZDOVars.s_inBed));
+                    HostSession.Frames(1);
+                    Assert.True(EnvMan.instance.m_skipTime);
                 }
             }
             finally
             {
+                EnvMan.instance.m_skipTime = false;
                 me.AttachStop();
                 me.m_inBed = false;
-                me.transform.position = pos;
+                Loaded.MovePlayer(pos);
                 me.GetSEMan().m_statusEffects.Clear();
                 ZNet.instance.m_netTime = time;
                 Gone(bed, fire.transform);
@@ -567,17 +573,24 @@ namespace UltimateQOL.Tests
             Player me = Me();
             GameCamera gc = GameCamera.instance;
             GameObject go = new GameObject("TestKarve");
-            go.transform.position = new Vector3(0f, 0f, -60f);
+            go.transform.position = new Vector3(0f, 0f, 3f);
             go.AddComponent<ZNetView>();
             Ship ship = go.AddComponent<Ship>();
+            GameObject wheel = new GameObject("helm");
+            wheel.transform.SetParent(go.transform, false);
+            ShipControlls helm = wheel.AddComponent<ShipControlls>();
             try
             {
                 using (With(Cfg.BoatCameraDistance, 12))
                 {
-                    me.m_controlledShip = ship;
+                    // Used, the helm makes the player steer the ship; used again, the player leaves it.
+                    Loaded.Use(helm);
+                    Assert.Same(ship, me.GetControlledShip());
                     Wheel(-2f);
                     Assert.Equal(12f, gc.m_distance, 3);
-                    me.m_controlledShip = null;
+                    Loaded.Use(helm);
+                    Assert.Null(me.GetControlledShip());
+                    Loaded.MovePlayer(new Vector3(0f, 0f, -20f));
                     HostSession.Frames(1);
                     Assert.Equal(gc.m_maxDistance, gc.m_distance, 3);
                 }

@@ -513,7 +513,7 @@ namespace UltimateQOL.Tests
                 HostSession.Frames(1);
                 At(Me.GetInventory(), Gear("$item_hammer", ItemType.Tool), 0, 0);
 
-                Assert.True(Me.Interact(chest.gameObject, false, true));
+                Loaded.Use(chest, true);
                 Assert.True(input.m_panel.activeSelf);
                 input.m_inputField.text = "Ore <b>box</b>";
                 input.OnEnter();
@@ -523,7 +523,7 @@ namespace UltimateQOL.Tests
                 Assert.False(InventoryGui.IsVisible());
 
                 // The rename box is opened beside the chest, but OK pressed 10 m away from it is refused.
-                Assert.True(Me.Interact(chest.gameObject, false, true));
+                Loaded.Use(chest, true);
                 Loaded.MovePlayer(at + Vector3.left * 8f);
                 input.m_inputField.text = "Far";
                 input.OnEnter();
@@ -550,8 +550,7 @@ namespace UltimateQOL.Tests
                 At(inv, Stack("Stone", 3), 0, 1);
                 At(inv, Stack("Stone", 4), 2, 0);
 
-                chest.Interact(Me, false, false);
-                HostSession.Frames(1);
+                Loaded.Use(chest);
 
                 Assert.Equal(2, inv.NrOfItems());
                 Assert.Equal(7, inv.CountItems("$item_stone"));
@@ -743,7 +742,10 @@ namespace UltimateQOL.Tests
                 Assert.NotNull(grave);
                 Assert.False(own.ContainsItem(helmet));
 
-                grave.GetComponent<Container>().TakeAll(Me);
+                // The owner uses the grave: everything comes back and the grave goes.
+                Loaded.MovePlayer(at + new Vector3(0f, 0f, -2f));
+                Loaded.Use(grave);
+                Assert.True(grave == null);
 
                 Assert.Equal(new Vector2i(0, own.GetHeight()), helmet.m_gridPos);
                 Assert.True(own.ContainsItem(helmet));
@@ -809,7 +811,7 @@ namespace UltimateQOL.Tests
                 Assert.False(box.CanAddItem(wood));
 
                 // Opened as the use key opens it, then the wood picked up and dropped on a free cell of the drawer's grid.
-                Assert.True(Me.Interact(drawer, false, false));
+                Loaded.Use(drawer.transform);
                 HostSession.Frames(1);
                 gui.OnSelectedItem(gui.m_playerGrid, wood, wood.m_gridPos);
                 gui.OnSelectedItem(gui.m_containerGrid, null, new Vector2i(box.GetWidth() - 1, 0));

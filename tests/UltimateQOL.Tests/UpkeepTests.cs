@@ -579,6 +579,10 @@ namespace UltimateQOL.Tests
             Container box = machine.AddComponent<Container>();
             box.m_width = 4; box.m_height = 2;
             machine.AddComponent<Incinerator>();
+            GameObject lever = new GameObject("lever");
+            lever.transform.SetParent(machine.transform, false);
+            lever.transform.localPosition = Vector3.back;
+            lever.AddComponent<Switch>();
             GameObject placed = UnityEngine.Object.Instantiate(machine, new Vector3(90f, 0f, -90f), Quaternion.identity);
             _made.Add(placed);
             HostSession.Frames(1);
@@ -587,7 +591,9 @@ namespace UltimateQOL.Tests
             inv.AddItem(key, 1);
             try
             {
-                placed.GetComponent<Incinerator>().OnIncinerate(null, Player.m_localPlayer, null);
+                // The player pulls the lever.
+                Loaded.MovePlayer(new Vector3(90f, 0f, -92f));
+                Loaded.Use(placed.GetComponent<Incinerator>().m_incinerateSwitch);
                 HostSession.Frames(70);
                 Assert.Equal(0, inv.CountItems("$item_clubu"));
                 Assert.Equal(1, inv.CountItems("$item_keyu"));
@@ -602,6 +608,9 @@ namespace UltimateQOL.Tests
         public void SleepPause_ASmelterDoesNotCountTheNightSkippedBySleeping_ButDoesCountAwakeTime()
         {
             Set(Cfg.SleepPause, true);
+            // Late evening of the next day, before the smelter is built.
+            double day = EnvMan.instance.m_dayLengthSec;
+            ZNet.instance.m_netTime = (Math.Floor(ZNet.instance.m_netTime / day) + 1.8) * day;
             GameObject proto = new GameObject("smelter_u");
             proto.transform.SetParent(HostSession.Prefabs.transform);
             proto.AddComponent<ZNetView>();
@@ -617,11 +626,17 @@ namespace UltimateQOL.Tests
             Player p = Player.m_localPlayer;
             try
             {
-                // In bed, the night goes by in one step.
-                p.AttachStart(p.transform, null, false, true, false, "", Vector3.zero);
-                HostSession.Frames(2);
-                ZNet.instance.m_netTime += 3000.0;
-                HostSession.Frames(60);
+                // The player claims a bed and lies down: the game skips the night and wakes the player in the morning.
+                GameObject bed = new GameObject("bed_u");
+                bed.transform.position = p.transform.position + new Vector3(0f, 0f, 2f);
+                bed.AddComponent<ZNetView>();
+                _made.Add(bed);
+                Loaded.Use(bed.AddComponent<Bed>());
+                Loaded.Use(bed.GetComponent<Bed>());
+                Assert.True(p.InBed());
+                for (int i = 0; i < 2000 && p.InBed(); i++) HostSession.Frames(1);
+                Assert.False(p.InBed());
+                Assert.True(EnvMan.IsDay());
                 Assert.Equal(5, smelter.GetQueueSize());
             }
             finally { p.AttachStop(); }
@@ -652,10 +667,11 @@ namespace UltimateQOL.Tests
             Door door = Place(new Vector3(-60f, 0f, 60f));
             Door blocked = Place(new Vector3(0.5f, 0f, 0.5f));
             HostSession.Frames(2);
-            // The player opens both.
-            Assert.True(door.Interact(Player.m_localPlayer, false, false));
-            Assert.True(blocked.Interact(Player.m_localPlayer, false, false));
-            HostSession.Frames(2);
+            // The player opens both, then stays in the second doorway.
+            Loaded.MovePlayer(new Vector3(-60f, 0f, 58f));
+            Loaded.Use(door);
+            Loaded.MovePlayer(Vector3.zero);
+            Loaded.Use(blocked);
             Assert.NotEqual(0, door.GetState());
             HostSession.Frames(6 * 50);
             Assert.Equal(0, door.GetState());

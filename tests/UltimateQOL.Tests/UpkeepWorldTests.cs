@@ -522,15 +522,18 @@ namespace UltimateQOL.Tests
             return peer;
         }
 
-        // The game's sleep check on the server, asked each frame for the given time.
+        // Frames at night: whether the game's sleep check on the server let the night pass (its skip to morning began).
         private static bool SleepChecks(int frames)
         {
+            double day = EnvMan.instance.m_dayLengthSec;
+            if (!EnvMan.CanSleep()) ZNet.instance.m_netTime = (System.Math.Floor(ZNet.instance.m_netTime / day) + 1.0) * day + 1.0;
             bool any = false;
-            for (int i = 0; i < frames; i++)
+            for (int i = 0; i < frames && !any; i++)
             {
-                any |= Game.instance.EverybodyIsTryingToSleep();
                 HostSession.Frames(1);
+                any = EnvMan.instance.m_skipTime;
             }
+            EnvMan.instance.m_skipTime = false;
             return any;
         }
 
@@ -591,7 +594,7 @@ namespace UltimateQOL.Tests
 
                 // Off: the game's own check, which wants everyone in bed.
                 Cfg.RestVote.Entry.BoxedValue = false;
-                Assert.False(Game.instance.EverybodyIsTryingToSleep());
+                Assert.False(SleepChecks(60));
             }
             finally
             {
