@@ -207,6 +207,7 @@ namespace UltimateQOL.Tests
             GameObject elder = new GameObject("gd_king");
             elder.SetActive(false);
             GameObject altarGo = new GameObject("altar");
+            altarGo.transform.position = me.transform.position + new Vector3(0f, 0f, 2f);
             OfferingBowl altar = altarGo.AddComponent<OfferingBowl>();
             altar.m_bossItem = seed.GetComponent<ItemDrop>();
             altar.m_bossPrefab = elder;
@@ -217,14 +218,16 @@ namespace UltimateQOL.Tests
             {
                 try
                 {
+                    // The seed is used while looking at the altar.
+                    Loaded.Face(altarGo.transform.position);
                     Seconds(2f);
-                    Assert.True(altar.UseItem(me, offered));
+                    me.UseItem(null, offered, false);
                     Assert.Equal(1, me.GetInventory().CountItems("$item_ancientseed"));
                     Assert.Contains(Translation.T("bg_msg_previous"), MessageHud.instance.m_shown);
 
                     ZoneSystem.instance.SetGlobalKey("defeated_eikthyr");
                     Seconds(2f);
-                    Assert.True(altar.UseItem(me, offered));
+                    me.UseItem(null, offered, false);
                     Assert.Equal(0, me.GetInventory().CountItems("$item_ancientseed"));
                 }
                 finally
@@ -529,8 +532,8 @@ namespace UltimateQOL.Tests
                     Loaded.MovePlayer(died);
                     HostSession.Frames(1);
                     grave = UnityEngine.Object.FindObjectsByType<TombStone>(FindObjectsSortMode.None)[0];
-                    grave.m_container.TakeAll(again);
-                    HostSession.Frames(1);
+                    Loaded.MovePlayer(grave.transform.position + new Vector3(0f, 0f, -2f));
+                    Loaded.Use(grave);
                     ItemDrop.ItemData back = again.GetInventory().GetAllItems().Find(x => x.m_shared.m_name == shared.m_name);
                     Assert.NotNull(back);
                     Assert.True(again.IsItemEquiped(back));
@@ -701,6 +704,7 @@ namespace UltimateQOL.Tests
             string trophy = trophyPrefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
             me.m_knownMaterial.Remove(trophy);
             GameObject stoneGo = new GameObject("bossstone_test");
+            stoneGo.transform.position = me.transform.position + new Vector3(0f, 0f, 2f);
             ItemStand stone = stoneGo.AddComponent<ItemStand>();
             stone.m_supportedItems.Add(trophyPrefab.GetComponent<ItemDrop>());
             stone.m_guardianPower = ScriptableObject.CreateInstance<StatusEffect>();
@@ -710,13 +714,13 @@ namespace UltimateQOL.Tests
             {
                 try
                 {
-                    Assert.False(stone.Interact(me, false, false));
+                    Loaded.Use(stone);
                     Assert.Contains("You must defeat " + BossRules.Name(eikthyr) + " before you can take this power.", MessageHud.instance.m_shown);
                     Assert.Same(held, me.m_guardianSE);
 
                     ItemDrop.DropItem(trophyPrefab.GetComponent<ItemDrop>().m_itemData, 1, me.transform.position, Quaternion.identity);
                     Seconds(1.5f);
-                    Assert.True(stone.Interact(me, false, false));
+                    Loaded.Use(stone);
                     Assert.Same(stone.m_guardianPower, me.m_guardianSE);
                 }
                 finally
@@ -950,14 +954,13 @@ namespace UltimateQOL.Tests
                     KillBoss(me, me.transform.position + new Vector3(5f, 0f, 0f), 1000f);
 
                     // Using the altar without the key is the altar's own business.
-                    me.Interact(altarGo, false, false);
-                    HostSession.Frames(2);
+                    Loaded.Use(altar);
+                    HostSession.Frames(1);
                     Assert.False(Drawn(Translation.T("boss_rec_c_time")));
 
                     Input.PressKey(KeyCode.LeftAlt);
-                    HostSession.Frames(1);
-                    me.Interact(altarGo, false, false);
-                    HostSession.Frames(2);
+                    Input.PressKey(KeyCode.E);
+                    HostSession.Frames(3);
                     Assert.True(Drawn(Translation.T("boss_rec_c_time")));
                     Assert.True(Drawn(name));
 
@@ -995,8 +998,7 @@ namespace UltimateQOL.Tests
             {
                 try
                 {
-                    Assert.True(door.Interact(me, false, false));
-                    HostSession.Frames(2);
+                    Loaded.Use(door);
                     Assert.True(me.IsTeleporting());
                     Seconds(3f);
                     Assert.False(me.IsTeleporting());
@@ -1004,8 +1006,7 @@ namespace UltimateQOL.Tests
                     Loaded.MovePlayer(Vector3.zero);
                     using (With(Cfg.FastDungeons, true))
                     {
-                        Assert.True(door.Interact(me, false, false));
-                        HostSession.Frames(2);
+                        Loaded.Use(door);
                         Assert.False(me.IsTeleporting());
                         Assert.Equal(target.transform.position, me.transform.position);
                     }

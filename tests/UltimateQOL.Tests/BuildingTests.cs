@@ -251,12 +251,13 @@ namespace UltimateQOL.Tests
                 Assert.Contains(Translation.T("wd_owner", Me.GetPlayerName()), area.GetHoverText());
                 Assert.NotNull(mine.GetComponent<WardState>());
                 Assert.False(area.IsEnabled());
-                Assert.True(area.Interact(Me, false, false));
+                Loaded.Use(area);
                 Assert.True(area.IsEnabled());
 
                 PrivateArea other = theirs.GetComponent<PrivateArea>();
                 HostSession.Frames(10);
-                Assert.False(other.Interact(Me, false, false));
+                Loaded.MovePlayer(theirs.transform.position - new Vector3(0f, 0f, 2f));
+                Loaded.Use(other);
                 Assert.False(other.IsEnabled());
             }
             finally { Loaded.MovePlayer(was); Undo(undo); Gone(mine, theirs, prefab); }
