@@ -4,10 +4,11 @@ public class UserInfo
     public string Name;
     public string UserId;
 
+    // The user this game runs under: known from the start, before a player is spawned.
     public static UserInfo GetLocalUser()
     {
-        Player player = Player.m_localPlayer;
-        if (player == null) return null;
-        return new UserInfo { Name = player.GetPlayerName(), UserId = player.GetPlayerID().ToString() };
+        PlayerProfile profile = Game.instance != null ? Game.instance.GetPlayerProfile() : null;
+        if (profile == null) return null;
+        return new UserInfo { Name = profile.GetName(), UserId = profile.GetPlayerID().ToString() };
     }
 }

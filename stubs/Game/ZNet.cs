@@ -78,6 +78,12 @@ public class ZNet : MonoBehaviour
         m_routedRpc.SetUID(uid);
         m_connectionStatus = m_isServer ? ConnectionStatus.Connected : ConnectionStatus.None;
         if (m_isServer) WorldGenerator.Initialize(m_world);
+        // The server keeps its admin, ban and permitted lists in files in the game's save folder.
+        if (!m_isServer) return;
+        string folder = Application.persistentDataPath;
+        m_adminList = new SyncedList(Path.Combine(folder, "adminlist.txt"), "List admin players ID  ONE per line");
+        m_bannedList = new SyncedList(Path.Combine(folder, "bannedlist.txt"), "List banned players ID  ONE per line");
+        m_permittedList = new SyncedList(Path.Combine(folder, "permittedlist.txt"), "List permitted players ID ONE per line");
     }
 
     private void OnDestroy()

@@ -22,6 +22,7 @@ namespace Host
         {
             if (Plugin != null) return;
             Root = Path.GetFullPath(root);
+            Application.SetDataRoot(Root);
             Paths.SetRoot(Path.Combine(Root, "BepInEx"));
             string folder = Path.Combine(Paths.PluginPath, "UltimateQOL");
             Directory.CreateDirectory(folder);
@@ -511,6 +512,8 @@ namespace Host
             RectTransform save = Rect("save", Rect("MenuEntries", menu.m_root.transform));
             menu.m_saveButton = save.gameObject.AddComponent<UnityEngine.UI.Button>();
             Text("Text", save).text = "$menu_save";
+            // Its logout button (the game asks to confirm first).
+            Button("logout", save.parent, new Vector2(0f, -50f), new Vector2(200f, 40f), "$menu_logout", () => Game.instance.Logout());
 
             Minimap map = Main.GetComponent<Minimap>();
             map.m_largeRoot = Rect("large", Main.transform).gameObject;

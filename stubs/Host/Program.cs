@@ -56,6 +56,9 @@ namespace Host
                 }
                 HostSession.Frames(2);
             }
+            // Closing the game: a quit that is held back goes on once the frames have let it finish.
+            if (!Application.isQuitting) Application.Quit();
+            for (int i = 0; i < 5000 && !Application.isQuitting; i++) HostSession.Frames(1);
             return 0;
         }
     }

@@ -36,6 +36,12 @@ namespace UnityEngine
         public static string persistentDataPath => Root("persistent");
         public static string dataPath => Root("data");
 
+        // Stand-in only: the host points the data folders into its own folder, so they stay from one start to the next.
+        public static void SetDataRoot(string root)
+        {
+            s_Root = root;
+        }
+
         private static string Root(string sub)
         {
             if (s_Root == null) s_Root = Path.Combine(Path.GetTempPath(), "unity-standin-" + Environment.ProcessId);

@@ -381,7 +381,10 @@ namespace UltimateQOL.Tests
             Player me = Player.m_localPlayer;
             try
             {
-                Game.instance.Logout(true, false);
+                // Logout from the pause menu.
+                Input.PressKey(KeyCode.Escape);
+                HostSession.Frames(1);
+                HostSession.Press("$menu_logout");
                 Assert.True(CdLeave.Running);
                 Run(3, c);
                 Assert.Equal(1, c.SaveRequests);

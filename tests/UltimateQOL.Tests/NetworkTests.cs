@@ -77,7 +77,7 @@ namespace UltimateQOL.Tests
         private static string ModerationLog()
         {
             Background.Wait(2000);
-            string path = Path.Combine(ModPaths.Root, "moderation_log.txt");
+            string path = Path.Combine(Application.persistentDataPath, "moderation_log.txt");
             return File.Exists(path) ? File.ReadAllText(path) : "";
         }
 
@@ -131,7 +131,7 @@ namespace UltimateQOL.Tests
             Assert.Equal("mg_not_found", Act(sigrid, Management.ActUnban, "absent-net", ""));
 
             // A moderator is written to moderator.txt beside the admin list and may then kick players, never staff.
-            string file = Path.Combine(ModPaths.Root, "moderator.txt");
+            string file = Path.Combine(Application.persistentDataPath, "moderator.txt");
             try
             {
                 Assert.Equal("mg_saved", Act(sigrid, Management.ActModAdd, "knut-net", "Knut"));
