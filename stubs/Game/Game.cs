@@ -27,6 +27,7 @@ public class Game : MonoBehaviour
     public float m_difficultyScaleRange = 200f;
     public float m_saveTimer;
     public float m_saveInterval = 1800f;
+    public float m_connectPortalsTimer;
     public GameObject m_playerPrefab;
     public List<int> PortalPrefabHash = new List<int>();
 
@@ -62,6 +63,17 @@ public class Game : MonoBehaviour
         UpdateRespawn(dt);
         UpdateSleeping();
         CollectResourcesCheckPeriodic();
+        UpdatePortalConnections(dt);
+    }
+
+    // On the server the portals are paired by tag every five seconds.
+    public void UpdatePortalConnections(float dt)
+    {
+        if (ZNet.instance == null || !ZNet.instance.IsServer()) return;
+        m_connectPortalsTimer += dt;
+        if (m_connectPortalsTimer < 5f) return;
+        m_connectPortalsTimer = 0f;
+        ConnectPortals();
     }
 
     // On the server: once every player lies in bed when sleeping is allowed, the night is skipped to morning; when the

@@ -116,7 +116,9 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
     {
         if (m_itemData.m_stack <= 1)
         {
-            Destroy(gameObject);
+            // Through the network view, so the record goes too and the scene does not build the drop again.
+            if (m_nview != null && m_nview.IsValid()) m_nview.Destroy();
+            else Destroy(gameObject);
             return true;
         }
         m_itemData.m_stack--;

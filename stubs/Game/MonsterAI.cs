@@ -15,6 +15,8 @@ public class MonsterAI : BaseAI
 
     public Character m_targetCreature;
     public GameObject m_follow;
+    public float m_consumeSearchTimer;
+    public ItemDrop m_consumeTarget;
 
     public override bool UpdateAI(float dt)
     {
@@ -22,7 +24,48 @@ public class MonsterAI : BaseAI
         if (m_targetCreature != null && (m_targetCreature.IsDead() || !CanSeeTarget(m_targetCreature))) m_targetCreature = null;
         if (m_targetCreature == null) m_targetCreature = FindEnemy();
         if (m_targetCreature != null) Alert();
+        else UpdateConsumeItem(dt);
         return true;
+    }
+
+    // A hungry tameable looks for a food of its list lying within its search range every search interval, walks to it
+    // (over the flat ground) and eats it once within reach, which feeds it.
+    public bool UpdateConsumeItem(float dt)
+    {
+        Tameable tameable = GetComponent<Tameable>();
+        if (m_consumeItems.Count == 0 || tameable == null || !m_character.IsOwner() || !tameable.IsHungry()) return false;
+        m_consumeSearchTimer += dt;
+        if (m_consumeSearchTimer > m_consumeSearchInterval)
+        {
+            m_consumeSearchTimer = 0f;
+            m_consumeTarget = FindClosestConsumableItem(m_consumeSearchRange);
+        }
+        if (m_consumeTarget == null) return false;
+        Vector3 at = m_consumeTarget.transform.position;
+        at.y = transform.position.y;
+        if (Vector3.Distance(at, transform.position) > m_consumeRange)
+        {
+            transform.position = Vector3.MoveTowards(transform.position, at, m_character.m_walkSpeed * dt);
+            return true;
+        }
+        if (m_consumeTarget.RemoveOne()) tameable.OnConsumedItem(m_consumeTarget);
+        m_consumeTarget = null;
+        return true;
+    }
+
+    public ItemDrop FindClosestConsumableItem(float maxRange)
+    {
+        ItemDrop closest = null;
+        float best = maxRange;
+        foreach (ItemDrop drop in ItemDrop.s_instances)
+        {
+            if (drop == null) continue;
+            float distance = Vector3.Distance(drop.transform.position, transform.position);
+            if (distance > best || !m_consumeItems.Exists(food => food != null && food.m_itemData.m_shared.m_name == drop.m_itemData.m_shared.m_name)) continue;
+            best = distance;
+            closest = drop;
+        }
+        return closest;
     }
 
     public GameObject GetFollowTarget() { return m_follow; }

@@ -245,6 +245,10 @@ public class Player : Humanoid
                 if (RightItem != null || LeftItem != null) HideHandItems();
                 else ShowHandItems();
             }
+            for (int i = 1; i <= 8; i++)
+            {
+                if (ZInput.GetButtonDown("Hotbar" + i)) UseHotbarItem(i);
+            }
         }
         UpdateHover();
         if (takeInput) UpdateUse();
@@ -256,6 +260,7 @@ public class Player : Humanoid
         UpdateAttack(dt);
         UpdateWeaponLoading(weapon, dt);
         CheckRun(m_moveDir, dt);
+        UpdateWalking(dt);
         UpdateDodge(dt);
         UpdateGroundContact(dt);
         UpdateStats(dt);
@@ -341,6 +346,23 @@ public class Player : Humanoid
     public void FaceLookDirection()
     {
         transform.rotation = m_lookYaw;
+    }
+
+    // The hotbar is the inventory's first row: hotbar key 1 uses the item in its first cell.
+    public void UseHotbarItem(int index)
+    {
+        ItemDrop.ItemData item = m_inventory.GetItemAt(index - 1, 0);
+        if (item != null) UseItem(null, item, false);
+    }
+
+    // The movement keys move the player where it looks, turned that way: crouched slower, running (with stamina)
+    // faster; the flat ground takes no climbing or collisions.
+    public void UpdateWalking(float dt)
+    {
+        if (m_moveDir.magnitude < 0.1f || IsAttached() || IsTeleporting()) return;
+        FaceLookDirection();
+        float speed = m_crouching ? m_crouchSpeed : m_run && HaveStamina() ? m_runSpeed : m_speed;
+        transform.position += m_lookYaw * m_moveDir.normalized * speed * dt;
     }
 
     // Picks up the loose items within reach, the ones the game lets be picked up and that fit.

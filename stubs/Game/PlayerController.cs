@@ -33,6 +33,17 @@ public class PlayerController : MonoBehaviour
             ZInput.GetButtonDown("AutoRun"), ZInput.GetButtonDown("Dodge"));
     }
 
+    // The mouse turns the player's look, which the body follows.
+    public void LateUpdate()
+    {
+        if (m_character == null || m_character != Player.m_localPlayer || !TakeInput(true)) return;
+        Vector2 mouse = ZInput.GetMouseDelta() * m_mouseSens;
+        if (m_invertMouse) mouse.y = -mouse.y;
+        if (mouse == Vector2.zero) return;
+        m_character.SetMouseLook(mouse);
+        m_character.FaceLookDirection();
+    }
+
     public bool TakeInput(bool look)
     {
         return m_character.TakeInput() && !Console.IsVisible() && !Menu.IsVisible() && !TextInput.IsVisible();

@@ -60,6 +60,13 @@ public class Tameable : MonoBehaviour, Hoverable, Interactable
         return true;
     }
 
+    // A food it ate off the ground feeds it and soothes it while hungry.
+    public void OnConsumedItem(ItemDrop item)
+    {
+        if (IsHungry()) m_sootheEffect.Create(transform.position, transform.rotation, null, 1f);
+        ResetFeedingTimer();
+    }
+
     public bool IsTamed()
     {
         return m_character != null && m_character.IsTamed();
@@ -96,11 +103,14 @@ public class Tameable : MonoBehaviour, Hoverable, Interactable
         if (GetRemainingTime() <= 0f) Tame();
     }
 
+    // Tamed, the creature tells the closest player.
     public void Tame()
     {
         if (m_character == null || IsTamed()) return;
         m_character.SetTamed(true);
         m_tamedEffect.Create(transform.position, transform.rotation, null, 1f);
+        Player closest = Player.GetClosestPlayer(transform.position, 30f);
+        if (closest != null) closest.Message(MessageHud.MessageType.Center, m_character.m_name + " $hud_tamedone");
     }
 
     public string GetHoverName()

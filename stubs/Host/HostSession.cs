@@ -87,6 +87,7 @@ namespace Host
             Land();
             BuildMenu(items[4], prefabs);
             Main.SetActive(true);
+            Game.instance.PortalPrefabHash.Add("portal_wood".GetStableHashCode());
             EngineLoop.Step();
             // The start's area loads before the player comes, as behind the game's loading screen.
             while (ZoneSystem.instance.CreateLocalZones()) { }
@@ -104,7 +105,7 @@ namespace Host
         }
 
         // The world's prefabs around the creatures: the boar's body (a ragdoll that drops its loot), its loot (raw meat,
-        // leather scraps), its steps; the player's grave.
+        // leather scraps), its steps, the mushroom it tames with; the player's grave.
         private static void WorldParts(List<GameObject> items, List<GameObject> prefabs)
         {
             GameObject meat = Item("RawMeat", "$item_meat_raw", 20, 0.5f), leather = Item("LeatherScraps", "$item_leatherscraps", 50, 0.5f);
@@ -119,6 +120,13 @@ namespace Host
             drop.m_drops.Add(new CharacterDrop.Drop { m_prefab = meat, m_amountMin = 1, m_amountMax = 2 });
             drop.m_drops.Add(new CharacterDrop.Drop { m_prefab = leather, m_amountMin = 1, m_amountMax = 2 });
             boar.AddComponent<FootStep>().m_effects.Add(Steps());
+            // The boar is tameable: hungry, it eats the mushrooms lying near it.
+            GameObject mushroom = Item("Mushroom", "$item_mushroomcommon", 50, 0.1f);
+            mushroom.GetComponent<ItemDrop>().m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Consumable;
+            items.Add(mushroom);
+            prefabs.Add(mushroom);
+            boar.GetComponent<MonsterAI>().m_consumeItems.Add(mushroom.GetComponent<ItemDrop>());
+            boar.AddComponent<Tameable>().m_fedDuration = 600f;
 
             GameObject grave = new GameObject("Player_tombstone");
             grave.transform.SetParent(Prefabs.transform);
@@ -418,7 +426,7 @@ namespace Host
 
         // Things the player uses by looking at them and pressing Use, their parts on the side facing the spawner: a bed, a
         // workbench, a boat with its helm, an armor stand with two slots, an obliterator with its lever and a
-        // cartography table with its read and write switches.
+        // cartography table with its read and write switches; a portal, stepped into.
         private static List<GameObject> Usables()
         {
             GameObject bed = Piece("bed", "$piece_bed");
@@ -440,7 +448,9 @@ namespace Host
             MapTable map = table.AddComponent<MapTable>();
             map.m_readSwitch = Part("read", table, new Vector3(-0.5f, 0f, -0.5f)).AddComponent<Switch>();
             map.m_writeSwitch = Part("write", table, new Vector3(0.5f, 0f, -0.5f)).AddComponent<Switch>();
-            return new List<GameObject> { bed, bench, karve, stand, burner, table };
+            GameObject portal = Piece("portal_wood", "$piece_portal");
+            portal.AddComponent<TeleportWorld>();
+            return new List<GameObject> { bed, bench, karve, stand, burner, table, portal };
         }
 
         private static GameObject Part(string name, GameObject parent, Vector3 at)

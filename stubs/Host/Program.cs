@@ -1,7 +1,9 @@
 // Stand-in for the game's executable: starts a world with the plug-in loaded, then runs standard input as console
-// commands ("key NAME" presses a key for one frame, "pointer X Y" moves the mouse pointer; "press TEXT", "type FIELD
+// commands ("key NAME" presses a key for one frame, "key A+B FRAMES" keys together for longer, "pointer X Y" moves the
+// mouse pointer, "look DX DY" moves the mouse to turn, "wait SECONDS" lets game time pass; "press TEXT", "type FIELD
 // TEXT" and "screen" stand for the mouse and the eyes on the panels) and steps frames.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
 
@@ -14,7 +16,7 @@ namespace Host
             string root = args.Length > 0 ? args[0] : Path.Combine(Directory.GetCurrentDirectory(), "host-data");
             string dll = Path.Combine(AppContext.BaseDirectory, "UltimateQOL.dll");
             HostSession.Start(root, dll);
-            System.Console.WriteLine("World started. Type a console command, 'key NAME', 'press TEXT', 'type FIELD TEXT', 'screen', or 'quit'.");
+            System.Console.WriteLine("World started. Type a console command, 'key NAME', 'look DX DY', 'wait SECONDS', 'press TEXT', 'type FIELD TEXT', 'screen', or 'quit'.");
             string line;
             while ((line = System.Console.ReadLine()) != null)
             {
@@ -22,9 +24,44 @@ namespace Host
                 if (line == "quit" || Application.isQuitting) break;
                 if (line.StartsWith("key ", StringComparison.Ordinal))
                 {
-                    KeyCode key;
-                    if (Enum.TryParse(line.Substring(4).Trim(), true, out key)) Input.PressKey(key);
-                    else System.Console.WriteLine("Unknown key " + line.Substring(4).Trim());
+                    // "key A+B [FRAMES]": the keys pressed together, held for that many frames (50 a second).
+                    string[] parts = line.Substring(4).Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                    List<KeyCode> keys = new List<KeyCode>();
+                    foreach (string name in parts.Length > 0 ? parts[0].Split('+') : new string[0])
+                    {
+                        KeyCode key;
+                        if (Enum.TryParse(name, true, out key)) keys.Add(key);
+                        else System.Console.WriteLine("Unknown key " + name);
+                    }
+                    int frames = 1;
+                    if (parts.Length > 1 && !int.TryParse(parts[1], out frames)) System.Console.WriteLine("Usage: key NAME[+NAME] [FRAMES]");
+                    for (int i = 0; i < frames; i++)
+                    {
+                        foreach (KeyCode key in keys) Input.PressKey(key);
+                        if (i < frames - 1) HostSession.Frames(1);
+                    }
+                }
+                else if (line.StartsWith("wait ", StringComparison.Ordinal))
+                {
+                    // Game time passes: that many seconds of frames.
+                    float seconds;
+                    if (float.TryParse(line.Substring(5).Trim(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out seconds))
+                        HostSession.Frames(Mathf.CeilToInt(seconds / Time.deltaTime));
+                    else System.Console.WriteLine("Usage: wait SECONDS");
+                }
+                else if (line.StartsWith("look ", StringComparison.Ordinal))
+                {
+                    // The mouse moved by DX DY for a frame: the look turns (degrees, right and up).
+                    string[] xy = line.Substring(5).Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                    float x, y;
+                    if (xy.Length == 2 && float.TryParse(xy[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out x)
+                        && float.TryParse(xy[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out y))
+                    {
+                        ZInput.m_mouseDelta = new Vector2(x, y);
+                        HostSession.Frames(1);
+                        ZInput.m_mouseDelta = Vector2.zero;
+                    }
+                    else System.Console.WriteLine("Usage: look DX DY");
                 }
                 else if (line.StartsWith("press ", StringComparison.Ordinal))
                 {

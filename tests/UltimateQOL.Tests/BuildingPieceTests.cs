@@ -326,7 +326,9 @@ namespace UltimateQOL.Tests
             Vector2 home = win.anchoredPosition;
             ItemDrop.ItemData hammer = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.Clone();
             Me.GetInventory().AddItem(hammer);
-            Me.EquipItem(hammer);
+            // Hotbar key 1 takes the hammer from the first cell.
+            Input.PressKey(KeyCode.Alpha1);
+            HostSession.Frames(1);
             void MenuButton() { Input.PressKey(KeyCode.Mouse1); HostSession.Frames(1); }
             Action[] undo = { Set(Cfg.BuildPanelMove, true), Set(Cfg.BuildPanelResize, false) };
             try

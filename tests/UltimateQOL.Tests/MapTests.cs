@@ -573,9 +573,8 @@ namespace UltimateQOL.Tests
         public void AHitchedCartGoesThroughThePortalUnlessItCarriesWhatMayNotTravel()
         {
             Player me = Me();
-            TeleportWorld from = Portal(me.transform.position + new Vector3(2f, 0f, 0f), "CartGateA");
-            TeleportWorld to = Portal(me.transform.position + new Vector3(40f, 0f, 0f), "CartGateB");
-            from.SetTarget(to);
+            TeleportWorld from = Portal(me.transform.position + new Vector3(2f, 0f, 0f), "CartGate");
+            TeleportWorld to = Portal(me.transform.position + new Vector3(40f, 0f, 0f), "CartGate");
             GameObject prefab = Prefab("Cart_test", typeof(Piece), typeof(Vagon), typeof(Container));
             GameObject cartGo = UnityEngine.Object.Instantiate(prefab, me.transform.position + new Vector3(0f, 0f, -3f), Quaternion.identity);
             Vagon cart = cartGo.GetComponent<Vagon>();
@@ -586,6 +585,9 @@ namespace UltimateQOL.Tests
             {
                 try
                 {
+                    // The server links the two portals of one tag.
+                    Seconds(6f);
+                    Assert.True(from.HaveTarget());
                     // Carrying what may not travel, the player stepping into the portal is refused.
                     me.GetInventory().AddItem(ore, 1);
                     Loaded.MovePlayer(from.transform.position);
@@ -642,7 +644,9 @@ namespace UltimateQOL.Tests
             GameObject bench = null;
             ItemDrop.ItemData hammer = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.Clone();
             me.GetInventory().AddItem(hammer);
-            me.EquipItem(hammer);
+            // Hotbar key 1 takes the hammer from the first cell.
+            Input.PressKey(KeyCode.Alpha1);
+            HostSession.Frames(1);
             void Remove() { Input.PressKey(KeyCode.Mouse2); HostSession.Frames(2); }
             try
             {

@@ -452,6 +452,31 @@ namespace UltimateQOL.Tests
                 if (hare != null) Loaded.Gone(hare);
             }
         }
+        [Fact]
+        public void ExtraCreatureWithMonsterAI_GetsTameable_EatsItsFoodDroppedNearby()
+        {
+            if (Prefab("Boarx") == null) Known("Boarx", typeof(Character), typeof(MonsterAI));
+            GameObject carrot = KnownItem("Carrotx");
+            Tameable boar = null;
+            ItemDrop food = null;
+            try
+            {
+                Set(Cfg.AnimalExtra, "Boarx");
+                HostSession.Frames(1);
+                AnimalDef def = Cfg.AnimalFor("Boarx");
+                Set(def.AllowTame, true);
+                Set(def.Foods, "Carrotx");
+                HostSession.Frames(1);
+                boar = UnityEngine.Object.Instantiate(Prefab("Boarx"), new Vector3(-15f, 0f, 15f), Quaternion.identity).GetComponent<Tameable>();
+                // A carrot dropped four metres off: the hungry creature finds it, walks up and eats it.
+                food = UnityEngine.Object.Instantiate(carrot, new Vector3(-11f, 0f, 15f), Quaternion.identity).GetComponent<ItemDrop>();
+                Seconds(15f, 0.5f);
+                Assert.Empty(Live<ItemDrop>("Carrotx"));
+                Assert.NotEqual(0L, boar.GetComponent<ZNetView>().GetZDO().GetLong(ZDOVars.s_tameLastFeeding, 0L));
+            }
+            finally { Loaded.Gone(boar, food); }
+        }
+
             // ---- 9: creature infusions ------------------------------------------------------------------
 
         [Fact]
