@@ -23,7 +23,12 @@ namespace Host
                 if (line.StartsWith("key ", StringComparison.Ordinal))
                 {
                     KeyCode key;
-                    if (Enum.TryParse(line.Substring(4).Trim(), true, out key)) Input.PressKey(key);
+                    if (Enum.TryParse(line.Substring(4).Trim(), true, out key))
+                    {
+                        Input.PressKey(key);
+                        // A keyboard key also reaches the panels' OnGUI as a KeyDown event, as it does in the game.
+                        if (key < KeyCode.Mouse0) GuiLog.Queue(new Event { type = EventType.KeyDown, keyCode = key });
+                    }
                     else System.Console.WriteLine("Unknown key " + line.Substring(4).Trim());
                 }
                 else if (line.StartsWith("press ", StringComparison.Ordinal))

@@ -347,6 +347,7 @@ namespace UltimateQOL.Tests
         [Fact]
         public void Edit_KeyCaptureHoldsThePanelKey_AClickAgainCancels_ReadOnlyViewChangesNothing()
         {
+            Keep(Cfg.DepositKey);
             OpenPanel();
             Click("Storage");
             Click("N");
@@ -358,6 +359,11 @@ namespace UltimateQOL.Tests
             Click(T("key_waiting"));
             Assert.False(Drawn(T("key_waiting")));
             Assert.Equal(KeyCode.N, Cfg.DepositKey.Value);
+            // The key pressed while waiting is stored.
+            Click("N");
+            GuiLog.Queue(new Event { type = EventType.KeyDown, keyCode = KeyCode.M });
+            HostSession.Frames(2);
+            Assert.Equal(KeyCode.M, Cfg.DepositKey.Value);
             ConfigPanel.Close();
             HostSession.Frames(1);
 
@@ -822,7 +828,11 @@ namespace UltimateQOL.Tests
             prefab.AddComponent<ZNetView>();
             Smelter sm = prefab.AddComponent<Smelter>();
             sm.m_fuelItem = wood.GetComponent<ItemDrop>();
-            Smelter smelter = Place(prefab, at + new Vector3(-6f, 0f, 2f)).GetComponent<Smelter>();
+            GameObject fuel = new GameObject("fuel");
+            fuel.transform.SetParent(prefab.transform, false);
+            fuel.transform.localPosition = new Vector3(0f, 0f, -1f);
+            sm.m_addWoodSwitch = fuel.AddComponent<Switch>();
+            Smelter smelter = Place(prefab, at + new Vector3(0f, 0f, 3f)).GetComponent<Smelter>();
             Container chest = Place(ZNetScene.instance.GetPrefab("piece_chest_wood"), at + new Vector3(-6f, 0f, 5f)).GetComponent<Container>();
             ItemDrop.ItemData logs = wood.GetComponent<ItemDrop>().m_itemData.Clone();
             logs.m_dropPrefab = wood;
@@ -832,11 +842,12 @@ namespace UltimateQOL.Tests
 
             // Off: nothing is borrowed.
             Set(Cfg.StationFromContainers, false);
-            Assert.False(smelter.OnAddFuel(null, me, null));
+            Loaded.Use(smelter.m_addWoodSwitch);
+            Assert.Equal(0f, smelter.GetFuel());
             Assert.Equal(5, chest.GetInventory().CountItems("$item_wood"));
 
             Set(Cfg.StationFromContainers, true);
-            Assert.True(smelter.OnAddFuel(null, me, null));
+            Loaded.Use(smelter.m_addWoodSwitch);
             Assert.Equal(1f, smelter.GetFuel());
             Assert.Equal(4, chest.GetInventory().CountItems("$item_wood"));
             Assert.Equal(0, me.GetInventory().CountItems("$item_wood"));
@@ -845,7 +856,8 @@ namespace UltimateQOL.Tests
             ItemDrop.ItemData own = logs.Clone();
             own.m_stack = 1;
             me.GetInventory().AddItem(own);
-            Assert.True(smelter.OnAddFuel(null, me, null));
+            Loaded.Use(smelter.m_addWoodSwitch);
+            Assert.Equal(2f, smelter.GetFuel());
             Assert.Equal(4, chest.GetInventory().CountItems("$item_wood"));
         }
 
