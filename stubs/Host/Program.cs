@@ -37,7 +37,12 @@ namespace Host
                     if (parts.Length > 1 && !int.TryParse(parts[1], out frames)) System.Console.WriteLine("Usage: key NAME[+NAME] [FRAMES]");
                     for (int i = 0; i < frames; i++)
                     {
-                        foreach (KeyCode key in keys) Input.PressKey(key);
+                        foreach (KeyCode key in keys)
+                        {
+                            Input.PressKey(key);
+                            // A keyboard key also reaches the panels' OnGUI as a KeyDown event, as it does in the game.
+                            if (i == 0 && key < KeyCode.Mouse0) GuiLog.Queue(new Event { type = EventType.KeyDown, keyCode = key });
+                        }
                         if (i < frames - 1) HostSession.Frames(1);
                     }
                 }
