@@ -265,8 +265,9 @@ namespace Host
             return button;
         }
 
-        // The hammer's pieces (the repair tool, then the chest) and the build menu: its window 'bar/SelectionWindow'
-        // with the view that holds one 64x64 button a piece, shut until the build menu button opens it in build mode.
+        // The hammer's pieces (the repair tool, then the chest, the ward and the sign) and the build menu: its window
+        // 'bar/SelectionWindow' with the view that holds one 64x64 button a piece, shut until the build menu button opens
+        // it in build mode.
         private static void BuildMenu(GameObject hammer, List<GameObject> prefabs)
         {
             PieceTable table = hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
@@ -277,6 +278,8 @@ namespace Host
             tool.m_repairPiece = true;
             table.m_pieces.Add(repair);
             table.m_pieces.Add(prefabs.Find(p => p.name == "piece_chest_wood"));
+            table.m_pieces.Add(prefabs.Find(p => p.name == "guard_stone"));
+            table.m_pieces.Add(prefabs.Find(p => p.name == "sign"));
 
             RectTransform root = Panel("BuildHud", Main.transform, new Vector2(960f, 540f), new Vector2(1920f, 1080f));
             RectTransform window = Panel("SelectionWindow", Panel("bar", root, new Vector2(0f, 150f), new Vector2(760f, 460f)), Vector2.zero, new Vector2(700f, 420f));
@@ -417,8 +420,8 @@ namespace Host
         }
 
         // Things the player uses by looking at them and pressing Use, their parts on the side facing the spawner: a bed, a
-        // workbench, a boat with its helm, an armor stand with two slots, an obliterator with its lever and a
-        // cartography table with its read and write switches.
+        // workbench, a boat with its physics body and helm, an armor stand with two slots (right and left hand), an
+        // obliterator with its lever and a cartography table with its read and write switches, a ward and a sign.
         private static List<GameObject> Usables()
         {
             GameObject bed = Piece("bed", "$piece_bed");
@@ -426,12 +429,13 @@ namespace Host
             GameObject bench = Piece("piece_workbench", "$piece_workbench");
             bench.AddComponent<CraftingStation>().m_name = "$piece_workbench";
             GameObject karve = Piece("Karve", "$ship_karve");
+            karve.AddComponent<Rigidbody>();
             karve.AddComponent<Ship>();
             Part("helm", karve, new Vector3(0f, 0f, -1f)).AddComponent<ShipControlls>();
             GameObject stand = Piece("ArmorStand", "$piece_armorstand");
             ArmorStand slots = stand.AddComponent<ArmorStand>();
             for (int i = 0; i < 2; i++)
-                slots.m_slots.Add(new ArmorStand.ArmorStandSlot { m_switch = Part("slot" + i, stand, new Vector3(i - 0.5f, 0f, -0.5f)).AddComponent<Switch>() });
+                slots.m_slots.Add(new ArmorStand.ArmorStandSlot { m_switch = Part("slot" + i, stand, new Vector3(i - 0.5f, 0f, -0.5f)).AddComponent<Switch>(), m_slot = i == 0 ? VisSlot.HandRight : VisSlot.HandLeft });
             GameObject burner = Piece("incinerator", "$piece_incinerator");
             burner.AddComponent<Container>().m_name = "$piece_incinerator";
             burner.AddComponent<Incinerator>();
@@ -440,7 +444,12 @@ namespace Host
             MapTable map = table.AddComponent<MapTable>();
             map.m_readSwitch = Part("read", table, new Vector3(-0.5f, 0f, -0.5f)).AddComponent<Switch>();
             map.m_writeSwitch = Part("write", table, new Vector3(0.5f, 0f, -0.5f)).AddComponent<Switch>();
-            return new List<GameObject> { bed, bench, karve, stand, burner, table };
+            // A ward and a sign with its text.
+            GameObject ward = Piece("guard_stone", "$piece_guardstone");
+            ward.AddComponent<PrivateArea>().m_name = "$piece_guardstone";
+            GameObject sign = Piece("sign", "$piece_sign");
+            sign.AddComponent<Sign>().m_textWidget = Part("Text", sign, new Vector3(0f, 0f, -0.05f)).AddComponent<TMPro.TextMeshProUGUI>();
+            return new List<GameObject> { bed, bench, karve, stand, burner, table, ward, sign };
         }
 
         private static GameObject Part(string name, GameObject parent, Vector3 at)

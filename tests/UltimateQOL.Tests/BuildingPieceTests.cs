@@ -179,6 +179,8 @@ namespace UltimateQOL.Tests
                 Assert.True(SignEditor.IsOpen);
                 Assert.False(TextInput.IsVisible());
                 HostSession.Frames(1);
+                // Its labels are English, no key names.
+                Assert.DoesNotContain(GuiLog.Controls, c => c.Kind == "Label" && c.Text.StartsWith("sg_"));
 
                 GuiLog.Type("sg_text", "Hello world");
                 GuiLog.Press(Translation.T("sg_bold"));

@@ -241,14 +241,12 @@ namespace UltimateQOL.Tests
         public void BoatNudge_KeyPushesTheStalledBoatThePlayerSteers_OnlyOnceInAWhile()
         {
             Player me = Me();
-            GameObject go = new GameObject("TestKarve");
-            go.transform.position = new Vector3(0f, 0f, -60f);
-            go.AddComponent<ZNetView>();
-            Rigidbody body = go.AddComponent<Rigidbody>();
-            Ship ship = go.AddComponent<Ship>();
-            me.m_controlledShip = ship;
+            GameObject go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Karve"), new Vector3(0f, 0f, 3f), Quaternion.identity);
+            Rigidbody body = go.GetComponent<Rigidbody>();
             try
             {
+                Loaded.Use(go.GetComponentInChildren<ShipControlls>());
+                Assert.Equal(go.GetComponent<Ship>(), me.GetControlledShip());
                 using (With(Cfg.BoatNudge, true))
                 {
                     Input.PressKey(KeyCode.J);
@@ -261,7 +259,7 @@ namespace UltimateQOL.Tests
                     Assert.True(body.linearVelocity.magnitude <= speed + 0.001f);
                 }
             }
-            finally { me.m_controlledShip = null; Gone(ship); }
+            finally { me.m_controlledShip = null; Gone(go); }
         }
 
         // ---- 3. archery ----------------------------------------------------------------------
