@@ -133,6 +133,14 @@ public class Minimap : MonoBehaviour
             m_exploreTimer = 0f;
             Explore(Player.m_localPlayer.transform.position, m_exploreRadius);
         }
+        // The map key opens and shuts the large map; on it the mouse buttons click, ping and remove a pin.
+        if (ZInput.GetButtonDown("Map") && !InTextInput()) SetMapMode(m_mode == MapMode.Small ? MapMode.Large : MapMode.Small);
+        else if (m_mode == MapMode.Large)
+        {
+            if (ZInput.GetMouseButtonDown(0)) OnMapLeftClick();
+            if (ZInput.GetMouseButtonDown(2)) OnMapMiddleClick();
+            if (ZInput.GetMouseButtonDown(1)) RemovePin(ScreenToWorldPoint(ZInput.pointerPosition), PinInteractRadius);
+        }
         UpdateDynamicPins(dt);
         // While a map is shown its pins are updated each frame.
         if (m_pinUpdateRequired || m_mode != MapMode.None)

@@ -245,6 +245,12 @@ public class Player : Humanoid
                 if (RightItem != null || LeftItem != null) HideHandItems();
                 else ShowHandItems();
             }
+            // A hotbar key uses the item in that slot of the inventory's first row, on what the player looks at first.
+            for (int i = 1; i <= 8; i++)
+            {
+                ItemDrop.ItemData slot = ZInput.GetButtonDown("Hotbar" + i) ? m_inventory.GetItemAt(i - 1, 0) : null;
+                if (slot != null) UseItem(null, slot, false);
+            }
         }
         UpdateHover();
         if (takeInput) UpdateUse();

@@ -25,6 +25,14 @@ public class ZInput
         { "AutoPickup", KeyCode.V },
         { "Remove", KeyCode.Mouse2 },
         { "BuildMenu", KeyCode.Mouse1 },
+        { "Hotbar1", KeyCode.Alpha1 },
+        { "Hotbar2", KeyCode.Alpha2 },
+        { "Hotbar3", KeyCode.Alpha3 },
+        { "Hotbar4", KeyCode.Alpha4 },
+        { "Hotbar5", KeyCode.Alpha5 },
+        { "Hotbar6", KeyCode.Alpha6 },
+        { "Hotbar7", KeyCode.Alpha7 },
+        { "Hotbar8", KeyCode.Alpha8 },
     };
 
     // Mouse and gamepad state for the current frame (stand-in: set by the host or a test; the engine has no mouse).

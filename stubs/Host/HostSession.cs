@@ -59,6 +59,7 @@ namespace Host
             prefabs.AddRange(BuildSources());
             prefabs.Add(Creature("Neck", "$enemy_neck"));
             WorldParts(items, prefabs);
+            Bosses(items, prefabs);
             prefabs.AddRange(Usables());
 
             ZNet.SetServer(true, false, "Local", "", new World { m_name = "Local", m_uid = 1 });
@@ -131,6 +132,33 @@ namespace Host
             chest.m_height = 4;
 
             prefabs.AddRange(new[] { meat, leather, body, grave });
+        }
+
+        // The first boss: Eikthyr (its kill sets the world's key), its altar that takes two deer trophies, and a battle axe
+        // that reaches a creature two metres ahead.
+        private static void Bosses(List<GameObject> items, List<GameObject> prefabs)
+        {
+            GameObject trophy = Item("TrophyDeer", "$item_trophy_deer", 20, 2f), axe = Item("Battleaxe", "$item_battleaxe", 1, 3f);
+            ItemDrop.ItemData.SharedData shared = axe.GetComponent<ItemDrop>().m_itemData.m_shared;
+            shared.m_itemType = ItemDrop.ItemData.ItemType.TwoHandedWeapon;
+            shared.m_attack = new Attack { m_attackRange = 2.5f };
+            shared.m_damages.m_slash = 60f;
+            shared.m_skillType = Skills.SkillType.Axes;
+            GameObject boss = Creature("Eikthyr", "$enemy_eikthyr");
+            Character eikthyr = boss.GetComponent<Character>();
+            eikthyr.m_boss = true;
+            eikthyr.m_health = 500f;
+            eikthyr.m_defeatSetGlobalKey = "defeated_eikthyr";
+            GameObject altar = new GameObject("offeraltar_deer");
+            altar.transform.SetParent(Prefabs.transform);
+            altar.AddComponent<ZNetView>();
+            OfferingBowl bowl = altar.AddComponent<OfferingBowl>();
+            bowl.m_name = "$piece_offerbowl";
+            bowl.m_bossItem = trophy.GetComponent<ItemDrop>();
+            bowl.m_bossItems = 2;
+            bowl.m_bossPrefab = boss;
+            items.AddRange(new[] { trophy, axe });
+            prefabs.AddRange(new[] { trophy, axe, boss, altar });
         }
 
         // A step: its sound and its dust.
@@ -428,6 +456,12 @@ namespace Host
             GameObject karve = Piece("Karve", "$ship_karve");
             karve.AddComponent<Ship>();
             Part("helm", karve, new Vector3(0f, 0f, -1f)).AddComponent<ShipControlls>();
+            // Its hull on the vehicles' layer, down to the water; a ship is not removed with the hammer.
+            karve.layer = LayerMask.NameToLayer("vehicle");
+            BoxCollider hull = karve.AddComponent<BoxCollider>();
+            hull.size = new Vector3(2f, 3f, 3f);
+            hull.center = new Vector3(0f, -0.5f, 0f);
+            karve.GetComponent<Piece>().m_canBeRemoved = false;
             GameObject stand = Piece("ArmorStand", "$piece_armorstand");
             ArmorStand slots = stand.AddComponent<ArmorStand>();
             for (int i = 0; i < 2; i++)

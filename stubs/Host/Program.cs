@@ -22,9 +22,13 @@ namespace Host
                 if (line == "quit" || Application.isQuitting) break;
                 if (line.StartsWith("key ", StringComparison.Ordinal))
                 {
-                    KeyCode key;
-                    if (Enum.TryParse(line.Substring(4).Trim(), true, out key)) Input.PressKey(key);
-                    else System.Console.WriteLine("Unknown key " + line.Substring(4).Trim());
+                    // Several names are pressed together in one frame (a modifier and its key: "key LeftAlt L").
+                    foreach (string name in line.Substring(4).Split(' ', StringSplitOptions.RemoveEmptyEntries))
+                    {
+                        KeyCode key;
+                        if (Enum.TryParse(name, true, out key)) Input.PressKey(key);
+                        else System.Console.WriteLine("Unknown key " + name);
+                    }
                 }
                 else if (line.StartsWith("press ", StringComparison.Ordinal))
                 {

@@ -1115,7 +1115,8 @@ namespace UltimateQOL.Tests
                     Seconds(100f);
                     Assert.True(WardSystem.IsSanctuary(ws));
 
-                    boss = UnityEngine.Object.Instantiate(BossPrefab(), at + new Vector3(60f, 0f, 0f), Quaternion.identity);
+                    // The world's own boss: the plug-in learns the boss prefabs once, as the world starts.
+                    boss = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Eikthyr"), at + new Vector3(60f, 0f, 0f), Quaternion.identity);
                     string name = GameAccess.Localize(boss.GetComponent<Character>().m_name);
                     Seconds(25f);
                     Assert.False(WardSystem.IsSanctuary(ws));

@@ -25,17 +25,18 @@ namespace UltimateQOL.Tests
         {
             Me();
             Minimap map = Minimap.instance;
+            map.SetMapMode(Minimap.MapMode.Small);
             using (With(Cfg.DisableMap, true))
             {
-                map.SetMapMode(Minimap.MapMode.Large);
+                Input.PressKey(KeyCode.M);
                 HostSession.Frames(1);
                 Assert.Equal(Minimap.MapMode.None, map.m_mode);
 
-                map.SetMapMode(Minimap.MapMode.Small);
+                Input.PressKey(KeyCode.M);
                 HostSession.Frames(1);
                 Assert.Equal(Minimap.MapMode.Small, map.m_mode);
             }
-            map.SetMapMode(Minimap.MapMode.Large);
+            Input.PressKey(KeyCode.M);
             HostSession.Frames(1);
             Assert.Equal(Minimap.MapMode.Large, map.m_mode);
             map.SetMapMode(Minimap.MapMode.Small);
@@ -108,18 +109,22 @@ namespace UltimateQOL.Tests
             Minimap map = Minimap.instance;
             using (With(Cfg.PingAntiSpam, true, Cfg.LongPing, false))
             {
+                map.SetMapMode(Minimap.MapMode.Large);
                 Seconds(3f);
                 int before = Pings(map);
-                map.OnMapMiddleClick();
+                Input.PressKey(KeyCode.Mouse2);
                 HostSession.Frames(5);
-                map.OnMapMiddleClick();
+                Input.PressKey(KeyCode.Mouse2);
+                HostSession.Frames(1);
                 Assert.Equal(before + 1, Pings(map));
 
                 Seconds(2.5f);
-                map.OnMapMiddleClick();
+                Input.PressKey(KeyCode.Mouse2);
+                HostSession.Frames(1);
                 Assert.Equal(before + 2, Pings(map));
             }
             map.m_pins.RemoveAll(p => p.m_type == Minimap.PinType.Ping);
+            map.SetMapMode(Minimap.MapMode.Small);
         }
 
         [Fact]
@@ -133,7 +138,7 @@ namespace UltimateQOL.Tests
                 HostSession.Frames(2);
                 map.m_mapCursorPos = new Vector3(30f, 0f, 40f);
                 // Three quick middle clicks on the open map send a long ping.
-                for (int i = 0; i < 3; i++) { map.OnMapMiddleClick(); HostSession.Frames(1); }
+                for (int i = 0; i < 3; i++) { Input.PressKey(KeyCode.Mouse2); HostSession.Frames(1); }
                 HostSession.Frames(2);
                 Assert.Contains(map.m_pins, p => p.m_pos == map.m_mapCursorPos && p.m_name.Contains("PING"));
             }
@@ -345,13 +350,17 @@ namespace UltimateQOL.Tests
                     Assert.True(saved);
 
                     // A right-click on it removes it.
-                    Assert.True(map.RemovePin(at, 2f));
+                    map.SetMapMode(Minimap.MapMode.Large);
+                    map.m_mapCursorPos = at;
+                    Input.PressKey(KeyCode.Mouse1);
+                    HostSession.Frames(1);
                     Assert.Null(PinAt(at, 2f));
                 }
                 finally
                 {
                     Minimap.PinData left = PinAt(at, 2f);
                     if (left != null) map.RemovePin(left);
+                    map.SetMapMode(Minimap.MapMode.Small);
                     UnityEngine.Object.Destroy(loc);
                     HostSession.Frames(1);
                 }
