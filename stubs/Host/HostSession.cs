@@ -344,6 +344,10 @@ namespace Host
             drop.m_itemData.m_shared.m_weight = weight;
             drop.m_itemData.m_shared.m_icons = new[] { Blank() };
             drop.m_itemData.m_dropPrefab = go;
+            // A drop lies in the world as a body on the item layer, as the game's item prefabs do.
+            go.AddComponent<Rigidbody>();
+            go.AddComponent<SphereCollider>();
+            go.layer = LayerMask.NameToLayer("item");
             return go;
         }
 

@@ -244,6 +244,32 @@ namespace UltimateQOL.Tests
             finally { ZNetScene.instance.Destroy(monster.gameObject); HostSession.Frames(1); }
         }
 
+        [Fact]
+        public void StarRings_OnTheMapOpenedWithItsKey_TheChipHidesAndShowsThem()
+        {
+            Set(Cfg.DsOn, true);
+            Set(Cfg.DsMapRings, true);
+            Set(Cfg.DsStart, 2000);
+            Set(Cfg.DsWidth, 2000);
+            Set(Cfg.DifficultyCustom, true);
+            Input.PressKey(KeyCode.M);
+            HostSession.Frames(2);
+            // The first ring's label on the large map; the chip hides the rings, clicked again it shows them.
+            string ring = Translation.T("ds_ring_label", 1, 1, 10), hide = Translation.T("ds_map_hide"), show = Translation.T("ds_map_show");
+            Assert.Contains(GuiLog.Controls, c => c.Text == ring);
+            void Click(string chip, string then, bool rings)
+            {
+                int at = GuiLog.Controls.FindIndex(c => c.Text == chip);
+                Assert.True(at >= 0, "chip not drawn: " + chip);
+                GuiLog.Click(GuiLog.RectOf(at).center);
+                HostSession.Frames(2);
+                Assert.Contains(GuiLog.Controls, c => c.Text == then);
+                Assert.Equal(rings, GuiLog.Controls.Exists(c => c.Text == ring));
+            }
+            Click(hide, show, false);
+            Click(show, hide, true);
+        }
+
         // ---- 10: peaceful biomes -------------------------------------------------------------------
 
         [Fact]

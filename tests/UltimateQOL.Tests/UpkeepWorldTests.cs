@@ -42,9 +42,6 @@ namespace UltimateQOL.Tests
         {
             GameObject go = HostSession.Item(name, "$item_" + name.ToLowerInvariant(), 50, 1f);
             go.GetComponent<ItemDrop>().m_itemData.m_shared.m_itemType = type;
-            go.AddComponent<Rigidbody>();
-            go.AddComponent<SphereCollider>();
-            go.layer = LayerMask.NameToLayer("item");
             _made.Add(go);
             _items.Add(go);
             ObjectDB.instance.m_items.Add(go);
@@ -168,6 +165,7 @@ namespace UltimateQOL.Tests
             // A trophy without a body can't float: it is left alone.
             GameObject bare = HostSession.Item("UpkTrophyBare", "$item_upk", 1, 1f);
             bare.GetComponent<ItemDrop>().m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Trophy;
+            UnityEngine.Object.DestroyImmediate(bare.GetComponent<Rigidbody>());
             _made.Add(bare); _items.Add(bare); ObjectDB.instance.m_items.Add(bare);
 
             Set(Cfg.FlOn, true);
