@@ -127,8 +127,6 @@ public class Minimap : MonoBehaviour
     public void Update()
     {
         float dt = Time.deltaTime;
-        // The map key opens the large map and shuts it again.
-        if (ZInput.GetButtonDown("Map") && Player.m_localPlayer != null) SetMapMode(m_mode == MapMode.Large ? MapMode.Small : MapMode.Large);
         m_exploreTimer += dt;
         if (m_exploreTimer > 2f && Player.m_localPlayer != null)
         {
