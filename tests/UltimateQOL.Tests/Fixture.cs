@@ -65,7 +65,7 @@ namespace UltimateQOL.Tests
             p.GetInventory().RemoveAll();
             Minimap.instance.m_pins.RemoveAll(pin => pin.m_type == Minimap.PinType.Death);
             if (ConfigPanel.IsOpen) ConfigPanel.Close();
-            if (Minimap.IsOpen()) Minimap.instance.SetMapMode(Minimap.MapMode.None);
+            if (Minimap.instance.m_mode != Minimap.MapMode.Small) Minimap.instance.SetMapMode(Minimap.MapMode.Small);
             if (InventoryGui.IsVisible()) InventoryGui.instance.Hide();
             if (Menu.IsVisible()) Menu.instance.Hide();
             Game.m_paused = false;
