@@ -24,6 +24,25 @@ public class InventoryGrid : MonoBehaviour
         UpdateGui(player, dragItem);
     }
 
+    // A click on a cell of the shown inventory: the left button picks up or drops there, the right button uses.
+    public void Update()
+    {
+        if (!InventoryGui.IsVisible() || m_inventory == null) return;
+        bool left = ZInput.GetMouseButtonDown(0), right = ZInput.GetMouseButtonDown(1);
+        if (!left && !right) return;
+        Vector3 p = ZInput.pointerPosition;
+        Vector3[] corners = new Vector3[4];
+        foreach (InventoryElement element in m_elements)
+        {
+            ((RectTransform)element.transform).GetWorldCorners(corners);
+            if (p.x < corners[0].x || p.x > corners[2].x || p.y < corners[0].y || p.y > corners[2].y) continue;
+            ItemDrop.ItemData item = m_inventory.GetItemAt(element.m_pos.x, element.m_pos.y);
+            if (left) InventoryGui.instance.OnSelectedItem(this, item, element.m_pos);
+            else InventoryGui.instance.OnRightClickItem(this, item, element.m_pos);
+            return;
+        }
+    }
+
     /// <summary>Keeps one element per cell, row by row m_elementSpace apart, and marks the cells that hold an item and
     /// those whose item may not travel through a portal.</summary>
     public void UpdateGui(Player player, ItemDrop.ItemData dragItem)

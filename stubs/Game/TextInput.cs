@@ -27,6 +27,14 @@ public class TextInput : MonoBehaviour
         if (m_inputField != null) m_inputField.text = sign.GetText();
     }
 
+    // Enter confirms the typed text, Escape cancels.
+    public void Update()
+    {
+        if (!IsVisible()) return;
+        if (ZInput.GetKeyDown(KeyCode.Return)) OnEnter();
+        else if (ZInput.GetKeyDown(KeyCode.Escape)) Hide();
+    }
+
     // The typed text goes to the receiver that asked for it.
     public void OnEnter()
     {

@@ -60,6 +60,7 @@ namespace Host
             prefabs.Add(Creature("Neck", "$enemy_neck"));
             WorldParts(items, prefabs);
             prefabs.AddRange(Usables());
+            prefabs.AddRange(Workshop(items));
 
             ZNet.SetServer(true, false, "Local", "", new World { m_name = "Local", m_uid = 1 });
             Main = new GameObject("_GameMain");
@@ -69,6 +70,7 @@ namespace Host
             scene.m_prefabs.AddRange(prefabs);
             ObjectDB db = Main.AddComponent<ObjectDB>();
             db.m_items.AddRange(items);
+            db.m_recipes.Add(ClubRecipe(items));
             Main.AddComponent<ZoneSystem>();
             Main.AddComponent<EnvMan>();
             Main.AddComponent<Game>();
@@ -441,6 +443,34 @@ namespace Host
             map.m_readSwitch = Part("read", table, new Vector3(-0.5f, 0f, -0.5f)).AddComponent<Switch>();
             map.m_writeSwitch = Part("write", table, new Vector3(0.5f, 0f, -0.5f)).AddComponent<Switch>();
             return new List<GameObject> { bed, bench, karve, stand, burner, table };
+        }
+
+        // A charcoal kiln turning wood into coal (added to the items, with a club), a station the plug-in fills from chests.
+        private static List<GameObject> Workshop(List<GameObject> items)
+        {
+            GameObject coal = Item("Coal", "$item_coal", 50, 2f), club = Item("Club", "$item_club", 1, 2f);
+            club.GetComponent<ItemDrop>().m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon;
+            items.AddRange(new[] { coal, club });
+            GameObject kiln = Piece("charcoal_kiln", "$piece_charcoalkiln");
+            Smelter smelter = kiln.AddComponent<Smelter>();
+            smelter.m_name = "$piece_charcoalkiln";
+            smelter.m_maxOre = 25;
+            smelter.m_maxFuel = 0;
+            smelter.m_conversion.Add(new Smelter.ItemConversion { m_from = items[0].GetComponent<ItemDrop>(), m_to = coal.GetComponent<ItemDrop>() });
+            smelter.m_addOreSwitch = Part("add_ore", kiln, new Vector3(0f, 0f, -1f)).AddComponent<Switch>();
+            smelter.m_outputPoint = Part("output", kiln, new Vector3(1f, 0f, -1f)).transform;
+            return new List<GameObject> { coal, club, kiln };
+        }
+
+        // A club of five wood, crafted by hand (no station): one recipe in the crafting panel's list.
+        private static Recipe ClubRecipe(List<GameObject> items)
+        {
+            GameObject club = items.Find(i => i.name == "Club");
+            Recipe recipe = ScriptableObject.CreateInstance<Recipe>();
+            recipe.name = "Recipe_Club";
+            recipe.m_item = club.GetComponent<ItemDrop>();
+            recipe.m_resources = new[] { new Piece.Requirement { m_resItem = items[0].GetComponent<ItemDrop>(), m_amount = 5 } };
+            return recipe;
         }
 
         private static GameObject Part(string name, GameObject parent, Vector3 at)

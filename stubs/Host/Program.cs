@@ -2,6 +2,7 @@
 // commands ("key NAME" presses a key for one frame, "pointer X Y" moves the mouse pointer; "press TEXT", "type FIELD
 // TEXT" and "screen" stand for the mouse and the eyes on the panels) and steps frames.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
 
@@ -22,9 +23,23 @@ namespace Host
                 if (line == "quit" || Application.isQuitting) break;
                 if (line.StartsWith("key ", StringComparison.Ordinal))
                 {
-                    KeyCode key;
-                    if (Enum.TryParse(line.Substring(4).Trim(), true, out key)) Input.PressKey(key);
-                    else System.Console.WriteLine("Unknown key " + line.Substring(4).Trim());
+                    // "key LeftControl+N" holds several keys in the same frame.
+                    List<KeyCode> keys = new List<KeyCode>();
+                    foreach (string name in line.Substring(4).Trim().Split('+'))
+                    {
+                        KeyCode key;
+                        if (Enum.TryParse(name, true, out key)) { Input.PressKey(key); keys.Add(key); }
+                        else System.Console.WriteLine("Unknown key " + name);
+                    }
+                    // A mouse button is also a click on the panels at the pointer (GUI points run from the top left).
+                    int button = keys.FindIndex(k => k >= KeyCode.Mouse0 && k <= KeyCode.Mouse2);
+                    if (button >= 0)
+                        GuiLog.Queue(new Event
+                        {
+                            type = EventType.MouseDown, button = keys[button] - KeyCode.Mouse0,
+                            mousePosition = new Vector2(ZInput.pointerPosition.x, Screen.height - ZInput.pointerPosition.y),
+                            shift = keys.Contains(KeyCode.LeftShift), control = keys.Contains(KeyCode.LeftControl)
+                        });
                 }
                 else if (line.StartsWith("press ", StringComparison.Ordinal))
                 {
@@ -37,7 +52,16 @@ namespace Host
                 }
                 else if (line == "screen")
                 {
-                    foreach (var control in GuiLog.Controls) System.Console.WriteLine("[" + control.Kind + "] " + control.Text);
+                    // Each control with its centre as a pointer position, for "pointer X Y" and a mouse key.
+                    for (int i = 0; i < GuiLog.Controls.Count; i++)
+                    {
+                        Vector2 at = GuiLog.RectOf(i).center;
+                        System.Console.WriteLine("[" + GuiLog.Controls[i].Kind + "] " + GuiLog.Controls[i].Text + " @" + Mathf.RoundToInt(at.x) + "," + Mathf.RoundToInt(Screen.height - at.y));
+                    }
+                    // The hover text under the crosshair, as the HUD shows it.
+                    GameObject hovered = Player.m_localPlayer != null ? Player.m_localPlayer.GetHoverObject() : null;
+                    Hoverable hover = hovered != null ? hovered.GetComponentInParent<Hoverable>() : null;
+                    if (hover != null) System.Console.WriteLine("[Hover] " + Localization.instance.Localize(hover.GetHoverText()));
                     continue;
                 }
                 else if (line.StartsWith("pointer ", StringComparison.Ordinal))

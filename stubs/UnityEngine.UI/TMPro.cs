@@ -100,6 +100,12 @@ namespace TMPro
     {
         public string text { get; set; } = "";
 
+        // Text typed into the field (by its object's name) while it is shown.
+        public void Update()
+        {
+            if (GuiLog.TakeTyped(name, out string typed)) text = typed;
+        }
+
         public void DeactivateInputField()
         {
         }

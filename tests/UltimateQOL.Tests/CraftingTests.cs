@@ -344,7 +344,7 @@ namespace UltimateQOL.Tests
             InventoryGui gui = InventoryGui.instance;
             inv.AddItem(ObjectDB.instance.GetItemPrefab("KnifeTest"), 1);
             ItemDrop.ItemData knife = inv.GetAllItems().First(i => i.m_shared.m_name == "$item_knifetest");
-            gui.OnSelectedItem(gui.m_playerGrid, knife, knife.m_gridPos);
+            Loaded.ClickCell(gui.m_playerGrid, knife.m_gridPos, KeyCode.Mouse0);
             Assert.True(QolUi.ScreenRect(gui.m_player.Find("UQ_Trash"), out Rect trash));
             ZInput.pointerPosition = new Vector3(trash.xMax - 4f, Screen.height - trash.center.y, 0f);
             HostSession.Frames(1);

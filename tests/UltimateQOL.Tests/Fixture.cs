@@ -231,6 +231,17 @@ namespace UltimateQOL.Tests
             return ui.m_pieceButtons[index];
         }
 
+        // Clicks a cell of a shown inventory grid with the mouse as the game's pointer does (Mouse0 picks up or drops,
+        // Mouse1 uses), with any other keys held in the same frame.
+        internal static void ClickCell(InventoryGrid grid, Vector2i pos, params UnityEngine.KeyCode[] keys)
+        {
+            UnityEngine.Vector3[] c = new UnityEngine.Vector3[4];
+            ((UnityEngine.RectTransform)grid.m_elements.Find(e => e.m_pos.x == pos.x && e.m_pos.y == pos.y).transform).GetWorldCorners(c);
+            ZInput.pointerPosition = (c[0] + c[2]) * 0.5f;
+            foreach (UnityEngine.KeyCode key in keys) UnityEngine.Input.PressKey(key);
+            HostSession.Frames(1);
+        }
+
         private sealed class Done : System.IDisposable
         {
             private readonly System.Action _undo;

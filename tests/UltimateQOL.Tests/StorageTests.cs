@@ -149,10 +149,9 @@ namespace UltimateQOL.Tests
                 Inventory own = Me.GetInventory();
                 ItemDrop.ItemData helmet = At(own, Gear("$item_helmet_test", ItemType.Helmet), 2, 1);
                 gui.Show(null);
-
-                Input.PressKey(KeyCode.LeftControl);
                 HostSession.Frames(1);
-                gui.OnSelectedItem(gui.m_playerGrid, helmet, helmet.m_gridPos);
+
+                Loaded.ClickCell(gui.m_playerGrid, helmet.m_gridPos, KeyCode.Mouse0, KeyCode.LeftControl);
 
                 Assert.Equal(new Vector2i(0, own.GetHeight()), helmet.m_gridPos);
                 Assert.Equal("0", helmet.m_customData[ExtraSlots.TagKey]);
@@ -223,9 +222,8 @@ namespace UltimateQOL.Tests
                 ItemDrop.ItemData loose = At(own, Stack("Stone", 2), 5, 3);
                 // Ctrl + right click protects the cell of the first stack.
                 InventoryGui.instance.Show(null);
-                Input.PressKey(KeyCode.LeftControl);
                 HostSession.Frames(1);
-                InventoryGui.instance.OnRightClickItem(InventoryGui.instance.m_playerGrid, kept, kept.m_gridPos);
+                Loaded.ClickCell(InventoryGui.instance.m_playerGrid, kept.m_gridPos, KeyCode.Mouse1, KeyCode.LeftControl);
                 HostSession.Frames(1);
                 // The cell wears the gold mark, a copy of its own queued highlight.
                 InventoryElement cell = InventoryGui.instance.m_playerGrid.m_elements.Find(e => e.m_pos.x == 3 && e.m_pos.y == 2);
@@ -513,8 +511,9 @@ namespace UltimateQOL.Tests
 
                 Loaded.Use(chest, true);
                 Assert.True(input.m_panel.activeSelf);
-                input.m_inputField.text = "Ore <b>box</b>";
-                input.OnEnter();
+                GuiLog.Type("InputField", "Ore <b>box</b>");
+                HostSession.Frames(1);
+                Press(KeyCode.Return);
 
                 Assert.Equal("Ore bbox/b", chest.GetComponent<ZNetView>().GetZDO().GetString("Cynotix.UQ.ChestName", ""));
                 Assert.Contains("Ore bbox/b", chest.GetHoverText());
@@ -526,8 +525,9 @@ namespace UltimateQOL.Tests
                 // The rename box is opened beside the chest, but OK pressed 10 m away from it is refused.
                 Loaded.Use(chest, true);
                 Loaded.MovePlayer(at + Vector3.left * 8f);
-                input.m_inputField.text = "Far";
-                input.OnEnter();
+                GuiLog.Type("InputField", "Far");
+                HostSession.Frames(1);
+                Press(KeyCode.Return);
                 Assert.Equal("Ore bbox/b", chest.GetComponent<ZNetView>().GetZDO().GetString("Cynotix.UQ.ChestName", ""));
             }
             finally { input.Hide(); Gone(chest); Undo(back, on, tags); }
@@ -817,8 +817,8 @@ namespace UltimateQOL.Tests
                 // Opened as the use key opens it, then the wood picked up and dropped on a free cell of the drawer's grid.
                 Loaded.Use(drawer.transform);
                 HostSession.Frames(1);
-                gui.OnSelectedItem(gui.m_playerGrid, wood, wood.m_gridPos);
-                gui.OnSelectedItem(gui.m_containerGrid, null, new Vector2i(box.GetWidth() - 1, 0));
+                Loaded.ClickCell(gui.m_playerGrid, wood.m_gridPos, KeyCode.Mouse0);
+                Loaded.ClickCell(gui.m_containerGrid, new Vector2i(box.GetWidth() - 1, 0), KeyCode.Mouse0);
 
                 Assert.Equal(0, box.CountItems("$item_wood"));
                 Assert.True(own.ContainsItem(wood));
