@@ -37,11 +37,21 @@ namespace Host
                     if (parts.Length > 1 && !int.TryParse(parts[1], out frames)) System.Console.WriteLine("Usage: key NAME[+NAME] [FRAMES]");
                     for (int i = 0; i < frames; i++)
                     {
-                        foreach (KeyCode key in keys)
+                        foreach (KeyCode key in keys) Input.PressKey(key);
+                        if (i == 0 && keys.Count > 0)
                         {
-                            Input.PressKey(key);
-                            // A keyboard key also reaches the panels' OnGUI as a KeyDown event, as it does in the game.
-                            if (i == 0 && key < KeyCode.Mouse0) GuiLog.Queue(new Event { type = EventType.KeyDown, keyCode = key });
+                            // A mouse button is also a click on the panels at the pointer (GUI points run from the top
+                            // left); a keyboard key reaches the panels' OnGUI as a KeyDown event, as in the game.
+                            int button = keys.FindIndex(k => k >= KeyCode.Mouse0 && k <= KeyCode.Mouse2);
+                            bool shift = keys.Contains(KeyCode.LeftShift), control = keys.Contains(KeyCode.LeftControl);
+                            if (button >= 0)
+                                GuiLog.Queue(new Event
+                                {
+                                    type = EventType.MouseDown, button = keys[button] - KeyCode.Mouse0,
+                                    mousePosition = new Vector2(ZInput.pointerPosition.x, Screen.height - ZInput.pointerPosition.y),
+                                    shift = shift, control = control
+                                });
+                            else GuiLog.Queue(new Event { type = EventType.KeyDown, keyCode = keys[keys.Count - 1], shift = shift, control = control });
                         }
                         if (i < frames - 1) HostSession.Frames(1);
                     }
@@ -79,7 +89,16 @@ namespace Host
                 }
                 else if (line == "screen")
                 {
-                    foreach (var control in GuiLog.Controls) System.Console.WriteLine("[" + control.Kind + "] " + control.Text);
+                    // Each control with its centre as a pointer position, for "pointer X Y" and a mouse key.
+                    for (int i = 0; i < GuiLog.Controls.Count; i++)
+                    {
+                        Vector2 at = GuiLog.RectOf(i).center;
+                        System.Console.WriteLine("[" + GuiLog.Controls[i].Kind + "] " + GuiLog.Controls[i].Text + " @" + Mathf.RoundToInt(at.x) + "," + Mathf.RoundToInt(Screen.height - at.y));
+                    }
+                    // The hover text under the crosshair, as the HUD shows it.
+                    GameObject hovered = Player.m_localPlayer != null ? Player.m_localPlayer.GetHoverObject() : null;
+                    Hoverable hover = hovered != null ? hovered.GetComponentInParent<Hoverable>() : null;
+                    if (hover != null) System.Console.WriteLine("[Hover] " + Localization.instance.Localize(hover.GetHoverText()));
                     continue;
                 }
                 else if (line.StartsWith("pointer ", StringComparison.Ordinal))
