@@ -41,7 +41,8 @@ namespace Host
                         if (i == 0 && keys.Count > 0)
                         {
                             // A mouse button is also a click on the panels at the pointer (GUI points run from the top
-                            // left); a keyboard key reaches the panels' OnGUI as a KeyDown event, as in the game.
+                            // left); a keyboard key pressed alone reaches the panels' OnGUI as a KeyDown event (a key
+                            // being captured, Enter in a field).
                             int button = keys.FindIndex(k => k >= KeyCode.Mouse0 && k <= KeyCode.Mouse2);
                             bool shift = keys.Contains(KeyCode.LeftShift), control = keys.Contains(KeyCode.LeftControl);
                             if (button >= 0)
@@ -51,7 +52,7 @@ namespace Host
                                     mousePosition = new Vector2(ZInput.pointerPosition.x, Screen.height - ZInput.pointerPosition.y),
                                     shift = shift, control = control
                                 });
-                            else GuiLog.Queue(new Event { type = EventType.KeyDown, keyCode = keys[keys.Count - 1], shift = shift, control = control });
+                            else if (keys.Count == 1) GuiLog.Queue(new Event { type = EventType.KeyDown, keyCode = keys[0] });
                         }
                         if (i < frames - 1) HostSession.Frames(1);
                     }
