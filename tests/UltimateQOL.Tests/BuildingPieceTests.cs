@@ -322,6 +322,7 @@ namespace UltimateQOL.Tests
             Loaded.Ensure();
             string file = System.IO.Path.Combine(ModPaths.Root, "build_panel.txt");
             string before = System.IO.File.Exists(file) ? System.IO.File.ReadAllText(file) : null;
+            System.IO.Directory.CreateDirectory(ModPaths.Root);
             System.IO.File.WriteAllText(file, "40 -30 0 0");
             // The world's build menu window, opened with its button while the world's hammer is in hand.
             RectTransform win = (RectTransform)Hud.instance.m_buildUi.transform.Find("bar/SelectionWindow");
