@@ -24,8 +24,16 @@ public class MonsterAI : BaseAI
         if (m_targetCreature != null && (m_targetCreature.IsDead() || !CanSeeTarget(m_targetCreature))) m_targetCreature = null;
         if (m_targetCreature == null) m_targetCreature = FindEnemy();
         if (m_targetCreature != null) Alert();
-        else UpdateConsumeItem(dt);
+        else if (!UpdateConsumeItem(dt) && m_follow != null) Follow(m_follow, dt);
         return true;
+    }
+
+    // A creature told to follow walks after its target (over the flat ground) until within 3 m of it.
+    public void Follow(GameObject go, float dt)
+    {
+        Vector3 at = go.transform.position;
+        at.y = transform.position.y;
+        if (Vector3.Distance(at, transform.position) > 3f) transform.position = Vector3.MoveTowards(transform.position, at, m_character.m_runSpeed * dt);
     }
 
     // A hungry tameable looks for a food of its list lying within its search range every search interval, walks to it

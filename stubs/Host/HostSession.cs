@@ -60,6 +60,7 @@ namespace Host
             prefabs.AddRange(BuildSources());
             prefabs.Add(Creature("Neck", "$enemy_neck"));
             WorldParts(items, prefabs);
+            Trees(items, prefabs);
             Bosses(items, prefabs);
             prefabs.AddRange(Usables());
             prefabs.AddRange(Workshop(items));
@@ -131,6 +132,10 @@ namespace Host
             prefabs.Add(mushroom);
             boar.GetComponent<MonsterAI>().m_consumeItems.Add(mushroom.GetComponent<ItemDrop>());
             boar.AddComponent<Tameable>().m_fedDuration = 600f;
+            // Two tame, fed boars side by side breed: a piglet that grows up into a boar.
+            GameObject piglet = Creature("Boar_piggy", "$enemy_boarpiggy");
+            piglet.AddComponent<Growup>().m_grownPrefab = boar;
+            boar.AddComponent<Procreation>().m_offspring = piglet;
 
             GameObject grave = new GameObject("Player_tombstone");
             grave.transform.SetParent(Prefabs.transform);
@@ -142,7 +147,34 @@ namespace Host
             chest.m_width = 8;
             chest.m_height = 4;
 
-            prefabs.AddRange(new[] { meat, leather, body, grave });
+            prefabs.AddRange(new[] { meat, leather, body, grave, piglet });
+        }
+
+        // A beech of the world's woods, felled with a stone axe into its stump, and its sapling that grows into a beech.
+        private static void Trees(List<GameObject> items, List<GameObject> prefabs)
+        {
+            GameObject axe = Item("AxeStone", "$item_axe_stone", 1, 2f);
+            ItemDrop.ItemData.SharedData shared = axe.GetComponent<ItemDrop>().m_itemData.m_shared;
+            shared.m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon;
+            shared.m_attack = new Attack { m_attackRange = 2.5f };
+            shared.m_damages.m_chop = 25f;
+            shared.m_skillType = Skills.SkillType.WoodCutting;
+            GameObject tree = new GameObject("Beech1"), stump = new GameObject("Beech_Stub"), sapling = new GameObject("Beech_Sapling");
+            foreach (GameObject go in new[] { tree, stump, sapling })
+            {
+                go.transform.SetParent(Prefabs.transform);
+                go.AddComponent<ZNetView>();
+            }
+            tree.AddComponent<TreeBase>().m_stubPrefab = stump;
+            tree.AddComponent<SphereCollider>();
+            Plant plant = sapling.AddComponent<Plant>();
+            plant.m_name = "$prop_beech_sapling";
+            plant.m_grownPrefabs = new[] { tree };
+            plant.m_biome = Heightmap.Biome.Meadows;
+            plant.m_growTime = 3000f;
+            plant.m_growTimeMax = 5000f;
+            items.Add(axe);
+            prefabs.AddRange(new[] { axe, tree, stump, sapling });
         }
 
         // The first boss: Eikthyr (its kill sets the world's key), its altar that takes two deer trophies, and a battle axe

@@ -552,8 +552,12 @@ namespace UltimateQOL.Tests
                 Loaded.Use(wolf);
                 Assert.Same(Player.m_localPlayer.gameObject, ai.GetFollowTarget());
 
-                // Used again where it followed to, it stays there: that spot becomes its home only with the option.
-                Vector3 home = wolf.transform.position = new Vector3(1f, 0f, 3f);
+                // It walks after the player; used again where it followed to, it stays there: that spot becomes its home only
+                // with the option.
+                Loaded.MovePlayer(new Vector3(0f, 0f, 12f));
+                HostSession.Frames(100);
+                Vector3 home = wolf.transform.position;
+                Assert.InRange(home.z, 8f, 9.5f);
                 Loaded.Use(wolf);
                 Assert.Null(ai.GetFollowTarget());
                 Assert.NotEqual(home, ai.m_spawnPoint);

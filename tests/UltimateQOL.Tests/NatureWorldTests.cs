@@ -247,19 +247,7 @@ namespace UltimateQOL.Tests
         [Fact]
         public void FelledTree_StumpBecomesTheSapling_OnlyWhenRegrowthWasOnAtTheCut()
         {
-            GameObject stubPrefab = Prefab("TestStump") ?? Known("TestStump");
-            GameObject treePrefab = Prefab("TestBirch");
-            if (treePrefab == null)
-            {
-                treePrefab = Known("TestBirch", typeof(TreeBase));
-                treePrefab.GetComponent<TreeBase>().m_stubPrefab = stubPrefab;
-                GameObject sapling = Known("TestBirch_Sapling", typeof(Plant));
-                Plant plant = sapling.GetComponent<Plant>();
-                plant.m_grownPrefabs = new[] { treePrefab };
-                plant.m_growRadius = 0f;
-                plant.m_growTime = 3000f;
-                plant.m_growTimeMax = 5000f;
-            }
+            GameObject treePrefab = Prefab("Beech1");
             HitData chop = new HitData();
             chop.m_damage.m_chop = 1000f;
             TreeBase before = UnityEngine.Object.Instantiate(treePrefab, new Vector3(-8f, 0f, 8f), Quaternion.identity).GetComponent<TreeBase>();
@@ -272,19 +260,19 @@ namespace UltimateQOL.Tests
                 Set(Cfg.TreeRegrow, true);
                 tree.Damage(chop);
                 HostSession.Frames(1);
-                Assert.Equal(2, Live<ZNetView>("TestStump").Count);
+                Assert.Equal(2, Live<ZNetView>("Beech_Stub").Count);
 
                 // Ten minutes after the cut a sapling stands where the stump was.
                 ZNet.instance.m_netTime += 700.0;
                 Seconds(125f, 5f);
-                ZNetView stump = Assert.Single(Live<ZNetView>("TestStump"));
+                ZNetView stump = Assert.Single(Live<ZNetView>("Beech_Stub"));
                 Assert.Equal(new Vector3(-8f, 0f, 8f), stump.transform.position);
-                ZNetView young = Assert.Single(Live<ZNetView>("TestBirch_Sapling"));
+                ZNetView young = Assert.Single(Live<ZNetView>("Beech_Sapling"));
                 Assert.Equal(new Vector3(8f, 0f, 8f), young.transform.position);
             }
             finally
             {
-                foreach (string name in new[] { "TestStump", "TestBirch", "TestBirch_Sapling" })
+                foreach (string name in new[] { "Beech_Stub", "Beech1", "Beech_Sapling" })
                     foreach (ZNetView v in Live<ZNetView>(name)) ZNetScene.instance.Destroy(v.gameObject);
                 HostSession.Frames(1);
             }
