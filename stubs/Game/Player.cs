@@ -852,9 +852,9 @@ public class Player : Humanoid
         Piece.s_allComfortPieces.Remove(m_placementGhost.GetComponent<Piece>());
     }
 
-    // In build mode the attack button places the selected piece that the player can pay for, at the tool's stamina, or,
-    // with the repair piece selected, repairs the hovered piece; the remove button removes the hovered piece. The open
-    // build menu takes the clicks.
+    // In build mode the attack button places the selected piece that the player can pay for, at the tool's stamina and
+    // wear, or, with the repair piece selected, repairs the hovered piece; the remove button removes the hovered piece.
+    // The open build menu takes the clicks.
     public void UpdatePlacement(bool takeInput, float dt)
     {
         UpdateWearNTearHover();
@@ -871,7 +871,10 @@ public class Player : Humanoid
         }
         if (piece == null || m_placementGhost == null || !HaveStamina(GetBuildStamina())) return;
         if (!m_noPlacementCost && !HaveRequirements(piece, RequirementMode.CanBuild)) return;
-        if (TryPlacePiece(piece)) UseStamina(GetBuildStamina());
+        if (!TryPlacePiece(piece)) return;
+        UseStamina(GetBuildStamina());
+        // The tool wears with each piece placed.
+        if (RightItem.m_shared.m_useDurability) RightItem.m_durability -= GetPlaceDurability(RightItem);
     }
 
     public void UpdatePlacementGhost(bool flashGuardStone)

@@ -192,8 +192,8 @@ namespace Host
         }
 
         // The land: flat ground (a terrain collider) at the start's height over the area loaded around it, and one small
-        // dungeon location 80 m east of the start (an entrance, its rooms high above), spawned as its zone loads. The sea
-        // lies farther east (the world generator's).
+        // dungeon location 80 m east of the start (an entrance with a locked door, its rooms high above), spawned as its
+        // zone loads. The sea lies farther east (the world generator's).
         private static void Land()
         {
             GameObject ground = new GameObject("Terrain");
@@ -212,6 +212,16 @@ namespace Host
             DungeonGenerator dg = interior.AddComponent<DungeonGenerator>();
             dg.m_minRooms = 3;
             dg.m_maxRooms = 6;
+            // Its door, which a crypt key opens for good.
+            GameObject key = Item("CryptKey", "$item_cryptkey", 1, 0.1f), door = new GameObject("crypt_door");
+            door.transform.SetParent(crypt.transform, false);
+            door.AddComponent<ZNetView>();
+            Door lockDoor = door.AddComponent<Door>();
+            lockDoor.m_name = "$name_door";
+            lockDoor.m_keyItem = key.GetComponent<ItemDrop>();
+            lockDoor.m_canNotBeClosed = true;
+            Main.GetComponent<ObjectDB>().m_items.Add(key);
+            Main.GetComponent<ZNetScene>().m_prefabs.AddRange(new[] { key, door });
             // The scene builds the dungeon again from its ZDO when the player comes back.
             Main.GetComponent<ZNetScene>().m_prefabs.Add(interior);
             Main.GetComponent<ZoneSystem>().m_locationInstances.Add(new ZoneSystem.LocationInstance { m_name = "Crypt2", m_position = new Vector3(80f, 0f, 0f), m_placed = false, m_prefab = crypt });
@@ -304,9 +314,9 @@ namespace Host
             return button;
         }
 
-        // The hammer's pieces (the repair tool, then the chest, the ward and the sign) and the build menu: its window
-        // 'bar/SelectionWindow' with the view that holds one 64x64 button a piece, shut until the build menu button opens
-        // it in build mode.
+        // The hammer's pieces (the repair tool, then the chest, the ward, the sign and the fire pit) and the build menu: its
+        // window 'bar/SelectionWindow' with the view that holds one 64x64 button a piece, shut until the build menu button
+        // opens it in build mode.
         private static void BuildMenu(GameObject hammer, List<GameObject> prefabs)
         {
             PieceTable table = hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
@@ -319,6 +329,7 @@ namespace Host
             table.m_pieces.Add(prefabs.Find(p => p.name == "piece_chest_wood"));
             table.m_pieces.Add(prefabs.Find(p => p.name == "guard_stone"));
             table.m_pieces.Add(prefabs.Find(p => p.name == "sign"));
+            table.m_pieces.Add(prefabs.Find(p => p.name == "fire_pit"));
 
             RectTransform root = Panel("BuildHud", Main.transform, new Vector2(960f, 540f), new Vector2(1920f, 1080f));
             RectTransform window = Panel("SelectionWindow", Panel("bar", root, new Vector2(0f, 150f), new Vector2(760f, 460f)), Vector2.zero, new Vector2(700f, 420f));
@@ -448,6 +459,8 @@ namespace Host
             ItemDrop.ItemData.SharedData shared = go.GetComponent<ItemDrop>().m_itemData.m_shared;
             shared.m_itemType = ItemDrop.ItemData.ItemType.Tool;
             shared.m_buildPieces = table.AddComponent<PieceTable>();
+            // It wears as it builds, and is mended at a workbench.
+            shared.m_useDurability = true;
             return go;
         }
 
@@ -482,6 +495,12 @@ namespace Host
             hull.size = new Vector3(2f, 3f, 3f);
             hull.center = new Vector3(0f, -0.5f, 0f);
             karve.GetComponent<Piece>().m_canBeRemoved = false;
+            // Its hold: a container beside the helm, kept by the ship's network object.
+            Container hold = Part("hold", karve, new Vector3(1.2f, 0f, 0.5f)).AddComponent<Container>();
+            hold.m_name = "$ship_karve";
+            hold.m_width = 4;
+            hold.m_height = 2;
+            hold.m_rootObjectOverride = karve;
             GameObject stand = Piece("ArmorStand", "$piece_armorstand");
             ArmorStand slots = stand.AddComponent<ArmorStand>();
             for (int i = 0; i < 2; i++)
@@ -504,7 +523,8 @@ namespace Host
             return new List<GameObject> { bed, bench, karve, stand, burner, table, portal, ward, sign };
         }
 
-        // A charcoal kiln turning wood into coal (added to the items, with a club), a station the plug-in fills from chests.
+        // A charcoal kiln turning wood into coal (added to the items, with a club), a station the plug-in fills from chests;
+        // a fire pit.
         private static List<GameObject> Workshop(List<GameObject> items)
         {
             GameObject coal = Item("Coal", "$item_coal", 50, 2f), club = Item("Club", "$item_club", 1, 2f);
@@ -518,7 +538,19 @@ namespace Host
             smelter.m_conversion.Add(new Smelter.ItemConversion { m_from = items[0].GetComponent<ItemDrop>(), m_to = coal.GetComponent<ItemDrop>() });
             smelter.m_addOreSwitch = Part("add_ore", kiln, new Vector3(0f, 0f, -1f)).AddComponent<Switch>();
             smelter.m_outputPoint = Part("output", kiln, new Vector3(1f, 0f, -1f)).transform;
-            return new List<GameObject> { coal, club, kiln };
+            // A fire pit the hammer builds from five stone and two wood, burning wood.
+            GameObject pit = Piece("fire_pit", "$piece_firepit");
+            pit.GetComponent<Piece>().m_resources = new[]
+            {
+                new Piece.Requirement { m_resItem = items[1].GetComponent<ItemDrop>(), m_amount = 5 },
+                new Piece.Requirement { m_resItem = items[0].GetComponent<ItemDrop>(), m_amount = 2 }
+            };
+            Fireplace fire = pit.AddComponent<Fireplace>();
+            fire.m_name = "$piece_firepit";
+            fire.m_fuelItem = items[0].GetComponent<ItemDrop>();
+            fire.m_startFuel = 0f;
+            fire.m_secPerFuel = 60f;
+            return new List<GameObject> { coal, club, kiln, pit };
         }
 
         // A club of five wood, crafted by hand (no station): one recipe in the crafting panel's list.
