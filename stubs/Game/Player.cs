@@ -283,6 +283,8 @@ public class Player : Humanoid
 
     public bool TakeInput()
     {
+        // No input reaches the player while a window or the console holds it.
+        if (InventoryGui.IsVisible() || Menu.IsVisible() || TextInput.IsVisible() || Console.IsVisible()) return false;
         return !m_teleporting && !IsDead() && !InCutscene();
     }
 

@@ -665,7 +665,7 @@ namespace Host
             menu.m_saveButton = save.gameObject.AddComponent<UnityEngine.UI.Button>();
             Text("Text", save).text = "$menu_save";
             // Its logout button (the game asks to confirm first).
-            Button("logout", save.parent, new Vector2(0f, -50f), new Vector2(200f, 40f), "$menu_logout", () => Game.instance.Logout());
+            Button("logout", save.parent, new Vector2(0f, -50f), new Vector2(200f, 40f), "$menu_logout", () => { Menu.instance.Hide(); Game.instance.Logout(); });
 
             Minimap map = Main.GetComponent<Minimap>();
             map.m_largeRoot = Rect("large", Main.transform).gameObject;
