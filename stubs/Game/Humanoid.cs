@@ -30,6 +30,16 @@ public class Humanoid : Character
         m_visEquipment = GetComponent<VisEquipment>();
     }
 
+    // A creature takes its default items (its weapons) in hand as it starts.
+    public void Start()
+    {
+        foreach (GameObject prefab in m_defaultItems)
+        {
+            ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
+            if (drop != null) EquipItem(drop.m_itemData.Clone());
+        }
+    }
+
     public Inventory GetInventory() { return m_inventory; }
 
     public ItemDrop.ItemData GetCurrentWeapon()

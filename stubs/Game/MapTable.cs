@@ -15,6 +15,8 @@ public class MapTable : MonoBehaviour
         m_nview = GetComponent<ZNetView>();
         if (m_readSwitch != null) m_readSwitch.m_onUse = OnRead;
         if (m_writeSwitch != null) m_writeSwitch.m_onUse = OnWrite;
+        if (m_readSwitch != null) m_readSwitch.m_onHover = () => "$piece_cartographytable_read";
+        if (m_writeSwitch != null) m_writeSwitch.m_onHover = () => "$piece_cartographytable_write";
     }
 
     public bool OnRead(Switch caller, Humanoid user, ItemDrop.ItemData item)

@@ -17,6 +17,7 @@ public class MonsterAI : BaseAI
     public GameObject m_follow;
     public float m_consumeSearchTimer;
     public ItemDrop m_consumeTarget;
+    public float m_attackTimer;
 
     public override bool UpdateAI(float dt)
     {
@@ -25,7 +26,20 @@ public class MonsterAI : BaseAI
         if (m_targetCreature == null) m_targetCreature = FindEnemy();
         if (m_targetCreature != null) Alert();
         else UpdateConsumeItem(dt);
+        if (m_targetCreature != null) UpdateAttack(dt);
         return true;
+    }
+
+    // A creature with a weapon in hand strikes its target within the weapon's reach, at most once an attack interval.
+    public void UpdateAttack(float dt)
+    {
+        Humanoid humanoid = m_character as Humanoid;
+        ItemDrop.ItemData weapon = humanoid != null ? humanoid.GetCurrentWeapon() : null;
+        if (weapon == null || weapon.m_shared.m_attack == null) return;
+        humanoid.UpdateAttack(dt);
+        m_attackTimer += dt;
+        if (m_attackTimer < m_minAttackInterval || Vector3.Distance(m_targetCreature.transform.position, transform.position) > weapon.m_shared.m_attack.m_attackRange) return;
+        if (humanoid.StartAttack(m_targetCreature, false)) m_attackTimer = 0f;
     }
 
     // A hungry tameable looks for a food of its list lying within its search range every search interval, walks to it

@@ -1,7 +1,7 @@
 // Stand-in for the game's TeleportWorld: a portal, linked to the portal with the same tag, that sends a player there.
 using UnityEngine;
 
-public class TeleportWorld : MonoBehaviour, Hoverable, Interactable
+public class TeleportWorld : MonoBehaviour, Hoverable, Interactable, TextReceiver
 {
     public float m_activationRange = 5f;
     public float m_exitDistance = 1f;
@@ -14,11 +14,13 @@ public class TeleportWorld : MonoBehaviour, Hoverable, Interactable
         m_nview = GetComponent<ZNetView>();
     }
 
-    // The local player stepping into the portal (within a metre of it) is sent through it.
+    // The local player stepping into the portal's trigger volume (its doorway: 2 m wide, 1 m deep, from 2 m below to
+    // 2 m above its centre) is sent through it.
     public void Update()
     {
         Player player = Player.m_localPlayer;
-        bool inside = player != null && Vector3.Distance(player.transform.position, transform.position) < 1f;
+        Vector3 local = player != null ? transform.InverseTransformPoint(player.transform.position) : Vector3.zero;
+        bool inside = player != null && Mathf.Abs(local.x) < 1f && Mathf.Abs(local.z) < 0.5f && Mathf.Abs(local.y) < 2f;
         if (inside && !m_playerInside) Teleport(player);
         m_playerInside = inside;
     }
@@ -28,9 +30,12 @@ public class TeleportWorld : MonoBehaviour, Hoverable, Interactable
         return "$piece_portal_tag: \"" + GetText() + "\"";
     }
 
+    // Use asks for the portal's tag.
     public bool Interact(Humanoid human, bool hold, bool alt)
     {
-        return false;
+        if (hold || !PrivateArea.CheckAccess(transform.position, 0f, true, false)) return false;
+        if (TextInput.instance != null) TextInput.instance.RequestText(this, "$piece_portal_tag", 10);
+        return true;
     }
 
     public string GetText()

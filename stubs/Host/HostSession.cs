@@ -145,8 +145,8 @@ namespace Host
             prefabs.AddRange(new[] { meat, leather, body, grave });
         }
 
-        // The first boss: Eikthyr (its kill sets the world's key), its altar that takes two deer trophies, and a battle axe
-        // that reaches a creature two metres ahead.
+        // The first boss: Eikthyr (its kill sets the world's key; it strikes back), its altar that takes two deer trophies,
+        // and a battle axe that reaches a creature two metres ahead.
         private static void Bosses(List<GameObject> items, List<GameObject> prefabs)
         {
             GameObject trophy = Item("TrophyDeer", "$item_trophy_deer", 20, 2f), axe = Item("Battleaxe", "$item_battleaxe", 1, 3f);
@@ -155,9 +155,16 @@ namespace Host
             shared.m_attack = new Attack { m_attackRange = 2.5f };
             shared.m_damages.m_slash = 60f;
             shared.m_skillType = Skills.SkillType.Axes;
-            GameObject boss = Creature("Eikthyr", "$enemy_eikthyr");
+            // It strikes with its antlers what stands within two metres, every two seconds.
+            GameObject boss = Creature("Eikthyr", "$enemy_eikthyr", true), antler = Item("Eikthyr_antler", "$item_eikthyr_antler", 1, 0f);
+            antler.GetComponent<ItemDrop>().m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon;
+            antler.GetComponent<ItemDrop>().m_itemData.m_shared.m_attack = new Attack { m_attackRange = 2f };
+            antler.GetComponent<ItemDrop>().m_itemData.m_shared.m_damages.m_pierce = 20f;
+            boss.GetComponent<Humanoid>().m_defaultItems = new[] { antler };
+            boss.GetComponent<MonsterAI>().m_minAttackInterval = 2f;
             Character eikthyr = boss.GetComponent<Character>();
             eikthyr.m_boss = true;
+            eikthyr.m_faction = Character.Faction.Boss;
             eikthyr.m_health = 500f;
             eikthyr.m_defeatSetGlobalKey = "defeated_eikthyr";
             GameObject altar = new GameObject("offeraltar_deer");
@@ -192,7 +199,8 @@ namespace Host
         }
 
         // The land: flat ground (a terrain collider) at the start's height over the area loaded around it, and one small
-        // dungeon location 80 m east of the start (an entrance, its rooms high above), spawned as its zone loads. The sea
+        // dungeon location 80 m east of the start (an entrance used with the Use key, its rooms and exit high above),
+        // spawned as its zone loads. The sea
         // lies farther east (the world generator's).
         private static void Land()
         {
@@ -212,6 +220,12 @@ namespace Host
             DungeonGenerator dg = interior.AddComponent<DungeonGenerator>();
             dg.m_minRooms = 3;
             dg.m_maxRooms = 6;
+            // Its entrance on the west side, facing the way in, and the exit inside, each the other's target point.
+            Teleport entrance = Part("Entrance", crypt, new Vector3(-3f, 0f, 0f)).AddComponent<Teleport>();
+            entrance.transform.localRotation = Quaternion.Euler(0f, -90f, 0f);
+            Teleport exit = Part("Exit", crypt, new Vector3(0f, 5000f, 0f)).AddComponent<Teleport>();
+            entrance.m_targetPoint = exit;
+            exit.m_targetPoint = entrance;
             // The scene builds the dungeon again from its ZDO when the player comes back.
             Main.GetComponent<ZNetScene>().m_prefabs.Add(interior);
             Main.GetComponent<ZoneSystem>().m_locationInstances.Add(new ZoneSystem.LocationInstance { m_name = "Crypt2", m_position = new Vector3(80f, 0f, 0f), m_placed = false, m_prefab = crypt });
@@ -423,12 +437,12 @@ namespace Host
             return mesh;
         }
 
-        private static GameObject Creature(string name, string token)
+        private static GameObject Creature(string name, string token, bool humanoid = false)
         {
             GameObject go = new GameObject(name);
             go.transform.SetParent(Prefabs.transform);
             go.AddComponent<ZNetView>();
-            go.AddComponent<Character>().m_name = token;
+            (humanoid ? go.AddComponent<Humanoid>() : go.AddComponent<Character>()).m_name = token;
             go.AddComponent<MonsterAI>();
             return go;
         }
