@@ -274,6 +274,8 @@ namespace UltimateQOL.Tests
                     Loaded.Use(home);
                     HostSession.Frames(2);
                     Assert.True(Drawn("CopperMine"));
+                    // Its search box's hint is the English text, not the text's key.
+                    Assert.False(Drawn("ptu_search"));
                 }
                 finally
                 {
