@@ -62,6 +62,8 @@ public class ArmorStand : MonoBehaviour
         if (index < 0 || item == null || HaveAttachment(index) || !CanAttach(m_slots[index], item)) return false;
         m_queuedItem = item;
         string name = item.m_dropPrefab != null ? item.m_dropPrefab.name : item.m_shared.m_name;
+        // A worn item leaves the hand as it goes onto the stand.
+        user.UnequipItem(item);
         user.GetInventory().RemoveOneItem(item);
         m_nview.GetZDO().Set(index + "_item", name);
         m_queuedItem = null;

@@ -380,7 +380,7 @@ public class Player : Humanoid
     }
 
     // The hover: the nearest thing that can be hovered or used within reach, at most 45 degrees off where the player
-    // faces (its piece too).
+    // faces (its piece too); the build ghost is not hovered.
     public void UpdateHover()
     {
         m_hovering = null;
@@ -388,6 +388,7 @@ public class Player : Humanoid
         foreach (MonoBehaviour thing in UnityEngine.Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None))
         {
             if (!(thing is Hoverable) && !(thing is Interactable)) continue;
+            if (m_placementGhost != null && thing.transform.IsChildOf(m_placementGhost.transform)) continue;
             Vector3 to = thing.transform.position - GetEyePoint();
             Vector3 flat = new Vector3(to.x, 0f, to.z);
             if (to.magnitude >= best || flat.magnitude < 0.01f || Vector3.Dot(flat.normalized, transform.forward) < 0.7f) continue;

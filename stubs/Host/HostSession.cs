@@ -63,6 +63,7 @@ namespace Host
             Bosses(items, prefabs);
             prefabs.AddRange(Usables());
             prefabs.AddRange(Workshop(items));
+            Archery(items, prefabs);
 
             ZNet.SetServer(true, false, "Local", "", new World { m_name = "Local", m_uid = 1 });
             Main = new GameObject("_GameMain");
@@ -127,6 +128,10 @@ namespace Host
             // The boar is tameable: hungry, it eats the mushrooms lying near it.
             GameObject mushroom = Item("Mushroom", "$item_mushroomcommon", 50, 0.1f);
             mushroom.GetComponent<ItemDrop>().m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Consumable;
+            // The player's food too: health and stamina for 15 minutes.
+            ItemDrop.ItemData.SharedData food = mushroom.GetComponent<ItemDrop>().m_itemData.m_shared;
+            food.m_food = food.m_foodStamina = 15f;
+            food.m_foodBurnTime = 900f;
             items.Add(mushroom);
             prefabs.Add(mushroom);
             boar.GetComponent<MonsterAI>().m_consumeItems.Add(mushroom.GetComponent<ItemDrop>());
@@ -155,6 +160,8 @@ namespace Host
             shared.m_attack = new Attack { m_attackRange = 2.5f };
             shared.m_damages.m_slash = 60f;
             shared.m_skillType = Skills.SkillType.Axes;
+            // Its model's attach point, where the body holds it (in the hand or on the back).
+            Part("attach", axe, Vector3.zero);
             GameObject boss = Creature("Eikthyr", "$enemy_eikthyr");
             Character eikthyr = boss.GetComponent<Character>();
             eikthyr.m_boss = true;
@@ -170,6 +177,25 @@ namespace Host
             bowl.m_bossPrefab = boss;
             items.AddRange(new[] { trophy, axe });
             prefabs.AddRange(new[] { trophy, axe, boss, altar });
+        }
+
+        // A bow drawn before it shoots its arrow (a projectile), and the wood arrows it takes.
+        private static void Archery(List<GameObject> items, List<GameObject> prefabs)
+        {
+            GameObject arrow = new GameObject("bow_projectile");
+            arrow.transform.SetParent(Prefabs.transform);
+            arrow.AddComponent<Projectile>().m_gravity = 2f;
+            GameObject bow = Item("Bow", "$item_bow", 1, 1f), arrows = Item("ArrowWood", "$item_arrow_wood", 100, 0.1f);
+            ItemDrop.ItemData.SharedData shared = bow.GetComponent<ItemDrop>().m_itemData.m_shared;
+            shared.m_itemType = ItemDrop.ItemData.ItemType.Bow;
+            shared.m_skillType = Skills.SkillType.Bows;
+            shared.m_ammoType = "$ammo_arrows";
+            shared.m_attack = new Attack { m_bowDraw = true, m_attackProjectile = arrow, m_projectileVel = 60f, m_attackStamina = 0f };
+            shared = arrows.GetComponent<ItemDrop>().m_itemData.m_shared;
+            shared.m_itemType = ItemDrop.ItemData.ItemType.Ammo;
+            shared.m_ammoType = "$ammo_arrows";
+            items.AddRange(new[] { bow, arrows });
+            prefabs.AddRange(new[] { bow, arrows });
         }
 
         // A step: its sound and its dust.
@@ -409,6 +435,10 @@ namespace Host
             model.transform.SetParent(go.transform, false);
             model.AddComponent<MeshFilter>().sharedMesh = Box(new Vector3(1.6f, 0.9f, 0.9f));
             model.AddComponent<MeshRenderer>();
+            // Its body, which the hammer aims at (repair, remove).
+            BoxCollider body = model.AddComponent<BoxCollider>();
+            body.size = new Vector3(1.6f, 0.9f, 0.9f);
+            body.center = new Vector3(0f, 0.45f, 0f);
             return go;
         }
 

@@ -515,6 +515,7 @@ namespace UltimateQOL.Tests
                 Assert.False(StandSwap.Busy);
                 Assert.Equal("uq_stand_sword", stand.GetAttachedItem(0));
                 Assert.False(Me.GetInventory().ContainsItem(item));
+                Assert.False(Me.IsItemEquiped(item));
             }
             finally
             {
