@@ -305,7 +305,7 @@ namespace UltimateQOL
             ZDO zdo = ws.NView.GetZDO();
             string title = ws.Piece != null ? GameAccess.Localize(ws.Piece.m_name) : "Ward";
             bool enabled = WardSystem.IsEnabled(ws);
-            string text = title + " ( " + (enabled ? Translation.T("") : Translation.T("wd_h_off")) + " )\n"
+            string text = title + " ( " + (enabled ? Translation.T("wd_h_on") : Translation.T("wd_h_off")) + " )\n"
                 + Translation.T("wd_owner", zdo.GetString(ZDOVars.s_creatorName, "?")) + "\n"
                 + AreaText(ws.Shape, ws.X, ws.Z);
             string sanct = SanctuaryText(ws, false);

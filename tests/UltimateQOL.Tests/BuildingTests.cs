@@ -253,6 +253,7 @@ namespace UltimateQOL.Tests
                 Assert.False(area.IsEnabled());
                 Loaded.Use(area);
                 Assert.True(area.IsEnabled());
+                Assert.Contains("( on )", area.GetHoverText());
                 // In build mode Use reaches the ward, not the nearer build ghost before it.
                 Loaded.MovePlayer(at - new Vector3(0f, 0f, 2.5f));
                 using (Loaded.Building(prefab)) { HostSession.Frames(10); Loaded.Use(area); }
