@@ -68,10 +68,8 @@ namespace Host
                 else if (line.StartsWith("look ", StringComparison.Ordinal))
                 {
                     // The mouse moved by DX DY for a frame: the look turns (degrees, right and up).
-                    string[] xy = line.Substring(5).Split(' ', StringSplitOptions.RemoveEmptyEntries);
                     float x, y;
-                    if (xy.Length == 2 && float.TryParse(xy[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out x)
-                        && float.TryParse(xy[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out y))
+                    if (TwoNumbers(line.Substring(5), out x, out y))
                     {
                         ZInput.m_mouseDelta = new Vector2(x, y);
                         HostSession.Frames(1);
@@ -105,10 +103,8 @@ namespace Host
                 else if (line.StartsWith("pointer ", StringComparison.Ordinal))
                 {
                     // The mouse pointer's screen position (pixels from the bottom left), for the menus' buttons.
-                    string[] xy = line.Substring(8).Split(' ', StringSplitOptions.RemoveEmptyEntries);
                     float x, y;
-                    if (xy.Length == 2 && float.TryParse(xy[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out x)
-                        && float.TryParse(xy[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out y))
+                    if (TwoNumbers(line.Substring(8), out x, out y))
                         ZInput.pointerPosition = new Vector3(x, y, 0f);
                     else System.Console.WriteLine("Usage: pointer X Y");
                 }
@@ -122,6 +118,15 @@ namespace Host
             if (!Application.isQuitting) Application.Quit();
             for (int i = 0; i < 5000 && !Application.isQuitting; i++) HostSession.Frames(1);
             return 0;
+        }
+
+        // "X Y": two numbers, written with a point.
+        private static bool TwoNumbers(string text, out float x, out float y)
+        {
+            string[] xy = text.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            y = 0f;
+            return float.TryParse(xy.Length == 2 ? xy[0] : "", System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out x)
+                && float.TryParse(xy[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out y);
         }
     }
 }
