@@ -34,16 +34,6 @@ namespace UltimateQOL.Tests
             _undo.Add(() => s.Entry.BoxedValue = old);
         }
 
-        private RectTransform UiRect(string name, Vector2 size, Vector3 at)
-        {
-            GameObject go = new GameObject(name, typeof(RectTransform));
-            _made.Add(go);
-            RectTransform rt = (RectTransform)go.transform;
-            rt.sizeDelta = size;
-            rt.position = at;
-            return rt;
-        }
-
         // A recipe for an item prefab of its own (not registered: the lists below are handed to the game's method).
         private Recipe NewRecipe(string item, string description, ItemDrop.ItemData.ItemType type, params string[] resources)
         {
