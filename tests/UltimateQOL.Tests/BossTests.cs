@@ -225,9 +225,16 @@ namespace UltimateQOL.Tests
                     Assert.Equal(1, me.GetInventory().CountItems("$item_ancientseed"));
                     Assert.Contains(Translation.T("bg_msg_previous"), MessageHud.instance.m_shown);
 
+                    // Beaten, the Elder still waits for its unlock day and comes on that day.
                     ZoneSystem.instance.SetGlobalKey("defeated_eikthyr");
+                    BossInfo theElder = BossRules.ByKey("TheElder");
                     Seconds(2f);
-                    me.UseItem(null, offered, false);
+                    int today = BossRules.CurrentDay();
+                    using (With(theElder.Day, today + 1)) me.UseItem(null, offered, false);
+                    Assert.Contains(Translation.T("bg_msg_locked_day", BossRules.Name(theElder), today + 1, today),
+                        MessageHud.instance.m_shown);
+                    Seconds(2f);
+                    using (With(theElder.Day, BossRules.CurrentDay())) me.UseItem(null, offered, false);
                     Assert.Equal(0, me.GetInventory().CountItems("$item_ancientseed"));
                 }
                 finally

@@ -179,7 +179,7 @@ namespace UltimateQOL.Tests
             Ready();
             Piece prefab = PiecePrefab("uq_repair_wall", true, typeof(BoxCollider));
             Vector3 at = new Vector3(340f, 0f, 340f);
-            Piece a = Place(prefab, at), b = Place(prefab, at + new Vector3(3f, 0f, 0f)), c = Place(prefab, at + new Vector3(40f, 0f, 0f));
+            Piece a = Place(prefab, at), b = Place(prefab, at + new Vector3(5f, 0f, 0f)), c = Place(prefab, at + new Vector3(40f, 0f, 0f));
             WearNTear wa = a.GetComponent<WearNTear>(), wb = b.GetComponent<WearNTear>(), wc = c.GetComponent<WearNTear>();
             Action[] undo = { Set(Cfg.RepairAllEnabled, true), Set(Cfg.RepairAllRange, 10f) };
             Vector3 was = Me.transform.position;
@@ -264,6 +264,7 @@ namespace UltimateQOL.Tests
                 Loaded.MovePlayer(theirs.transform.position - new Vector3(0f, 0f, 2f));
                 Loaded.Use(other);
                 Assert.False(other.IsEnabled());
+                Assert.Equal(Translation.T("wd_no_toggle"), MessageHud.instance.m_shown.LastOrDefault());
             }
             finally { Loaded.MovePlayer(was); Undo(undo); Gone(mine, theirs, prefab); }
         }

@@ -639,8 +639,12 @@ namespace UltimateQOL.Tests
             Assert.False(pebbles[1].m_haveAutoStacked);
             Assert.Equal(1, pebbles[0].m_itemData.m_stack);
 
-            // Without the fish, the 203 drops are over the limit: the two merge into one.
+            // Without the fish, the 203 drops are not over a threshold of 300, but over 200: the two merge into one.
             foreach (Fish f in fish) f.enabled = false;
+            Set(Cfg.FxGroundLimit, 300);
+            HostSession.Frames(110);
+            Assert.True(pebbles[0] != null && pebbles[1] != null);
+            Set(Cfg.FxGroundLimit, 200);
             HostSession.Frames(110);
             Assert.True(pebbles[0] == null ^ pebbles[1] == null);
             Assert.Equal(2, (pebbles[0] != null ? pebbles[0] : pebbles[1]).m_itemData.m_stack);
