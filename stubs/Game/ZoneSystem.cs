@@ -54,8 +54,9 @@ public class ZoneSystem : MonoBehaviour
     public static ZoneSystem m_instance;
     public static ZoneSystem instance => m_instance;
 
-    public float m_waterLevel = 30f;
-    public float m_groundHeight = 32f;
+    // The land at y 0 (the top of the host's terrain, where the player starts), the sea level 2 m below it.
+    public float m_waterLevel = -2f;
+    public float m_groundHeight = 0f;
     public int m_activeArea = 2;
     public List<ZoneVegetation> m_vegetation = new List<ZoneVegetation>();
     public List<string> m_globalKeys = new List<string>();

@@ -277,8 +277,22 @@ namespace Host
             DungeonGenerator dg = interior.AddComponent<DungeonGenerator>();
             dg.m_minRooms = 3;
             dg.m_maxRooms = 6;
-        // dungeon location 80 m east of the start (an entrance with a locked door, used with the Use key, its rooms and
-        // exit high above), spawned as its zone loads. The sea lies farther east (the world generator's).
+            // Its entrance on the west side, facing the way in, and the exit inside, each the other's target point.
+            Teleport entrance = Part("Entrance", crypt, new Vector3(-3f, 0f, 0f)).AddComponent<Teleport>();
+            entrance.transform.localRotation = Quaternion.Euler(0f, -90f, 0f);
+            Teleport exit = Part("Exit", crypt, new Vector3(0f, 5000f, 0f)).AddComponent<Teleport>();
+            entrance.m_targetPoint = exit;
+            exit.m_targetPoint = entrance;
+            // Its door, which a crypt key opens for good.
+            GameObject key = Item("CryptKey", "$item_cryptkey", 1, 0.1f), door = new GameObject("crypt_door");
+            door.transform.SetParent(crypt.transform, false);
+            door.AddComponent<ZNetView>();
+            Door lockDoor = door.AddComponent<Door>();
+            lockDoor.m_name = "$name_door";
+            lockDoor.m_keyItem = key.GetComponent<ItemDrop>();
+            lockDoor.m_canNotBeClosed = true;
+            Main.GetComponent<ObjectDB>().m_items.Add(key);
+            Main.GetComponent<ZNetScene>().m_prefabs.AddRange(new[] { key, door });
             // The scene builds the dungeon again from its ZDO when the player comes back.
             Main.GetComponent<ZNetScene>().m_prefabs.Add(interior);
             Main.GetComponent<ZoneSystem>().m_locationInstances.Add(new ZoneSystem.LocationInstance { m_name = "Crypt2", m_position = new Vector3(80f, 0f, 0f), m_placed = false, m_prefab = crypt });

@@ -387,6 +387,10 @@ namespace UltimateQOL.Tests
                 Assert.Equal(1000f / 3f, data.m_spawnInterval, 2);
                 Assert.Equal(3, data.m_maxSpawned);
                 Assert.True(data.m_spawnAtDay);
+                // Out on the sea east of the start, a serpent spawned at the player's height goes 5 m under the water.
+                Loaded.MovePlayer(new Vector3(500f, 0f, 0f));
+                zone.GetComponent<SpawnSystem>().Spawn(data, Player.m_localPlayer.transform.position + Vector3.forward * 10f, false);
+                Assert.Equal(ZoneSystem.instance.m_waterLevel - 5f, GameObject.Find("Serpent(Clone)").transform.position.y);
 
                 RestoreNow();
                 Assert.Equal(5f, data.m_spawnChance);
@@ -394,7 +398,7 @@ namespace UltimateQOL.Tests
                 Assert.Equal(1, data.m_maxSpawned);
                 Assert.False(data.m_spawnAtDay);
             }
-            finally { UnityEngine.Object.Destroy(zone); UnityEngine.Object.Destroy(serpent); HostSession.Frames(1); }
+            finally { UnityEngine.Object.Destroy(zone); UnityEngine.Object.Destroy(serpent); UnityEngine.Object.Destroy(GameObject.Find("Serpent(Clone)")); HostSession.Frames(1); }
         }
 
         // ---- 16: remove natural plants -------------------------------------------------------------
