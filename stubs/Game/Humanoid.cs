@@ -143,8 +143,9 @@ public class Humanoid : Character
     public bool StartAttack(Character target, bool secondaryAttack)
     {
         ItemDrop.ItemData weapon = GetCurrentWeapon();
-        if (weapon == null || weapon.m_shared.m_attack == null || InAttack()) return false;
-        Attack attack = weapon.m_shared.m_attack.Clone();
+        Attack source = weapon == null ? null : secondaryAttack ? weapon.m_shared.m_secondaryAttack : weapon.m_shared.m_attack;
+        if (source == null || InAttack()) return false;
+        Attack attack = source.Clone();
         // An unloaded crossbow is loaded instead (over its load time); a loaded one fires and is empty again.
         Player player = this as Player;
         if (player != null && attack.m_requiresReload && !player.IsWeaponLoaded())

@@ -293,6 +293,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public ItemType m_attachOverride;
             public string m_ammoType = "";
             public Attack m_attack = new Attack();
+            public Attack m_secondaryAttack;
             public PieceTable m_buildPieces;
             public Skills.SkillType m_skillType;
             public StatusEffect m_consumeStatusEffect;

@@ -296,6 +296,12 @@ public class Player : Humanoid
     public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold,
         bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge)
     {
+        // At the helm the movement keys steer the ship instead of the player.
+        if (m_controlledShip != null)
+        {
+            m_controlledShip.ApplyControlls(movedir);
+            movedir = Vector3.zero;
+        }
         m_crouching = crouch;
         m_moveDir = movedir;
         m_run = run;
@@ -307,6 +313,7 @@ public class Player : Humanoid
         if (dodge || (jump && blockHold)) m_queuedDodge = true;
         if (autoRun) m_autoRun = !m_autoRun;
         if (attack && !InPlaceMode()) StartAttack(null, false);
+        if (secondaryAttack && !InPlaceMode()) StartAttack(null, true);
     }
 
     // A dodge costs stamina as the effects make it; without enough there is no dodge.

@@ -39,7 +39,7 @@ public class Projectile : MonoBehaviour
         m_ttl -= dt;
         if (m_ttl <= 0f)
         {
-            Destroy(gameObject);
+            ZNetScene.instance.Destroy(gameObject);
             return;
         }
         m_vel += Vector3.down * (9.81f * m_gravity * dt);
@@ -82,6 +82,9 @@ public class Projectile : MonoBehaviour
         bool leaveItem = character != null ? m_spawnOnCharacters : wear != null ? m_spawnOnWearNTear : m_spawnOnTerrain;
         if (m_spawnItem != null && leaveItem) ItemDrop.DropItem(m_spawnItem, 0, hitPoint, transform.rotation);
         if (m_spawnOnHit != null) Object.Instantiate(m_spawnOnHit, hitPoint, Quaternion.identity);
-        Destroy(gameObject);
+        // A grappling hook catches where it hits, for its thrower.
+        GrapplingPoint hook = GetComponent<GrapplingPoint>();
+        if (hook != null && m_owner != null) hook.Activate(m_owner);
+        ZNetScene.instance.Destroy(gameObject);
     }
 }

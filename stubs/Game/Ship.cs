@@ -32,6 +32,10 @@ public class Ship : MonoBehaviour, IMonoUpdater
     public Rigidbody m_body;
     public ZNetView m_nview;
     public Speed m_speed;
+    public bool m_forwardPressed;
+    public bool m_backwardPressed;
+    // The sail's settings from backward to full.
+    private static readonly Speed[] s_sail = { Speed.Back, Speed.Stop, Speed.Slow, Speed.Half, Speed.Full };
 
     public void Awake()
     {
@@ -66,6 +70,16 @@ public class Ship : MonoBehaviour, IMonoUpdater
         Vector3 velocity = m_body.linearVelocity + transform.forward * (push * m_sailForceFactor * 100f * fixedDeltaTime);
         velocity -= velocity * (m_dampingForward * fixedDeltaTime);
         m_body.linearVelocity = velocity;
+    }
+
+    // The helm's keys: a press of forward sets the sail a step up, one of backward a step down.
+    public void ApplyControlls(Vector3 dir)
+    {
+        bool forward = dir.z > 0.5f, backward = dir.z < -0.5f;
+        int step = (forward && !m_forwardPressed ? 1 : 0) - (backward && !m_backwardPressed ? 1 : 0);
+        m_speed = s_sail[Mathf.Clamp(System.Array.IndexOf(s_sail, m_speed) + step, 0, s_sail.Length - 1)];
+        m_forwardPressed = forward;
+        m_backwardPressed = backward;
     }
 
     public float GetSpeed()

@@ -86,6 +86,9 @@ public class Terminal : MonoBehaviour
         m_terminalInitialized = true;
         new ConsoleCommand("spawn", "[prefab] [count] Spawns something near you", Spawn);
         new ConsoleCommand("devcommands", "Switches the cheat commands on and off (admins only)", DevCommands);
+        new ConsoleCommand("setkey", "[name] Sets a world key", a => SetKey(a, true), true);
+        new ConsoleCommand("removekey", "[name] Removes a world key", a => SetKey(a, false), true);
+        new ConsoleCommand("raiseskill", "[skill] [amount] Raises a skill of yours", RaiseSkill, true);
     }
 
     public static void DevCommands(ConsoleEventArgs args)
@@ -97,6 +100,30 @@ public class Terminal : MonoBehaviour
         }
         m_cheat = !m_cheat;
         args.Context.AddString("Dev commands: " + m_cheat);
+    }
+
+    public static void SetKey(ConsoleEventArgs args, bool on)
+    {
+        if (args.Length < 2 || ZoneSystem.instance == null) return;
+        if (on) ZoneSystem.instance.SetGlobalKey(args[1]);
+        else ZoneSystem.instance.RemoveGlobalKey(args[1]);
+        args.Context.AddString((on ? "Setting global key " : "Removing global key ") + args[1]);
+    }
+
+    // The skill's level goes up by the amount (down if it is negative), within 0 to 100.
+    public static void RaiseSkill(ConsoleEventArgs args)
+    {
+        Skills.SkillType type;
+        float amount;
+        if (args.Length < 3 || Player.m_localPlayer == null || !Enum.TryParse(args[1], true, out type)
+            || !float.TryParse(args[2], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out amount))
+        {
+            args.Context.AddString("Usage: raiseskill [skill] [amount]");
+            return;
+        }
+        Skills.Skill skill = Player.m_localPlayer.GetSkills().GetSkill(type);
+        skill.m_level = Mathf.Clamp(skill.m_level + amount, 0f, 100f);
+        args.Context.AddString("Skill increased " + type + ": " + (int)skill.m_level);
     }
 
     public static void Spawn(ConsoleEventArgs args)

@@ -218,7 +218,7 @@ namespace Host
             prefabs.AddRange(new[] { trophy, axe, boss, altar });
         }
 
-        // A bow drawn before it shoots its arrow (a projectile), and the wood arrows it takes.
+        // A bow drawn before it shoots its arrow (a projectile), and the wood arrows it takes; a grappling hook.
         private static void Archery(List<GameObject> items, List<GameObject> prefabs)
         {
             GameObject arrow = new GameObject("bow_projectile");
@@ -235,6 +235,25 @@ namespace Host
             shared.m_ammoType = "$ammo_arrows";
             items.AddRange(new[] { bow, arrows });
             prefabs.AddRange(new[] { bow, arrows });
+            // A grappling hook: its attack and its special attack each throw a hook (a networked grappling point) that
+            // catches where it hits.
+            GameObject grapple = Item("GrapplingHook", "$item_grapplinghook", 1, 1f);
+            shared = grapple.GetComponent<ItemDrop>().m_itemData.m_shared;
+            shared.m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon;
+            foreach (bool secondary in new[] { false, true })
+            {
+                GameObject hook = new GameObject(secondary ? "grapplinghook_projectile_secondary" : "grapplinghook_projectile");
+                hook.transform.SetParent(Prefabs.transform);
+                hook.AddComponent<ZNetView>();
+                hook.AddComponent<Projectile>().m_gravity = 1f;
+                hook.AddComponent<GrapplingPoint>().m_secondary = secondary;
+                Attack thrown = new Attack { m_attackProjectile = hook, m_projectileVel = 30f, m_attackStamina = 0f };
+                if (secondary) shared.m_secondaryAttack = thrown;
+                else shared.m_attack = thrown;
+                prefabs.Add(hook);
+            }
+            items.Add(grapple);
+            prefabs.Add(grapple);
         }
 
         // A step: its sound and its dust.

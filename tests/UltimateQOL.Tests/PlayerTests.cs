@@ -262,6 +262,27 @@ namespace UltimateQOL.Tests
             finally { me.m_controlledShip = null; Gone(go); }
         }
 
+        [Fact]
+        public void BoatSpeed_TheSailSetAtTheHelmPushesTheKarveByTheSetPercent()
+        {
+            Player me = Me();
+            GameObject go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Karve"), new Vector3(0f, 0f, 3f), Quaternion.identity);
+            Ship ship = go.GetComponent<Ship>();
+            try
+            {
+                using (With(Cfg.BoatKarve, 300))
+                {
+                    // Forward at the helm sets the sail to slow: a second of it takes the Karve to about 3 at 100 %, 9 at 300 %.
+                    Loaded.Use(go.GetComponentInChildren<ShipControlls>());
+                    Input.PressKey(KeyCode.W);
+                    HostSession.Frames(50);
+                    Assert.Equal(Ship.Speed.Slow, ship.GetSpeedSetting());
+                    Assert.InRange(ship.GetSpeed(), 7f, 11f);
+                }
+            }
+            finally { me.m_controlledShip = null; Gone(go); }
+        }
+
         // ---- 3. archery ----------------------------------------------------------------------
 
         [Fact]
@@ -1178,26 +1199,28 @@ namespace UltimateQOL.Tests
         public void GrappleAutoPull_SecondaryThrowPullsAtOnce_PrimaryWaits()
         {
             Player me = Me();
-            GameObject go = new GameObject("TestHook");
-            go.transform.position = me.transform.position + new Vector3(0f, 10f, 0f);
-            go.AddComponent<ZNetView>();
-            GrapplingPoint hook = go.AddComponent<GrapplingPoint>();
+            ItemDrop.ItemData hook = ObjectDB.instance.GetItemPrefab("GrapplingHook").GetComponent<ItemDrop>().m_itemData.Clone();
+            me.GetInventory().AddItem(hook);
             try
             {
+                me.EquipItem(hook);
                 using (With(Cfg.GrappleAutoPull, true))
                 {
+                    // Each throw's hook catches on the ground ahead; only the special attack's pulls the thrower.
                     me.m_body.linearVelocity = Vector3.zero;
-                    hook.Activate(me);
+                    Input.PressKey(KeyCode.Mouse0);
+                    HostSession.Frames(60);
                     Assert.Equal(Vector3.zero, me.m_body.linearVelocity);
-                    hook.m_secondary = true;
-                    hook.Activate(me);
-                    Assert.True(me.m_body.linearVelocity.y > 5f);
+                    Input.PressKey(KeyCode.Mouse2);
+                    HostSession.Frames(60);
+                    Assert.True(me.m_body.linearVelocity.magnitude > 5f);
                 }
             }
             finally
             {
                 me.m_body.linearVelocity = Vector3.zero;
-                Gone(hook);
+                me.UnequipItem(hook);
+                me.GetInventory().RemoveItem(hook);
             }
         }
 
