@@ -343,6 +343,8 @@ public class Player : Humanoid
     {
         m_lookYaw *= Quaternion.Euler(0f, mouseLook.x, 0f);
         m_lookPitch = Mathf.Clamp(m_lookPitch - mouseLook.y, -89f, 89f);
+        // The eyes look up and down with it.
+        if (m_eye != null && m_eye != transform) m_eye.localRotation = Quaternion.Euler(m_lookPitch, 0f, 0f);
     }
 
     public void FaceLookDirection()
@@ -1114,6 +1116,8 @@ public class Player : Humanoid
         if (m_teleportTimer < 2f) return;
         transform.position = m_teleportTargetPos;
         transform.rotation = m_teleportTargetRot;
+        // The look turns with the body, as the game sets the look direction on arrival.
+        m_lookYaw = m_teleportTargetRot;
         // A distant teleport (the loading screen) ends on a later update, once the target's area is loaded.
         if (m_distantTeleport && (m_teleportTimer - dt < 2f || (ZNetScene.instance != null && !ZNetScene.instance.IsAreaReady(m_teleportTargetPos)))) return;
         m_teleporting = false;

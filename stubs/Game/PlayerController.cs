@@ -16,6 +16,8 @@ public class PlayerController : MonoBehaviour
     public void FixedUpdate()
     {
         if (m_character == null || m_character != Player.m_localPlayer) return;
+        // The look turns first, so the player's step in the same frame uses what is now ahead.
+        UpdateLook();
         if (!TakeInput(false))
         {
             m_character.SetControls(Vector3.zero, false, false, false, false, false, false, false, false, false, false, false);
@@ -34,9 +36,9 @@ public class PlayerController : MonoBehaviour
     }
 
     // The mouse turns the player's look, which the body follows.
-    public void LateUpdate()
+    public void UpdateLook()
     {
-        if (m_character == null || m_character != Player.m_localPlayer || !TakeInput(true)) return;
+        if (!TakeInput(true)) return;
         Vector2 mouse = ZInput.GetMouseDelta() * m_mouseSens;
         if (m_invertMouse) mouse.y = -mouse.y;
         if (mouse == Vector2.zero) return;

@@ -112,9 +112,14 @@ public class Terminal : MonoBehaviour
         }
         int count = args.Length > 2 ? int.Parse(args[2]) : 1;
         Vector3 at = player != null ? player.transform.position + player.transform.forward * 2f + Vector3.up : Vector3.zero;
+        // What is spawned falls onto the ground or what stands under it (nothing falls by itself here); with nothing
+        // under it, it stands where the player does.
+        RaycastHit ground;
+        if (Physics.Raycast(at, Vector3.down, out ground, 1000f, LayerMask.GetMask("Default", "static_solid", "terrain", "piece", "vehicle"), QueryTriggerInteraction.Ignore)) at = ground.point;
+        else if (player != null) at.y = player.transform.position.y;
         for (int i = 0; i < count; i++)
         {
-            UnityEngine.Object.Instantiate(prefab, at + Vector3.up * i, Quaternion.identity);
+            UnityEngine.Object.Instantiate(prefab, at, Quaternion.identity);
         }
         args.Context.AddString("Spawning object " + args[1]);
     }

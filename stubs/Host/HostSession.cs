@@ -247,9 +247,10 @@ namespace Host
         }
 
         // The parts of the player's body: what it shows in its hands and on its back, its steps, its physics body, the
-        // grave it leaves.
+        // grave it leaves, its eyes (the head, where the camera and the aim start).
         private static void PlayerParts(GameObject player)
         {
+            player.GetComponent<Player>().m_eye = Part("Eye", player, new Vector3(0f, 1.6f, 0f)).transform;
             player.AddComponent<VisEquipment>();
             player.AddComponent<FootStep>().m_effects.Add(Steps());
             player.AddComponent<Rigidbody>();
@@ -425,16 +426,39 @@ namespace Host
             if (global::Console.instance != null) global::Console.instance.TryRunCommand(line);
         }
 
-        // A mouse click on what shows this text: a control of the panels drawn each frame, or a window's button
-        // (by the label on it).
+        // A mouse click on what shows this text: a window's button (by the label on it), or a control of the panels
+        // drawn each frame, in the first frame that draws it (within a second, for a window that is opening).
         public static void Press(string text)
         {
-            GuiLog.Press(text);
-            foreach (UnityEngine.UI.Button button in UnityEngine.Object.FindObjectsByType<UnityEngine.UI.Button>(FindObjectsSortMode.None))
+            for (int i = 0; i < 50; i++)
             {
-                TMPro.TMP_Text label = button.GetComponentInChildren<TMPro.TMP_Text>();
-                if (button.gameObject.activeInHierarchy && label != null && label.text == text) { button.onClick.Invoke(); return; }
+                foreach (UnityEngine.UI.Button button in UnityEngine.Object.FindObjectsByType<UnityEngine.UI.Button>(FindObjectsSortMode.None))
+                {
+                    TMPro.TMP_Text label = button.GetComponentInChildren<TMPro.TMP_Text>();
+                    if (button.gameObject.activeInHierarchy && label != null && label.text == text) { button.onClick.Invoke(); return; }
+                }
+                GuiLog.Press(text);
+                Frames(1);
+                if (!GuiLog.Waiting(text)) return;
             }
+        }
+
+        // The mouse moved by DX DY for a frame: the look turns (degrees, right and up).
+        public static void Look(float x, float y)
+        {
+            ZInput.m_mouseDelta = new Vector2(x, y);
+            try { Frames(1); }
+            finally { ZInput.m_mouseDelta = Vector2.zero; }
+        }
+
+        // The mouse wheel turned this many notches (up; negative down) for a frame: the game's wheel axis, and a scroll
+        // event for the panel at the pointer (IMGUI counts three lines a notch, down positive).
+        public static void Wheel(float notches)
+        {
+            ZInput.m_mouseScrollWheel = notches * 0.1f;
+            GuiLog.Queue(new Event { type = EventType.ScrollWheel, delta = new Vector2(0f, -3f * notches), mousePosition = new Vector2(ZInput.pointerPosition.x, Screen.height - ZInput.pointerPosition.y) });
+            try { Frames(1); }
+            finally { ZInput.m_mouseScrollWheel = 0f; }
         }
 
         public static void Frames(int count)

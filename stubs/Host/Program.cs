@@ -1,7 +1,7 @@
 // Stand-in for the game's executable: starts a world with the plug-in loaded, then runs standard input as console
 // commands ("key NAME" presses a key for one frame, "key A+B FRAMES" keys together for longer, "pointer X Y" moves the
-// mouse pointer, "look DX DY" moves the mouse to turn, "wait SECONDS" lets game time pass; "press TEXT", "type FIELD
-// TEXT" and "screen" stand for the mouse and the eyes on the panels) and steps frames.
+// mouse pointer, "look DX DY" moves the mouse to turn, "wheel N" turns its wheel, "wait SECONDS" lets game time pass;
+// "press TEXT", "type FIELD TEXT" and "screen" stand for the mouse and the eyes on the panels) and steps frames.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -16,7 +16,7 @@ namespace Host
             string root = args.Length > 0 ? args[0] : Path.Combine(Directory.GetCurrentDirectory(), "host-data");
             string dll = Path.Combine(AppContext.BaseDirectory, "UltimateQOL.dll");
             HostSession.Start(root, dll);
-            System.Console.WriteLine("World started. Type a console command, 'key NAME', 'look DX DY', 'wait SECONDS', 'press TEXT', 'type FIELD TEXT', 'screen', or 'quit'.");
+            System.Console.WriteLine("World started. Type a console command, 'key NAME', 'look DX DY', 'wheel N', 'wait SECONDS', 'press TEXT', 'type FIELD TEXT', 'screen', or 'quit'.");
             string line;
             while ((line = System.Console.ReadLine()) != null)
             {
@@ -67,15 +67,15 @@ namespace Host
                 }
                 else if (line.StartsWith("look ", StringComparison.Ordinal))
                 {
-                    // The mouse moved by DX DY for a frame: the look turns (degrees, right and up).
                     float x, y;
-                    if (TwoNumbers(line.Substring(5), out x, out y))
-                    {
-                        ZInput.m_mouseDelta = new Vector2(x, y);
-                        HostSession.Frames(1);
-                        ZInput.m_mouseDelta = Vector2.zero;
-                    }
+                    if (TwoNumbers(line.Substring(5), out x, out y)) HostSession.Look(x, y);
                     else System.Console.WriteLine("Usage: look DX DY");
+                }
+                else if (line.StartsWith("wheel ", StringComparison.Ordinal))
+                {
+                    float notches;
+                    if (float.TryParse(line.Substring(6).Trim(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out notches)) HostSession.Wheel(notches);
+                    else System.Console.WriteLine("Usage: wheel NOTCHES");
                 }
                 else if (line.StartsWith("press ", StringComparison.Ordinal))
                 {
@@ -92,7 +92,9 @@ namespace Host
                     for (int i = 0; i < GuiLog.Controls.Count; i++)
                     {
                         Vector2 at = GuiLog.RectOf(i).center;
-                        System.Console.WriteLine("[" + GuiLog.Controls[i].Kind + "] " + GuiLog.Controls[i].Text + " @" + Mathf.RoundToInt(at.x) + "," + Mathf.RoundToInt(Screen.height - at.y));
+                        // A text field with its name, for "type FIELD TEXT".
+                        string named = GuiLog.NameOf(i) != null ? " " + GuiLog.NameOf(i) : "";
+                        System.Console.WriteLine("[" + GuiLog.Controls[i].Kind + named + "] " + GuiLog.Controls[i].Text + " @" + Mathf.RoundToInt(at.x) + "," + Mathf.RoundToInt(Screen.height - at.y));
                     }
                     // The hover text under the crosshair, as the HUD shows it.
                     GameObject hovered = Player.m_localPlayer != null ? Player.m_localPlayer.GetHoverObject() : null;

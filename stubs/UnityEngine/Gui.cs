@@ -64,8 +64,9 @@ namespace UnityEngine
         {
             bool typed = GuiLog.TakeTyped(_nextName, out string typedText);
             if (typed) text = typedText;
+            string name = _nextName;
             TextControl(typed);
-            GuiLog.Draw("TextField", text, false, position);
+            GuiLog.Draw("TextField", text, false, position, name);
             return text;
         }
 
@@ -73,8 +74,9 @@ namespace UnityEngine
         {
             bool typed = GuiLog.TakeTyped(_nextName, out string typedText);
             if (typed) text = typedText;
+            string name = _nextName;
             TextControl(typed);
-            GuiLog.Draw("TextArea", text, false, position);
+            GuiLog.Draw("TextArea", text, false, position, name);
             return text;
         }
 

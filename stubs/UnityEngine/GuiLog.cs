@@ -11,6 +11,7 @@ namespace UnityEngine
         static readonly List<string> queued = new List<string>();
         static readonly List<string> armed = new List<string>();
         static readonly List<Rect> rects = new List<Rect>();
+        static readonly List<string> names = new List<string>();
         static readonly List<int> blank = new List<int>();
         static readonly Stack<Vector2> groups = new Stack<Vector2>();
         static Vector2 origin;
@@ -39,6 +40,7 @@ namespace UnityEngine
             GUIUtility.ResetControlIds();
             Controls.Clear();
             rects.Clear();
+            names.Clear();
             blank.Clear();
             groups.Clear();
             origin = Vector2.zero;
@@ -84,6 +86,18 @@ namespace UnityEngine
             return rects[index];
         }
 
+        // The name a text control at this index of Controls was drawn under (GUI.SetNextControlName), for Type.
+        public static string NameOf(int index)
+        {
+            return names[index];
+        }
+
+        // True while a press of this text waits for its control (none drawn this frame took it).
+        public static bool Waiting(string text)
+        {
+            return armed.Contains(text) || queued.Contains(text);
+        }
+
         // Queues a press: on the next frame, the first pressable control whose text equals it answers as clicked (a
         // button drawn before its label answers to the click that the press becomes, on the frame after).
         public static void Press(string text)
@@ -94,7 +108,7 @@ namespace UnityEngine
         // Records a control; for a pressable one, true when an armed press matches its text (the press is used up).
         // A button without text (an invisible hit area over a drawn label) goes by the text of the latest
         // control drawn this frame whose centre lies inside its rect, or of a label drawn over it afterwards.
-        public static bool Draw(string kind, string text, bool pressable, Rect rect)
+        public static bool Draw(string kind, string text, bool pressable, Rect rect, string name = null)
         {
             rect.position += origin;
             if (string.IsNullOrEmpty(text) && kind == "Button")
@@ -111,6 +125,7 @@ namespace UnityEngine
             }
             Controls.Add((kind, text));
             rects.Add(rect);
+            names.Add(name);
             if (kind == "Label" && !string.IsNullOrEmpty(text) && armed.Contains(text))
             {
                 // A label over a button without text drawn before it (a row that draws its hit area first): the

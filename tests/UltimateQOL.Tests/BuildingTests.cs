@@ -189,8 +189,9 @@ namespace UltimateQOL.Tests
             Me.EquipItem(hammer);
             try
             {
-                // Aiming at a, two metres before it, the attack button repairs it.
+                // Aiming at a, two metres before it and looking down at it, the attack button repairs it.
                 Loaded.MovePlayer(at - new Vector3(0f, 0f, 2f));
+                HostSession.Look(0f, -40f);
                 wa.SetHealth(40f); wb.SetHealth(50f); wc.SetHealth(60f);
                 Loaded.Place();
                 Assert.Equal(1f, wa.GetHealthPercentage());

@@ -275,21 +275,16 @@ namespace UltimateQOL.Tests
             Give("Wood", 14);
             Give("ArrowTest", 0);
             InventoryGui gui = Choose(recipe);
-            _undo.Add(() => ZInput.m_mouseScrollWheel = 0f);
             HostSession.Frames(2);
 
             // The pointer rests on the button; three turns of the wheel ask for 4, the wood is enough for 7.
             ZInput.pointerPosition = gui.m_craftButton.transform.position;
-            ZInput.m_mouseScrollWheel = 1f;
-            HostSession.Frames(3);
-            ZInput.m_mouseScrollWheel = 0f;
+            for (int i = 0; i < 3; i++) HostSession.Wheel(1f);
             HostSession.Frames(1);
             Assert.Equal(4, gui.m_multiCraftAmount);
 
             // Ten more turns stop at what the wood pays for.
-            ZInput.m_mouseScrollWheel = 1f;
-            HostSession.Frames(10);
-            ZInput.m_mouseScrollWheel = 0f;
+            for (int i = 0; i < 10; i++) HostSession.Wheel(1f);
             HostSession.Frames(1);
             Assert.Equal(7, gui.m_multiCraftAmount);
 

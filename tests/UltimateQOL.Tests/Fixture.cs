@@ -60,6 +60,9 @@ namespace UltimateQOL.Tests
             }
             MovePlayer(UnityEngine.Vector3.zero);
             p.transform.rotation = UnityEngine.Quaternion.identity;
+            p.m_lookYaw = UnityEngine.Quaternion.identity;
+            p.m_lookPitch = 0f;
+            p.SetMouseLook(UnityEngine.Vector2.zero);
             p.SetHealth(p.GetMaxHealth());
             p.m_stamina = p.m_maxStamina;
             p.GetInventory().RemoveAll();
@@ -85,20 +88,21 @@ namespace UltimateQOL.Tests
             if (view != null && view.IsValid()) view.GetZDO().SetPosition(at);
         }
 
-        // Turns the local player to face a point, as the mouse does, for a frame: the game's hover finds what stands there.
+        // Turns the local player to face a point with the mouse, for a frame: the game's hover finds what stands there.
         internal static void Face(UnityEngine.Vector3 at)
         {
-            UnityEngine.Vector3 to = at - Player.m_localPlayer.transform.position;
-            Player.m_localPlayer.transform.rotation = UnityEngine.Quaternion.LookRotation(new UnityEngine.Vector3(to.x, 0f, to.z));
-            HostSession.Frames(1);
+            Player p = Player.m_localPlayer;
+            UnityEngine.Vector3 to = at - p.transform.position;
+            float yaw = UnityEngine.Quaternion.LookRotation(new UnityEngine.Vector3(to.x, 0f, to.z)).eulerAngles.y;
+            HostSession.Look(UnityEngine.Mathf.DeltaAngle(p.m_lookYaw.eulerAngles.y, yaw), 0f);
         }
 
-        // Faces the thing and presses the Use key for one frame (with the alternative key for alt).
+        // Faces the thing and presses the Use key in that frame (with the alternative key for alt), then one frame more.
         internal static void Use(UnityEngine.Component thing, bool alt = false)
         {
-            Face(thing.transform.position);
             UnityEngine.Input.PressKey(UnityEngine.KeyCode.E);
             if (alt) UnityEngine.Input.PressKey(UnityEngine.KeyCode.LeftShift);
+            Face(thing.transform.position);
             HostSession.Frames(1);
         }
 

@@ -649,7 +649,7 @@ namespace UltimateQOL.Tests
             GameObject prefab = Prefab("Cart_dismantle_test", typeof(Piece), typeof(Vagon), typeof(BoxCollider));
             prefab.GetComponent<Piece>().m_canBeRemoved = false;
             prefab.layer = LayerMask.NameToLayer("vehicle");
-            // The cart before the player, the hammer in hand; the remove button (middle mouse) aims at the cart.
+            // The cart before the player, the hammer in hand; the remove button (middle mouse) aims at the cart, looked down at.
             GameObject cartGo = UnityEngine.Object.Instantiate(prefab, me.transform.position + new Vector3(0f, 0f, 3f), Quaternion.identity);
             Piece cart = cartGo.GetComponent<Piece>();
             GameObject bench = null;
@@ -658,6 +658,7 @@ namespace UltimateQOL.Tests
             // Hotbar key 1 takes the hammer from the first cell.
             Input.PressKey(KeyCode.Alpha1);
             HostSession.Frames(1);
+            HostSession.Look(0f, -30f);
             void Remove() { Input.PressKey(KeyCode.Mouse2); HostSession.Frames(2); }
             try
             {

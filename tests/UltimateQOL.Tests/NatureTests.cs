@@ -86,14 +86,13 @@ namespace UltimateQOL.Tests
             Known(p);
         }
 
-        // Places a prefab two metres ahead of the player, as the console's spawn does, and returns its component.
+        // Spawns a prefab two metres ahead of the player with the console's spawn and returns its component.
         private static T Spawn<T>(string prefab) where T : Component
         {
-            Player player = Player.m_localPlayer;
-            Vector3 at = (player != null ? player.transform.position : Vector3.zero) + new Vector3(0f, 1f, 2f);
-            GameObject go = UnityEngine.Object.Instantiate(Prefab(prefab), at, Quaternion.identity);
+            List<T> before = new List<T>(UnityEngine.Object.FindObjectsByType<T>(FindObjectsSortMode.None));
+            HostSession.Command("spawn " + prefab);
             HostSession.Frames(1);
-            return go.GetComponent<T>();
+            return Array.Find(UnityEngine.Object.FindObjectsByType<T>(FindObjectsSortMode.None), t => !before.Contains(t));
         }
 
         // Steps frames of the given length.
@@ -412,9 +411,10 @@ namespace UltimateQOL.Tests
                 p.AddComponent<BoxCollider>();
                 Known(p);
             }
-            // The game's camera, 4 m behind the player, looks at it.
+            // The game's camera, 4 m behind the player's eyes, looks down at it from a metre away.
             Pickable flower = Spawn<Pickable>("Pickable_Dandelion");
-            Loaded.MovePlayer(flower.transform.position - new Vector3(0f, 0f, 2f));
+            Loaded.MovePlayer(flower.transform.position - new Vector3(0f, 0f, 1f));
+            HostSession.Look(0f, -40f);
             try
             {
                 Set(Cfg.RemoveNaturalPlants, true);
@@ -426,7 +426,7 @@ namespace UltimateQOL.Tests
 
                 // A plant not on the list stays.
                 Pickable branch = Spawn<Pickable>("Pickable_Branch");
-                Loaded.MovePlayer(branch.transform.position - new Vector3(0f, 0f, 2f));
+                Loaded.MovePlayer(branch.transform.position - new Vector3(0f, 0f, 1f));
                 Seconds(1f, 0.5f);
                 Input.PressKey(KeyCode.Delete);
                 HostSession.Frames(2);

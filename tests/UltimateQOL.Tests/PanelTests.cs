@@ -78,7 +78,7 @@ namespace UltimateQOL.Tests
 
         private static void Click(string text)
         {
-            GuiLog.Press(text);
+            HostSession.Press(text);
             HostSession.Frames(2);
         }
 

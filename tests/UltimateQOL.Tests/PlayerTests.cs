@@ -593,7 +593,7 @@ namespace UltimateQOL.Tests
                     HostSession.Frames(1);
                     Assert.True(PlayerView.InFp);
                     Assert.True(me.AlwaysRotateCamera());
-                    Assert.Equal(me.transform.position, gc.transform.position);
+                    Assert.Equal(me.m_eye.position, gc.transform.position);
                 }
                 HostSession.Frames(2);
                 Assert.False(PlayerView.InFp);
