@@ -11,7 +11,10 @@ public class EnemyHud : MonoBehaviour
         public GameObject m_gui;
         public RectTransform m_level2;
         public RectTransform m_level3;
+        public GuiBar m_healthFast;
+        public GuiBar m_healthFastFriendly;
         public GuiBar m_healthSlow;
+        public TMPro.TextMeshProUGUI m_healthText;
         public float m_hoverTimer;
     }
 
@@ -65,12 +68,24 @@ public class EnemyHud : MonoBehaviour
         Transform l3 = data.m_gui.transform.Find("level_3");
         data.m_level2 = l2 as RectTransform;
         data.m_level3 = l3 as RectTransform;
-        data.m_healthSlow = data.m_gui.GetComponentInChildren<GuiBar>();
+        data.m_healthFast = Part<GuiBar>(data.m_gui, "Health/health_fast");
+        data.m_healthFastFriendly = Part<GuiBar>(data.m_gui, "Health/health_fast_friendly");
+        data.m_healthSlow = Part<GuiBar>(data.m_gui, "Health/health_slow");
+        data.m_healthText = Part<TMPro.TextMeshProUGUI>(data.m_gui, "Health/HealthText");
         m_huds.Add(c, data);
     }
 
+    private static T Part<T>(GameObject gui, string path) where T : Component
+    {
+        Transform part = gui.transform.Find(path);
+        return part != null ? part.GetComponent<T>() : null;
+    }
+
+    // Each plate stands over its creature's head where the main camera shows it (hidden off the screen), with its bars
+    // and health number.
     public void UpdateHuds(Player player, float dt)
     {
+        Camera camera = Utils.GetMainCamera();
         List<Character> gone = new List<Character>();
         foreach (KeyValuePair<Character, HudData> kv in m_huds)
         {
@@ -79,7 +94,19 @@ public class EnemyHud : MonoBehaviour
                 gone.Add(kv.Key);
                 continue;
             }
-            if (kv.Value.m_healthSlow != null) kv.Value.m_healthSlow.SetValue(kv.Key.GetHealthPercentage());
+            HudData hud = kv.Value;
+            if (camera != null)
+            {
+                Vector3 at = Utils.WorldToScreenPointScaled(camera, kv.Key.transform.position + Vector3.up * (kv.Key.GetHeight() + 0.3f));
+                bool shown = at.z > 0f && at.x >= 0f && at.x <= Screen.width && at.y >= 0f && at.y <= Screen.height;
+                hud.m_gui.SetActive(shown);
+                if (shown) hud.m_gui.transform.position = at;
+            }
+            float health = kv.Key.GetHealthPercentage();
+            if (hud.m_healthFast != null) hud.m_healthFast.SetValue(health);
+            if (hud.m_healthFastFriendly != null) hud.m_healthFastFriendly.SetValue(health);
+            if (hud.m_healthSlow != null) hud.m_healthSlow.SetValue(health);
+            if (hud.m_healthText != null) hud.m_healthText.text = Mathf.CeilToInt(kv.Key.GetHealth()).ToString();
         }
         foreach (Character c in gone)
         {

@@ -248,10 +248,12 @@ public class Game : MonoBehaviour
         return true;
     }
 
-    /// <summary>Pairs each unpaired portal with the other one of the same tag.</summary>
+    /// <summary>Pairs each unpaired portal with the other one of the same tag; one without a valid network view
+    /// (destroyed in this frame, the placement ghost) is left out.</summary>
     public void ConnectPortals()
     {
         List<TeleportWorld> portals = new List<TeleportWorld>(FindObjectsByType<TeleportWorld>(FindObjectsSortMode.None));
+        portals.RemoveAll(p => p.m_nview == null || !p.m_nview.IsValid());
         foreach (TeleportWorld a in portals)
         {
             if (a.HaveTarget()) continue;

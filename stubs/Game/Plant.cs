@@ -2,7 +2,7 @@
 using System;
 using UnityEngine;
 
-public class Plant : MonoBehaviour
+public class Plant : MonoBehaviour, Hoverable
 {
     public enum Status
     {
@@ -45,9 +45,15 @@ public class Plant : MonoBehaviour
         SUpdate(Time.time);
     }
 
+    // The name and the growth status, as "( $piece_plant_healthy )" (the status's tokens are its names in lower case).
     public string GetHoverText()
     {
-        return m_name;
+        return Localization.instance.Localize(m_name + " ( $piece_plant_" + m_status.ToString().ToLowerInvariant() + " )");
+    }
+
+    public string GetHoverName()
+    {
+        return Localization.instance.Localize(m_name);
     }
 
     public Status GetStatus()

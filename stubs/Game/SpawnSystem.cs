@@ -19,6 +19,8 @@ public class SpawnSystem : MonoBehaviour
 
     public List<SpawnSystemList> m_spawnLists = new List<SpawnSystemList>();
     public float m_timer;
+    // When each entry last had its turn (the game keeps these in the zone's ZDO).
+    public Dictionary<SpawnData, System.DateTime> m_spawnTimes = new Dictionary<SpawnData, System.DateTime>();
 
     public void Awake()
     {
@@ -32,20 +34,30 @@ public class SpawnSystem : MonoBehaviour
         UpdateSpawning();
     }
 
-    // Each entry spawns near the local player while fewer than its maximum are around and its chance comes up.
+    // Each entry, at its time of day, has a turn for every spawn interval passed since its last (at most its maximum):
+    // it spawns near the local player while fewer than its maximum are around and its chance comes up.
     public void UpdateSpawning()
     {
         Player player = Player.m_localPlayer;
-        if (player == null) return;
+        if (player == null || ZNet.instance == null) return;
+        System.DateTime now = ZNet.instance.GetTime();
         foreach (SpawnSystemList list in m_spawnLists)
         {
             foreach (SpawnData critter in list.m_spawners)
             {
                 if (!critter.m_enabled || critter.m_prefab == null) continue;
-                if (GetNrOfInstances(critter.m_prefab, player.transform.position, 40f, false, false) >= critter.m_maxSpawned) continue;
-                if (Random.Range(0f, 100f) > critter.m_spawnChance) continue;
-                Vector3 spawnPoint = player.transform.position + Quaternion.Euler(0f, Random.Range(0f, 360f), 0f) * Vector3.forward * critter.m_spawnDistance;
-                if (IsSpawnPointGood(critter, ref spawnPoint)) Spawn(critter, spawnPoint, false);
+                if ((!critter.m_spawnAtDay && EnvMan.IsDay()) || (!critter.m_spawnAtNight && EnvMan.IsNight())) continue;
+                System.DateTime last;
+                m_spawnTimes.TryGetValue(critter, out last);
+                int turns = Mathf.Min(critter.m_maxSpawned, (int)((now - last).TotalSeconds / critter.m_spawnInterval));
+                if (turns > 0) m_spawnTimes[critter] = now;
+                for (int i = 0; i < turns; i++)
+                {
+                    if (GetNrOfInstances(critter.m_prefab, player.transform.position, 40f, false, false) >= critter.m_maxSpawned) continue;
+                    if (Random.Range(0f, 100f) > critter.m_spawnChance) continue;
+                    Vector3 spawnPoint = player.transform.position + Quaternion.Euler(0f, Random.Range(0f, 360f), 0f) * Vector3.forward * critter.m_spawnDistance;
+                    if (IsSpawnPointGood(critter, ref spawnPoint)) Spawn(critter, spawnPoint, false);
+                }
             }
         }
     }

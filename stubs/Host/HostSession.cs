@@ -721,13 +721,16 @@ namespace Host
             camera.AddComponent<GameCamera>();
         }
 
-        // An enemy plate: its health bar, and the game's star rows of level 2 (one star) and level 3 (two).
+        // An enemy plate: its health bars (slow, fast, a friend's fast) and number, and the game's star rows of level 2
+        // (one star) and level 3 (two).
         private static GameObject Plate(string name)
         {
             RectTransform plate = Rect(name, Prefabs.transform);
             RectTransform health = Rect("Health", plate);
             health.sizeDelta = new Vector2(100f, 8f);
-            Rect("health_slow", health).gameObject.AddComponent<GuiBar>();
+            foreach (string bar in new[] { "health_slow", "health_fast", "health_fast_friendly" })
+                Rect(bar, health).gameObject.AddComponent<GuiBar>();
+            Text("HealthText", health);
             Rect("star", Rect("level_2", plate));
             RectTransform level3 = Rect("level_3", plate);
             for (int i = 0; i < 2; i++) Rect("star", level3).localPosition = new Vector3(-10f + 20f * i, 0f, 0f);

@@ -1,5 +1,7 @@
 // Stand-in for UnityEngine.Debug and LogType: log lines go to the console and to Application.logMessageReceived.
 using System;
+using System.Diagnostics;
+using System.Text;
 
 namespace UnityEngine
 {
@@ -28,8 +30,24 @@ namespace UnityEngine
             string text = message != null ? message.ToString() : "Null";
             string prefix = type == LogType.Log ? "" : "[" + type + "] ";
             System.Console.WriteLine(prefix + text);
-            string trace = Application.GetStackTraceLogType(type) == StackTraceLogType.None ? "" : Environment.StackTrace;
+            string trace = Application.GetStackTraceLogType(type) == StackTraceLogType.None ? "" : ScriptTrace();
             Application.RaiseLog(text, trace, type);
+        }
+
+        // The call chain as the engine writes it, one "Type:Method (Args)" line a frame, from the logging call on.
+        private static string ScriptTrace()
+        {
+            StringBuilder sb = new StringBuilder();
+            foreach (StackFrame frame in new StackTrace(2).GetFrames())
+            {
+                System.Reflection.MethodBase m = frame.GetMethod();
+                if (m == null) continue;
+                sb.Append(m.DeclaringType != null ? m.DeclaringType.FullName + ":" : "").Append(m.Name).Append(" (");
+                System.Reflection.ParameterInfo[] args = m.GetParameters();
+                for (int i = 0; i < args.Length; i++) sb.Append(i > 0 ? "," : "").Append(args[i].ParameterType.FullName);
+                sb.Append(")\n");
+            }
+            return sb.ToString();
         }
     }
 }

@@ -35,7 +35,12 @@ namespace UnityEngine
         public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
         {
             Vector3 f = forward.normalized;
-            if (f.sqrMagnitude < 1E-10f) return identity;
+            if (f.sqrMagnitude < 1E-10f)
+            {
+                // The engine says so in its log.
+                Debug.Log("Look rotation viewing vector is zero");
+                return identity;
+            }
             Vector3 r = Vector3.Cross(upwards, f);
             if (r.sqrMagnitude < 1E-10f) r = Vector3.Cross(Math.Abs(f.y) < 0.99f ? Vector3.up : Vector3.right, f);
             r = r.normalized;

@@ -799,6 +799,33 @@ namespace UltimateQOL.Tests
             }
         }
 
+        [Fact]
+        public void AnEnemysHealthNumbersStandOnItsBarOverTheCreatureWhereTheCameraSeesIt()
+        {
+            Player me = Me();
+            GameObject boar = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Boar"), me.transform.position + new Vector3(3f, 0f, 8f), Quaternion.identity);
+            Character c = boar.GetComponent<Character>();
+            c.SetHealth(c.GetMaxHealth() / 2f);
+            using (With(Cfg.HudEnemyHealth, true, Cfg.PoEnemyHp, false))
+            {
+                try
+                {
+                    HostSession.Frames(3);
+                    int label = GuiLog.Controls.FindLastIndex(l => l.Text == Mathf.CeilToInt(c.GetHealth()) + " / " + Mathf.CeilToInt(c.GetMaxHealth()) + "  (50%)");
+                    Assert.True(label >= 0);
+                    // The boar stands ahead and to the right: its numbers right of the screen's middle, above it.
+                    Vector2 at = GuiLog.RectOf(label).center;
+                    Assert.InRange(at.x, Screen.width / 2f + 100f, Screen.width);
+                    Assert.InRange(at.y, 0f, Screen.height / 2f);
+                }
+                finally
+                {
+                    ZNetScene.instance.Destroy(boar);
+                    HostSession.Frames(1);
+                }
+            }
+        }
+
         // ---- 13: dungeon room counts ---------------------------------------------------------------------
 
         [Fact]

@@ -991,5 +991,22 @@ namespace UltimateQOL.Tests
             Set(Cfg.MmOn, true);
             Assert.False(ModTexts.Send("../English", new Dictionary<string, ModText>(), false));
         }
+
+        // Two places that turn something towards no direction, as a game part or another mod may.
+        private static Quaternion AimAtNothing() { return Quaternion.LookRotation(Vector3.zero); }
+        private static Quaternion AimAtNothingAgain() { return Quaternion.LookRotation(Vector3.zero, Vector3.up); }
+
+        [Fact]
+        public void LookTrace_NamesEachCallerOfTheEnginesZeroLookWarningOnce_UntilTurnedOff()
+        {
+            string on = LogOf(() => { HostSession.Command(Plugin.LookTraceCommand); AimAtNothing(); AimAtNothing(); AimAtNothingAgain(); });
+            string off = LogOf(() => { HostSession.Command(Plugin.LookTraceCommand); AimAtNothing(); });
+            Assert.Equal(3, on.Split("Look rotation viewing vector is zero").Length - 1);
+            Assert.Equal(2, on.Split("Look trace: a zero direction comes from").Length - 1);
+            Assert.Contains("CoreTests:AimAtNothing (", on);
+            Assert.Contains("CoreTests:AimAtNothingAgain (", on);
+            Assert.Contains("Look rotation viewing vector is zero", off);
+            Assert.DoesNotContain("comes from", off);
+        }
     }
 }

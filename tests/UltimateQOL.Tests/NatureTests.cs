@@ -372,29 +372,59 @@ namespace UltimateQOL.Tests
         public void SerpentSpawns_ScaledAndByDay_OriginalsBackAtDefault()
         {
             GameObject serpent = new GameObject("Serpent");
+            serpent.transform.SetParent(HostSession.Prefabs.transform);
+            serpent.AddComponent<Character>();
             GameObject zone = new GameObject("SpawnSystem_test");
             zone.SetActive(false);
             SpawnSystemList list = zone.AddComponent<SpawnSystemList>();
-            SpawnSystem.SpawnData data = new SpawnSystem.SpawnData { m_prefab = serpent, m_spawnChance = 5f, m_spawnInterval = 1000f, m_maxSpawned = 1, m_spawnAtDay = false };
+            SpawnSystem.SpawnData data = new SpawnSystem.SpawnData { m_prefab = serpent, m_spawnChance = 10f, m_spawnInterval = 1000f, m_maxSpawned = 1, m_spawnAtDay = false };
             list.m_spawners.Add(data);
             zone.AddComponent<SpawnSystem>().m_spawnLists.Add(list);
+            float step = Time.frameStep;
+            Time.frameStep = 1f;
             try
             {
                 zone.SetActive(true);
-                Set(Cfg.SerpentSpawnPercent, 300);
+                // Midday, well before the evening.
+                while (EnvMan.instance.GetDayFraction() < 0.3f || EnvMan.instance.GetDayFraction() > 0.6f) ZNet.instance.m_netTime += 60.0;
+                Set(Cfg.SerpentSpawnPercent, 1000);
+                Assert.Equal(100f, data.m_spawnChance);
+                Assert.Equal(100f, data.m_spawnInterval);
+                Assert.Equal(10, data.m_maxSpawned);
+                // The world's spawning: no serpent by day until they may come by day, then its maximum at once.
+                HostSession.Frames(5);
+                Assert.Empty(Serpents());
                 Set(Cfg.SerpentsByDay, true);
-                Assert.Equal(15f, data.m_spawnChance);
-                Assert.Equal(1000f / 3f, data.m_spawnInterval, 2);
-                Assert.Equal(3, data.m_maxSpawned);
                 Assert.True(data.m_spawnAtDay);
+                HostSession.Frames(5);
+                Assert.Equal(10, Serpents().Count);
+                // The next comes once the shortened interval has passed.
+                Loaded.Gone(Serpents().ToArray());
+                HostSession.Frames(5);
+                Assert.Empty(Serpents());
+                ZNet.instance.m_netTime += 100.0;
+                HostSession.Frames(5);
+                Assert.Single(Serpents());
 
                 RestoreNow();
-                Assert.Equal(5f, data.m_spawnChance);
+                Assert.Equal(10f, data.m_spawnChance);
                 Assert.Equal(1000f, data.m_spawnInterval);
                 Assert.Equal(1, data.m_maxSpawned);
                 Assert.False(data.m_spawnAtDay);
             }
-            finally { UnityEngine.Object.Destroy(zone); UnityEngine.Object.Destroy(serpent); HostSession.Frames(1); }
+            finally
+            {
+                Time.frameStep = step;
+                Loaded.Gone(Serpents().ToArray());
+                UnityEngine.Object.Destroy(zone);
+                UnityEngine.Object.Destroy(serpent);
+                HostSession.Frames(1);
+            }
+        }
+
+        private static List<Character> Serpents()
+        {
+            return Character.GetAllCharacters().FindAll(c => c != null && c.name.StartsWith("Serpent(", StringComparison.Ordinal));
         }
 
         // ---- 16: remove natural plants -------------------------------------------------------------

@@ -515,6 +515,7 @@ namespace UltimateQOL.Tests
                 sapling.GetComponent<Plant>().m_grownPrefabs = new[] { p };
                 sapling.GetComponent<Plant>().m_growRadius = 0.5f;
                 sapling.GetComponent<Plant>().m_biome = Heightmap.Biome.Meadows;
+                sapling.GetComponent<Plant>().m_growTime = 3000f;
                 sapling.GetComponent<Piece>().m_resources = new[] { new Piece.Requirement { m_resItem = seeds.GetComponent<ItemDrop>(), m_amount = 1 } };
             }
             // Meadows ground under all the crops.
@@ -554,6 +555,11 @@ namespace UltimateQOL.Tests
                 Assert.Equal(30f, planted.transform.position.x, 2);
                 Assert.Equal(0, player.GetInventory().CountItems("$item_turnipseedsx"));
                 Assert.Contains(Translation.T("fmu_msg_harvest_replant", 1, 1), MessageHud.instance.m_shown);
+                // With the growth timer on, the young plant's hover tells when it is grown.
+                Set(Cfg.ShowGrowTimer, true);
+                HostSession.Frames(1);
+                Assert.Same(planted.gameObject, player.GetHoverObject());
+                Assert.EndsWith("\n" + Translation.T("fmu_ready_in", "50:00"), planted.GetHoverText());
             }
             finally
             {

@@ -746,11 +746,12 @@ namespace UltimateQOL.Tests
             GameObject boar = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Boar"), new Vector3(2f, 0f, -2f), Quaternion.identity);
             _made.Add(boar);
             HostSession.Frames(3);
-            Transform shown = hud.m_huds[boar.GetComponent<Character>()].m_healthSlow.transform;
-            Assert.Equal(Vector3.zero, shown.localScale);
+            EnemyHud.HudData plate = hud.m_huds[boar.GetComponent<Character>()];
+            Component[] parts = { plate.m_healthFast, plate.m_healthFastFriendly, plate.m_healthSlow, plate.m_healthText };
+            foreach (Component part in parts) Assert.Equal(Vector3.zero, part.transform.localScale);
             Cfg.HudHideEnemyBars.Entry.BoxedValue = false;
             HostSession.Frames(2);
-            Assert.Equal(Vector3.one, shown.localScale);
+            foreach (Component part in parts) Assert.Equal(Vector3.one, part.transform.localScale);
         }
 
         [Fact]
