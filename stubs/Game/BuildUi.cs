@@ -13,11 +13,13 @@ public class BuildUi : MonoBehaviour
     public void Update()
     {
         if (!gameObject.activeInHierarchy || Hud.instance == null) return;
-        // The button under the pointer is hovered; a click (the attack button) chooses its piece.
+        // The button under the pointer is hovered; a click (the attack button) chooses its piece, a right-click goes to
+        // the Hud.
         m_currentHoveredPieceButton = m_pieceButtons.Find(button => button != null && UnderPointer(button.transform as RectTransform));
         if (m_currentHoveredPieceButton != null && ZInput.GetButtonDown("Attack") && Player.m_localPlayer != null)
             Player.m_localPlayer.SetSelectedPiece(m_currentHoveredPieceButton.Piece);
         Hud.instance.m_hoveredPiece = m_currentHoveredPieceButton != null ? m_currentHoveredPieceButton.Piece : null;
+        if (m_currentHoveredPieceButton != null && ZInput.GetMouseButtonDown(1)) Hud.instance.OnRightClickPiece();
     }
 
     public void OpenBuildMenu()

@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public class CookingStation : MonoBehaviour
+public class CookingStation : MonoBehaviour, Hoverable, Interactable
 {
     [Serializable]
     public class ItemConversion
@@ -188,6 +188,26 @@ public class CookingStation : MonoBehaviour
         user.GetInventory().RemoveOneItem(item);
         m_nview.InvokeRPC("RPC_AddItem", name);
         return true;
+    }
+
+    public bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        return !hold && OnInteract(user);
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item)
+    {
+        return OnUseItem(user, item);
+    }
+
+    public string GetHoverText()
+    {
+        return HoverText();
+    }
+
+    public string GetHoverName()
+    {
+        return m_name;
     }
 
     public bool OnAddFuelSwitch(Switch sw, Humanoid user, ItemDrop.ItemData item)

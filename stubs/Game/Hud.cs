@@ -60,12 +60,13 @@ public class Hud : MonoBehaviour
         UpdateStatusEffects(m_tempStatusEffects);
     }
 
-    // In build mode the build menu button opens and closes the build menu; out of build mode it is closed.
+    // In build mode the build menu button opens and closes the build menu (on a piece's button it is that button's
+    // right-click); out of build mode it is closed.
     public void UpdateBuild(Player player)
     {
         if (m_buildUi == null) return;
         bool open = m_buildUi.gameObject.activeSelf;
-        if (open && (!player.InPlaceMode() || ZInput.GetButtonDown("BuildMenu"))) m_buildUi.gameObject.SetActive(false);
+        if (open && (!player.InPlaceMode() || ZInput.GetButtonDown("BuildMenu") && m_buildUi.m_currentHoveredPieceButton == null)) m_buildUi.gameObject.SetActive(false);
         else if (!open && player.InPlaceMode() && ZInput.GetButtonDown("BuildMenu")) m_buildUi.OpenBuildMenu();
     }
 

@@ -133,10 +133,12 @@ public class Minimap : MonoBehaviour
             m_exploreTimer = 0f;
             Explore(Player.m_localPlayer.transform.position, m_exploreRadius);
         }
-        // The map key opens and shuts the large map; on it the mouse buttons click, ping and remove a pin.
+        // The map key opens and shuts the large map; on it the pointer is the map's cursor, and the mouse buttons
+        // click, ping and remove a pin there.
         if (ZInput.GetButtonDown("Map") && !InTextInput()) SetMapMode(m_mode == MapMode.Small ? MapMode.Large : MapMode.Small);
         else if (m_mode == MapMode.Large)
         {
+            m_mapCursorPos = ScreenToWorldPoint(ZInput.pointerPosition);
             if (ZInput.GetMouseButtonDown(0)) OnMapLeftClick();
             if (ZInput.GetMouseButtonDown(2)) OnMapMiddleClick();
             if (ZInput.GetMouseButtonDown(1)) RemovePin(ScreenToWorldPoint(ZInput.pointerPosition), PinInteractRadius);
@@ -168,9 +170,15 @@ public class Minimap : MonoBehaviour
         m_mapCursorPos = point;
     }
 
+    // The world point shown at this screen point of the large map's image, which shows the uvRect part of the map.
     public Vector3 ScreenToWorldPoint(Vector3 mousePos)
     {
-        return m_mapCursorPos;
+        Vector3[] corners = new Vector3[4];
+        ((RectTransform)m_mapImageLarge.transform).GetWorldCorners(corners);
+        Rect uv = m_mapImageLarge.uvRect;
+        float u = uv.xMin + uv.width * (mousePos.x - corners[0].x) / (corners[2].x - corners[0].x);
+        float v = uv.yMin + uv.height * (mousePos.y - corners[0].y) / (corners[2].y - corners[0].y);
+        return new Vector3((u - 0.5f) * m_textureSize * m_pixelSize, 0f, (v - 0.5f) * m_textureSize * m_pixelSize);
     }
 
     public Sprite GetSprite(PinType type)

@@ -734,9 +734,16 @@ public class Player : Humanoid
         m_knownRecipes.Add(piece.m_name);
     }
 
+    // A new material teaches each recipe whose materials are all known now.
     public void AddKnownItem(ItemDrop.ItemData item)
     {
-        m_knownMaterial.Add(item.m_shared.m_name);
+        if (!m_knownMaterial.Add(item.m_shared.m_name) || ObjectDB.instance == null) return;
+        foreach (Recipe recipe in ObjectDB.instance.m_recipes)
+        {
+            if (recipe.m_enabled && recipe.m_item != null && !m_knownRecipes.Contains(recipe.m_item.m_itemData.m_shared.m_name)
+                && Array.TrueForAll(recipe.m_resources, r => r.m_resItem == null || m_knownMaterial.Contains(r.m_resItem.m_itemData.m_shared.m_name)))
+                AddKnownRecipe(recipe);
+        }
     }
 
     public CraftingStation GetCurrentCraftingStation()

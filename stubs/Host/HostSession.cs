@@ -75,6 +75,7 @@ namespace Host
             ObjectDB db = Main.AddComponent<ObjectDB>();
             db.m_items.AddRange(items);
             db.m_recipes.Add(ClubRecipe(items));
+            db.m_recipes.Add(HammerRecipe(items));
             Main.AddComponent<ZoneSystem>();
             Main.AddComponent<EnvMan>();
             Main.AddComponent<Game>();
@@ -585,7 +586,7 @@ namespace Host
         }
 
         // A charcoal kiln turning wood into coal (added to the items, with a club), a station the plug-in fills from chests;
-        // a fire pit.
+        // a fire pit; a cooking station.
         private static List<GameObject> Workshop(List<GameObject> items)
         {
             GameObject coal = Item("Coal", "$item_coal", 50, 2f), club = Item("Club", "$item_club", 1, 2f);
@@ -611,7 +612,14 @@ namespace Host
             fire.m_fuelItem = items[0].GetComponent<ItemDrop>();
             fire.m_startFuel = 0f;
             fire.m_secPerFuel = 60f;
-            return new List<GameObject> { coal, club, kiln, pit };
+            // A cooking station: raw meat on its slot turns to cooked meat over a fire.
+            GameObject cooked = Item("CookedMeat", "$item_meat_cooked", 20, 0.5f), grill = Piece("piece_cookingstation", "$piece_cookingstation");
+            items.Add(cooked);
+            CookingStation station = grill.AddComponent<CookingStation>();
+            station.m_name = "$piece_cookingstation";
+            station.m_slots = new[] { Part("slot0", grill, new Vector3(0f, 0.5f, 0f)).transform };
+            station.m_conversion.Add(new CookingStation.ItemConversion { m_from = items.Find(i => i.name == "RawMeat").GetComponent<ItemDrop>(), m_to = cooked.GetComponent<ItemDrop>() });
+            return new List<GameObject> { coal, club, kiln, pit, cooked, grill };
         }
 
         // A club of five wood, crafted by hand (no station): one recipe in the crafting panel's list.
@@ -622,6 +630,20 @@ namespace Host
             recipe.name = "Recipe_Club";
             recipe.m_item = club.GetComponent<ItemDrop>();
             recipe.m_resources = new[] { new Piece.Requirement { m_resItem = items[0].GetComponent<ItemDrop>(), m_amount = 5 } };
+            return recipe;
+        }
+
+        // A hammer of three wood and two stone, by hand: the list's second row.
+        private static Recipe HammerRecipe(List<GameObject> items)
+        {
+            Recipe recipe = ScriptableObject.CreateInstance<Recipe>();
+            recipe.name = "Recipe_Hammer";
+            recipe.m_item = items[4].GetComponent<ItemDrop>();
+            recipe.m_resources = new[]
+            {
+                new Piece.Requirement { m_resItem = items[0].GetComponent<ItemDrop>(), m_amount = 3 },
+                new Piece.Requirement { m_resItem = items[1].GetComponent<ItemDrop>(), m_amount = 2 }
+            };
             return recipe;
         }
 

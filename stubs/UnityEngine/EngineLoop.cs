@@ -358,6 +358,12 @@ namespace UnityEngine
             {
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
+                    // A [NonSerialized] field is not copied: the copy gets a new one, as its initializer gives it in Unity.
+                    if (f.IsNotSerialized)
+                    {
+                        f.SetValue(target, Activator.CreateInstance(f.FieldType));
+                        continue;
+                    }
                     if (f.DeclaringType == typeof(Transform) || f.FieldType.IsPrimitive || f.FieldType.IsEnum || f.FieldType == typeof(string)) continue;
                     object v = f.GetValue(target);
                     object copy = CopyValue(v, map, depth);

@@ -17,6 +17,8 @@ namespace UnityEngine.Events
 
     public class UnityEvent : UnityEventBase
     {
+        // Not saved with the UI data: a copied event starts without the run-time listeners.
+        [System.NonSerialized]
         private readonly List<UnityAction> m_Listeners = new List<UnityAction>();
 
         // Stand-in only: a listener as saved UI data would wire it (it counts as persistent).

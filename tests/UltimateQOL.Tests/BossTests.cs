@@ -95,6 +95,45 @@ namespace UltimateQOL.Tests
             }
         }
 
+        // The cooking lock: serpent meat (the Elder's biome's) is refused by the cooking station that the player looks at
+        // and gives the number key of its cell; raw meat goes on.
+        [Fact]
+        public void TheCookingLockKeepsSerpentMeatOffTheCookingStationButNotRawMeat()
+        {
+            Player me = Me();
+            GameObject serpent = MadeItem("SerpentMeat");
+            GameObject grill = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("piece_cookingstation"), me.transform.position + new Vector3(1.5f, 0f, 0f), Quaternion.identity);
+            CookingStation station = grill.GetComponent<CookingStation>();
+            station.m_conversion.Add(new CookingStation.ItemConversion { m_from = serpent.GetComponent<ItemDrop>(), m_to = MadeItem("CookedMeat").GetComponent<ItemDrop>() });
+            using (With(Cfg.PlCook, true))
+            {
+                try
+                {
+                    int Offer(GameObject meat, string token)
+                    {
+                        ItemDrop.ItemData item = meat.GetComponent<ItemDrop>().m_itemData.Clone();
+                        item.m_dropPrefab = meat;
+                        me.GetInventory().RemoveAll();
+                        me.GetInventory().AddItem(item, new Vector2i(0, 0));
+                        Loaded.Face(grill.transform.position);
+                        Input.PressKey(KeyCode.Alpha1);
+                        HostSession.Frames(1);
+                        return me.GetInventory().CountItems(token);
+                    }
+                    Assert.Equal(1, Offer(serpent, "$item_serpentmeat"));
+                    Assert.Equal(0, Offer(MadeItem("RawMeat"), "$item_meat_raw"));
+                    station.GetSlot(0, out string onIt, out _, out _);
+                    Assert.Equal("RawMeat", onIt);
+                }
+                finally
+                {
+                    me.GetInventory().RemoveAll();
+                    ZNetScene.instance.Destroy(grill);
+                    HostSession.Frames(1);
+                }
+            }
+        }
+
         // ---- 17: join and leave lines -------------------------------------------------------------
 
         [Fact]

@@ -352,7 +352,10 @@ namespace UltimateQOL.Tests
                 HostSession.Frames(1);
                 Assert.Equal("$piece_chestwood", Me.GetSelectedPiece().m_name);
 
+                // Off the piece buttons, the menu button shuts and opens the menu again.
                 Cfg.BuildPanelMove.Entry.BoxedValue = false;
+                ZInput.pointerPosition = Vector3.zero;
+                HostSession.Frames(1);
                 MenuButton();
                 MenuButton();
                 Assert.Equal(home, win.anchoredPosition);

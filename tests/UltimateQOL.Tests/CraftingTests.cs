@@ -186,15 +186,15 @@ namespace UltimateQOL.Tests
 
         private static int Carried(string token) { return Player.m_localPlayer.GetInventory().CountItems(token); }
 
-        // Opens the inventory with the recipe listed in its crafting panel and presses the recipe's row.
+        // Opens the inventory with the recipe listed first in its crafting panel (above the world's club) and presses
+        // the recipe's row.
         private InventoryGui Choose(Recipe recipe)
         {
             InventoryGui gui = InventoryGui.instance;
-            ObjectDB.instance.m_recipes.Add(recipe);
+            ObjectDB.instance.m_recipes.Insert(0, recipe);
             _undo.Add(() => { gui.Hide(); ObjectDB.instance.m_recipes.Remove(recipe); });
             gui.Show(null);
-            string name = Localization.instance.Localize(recipe.m_item.m_itemData.m_shared.m_name);
-            gui.m_recipeList.Single(r => r.GetComponentInChildren<TMPro.TMP_Text>().text == name).GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+            HostSession.Press(Localization.instance.Localize(recipe.m_item.m_itemData.m_shared.m_name));
             return gui;
         }
 
@@ -253,11 +253,13 @@ namespace UltimateQOL.Tests
             Container chest = Chest(new Vector3(-4f, 0f, 0f), ("Wood", 10));
             Piece wall = NewPrefab("piece_walltest").GetComponent<Piece>();
             wall.m_resources = new[] { new Piece.Requirement { m_resItem = Drop("Wood"), m_amount = 4 }, new Piece.Requirement { m_resItem = Drop("Stone"), m_amount = 2 } };
-            // The build menu open, the pointer on the wall's button.
+            // The build menu open, the pointer on the wall's button, the right mouse button; the menu stays open.
             using (Loaded.Building(wall))
             {
                 Loaded.PointAtPiece(0);
-                Hud.instance.OnRightClickPiece();
+                Input.PressKey(KeyCode.Mouse1);
+                HostSession.Frames(1);
+                Assert.True(Hud.IsPieceSelectionVisible());
             }
 
             Assert.Equal(4, Carried("$item_wood"));
@@ -561,21 +563,29 @@ namespace UltimateQOL.Tests
         }
 
 
-        // Job 17: recipes learnt together show one grouped unlock toast instead of one each.
+        // Job 17: recipes learnt together (picking up their one material teaches all three) show one grouped unlock toast
+        // instead of one each.
         [Fact]
         public void RecipesLearntTogether_ShowOneGroupedToast()
         {
             Set(Cfg.GroupUnlocks, true);
-            Recipe[] learnt = { NewRecipe("ToastA", "$item_toasta"), NewRecipe("ToastB", "$item_toastb"), NewRecipe("ToastC", "$item_toastc") };
+            GameObject material = ItemPrefab("LearnMat", "$item_learnmat");
+            Recipe[] learnt = { NewRecipe("ToastA", "$item_toasta", ("LearnMat", 1)), NewRecipe("ToastB", "$item_toastb", ("LearnMat", 2)), NewRecipe("ToastC", "$item_toastc", ("LearnMat", 3)) };
             Player player = Player.m_localPlayer;
-            _undo.Add(() => { foreach (Recipe r in learnt) player.m_knownRecipes.Remove(r.m_item.m_itemData.m_shared.m_name); });
+            ObjectDB.instance.m_recipes.AddRange(learnt);
+            Give("LearnMat", 0);
+            _undo.Add(() =>
+            {
+                foreach (Recipe r in learnt) { ObjectDB.instance.m_recipes.Remove(r); player.m_knownRecipes.Remove(r.m_item.m_itemData.m_shared.m_name); }
+                player.m_knownMaterial.Remove("$item_learnmat");
+            });
             List<string> shown = MessageHud.instance.m_shown;
             int before = shown.Count;
 
-            foreach (Recipe r in learnt) player.AddKnownRecipe(r);
+            Loaded.Use(Place(material, player.transform.position + player.transform.forward * 1.5f).GetComponent<ItemDrop>());
             HostSession.Frames(2 * 60);
 
-            string toast = Assert.Single(shown.Skip(before));
+            string toast = Assert.Single(shown.Skip(before), m => m.Contains("$item_toast"));
             Assert.StartsWith("New recipes (by hand): 3", toast);
             foreach (Recipe r in learnt) Assert.Contains(r.m_item.m_itemData.m_shared.m_name, toast);
         }

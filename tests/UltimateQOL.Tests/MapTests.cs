@@ -18,6 +18,18 @@ namespace UltimateQOL.Tests
 
         private static IDisposable With(params object[] pairs) { return Loaded.With(pairs); }
 
+        // The pointer on the large map's image where it shows this world point, then a click of this mouse button.
+        private static void ClickMap(Vector3 at, KeyCode button)
+        {
+            Minimap map = Minimap.instance;
+            Vector3[] c = new Vector3[4];
+            ((RectTransform)map.m_mapImageLarge.transform).GetWorldCorners(c);
+            float size = map.m_textureSize * map.m_pixelSize;
+            ZInput.pointerPosition = new Vector3(Mathf.Lerp(c[0].x, c[2].x, at.x / size + 0.5f), Mathf.Lerp(c[0].y, c[2].y, at.z / size + 0.5f), 0f);
+            Input.PressKey(button);
+            HostSession.Frames(1);
+        }
+
         // ---- 3: map rules ------------------------------------------------------------------------
 
         [Fact]
@@ -136,11 +148,10 @@ namespace UltimateQOL.Tests
             {
                 map.SetMapMode(Minimap.MapMode.Large);
                 HostSession.Frames(2);
-                map.m_mapCursorPos = new Vector3(30f, 0f, 40f);
                 // Three quick middle clicks on the open map send a long ping.
-                for (int i = 0; i < 3; i++) { Input.PressKey(KeyCode.Mouse2); HostSession.Frames(1); }
+                for (int i = 0; i < 3; i++) ClickMap(new Vector3(30f, 0f, 40f), KeyCode.Mouse2);
                 HostSession.Frames(2);
-                Assert.Contains(map.m_pins, p => p.m_pos == map.m_mapCursorPos && p.m_name.Contains("PING"));
+                Assert.Contains(map.m_pins, p => Vector3.Distance(p.m_pos, new Vector3(30f, 0f, 40f)) < 1f && p.m_name.Contains("PING"));
             }
             map.SetMapMode(Minimap.MapMode.None);
         }
@@ -353,9 +364,7 @@ namespace UltimateQOL.Tests
 
                     // A right-click on it removes it.
                     map.SetMapMode(Minimap.MapMode.Large);
-                    map.m_mapCursorPos = at;
-                    Input.PressKey(KeyCode.Mouse1);
-                    HostSession.Frames(1);
+                    ClickMap(at, KeyCode.Mouse1);
                     Assert.Null(PinAt(at, 2f));
                 }
                 finally
@@ -549,19 +558,17 @@ namespace UltimateQOL.Tests
                     HostSession.Frames(1);
 
                     // A click on no portal pin is the map's own.
-                    map.m_mapCursorPos = new Vector3(-300f, 0f, -300f);
-                    map.OnMapLeftClick();
+                    ClickMap(new Vector3(-300f, 0f, -300f), KeyCode.Mouse0);
                     HostSession.Frames(2);
                     Assert.False(PortalUi.IsOpen);
                     Assert.Equal(Minimap.MapMode.Large, map.m_mode);
 
                     // The first click on the pin shows its card, the second opens the panel.
-                    map.m_mapCursorPos = amberAt;
-                    map.OnMapLeftClick();
+                    ClickMap(amberAt, KeyCode.Mouse0);
                     HostSession.Frames(2);
                     Assert.False(PortalUi.IsOpen);
 
-                    map.OnMapLeftClick();
+                    ClickMap(amberAt, KeyCode.Mouse0);
                     HostSession.Frames(2);
                     Assert.True(PortalUi.IsOpen);
                     Assert.Equal(Minimap.MapMode.Small, map.m_mode);
