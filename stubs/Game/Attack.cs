@@ -50,14 +50,15 @@ public class Attack
             m_ammoItem = character.GetInventory().GetAmmoItem(weapon.m_shared.m_ammoType);
             if (m_ammoItem == null) return false;
         }
-        OnAttackTrigger();
         return true;
     }
 
+    // The attack strikes (Humanoid.UpdateAttack), and pushes its attacker back by its recoil.
     public void OnAttackTrigger()
     {
         if (m_attackProjectile != null) FireProjectileBurst();
         else DoMeleeAttack();
+        if (m_recoilPushback != 0f) m_character.transform.position -= m_character.transform.forward * m_recoilPushback;
     }
 
     // Hits every creature in range and every piece or rock within reach, with the weapon's damage and push force;
@@ -94,6 +95,7 @@ public class Attack
         hit.m_dir = m_character.transform.forward;
         hit.m_pushForce = m_weapon.m_shared.m_attackForce;
         hit.m_skill = m_weapon.m_shared.m_skillType;
+        hit.m_blockable = true;
         hit.m_hitCollider = collider;
         hit.SetAttacker(m_character);
         return hit;

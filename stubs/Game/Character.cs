@@ -158,6 +158,8 @@ public class Character : MonoBehaviour
         // A player's hit is noted on the victim's ZDO, one flag per player name.
         Player byPlayer = attacker as Player;
         if (byPlayer != null && m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_attackers.ToString() + byPlayer.GetPlayerName(), true);
+        // The world's damage rates: a player's hit at the player rate, a creature's at the enemy rate.
+        if (attacker != null) hit.m_damage.Modify(attacker.IsPlayer() ? Game.m_playerDamageRate : Game.m_enemyDamageRate);
         // A blockable hit on a raised block loses what the block stops.
         Humanoid humanoid = this as Humanoid;
         if (hit.m_blockable && humanoid != null && humanoid.IsBlocking()) humanoid.BlockAttack(hit, attacker);

@@ -21,6 +21,7 @@ public class Humanoid : Character
     public bool m_run;
     public float m_blockStaminaDrain = 10f;
     public float m_attackDrawTime;
+    public float m_runSkillImproveTimer;
 
     public VisEquipment m_visEquipment;
 
@@ -158,15 +159,17 @@ public class Humanoid : Character
         return true;
     }
 
-    // The attack strikes as it starts: it is done by the character's next update.
+    // The attack started strikes at the character's next update, and is then done.
     public void UpdateAttack(float dt)
     {
+        if (m_currentAttack != null) m_currentAttack.OnAttackTrigger();
         m_currentAttack = null;
     }
 
     public bool InAttack() { return m_currentAttack != null; }
 
     // A player's run drains stamina as its effects make it; a drawn bow, a still stand or no stamina ends the run.
+    // Each second of running (with stamina left) raises the Run skill.
     public void CheckRun(Vector3 moveDir, float dt)
     {
         Player player = this as Player;
@@ -174,6 +177,11 @@ public class Humanoid : Character
         float drain = player.m_runStaminaDrain;
         player.GetSEMan().ModifyRunStaminaDrain(player.m_runStaminaDrain, ref drain);
         player.UseStamina(drain * dt);
+        if (!player.HaveStamina()) return;
+        m_runSkillImproveTimer += dt;
+        if (m_runSkillImproveTimer <= 1f) return;
+        m_runSkillImproveTimer = 0f;
+        player.RaiseSkill(Skills.SkillType.Run, 1f);
     }
 
     public bool IsBlocking() { return m_blocking; }

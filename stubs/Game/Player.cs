@@ -306,7 +306,10 @@ public class Player : Humanoid
         // Jump with the block held dodges.
         if (dodge || (jump && blockHold)) m_queuedDodge = true;
         if (autoRun) m_autoRun = !m_autoRun;
-        if (attack && !InPlaceMode()) StartAttack(null, false);
+        // A bow shoots when the attack is let go (UpdateAttackBowDraw), any other weapon as it is pressed.
+        ItemDrop.ItemData weapon = GetCurrentWeapon();
+        bool bowDraw = weapon != null && weapon.m_shared.m_attack != null && weapon.m_shared.m_attack.m_bowDraw;
+        if (attack && !InPlaceMode() && !bowDraw) StartAttack(null, false);
     }
 
     // A dodge costs stamina as the effects make it; without enough there is no dodge.
@@ -1048,9 +1051,10 @@ public class Player : Humanoid
         return m_ammoItem;
     }
 
-    // The bow draws while the attack is held and lets go when it is released.
+    // The bow draws while the attack is held and shoots when it is released.
     public void UpdateAttackBowDraw(ItemDrop.ItemData weapon, float dt)
     {
+        if (!m_attackHold && m_attackDrawTime > 0f && !InPlaceMode()) StartAttack(null, false);
         m_attackDrawTime = m_attackHold ? m_attackDrawTime + dt : 0f;
     }
 

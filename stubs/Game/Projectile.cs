@@ -76,6 +76,7 @@ public class Projectile : MonoBehaviour
             hit.m_point = hitPoint;
             hit.m_dir = m_vel.normalized;
             hit.m_skill = m_skill;
+            hit.SetAttacker(m_owner);
             if (character != null) character.Damage(hit);
             else wear.Damage(hit);
         }

@@ -183,10 +183,13 @@ namespace Host
         }
 
         // The first boss: Eikthyr (its kill sets the world's key; it strikes back), its altar that takes two deer trophies,
-        // and a battle axe that reaches a creature two metres ahead.
+        // a battle axe that reaches a creature two metres ahead, and a wood shield to block with.
         private static void Bosses(List<GameObject> items, List<GameObject> prefabs)
         {
             GameObject trophy = Item("TrophyDeer", "$item_trophy_deer", 20, 2f), axe = Item("Battleaxe", "$item_battleaxe", 1, 3f);
+            GameObject shield = Item("ShieldWood", "$item_shield_wood", 1, 4f);
+            shield.GetComponent<ItemDrop>().m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Shield;
+            shield.GetComponent<ItemDrop>().m_itemData.m_shared.m_blockPower = 10f;
             ItemDrop.ItemData.SharedData shared = axe.GetComponent<ItemDrop>().m_itemData.m_shared;
             shared.m_itemType = ItemDrop.ItemData.ItemType.TwoHandedWeapon;
             shared.m_attack = new Attack { m_attackRange = 2.5f };
@@ -214,11 +217,12 @@ namespace Host
             bowl.m_bossItem = trophy.GetComponent<ItemDrop>();
             bowl.m_bossItems = 2;
             bowl.m_bossPrefab = boss;
-            items.AddRange(new[] { trophy, axe });
-            prefabs.AddRange(new[] { trophy, axe, boss, altar });
+            items.AddRange(new[] { trophy, axe, shield });
+            prefabs.AddRange(new[] { trophy, axe, shield, boss, altar });
         }
 
-        // A bow drawn before it shoots its arrow (a projectile), and the wood arrows it takes.
+        // A bow drawn before it shoots its arrow (a projectile), and the wood arrows it takes; a crossbow loaded before it
+        // shoots (with a recoil), and its bone bolts.
         private static void Archery(List<GameObject> items, List<GameObject> prefabs)
         {
             GameObject arrow = new GameObject("bow_projectile");
@@ -233,8 +237,17 @@ namespace Host
             shared = arrows.GetComponent<ItemDrop>().m_itemData.m_shared;
             shared.m_itemType = ItemDrop.ItemData.ItemType.Ammo;
             shared.m_ammoType = "$ammo_arrows";
-            items.AddRange(new[] { bow, arrows });
-            prefabs.AddRange(new[] { bow, arrows });
+            GameObject crossbow = Item("CrossbowArbalest", "$item_crossbow_arbalest", 1, 3f), bolts = Item("BoltBone", "$item_bolt_bone", 100, 0.1f);
+            shared = crossbow.GetComponent<ItemDrop>().m_itemData.m_shared;
+            shared.m_itemType = ItemDrop.ItemData.ItemType.Bow;
+            shared.m_skillType = Skills.SkillType.Crossbows;
+            shared.m_ammoType = "$ammo_bolts";
+            shared.m_attack = new Attack { m_requiresReload = true, m_attackProjectile = arrow, m_projectileVel = 80f, m_attackStamina = 0f, m_recoilPushback = 2f };
+            shared = bolts.GetComponent<ItemDrop>().m_itemData.m_shared;
+            shared.m_itemType = ItemDrop.ItemData.ItemType.Ammo;
+            shared.m_ammoType = "$ammo_bolts";
+            items.AddRange(new[] { bow, arrows, crossbow, bolts });
+            prefabs.AddRange(new[] { bow, arrows, crossbow, bolts });
         }
 
         // A step: its sound and its dust.

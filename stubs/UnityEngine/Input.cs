@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Input and KeyCode: keys pressed through Input.PressKey count for one frame of EngineLoop.Step.
+// Stand-in for UnityEngine.Input and KeyCode: keys pressed through Input.PressKey are held for one frame of EngineLoop.Step.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -14,22 +14,22 @@ namespace UnityEngine
     {
         private static HashSet<KeyCode> s_Pending = new HashSet<KeyCode>();
         private static HashSet<KeyCode> s_Down = new HashSet<KeyCode>();
-        private static HashSet<KeyCode> s_Up = new HashSet<KeyCode>();
+        private static HashSet<KeyCode> s_Last = new HashSet<KeyCode>();
 
         public static IMECompositionMode imeCompositionMode { get; set; }
 
-        // Stand-in only: the key is down (GetKeyDown and GetKey) during the next EngineLoop.Step and up
-        // (GetKeyUp) during the one after.
+        // Stand-in only: the key is held (GetKey) during the next EngineLoop.Step. A key held in a frame and not in the
+        // one before goes down (GetKeyDown) in it; one held in the frame before and not in this one comes up (GetKeyUp).
         public static void PressKey(KeyCode key) => s_Pending.Add(key);
 
-        public static bool GetKeyDown(KeyCode key) => s_Down.Contains(key);
+        public static bool GetKeyDown(KeyCode key) => s_Down.Contains(key) && !s_Last.Contains(key);
         public static bool GetKey(KeyCode key) => s_Down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => s_Up.Contains(key);
+        public static bool GetKeyUp(KeyCode key) => s_Last.Contains(key) && !s_Down.Contains(key);
 
         // Called by EngineLoop at the start of each frame.
         internal static void NextFrame()
         {
-            s_Up = s_Down;
+            s_Last = s_Down;
             s_Down = s_Pending;
             s_Pending = new HashSet<KeyCode>();
         }
@@ -38,7 +38,7 @@ namespace UnityEngine
         {
             s_Pending.Clear();
             s_Down.Clear();
-            s_Up.Clear();
+            s_Last.Clear();
             imeCompositionMode = IMECompositionMode.Auto;
         }
     }

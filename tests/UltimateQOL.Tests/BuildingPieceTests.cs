@@ -332,7 +332,7 @@ namespace UltimateQOL.Tests
             // Hotbar key 1 takes the hammer from the first cell.
             Input.PressKey(KeyCode.Alpha1);
             HostSession.Frames(1);
-            void MenuButton() { Input.PressKey(KeyCode.Mouse1); HostSession.Frames(1); }
+            void MenuButton() { Input.PressKey(KeyCode.Mouse1); HostSession.Frames(2); }
             Action[] undo = { Set(Cfg.BuildPanelMove, true), Set(Cfg.BuildPanelResize, false) };
             try
             {

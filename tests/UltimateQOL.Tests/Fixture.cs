@@ -207,11 +207,12 @@ namespace UltimateQOL.Tests
             return new Done(() => { p.UnequipItem(tool); p.GetInventory().RemoveItem(tool); Gone(table); });
         }
 
-        // Presses the attack button for one frame: in build mode the game places the selected piece at its ghost.
+        // Presses the attack button for one frame and lets it go: in build mode the game places the selected piece at
+        // its ghost.
         internal static void Place()
         {
             UnityEngine.Input.PressKey(UnityEngine.KeyCode.Mouse0);
-            HostSession.Frames(1);
+            HostSession.Frames(2);
         }
 
         // In build mode: opens the build menu with its button if it is shut, and rests the pointer on the button of the

@@ -29,11 +29,11 @@ namespace UltimateQOL.Tests
             using (With(Cfg.DisableMap, true))
             {
                 Input.PressKey(KeyCode.M);
-                HostSession.Frames(1);
+                HostSession.Frames(2);
                 Assert.Equal(Minimap.MapMode.None, map.m_mode);
 
                 Input.PressKey(KeyCode.M);
-                HostSession.Frames(1);
+                HostSession.Frames(2);
                 Assert.Equal(Minimap.MapMode.Small, map.m_mode);
             }
             Input.PressKey(KeyCode.M);
@@ -138,7 +138,7 @@ namespace UltimateQOL.Tests
                 HostSession.Frames(2);
                 map.m_mapCursorPos = new Vector3(30f, 0f, 40f);
                 // Three quick middle clicks on the open map send a long ping.
-                for (int i = 0; i < 3; i++) { Input.PressKey(KeyCode.Mouse2); HostSession.Frames(1); }
+                for (int i = 0; i < 3; i++) { Input.PressKey(KeyCode.Mouse2); HostSession.Frames(2); }
                 HostSession.Frames(2);
                 Assert.Contains(map.m_pins, p => p.m_pos == map.m_mapCursorPos && p.m_name.Contains("PING"));
             }

@@ -577,6 +577,7 @@ namespace UltimateQOL.Tests
         {
             float enemy = Game.m_enemyDamageRate, food = Game.m_foodRate, stamina = Game.m_staminaRate, regen = Game.m_staminaRegenRate;
             Set(Cfg.DfEnemyDamage, 150);
+            Set(Cfg.DfPlayerDamage, 300);
             Set(Cfg.DfFood, 200);
             Set(Cfg.DfStamina, 50);
             Set(Cfg.DfStaminaRegen, 300);
@@ -590,6 +591,22 @@ namespace UltimateQOL.Tests
             Assert.Equal(stamina / 2f, Game.m_staminaRate, 3);
             Assert.Equal(regen * 3f, Game.m_staminaRegenRate, 3);
             Assert.Equal(enemy, Difficulty.WorldEnemyDamage);
+            // Hits land at the rates: a creature's bite on the player at 150 %, the player's blow on the creature at 300 %.
+            Character boar = Spawn<Character>("Boar");
+            float Hit(Character from, Character to)
+            {
+                float before = to.GetHealth();
+                HitData hit = new HitData();
+                hit.m_damage.m_blunt = 2f;
+                hit.SetAttacker(from);
+                to.Damage(hit);
+                float lost = before - to.GetHealth();
+                to.SetHealth(before);
+                return lost;
+            }
+            Assert.Equal(3f, Hit(boar, Player.m_localPlayer), 3);
+            Assert.Equal(6f, Hit(Player.m_localPlayer, boar), 3);
+            ZNetScene.instance.Destroy(boar.gameObject);
 
             Set(Cfg.DifficultyCustom, false);
             HostSession.Frames(1);

@@ -103,7 +103,7 @@ namespace UltimateQOL.Tests
                     // The player shows their position on the map, as the map's checkbox does.
                     ZNet.instance.SetPublicReferencePosition(true);
                     Input.PressKey(KeyCode.F10);
-                    HostSession.Frames(1);
+                    HostSession.Frames(2);
                     Assert.True(AdminFreecam.Active);
                     Assert.True(me.InGodMode());
                     Assert.True(me.InGhostMode());
@@ -280,13 +280,15 @@ namespace UltimateQOL.Tests
                 using (With(Cfg.Bow.Velocity, 200, Cfg.Bow.Gravity, 50))
                 {
                     Assert.True(me.StartAttack(null, false));
+                    Attack attack = me.m_currentAttack;
+                    HostSession.Frames(1);
                     foreach (Projectile p in UnityEngine.Object.FindObjectsByType<Projectile>(FindObjectsSortMode.None))
                         if (p.m_owner == me) shot = p;
                     Assert.NotNull(shot);
                     Assert.Equal(40f, shot.m_vel.magnitude, 2);
                     Assert.Equal(1f, shot.m_gravity, 3);
                     // The bow's own numbers are put back after the shot.
-                    Assert.Equal(20f, me.m_currentAttack.m_projectileVel, 3);
+                    Assert.Equal(20f, attack.m_projectileVel, 3);
                 }
             }
             finally { me.m_rightItem = old; Gone(shot, arrow.transform); }
@@ -325,7 +327,9 @@ namespace UltimateQOL.Tests
             Player me = Me();
             GameCamera gc = GameCamera.instance;
             ItemDrop.ItemData old = me.m_rightItem;
-            me.m_rightItem = Bow(new Attack { m_bowDraw = true, m_attackStamina = 0f });
+            // The world's bow: its arrow flies when the drawn bow is let go.
+            me.m_rightItem = Bow(ObjectDB.instance.GetItemPrefab("Bow").GetComponent<ItemDrop>().m_itemData.m_shared.m_attack);
+            List<Projectile> Shots() => new List<Projectile>(UnityEngine.Object.FindObjectsByType<Projectile>(FindObjectsSortMode.None)).FindAll(p => p.m_owner == me);
             try
             {
                 using (With(Cfg.Bow.Zoom, true, Cfg.Bow.ZoomKey, "", Cfg.Bow.ZoomAmount, 200))
@@ -333,11 +337,35 @@ namespace UltimateQOL.Tests
                     // Drawn for a second: the view is half as wide, and stays so while drawn.
                     Hold(1f, KeyCode.Mouse0);
                     Assert.Equal(gc.m_fovBase / 2f, gc.m_fov, 3);
+                    Assert.Empty(Shots());
+                    HostSession.Frames(1);
+                    Assert.Single(Shots());
                     HostSession.Frames(Mathf.CeilToInt(0.5f / Time.deltaTime));
                     Assert.Equal(gc.m_fovBase, gc.m_fov, 3);
                 }
             }
-            finally { me.m_rightItem = old; HostSession.Frames(1); }
+            finally { me.m_rightItem = old; HostSession.Frames(1); Gone(Shots().ToArray()); }
+        }
+
+        [Fact]
+        public void Archery_CrossbowShotPushesThePlayerBackAsSet()
+        {
+            Player me = Me();
+            ItemDrop.ItemData old = me.m_rightItem;
+            me.m_rightItem = Bow(new Attack { m_recoilPushback = 2f, m_attackStamina = 0f });
+            me.m_rightItem.m_shared.m_skillType = Skills.SkillType.Crossbows;
+            try
+            {
+                using (With(Cfg.Crossbow.Recoil, 25))
+                {
+                    // A quarter of the crossbow's two metres of recoil.
+                    Vector3 at = me.transform.position;
+                    Input.PressKey(KeyCode.Mouse0);
+                    HostSession.Frames(2);
+                    Assert.Equal(0.5f, Vector3.Distance(at, me.transform.position), 3);
+                }
+            }
+            finally { me.m_rightItem = old; }
         }
 
         [Fact]
@@ -362,7 +390,7 @@ namespace UltimateQOL.Tests
                 {
                     me.EquipItem(bow);
                     Input.PressKey(KeyCode.B);
-                    HostSession.Frames(1);
+                    HostSession.Frames(2);
                     Assert.Equal("$item_arrow_flint", me.GetAmmoItem().m_shared.m_name);
                     Input.PressKey(KeyCode.B);
                     HostSession.Frames(1);
@@ -640,26 +668,33 @@ namespace UltimateQOL.Tests
             Player me = Me();
             ItemDrop.ItemData old = me.m_leftItem;
             me.m_leftItem = Shield();
+            me.m_leftItem.m_shared.m_blockPower = 16f;
             me.m_staggerDamage = 0f;
+            // Eikthyr a metre ahead strikes with its antlers (20 pierce) 0.4 s after the shield went up.
+            Humanoid boss = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Eikthyr"), me.transform.position + me.transform.forward, Quaternion.identity).GetComponent<Humanoid>();
+            void Strike()
+            {
+                Hold(0.38f, KeyCode.Mouse1);
+                Assert.True(boss.StartAttack(me, false));
+                Hold(0.02f, KeyCode.Mouse1);
+            }
             try
             {
                 using (With(Cfg.ParryWindowMs, 500))
                 {
-                    // Hit 0.4 s after raising the shield: a parry with a 500 ms window (block power doubled).
-                    Hold(0.4f, KeyCode.Mouse1);
-                    me.Damage(Blunt(14f));
+                    // A parry with a 500 ms window (block power doubled).
+                    Strike();
                     Assert.Equal(me.GetMaxHealth(), me.GetHealth(), 3);
                 }
                 HostSession.Frames(1);
                 using (With(Cfg.ParryWindowMs, 250))
                 {
                     me.m_staggerDamage = 0f;
-                    Hold(0.4f, KeyCode.Mouse1);
-                    me.Damage(Blunt(14f));
+                    Strike();
                     Assert.Equal(me.GetMaxHealth() - 4f, me.GetHealth(), 3);
                 }
             }
-            finally { HostSession.Frames(1); me.m_leftItem = old; me.m_staggerDamage = 0f; me.m_stamina = me.m_maxStamina; }
+            finally { HostSession.Frames(1); Gone(boss); me.m_leftItem = old; me.m_staggerDamage = 0f; me.m_stamina = me.m_maxStamina; me.SetHealth(me.GetMaxHealth()); }
         }
 
         [Fact]
@@ -728,14 +763,15 @@ namespace UltimateQOL.Tests
             {
                 using (With(Cfg.KnockbackPct, 50))
                 {
-                    // Two swings with the attack button: each lands with half the sword's push.
+                    // Two swings with the attack button, each held a moment: each lands once with half the sword's push.
                     for (int swing = 0; swing < 2; swing++)
                     {
                         wolf.m_lastHit = null;
-                        Input.PressKey(KeyCode.Mouse0);
+                        Hold(0.1f, KeyCode.Mouse0);
                         HostSession.Frames(1);
                         Assert.Equal(20f, wolf.m_lastHit.m_pushForce, 3);
                     }
+                    Assert.Equal(998f, wolf.GetHealth(), 3);
 
                     HitData arrow = Blunt(1f);
                     arrow.m_pushForce = 40f;
@@ -1331,23 +1367,27 @@ namespace UltimateQOL.Tests
             float level = run.m_level;
             try
             {
+                // Each second of running raises Run a step: each run here starts less than a step short of a level.
                 using (With(Cfg.SkillBars, true))
                 {
                     run.m_level = 3f;
-                    run.m_accumulator = 0f;
+                    run.m_accumulator = 4f;
                     MessageHud.instance.m_shown.Clear();
-                    for (int i = 0; i < 100 && run.m_level < 4f; i++) me.RaiseSkill(Skills.SkillType.Run, 1f);
+                    me.m_stamina = me.m_maxStamina;
+                    Hold(1.1f, KeyCode.LeftShift, KeyCode.W);
                     Assert.Equal(4f, run.m_level);
                     Assert.False(Shown("msg_skillup"));
                 }
                 using (With(Cfg.SkillBars, false))
                 {
+                    run.m_accumulator = 5.6f;
                     MessageHud.instance.m_shown.Clear();
-                    for (int i = 0; i < 100 && run.m_level < 5f; i++) me.RaiseSkill(Skills.SkillType.Run, 1f);
+                    me.m_stamina = me.m_maxStamina;
+                    Hold(1.1f, KeyCode.LeftShift, KeyCode.W);
                     Assert.True(Shown("msg_skillup"));
                 }
             }
-            finally { run.m_level = level; }
+            finally { run.m_level = level; me.m_stamina = me.m_maxStamina; }
         }
     }
 }
