@@ -41,11 +41,11 @@ namespace UltimateQOL.Tests
             using (With(Cfg.DisableMap, true))
             {
                 Input.PressKey(KeyCode.M);
-                HostSession.Frames(1);
+                HostSession.Frames(2);
                 Assert.Equal(Minimap.MapMode.None, map.m_mode);
 
                 Input.PressKey(KeyCode.M);
-                HostSession.Frames(1);
+                HostSession.Frames(2);
                 Assert.Equal(Minimap.MapMode.Small, map.m_mode);
             }
             Input.PressKey(KeyCode.M);
@@ -149,7 +149,7 @@ namespace UltimateQOL.Tests
                 map.SetMapMode(Minimap.MapMode.Large);
                 HostSession.Frames(2);
                 // Three quick middle clicks on the open map send a long ping.
-                for (int i = 0; i < 3; i++) ClickMap(new Vector3(30f, 0f, 40f), KeyCode.Mouse2);
+                for (int i = 0; i < 3; i++) { ClickMap(new Vector3(30f, 0f, 40f), KeyCode.Mouse2); HostSession.Frames(1); }
                 HostSession.Frames(2);
                 Assert.Contains(map.m_pins, p => Vector3.Distance(p.m_pos, new Vector3(30f, 0f, 40f)) < 1f && p.m_name.Contains("PING"));
             }
