@@ -156,7 +156,8 @@ namespace Host
             prefabs.AddRange(new[] { meat, leather, body, grave, piglet });
         }
 
-        // A beech of the world's woods, felled with a stone axe into its stump, and its sapling that grows into a beech.
+        // A beech of the world's woods, felled with a stone axe into its stump, and its sapling that grows into a beech; a
+        // wild dandelion.
         private static void Trees(List<GameObject> items, List<GameObject> prefabs)
         {
             GameObject axe = Item("AxeStone", "$item_axe_stone", 1, 2f);
@@ -166,7 +167,8 @@ namespace Host
             shared.m_damages.m_chop = 25f;
             shared.m_skillType = Skills.SkillType.WoodCutting;
             GameObject tree = new GameObject("Beech1"), stump = new GameObject("Beech_Stub"), sapling = new GameObject("Beech_Sapling");
-            foreach (GameObject go in new[] { tree, stump, sapling })
+            GameObject dandelion = new GameObject("Pickable_Dandelion");
+            foreach (GameObject go in new[] { tree, stump, sapling, dandelion })
             {
                 go.transform.SetParent(Prefabs.transform);
                 go.AddComponent<ZNetView>();
@@ -179,8 +181,10 @@ namespace Host
             plant.m_biome = Heightmap.Biome.Meadows;
             plant.m_growTime = 3000f;
             plant.m_growTimeMax = 5000f;
+            dandelion.AddComponent<Pickable>().m_overrideName = "$item_dandelion";
+            dandelion.AddComponent<BoxCollider>();
             items.Add(axe);
-            prefabs.AddRange(new[] { axe, tree, stump, sapling });
+            prefabs.AddRange(new[] { axe, tree, stump, sapling, dandelion });
         }
 
         // The first boss: Eikthyr (its kill sets the world's key; it strikes back), its altar that takes two deer trophies,
@@ -311,6 +315,8 @@ namespace Host
             DungeonGenerator dg = interior.AddComponent<DungeonGenerator>();
             dg.m_minRooms = 3;
             dg.m_maxRooms = 6;
+            // It stands in the Black Forest, as the game's burial chambers do: a terrain tile of that biome under it.
+            Part("Heightmap", crypt, Vector3.zero).AddComponent<Heightmap>().m_biome = Heightmap.Biome.BlackForest;
             // Its entrance on the west side, facing the way in, and the exit inside, each the other's target point.
             Teleport entrance = Part("Entrance", crypt, new Vector3(-3f, 0f, 0f)).AddComponent<Teleport>();
             entrance.transform.localRotation = Quaternion.Euler(0f, -90f, 0f);

@@ -434,7 +434,7 @@ namespace UltimateQOL.Tests
         [Fact]
         public void DeleteKey_RemovesTheDandelionLookedAt_NotAnUnlistedPlant()
         {
-            foreach (string name in new[] { "Pickable_Dandelion", "Pickable_Branch" })
+            foreach (string name in new[] { "Pickable_Branch" })
             {
                 if (Prefab(name) != null) continue;
                 GameObject p = new GameObject(name);
