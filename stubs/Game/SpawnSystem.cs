@@ -9,6 +9,7 @@ public class SpawnSystem : MonoBehaviour
         public string m_name = "";
         public bool m_enabled = true;
         public GameObject m_prefab;
+        public Heightmap.Biome m_biome = Heightmap.Biome.Meadows;
         public int m_maxSpawned = 1;
         public float m_spawnInterval = 4f;
         public float m_spawnChance = 100f;
@@ -62,9 +63,10 @@ public class SpawnSystem : MonoBehaviour
         }
     }
 
+    // A point in the entry's biome, away from the players.
     public bool IsSpawnPointGood(SpawnData spawn, ref Vector3 spawnPoint)
     {
-        return !Player.IsPlayerInRange(spawnPoint, 5f);
+        return (spawn.m_biome & Heightmap.FindBiome(spawnPoint)) != 0 && !Player.IsPlayerInRange(spawnPoint, 5f);
     }
 
     public void Spawn(SpawnData critter, Vector3 spawnPoint, bool eventSpawner)

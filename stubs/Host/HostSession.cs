@@ -59,6 +59,7 @@ namespace Host
             List<GameObject> prefabs = new List<GameObject>(items) { Chest(), Creature("Boar", "$enemy_boar") };
             prefabs.AddRange(BuildSources());
             prefabs.Add(Creature("Neck", "$enemy_neck"));
+            prefabs.Add(Creature("Serpent", "$enemy_serpent"));
             WorldParts(items, prefabs);
             Trees(items, prefabs);
             Bosses(items, prefabs);
@@ -93,6 +94,7 @@ namespace Host
             Windows();
             Land();
             BuildMenu(items[4], prefabs);
+            SeaSpawns(prefabs.Find(p => p.name == "Serpent"));
             Main.SetActive(true);
             Game.instance.PortalPrefabHash.Add("portal_wood".GetStableHashCode());
             EngineLoop.Step();
@@ -109,6 +111,14 @@ namespace Host
             Game.instance.m_playerPrefab = player;
             Game.instance.SpawnPlayer(Vector3.zero, false);
             EngineLoop.Step();
+        }
+
+        // The zones' spawning: a serpent in the sea at night, one at a time, a turn each 1000 seconds at a tenth's chance.
+        private static void SeaSpawns(GameObject serpent)
+        {
+            SpawnSystemList list = Main.AddComponent<SpawnSystemList>();
+            list.m_spawners.Add(new SpawnSystem.SpawnData { m_name = "Serpent", m_prefab = serpent, m_biome = Heightmap.Biome.Ocean, m_spawnAtDay = false, m_spawnChance = 10f, m_spawnInterval = 1000f, m_maxSpawned = 1 });
+            Main.AddComponent<SpawnSystem>().m_spawnLists.Add(list);
         }
 
         // The world's prefabs around the creatures: the boar's body (a ragdoll that drops its loot), its loot (raw meat,
@@ -419,9 +429,9 @@ namespace Host
             return button;
         }
 
-        // The hammer's pieces (the repair tool, then the chest, the ward, the sign and the fire pit) and the build menu: its
-        // window 'bar/SelectionWindow' with the view that holds one 64x64 button a piece, shut until the build menu button
-        // opens it in build mode.
+        // The hammer's pieces (the repair tool, then the chest, the ward, the sign, the fire pit and the portal) and the
+        // build menu: its window 'bar/SelectionWindow' with the view that holds one 64x64 button a piece, shut until the
+        // build menu button opens it in build mode.
         private static void BuildMenu(GameObject hammer, List<GameObject> prefabs)
         {
             PieceTable table = hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
@@ -435,6 +445,10 @@ namespace Host
             table.m_pieces.Add(prefabs.Find(p => p.name == "guard_stone"));
             table.m_pieces.Add(prefabs.Find(p => p.name == "sign"));
             table.m_pieces.Add(prefabs.Find(p => p.name == "fire_pit"));
+            // The portal, of ten wood.
+            GameObject portal = prefabs.Find(p => p.name == "portal_wood");
+            portal.GetComponent<Piece>().m_resources = new[] { new Piece.Requirement { m_resItem = prefabs.Find(p => p.name == "Wood").GetComponent<ItemDrop>(), m_amount = 10 } };
+            table.m_pieces.Add(portal);
 
             RectTransform root = Panel("BuildHud", Main.transform, new Vector2(960f, 540f), new Vector2(1920f, 1080f));
             RectTransform window = Panel("SelectionWindow", Panel("bar", root, new Vector2(0f, 150f), new Vector2(760f, 460f)), Vector2.zero, new Vector2(700f, 420f));
@@ -647,6 +661,10 @@ namespace Host
             map.m_writeSwitch = Part("write", table, new Vector3(0.5f, 0f, -0.5f)).AddComponent<Switch>();
             GameObject portal = Piece("portal_wood", "$piece_portal");
             portal.AddComponent<TeleportWorld>();
+            // Its frame, which the hammer aims at.
+            BoxCollider frame = portal.AddComponent<BoxCollider>();
+            frame.size = new Vector3(3f, 3f, 0.5f);
+            frame.center = new Vector3(0f, 1.5f, 0f);
             // A ward and a sign with its text.
             GameObject ward = Piece("guard_stone", "$piece_guardstone");
             ward.AddComponent<PrivateArea>().m_name = "$piece_guardstone";

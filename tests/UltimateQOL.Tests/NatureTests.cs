@@ -370,21 +370,14 @@ namespace UltimateQOL.Tests
         [Fact]
         public void SerpentSpawns_ScaledAndByDay_OriginalsBackAtDefault()
         {
-            GameObject serpent = new GameObject("Serpent");
-            serpent.transform.SetParent(HostSession.Prefabs.transform);
-            serpent.AddComponent<Character>();
-            GameObject zone = new GameObject("SpawnSystem_test");
-            zone.SetActive(false);
-            SpawnSystemList list = zone.AddComponent<SpawnSystemList>();
-            SpawnSystem.SpawnData data = new SpawnSystem.SpawnData { m_prefab = serpent, m_spawnChance = 10f, m_spawnInterval = 1000f, m_maxSpawned = 1, m_spawnAtDay = false };
-            list.m_spawners.Add(data);
-            zone.AddComponent<SpawnSystem>().m_spawnLists.Add(list);
+            // The world's serpents: at night, chance 10, interval 1000, max 1.
+            SpawnSystem.SpawnData data = HostSession.Main.GetComponent<SpawnSystemList>().m_spawners.Find(d => d.m_name == "Serpent");
             float step = Time.frameStep;
             Time.frameStep = 1f;
             try
             {
-                zone.SetActive(true);
-                // Midday, well before the evening.
+                // Past the last turn's interval, then midday, well before the evening.
+                ZNet.instance.m_netTime += 1000.0;
                 while (EnvMan.instance.GetDayFraction() < 0.3f || EnvMan.instance.GetDayFraction() > 0.6f) ZNet.instance.m_netTime += 60.0;
                 Set(Cfg.SerpentSpawnPercent, 1000);
                 Assert.Equal(100f, data.m_spawnChance);
@@ -418,8 +411,6 @@ namespace UltimateQOL.Tests
             {
                 Time.frameStep = step;
                 Loaded.Gone(Serpents().ToArray());
-                UnityEngine.Object.Destroy(zone);
-                UnityEngine.Object.Destroy(serpent);
                 HostSession.Frames(1);
             }
         }
