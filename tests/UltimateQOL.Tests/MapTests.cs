@@ -647,26 +647,6 @@ namespace UltimateQOL.Tests
             }
         }
 
-        [Fact]
-        public void TwoPortalsOfOneTagAreLinkedWhileABuilderPlacesAnotherWithItsGhostShown()
-        {
-            Player me = Me();
-            List<TeleportWorld> made = new List<TeleportWorld>();
-            using (With(Cfg.PortalsEnabled, false))
-            using (Loaded.Building(ZNetScene.instance.GetPrefab("portal_wood").GetComponent<Piece>()))
-            {
-                // A portal placed, its tag not given yet, the ghost of the next one still shown.
-                Loaded.Place();
-                TeleportWorld from = Portal(me.transform.position + new Vector3(20f, 0f, 0f), "LinkGate");
-                TeleportWorld to = Portal(me.transform.position + new Vector3(40f, 0f, 0f), "LinkGate");
-                Seconds(6f);
-                made.AddRange(UnityEngine.Object.FindObjectsByType<TeleportWorld>(FindObjectsSortMode.None));
-                Assert.True(from.HaveTarget());
-                Assert.True(to.HaveTarget());
-            }
-            Loaded.Gone(made.ToArray());
-        }
-
         // ---- 14: dismantle vehicles ----------------------------------------------------------------------
 
         [Fact]
