@@ -34,12 +34,12 @@ namespace UltimateQOL
     internal static class DifficultyBossDamagePatch
     {
         /// <summary>
-        /// The state starts at -1 so that the finalizer restores nothing when this hit did not come
-        /// from a boss or the rate stays vanilla.
+        /// The state starts empty so that the finalizer restores nothing when this hit did not come
+        /// from a boss, the rate stays vanilla or an earlier prefix skipped this one.
         /// </summary>
-        private static void Prefix(HitData hit, ref float __state)
+        private static void Prefix(HitData hit, ref float? __state)
         {
-            __state = -1f;
+            __state = null;
             float target = Difficulty.BossDamageRate();
             if (target < 0f || hit == null) return;
             try
@@ -56,9 +56,9 @@ namespace UltimateQOL
         /// A finalizer runs even when the original method throws, so the global rate never stays at
         /// the boss value after a failed hit.
         /// </summary>
-        private static void Finalizer(float __state)
+        private static void Finalizer(float? __state)
         {
-            if (__state >= 0f) Game.m_enemyDamageRate = __state;
+            if (__state.HasValue) Game.m_enemyDamageRate = __state.Value;
         }
     }
 }

@@ -1714,11 +1714,11 @@ namespace UltimateQOL
         }
 
         // Remember the last aimed pickable so the chord still works after the
-        // hover moves off it for a moment.
+        // hover moves off it for a moment (onto nothing or something that is no pickable).
         private static void TrackAim(Player p)
         {
             GameObject hover = p.GetHoverObject();
-            if (hover == null) return;
+            if (hover == null || hover.GetComponentInParent<Pickable>() == null) return;
             if (hover != _aimObj)
             {
                 _aimObj = hover;

@@ -62,6 +62,7 @@ namespace Host
             prefabs.Add(Creature("Serpent", "$enemy_serpent"));
             WorldParts(items, prefabs);
             Trees(items, prefabs);
+            Crops(items, prefabs);
             Bosses(items, prefabs);
             prefabs.AddRange(Usables());
             prefabs.AddRange(Workshop(items));
@@ -164,6 +165,27 @@ namespace Host
             chest.m_height = 4;
 
             prefabs.AddRange(new[] { meat, leather, body, grave, piglet });
+        }
+
+        // A turnip crop: picked, it drops a turnip and is gone; its sapling, planted with a turnip seed, grows into it.
+        private static void Crops(List<GameObject> items, List<GameObject> prefabs)
+        {
+            GameObject turnip = Item("Turnip", "$item_turnip", 50, 0.3f), seeds = Item("TurnipSeeds", "$item_turnipseeds", 100, 0.1f);
+            GameObject crop = new GameObject("Pickable_Turnip"), sapling = new GameObject("sapling_turnip");
+            foreach (GameObject go in new[] { crop, sapling })
+            {
+                go.transform.SetParent(Prefabs.transform);
+                go.AddComponent<ZNetView>();
+            }
+            crop.AddComponent<Pickable>().m_itemPrefab = turnip;
+            crop.AddComponent<BoxCollider>();
+            Plant plant = sapling.AddComponent<Plant>();
+            plant.m_grownPrefabs = new[] { crop };
+            plant.m_biome = Heightmap.Biome.Meadows;
+            plant.m_growTime = 3000f;
+            sapling.AddComponent<Piece>().m_resources = new[] { new Piece.Requirement { m_resItem = seeds.GetComponent<ItemDrop>(), m_amount = 1 } };
+            items.AddRange(new[] { turnip, seeds });
+            prefabs.AddRange(new[] { turnip, seeds, crop, sapling });
         }
 
         // A beech of the world's woods, felled with a stone axe into its stump, and its sapling that grows into a beech; a

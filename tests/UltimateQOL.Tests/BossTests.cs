@@ -512,6 +512,12 @@ namespace UltimateQOL.Tests
                 Assert.NotEmpty(near.GetComponentsInChildren<Room>());
                 Assert.False(farLoot == null);
                 Assert.Empty(far.GetComponentsInChildren<Room>());
+                // Never while a player is inside: with the player in one of its rooms, the dungeon stays as it is.
+                Room[] rebuilt = near.GetComponentsInChildren<Room>();
+                Loaded.MovePlayer(rebuilt[0].transform.position);
+                HostSession.Command(Plugin.ResetDungeonsCommand);
+                HostSession.Frames(100);
+                Assert.All(rebuilt, r => Assert.False(r == null));
             }
             finally { Loaded.Gone(far, nearLoot, farLoot); }
         }

@@ -525,7 +525,7 @@ namespace UltimateQOL.Tests
             land.AddComponent<BoxCollider>().size = new Vector3(100f, 0.1f, 100f);
             Player player = Player.m_localPlayer;
             List<Pickable> crops = new List<Pickable>();
-            foreach (Vector3 at in new[] { new Vector3(1f, 0f, 2f), new Vector3(-1f, 0f, 2f), new Vector3(0f, 0f, 3f), new Vector3(30f, 0f, 0f) })
+            foreach (Vector3 at in new[] { new Vector3(1f, 0f, 2f), new Vector3(-1f, 0f, 2f), new Vector3(0f, 0f, 3f), new Vector3(30f, 0f, 0f), new Vector3(-30f, 0f, 0f) })
                 crops.Add(UnityEngine.Object.Instantiate(Prefab("Pickable_Turnipx"), at, Quaternion.identity).GetComponent<Pickable>());
             try
             {
@@ -561,6 +561,19 @@ namespace UltimateQOL.Tests
                 HostSession.Frames(1);
                 Assert.Same(planted.gameObject, player.GetHoverObject());
                 Assert.EndsWith("\n" + Translation.T("fmu_ready_in", "50:00"), planted.GetHoverText());
+                // A crop picked by hand (E) and then the chord at once: the dropped turnip is hovered, the crop replanted.
+                Loaded.MovePlayer(new Vector3(-29f, 0f, 0f));
+                player.GetInventory().AddItem(seeds, 1);
+                Loaded.Face(crops[4].transform.position);
+                HostSession.Frames(1);
+                Input.PressKey(KeyCode.E);
+                HostSession.Frames(2);
+                Assert.True(crops[4] == null);
+                Assert.Same(Assert.Single(Live<ItemDrop>("Turnipx")).gameObject, player.GetHoverObject());
+                Input.PressKey(KeyCode.LeftShift);
+                Input.PressKey(KeyCode.R);
+                HostSession.Frames(3);
+                Assert.Contains(Live<Plant>("sapling_turnipx"), pl => Mathf.Abs(pl.transform.position.x + 30f) < 0.01f);
             }
             finally
             {

@@ -574,6 +574,34 @@ namespace UltimateQOL.Tests
             }
         }
 
+        [Fact]
+        public void PlayerRules_SpawnProtectionDropsACreaturesHit_OnceItEndsHitsHurtAgain()
+        {
+            Player me = Me();
+            using (With(Cfg.PrProtect, true, Cfg.PrProtectSeconds, 1))
+            {
+                Player again = DieAndRespawn(me);
+                Character boar = Creature(again.transform.position + new Vector3(2f, 0f, 0f));
+                float Bite()
+                {
+                    float before = again.GetHealth();
+                    HitData bite = Blunt(5f);
+                    bite.SetAttacker(boar);
+                    again.Damage(bite);
+                    return before - again.GetHealth();
+                }
+                try
+                {
+                    // Just spawned: the bite is dropped.
+                    Assert.Equal(0f, Bite());
+                    HostSession.Frames(Mathf.CeilToInt(1.2f / Time.deltaTime));
+                    // Once the second is over, a creature's bite hurts again.
+                    Assert.Equal(5f, Bite(), 3);
+                }
+                finally { Gone(boar); }
+            }
+        }
+
         // ---- 14. skill rules -----------------------------------------------------------------
 
         [Fact]

@@ -533,6 +533,41 @@ namespace UltimateQOL.Tests
             finally { input.Hide(); Gone(chest); Undo(back, on, tags); }
         }
 
+        // ---- stability meter -----------------------------------------------------------------
+
+        [Fact]
+        public void StabilityMeterShowsTheAimedPiecesSupport_AboutToFallOnlyNearZero()
+        {
+            Loaded.Ensure();
+            Vector3 at = new Vector3(2100f, 0f, 0f);
+            Action back = Spot(at), on = Set(Cfg.PfStability, true);
+            // A chest on the ground, fully supported, and one the other way 1.2 m up with nothing under it.
+            Container standing = Chest(at + Vector3.forward * 2f), hanging = Chest(at + new Vector3(0f, 1.2f, -2f));
+            ItemDrop.ItemData hammer = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.Clone();
+            // The meter's line under the crosshair while the hammer aims at the piece (turned to it, pitched down so far).
+            string head = Translation.T("pf_stab_text");
+            head = head.Substring(0, head.IndexOf('{'));
+            string Meter(Component piece, float pitch)
+            {
+                Loaded.Face(piece.transform.position);
+                HostSession.Look(0f, Me.m_lookPitch - pitch);
+                HostSession.Frames(15);
+                return GuiLog.Controls.Find(c => c.Text != null && c.Text.Contains(head)).Text ?? "";
+            }
+            try
+            {
+                Me.GetInventory().AddItem(hammer);
+                // The setting is read once a second.
+                Press(KeyCode.Alpha1, 60);
+                string full = Meter(standing, 30f), none = Meter(hanging, 0f);
+                Assert.Contains(Translation.T("pf_stab_text", "100"), full);
+                Assert.DoesNotContain(Translation.T("pf_stab_fall"), full);
+                Assert.Contains(Translation.T("pf_stab_text", "0"), none);
+                Assert.Contains(Translation.T("pf_stab_fall"), none);
+            }
+            finally { Me.UnequipItem(hammer); Gone(standing, hanging); Undo(back, on); }
+        }
+
         // ---- 8. auto-stack and sort ---------------------------------------------------------
 
         [Fact]
