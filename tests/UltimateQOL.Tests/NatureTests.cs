@@ -376,7 +376,9 @@ namespace UltimateQOL.Tests
             Time.frameStep = 1f;
             try
             {
-                // Past the last turn's interval, then midday, well before the evening.
+                // Past the last turn's interval (forgotten: an earlier test may have set the clock back before it), then
+                // midday, well before the evening.
+                HostSession.Main.GetComponent<SpawnSystem>().m_spawnTimes.Remove(data);
                 ZNet.instance.m_netTime += 1000.0;
                 while (EnvMan.instance.GetDayFraction() < 0.3f || EnvMan.instance.GetDayFraction() > 0.6f) ZNet.instance.m_netTime += 60.0;
                 Set(Cfg.SerpentSpawnPercent, 1000);
