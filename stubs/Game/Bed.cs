@@ -46,7 +46,7 @@ public class Bed : MonoBehaviour, Hoverable, Interactable
     {
         foreach (EffectArea area in EffectArea.s_allAreas)
         {
-            if ((area.m_type & EffectArea.Type.Heat) != 0 && Vector3.Distance(area.transform.position, transform.position) <= 5f) return true;
+            if (area.isActiveAndEnabled && (area.m_type & EffectArea.Type.Heat) != 0 && Vector3.Distance(area.transform.position, transform.position) <= 5f) return true;
         }
         human.Message(MessageHud.MessageType.Center, "$msg_bednofire");
         return false;

@@ -41,4 +41,14 @@ public class EffectArea : MonoBehaviour
     {
         s_allAreas.Remove(this);
     }
+
+    // The first active area of that type whose collider holds the point.
+    public static EffectArea IsPointInsideArea(Vector3 point, Type type)
+    {
+        foreach (EffectArea area in s_allAreas)
+        {
+            if (area.isActiveAndEnabled && (area.m_type & type) != 0 && area.m_collider != null && area.m_collider.bounds.Contains(point)) return area;
+        }
+        return null;
+    }
 }

@@ -126,6 +126,18 @@ public class EnvMan : MonoBehaviour
 
     public static bool IsDay() { return !IsNight(); }
 
+    public static bool IsFreezing()
+    {
+        EnvSetup env = instance != null ? instance.GetCurrentEnvironment() : null;
+        return env != null && (env.m_isFreezing || (env.m_isFreezingAtNight && IsNight()));
+    }
+
+    public static bool IsCold()
+    {
+        EnvSetup env = instance != null ? instance.GetCurrentEnvironment() : null;
+        return env != null && env.m_isColdAtNight && IsNight();
+    }
+
     public static bool CanSleep()
     {
         return IsNight() || (instance != null && instance.GetDayFraction() > 0.7f);

@@ -9,6 +9,7 @@ public class EnvSetup
     public bool m_isWet;
     public bool m_isFreezing;
     public bool m_isFreezingAtNight;
+    public bool m_isColdAtNight;
     public bool m_alwaysDark;
     public float m_snowBuildup;
     public float m_fogDensityDay = 0.01f;

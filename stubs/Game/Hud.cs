@@ -81,7 +81,7 @@ public class Hud : MonoBehaviour
         }
     }
 
-    /// <summary>Keeps one row per shown status effect, stacked by m_statusEffectSpacing.</summary>
+    /// <summary>Keeps one row per shown status effect, stacked by m_statusEffectSpacing, with the effect's name.</summary>
     public void UpdateStatusEffects(List<StatusEffect> statusEffects)
     {
         while (m_statusEffects.Count < statusEffects.Count)
@@ -99,6 +99,8 @@ public class Hud : MonoBehaviour
         for (int i = 0; i < m_statusEffects.Count; i++)
         {
             m_statusEffects[i].anchoredPosition = new Vector2(-4f - i * m_statusEffectSpacing, 0f);
+            Transform name = m_statusEffects[i].Find("Name");
+            if (name != null) name.GetComponent<TMP_Text>().text = Localization.instance.Localize(statusEffects[i].m_name);
         }
     }
 

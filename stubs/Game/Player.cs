@@ -226,7 +226,8 @@ public class Player : Humanoid
         if (this == m_localPlayer && MessageHud.instance != null) MessageHud.instance.ShowMessage(type, msg, amount, icon, insertFront);
     }
 
-    // Each frame of the local player: the auto pickup and hide keys, then build mode, stats, food, teleport and pickup.
+    // Each frame of the local player: the auto pickup and hide keys, then build mode, stats, the weather's cold, food,
+    // teleport and pickup.
     public void Update()
     {
         if (this != m_localPlayer) return;
@@ -264,6 +265,7 @@ public class Player : Humanoid
         UpdateDodge(dt);
         UpdateGroundContact(dt);
         UpdateStats(dt);
+        UpdateEnvStatusEffects(dt);
         UpdateFood(dt, false);
         UpdateTeleport(dt);
         AutoPickup(dt);
@@ -452,6 +454,18 @@ public class Player : Humanoid
         m_stamina = Mathf.Min(m_maxStamina, m_stamina + dt * 6f);
         m_guardianPowerCooldown = Mathf.Max(0f, m_guardianPowerCooldown - dt);
         if (m_seman != null) m_seman.Update(dt);
+    }
+
+    // Freezing weather gives Freezing, cold weather Cold; inside a heat area neither.
+    public void UpdateEnvStatusEffects(float dt)
+    {
+        bool heat = EffectArea.IsPointInsideArea(transform.position, EffectArea.Type.Heat) != null;
+        bool freezing = !heat && EnvMan.IsFreezing();
+        bool cold = !heat && !freezing && EnvMan.IsCold();
+        if (freezing) m_seman.AddStatusEffect(SEMan.s_statusEffectFreezing, true);
+        else m_seman.RemoveStatusEffect(SEMan.s_statusEffectFreezing, true);
+        if (cold) m_seman.AddStatusEffect(SEMan.s_statusEffectCold, true);
+        else m_seman.RemoveStatusEffect(SEMan.s_statusEffectCold, true);
     }
 
     // Foods run out as their time passes, their values falling with the time left.

@@ -706,6 +706,14 @@ namespace Host
             fire.m_fuelItem = items[0].GetComponent<ItemDrop>();
             fire.m_startFuel = 0f;
             fire.m_secPerFuel = 60f;
+            // Its flames hold its heat area (5 m, a trigger on the layer that raycasts pass), there while it burns.
+            fire.m_enabledObject = Part("_enabled", pit, Vector3.zero);
+            fire.m_enabledObject.SetActive(false);
+            fire.m_enabledObject.layer = LayerMask.NameToLayer("Ignore Raycast");
+            SphereCollider heat = fire.m_enabledObject.AddComponent<SphereCollider>();
+            heat.radius = 5f;
+            heat.isTrigger = true;
+            fire.m_enabledObject.AddComponent<EffectArea>().m_type = EffectArea.Type.Heat;
             // A cooking station: raw meat on its slot turns to cooked meat over a fire.
             GameObject cooked = Item("CookedMeat", "$item_meat_cooked", 20, 0.5f), grill = Piece("piece_cookingstation", "$piece_cookingstation");
             items.Add(cooked);
@@ -792,9 +800,16 @@ namespace Host
                 hud.m_foodTime[i] = Text("foodtime", slot);
             }
 
-            // One weather, clear, in every biome.
+            // One weather, clear, in every biome, cold at night: the player gets the Cold status effect.
             EnvMan env = Main.GetComponent<EnvMan>();
-            EnvSetup clear = new EnvSetup { m_name = "Clear", m_fogDensityDay = 0.002f, m_fogDensityNight = 0.002f };
+            EnvSetup clear = new EnvSetup { m_name = "Clear", m_isColdAtNight = true, m_fogDensityDay = 0.002f, m_fogDensityNight = 0.002f };
+            foreach (string name in new[] { "Cold", "Freezing" })
+            {
+                StatusEffect se = ScriptableObject.CreateInstance<StatusEffect>();
+                se.name = name;
+                se.m_name = "$se_" + name.ToLowerInvariant() + "_name";
+                Main.GetComponent<ObjectDB>().m_StatusEffects.Add(se);
+            }
             env.m_environments.Add(clear);
             foreach (Heightmap.Biome biome in Enum.GetValues(typeof(Heightmap.Biome)))
                 env.m_biomes.Add(new BiomeSector { Biome = biome, m_environments = { new EnvEntry { m_environment = "Clear", m_env = clear } } });

@@ -100,6 +100,13 @@ namespace Host
                     GameObject hovered = Player.m_localPlayer != null ? Player.m_localPlayer.GetHoverObject() : null;
                     Hoverable hover = hovered != null ? hovered.GetComponentInParent<Hoverable>() : null;
                     if (hover != null) System.Console.WriteLine("[Hover] " + Localization.instance.Localize(hover.GetHoverText()));
+                    // The HUD's status list: the name on each row.
+                    if (Hud.instance != null)
+                        foreach (RectTransform row in Hud.instance.m_statusEffects)
+                        {
+                            Transform name = row != null ? row.Find("Name") : null;
+                            if (name != null) System.Console.WriteLine("[Status] " + name.GetComponent<TMPro.TMP_Text>().text);
+                        }
                     continue;
                 }
                 else if (line.StartsWith("pointer ", StringComparison.Ordinal))

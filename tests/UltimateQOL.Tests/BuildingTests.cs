@@ -307,20 +307,23 @@ namespace UltimateQOL.Tests
         public void PlacedFire_BlocksColdNearby_NotOnceItIsOut()
         {
             Ready();
-            StatusEffect cold = ScriptableObject.CreateInstance<StatusEffect>();
-            cold.name = "Cold";
-            ObjectDB.instance.m_StatusEffects.Add(cold);
             Piece prefab = PiecePrefab("fire_uq", true, typeof(Fireplace));
             Vector3 was = Me.transform.position;
             Vector3 at = new Vector3(400f, 0f, 400f);
             Loaded.MovePlayer(at);
-            Piece fire = Place(prefab, at + new Vector3(0.5f, 0f, 0f));
             Action[] undo = { Set(Cfg.TorchWarmth, false), Set(Cfg.PlacedTorchWarmth, true) };
             Player me = Me;
             SEMan se = me.GetSEMan();
+            Piece fire = null;
             try
             {
-                HostSession.Frames(30);
+                // At night (time only goes forward) the world's weather makes the player cold before the fire is lit.
+                while (!EnvMan.IsNight()) ZNet.instance.m_netTime += 60.0;
+                HostSession.Frames(1);
+                Assert.True(se.HaveStatusEffect(SEMan.s_statusEffectCold));
+                fire = Place(prefab, at + new Vector3(0.5f, 0f, 0f));
+                // The job looks for fires every two seconds.
+                HostSession.Frames(110);
                 Assert.True(TorchWarmth.Warming);
                 Assert.Null(se.AddStatusEffect(SEMan.s_statusEffectCold));
                 Assert.False(se.HaveStatusEffect(SEMan.s_statusEffectCold));
@@ -328,12 +331,11 @@ namespace UltimateQOL.Tests
                 fire.GetComponent<Fireplace>().SetFuel(0f);
                 HostSession.Frames(30);
                 Assert.False(TorchWarmth.Warming);
-                Assert.NotNull(se.AddStatusEffect(SEMan.s_statusEffectCold));
+                Assert.True(se.HaveStatusEffect(SEMan.s_statusEffectCold));
             }
             finally
             {
                 se.RemoveStatusEffect(SEMan.s_statusEffectCold, true);
-                ObjectDB.instance.m_StatusEffects.Remove(cold);
                 if (me != null) Loaded.MovePlayer(was);
                 Undo(undo);
                 Gone(fire, prefab);
