@@ -104,8 +104,9 @@ public class Attack
     public void FireProjectileBurst()
     {
         if (m_ammoItem != null) m_character.GetInventory().RemoveItem(m_ammoItem, 1);
-        Transform from = m_character.transform;
-        GameObject go = UnityEngine.Object.Instantiate(m_attackProjectile, from.position + Vector3.up, from.rotation);
+        // It leaves from the eyes, along the look.
+        Transform from = m_character.m_eye;
+        GameObject go = UnityEngine.Object.Instantiate(m_attackProjectile, from.position, from.rotation);
         Projectile projectile = go.GetComponent<Projectile>();
         if (projectile == null) return;
         HitData hit = new HitData();

@@ -138,6 +138,11 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     {
         if (!granted || Player.m_localPlayer == null) return;
         Inventory own = Player.m_localPlayer.GetInventory();
+        // Each item goes back to its cell where that is free; the rest then go to the first free cells.
+        foreach (ItemDrop.ItemData item in new List<ItemDrop.ItemData>(m_inventory.GetAllItems()))
+        {
+            own.MoveItemToThis(m_inventory, item, item.m_stack, item.m_gridPos.x, item.m_gridPos.y);
+        }
         foreach (ItemDrop.ItemData item in new List<ItemDrop.ItemData>(m_inventory.GetAllItems()))
         {
             own.MoveItemToThis(m_inventory, item);

@@ -1180,7 +1180,11 @@ public class Player : Humanoid
         }
         Container container = tomb.GetComponent<Container>();
         TombStone stone = tomb.GetComponent<TombStone>();
-        foreach (ItemDrop.ItemData item in m_inventory.GetAllItems().ToArray()) container.GetInventory().AddItem(item);
+        // Each item keeps its cell where the grave has it free, else goes wherever there is room.
+        foreach (ItemDrop.ItemData item in m_inventory.GetAllItems().ToArray())
+        {
+            if (!container.GetInventory().AddItem(item, item.m_gridPos)) container.GetInventory().AddItem(item);
+        }
         m_inventory.RemoveAll();
         stone.Setup(m_playerName, m_playerID);
     }

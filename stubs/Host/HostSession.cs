@@ -191,10 +191,15 @@ namespace Host
             plant.m_biome = Heightmap.Biome.Meadows;
             plant.m_growTime = 3000f;
             plant.m_growTimeMax = 5000f;
-            dandelion.AddComponent<Pickable>().m_overrideName = "$item_dandelion";
+            // Picked, it gives a dandelion and grows back after four hours.
+            GameObject flower = Item("Dandelion", "$item_dandelion", 50, 0.1f);
+            Pickable pickable = dandelion.AddComponent<Pickable>();
+            pickable.m_overrideName = "$item_dandelion";
+            pickable.m_itemPrefab = flower;
+            pickable.m_respawnTimeMinutes = 240f;
             dandelion.AddComponent<BoxCollider>();
-            items.Add(axe);
-            prefabs.AddRange(new[] { axe, tree, stump, sapling, dandelion });
+            items.AddRange(new[] { axe, flower });
+            prefabs.AddRange(new[] { axe, tree, stump, sapling, dandelion, flower });
         }
 
         // The first boss: Eikthyr (its kill sets the world's key; it strikes back), its altar that takes two deer trophies,
@@ -249,6 +254,7 @@ namespace Host
             shared.m_skillType = Skills.SkillType.Bows;
             shared.m_ammoType = "$ammo_arrows";
             shared.m_attack = new Attack { m_bowDraw = true, m_attackProjectile = arrow, m_projectileVel = 60f, m_attackStamina = 0f };
+            shared.m_damages.m_pierce = 22f;
             shared = arrows.GetComponent<ItemDrop>().m_itemData.m_shared;
             shared.m_itemType = ItemDrop.ItemData.ItemType.Ammo;
             shared.m_ammoType = "$ammo_arrows";

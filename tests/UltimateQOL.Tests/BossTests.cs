@@ -555,7 +555,9 @@ namespace UltimateQOL.Tests
                 TombStone grave = null;
                 try
                 {
-                    me.GetInventory().AddItem(helmetPrefab, 1);
+                    // Worn, and kept in a cell of the player's choice.
+                    Vector2i cell = new Vector2i(5, 2);
+                    me.GetInventory().AddItem(helmetPrefab.GetComponent<ItemDrop>().m_itemData.Clone(), cell);
                     ItemDrop.ItemData helmet = me.GetInventory().GetAllItems().Find(x => x.m_shared.m_name == shared.m_name);
                     me.EquipItem(helmet);
                     // Dead far from the start: the grave is left behind when the player comes back there.
@@ -579,16 +581,20 @@ namespace UltimateQOL.Tests
                     HostSession.Frames(1);
                     grave = UnityEngine.Object.FindObjectsByType<TombStone>(FindObjectsSortMode.None)[0];
                     Loaded.MovePlayer(grave.transform.position + new Vector3(0f, 0f, -2f));
+                    // Wood since put in the helmet's old cell; taking the grave back clears that cell for the helmet.
+                    again.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>().m_itemData.Clone(), cell);
                     Loaded.Use(grave);
                     ItemDrop.ItemData back = again.GetInventory().GetAllItems().Find(x => x.m_shared.m_name == shared.m_name);
                     Assert.NotNull(back);
                     Assert.True(again.IsItemEquiped(back));
+                    Assert.Equal(cell, back.m_gridPos);
                 }
                 finally
                 {
                     Player p = Me();
                     foreach (ItemDrop.ItemData it in p.GetInventory().GetAllItems()) if (it.m_shared.m_name == shared.m_name) p.UnequipItem(it);
                     p.GetInventory().RemoveItem(shared.m_name, 10);
+                    p.GetInventory().RemoveItem("$item_wood", 1);
                     if (grave != null) Loaded.Gone(grave);
                     HostSession.Frames(1);
                 }
