@@ -621,6 +621,8 @@ namespace Host
             go.AddComponent<ZNetView>();
             (humanoid ? go.AddComponent<Humanoid>() : go.AddComponent<Character>()).m_name = token;
             go.AddComponent<MonsterAI>();
+            // Its body, which shots and hits strike.
+            go.AddComponent<CapsuleCollider>().center = new Vector3(0f, 1f, 0f);
             return go;
         }
 

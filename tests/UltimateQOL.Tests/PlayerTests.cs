@@ -433,7 +433,6 @@ namespace UltimateQOL.Tests
             ItemDrop.ItemData old = me.m_rightItem;
             me.m_rightItem = bow;
             GameObject boar = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Boar"), new Vector3(0f, 0f, 6f), Quaternion.identity);
-            boar.AddComponent<BoxCollider>().size = new Vector3(3f, 4f, 1f);
             DamageText.instance.m_worldTexts.Clear();
             try
             {
