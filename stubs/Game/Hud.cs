@@ -61,13 +61,14 @@ public class Hud : MonoBehaviour
     }
 
     // In build mode the build menu button opens and closes the build menu (on a piece's button it is that button's
-    // right-click); out of build mode it is closed.
+    // right-click); out of build mode it is closed. While open it describes the chosen piece.
     public void UpdateBuild(Player player)
     {
         if (m_buildUi == null) return;
         bool open = m_buildUi.gameObject.activeSelf;
         if (open && (!player.InPlaceMode() || ZInput.GetButtonDown("BuildMenu") && m_buildUi.m_currentHoveredPieceButton == null)) m_buildUi.gameObject.SetActive(false);
         else if (!open && player.InPlaceMode() && ZInput.GetButtonDown("BuildMenu")) m_buildUi.OpenBuildMenu();
+        if (m_buildUi.gameObject.activeSelf) SetupPieceInfo(player.GetSelectedPiece());
     }
 
     public void UpdateFood(Player player)

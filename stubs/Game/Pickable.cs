@@ -16,6 +16,14 @@ public class Pickable : MonoBehaviour, Hoverable, Interactable
     public void Awake()
     {
         m_nview = GetComponent<ZNetView>();
+        if (m_nview != null && m_nview.IsValid()) m_pickedTime = m_nview.GetZDO().GetLong(ZDOVars.s_pickedTime);
+    }
+
+    // Grows back once its respawn time has passed since it was picked.
+    public void Update()
+    {
+        if (!GetPicked() || m_respawnTimeMinutes <= 0f || ZNet.instance == null) return;
+        if (TimeSpan.FromTicks(ZNet.instance.GetTime().Ticks - m_pickedTime).TotalMinutes >= m_respawnTimeMinutes) SetPicked(false);
     }
 
     public string GetHoverText()

@@ -36,7 +36,7 @@ public class ZInput
     };
 
     // Mouse and gamepad state for the current frame (stand-in: set by the host or a test; the engine has no mouse).
-    public static Vector3 pointerPosition;
+    public static Vector3 pointerPosition { get { return Input.mousePosition; } set { Input.mousePosition = value; } }
     public static Vector2 m_mouseDelta;
     public static float m_mouseScrollWheel;
     public static bool m_mouseActive = true;

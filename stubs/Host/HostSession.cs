@@ -91,6 +91,7 @@ namespace Host
             Main.AddComponent<Menu>();
             Main.AddComponent<DamageText>();
             Main.AddComponent<StoreGui>().m_coinPrefab = items[3].GetComponent<ItemDrop>();
+            Main.AddComponent<UnityEngine.EventSystems.EventSystem>();
             SceneParts();
             Windows();
             Land();
@@ -464,8 +465,8 @@ namespace Host
         }
 
         // The hammer's pieces (the repair tool, then the chest, the ward, the sign, the fire pit and the portal) and the
-        // build menu: its window 'bar/SelectionWindow' with the view that holds one 64x64 button a piece, shut until the
-        // build menu button opens it in build mode.
+        // build menu: its window 'bar/SelectionWindow' with the view that holds one 64x64 button a piece and the chosen
+        // piece's description above it, shut until the build menu button opens it in build mode.
         private static void BuildMenu(GameObject hammer, List<GameObject> prefabs)
         {
             PieceTable table = hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
@@ -488,6 +489,7 @@ namespace Host
             RectTransform window = Panel("SelectionWindow", Panel("bar", root, new Vector2(0f, 150f), new Vector2(760f, 460f)), Vector2.zero, new Vector2(700f, 420f));
             BuildUi ui = root.gameObject.AddComponent<BuildUi>();
             ui.m_pieceView = Panel("Pieces", window, new Vector2(0f, -20f), new Vector2(660f, 360f));
+            Main.GetComponent<Hud>().m_pieceDescription = Panel("Description", window, new Vector2(0f, 173f), new Vector2(660f, 26f)).gameObject.AddComponent<TMPro.TextMeshProUGUI>();
             RectTransform button = Panel("BuildUiPieceButton", Prefabs.transform, Vector2.zero, new Vector2(64f, 64f));
             button.anchorMin = button.anchorMax = button.pivot = new Vector2(0f, 1f);
             button.gameObject.AddComponent<BuildUiPieceButton>();
@@ -554,6 +556,20 @@ namespace Host
             GuiLog.Queue(new Event { type = EventType.ScrollWheel, delta = new Vector2(0f, -3f * notches), mousePosition = new Vector2(ZInput.pointerPosition.x, Screen.height - ZInput.pointerPosition.y) });
             try { Frames(1); }
             finally { ZInput.m_mouseScrollWheel = 0f; }
+        }
+
+        // Mouse0 held on X1 Y1 while the pointer moves to X2 Y2 over ten frames, then let go.
+        public static void Drag(Vector2 from, Vector2 to)
+        {
+            ZInput.pointerPosition = from;
+            Frames(1);
+            for (int i = 0; i <= 10; i++)
+            {
+                ZInput.pointerPosition = Vector2.Lerp(from, to, i / 10f);
+                Input.PressKey(KeyCode.Mouse0);
+                Frames(1);
+            }
+            Frames(1);
         }
 
         public static void Frames(int count)

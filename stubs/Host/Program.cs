@@ -1,7 +1,8 @@
 // Stand-in for the game's executable: starts a world with the plug-in loaded, then runs standard input as console
 // commands ("key NAME" presses a key for one frame, "key A+B FRAMES" keys together for longer, "pointer X Y" moves the
 // mouse pointer, "look DX DY" moves the mouse to turn, "wheel N" turns its wheel, "wait SECONDS" lets game time pass;
-// "press TEXT", "type FIELD TEXT" and "screen" stand for the mouse and the eyes on the panels) and steps frames.
+// "drag X1 Y1 X2 Y2" holds Mouse0 while the pointer moves; "press TEXT", "type FIELD TEXT" and "screen" stand for the mouse
+// and the eyes on the panels) and steps frames.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -16,7 +17,7 @@ namespace Host
             string root = args.Length > 0 ? args[0] : Path.Combine(Directory.GetCurrentDirectory(), "host-data");
             string dll = Path.Combine(AppContext.BaseDirectory, "UltimateQOL.dll");
             HostSession.Start(root, dll);
-            System.Console.WriteLine("World started. Type a console command, 'key NAME', 'look DX DY', 'wheel N', 'wait SECONDS', 'press TEXT', 'type FIELD TEXT', 'screen', or 'quit'.");
+            System.Console.WriteLine("World started. Type a console command, 'key NAME', 'look DX DY', 'wheel N', 'drag X1 Y1 X2 Y2', 'wait SECONDS', 'press TEXT', 'type FIELD TEXT', 'screen', or 'quit'.");
             string line;
             while ((line = System.Console.ReadLine()) != null)
             {
@@ -77,6 +78,14 @@ namespace Host
                     if (float.TryParse(line.Substring(6).Trim(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out notches)) HostSession.Wheel(notches);
                     else System.Console.WriteLine("Usage: wheel NOTCHES");
                 }
+                else if (line.StartsWith("drag ", StringComparison.Ordinal))
+                {
+                    string[] at = line.Substring(5).Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                    float x1, y1, x2, y2;
+                    if (at.Length == 4 && TwoNumbers(at[0] + " " + at[1], out x1, out y1) && TwoNumbers(at[2] + " " + at[3], out x2, out y2))
+                        HostSession.Drag(new Vector2(x1, y1), new Vector2(x2, y2));
+                    else System.Console.WriteLine("Usage: drag X1 Y1 X2 Y2");
+                }
                 else if (line.StartsWith("press ", StringComparison.Ordinal))
                 {
                     HostSession.Press(line.Substring(6).Trim());
@@ -100,6 +109,9 @@ namespace Host
                     GameObject hovered = Player.m_localPlayer != null ? Player.m_localPlayer.GetHoverObject() : null;
                     Hoverable hover = hovered != null ? hovered.GetComponentInParent<Hoverable>() : null;
                     if (hover != null) System.Console.WriteLine("[Hover] " + Localization.instance.Localize(hover.GetHoverText()));
+                    // The open build menu's piece description.
+                    if (Hud.IsPieceSelectionVisible() && Hud.instance.m_pieceDescription != null)
+                        System.Console.WriteLine("[Piece] " + Hud.instance.m_pieceDescription.text.Replace("\n", " / "));
                     // The HUD's status list: the name on each row.
                     if (Hud.instance != null)
                         foreach (RectTransform row in Hud.instance.m_statusEffects)

@@ -18,6 +18,9 @@ namespace UnityEngine
 
         public static IMECompositionMode imeCompositionMode { get; set; }
 
+        // The mouse pointer's screen position (pixels from the bottom left), as the host or a test puts it.
+        public static Vector3 mousePosition;
+
         // Stand-in only: the key is held (GetKey) during the next EngineLoop.Step. A key held in a frame and not in the
         // one before goes down (GetKeyDown) in it; one held in the frame before and not in this one comes up (GetKeyUp).
         public static void PressKey(KeyCode key) => s_Pending.Add(key);

@@ -317,7 +317,7 @@ namespace UltimateQOL.Tests
         // ---- 7. build-menu layout ------------------------------------------------------------
 
         [Fact]
-        public void BuildPanel_OpensWhereTheFileSays_DragSavedToTheFile_OffBackToVanilla()
+        public void BuildPanel_OpensWhereTheFileSays_MoveAndResizeDragsSavedToTheFile_OffBackToVanilla()
         {
             Loaded.Ensure();
             string file = System.IO.Path.Combine(ModPaths.Root, "build_panel.txt");
@@ -333,19 +333,30 @@ namespace UltimateQOL.Tests
             Input.PressKey(KeyCode.Alpha1);
             HostSession.Frames(1);
             void MenuButton() { Input.PressKey(KeyCode.Mouse1); HostSession.Frames(2); }
-            Action[] undo = { Set(Cfg.BuildPanelMove, true), Set(Cfg.BuildPanelResize, false) };
+            Vector2 Centre(string part)
+            {
+                Vector3[] c = new Vector3[4];
+                ((RectTransform)win.Find(part)).GetWorldCorners(c);
+                return (c[0] + c[2]) * 0.5f;
+            }
+            Action[] undo = { Set(Cfg.BuildPanelMove, true), Set(Cfg.BuildPanelResize, true) };
             try
             {
                 MenuButton();
                 Assert.Equal(home + new Vector2(40f, -30f), win.anchoredPosition);
 
-                BuildPanelDragger grab = win.Find("UQOLGrab").GetComponent<BuildPanelDragger>();
-                UnityEngine.EventSystems.PointerEventData drag = new UnityEngine.EventSystems.PointerEventData { delta = new Vector2(10f, 5f) };
-                grab.OnDrag(drag);
-                grab.OnEndDrag(drag);
+                // The window's top strip dragged 10 right and 5 up moves it; the end of the drag saves the place.
+                HostSession.Drag(Centre("UQOLGrab"), Centre("UQOLGrab") + new Vector2(10f, 5f));
                 Assert.Equal(home + new Vector2(50f, -25f), win.anchoredPosition);
-                string[] saved = System.IO.File.ReadAllText(file).Split(' ');
-                Assert.Equal(new[] { "50", "-25", "0", "0" }, saved);
+                Assert.Equal("50 -25 0 0", System.IO.File.ReadAllText(file));
+                // The corner handle lights under the pointer; dragged 30 right and 20 down it grows the window with its
+                // top left corner kept, and the end of the drag saves the size.
+                ZInput.pointerPosition = Centre("UQOLResizer");
+                HostSession.Frames(1);
+                Assert.Equal(0.95f, win.Find("UQOLResizer").GetComponent<UnityEngine.UI.Image>().color.a);
+                HostSession.Drag(Centre("UQOLResizer"), Centre("UQOLResizer") + new Vector2(30f, -20f));
+                Assert.Equal(new Vector2(730f, 440f), win.sizeDelta);
+                Assert.Equal("50 -25 30 20", System.IO.File.ReadAllText(file));
                 // The moved window's buttons still choose: a click on the hammer's second piece, the chest.
                 Loaded.PointAtPiece(1);
                 Input.PressKey(KeyCode.Mouse0);
@@ -354,6 +365,7 @@ namespace UltimateQOL.Tests
 
                 // Off the piece buttons, the menu button shuts and opens the menu again.
                 Cfg.BuildPanelMove.Entry.BoxedValue = false;
+                Cfg.BuildPanelResize.Entry.BoxedValue = false;
                 ZInput.pointerPosition = Vector3.zero;
                 HostSession.Frames(1);
                 MenuButton();
@@ -388,30 +400,38 @@ namespace UltimateQOL.Tests
             GameObject chest = ZNetScene.instance.GetPrefab("piece_chest_wood");
             table.m_pieces.AddRange(new[] { chest, piece });
             hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = table;
+            hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Tool;
             ObjectDB.instance.m_items.AddRange(new[] { hammer, item });
-            TMPro.TMP_Text desc = new GameObject("uq_piece_desc").AddComponent<TMPro.TextMeshProUGUI>();
-            Hud.instance.m_pieceDescription = desc;
+            // The build menu's description of the piece chosen in it, with that hammer in hand.
+            TMPro.TMP_Text desc = Hud.instance.m_pieceDescription;
+            ItemDrop.ItemData held = hammer.GetComponent<ItemDrop>().m_itemData.Clone();
+            Me.GetInventory().AddItem(held);
+            Input.PressKey(KeyCode.Alpha1 + held.m_gridPos.x);
+            HostSession.Frames(1);
+            void Choose(int index) { Loaded.PointAtPiece(index); Input.PressKey(KeyCode.Mouse0); HostSession.Frames(2); }
             string line = "<color=white>" + Translation.T("build_added_by", "<color=orange>Test Addons</color>") + "</color>";
             Action[] undo = { Set(Cfg.BuildPieceMod, true), Set(Cfg.ItemMod, true) };
             try
             {
-                Hud.instance.SetupPieceInfo(piece.GetComponent<Piece>());
+                Choose(1);
                 Assert.Equal("A test piece\n" + line, desc.text);
                 string tip = ItemDrop.ItemData.GetTooltip(item.GetComponent<ItemDrop>().m_itemData, 1, false, 0f, -1, false);
                 Assert.EndsWith("\n" + line, tip);
 
-                Hud.instance.SetupPieceInfo(chest.GetComponent<Piece>());
+                Choose(0);
                 Assert.DoesNotContain("\n", desc.text);
             }
             finally
             {
                 Undo(undo);
-                Hud.instance.m_pieceDescription = null;
+                Me.UnequipItem(held);
+                Me.GetInventory().RemoveItem(held);
+                HostSession.Frames(1);
                 ObjectDB.instance.m_items.Remove(hammer);
                 ObjectDB.instance.m_items.Remove(item);
                 PieceManager.BuildPiece.Added.Clear();
                 BepInEx.Bootstrap.Chainloader.PluginInfos.Remove("uq.test.addons");
-                Loaded.Gone(addons.gameObject, desc.gameObject, piece, item, hammer);
+                Loaded.Gone(addons.gameObject, piece, item, hammer);
             }
         }
 
