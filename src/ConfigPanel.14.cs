@@ -481,7 +481,6 @@ namespace UltimateQOL
                 // Grabbing the knob keeps the pointer's offset so it doesn't jump; clicking the
                 // track centres the knob on the pointer.
                 _thumbGrab = knob.Contains(e.mousePosition) ? e.mousePosition.y - knobY : knobH * 0.5f;
-                e.Use();
             }
             if (_draggingBar && (e.type == EventType.MouseDrag || e.type == EventType.MouseDown))
             {

@@ -394,6 +394,7 @@ namespace UltimateQOL {
 
         static bool RegisterNetworkPrefab() {
             if (_scene == null || _prefab == null) return false;
+            ModCatalog.MarkOwn(_prefab);
             // Add the prefab to the official list as well as to the hash lookup.
             if (_scene.m_prefabs != null && !_scene.m_prefabs.Contains(_prefab)) _scene.m_prefabs.Add(_prefab);
             if (_scene.GetPrefab(PrefabName) == _prefab) return true;

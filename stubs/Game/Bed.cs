@@ -83,6 +83,7 @@ public class Bed : MonoBehaviour, Hoverable, Interactable
             human.Message(MessageHud.MessageType.Center, "$msg_cantsleep");
             return false;
         }
+        if (!CheckEnemies(player) || !CheckExposure(player) || !CheckFire(player) || !CheckWet(player)) return false;
         player.AttachStart(m_spawnPoint, gameObject, true, true, false, "attach_bed", new Vector3(0f, 0.5f, 0f));
         return true;
     }

@@ -28,6 +28,7 @@ public class Growup : MonoBehaviour
         Character grown = Instantiate(m_grownPrefab, transform.position, transform.rotation).GetComponent<Character>();
         Character young = GetComponent<Character>();
         if (grown != null && young != null) grown.SetTamed(young.IsTamed());
-        Destroy(gameObject);
+        if (m_nview != null && m_nview.IsValid()) m_nview.Destroy();
+        else Destroy(gameObject);
     }
 }

@@ -134,12 +134,12 @@ public class Minimap : MonoBehaviour
             Explore(Player.m_localPlayer.transform.position, m_exploreRadius);
         }
         // The map key opens and shuts the large map; on it the pointer is the map's cursor, and the mouse buttons
-        // click, ping and remove a pin there.
+        // click (the left one when let go, as it also drags the map), ping and remove a pin there.
         if (ZInput.GetButtonDown("Map") && !InTextInput()) SetMapMode(m_mode == MapMode.Small ? MapMode.Large : MapMode.Small);
         else if (m_mode == MapMode.Large)
         {
             m_mapCursorPos = ScreenToWorldPoint(ZInput.pointerPosition);
-            if (ZInput.GetMouseButtonDown(0)) OnMapLeftClick();
+            if (Input.GetKeyUp(KeyCode.Mouse0)) OnMapLeftClick();
             if (ZInput.GetMouseButtonDown(2)) OnMapMiddleClick();
             if (ZInput.GetMouseButtonDown(1)) RemovePin(ScreenToWorldPoint(ZInput.pointerPosition), PinInteractRadius);
         }

@@ -54,7 +54,11 @@ public class Procreation : MonoBehaviour
             if (pregnant < m_pregnancyDuration) return;
             zdo.Set(ZDOVars.s_pregnant, 0L);
             GameObject child = m_offspring != null ? m_offspring : m_noPartnerOffspring;
-            if (child != null) Object.Instantiate(child, transform.position + transform.forward, transform.rotation);
+            Character young = child != null ? Object.Instantiate(child, transform.position + transform.forward, transform.rotation).GetComponent<Character>() : null;
+            // The young is tamed like its parent and takes its parent's level.
+            if (young == null) return;
+            young.SetTamed(m_tameable.IsTamed());
+            young.SetLevel(m_tameable.m_character.GetLevel());
             return;
         }
         if (m_tameable.IsHungry() || m_myPrefab == null) return;

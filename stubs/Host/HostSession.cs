@@ -278,6 +278,8 @@ namespace Host
             shared.m_ammoType = "$ammo_arrows";
             shared.m_attack = new Attack { m_bowDraw = true, m_attackProjectile = arrow, m_projectileVel = 60f, m_attackStamina = 0f };
             shared.m_damages.m_pierce = 22f;
+            // Its model's attach point, where the body holds it (in the hand or on the back).
+            Part("attach", bow, Vector3.zero);
             shared = arrows.GetComponent<ItemDrop>().m_itemData.m_shared;
             shared.m_itemType = ItemDrop.ItemData.ItemType.Ammo;
             shared.m_ammoType = "$ammo_arrows";
@@ -725,13 +727,15 @@ namespace Host
             return new List<GameObject> { bed, bench, karve, stand, burner, table, portal, ward, sign };
         }
 
-        // A charcoal kiln turning wood into coal (added to the items, with a club), a station the plug-in fills from chests;
-        // a fire pit; a cooking station.
+        // A charcoal kiln turning wood into coal (added to the items, with a club and a torch), a station the plug-in fills
+        // from chests; a fire pit; a cooking station.
         private static List<GameObject> Workshop(List<GameObject> items)
         {
             GameObject coal = Item("Coal", "$item_coal", 50, 2f), club = Item("Club", "$item_club", 1, 2f);
             club.GetComponent<ItemDrop>().m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon;
-            items.AddRange(new[] { coal, club });
+            GameObject torch = Item("Torch", "$item_torch", 1, 1f);
+            torch.GetComponent<ItemDrop>().m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Torch;
+            items.AddRange(new[] { coal, club, torch });
             GameObject kiln = Piece("charcoal_kiln", "$piece_charcoalkiln");
             Smelter smelter = kiln.AddComponent<Smelter>();
             smelter.m_name = "$piece_charcoalkiln";
@@ -767,7 +771,7 @@ namespace Host
             station.m_name = "$piece_cookingstation";
             station.m_slots = new[] { Part("slot0", grill, new Vector3(0f, 0.5f, 0f)).transform };
             station.m_conversion.Add(new CookingStation.ItemConversion { m_from = items.Find(i => i.name == "RawMeat").GetComponent<ItemDrop>(), m_to = cooked.GetComponent<ItemDrop>() });
-            return new List<GameObject> { coal, club, kiln, pit, cooked, grill };
+            return new List<GameObject> { coal, club, torch, kiln, pit, cooked, grill };
         }
 
         // A club of five wood, crafted by hand (no station): one recipe in the crafting panel's list.

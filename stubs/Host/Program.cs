@@ -39,22 +39,10 @@ namespace Host
                     for (int i = 0; i < frames; i++)
                     {
                         foreach (KeyCode key in keys) Input.PressKey(key);
-                        if (i == 0 && keys.Count > 0)
-                        {
-                            // A mouse button is also a click on the panels at the pointer (GUI points run from the top
-                            // left); a keyboard key pressed alone reaches the panels' OnGUI as a KeyDown event (a key
-                            // being captured, Enter in a field).
-                            int button = keys.FindIndex(k => k >= KeyCode.Mouse0 && k <= KeyCode.Mouse2);
-                            bool shift = keys.Contains(KeyCode.LeftShift), control = keys.Contains(KeyCode.LeftControl);
-                            if (button >= 0)
-                                GuiLog.Queue(new Event
-                                {
-                                    type = EventType.MouseDown, button = keys[button] - KeyCode.Mouse0,
-                                    mousePosition = new Vector2(ZInput.pointerPosition.x, Screen.height - ZInput.pointerPosition.y),
-                                    shift = shift, control = control
-                                });
-                            else if (keys.Count == 1) GuiLog.Queue(new Event { type = EventType.KeyDown, keyCode = keys[0] });
-                        }
+                        // A keyboard key pressed alone reaches the panels' OnGUI as a KeyDown event (a key being captured,
+                        // Enter in a field); a mouse key clicks them at the pointer by itself.
+                        if (i == 0 && keys.Count == 1 && (keys[0] < KeyCode.Mouse0 || keys[0] > KeyCode.Mouse2))
+                            GuiLog.Queue(new Event { type = EventType.KeyDown, keyCode = keys[0] });
                         if (i < frames - 1) HostSession.Frames(1);
                     }
                 }

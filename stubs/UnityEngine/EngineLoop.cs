@@ -25,8 +25,9 @@ namespace UnityEngine
 
         // ---- frame ----
 
-        // One frame: Start once for new behaviours, then FixedUpdate, Update, LateUpdate, the OnGUI pass; then Time
-        // advances by Time.frameStep, coroutines and Invoke timers run, and the destroys due are carried out.
+        // One frame: Start once for new behaviours, then FixedUpdate, Update, LateUpdate, the OnGUI pass (an input event's
+        // pass, then the Repaint); then Time advances by Time.frameStep, coroutines and Invoke timers run, and the destroys
+        // due are carried out.
         public static void Step()
         {
             Input.NextFrame();
@@ -45,6 +46,7 @@ namespace UnityEngine
             Send(live, "LateUpdate");
             GuiLog.BeginFrame();
             Send(live, "OnGUI");
+            if (GuiLog.BeginRepaint()) Send(live, "OnGUI");
             Time.Advance();
             RunCoroutines();
             RunInvokes();

@@ -22,7 +22,7 @@ namespace UnityEngine
 
     public class Event
     {
-        // The event of the current OnGUI pass; GuiLog.BeginFrame puts a fresh Repaint event here each frame.
+        // The event of the current OnGUI pass; GuiLog.BeginFrame puts the frame's event here, GuiLog.BeginRepaint its Repaint.
         public static Event current { get; set; } = new Event { type = EventType.Repaint };
 
         EventType _type;

@@ -32,11 +32,32 @@ namespace UnityEngine
         }
 
         // Called by the frame step before the OnGUI pass: clears the record, arms the presses queued last frame
-        // and starts the pass with a fresh event (a Repaint, or the event queued by Queue or Click) and control ids from 1.
+        // and starts the pass with a fresh event (the event queued by Queue or Click, else the mouse keys' event as
+        // Unity sends it, at the pointer in GUI points) and control ids from 1.
         public static void BeginFrame()
         {
-            Event.current = queuedEvent ?? new Event { type = EventType.Repaint };
+            Vector2 at = new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y);
+            Event.current = queuedEvent ?? MouseEvent(at);
             queuedEvent = null;
+            pointer = at;
+            Clear();
+            armed.Clear();
+            armed.AddRange(queued);
+            queued.Clear();
+        }
+
+        // Called by the frame step after the OnGUI pass: an input event's pass is followed by the frame's Repaint at the
+        // pointer, as in Unity (the presses still armed wait for it); false when the pass was the Repaint.
+        public static bool BeginRepaint()
+        {
+            if (Event.current.rawType == EventType.Repaint) return false;
+            Event.current = new Event { type = EventType.Repaint, mousePosition = pointer };
+            Clear();
+            return true;
+        }
+
+        static void Clear()
+        {
             GUIUtility.ResetControlIds();
             Controls.Clear();
             rects.Clear();
@@ -44,12 +65,29 @@ namespace UnityEngine
             blank.Clear();
             groups.Clear();
             origin = Vector2.zero;
-            armed.Clear();
-            armed.AddRange(queued);
-            queued.Clear();
         }
 
         static Event queuedEvent;
+        static Vector2 pointer;
+
+        // A mouse key going down gives MouseDown, one held while the pointer moves MouseDrag with the move, one let go
+        // MouseUp; else the frame's Repaint.
+        static Event MouseEvent(Vector2 at)
+        {
+            Event e = new Event { type = EventType.Repaint, mousePosition = at, shift = Input.GetKey(KeyCode.LeftShift), control = Input.GetKey(KeyCode.LeftControl) };
+            for (int b = 0; b < 3; b++)
+            {
+                KeyCode key = KeyCode.Mouse0 + b;
+                EventType type = Input.GetKeyDown(key) ? EventType.MouseDown : Input.GetKeyUp(key) ? EventType.MouseUp
+                    : Input.GetKey(key) && at != pointer ? EventType.MouseDrag : EventType.Repaint;
+                if (type == EventType.Repaint) continue;
+                e.type = type;
+                e.button = b;
+                e.delta = at - pointer;
+                break;
+            }
+            return e;
+        }
 
         // Queues any input event (a right or shift click, a key): the next frame's OnGUI pass is this event.
         public static void Queue(Event e)

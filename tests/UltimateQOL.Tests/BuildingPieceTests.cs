@@ -398,7 +398,7 @@ namespace UltimateQOL.Tests
             GameObject hammer = HostSession.Item("uq_addon_hammer", "$item_hammer", 1, 1f);
             PieceTable table = hammer.AddComponent<PieceTable>();
             GameObject chest = ZNetScene.instance.GetPrefab("piece_chest_wood");
-            table.m_pieces.AddRange(new[] { chest, piece });
+            table.m_pieces.AddRange(new[] { chest, piece, ZNetScene.instance.GetPrefab(DemisterPostSystem.PrefabName) });
             hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = table;
             hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Tool;
             ObjectDB.instance.m_items.AddRange(new[] { hammer, item });
@@ -418,6 +418,8 @@ namespace UltimateQOL.Tests
                 string tip = ItemDrop.ItemData.GetTooltip(item.GetComponent<ItemDrop>().m_itemData, 1, false, 0f, -1, false);
                 Assert.EndsWith("\n" + line, tip);
 
+                Choose(2);
+                Assert.EndsWith("\n" + line.Replace("Test Addons", "Ultimate QOL"), desc.text);
                 Choose(0);
                 Assert.DoesNotContain("\n", desc.text);
             }

@@ -293,9 +293,13 @@ namespace UltimateQOL.Tests
                 roof.transform.position = at + new Vector3(0f, 3f, 0f);
                 roof.AddComponent<BoxCollider>().size = new Vector3(4f, 0.2f, 4f);
                 Assert.Equal(open + 1, Me.GetComfortLevel());
+                // A wet player's torch does not warm.
+                Me.GetSEMan().m_statusEffects.Add(new StatusEffect { m_nameHash = SEMan.s_statusEffectWet });
+                Assert.Equal(open, Me.GetComfortLevel());
             }
             finally
             {
+                Me.GetSEMan().RemoveStatusEffect(SEMan.s_statusEffectWet, true);
                 Me.UnequipItem(torch);
                 Loaded.MovePlayer(was);
                 Undo(undo);

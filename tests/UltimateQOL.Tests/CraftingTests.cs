@@ -117,6 +117,13 @@ namespace UltimateQOL.Tests
             Assert.True(fire.m_infiniteFuel);
             Assert.Equal(10f, fire.GetFuel());
             Assert.Equal(20, chest.GetInventory().CountItems("$item_wood"));
+
+            // A cooking station over the fire at Speed 200 cooks meat in half the game's 10 s.
+            Set(Device("Cooking").Speed, 200);
+            CookingStation grill = Place(ZNetScene.instance.GetPrefab("piece_cookingstation"), new Vector3(0f, 0f, 2f)).GetComponent<CookingStation>();
+            grill.GetComponent<ZNetView>().InvokeRPC("RPC_AddItem", "RawMeat");
+            HostSession.Frames(6 * 50);
+            Assert.True(grill.HaveDoneItem());
         }
 
 

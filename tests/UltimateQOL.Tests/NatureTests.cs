@@ -162,7 +162,7 @@ namespace UltimateQOL.Tests
         // ---- 4: breeding limits ---------------------------------------------------------------------
 
         [Fact]
-        public void Breeding_BlockedByKind_RangeCap_AndServerCount_OnlyTheServersCountsTaken()
+        public void Breeding_BlockedByKind_RangeCap_AndServerCount_OnlyTheServersCountsTaken_TheYoungTameWithTheOffspringStar()
         {
             GameObject prefab = Tamer("Wolf", "RawMeat");
             if (prefab.GetComponent<Procreation>() == null)
@@ -173,6 +173,7 @@ namespace UltimateQOL.Tests
             }
             Procreation a = Spawn<Procreation>("Wolf");
             Procreation b = Spawn<Procreation>("Wolf");
+            Character young = null;
             try
             {
                 foreach (Procreation p in new[] { a, b })
@@ -213,9 +214,20 @@ namespace UltimateQOL.Tests
                 ZRoutedRpc.instance.InvokeRoutedRPCAs(123456789L, 0L, AnimalCounts.RpcName, forged);
                 Assert.True(AnimalCounts.TryGet("Wolf".GetStableHashCode(), out total));
                 Assert.Equal(2, total);
+
+                // Due, the wolf gives birth: the young is tame like its parent, a star up with the offspring star at 100 %.
+                RestoreNow();
+                Set(Cfg.OfChance, 100);
+                a.m_offspring = Prefab("Boar");
+                zdo.Set(ZDOVars.s_pregnant, 1L);
+                a.Procreate();
+                young = Character.GetAllCharacters()[Character.GetAllCharacters().Count - 1];
+                Assert.True(young.IsTamed());
+                Assert.Equal(2, young.GetLevel());
             }
             finally
             {
+                if (young != null) ZNetScene.instance.Destroy(young.gameObject);
                 ZNetScene.instance.Destroy(a.gameObject);
                 ZNetScene.instance.Destroy(b.gameObject);
                 HostSession.Frames(1);

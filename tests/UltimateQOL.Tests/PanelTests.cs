@@ -342,6 +342,12 @@ namespace UltimateQOL.Tests
             Click(T("page_defaults"));
             Assert.False(Cfg.DepositEnabled.Value);
             Assert.Contains("DepositEnabled = false", CfgFile());
+
+            // The range's slider, left of its number box, dragged past its end and let go keeps its highest value.
+            Keep(Cfg.StorageRange);
+            Rect box = GuiLog.RectOf(GuiLog.Controls.FindIndex(GuiLog.Controls.FindIndex(c => c.Text == "1 - Storage  >  StorageRange"), c => c.Kind == "TextField"));
+            HostSession.Drag(new Vector2(box.x - 100f, Screen.height - box.center.y), new Vector2(box.xMax, Screen.height - box.center.y));
+            Assert.Contains("StorageRange = 50", CfgFile());
         }
 
         [Fact]
@@ -377,6 +383,21 @@ namespace UltimateQOL.Tests
                 Click(T("off"));
                 Assert.False(Cfg.DepositEnabled.Value);
             });
+        }
+
+        [Fact]
+        public void Page_AClickOnTheScrollBarTrackMovesThePage()
+        {
+            OpenPanel();
+            Click("Storage");
+            int title = GuiLog.Controls.FindIndex(c => c.Text == "1 - Storage  >  StorageRange");
+            float top = GuiLog.RectOf(title).y;
+            // At 1920x1080 the page's bar is its right edge, x 1578 to 1586 and y 188 to 905: a click low on its track.
+            ZInput.pointerPosition = new Vector3(1582f, 300f, 0f);
+            _undo.Add(() => ZInput.pointerPosition = Vector3.zero);
+            Input.PressKey(KeyCode.Mouse0);
+            HostSession.Frames(3);
+            Assert.True(GuiLog.RectOf(title).y < top - 1000f, "the page stayed at " + GuiLog.RectOf(title).y);
         }
 
         // ---------------------------------------------------------------- 3. search
@@ -478,6 +499,11 @@ namespace UltimateQOL.Tests
             Click(T("mm_look"));
             // A press goes to the first "+" not yet pressed in the frame: one click each, down to the attack speed's.
             int row = GuiLog.Controls.FindIndex(c => c.Text == T("ie_at_spd"));
+            // The pointer on a field's name shows its tip.
+            ZInput.pointerPosition = new Vector3(GuiLog.RectOf(row).center.x, Screen.height - GuiLog.RectOf(row).center.y, 0f);
+            _undo.Add(() => ZInput.pointerPosition = Vector3.zero);
+            HostSession.Frames(1);
+            AssertDrawn(T("ie_tip_at_spd"));
             // The attack rows stand under their own group's header.
             int head = GuiLog.Controls.FindLastIndex(row, c => c.Kind == "Label" && c.Text != null && c.Text.Any(char.IsLetter) && c.Text == c.Text.ToUpperInvariant());
             Assert.Equal("PRIMARY ATTACK", GuiLog.Controls[head].Text);

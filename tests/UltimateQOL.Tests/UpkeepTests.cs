@@ -26,6 +26,7 @@ namespace UltimateQOL.Tests
             Loaded.Gone(_made.ToArray());
             if (Player.m_localPlayer != null) Loaded.MovePlayer(Vector3.zero);
             ZNet.m_isDedicated = false;
+            Player.m_enableAutoPickup = true;
             Time.frameStep = 0.02f;
             HostSession.Frames(2);
         }
@@ -413,6 +414,10 @@ namespace UltimateQOL.Tests
             GameObject drop = Drop("Resin", new Vector3(72f, 0f, 70f));
             drop.GetComponent<ItemDrop>().m_itemData.m_stack = 7;
             GameObject other = Drop("Stone", new Vector3(68f, 0f, 72f));
+            // One lies a metre from the player (auto pickup off), who may be about to pick it up.
+            Player.m_enableAutoPickup = false;
+            Loaded.MovePlayer(new Vector3(70f, 0f, 66f));
+            GameObject near = Drop("Resin", new Vector3(70f, 0f, 67f));
             // Ten minutes of world time pass.
             ZNet.instance.m_netTime += 600.0;
             Time.frameStep = 0.05f;
@@ -420,6 +425,7 @@ namespace UltimateQOL.Tests
             Assert.True(drop == null);
             Assert.Equal(12, inv.CountItems("$item_resin"));
             Assert.False(other == null);
+            Assert.False(near == null);
             Assert.Equal(0, emptyGo.GetComponent<Container>().GetInventory().NrOfItems());
         }
 
@@ -626,10 +632,12 @@ namespace UltimateQOL.Tests
             Player p = Player.m_localPlayer;
             try
             {
-                // The player claims a bed and lies down: the game skips the night and wakes the player in the morning.
+                // The player claims a bed by a fire (a heat area) and lies down: the game skips the night and wakes the player
+                // in the morning.
                 GameObject bed = new GameObject("bed_u");
                 bed.transform.position = p.transform.position + new Vector3(0f, 0f, 2f);
                 bed.AddComponent<ZNetView>();
+                bed.AddComponent<EffectArea>().m_type = EffectArea.Type.Heat;
                 _made.Add(bed);
                 Loaded.Use(bed.AddComponent<Bed>());
                 Loaded.Use(bed.GetComponent<Bed>());
