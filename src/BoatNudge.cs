@@ -59,8 +59,8 @@ namespace UltimateQOL
             // Strength is 1 to 10, 4 by default.
             float s = Mathf.Clamp(Cfg.BoatNudgeStrength != null ? Cfg.BoatNudgeStrength.Value : 4, 1, 10);
             // The lift is a quarter of the flat push. Strength 4 gives 4 along the direction and 1
-            // up, before the mass factor.
-            body.AddForce((dir * s + Vector3.up * (s * 0.25f)) * body.mass, ForceMode.VelocityChange);
+            // up, as a change of speed.
+            body.AddForce(dir * s + Vector3.up * (s * 0.25f), ForceMode.VelocityChange);
             _last = now;
         }
     }
