@@ -198,6 +198,8 @@ namespace UltimateQOL
             if (snapshot.StartsWith("!h", System.StringComparison.Ordinal)) return Translation.T("boss_diff_hard");
             if (snapshot.StartsWith("!e", System.StringComparison.Ordinal)) return Translation.T("boss_diff_easy");
             if (snapshot.StartsWith("!c", System.StringComparison.Ordinal)) return Translation.T("boss_diff_custom");
+            // A snapshot with section headers but no marker holds only uncounted changes.
+            if (snapshot.IndexOf('#') >= 0) return Translation.T("boss_diff_normal");
 
             // Fallback: an old stored snapshot without the marker — read the percentages.
             // The comparison is with 100 (10 for stars), values are not signed. Hard = player
