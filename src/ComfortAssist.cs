@@ -191,7 +191,7 @@ static class ComfortAssist
         // 1. With 1 or less, the gain is 0. Outside shelter both totals are 1.
         v.Gain = after - _total;
         // Unlit takes precedence over Gain.
-        if (Unlit(p)) v.Mark = Mark.Unlit;
+        if (v.Gain > 0 && Unlit(p)) v.Mark = Mark.Unlit;
         else v.Mark = v.Gain > 0 ? Mark.Gain : Mark.Same;
         return v;
     }
