@@ -789,10 +789,12 @@ namespace UltimateQOL
             float thumbY = track.y + (track.height - thumbHeight) * (_scroll / maxScroll);
             Rect thumb = new Rect(track.x, thumbY, barWidth, thumbHeight);
             Event current = Event.current;
+            bool pressed = false;
 
             if (current.type == EventType.MouseDown && current.button == 0 && track.Contains(current.mousePosition))
             {
                 _draggingBar = true;
+                pressed = true;
                 // Clicking the track outside the thumb grabs the thumb by its middle, so the jump
                 // centers it under the pointer. This block falls through to the drag step on the
                 // same MouseDown.
@@ -800,7 +802,7 @@ namespace UltimateQOL
                 current.Use();
             }
 
-            if (_draggingBar && (current.type == EventType.MouseDrag || current.type == EventType.MouseDown))
+            if (_draggingBar && (current.type == EventType.MouseDrag || pressed))
             {
                 // The larger of 1 and the free track length is used as the divisor so that a thumb
                 // as tall as the track cannot cause division by zero.
