@@ -959,11 +959,13 @@ namespace UltimateQOL
                     if (actor != null && Same(id, actorHost))    return new Result("mg_self", 2);
 
                     MgRole victim = RoleOfId(id);
+                    ZNetPeer target = FindPeer(z, id);
+                    // The connected peer's own id also counts, so the higher of the two roles is used.
+                    if (target != null) { MgRole hostRole = RoleOfId(HostOf(target)); if (hostRole > victim) victim = hostRole; }
                     // Only the Master may act on the Master.
                     if (victim == MgRole.Master && role != MgRole.Master) return new Result("mg_denied_master", 2);
                     if (role == MgRole.Moderator && victim != MgRole.Player) return new Result("mg_denied_staff", 2); // a Moderator never touches staff
 
-                    ZNetPeer target = FindPeer(z, id);
                     string name = Who(id, target != null ? target.m_playerName : null);
 
                     if (action == ActBan)
