@@ -82,9 +82,8 @@ namespace UltimateQOL
             // instead of rebuilding the card.
             if (ids[0] == _id || (Entries.Count > 1 && Contains(ids[0])))
             {
-                // If this click picked one pad while a group card is shown, the card's first row
-                // opens; otherwise the first picked id opens.
-                open = ids.Count > 1 || Entries.Count <= 1 ? ids[0] : _id;
+                // The first picked id opens.
+                open = ids[0];
                 Hide();
                 return true;
             }
