@@ -288,7 +288,7 @@ namespace UltimateQOL
                 }
                 // Unknown must stay unknown: a player we cannot measure is not
                 // one we declare fine.
-                s.Quality = local < 0f || remote < 0f ? -1f : Math.Min(local, remote);
+                s.Quality = local < 0f || remote < 0f || (steamPing <= 0 && local <= 0f && remote <= 0f) ? -1f : Math.Min(local, remote);
             }
             // Seconds since the last ping answer. A missing rpc or a throwing call counts as no
             // stall, not as trouble.

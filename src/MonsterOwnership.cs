@@ -380,8 +380,9 @@ internal static class MonsterOwnership
                 }
             }
 
-            // Quality is the worse of the two directions. It is -1 if either direction is unknown.
-            s.Quality = lq >= 0f && rq >= 0f ? Math.Min(lq, rq) : -1f;
+            // Quality is the worse of the two directions. It is -1 if either direction is unknown,
+            // or when a socket with no ping reads 0 both ways (no status at all).
+            s.Quality = lq >= 0f && rq >= 0f && (ping > 0 || lq > 0f || rq > 0f) ? Math.Min(lq, rq) : -1f;
         }
 
         try
