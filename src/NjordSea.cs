@@ -400,7 +400,10 @@ internal static class NjordSea
             }
             // found zones are forgotten once Njord's wrath is off
             if (!NjordWrath.On)
+            {
                 Revealed.Clear();
+                RevealedEnd.Clear();
+            }
             _wasActive = false;
             NjordGhost.Frame(null, null);
             return;
