@@ -150,7 +150,14 @@ namespace UltimateQOL
 
         private static GraphicsSettingsManager M { get { return GraphicsSettingsManager.Instance; } }
 
-        /// <summary>the "off" half of each profile, in profile order 1..3.</summary>
+        private static bool ProfileValue(GraphicsSettingBool b)
+        {
+            return b == GraphicsSettingBool.LowerLightDistance
+                || b == GraphicsSettingBool.DisablePlayerReflections;
+        }
+
+        /// <summary>the bool half of each profile, in profile order 1..3 — off, except the
+        /// ones for which ProfileValue gives on.</summary>
         private static readonly GraphicsSettingBool[][] OffByProfile = new GraphicsSettingBool[][]
         {
             new GraphicsSettingBool[0],
@@ -184,7 +191,7 @@ namespace UltimateQOL
             {
                 GraphicsSettingBool[] off = OffByProfile[profile];
                 for (int i = 0; i < off.Length; i++)
-                    if (Shown(off[i]) && Get(off[i])) return false;
+                    if (Shown(off[i]) && Get(off[i]) != ProfileValue(off[i])) return false;
                 GraphicsSettingInt[] low = LowestByProfile[profile];
                 for (int i = 0; i < low.Length; i++)
                     if (Shown(low[i]))
@@ -215,9 +222,9 @@ namespace UltimateQOL
                 bool any = false;
                 GraphicsSettingBool[] off = OffByProfile[profile];
                 for (int i = 0; i < off.Length; i++)
-                    if (Shown(off[i]) && s.GetValue(off[i]))
+                    if (Shown(off[i]) && s.GetValue(off[i]) != ProfileValue(off[i]))
                     {
-                        s.SetValue(off[i], false);
+                        s.SetValue(off[i], ProfileValue(off[i]));
                         any = true;
                     }
                 GraphicsSettingInt[] low = LowestByProfile[profile];
