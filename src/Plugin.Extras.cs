@@ -126,9 +126,9 @@ namespace UltimateQOL
             // clears.
             if (posed || _rootChanged)
             {
-                root.anchoredPosition = _rootPos + new Vector2(offX, offY);
+                root.anchoredPosition = _rootPos + (posed ? new Vector2(offX, offY) : Vector2.zero);
                 // A scale of 150 gives 1.5 times the saved base scale.
-                root.localScale = _rootScale * (scale / 100f);
+                root.localScale = _rootScale * (posed ? scale / 100f : 1f);
                 _rootChanged = posed;   // put the base back if the options go back to normal
             }
 
