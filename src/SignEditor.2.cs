@@ -142,7 +142,8 @@ namespace UltimateQOL
 
         internal static void OnGui()
         {
-            if (_target == null) return;
+            if (ReferenceEquals(_target, null)) return;
+            if (_target == null) { Close(false); return; }
 
             Player p = Player.m_localPlayer;
             // Walking more than 12 units away, dying, or the sign's network view going invalid
