@@ -102,7 +102,7 @@ namespace UltimateQOL
                     if (r != null) All.Add(r);
                 }
             }
-            catch (Exception e) { Plugin.Warn("Boss records: could not read the file: " + e.Message); }
+            catch (Exception e) { _loaded = false; All.Clear(); Plugin.Warn("Boss records: could not read the file: " + e.Message); }
         }
         static bool _loaded;
 
@@ -151,6 +151,8 @@ namespace UltimateQOL
 
         static void Save()
         {
+            // Nothing is written while the file could not be read, so stored records are kept.
+            if (!_loaded) return;
             string path = Path_();
             var sb = new StringBuilder(All.Count * 96);
             for (int i = 0; i < All.Count; i++) sb.Append(All[i].Line()).Append('\n');
