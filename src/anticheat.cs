@@ -203,8 +203,8 @@ namespace UltimateQOL
         private static string Folder { get { return ModPaths.Sub("ModTexts"); } }
 
         /// <summary>
-        /// Even after a failed read the empty table is stored in Store, so later calls do not read
-        /// the file again.
+        /// A failed read throws and stores nothing in Store, so a later call reads the file
+        /// again.
         /// </summary>
         private static Dictionary<string, ModText> Loaded(string lang)
         {
@@ -220,7 +220,7 @@ namespace UltimateQOL
                     foreach (KeyValuePair<string, ModText> kv in read) if (kv.Value != null) map[kv.Key] = kv.Value;
                 }
             }
-            catch (Exception ex) { Plugin.Warn("Mod Manager: could not read the translations of " + lang + ": " + ex.Message); }
+            catch (Exception ex) { Plugin.Warn("Mod Manager: could not read the translations of " + lang + ": " + ex.Message); throw; }
             Store[lang] = map;
             return map;
         }
