@@ -686,7 +686,7 @@ namespace Host
             GameObject bench = Piece("piece_workbench", "$piece_workbench");
             bench.AddComponent<CraftingStation>().m_name = "$piece_workbench";
             GameObject karve = Piece("Karve", "$ship_karve");
-            karve.AddComponent<Rigidbody>();
+            karve.AddComponent<Rigidbody>().mass = 1000f;
             karve.AddComponent<Ship>();
             Part("helm", karve, new Vector3(0f, 0f, -1f)).AddComponent<ShipControlls>();
             // Its hull on the vehicles' layer, down to the water; a ship is not removed with the hammer.

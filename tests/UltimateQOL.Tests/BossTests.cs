@@ -1031,7 +1031,7 @@ namespace UltimateQOL.Tests
             altarGo.transform.position = me.transform.position + new Vector3(2f, 0f, 0f);
             OfferingBowl altar = altarGo.AddComponent<OfferingBowl>();
             altar.m_bossPrefab = BossPrefab();
-            using (With(Cfg.BossScoreboard, false, Cfg.BossRecords, true, Cfg.BossRecordsKey, "LeftAlt"))
+            using (With(Cfg.BossScoreboard, false, Cfg.BossRecords, true, Cfg.BossRecordsKey, "LeftAlt", Cfg.KnockbackPct, 150))
             {
                 try
                 {
@@ -1048,6 +1048,9 @@ namespace UltimateQOL.Tests
                     HostSession.Frames(3);
                     Assert.True(Drawn(Translation.T("boss_rec_c_time")));
                     Assert.True(Drawn(name));
+                    // Only a setting that counts toward neither side (the knockback) was changed: the kill reads as Normal.
+                    Assert.True(DrawnExactly(Translation.T("boss_diff_normal")));
+                    Assert.False(DrawnExactly(Translation.T("boss_diff_easy")));
 
                     // The host's reset, confirmed, empties the board the altar shows.
                     GuiLog.Press(Translation.T("boss_rec_reset"));

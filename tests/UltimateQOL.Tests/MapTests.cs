@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 using Host;
 using UnityEngine;
 using Xunit;
@@ -548,6 +549,8 @@ namespace UltimateQOL.Tests
             TeleportWorld home = Portal(me.transform.position + new Vector3(2f, 0f, 0f), "HomeGate");
             TeleportWorld amber = Portal(new Vector3(300f, 0f, 300f), "AmberPass");
             Vector3 amberAt = amber.transform.position;
+            TeleportWorld birch = Portal(new Vector3(100f, 0f, 300f), "BirchGate");
+            ZDOID birchId = birch.GetComponent<ZNetView>().GetZDO().m_uid;
             using (With(Cfg.PortalsEnabled, true, Cfg.PortalMapPins, true))
             {
                 try
@@ -573,6 +576,17 @@ namespace UltimateQOL.Tests
                     Assert.True(PortalUi.IsOpen);
                     Assert.Equal(Minimap.MapMode.Small, map.m_mode);
                     Assert.True(Drawn("AmberPass"));
+
+                    // A click between the two pads shows their group card; a click that then picks only its second
+                    // pad opens that pad.
+                    PortalUi.Close();
+                    map.SetMapMode(Minimap.MapMode.Large);
+                    ClickMap(new Vector3(210f, 0f, 300f), KeyCode.Mouse0);
+                    HostSession.Frames(2);
+                    ClickMap(new Vector3(100f, 0f, 300f), KeyCode.Mouse0);
+                    HostSession.Frames(2);
+                    Assert.True(PortalUi.IsOpen);
+                    Assert.Equal(birchId, (ZDOID)typeof(PortalUi).GetField("_highlight", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null));
                 }
                 finally
                 {
@@ -580,6 +594,7 @@ namespace UltimateQOL.Tests
                     map.SetMapMode(Minimap.MapMode.Small);
                     ZNetScene.instance.Destroy(home.gameObject);
                     ZNetScene.instance.Destroy(amber.gameObject);
+                    ZNetScene.instance.Destroy(birch.gameObject);
                     HostSession.Frames(1);
                 }
             }

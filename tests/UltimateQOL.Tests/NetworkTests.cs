@@ -137,6 +137,10 @@ namespace UltimateQOL.Tests
                 Assert.Equal("mg_saved", Act(sigrid, Management.ActModAdd, "knut-net", "Knut"));
                 Assert.Contains("knut-net", File.ReadAllText(file));
                 Assert.Equal("mg_denied_staff", Act(knut, Management.ActKick, "sigrid-net", "revenge"));
+                // Sigrid's id under another platform's prefix is still Sigrid: refused, and she stays.
+                Assert.Equal("mg_denied_staff", Act(knut, Management.ActKick, "Xbox_sigrid-net", "revenge"));
+                HostSession.Frames(100);
+                Assert.Contains(sigrid, ZNet.instance.GetPeers());
             }
             finally
             {

@@ -252,7 +252,8 @@ namespace UltimateQOL.Tests
                     Input.PressKey(KeyCode.J);
                     HostSession.Frames(1);
                     float speed = body.linearVelocity.magnitude;
-                    Assert.True(speed > 1f);
+                    // Strength 4: a change of speed of 4 along the view and 1 up, about 4.1 whatever the boat weighs.
+                    Assert.InRange(speed, 3.9f, 4.2f);
                     // A second press at once is ignored (1.5 s between nudges).
                     Input.PressKey(KeyCode.J);
                     HostSession.Frames(1);

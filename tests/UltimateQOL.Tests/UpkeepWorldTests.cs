@@ -407,6 +407,8 @@ namespace UltimateQOL.Tests
             GraphicsSettingsState mine = before.Clone();
             mine.SetValue(GraphicsSettingBool.HighQualityInterior, true);
             mine.SetValue(GraphicsSettingInt.DistantLightFading, 3);
+            mine.SetValue(GraphicsSettingBool.LowerLightDistance, true);
+            mine.SetValue(GraphicsSettingBool.DisablePlayerReflections, true);
             gm.SaveAndApplyGraphicsSettingsCustom(ref mine);
             HostSession.Frames(30);
             HostSession.Command(Plugin.PanelCommand);
@@ -429,6 +431,13 @@ namespace UltimateQOL.Tests
                 Assert.False(now.GetValue(GraphicsSettingBool.HighQualityInterior));
                 Assert.Equal(0, now.GetValue(GraphicsSettingInt.DistantLightFading));
                 Assert.Contains("b" + (int)GraphicsSettingBool.HighQualityInterior + "=1;", Cfg.PfGameSnap.Value);
+
+                // The lowest profile wants a lower light distance and no player reflections: both stay on.
+                GuiLog.Press(Translation.T("pf_prof_3"));
+                HostSession.Frames(2);
+                now = gm.GetCurrentSettingsWithCurrentPresetApplied(false, false);
+                Assert.True(now.GetValue(GraphicsSettingBool.LowerLightDistance) && now.GetValue(GraphicsSettingBool.DisablePlayerReflections));
+                Assert.True(PerfGame.Matches(3));
 
                 // One value changed by hand: no profile any more.
                 Cfg.PfSunShadow.Entry.BoxedValue = 51;
