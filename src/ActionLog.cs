@@ -204,7 +204,7 @@ namespace UltimateQOL {
         internal const string OwnerId = "Cynotix.UltimateQOL.ActionLog";
 
         private static readonly CultureInfo CI = CultureInfo.InvariantCulture;
-        static Harmony _h;
+        static Harmony _harmony;
         static int _seen;
         static int _errors;
         static string _lastError = "";
@@ -224,13 +224,13 @@ namespace UltimateQOL {
 
         internal static string Enable() {
             // Calling Enable twice does not patch twice.
-            if (_h != null) return "already on";
+            if (_harmony != null) return "already on";
             int ok = 0, no = 0;
             _seen = 0; _errors = 0; _lastError = "";
             try {
                 // A separate Harmony id, so UnpatchAll(Id) removes only these hooks and leaves the
                 // mod's other patches in place.
-                _h = new Harmony(OwnerId);
+                _harmony = new Harmony(OwnerId);
                 var pre = new HarmonyMethod(AccessTools.Method(typeof(ActionLogHooks), "InvPrefix"));
                 // Every declared overload of these names gets the same prefix. Generic and
                 // abstract methods are skipped. Each patch has its own try, so one failure only
@@ -238,30 +238,30 @@ namespace UltimateQOL {
                 foreach (var m in AccessTools.GetDeclaredMethods(typeof(Inventory))) {
                     if (m == null || m.IsGenericMethod || m.IsAbstract) continue;
                     if (m.Name != "RemoveItem" && m.Name != "RemoveOneItem" && m.Name != "AddItem") continue;
-                    try { _h.Patch(m, prefix: pre); ok++; } catch { no++; }
+                    try { _harmony.Patch(m, prefix: pre); ok++; } catch { no++; }
                 }
                 try {
-                    _h.Patch(AccessTools.Method(typeof(ZNetScene), "Destroy", new Type[]{typeof(GameObject)}),
+                    _harmony.Patch(AccessTools.Method(typeof(ZNetScene), "Destroy", new Type[]{typeof(GameObject)}),
                         prefix: new HarmonyMethod(AccessTools.Method(typeof(ActionLogHooks), "DestroyPrefix")));
                     ok++;
                 } catch { no++; }
                 try {
-                    _h.Patch(AccessTools.Method(typeof(ItemDrop), "DropItem", null),
+                    _harmony.Patch(AccessTools.Method(typeof(ItemDrop), "DropItem", null),
                         prefix: new HarmonyMethod(AccessTools.Method(typeof(ActionLogHooks), "DropPrefix")));
                     ok++;
                 } catch { no++; }
                 try {
-                    _h.Patch(AccessTools.Method(typeof(ItemDrop), "OnCreateNew", new Type[]{typeof(ItemDrop), typeof(bool)}),
+                    _harmony.Patch(AccessTools.Method(typeof(ItemDrop), "OnCreateNew", new Type[]{typeof(ItemDrop), typeof(bool)}),
                         prefix: new HarmonyMethod(AccessTools.Method(typeof(ActionLogHooks), "CreatePrefix")));
                     ok++;
                 } catch { no++; }
                 try {
-                    _h.Patch(AccessTools.Method(typeof(Piece), "DropResources", null),
+                    _harmony.Patch(AccessTools.Method(typeof(Piece), "DropResources", null),
                         prefix: new HarmonyMethod(AccessTools.Method(typeof(ActionLogHooks), "RefundPrefix")));
                     ok++;
                 } catch { no++; }
                 try {
-                    _h.Patch(AccessTools.Method(typeof(Player), "RemovePiece", null),
+                    _harmony.Patch(AccessTools.Method(typeof(Player), "RemovePiece", null),
                         postfix: new HarmonyMethod(AccessTools.Method(typeof(ActionLogHooks), "RemovePostfix")));
                     ok++;
                 } catch { no++; }
@@ -270,9 +270,9 @@ namespace UltimateQOL {
         }
 
         internal static void Disable() {
-            // _h is cleared before unpatching, so Enable can run again even if UnpatchAll throws,
+            // _harmony is cleared before unpatching, so Enable can run again even if UnpatchAll throws,
             // and a second Disable does nothing.
-            Harmony h = _h; _h = null;
+            Harmony h = _harmony; _harmony = null;
             if (h == null) return;
             try { h.UnpatchAll(h.Id); } catch { }
         }

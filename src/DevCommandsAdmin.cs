@@ -174,10 +174,10 @@ namespace UltimateQOL
                 if (DevCommandsAdmin.Active) { __result = true; return; }
                 if (!DevCommandsAdmin.Restricted) return;
                 // Set by the IsValid prefix, and only for a restricted account.
-                string takingAPeek = DevCommandsAdmin.Checking;
-                if (takingAPeek != null)
+                string checking = DevCommandsAdmin.Checking;
+                if (checking != null)
                 {
-                    if (DevCommandsAdmin.IsReleased(takingAPeek)) __result = true;   // that command, looking up the allow list
+                    if (DevCommandsAdmin.IsReleased(checking)) __result = true;   // that command, looking up the allow list
                 }
                 else if (DevCommandsAdmin.HasReleased()) __result = true;
             }

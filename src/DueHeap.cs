@@ -6,17 +6,17 @@ namespace UltimateQOL
     // O(log n) remove/reschedule.
     internal sealed class DueHeap
     {
-        internal int Count => _a.Count;
+        internal int Count => _items.Count;
         /// <summary>
-        /// On an empty heap, _a[0] throws.
+        /// On an empty heap, _items[0] throws.
         /// </summary>
-        internal DeviceState Peek() => _a[0];
+        internal DeviceState Peek() => _items[0];
 
-        internal void Push(DeviceState s) { s.HeapIndex = _a.Count; _a.Add(s); SiftUp(s.HeapIndex); }
+        internal void Push(DeviceState s) { s.HeapIndex = _items.Count; _items.Add(s); SiftUp(s.HeapIndex); }
 
         internal DeviceState Pop()
         {
-            DeviceState top = _a[0];
+            DeviceState top = _items[0];
             RemoveAt(0);
             return top;
         }
@@ -26,7 +26,7 @@ namespace UltimateQOL
             int i = s.HeapIndex;
             // A stale or foreign index makes this a no-op apart from resetting HeapIndex to -1.
             // Removing twice is therefore harmless.
-            if (i < 0 || i >= _a.Count || !ReferenceEquals(_a[i], s)) { s.HeapIndex = -1; return; }
+            if (i < 0 || i >= _items.Count || !ReferenceEquals(_items[i], s)) { s.HeapIndex = -1; return; }
             RemoveAt(i);
         }
 
@@ -34,7 +34,7 @@ namespace UltimateQOL
         internal void Update(DeviceState s)
         {
             int i = s.HeapIndex;
-            if (i < 0 || i >= _a.Count || !ReferenceEquals(_a[i], s)) return;
+            if (i < 0 || i >= _items.Count || !ReferenceEquals(_items[i], s)) return;
             SiftUp(i);
             // This reads s.HeapIndex again because SiftUp may have moved s. At most one of the two
             // sifts moves it.
@@ -43,14 +43,14 @@ namespace UltimateQOL
 
         private void RemoveAt(int i)
         {
-            DeviceState removed = _a[i];
-            int last = _a.Count - 1;
+            DeviceState removed = _items[i];
+            int last = _items.Count - 1;
             if (i != last)
             {
-                DeviceState moved = _a[last];
-                _a[i] = moved;
+                DeviceState moved = _items[last];
+                _items[i] = moved;
                 moved.HeapIndex = i;
-                _a.RemoveAt(last);
+                _items.RemoveAt(last);
                 // The item that filled the gap can need to move either way depending on how it compares.
                 SiftUp(i);
                 // This uses moved.HeapIndex because SiftUp may already have relocated it.
@@ -58,20 +58,20 @@ namespace UltimateQOL
             }
             else
             {
-                _a.RemoveAt(last);
+                _items.RemoveAt(last);
             }
             removed.HeapIndex = -1;
         }
 
-        private readonly System.Collections.Generic.List<DeviceState> _a = new System.Collections.Generic.List<DeviceState>(256);
+        private readonly System.Collections.Generic.List<DeviceState> _items = new System.Collections.Generic.List<DeviceState>(256);
 
         private void Swap(int i, int j)
         {
-            // Both entries get their HeapIndex updated, which keeps _a[k].HeapIndex == k for every
+            // Both entries get their HeapIndex updated, which keeps _items[k].HeapIndex == k for every
             // k.
-            DeviceState t = _a[i]; DeviceState u = _a[j];
-            _a[i] = u; u.HeapIndex = i;
-            _a[j] = t; t.HeapIndex = j;
+            DeviceState t = _items[i]; DeviceState u = _items[j];
+            _items[i] = u; u.HeapIndex = i;
+            _items[j] = t; t.HeapIndex = j;
         }
 
         private void SiftUp(int i)
@@ -80,7 +80,7 @@ namespace UltimateQOL
             {
                 // For example, index 5 has parent 2, and index 2 has children 5 and 6.
                 int p = (i - 1) / 2;
-                if (_a[p].Due <= _a[i].Due) break;
+                if (_items[p].Due <= _items[i].Due) break;
                 Swap(i, p);
                 i = p;
             }
@@ -88,14 +88,14 @@ namespace UltimateQOL
 
         private void SiftDown(int i)
         {
-            int n = _a.Count;
+            int n = _items.Count;
             while (true)
             {
                 int l = 2 * i + 1;
                 if (l >= n) break;
                 int r = l + 1;
-                int m = (r < n && _a[r].Due < _a[l].Due) ? r : l;
-                if (_a[i].Due <= _a[m].Due) break;
+                int m = (r < n && _items[r].Due < _items[l].Due) ? r : l;
+                if (_items[i].Due <= _items[m].Due) break;
                 Swap(i, m);
                 i = m;
             }

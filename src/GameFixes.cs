@@ -20,7 +20,7 @@ namespace UltimateQOL
         /// <summary>
         /// A missing setting counts as off.
         /// </summary>
-        private static bool B(BoolSetting s) { return s != null && s.Value; }
+        private static bool IsOn(BoolSetting s) { return s != null && s.Value; }
 
         internal static void Tick()
         {
@@ -30,11 +30,11 @@ namespace UltimateQOL
                 // Settings are re-read and the slow checks run at most once per second of unscaled
                 // time. The travel hold below still runs every frame.
                 _next = now + 1f;
-                StationOn = B(Cfg.FxStationRange);
-                TravelOn = B(Cfg.FxTravelPause);
-                PlantsOn = B(Cfg.FxPlants);
-                WarmthOn = B(Cfg.FxWarmth);
-                FishOn = B(Cfg.FxGroundFish);
+                StationOn = IsOn(Cfg.FxStationRange);
+                TravelOn = IsOn(Cfg.FxTravelPause);
+                PlantsOn = IsOn(Cfg.FxPlants);
+                WarmthOn = IsOn(Cfg.FxWarmth);
+                FishOn = IsOn(Cfg.FxGroundFish);
                 // The ground limit never goes below 200. A setting of 150 gives 200, a missing
                 // setting gives 200.
                 GroundLimit = Cfg.FxGroundLimit != null ? Mathf.Max(200, Cfg.FxGroundLimit.Value) : 200;

@@ -118,7 +118,7 @@ namespace UltimateQOL
     {
         internal bool Value;
 
-        internal BoolSetting(ConfigEntry<bool> e, string n, string h) : base(e, n, h)
+        internal BoolSetting(ConfigEntry<bool> e, string nameKey, string helpKey) : base(e, nameKey, helpKey)
         {
             Value = e.Value;
         }
@@ -130,9 +130,9 @@ namespace UltimateQOL
         /// </summary>
         internal override bool Refresh()
         {
-            bool changed = HasServerValue && ServerValue is bool ? (bool)ServerValue : UseDefault ? (bool)Entry.DefaultValue : ((ConfigEntry<bool>)Entry).Value;
-            if (changed == Value) return false;
-            Value = changed;
+            bool latest = HasServerValue && ServerValue is bool ? (bool)ServerValue : UseDefault ? (bool)Entry.DefaultValue : ((ConfigEntry<bool>)Entry).Value;
+            if (latest == Value) return false;
+            Value = latest;
             return true;
         }
     }
@@ -142,7 +142,7 @@ namespace UltimateQOL
         internal int Value;
         internal readonly string Unit;
 
-        internal IntSetting(ConfigEntry<int> e, string n, string h, string unit) : base(e, n, h)
+        internal IntSetting(ConfigEntry<int> e, string nameKey, string helpKey, string unit) : base(e, nameKey, helpKey)
         {
             Value = e.Value;
             Unit = unit ?? "";
@@ -150,9 +150,9 @@ namespace UltimateQOL
 
         internal override bool Refresh()
         {
-            int changed = HasServerValue && ServerValue is int ? (int)ServerValue : UseDefault ? (int)Entry.DefaultValue : ((ConfigEntry<int>)Entry).Value;
-            if (changed == Value) return false;
-            Value = changed;
+            int latest = HasServerValue && ServerValue is int ? (int)ServerValue : UseDefault ? (int)Entry.DefaultValue : ((ConfigEntry<int>)Entry).Value;
+            if (latest == Value) return false;
+            Value = latest;
             return true;
         }
     }
@@ -162,7 +162,7 @@ namespace UltimateQOL
         internal float Value;
         internal readonly string Unit;
 
-        internal FloatSetting(ConfigEntry<float> e, string n, string h, string unit) : base(e, n, h)
+        internal FloatSetting(ConfigEntry<float> e, string nameKey, string helpKey, string unit) : base(e, nameKey, helpKey)
         {
             Value = e.Value;
             Unit = unit ?? "";
@@ -170,10 +170,10 @@ namespace UltimateQOL
 
         internal override bool Refresh()
         {
-            float changed = HasServerValue && ServerValue is float ? (float)ServerValue : UseDefault ? (float)Entry.DefaultValue : ((ConfigEntry<float>)Entry).Value;
+            float latest = HasServerValue && ServerValue is float ? (float)ServerValue : UseDefault ? (float)Entry.DefaultValue : ((ConfigEntry<float>)Entry).Value;
             // Differences within Mathf.Approximately count as no change.
-            if (Mathf.Approximately(changed, Value)) return false;
-            Value = changed;
+            if (Mathf.Approximately(latest, Value)) return false;
+            Value = latest;
             return true;
         }
     }
@@ -183,7 +183,7 @@ namespace UltimateQOL
         internal KeyCode Value;
         private readonly KeyCode _fallback;
 
-        internal KeySetting(ConfigEntry<string> e, string n, string h, KeyCode fallback) : base(e, n, h)
+        internal KeySetting(ConfigEntry<string> e, string nameKey, string helpKey, KeyCode fallback) : base(e, nameKey, helpKey)
         {
             _fallback = fallback;
             Value = Parse(e.Value, fallback);
@@ -201,9 +201,9 @@ namespace UltimateQOL
         internal override bool Refresh()
         {
             string text = HasServerValue && ServerValue is string ? (string)ServerValue : UseDefault ? (string)Entry.DefaultValue : ((ConfigEntry<string>)Entry).Value;
-            KeyCode changed = Parse(text, _fallback);
-            if (changed == Value) return false;
-            Value = changed;
+            KeyCode latest = Parse(text, _fallback);
+            if (latest == Value) return false;
+            Value = latest;
             return true;
         }
     }
@@ -212,18 +212,18 @@ namespace UltimateQOL
     {
         internal string Value;
 
-        internal TextSetting(ConfigEntry<string> e, string n, string h) : base(e, n, h)
+        internal TextSetting(ConfigEntry<string> e, string nameKey, string helpKey) : base(e, nameKey, helpKey)
         {
             Value = e.Value ?? "";
         }
 
         internal override bool Refresh()
         {
-            string changed = HasServerValue && ServerValue is string ? (string)ServerValue : UseDefault ? (string)Entry.DefaultValue : ((ConfigEntry<string>)Entry).Value;
+            string latest = HasServerValue && ServerValue is string ? (string)ServerValue : UseDefault ? (string)Entry.DefaultValue : ((ConfigEntry<string>)Entry).Value;
             // Null becomes "", so null and empty never count as a change.
-            changed = changed ?? "";
-            if (changed == Value) return false;
-            Value = changed;
+            latest = latest ?? "";
+            if (latest == Value) return false;
+            Value = latest;
             return true;
         }
     }

@@ -73,7 +73,7 @@ namespace UltimateQOL
         static string Esc(string s) { return (s ?? "").Replace("\\", "\\\\").Replace("\t", " ").Replace("\n", " "); }
         static string Unesc(string s) { return (s ?? "").Replace("\\\\", "\\"); }
 
-        static string Path_()
+        static string FilePath()
         {
             long world = ZNet.instance != null ? ZNet.instance.GetWorldUID() : 0L;
             return System.IO.Path.Combine(ModPaths.Sub("BossRecords"), world.ToString(CultureInfo.InvariantCulture) + ".txt");
@@ -93,7 +93,7 @@ namespace UltimateQOL
             All.Clear();
             try
             {
-                string p = Path_();
+                string p = FilePath();
                 if (!File.Exists(p)) return;
                 foreach (string ln in File.ReadAllLines(p))
                 {
@@ -153,7 +153,7 @@ namespace UltimateQOL
         {
             // Nothing is written while the file could not be read, so stored records are kept.
             if (!_loaded) return;
-            string path = Path_();
+            string path = FilePath();
             var sb = new StringBuilder(All.Count * 96);
             for (int i = 0; i < All.Count; i++) sb.Append(All[i].Line()).Append('\n');
             string text = sb.ToString();
