@@ -156,7 +156,7 @@ namespace UltimateQOL {
                          (ConfigSync.ServerHasMod ? (string.IsNullOrEmpty(ConfigSync.ServerVersion) ? "yes" : ConfigSync.ServerVersion) : "NO") + ")");
             } catch { }
             // Written before the hooks are enabled so the session opens with where it runs.
-            Add("log", "started | mod 1.0.28 | " + where);
+            Add("log", "started | mod " + Plugin.Version + " | " + where);
             // The summary returned by Enable becomes its own log line.
             Add("log", "hooks: " + ActionLogHooks.Enable());
             if (ctx != null) ctx.AddString(Translation.T("alog_on"));

@@ -315,8 +315,7 @@ namespace UltimateQOL
             // Field order is protocol, version text, admin flag, count, then key/value pairs.
             // OnFull reads exactly this order.
             pkg.Write(Protocol);
-            // OnFull compares against the same literal, so the two must change together.
-            pkg.Write("1.0.28");
+            pkg.Write(Plugin.Version);
             pkg.Write(IsPeerAdmin(peer));   // the server's answer about this client
             int count = 0;
             // Counted first so the count written matches the number of pairs that follow.
@@ -527,7 +526,7 @@ namespace UltimateQOL
 
                 ServerVersion = pkg.ReadString();
                 // A different build on the server is worth a notice.
-                if (!string.Equals(ServerVersion, "1.0.28", StringComparison.Ordinal))
+                if (!string.Equals(ServerVersion, Plugin.Version, StringComparison.Ordinal))
                     VersionNotice.Show(ServerVersion);
                 bool admin = pkg.ReadBool();
                 int count = pkg.ReadInt();
@@ -695,7 +694,7 @@ namespace UltimateQOL
             var copy = new System.Collections.Generic.List<KeyValuePair<Setting, object>>(changes.Count + 1);
             for (int i = 0; i < changes.Count; i++)
                 if (changes[i].Key != turn) copy.Add(changes[i]);
-            copy.Add(new KeyValuePair<Setting, object>(turn, (object)false));
+            copy.Add(new KeyValuePair<Setting, object>(turn, false));
             return copy;
         }
 

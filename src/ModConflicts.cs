@@ -254,8 +254,8 @@ internal static class ModConflicts
                 // touch it, but every risk stays at Low
                 if (m.Compatible)
                 {
-                    m.Risk = 0;
-                    for (int k = 0; k < m.Items.Count; k++) m.Items[k].Risk = 0;
+                    m.Risk = Low;
+                    for (int k = 0; k < m.Items.Count; k++) m.Items[k].Risk = Low;
                 }
                 // Highest risk first. Equal risks are ordered by method name, ordinal.
                 m.Items.Sort((a, b) => b.Risk != a.Risk ? b.Risk.CompareTo(a.Risk) : string.CompareOrdinal(a.Method, b.Method));

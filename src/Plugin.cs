@@ -257,21 +257,21 @@ namespace UltimateQOL
             catch (Exception e) { WarnStep("Torch warmth", e); }
             try { PlayerRules.Tick(); }
             catch (Exception e) { WarnStep("Player rules", e); }
-            { long started = Perf.Begin(); try { DeviceSystem.Sweep(); } catch (Exception e) { WarnStep("Devices", e); } finally { Perf.End(0, started); } }
+            { long started = Perf.Begin(); try { DeviceSystem.Sweep(); } catch (Exception e) { WarnStep("Devices", e); } finally { Perf.End(Perf.Devices, started); } }
             ModProfile.Lap("Devices");
-            { long started = Perf.Begin(); try { AnimalSystem.Sweep(); } catch (Exception e) { WarnStep("Animals", e); } finally { Perf.End(1, started); } }
+            { long started = Perf.Begin(); try { AnimalSystem.Sweep(); } catch (Exception e) { WarnStep("Animals", e); } finally { Perf.End(Perf.Animals, started); } }
             ModProfile.Lap("Animals");
             { long started = Perf.Begin();
             try { GroundCleanup.Step(); }
             catch (Exception e) { WarnStep("Ground cleanup", e); }
             ModProfile.Lap("Ground cleanup");
             try { WorldCleaner.Step(); }
-            catch (Exception e) { WarnStep("World cleanup", e); } finally { Perf.End(3, started); } }
+            catch (Exception e) { WarnStep("World cleanup", e); } finally { Perf.End(Perf.Cleanup, started); } }
             ModProfile.Lap("World cleanup");
             try { MonsterDespawn.Step(); }
             catch (Exception e) { WarnStep("Abandoned monsters", e); }
             ModProfile.Lap("Abandoned monsters");
-            { long started = Perf.Begin(); try { GroundSweep.Step(); } catch (Exception e) { WarnStep("Ground sweep", e); } finally { Perf.End(4, started); } }
+            { long started = Perf.Begin(); try { GroundSweep.Step(); } catch (Exception e) { WarnStep("Ground sweep", e); } finally { Perf.End(Perf.Sweep, started); } }
             ModProfile.Lap("Ground sweep");
             try
             {

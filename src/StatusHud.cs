@@ -256,8 +256,7 @@ namespace UltimateQOL
             m.GetWorldCorners(Corners);
             // Only y matters. The minimap's x and z just give a point to convert into the root's
             // space.
-            float bottom = root.InverseTransformPoint(new Vector3(Corners[0].x, low, Corners[0].z)).y;
-            return bottom;
+            return root.InverseTransformPoint(new Vector3(Corners[0].x, low, Corners[0].z)).y;
         }
 
         /// <summary>

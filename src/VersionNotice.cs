@@ -33,8 +33,7 @@ namespace UltimateQOL
             // exist.
             if (_pending == null || Player.m_localPlayer == null || MessageHud.instance == null) return;
             _shown = true;
-            // This literal equals Diag.ModVersion; both must change together.
-            string text = Translation.T("ver_mismatch", _pending, "1.0.28");
+            string text = Translation.T("ver_mismatch", _pending, Plugin.Version);
             _pending = null;
             GameAccess.Center(text);
             GameAccess.Message(text);
