@@ -172,7 +172,7 @@ namespace UltimateQOL
             // While this card is being dragged, the held HSV is used rather than re-deriving it
             // from the stored RGB. The settings only change on release, and RGB to HSV loses the
             // hue at zero saturation or value.
-            if (ReferenceEquals(_colorDrag, c)) { h = _ch; s = _cs; v = _cv; }
+            if (ReferenceEquals(_colorDrag, c)) { h = _colorH; s = _colorS; v = _colorV; }
             else Color.RGBToHSV(baseline, out h, out s, out v);
 
             float sc = _scale, size = 150f * sc;
@@ -198,8 +198,8 @@ namespace UltimateQOL
                                 : value.Contains(mp) ? 2 : 0;
                         if (hit != 0)
                         {
-                            _colorDrag = c; _colorPart = hit; _ch = h; _cs = s; _cv = v;
-                            if (_cv < 0.02f && hit == 1) _cv = 1f; // hue has nothing to say down there
+                            _colorDrag = c; _colorPart = hit; _colorH = h; _colorS = s; _colorV = v;
+                            if (_colorV < 0.02f && hit == 1) _colorV = 1f; // hue has nothing to say down there
                             PickColor(mp, centre, rad, value);
                             // Holding hotControl keeps drag and release events coming to this id
                             // even when the pointer leaves the wheel.
@@ -221,7 +221,7 @@ namespace UltimateQOL
                         {
                             // The colour is committed once, on release. Leftover typed entries are
                             // discarded so they cannot commit over the pick.
-                            Color fin = Color.HSVToRGB(_ch, _cs, _cv);
+                            Color fin = Color.HSVToRGB(_colorH, _colorS, _colorV);
                             _colorDrag = null;
                             ColorTyped.Clear();
                             CommitColor(c, fin);
@@ -232,7 +232,7 @@ namespace UltimateQOL
             }
 
             // Read again after the event handling, so a pick made in this pass shows in this pass.
-            if (ReferenceEquals(_colorDrag, c)) { h = _ch; s = _cs; v = _cv; }
+            if (ReferenceEquals(_colorDrag, c)) { h = _colorH; s = _colorS; v = _colorV; }
             Color now = Color.HSVToRGB(h, s, v);
             var oldGui = GUI.color;
 
@@ -321,11 +321,11 @@ namespace UltimateQOL
                 d.y = -d.y; // GUI y is upside down
                 float hue = Mathf.Atan2(d.y, d.x) / (2f * Mathf.PI);
                 if (hue < 0f) hue += 1f;
-                _ch = hue;
+                _colorH = hue;
                 // Clamped, so dragging outside the wheel keeps the pick on the rim.
-                _cs = Mathf.Clamp01(d.magnitude);
+                _colorS = Mathf.Clamp01(d.magnitude);
             }
-            else _cv = Mathf.Clamp01((mp.x - vr.x) / vr.width);
+            else _colorV = Mathf.Clamp01((mp.x - vr.x) / vr.width);
         }
 
         /// <summary>Commit one channel box as typed - '#RRGGBB' in the hex box, a byte

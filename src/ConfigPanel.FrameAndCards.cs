@@ -714,8 +714,8 @@ namespace UltimateQOL
                 Sprite img = null;
                 // If the icon callback throws, an empty thumbnail is drawn.
                 try { img = c.Icon(); } catch { }
-                float IS = CardIconSize();
-                Thumb(new Rect(lx, r.y + pad, IS, IS), img);
+                float iconSize = CardIconSize();
+                Thumb(new Rect(lx, r.y + pad, iconSize, iconSize), img);
                 contentX = lx + CardIconSpace(c);
             }
             Label(new Rect(contentX, r.y + pad, textW, c.NameH), c.NameCache, _sName);

@@ -180,7 +180,7 @@ namespace UltimateQOL
 
         // The page ids the server pages are built with; DrawCustom and CustomHeight pick each
         // page's drawer by them. The Qol pages have no drawer: they show their cards alone.
-        private static class Helpers
+        private static class PageIds
         {
             internal const int PagePerformance = 4, PageMonitor = 5, PageCommands = 6, PageMap = 7, PageQol = 8;
         }
@@ -192,9 +192,9 @@ namespace UltimateQOL
         }
 
         // The button kinds of Button: 0 plain, 1 gold (primary), 2 green (on), 3 red (off).
-        private static class BS
+        private static class ButtonKind
         {
-            internal const int Off = 0, Gold = 1, Safe = 2, Danger = 3;
+            internal const int Plain = 0, Gold = 1, Safe = 2, Danger = 3;
         }
 
         private static string _mgConfirm;
@@ -322,9 +322,9 @@ namespace UltimateQOL
         private static Texture2D _ringTex;
         private static PanelCard _colorDrag;
         private static int _colorPart;
-        private static float _ch;
-        private static float _cs;
-        private static float _cv;
+        private static float _colorH;
+        private static float _colorS;
+        private static float _colorV;
         private static Color32 _valuesFor;
         private static bool _draggingBar;
         private static float _thumbGrab;

@@ -405,12 +405,12 @@ namespace UltimateQOL
             // Both divisions are guarded by the Max(1) floors, which also keep zero or negative
             // entries out. With 30 minutes per fuel and a spawner fuel of 2 the arguments are 2
             // and 4.
-            per.Example = () => { float per2 = Mathf.Max(1f, NumberOf(Shown(Cfg.StoneMinutesPerFuel))), fuel = Mathf.Max(1f, NumberOf(Shown(Cfg.StoneSpawnerFuel))); return Translation.T("us_ex_minutes", Num(60f / per2), Num(60f / per2 * fuel)); };
+            per.Example = () => { float minutesPerFuel = Mathf.Max(1f, NumberOf(Shown(Cfg.StoneMinutesPerFuel))), fuel = Mathf.Max(1f, NumberOf(Shown(Cfg.StoneSpawnerFuel))); return Translation.T("us_ex_minutes", Num(60f / minutesPerFuel), Num(60f / minutesPerFuel * fuel)); };
             PanelCard cap = Number(page, Cfg.StoneCapacity); cap.NoEffect = () => off() || infinite();
             cap.PlainExample = true;
             // Stone capacity in minutes, then that time divided by spawner fuel. With capacity 10,
             // 30 minutes per fuel and spawner fuel 2: 300 and 150 minutes go to UStone.Hours.
-            cap.Example = () => { float per2 = Mathf.Max(1f, NumberOf(Shown(Cfg.StoneMinutesPerFuel))), c2 = Mathf.Max(1f, NumberOf(Shown(Cfg.StoneCapacity))), fuel = Mathf.Max(1f, NumberOf(Shown(Cfg.StoneSpawnerFuel))); return Translation.T("us_ex_capacity", Num(c2), UStone.Hours(c2 * per2), UStone.Hours(c2 * per2 / fuel)); };
+            cap.Example = () => { float minutesPerFuel = Mathf.Max(1f, NumberOf(Shown(Cfg.StoneMinutesPerFuel))), capacity = Mathf.Max(1f, NumberOf(Shown(Cfg.StoneCapacity))), fuel = Mathf.Max(1f, NumberOf(Shown(Cfg.StoneSpawnerFuel))); return Translation.T("us_ex_capacity", Num(capacity), UStone.Hours(capacity * minutesPerFuel), UStone.Hours(capacity * minutesPerFuel / fuel)); };
             Toggle(page, Cfg.StoneInfinite).NoEffect = off;
             PanelCard recipe = PickCard(page, Cfg.StoneRecipe, 3);
             recipe.NoEffect = off;
@@ -435,7 +435,7 @@ namespace UltimateQOL
             rate.PlainExample = true;
             // Uses the same floors and formulas as the two examples above, so all three stay
             // consistent.
-            rate.Example = () => { float per2 = Mathf.Max(1f, NumberOf(Shown(Cfg.StoneMinutesPerFuel))), c2 = Mathf.Max(1f, NumberOf(Shown(Cfg.StoneCapacity))), fuel = Mathf.Max(1f, NumberOf(Shown(Cfg.StoneSpawnerFuel))); return Translation.T("us_ex_spawn_fuel", Num(60f / per2 * fuel), UStone.Hours(c2 * per2 / fuel)); };
+            rate.Example = () => { float minutesPerFuel = Mathf.Max(1f, NumberOf(Shown(Cfg.StoneMinutesPerFuel))), capacity = Mathf.Max(1f, NumberOf(Shown(Cfg.StoneCapacity))), fuel = Mathf.Max(1f, NumberOf(Shown(Cfg.StoneSpawnerFuel))); return Translation.T("us_ex_spawn_fuel", Num(60f / minutesPerFuel * fuel), UStone.Hours(capacity * minutesPerFuel / fuel)); };
             PanelCard cbest = Number(page, Cfg.StoneMaxCreatures); cbest.NoEffect = noSpawners; cbest.ZeroKey = "us_zero_max";
             Toggle(page, Cfg.StoneSpawnedHarm).NoEffect = noSpawners;
             Toggle(page, Cfg.StoneProtectDrops).NoEffect = off;

@@ -258,8 +258,8 @@ namespace UltimateQOL
                     // The original amount, as it stands in the vanilla table.
                     string oa = isNew ? "—" : "x" + orig.Reqs[oi].Amount.ToString(CultureInfo.InvariantCulture);
                     Centered(new Rect(oX, rr.y, origW, rr.height), oa, _sRow);
-                    if (Button(new Rect(xX + small + 4f * s, by, small, small), "x", BS.Danger, canEdit)) rmIx = i;
-                    if (changedReq && Button(new Rect(xX, by, small, small), "↺", BS.Off, canEdit)) restIx = i;
+                    if (Button(new Rect(xX + small + 4f * s, by, small, small), "x", ButtonKind.Danger, canEdit)) rmIx = i;
+                    if (changedReq && Button(new Rect(xX, by, small, small), "↺", ButtonKind.Plain, canEdit)) restIx = i;
                 }
                 int av = req.Amount;
                 if (RcStepper(aX, by, amtW, small, draw, canEdit, av.ToString(CultureInfo.InvariantCulture), ref av, 1, 9999, mod))
@@ -273,7 +273,7 @@ namespace UltimateQOL
                 }
                 else if (!recipe && draw)
                 {
-                    if (Button(new Rect(pX, by, perW, small), Translation.T(req.Recover ? "rc_recover_on" : "rc_recover_off"), req.Recover ? BS.Safe : BS.Off, canEdit))
+                    if (Button(new Rect(pX, by, perW, small), Translation.T(req.Recover ? "rc_recover_on" : "rc_recover_off"), req.Recover ? ButtonKind.Safe : ButtonKind.Plain, canEdit))
                     { req.Recover = !req.Recover; changed = true; }
                 }
                 sh++;
@@ -291,7 +291,7 @@ namespace UltimateQOL
                     Fill(new Rect(rr.x, rr.y, 4f * s, rr.height), _texRed);
                     RcItemLabel(new Rect(rr.x + 8f * s, rr.y, itemW, rr.height), req.Item, Translation.T("rc_removed"), true);
                     Centered(new Rect(oX, rr.y, origW, rr.height), "x" + req.Amount.ToString(CultureInfo.InvariantCulture), _sRow);
-                    if (Button(new Rect(xX, rr.y + 6f * s, col2, small), "↺", BS.Off, canEdit)) resAdd = req.Item;
+                    if (Button(new Rect(xX, rr.y + 6f * s, col2, small), "↺", ButtonKind.Plain, canEdit)) resAdd = req.Item;
                 }
                 sh++;
             }
@@ -327,7 +327,7 @@ namespace UltimateQOL
             float bh = 34f * s;
             float half = Mathf.Min(rw, 320f * s);
             string addT = Translation.T("rc_add_ing");
-            if (draw && Button(new Rect(r.x + pad, y, half, bh), addT, _rcPicker == 1 ? BS.Safe : BS.Off, canEdit && act.Count < 16))
+            if (draw && Button(new Rect(r.x + pad, y, half, bh), addT, _rcPicker == 1 ? ButtonKind.Safe : ButtonKind.Plain, canEdit && act.Count < 16))
             { _rcPicker = _rcPicker == 1 ? 0 : 1; _rcPickSearch = ""; RcPickList.Scroll = 0f; }
             y += bh + 8f * s;
             if (_rcPicker == 1) y = RcItemPicker(new Rect(r.x + pad, y, rw, 0f), draw, d, orig);
@@ -345,7 +345,7 @@ namespace UltimateQOL
             {
                 Label(new Rect(r.x + pad, y + 8f * s, fw, 22f * s), Translation.T("rc_station"), _sDesc);
                 Rect sr = new Rect(r.x + pad + fw, y, Mathf.Min(320f * s, rw - fw), rs);
-                if (Button(sr, "", d.Station != null ? BS.Safe : BS.Off, canEdit)) { _rcPicker = _rcPicker == 2 ? 0 : 2; RcPickList.Scroll = 0f; }
+                if (Button(sr, "", d.Station != null ? ButtonKind.Safe : ButtonKind.Plain, canEdit)) { _rcPicker = _rcPicker == 2 ? 0 : 2; RcPickList.Scroll = 0f; }
                 ThumbRow(sr, curSt != null ? GameAccess.PieceIcon(curSt.gameObject.name) : null,
                          stTitle + (d.Station != null ? "   (" + RcStationName(orig) + ")" : ""));
             }
@@ -382,7 +382,7 @@ namespace UltimateQOL
                     Translation.T(recipe ? "rc_enabled_recipe" : "rc_enabled_piece"), _sDesc);
                 // The toggle always writes an explicit 0 or 1. Tidy drops it again if it matches
                 // the original.
-                if (Button(new Rect(r.x + pad + fw, y, 110f * s, rs), on ? "ON" : "OFF", on ? BS.Safe : BS.Danger, canEdit))
+                if (Button(new Rect(r.x + pad + fw, y, 110f * s, rs), on ? "ON" : "OFF", on ? ButtonKind.Safe : ButtonKind.Danger, canEdit))
                 { d.Enabled = on ? 0 : 1; }
             }
             y += rs + 12f * s;
@@ -396,16 +396,16 @@ namespace UltimateQOL
             if (draw)
             {
                 float bx = r.x + pad;
-                if (Button(new Rect(bx, y, applyW, 38f * s), applyT, BS.Gold, canEdit && dirty)) RcCommit(_rcSel, d);
+                if (Button(new Rect(bx, y, applyW, 38f * s), applyT, ButtonKind.Gold, canEdit && dirty)) RcCommit(_rcSel, d);
                 bx += applyW + 8f * s;
                 // Discard does not need edit rights. It only reloads the draft from the saved
                 // entry.
-                if (Button(new Rect(bx, y, discW, 38f * s), discT, BS.Off, dirty)) RcSelect(_rcSel);
+                if (Button(new Rect(bx, y, discW, 38f * s), discT, ButtonKind.Plain, dirty)) RcSelect(_rcSel);
                 bx += discW + 8f * s;
                 // Take the entry off the file — every requirement back to vanilla
                 // and whatever else was saved. The draft follows suit, so the button
                 // goes inert the moment there is nothing left to take off.
-                if (Button(new Rect(bx, y, restW, 38f * s), restoreT, BS.Danger, canEdit && (saved || !d.Empty)))
+                if (Button(new Rect(bx, y, restW, 38f * s), restoreT, ButtonKind.Danger, canEdit && (saved || !d.Empty)))
                 {
                     // The draft is reset even when nothing was saved. That clears unsaved edits on
                     // an entry with no line in the file.
@@ -450,9 +450,9 @@ namespace UltimateQOL
             int before = value; bool moved = false;
             // Steps are clamped. For example, 5 minus a step of 10 with min 1 gives 1, and 9995
             // plus 10 with max 9999 gives 9999.
-            if (Button(new Rect(x, y, bs, bs), "-", BS.Off, canEdit && before > min)) { value = Mathf.Max(min, before - step); moved = true; }
+            if (Button(new Rect(x, y, bs, bs), "-", ButtonKind.Plain, canEdit && before > min)) { value = Mathf.Max(min, before - step); moved = true; }
             Centered(new Rect(x + bs, y, width - bs * 2f, bs), text, _sName);
-            if (Button(new Rect(x + width - bs, y, bs, bs), "+", BS.Off, canEdit && before < max)) { value = Mathf.Min(max, before + step); moved = true; }
+            if (Button(new Rect(x + width - bs, y, bs, bs), "+", ButtonKind.Plain, canEdit && before < max)) { value = Mathf.Min(max, before + step); moved = true; }
             // True only when the value really changed.
             return moved && value != before;
         }

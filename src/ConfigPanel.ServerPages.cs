@@ -23,7 +23,7 @@ namespace UltimateQOL
             /* ---- Automation page 1/2: Recycling ---- */
             var rc = AddPage("qol_recycle", "page_recycle", "page_recycle_intro",
                 "BoneFragments", true, null, "side_qol");
-            rc.Custom = Helpers.PageQol;
+            rc.Custom = PageIds.PageQol;
             Toggle(rc, Cfg.RecycleEnabled);
             // The gate reads the staged value, so switching recycling off dims its key and percent
             // before anything is saved.
@@ -55,7 +55,7 @@ namespace UltimateQOL
             /* ---- Automation page 2/2: Coin Pouch ---- */
             var pch = AddPage("qol_pouch", "page_pouch", "page_pouch_intro",
                 "Coins", true, null, null);
-            pch.Custom = Helpers.PageQol;
+            pch.Custom = PageIds.PageQol;
             Toggle(pch, Cfg.CoinPouchEnabled);
             Func<bool> poOff = () => !(bool)ShownBool(Cfg.CoinPouchEnabled);
             Toggle(pch, Cfg.CoinPouchWeight).NoEffect = poOff;
@@ -64,7 +64,7 @@ namespace UltimateQOL
             /* ---- Backpack & Slots ---- */
             var slots = AddPage("qol_slots", "page_slots", "page_slots_intro",
                 "CapeDeerHide", true, null, null);
-            slots.Custom = Helpers.PageQol;
+            slots.Custom = PageIds.PageQol;
             Number(slots, Cfg.ExtraInventoryRows);
             Toggle(slots, Cfg.AmmoCounter);
             Toggle(slots, Cfg.ExtraSlotsEnabled);
@@ -170,7 +170,7 @@ namespace UltimateQOL
             /* ---- Farming & Harvesting ---- */
             var farm = AddPage("qol_farm", "page_farm", "page_farm_intro",
                 "Cultivator", true, null, null);
-            farm.Custom = Helpers.PageQol;
+            farm.Custom = PageIds.PageQol;
             Toggle(farm, Cfg.GridEnabled);
             Func<bool> noGrid = () => !(bool)ShownBool(Cfg.GridEnabled);
             Number(farm, Cfg.GridMaxRows).NoEffect = noGrid;
@@ -205,7 +205,7 @@ namespace UltimateQOL
             /* ---- Portals ---- */
             var portalsTab = AddPage("qol_portal", "page_portal", "page_portal_intro",
                 "portal_wood", false, null, null);
-            portalsTab.Custom = Helpers.PageQol;
+            portalsTab.Custom = PageIds.PageQol;
             Toggle(portalsTab, Cfg.PortalsEnabled);
             Func<bool> noPortals = () => !(bool)ShownBool(Cfg.PortalsEnabled);
             Toggle(portalsTab, Cfg.PortalOrgAdminOnly).NoEffect = noPortals;
@@ -250,7 +250,7 @@ namespace UltimateQOL
             /* ---- Dungeons ---- */
             var dung = AddPage("qol_dungeons", "page_dungeons", "page_dungeons_intro",
                 "Ruby", true, null, null);
-            dung.Custom = Helpers.PageQol;
+            dung.Custom = PageIds.PageQol;
             Toggle(dung, Cfg.FastDungeons);
             Toggle(dung, Cfg.DungeonOreToFeet);
             Toggle(dung, Cfg.WishboneFinds);
@@ -355,12 +355,12 @@ namespace UltimateQOL
             Toggle(boats, Cfg.NjordGhost).NoEffect = noNjord;
 
             /* ---- View & Camera ---- */
-            var viev = AddPage("qol_view", "page_view", "page_view_intro",
+            var view = AddPage("qol_view", "page_view", "page_view_intro",
                 "TrophyGreydwarf", true, null, null);
-            Toggle(viev, Cfg.ViewBowAllow);
-            Toggle(viev, Cfg.ViewFpAllow);
-            Toggle(viev, Cfg.ViewFarAllow);
-            Number(viev, Cfg.ViewFarMax).NoEffect =
+            Toggle(view, Cfg.ViewBowAllow);
+            Toggle(view, Cfg.ViewFpAllow);
+            Toggle(view, Cfg.ViewFarAllow);
+            Number(view, Cfg.ViewFarMax).NoEffect =
                 () => !(bool)ShownBool(Cfg.ViewFarAllow);
 
             /* ---- Back Weapons ---- */
@@ -491,7 +491,7 @@ namespace UltimateQOL
             /* ---- Server Performance ---- */
             var perfPg = AddPage("sv_opt", "page_opt", "page_opt_intro",
                 "Coal", true, null, "side_server");
-            perfPg.Custom = Helpers.PagePerformance;
+            perfPg.Custom = PageIds.PagePerformance;
             Func<bool> noCleanup = () => !(bool)ShownBool(Cfg.CleanupEnabled);
             Toggle(perfPg, Cfg.CleanupEnabled);
             PanelCard cleanupCard = Number(perfPg, Cfg.CleanupHours);
@@ -528,7 +528,7 @@ namespace UltimateQOL
             Number(perfPg, Cfg.FireShadowDist).ZeroKey = "df_zero_off";
 
             /* ---- Lag Monitor ---- */
-            AddPage("sv_mon", "page_mon", "page_mon_intro", "SurtlingCore", true, null, null).Custom = Helpers.PageMonitor;
+            AddPage("sv_mon", "page_mon", "page_mon_intro", "SurtlingCore", true, null, null).Custom = PageIds.PageMonitor;
 
             /* ---- Join & Leave ---- */
             Func<bool> noAfk = () => !(bool)ShownBool(Cfg.AfkEnabled);
@@ -542,7 +542,7 @@ namespace UltimateQOL
 
             var cmdPage = AddPage("sv_cmd", "page_cmd", "page_cmd_intro",
                 "Thistle", true, null, null);
-            cmdPage.Custom = Helpers.PageCommands;
+            cmdPage.Custom = PageIds.PageCommands;
 
             /* ---- Admin Tools ---- */
             var toolsPage = AddPage("qol_freecam", "page_admintools",
@@ -615,7 +615,7 @@ namespace UltimateQOL
             /* ---- Map & Pins ---- */
             var map = AddPage("sv_map", "page_map", "page_map_intro",
                 "piece_cartographytable", false, null, null);
-            map.Custom = Helpers.PageMap;
+            map.Custom = PageIds.PageMap;
             Toggle(map, Cfg.ForcePublicMap);
             Toggle(map, Cfg.MapShareExplore);
             Toggle(map, Cfg.MapSharePins);

@@ -454,19 +454,19 @@ namespace UltimateQOL
                 _monTotal = 0f;
                 for (int i = 0; i < _monRows.Count; i++)
                 {
-                    MonRow ROW = _monRows[i];
-                    if (ROW.Value == null)
+                    MonRow monRow = _monRows[i];
+                    if (monRow.Value == null)
                     {
-                        ROW.H = (i == 0 ? 22f : 32f) * _scale;
+                        monRow.H = (i == 0 ? 22f : 32f) * _scale;
                     }
                     else
                     {
-                        float vh = HeightOf(ROW.Value, _sName, valueW);
-                        float lh = HeightOf(ROW.Label, _sDesc, labelW);
-                        ROW.H = Mathf.Max(rowH, Mathf.Max(vh, lh) + 8f * _scale);
+                        float vh = HeightOf(monRow.Value, _sName, valueW);
+                        float lh = HeightOf(monRow.Label, _sDesc, labelW);
+                        monRow.H = Mathf.Max(rowH, Mathf.Max(vh, lh) + 8f * _scale);
                     }
-                    _monRows[i] = ROW;
-                    _monTotal += ROW.H;
+                    _monRows[i] = monRow;
+                    _monTotal += monRow.H;
                 }
             }
 
@@ -474,22 +474,22 @@ namespace UltimateQOL
             {
                 for (int i = 0; i < _monRows.Count; i++)
                 {
-                    MonRow ROW = _monRows[i];
-                    if (ROW.Value == null)
+                    MonRow monRow = _monRows[i];
+                    if (monRow.Value == null)
                     {
-                        float ty = y + ROW.H - 20f * _scale;
-                        Label(new Rect(r.x + 4f * _scale, ty, width, 18f * _scale), ROW.Label, _sSection);
+                        float ty = y + monRow.H - 20f * _scale;
+                        Label(new Rect(r.x + 4f * _scale, ty, width, 18f * _scale), monRow.Label, _sSection);
                     }
                     else
                     {
-                        Rect row = new Rect(r.x, y, width, ROW.H - 2f * _scale);
+                        Rect row = new Rect(r.x, y, width, monRow.H - 2f * _scale);
                         Fill(row, _texCard);
-                        if (ROW.State >= 0) Fill(new Rect(row.x + 10f * _scale, row.y + (rowH - 10f * _scale) * 0.5f - 1f * _scale, 8f * _scale, 8f * _scale), StateTex(ROW.State));
+                        if (monRow.State >= 0) Fill(new Rect(row.x + 10f * _scale, row.y + (rowH - 10f * _scale) * 0.5f - 1f * _scale, 8f * _scale, 8f * _scale), StateTex(monRow.State));
                         float lx = row.x + 12f * _scale + 16f * _scale;
-                        Label(new Rect(lx, row.y + 4f * _scale, labelW, ROW.H - 8f * _scale), ROW.Label, _sDesc);
-                        Label(new Rect(lx + labelW, row.y + 4f * _scale, valueW, ROW.H - 8f * _scale), ROW.Value, _sName);
+                        Label(new Rect(lx, row.y + 4f * _scale, labelW, monRow.H - 8f * _scale), monRow.Label, _sDesc);
+                        Label(new Rect(lx + labelW, row.y + 4f * _scale, valueW, monRow.H - 8f * _scale), monRow.Value, _sName);
                     }
-                    y += ROW.H;
+                    y += monRow.H;
                 }
             }
             else y += _monTotal;

@@ -180,7 +180,7 @@ namespace UltimateQOL
             return GUI.Button(r, text, primary ? _btnPrimary : _btn);
         }
 
-        private float H(string text, GUIStyle style, float width)
+        private float TextHeight(string text, GUIStyle style, float width)
         {
             return QolUi.Height(style, text, width);
         }
@@ -203,11 +203,11 @@ namespace UltimateQOL
             var height = pad + 26 * s;
             if (list.Count == 0)
             {
-                height += H(Translation.T("qc_none"), _text, inner) + 6 * s + 40 * s;
+                height += TextHeight(Translation.T("qc_none"), _text, inner) + 6 * s + 40 * s;
             }
             else
             {
-                height += 20 * s + H(list[0].Name, _gold, inner) + 20 * s + 40 * s;
+                height += 20 * s + TextHeight(list[0].Name, _gold, inner) + 20 * s + 40 * s;
                 if (list.Count > 1)
                 {
                     // Recent rows start at index 1, because entry 0 is the "last" block. With 3
@@ -242,7 +242,7 @@ namespace UltimateQOL
             if (list.Count == 0)
             {
                 var msg = Translation.T("qc_none");
-                var mh = H(msg, _text, inner);
+                var mh = TextHeight(msg, _text, inner);
                 TextFit.Label(new Rect(x, y, inner, mh), msg, _text);
                 y += mh + 6 * s;
                 // A disabled connect button is still drawn so the empty state keeps the same
@@ -256,7 +256,7 @@ namespace UltimateQOL
                 TextFit.Label(new Rect(x, y, inner, 20 * s), Translation.T("qc_last"), _meta);
                 y += 20 * s;
                 var shown = string.IsNullOrEmpty(last.Name) ? last.Address : last.Name;
-                var sh = H(shown, _gold, inner);
+                var sh = TextHeight(shown, _gold, inner);
                 // The hover area also covers the address line below, so pointing at either line
                 // reveals the address.
                 var reveal = Reveal(new Rect(x, y, inner, sh + 20 * s));
@@ -395,7 +395,7 @@ namespace UltimateQOL
             var width = Mathf.Min(Screen.width - 40f, 680 * s);
             var pad = 18 * s;
             var inner = width - pad * 2;
-            var bodyHeight = H(_noticeText, _text, inner - 20 * s);
+            var bodyHeight = TextHeight(_noticeText, _text, inner - 20 * s);
             // The visible body is capped at 60% of the screen height. Anything taller scrolls.
             var bodyView = Mathf.Min(bodyHeight, Screen.height * 0.6f);
             var height = pad + 30 * s + bodyView + 14 * s + 38 * s + pad;
@@ -443,7 +443,7 @@ namespace UltimateQOL
             var width = Mathf.Min(420 * s, Screen.width - 24);
             var pad = 16 * s;
             var inner = width - pad * 2;
-            var msgHeight = H(Error, _text, inner);
+            var msgHeight = TextHeight(Error, _text, inner);
             var box = new Rect((Screen.width - width) * 0.5f, Screen.height * 0.35f, width, pad * 2 + msgHeight + 46 * s);
             // No accent line is drawn here, so the return value is not used.
             Panel(box);

@@ -18,11 +18,11 @@ namespace UltimateQOL
     internal static class StationPull
     {
         /// <summary>
-        /// Shared buffers reused by every call. Each Before method and Tick clear Cand before
-        /// filling it, and Query refills Cs.
+        /// Shared buffers reused by every call. Each Before method and Tick clear Candidates before
+        /// filling it, and Query refills NearbyContainers.
         /// </summary>
-        private static readonly List<Container> Cs = new List<Container>(32);
-        private static readonly List<ItemDrop> Cand = new List<ItemDrop>(8);
+        private static readonly List<Container> NearbyContainers = new List<Container>(32);
+        private static readonly List<ItemDrop> Candidates = new List<ItemDrop>(8);
         // Reflected lookups; if one is missing the caller's fallback value is used.
         private static readonly MethodInfo SmelterFuelM = GameAccess.FindMethod(typeof(Smelter), "GetFuel");
         private static readonly MethodInfo SmelterQueueM = GameAccess.FindMethod(typeof(Smelter), "GetQueueSize");
@@ -64,25 +64,25 @@ namespace UltimateQOL
         /// These helpers read a reflected member and return the fallback if it is missing or
         /// throws. Each caller's fallback decides whether borrowing goes ahead.
         /// </summary>
-        private static float F(MethodInfo m, object o, float fallback)
+        private static float CallFloat(MethodInfo m, object o, float fallback)
         {
             try { return m != null ? Convert.ToSingle(m.Invoke(o, null)) : fallback; }
             catch { return fallback; }
         }
 
-        private static int I(MethodInfo m, object o, int fallback)
+        private static int CallInt(MethodInfo m, object o, int fallback)
         {
             try { return m != null ? Convert.ToInt32(m.Invoke(o, null)) : fallback; }
             catch { return fallback; }
         }
 
-        private static bool B(MethodInfo m, object o, bool fallback)
+        private static bool CallBool(MethodInfo m, object o, bool fallback)
         {
             try { return m != null ? (bool)m.Invoke(o, null) : fallback; }
             catch { return fallback; }
         }
 
-        private static bool BF(FieldInfo f, object o, bool fallback)
+        private static bool FieldBool(FieldInfo f, object o, bool fallback)
         {
             try { return f != null ? (bool)f.GetValue(o) : fallback; }
             catch { return fallback; }
@@ -102,21 +102,21 @@ namespace UltimateQOL
         private static void Add(ItemDrop d)
         {
             // Skips entries without item data and ignores duplicates.
-            if (d != null && d.m_itemData != null && d.m_itemData.m_shared != null && !Cand.Contains(d))
-                Cand.Add(d);
+            if (d != null && d.m_itemData != null && d.m_itemData.m_shared != null && !Candidates.Contains(d))
+                Candidates.Add(d);
         }
 
         private static bool HasAny(Inventory inv)
         {
-            for (int c = 0; c < Cand.Count; c++)
-                if (inv.CountItems(Cand[c].m_itemData.m_shared.m_name, -1, false) > 0)
+            for (int c = 0; c < Candidates.Count; c++)
+                if (inv.CountItems(Candidates[c].m_itemData.m_shared.m_name, -1, false) > 0)
                     return true;
             return false;
         }
 
         private static void Query(Player p)
         {
-            ContainerRegistry.Query(p.transform.position, Cfg.StationRange.Value, false, p.GetPlayerID(), Cs);
+            ContainerRegistry.Query(p.transform.position, Cfg.StationRange.Value, false, p.GetPlayerID(), NearbyContainers);
         }
 
         private static bool Borrow(Player p, Inventory inv, out Lend state)
@@ -124,24 +124,24 @@ namespace UltimateQOL
             state = default(Lend);
             // Nothing is lent while the player already carries any candidate, so their own stock
             // is used first.
-            if (Cand.Count == 0 || HasAny(inv)) return false;
+            if (Candidates.Count == 0 || HasAny(inv)) return false;
             Query(p);
-            if (Cs.Count == 0) return false;
+            if (NearbyContainers.Count == 0) return false;
 
             // Container transfers run while this flag is set. The finally below clears it on every
             // exit, including the early return inside the loop.
             ContainerRegistry.PlayerImmediate = true;
             try
             {
-                for (int c = 0; c < Cand.Count; c++)
+                for (int c = 0; c < Candidates.Count; c++)
                 {
-                    ItemDrop d = Cand[c];
+                    ItemDrop d = Candidates[c];
                     string name = d.m_itemData.m_shared.m_name;
                     ItemDrop.ItemData template = ContainerTransfer.Template(d, false);
                     // Stops at the first candidate with no room in the inventory; later candidates
                     // are not tried.
                     if (ContainerRegistry.FreeSpaceFor(inv, template) <= 0) return false;
-                    int removed = ContainerTransfer.TakeByShared(Cs, name, 1);
+                    int removed = ContainerTransfer.TakeByShared(NearbyContainers, name, 1);
                     if (removed <= 0) continue;
 
                     int before = inv.CountItems(name, -1, false), added;
@@ -158,7 +158,7 @@ namespace UltimateQOL
                     {
                         // The part taken but not added goes back to the containers; what they
                         // refuse is dropped, so no item is lost.
-                        int back = ContainerTransfer.Store(Cs, template, removed - added, false);
+                        int back = ContainerTransfer.Store(NearbyContainers, template, removed - added, false);
                         if (back < removed - added) DropAt(p, template, removed - added - back);
                     }
                     // The first candidate that lands in the inventory ends the loop, so at most
@@ -197,7 +197,7 @@ namespace UltimateQOL
             Query(p);
             int done = 0;
             ContainerRegistry.PlayerImmediate = true;
-            try { done = ContainerTransfer.Store(Cs, state.Template, 1, false); }
+            try { done = ContainerTransfer.Store(NearbyContainers, state.Template, 1, false); }
             catch { done = 0; }
             finally { ContainerRegistry.PlayerImmediate = false; }
             // Put the unused loan back in nearby containers first, then in the inventory, and drop
@@ -292,8 +292,8 @@ namespace UltimateQOL
             if (item != null || sm == null || !LocalUser(user, out p, out inv)) return;
             // Skip when there is no room for a whole unit. Example: maxFuel 10 skips at fuel 9.5
             // and borrows at 9. An unknown fuel level (-1) still borrows.
-            if (F(SmelterFuelM, sm, -1f) > (float)(sm.m_maxFuel - 1)) return;
-            Cand.Clear();
+            if (CallFloat(SmelterFuelM, sm, -1f) > (float)(sm.m_maxFuel - 1)) return;
+            Candidates.Clear();
             SmelterFuel(sm);
             Borrow(p, inv, out state);
         }
@@ -305,8 +305,8 @@ namespace UltimateQOL
             Inventory inv;
             if (item != null || sm == null || !LocalUser(user, out p, out inv)) return;
             // An unknown queue size (-1) counts as not full.
-            if (I(SmelterQueueM, sm, -1) >= sm.m_maxOre) return;
-            Cand.Clear();
+            if (CallInt(SmelterQueueM, sm, -1) >= sm.m_maxOre) return;
+            Candidates.Clear();
             SmelterOre(sm);
             Borrow(p, inv, out state);
         }
@@ -343,7 +343,7 @@ namespace UltimateQOL
             // borrowed.
             if (Mathf.CeilToInt(fuel) >= f.m_maxFuel) return;
 
-            Cand.Clear();
+            Candidates.Clear();
             Add(f.m_fuelItem);
             Borrow(p, inv, out state);
         }
@@ -357,13 +357,13 @@ namespace UltimateQOL
 
             // A finished item is collected rather than cooked; a full or
             // unlit station takes nothing.
-            if (B(CookDoneM, c, false)) return;
+            if (CallBool(CookDoneM, c, false)) return;
             // A negative free slot means the station is full. An unknown slot (0) allows the loan.
-            if (I(CookFreeSlotM, c, 0) < 0) return;
+            if (CallInt(CookFreeSlotM, c, 0) < 0) return;
             // An unknown fire state is assumed lit.
-            if (c.m_requireFire && !B(CookFireM, c, true)) return;
+            if (c.m_requireFire && !CallBool(CookFireM, c, true)) return;
 
-            Cand.Clear();
+            Candidates.Clear();
             CookFood(c);
             Borrow(p, inv, out state);
         }
@@ -374,9 +374,9 @@ namespace UltimateQOL
             Player p;
             Inventory inv;
             if (item != null || c == null || c.m_fuelItem == null || !LocalUser(user, out p, out inv)) return;
-            if (F(CookFuelM, c, -1f) > (float)(c.m_maxFuel - 1))
+            if (CallFloat(CookFuelM, c, -1f) > (float)(c.m_maxFuel - 1))
                 return;
-            Cand.Clear();
+            Candidates.Clear();
             Add(c.m_fuelItem);
             Borrow(p, inv, out state);
         }
@@ -390,9 +390,9 @@ namespace UltimateQOL
 
             // Only an empty (status 0), roofed, unexposed fermenter the
             // player may access is filled.
-            if (I(FermStatusM, f, -1) != 0) return;
+            if (CallInt(FermStatusM, f, -1) != 0) return;
             // Missing roof or exposure fields count as roofed and unexposed.
-            if (!BF(FermRoofF, f, true) || BF(FermExposedF, f, false)) return;
+            if (!FieldBool(FermRoofF, f, true) || FieldBool(FermExposedF, f, false)) return;
             try
             {
                 // A failed or throwing access check lends nothing.
@@ -404,7 +404,7 @@ namespace UltimateQOL
                 return;
             }
 
-            Cand.Clear();
+            Candidates.Clear();
             FermentInputs(f);
             Borrow(p, inv, out state);
         }
@@ -415,8 +415,8 @@ namespace UltimateQOL
             Player p;
             Inventory inv;
             if (item != null || g == null || !LocalUser(user, out p, out inv)) return;
-            if (F(ShieldFuelM, g, -1f) > (float)(g.m_maxFuel - 1)) return;
-            Cand.Clear();
+            if (CallFloat(ShieldFuelM, g, -1f) > (float)(g.m_maxFuel - 1)) return;
+            Candidates.Clear();
             ShieldFuel(g);
             Borrow(p, inv, out state);
         }
@@ -430,7 +430,7 @@ namespace UltimateQOL
             // A full ballista is skipped; if reading the ammo throws, the loan goes ahead.
             try { if (t.GetAmmo() >= t.m_maxAmmo) return; }
             catch { }
-            Cand.Clear();
+            Candidates.Clear();
             TurretAmmo(t);
             Borrow(p, inv, out state);
         }
@@ -452,7 +452,7 @@ namespace UltimateQOL
             try { h = p.GetHoverObject(); } catch { }
             if (h == null) { _lastHover = null; return; }
 
-            Cand.Clear();
+            Candidates.Clear();
             // The first station type found on the hovered object or its parents decides the
             // candidates, checked in this order.
             Smelter sm = h.GetComponentInParent<Smelter>();
@@ -505,28 +505,28 @@ namespace UltimateQOL
                 }
             }
 
-                if (Cand.Count == 0) { _lastHover = null; return; }
+                if (Candidates.Count == 0) { _lastHover = null; return; }
                 _lastHover = h;
                 Inventory inv = p.GetInventory();
                 if (inv == null) return;
                 // Iterates backwards so RemoveAt does not skip the next entry. Items the player
                 // already carries need no container.
-                for (int c = Cand.Count - 1; c >= 0; c--)
-                    if (inv.CountItems(Cand[c].m_itemData.m_shared.m_name, -1, false) > 0)
-                        Cand.RemoveAt(c);
-                if (Cand.Count == 0) return;
+                for (int c = Candidates.Count - 1; c >= 0; c--)
+                    if (inv.CountItems(Candidates[c].m_itemData.m_shared.m_name, -1, false) > 0)
+                        Candidates.RemoveAt(c);
+                if (Candidates.Count == 0) return;
 
                 Query(p);
-                for (int c = 0; c < Cs.Count; c++)
+                for (int c = 0; c < NearbyContainers.Count; c++)
                 {
-                    Inventory inv2 = Cs[c].GetInventory();
+                    Inventory inv2 = NearbyContainers[c].GetInventory();
                     if (inv2 == null) continue;
-                    for (int n = 0; n < Cand.Count; n++)
+                    for (int n = 0; n < Candidates.Count; n++)
                     {
-                        if (inv2.CountItems(Cand[n].m_itemData.m_shared.m_name, -1, false) > 0)
+                        if (inv2.CountItems(Candidates[n].m_itemData.m_shared.m_name, -1, false) > 0)
                         {
                             // Each container is readied once, even if it holds several candidates.
-                            ContainerRegistry.PlayerReady(Cs[c]);
+                            ContainerRegistry.PlayerReady(NearbyContainers[c]);
                             break;
                         }
                     }
