@@ -411,7 +411,7 @@ internal sealed partial class ConfigPanel : MonoBehaviour
         y += btnH + 8f * _scale;
       }
 
-      if (draw && Button(new Rect(x, y, w, btnH), label, 0, editing))
+      if (draw && Button(new Rect(x, y, w, btnH), label, ButtonKind.Plain, editing))
       {
         var step = i < PlanSteps.Length ? PlanSteps[i] : 0;
         var edits = new List<KeyValuePair<Setting, object>>();

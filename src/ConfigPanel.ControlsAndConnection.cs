@@ -508,7 +508,7 @@ namespace UltimateQOL
             Number(cn, Cfg.NetTimeout);
             Toggle(cn, Cfg.PlayerLimitEnabled);
             // The limit is marked as having no effect while its toggle is shown off.
-            Number(cn, Cfg.PlayerLimit).NoEffect = () => !(bool)ShownBool(Cfg.PlayerLimitEnabled);
+            Number(cn, Cfg.PlayerLimit).NoEffect = () => !ShownBool(Cfg.PlayerLimitEnabled);
         }
 
         /// <summary>The info box follows the live connection, so the header is rebuilt on
@@ -561,7 +561,7 @@ namespace UltimateQOL
             float bh = 30f * sc;
             if (draw)
             {
-                if (Button(new Rect(r.x, y, 150f * sc, bh), Translation.T("cn_refresh"), 0, true))
+                if (Button(new Rect(r.x, y, 150f * sc, bh), Translation.T("cn_refresh"), ButtonKind.Plain, true))
                     ConnectionStats.Watch(true);
                 if (fresh) Label(new Rect(r.x + 162f * sc, y + 6f * sc, r.width - 162f * sc, 22f * sc), ConnectionAgeText(d), _sMeta);
             }

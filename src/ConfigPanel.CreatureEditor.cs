@@ -383,7 +383,7 @@ namespace UltimateQOL
                 RcItemLabel(new Rect(ir.x + 8f * s, ir.y, stack ? w - 16f * s : itemW, dBtn), it.Item, null, false);
                 // Deletion is only recorded here and done after the loop, so the indexes used by
                 // the remaining rows stay valid this pass. At most one row goes per pass.
-                if (Button(new Rect(xDel, ir.y + 6f * s, dL, dL), "x", 3, canEdit))
+                if (Button(new Rect(xDel, ir.y + 6f * s, dL, dL), "x", ButtonKind.Danger, canEdit))
                     gone = i;
                 if (Button(new Rect(opX + dx, col2, opW, dL), Translation.T("mm_one_per_player"), it.OnePerPlayer ? 2 : 0, canEdit))
                 {
@@ -465,13 +465,13 @@ namespace UltimateQOL
         if (draw)
         {
             float bx = r.x + pad;
-            if (Button(new Rect(bx, y, ax, 38f * s), apply, 1, canEdit && dirty))
+            if (Button(new Rect(bx, y, ax, 38f * s), apply, ButtonKind.Gold, canEdit && dirty))
                 CeCommit(_mmSel, d);
             bx += ax + 8f * s;
-            if (Button(new Rect(bx, y, ux, 38f * s), undo, 0, dirty))
+            if (Button(new Rect(bx, y, ux, 38f * s), undo, ButtonKind.Plain, dirty))
                 MmSelect(_mmSel);
             bx += ux + 8f * s;
-            if (Button(new Rect(bx, y, xx, 38f * s), restore, 3, canEdit && (hadSaved || !d.Empty)))
+            if (Button(new Rect(bx, y, xx, 38f * s), restore, ButtonKind.Danger, canEdit && (hadSaved || !d.Empty)))
             {
                 // Restore empties the draft. If a saved entry exists, it is also removed from the
                 // file at once, without waiting for Apply.
@@ -682,13 +682,13 @@ namespace UltimateQOL
         bool hit = false;
         // The small tolerance disables a button once a float value has reached its bound, even
         // when rounding leaves it a hair away.
-        if (Button(new Rect(x, y, bs, bs), "-", 0, canEdit && cur > min + 0.0001f))
+        if (Button(new Rect(x, y, bs, bs), "-", ButtonKind.Plain, canEdit && cur > min + 0.0001f))
         {
             value = Mathf.Max(min, cur - step);
             hit = true;
         }
         Centered(new Rect(x + bs, y, width - bs * 2f, bs), text, _sName);
-        if (Button(new Rect(x + width - bs, y, bs, bs), "+", 0, canEdit && cur < max - 0.0001f))
+        if (Button(new Rect(x + width - bs, y, bs, bs), "+", ButtonKind.Plain, canEdit && cur < max - 0.0001f))
         {
             value = Mathf.Min(max, cur + step);
             hit = true;

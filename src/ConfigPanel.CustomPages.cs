@@ -15,18 +15,18 @@ namespace UltimateQOL
         {
             // Each page id maps to one drawer, and ids that match nothing draw nothing. The
             // heights the drawers return are not used here.
-            if (page.Custom == 4) { DrawOptimizeExtra(r, true); return; }
-            if (page.Custom == 5) { DrawMonitor(r, true); return; }
-            if (page.Custom == 6) { DrawCommandBlock(r, true); return; }
+            if (page.Custom == PageIds.PagePerformance) { DrawOptimizeExtra(r, true); return; }
+            if (page.Custom == PageIds.PageMonitor) { DrawMonitor(r, true); return; }
+            if (page.Custom == PageIds.PageCommands) { DrawCommandBlock(r, true); return; }
             if (page.Custom == MgPerms) { DrawCommandAllow(r, true); return; }
-            if (page.Custom == 7) { DrawMapPlaces(r, true); return; }
+            if (page.Custom == PageIds.PageMap) { DrawMapPlaces(r, true); return; }
             if (page.Custom == 1) { DrawAddPage(r, true); return; }
             // Ids 2 and 3 draw here only when the page has an animal; otherwise they fall through
             // to the checks below.
             if (page.Custom is 2 or 3 && page.Animal != null) { DrawAnimalExtra(r, true, page.Animal); return; }
-            if (page.Custom is >= 20 and <= BossRewards) { DrawBossPage(page.Custom, r, true); return; }
+            if (page.Custom is >= BossOverview and <= BossRewards) { DrawBossPage(page.Custom, r, true); return; }
             if (page.Custom == 30) { DrawIntegration(r, true); return; }
-            if (page.Custom == 60) { DrawCharacterData(r, true); return; }
+            if (page.Custom == CdPage) { DrawCharacterData(r, true); return; }
             if (page.Custom is >= MgPlayers and <= MgConflicts) { DrawManagement(page.Custom, r, true); return; }
             if (page.Custom == CnPage) { DrawConnection(r, true); return; }
             if (page.Custom == AchPage) { DrawAchievementPromo(r, true); return; }
@@ -225,7 +225,7 @@ namespace UltimateQOL
                             FoodIcon(foods[i]));
                         Label(new Rect(chosen.x + fh + 6f * _scale, chosen.y + 8f * _scale,
                             chosen.width - fh - 66f * _scale, 22f * _scale), ItemTitle(foods[i]), _sDesc);
-                        if (Button(new Rect(chosen.xMax - 52f * _scale, chosen.y + 3f * _scale, 48f * _scale, fh - 6f * _scale), "x", 3, can)) { removeAt = i; }
+                        if (Button(new Rect(chosen.xMax - 52f * _scale, chosen.y + 3f * _scale, 48f * _scale, fh - 6f * _scale), "x", ButtonKind.Danger, can)) { removeAt = i; }
                     }
                     d += fh + 4f * _scale;
                 }
@@ -323,7 +323,7 @@ namespace UltimateQOL
             if (draw)
             {
                 var pw = Mathf.Max(260f * _scale, Measure(purgeText, _sBtnText).x + 40f * _scale);
-                if (Button(new Rect(r.x, d + 8f * _scale, pw, 36f * _scale), purgeText, 3, can))
+                if (Button(new Rect(r.x, d + 8f * _scale, pw, 36f * _scale), purgeText, ButtonKind.Danger, can))
                 {
                     // This disarms before sending, so a further click starts over. The toast
                     // reports whether AnimalPurge.Request accepted the request.
@@ -339,7 +339,7 @@ namespace UltimateQOL
                 if (draw)
                 {
                     var rw = Mathf.Max(220f * _scale, Measure(Translation.T("an_remove_button"), _sBtnText).x + 40f * _scale);
-                    if (Button(new Rect(r.x, d + 8f * _scale, rw, 36f * _scale), Translation.T("an_remove_button"), 3, can))
+                    if (Button(new Rect(r.x, d + 8f * _scale, rw, 36f * _scale), Translation.T("an_remove_button"), ButtonKind.Danger, can))
                     { ChangeAddedList(def.Prefab, false); }
                 }
                 d += 56f * _scale;
@@ -398,10 +398,10 @@ namespace UltimateQOL
                 // text over it.
                 if (sel != null)
                 {
-                    if (Button(picker, "", 0, true)) { _addOpen = !_addOpen; }
+                    if (Button(picker, "", ButtonKind.Plain, true)) { _addOpen = !_addOpen; }
                     ThumbRow(picker, CreatureIcon(sel.Prefab), label + "   " + (_addOpen ? "^" : "v"));
                 }
-                else if (Button(picker, label + "   " + (_addOpen ? "^" : "v"), 0, true)) { _addOpen = !_addOpen; }
+                else if (Button(picker, label + "   " + (_addOpen ? "^" : "v"), ButtonKind.Plain, true)) { _addOpen = !_addOpen; }
             }
             d += rowH2 + 6f * _scale;
 
@@ -629,7 +629,7 @@ namespace UltimateQOL
         {
             // The tag cards are marked as having no effect while either container renaming or
             // chest name tags is off in the shown values.
-            System.Func<bool> tagOff = delegate { return !(bool)ShownBool(Cfg.RenameContainers) || !(bool)ShownBool(Cfg.ChestNameTags); };
+            System.Func<bool> tagOff = delegate { return !ShownBool(Cfg.RenameContainers) || !ShownBool(Cfg.ChestNameTags); };
 
             var faces = Number(p, Cfg.ChestNameFaces);
             faces.NoEffect = tagOff;

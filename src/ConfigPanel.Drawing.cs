@@ -122,7 +122,7 @@ internal sealed partial class ConfigPanel : MonoBehaviour
       Label(new Rect(textX, bx.y + 6f * _scale, Mathf.Max(10f, bx.x - textX - 8f * _scale), 20f * _scale), e.FitVersionText, _sMeta);
     }
 
-    if (Button(bx, actLabel, 1, true))
+    if (Button(bx, actLabel, ButtonKind.Gold, true))
     {
       if (!string.IsNullOrEmpty(e.Url))
         IntegrationHub.Open(e, ConfigSync.LocalCanEdit);

@@ -56,7 +56,7 @@ namespace UltimateQOL
             }
 
             float closeW = 110f * _scale;
-            if (Button(new Rect(panel.xMax - pad - closeW, panel.y + 14f * _scale, closeW, 30f * _scale), Translation.T("close"), 0, true))
+            if (Button(new Rect(panel.xMax - pad - closeW, panel.y + 14f * _scale, closeW, 30f * _scale), Translation.T("close"), ButtonKind.Plain, true))
                 Close();
             // Only the right-hand anchor is given, 12 px left of the close button.
             if (!_playerOnly)
@@ -193,7 +193,7 @@ namespace UltimateQOL
                         item.SideTitle, selected ? _sSideSel : _sSide);
                 }
                 BoolSetting threeState = item.Station != null ? item.Station.Enabled : item.Device != null ? item.Device.Enabled : null;
-                if (threeState != null && (bool)ShownBool(threeState))
+                if (threeState != null && ShownBool(threeState))
                 {
                     // The "on" label is measured once per layout version and scale, not once per
                     // row.
@@ -259,7 +259,7 @@ namespace UltimateQOL
             bool dirty = false;
             // Uses the Changed flags cached by LayoutCard.
             if (page != null) foreach (PanelCard card in page.Cards) if (card.Changed) { dirty = true; break; }
-            if (Button(new Rect(right, btnY, w, btnH), Translation.T("page_defaults"), 0, page != null && dirty && !ReadOnly && !Searching))
+            if (Button(new Rect(right, btnY, w, btnH), Translation.T("page_defaults"), ButtonKind.Plain, page != null && dirty && !ReadOnly && !Searching))
             {
                 var batch = new List<KeyValuePair<Setting, object>>();
                 foreach (PanelCard card in page.Cards)
@@ -283,7 +283,7 @@ namespace UltimateQOL
             float discordW = Mathf.Max(150f * _scale, Measure(discordLabel, _sBtnText).x + 30f * _scale);
             // Buttons stack from the right edge leftwards, and `right` is the running edge.
             right -= discordW + 12f * _scale;
-            if (Button(new Rect(right, btnY, discordW, btnH), discordLabel, 0, true))
+            if (Button(new Rect(right, btnY, discordW, btnH), discordLabel, ButtonKind.Plain, true))
             {
                 try
                 {
@@ -737,7 +737,7 @@ namespace UltimateQOL
                 // Reset is only available while the card differs from its default.
                 Rect buttonRect = new Rect(r.xMax - pad - smallW, smallY, smallW, smallH);
                 // Enabled only while the card differs from its default.
-                if (Button(buttonRect, Translation.T("to_default"), 0, changed))
+                if (Button(buttonRect, Translation.T("to_default"), ButtonKind.Plain, changed))
                 {
                     FieldText.Remove(c);                           // stale typed text must not snap the value back afterwards
                     // Focus is dropped so an active text field stops showing its old text.
@@ -774,7 +774,7 @@ namespace UltimateQOL
             {
                 case CardKind.Toggle:
                 {
-                    bool on = (bool)ShownBool(c.Setting);
+                    bool on = ShownBool(c.Setting);
                     if (Button(new Rect(control.xMax - 100f * _scale, control.y, 100f * _scale, 30f * _scale),
                         on ? Translation.T("on") : Translation.T("off"), on ? 2 : 3, true))
                         Commit(c.Setting, !on);

@@ -51,12 +51,12 @@ namespace UltimateQOL
                     int step = mult;
                     float cx = x + w - choiceW;
                     string nm = IeFit(IeChoiceName(s, iv), choiceW - stepW * 2f - 12f * sc);
-                    if (Button(new Rect(cx, y + 5f * sc, stepW, stepW), "-", 0, canEdit && idx > 0))
+                    if (Button(new Rect(cx, y + 5f * sc, stepW, stepW), "-", ButtonKind.Plain, canEdit && idx > 0))
                     {
                         IeApply(s, vals[Mathf.Max(0, idx - step)], orig);
                     }
                     Centered(new Rect(cx + stepW, y + 5f * sc, choiceW - stepW * 2f, stepW), nm, _sName);
-                    if (Button(new Rect(cx + choiceW - stepW, y + 5f * sc, stepW, stepW), "+", 0, canEdit && idx < vals.Length - 1))
+                    if (Button(new Rect(cx + choiceW - stepW, y + 5f * sc, stepW, stepW), "+", ButtonKind.Plain, canEdit && idx < vals.Length - 1))
                     {
                         IeApply(s, vals[Mathf.Min(vals.Length - 1, Mathf.Max(0, idx) + step)], orig);
                     }
@@ -392,7 +392,7 @@ namespace UltimateQOL
             {
                 string showAll = Translation.T(_ieAllEffect ? "ie_se_less" : "ie_se_all");
                 float aw = Measure(showAll, _sBtnText).x + 28f * sc;
-                if (draw && Button(new Rect(r.x + pad + cw - aw, y, aw, 32f * sc), showAll, 0, true))
+                if (draw && Button(new Rect(r.x + pad + cw - aw, y, aw, 32f * sc), showAll, ButtonKind.Plain, true))
                     _ieAllEffect = !_ieAllEffect;
                 y += 40f * sc;
             }
@@ -435,12 +435,12 @@ namespace UltimateQOL
             if (draw)
             {
                 float bx = r.x + pad;
-                if (Button(new Rect(bx, y, applyW, 38f * sc), applyLbl, 1, canEdit && dirty))
+                if (Button(new Rect(bx, y, applyW, 38f * sc), applyLbl, ButtonKind.Gold, canEdit && dirty))
                     IeCommit();
                 float sx = bx + applyW + 8f * sc;
-                if (Button(new Rect(sx, y, revertW, 38f * sc), revertLbl, 0, dirty))
+                if (Button(new Rect(sx, y, revertW, 38f * sc), revertLbl, ButtonKind.Plain, dirty))
                     IeSelect(_ieKey);
-                if (Button(new Rect(sx + revertW + 8f * sc, y, blankW, 38f * sc), blankLbl, 3, canEdit && saved))
+                if (Button(new Rect(sx + revertW + 8f * sc, y, blankW, 38f * sc), blankLbl, ButtonKind.Danger, canEdit && saved))
                 {
                     // Restore commits an empty draft. It is enabled only when saved edits exist
                     // for the item.

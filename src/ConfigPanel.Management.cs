@@ -80,7 +80,7 @@ namespace UltimateQOL
             float bw = 150f * k;
             float bh = 32f * k;
             float topY = y;
-            if (draw && Button(new Rect(r.xMax - bw, y, bw, bh), Translation.T("cf_refresh"), 0, true))
+            if (draw && Button(new Rect(r.xMax - bw, y, bw, bh), Translation.T("cf_refresh"), ButtonKind.Plain, true))
             {
                 ModConflicts.Refresh();
                 entries = ModConflicts.Get();
@@ -424,7 +424,7 @@ namespace UltimateQOL
             {
                 string add = open ? MgArmedText("wladd", Translation.T("mg_add"))
                     : Translation.T("mg_add");
-                if (Button(new Rect(r.xMax - bw, y, bw, 34f * k), add, 1, !string.IsNullOrEmpty(_mgWlId))
+                if (Button(new Rect(r.xMax - bw, y, bw, 34f * k), add, ButtonKind.Gold, !string.IsNullOrEmpty(_mgWlId))
                     && (!open || MgConfirmed("wladd")))
                 {
                     Management.Do(4, _mgWlId.Trim(), _mgWlName);

@@ -214,7 +214,7 @@ namespace UltimateQOL
                         Fill(cell, _texCard);
                         Frame(cell, 1, _texLine);
                         Label(new Rect(cell.x + 10 * s, cell.y + 7 * s, cell.width - 70 * s, 22 * s), _placeExtra[i], _sName);
-                        if (Button(new Rect(cell.xMax - 52 * s, cell.y + 3 * s, 48 * s, 28 * s), "x", 3, local))
+                        if (Button(new Rect(cell.xMax - 52 * s, cell.y + 3 * s, 48 * s, 28 * s), "x", ButtonKind.Danger, local))
                             removed = _placeExtra[i];
                     }
                     y += 38 * s;

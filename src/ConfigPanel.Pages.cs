@@ -41,42 +41,42 @@ internal sealed partial class ConfigPanel : MonoBehaviour
         Toggle(storage, Cfg.DepositEnabled);
         // NoEffect lambdas are read again each time the card is drawn. They cast ShownBool to
         // bool, so the setting must yield a non-null bool.
-        Toggle(storage, Cfg.DepositFeedback).NoEffect = () => !(bool)ShownBool(Cfg.DepositEnabled);
-        Key(storage, Cfg.DepositKey).NoEffect = () => !(bool)ShownBool(Cfg.DepositEnabled);
+        Toggle(storage, Cfg.DepositFeedback).NoEffect = () => !ShownBool(Cfg.DepositEnabled);
+        Key(storage, Cfg.DepositKey).NoEffect = () => !ShownBool(Cfg.DepositEnabled);
         Toggle(storage, Cfg.CartUnload);
-        Number(storage, Cfg.CartUnloadRange).NoEffect = () => !(bool)ShownBool(Cfg.CartUnload);
+        Number(storage, Cfg.CartUnloadRange).NoEffect = () => !ShownBool(Cfg.CartUnload);
         Toggle(storage, Cfg.ShipUnload);
-        Number(storage, Cfg.ShipUnloadRange).NoEffect = () => !(bool)ShownBool(Cfg.ShipUnload);
+        Number(storage, Cfg.ShipUnloadRange).NoEffect = () => !ShownBool(Cfg.ShipUnload);
         Toggle(storage, Cfg.ChestIgnoreOn);
         Toggle(storage, Cfg.SlotProtection);
-        Key(storage, Cfg.ProtectModifier).NoEffect = () => !(bool)ShownBool(Cfg.SlotProtection);
+        Key(storage, Cfg.ProtectModifier).NoEffect = () => !ShownBool(Cfg.SlotProtection);
         Toggle(storage, Cfg.ChestFinder);
-        Key(storage, Cfg.ChestFinderModifier).NoEffect = () => !(bool)ShownBool(Cfg.ChestFinder);
-        Key(storage, Cfg.ChestFinderKey).NoEffect = () => !(bool)ShownBool(Cfg.ChestFinder);
-        Toggle(storage, Cfg.ChestFinderTake).NoEffect = () => !(bool)ShownBool(Cfg.ChestFinder);
+        Key(storage, Cfg.ChestFinderModifier).NoEffect = () => !ShownBool(Cfg.ChestFinder);
+        Key(storage, Cfg.ChestFinderKey).NoEffect = () => !ShownBool(Cfg.ChestFinder);
+        Toggle(storage, Cfg.ChestFinderTake).NoEffect = () => !ShownBool(Cfg.ChestFinder);
         PanelCard chestFinderRange = Number(storage, Cfg.ChestFinderRange);
         // The range card is used by both the chest finder and nearby chests. It dims only when
         // both switches are off.
-        chestFinderRange.NoEffect = () => !(bool)ShownBool(Cfg.ChestFinder) &&
-                                          !(bool)ShownBool(Cfg.NearbyChests);
+        chestFinderRange.NoEffect = () => !ShownBool(Cfg.ChestFinder) &&
+                                          !ShownBool(Cfg.NearbyChests);
         Toggle(storage, Cfg.NearbyChests);
         // The sanctuary toggle stays live while nearby chests is on, or while the chest finder and
         // its take option are both on. It dims only when neither path is active.
         Toggle(storage, Cfg.NearbyChestsSanctuary).NoEffect = () =>
-            !(bool)ShownBool(Cfg.NearbyChests) &&
-            (!(bool)ShownBool(Cfg.ChestFinder) || !(bool)ShownBool(Cfg.ChestFinderTake));
+            !ShownBool(Cfg.NearbyChests) &&
+            (!ShownBool(Cfg.ChestFinder) || !ShownBool(Cfg.ChestFinderTake));
         chestFinderRange.Example = () =>
             Translation.T("ex_range", Cfg.Format(Cfg.ChestFinderRange, Shown(Cfg.ChestFinderRange)));
         Toggle(storage, Cfg.AutoStack);
         Toggle(storage, Cfg.AutoSort);
         Toggle(storage, Cfg.RenameContainers);
-        Toggle(storage, Cfg.ChestNameTags).NoEffect = () => !(bool)ShownBool(Cfg.RenameContainers);
+        Toggle(storage, Cfg.ChestNameTags).NoEffect = () => !ShownBool(Cfg.RenameContainers);
         ChestNameCards(storage);
         Toggle(storage, Cfg.ChestPeek);
-        Toggle(storage, Cfg.ChestPeekIcons).NoEffect = () => !(bool)ShownBool(Cfg.ChestPeek);
+        Toggle(storage, Cfg.ChestPeekIcons).NoEffect = () => !ShownBool(Cfg.ChestPeek);
         Toggle(storage, Cfg.FillTopFirst);
         Toggle(storage, Cfg.DrawersOn);
-        Func<bool> drawersOff = () => !(bool)ShownBool(Cfg.DrawersOn);
+        Func<bool> drawersOff = () => !ShownBool(Cfg.DrawersOn);
         StoneChoice(storage, Cfg.DrawerLength, DrawerLenKeys, drawersOff);
         for (int kind = 0; kind < Cfg.DrawerCols.Length; kind++)
         {
@@ -103,13 +103,13 @@ internal sealed partial class ConfigPanel : MonoBehaviour
             true);
         // This card is kept so the star page's pile tip can jump back to it.
         _groundStackCard = Toggle(ground, Cfg.GroundStack);
-        Number(ground, Cfg.GroundStackRange).NoEffect = () => !(bool)ShownBool(Cfg.GroundStack);
-        Toggle(ground, Cfg.GroundStackCreatures).NoEffect = () => !(bool)ShownBool(Cfg.GroundStack);
-        Toggle(ground, Cfg.GroundStackOres).NoEffect = () => !(bool)ShownBool(Cfg.GroundStack);
-        Toggle(ground, Cfg.GroundStackTrees).NoEffect = () => !(bool)ShownBool(Cfg.GroundStack);
-        Toggle(ground, Cfg.GroundStackBreakables).NoEffect = () => !(bool)ShownBool(Cfg.GroundStack);
+        Number(ground, Cfg.GroundStackRange).NoEffect = () => !ShownBool(Cfg.GroundStack);
+        Toggle(ground, Cfg.GroundStackCreatures).NoEffect = () => !ShownBool(Cfg.GroundStack);
+        Toggle(ground, Cfg.GroundStackOres).NoEffect = () => !ShownBool(Cfg.GroundStack);
+        Toggle(ground, Cfg.GroundStackTrees).NoEffect = () => !ShownBool(Cfg.GroundStack);
+        Toggle(ground, Cfg.GroundStackBreakables).NoEffect = () => !ShownBool(Cfg.GroundStack);
         Toggle(ground, Cfg.SweepEnabled);
-        Func<bool> sweepOff = () => !(bool)ShownBool(Cfg.SweepEnabled);
+        Func<bool> sweepOff = () => !ShownBool(Cfg.SweepEnabled);
         Number(ground, Cfg.SweepRange).NoEffect = sweepOff;
         PanelCard sweepMinutes = Number(ground, Cfg.SweepMinutes);
         sweepMinutes.NoEffect = sweepOff;
@@ -123,21 +123,21 @@ internal sealed partial class ConfigPanel : MonoBehaviour
         Toggle(crafting, Cfg.BuildPullMaterials);
         // Keep-one matters to every feature that pulls from containers. It dims only when all five
         // of them are off.
-        Toggle(crafting, Cfg.CraftKeepOne).NoEffect = () => !(bool)ShownBool(Cfg.CraftFromContainers) &&
-                                                            !(bool)ShownBool(Cfg.BuildFromContainers) &&
-                                                            !(bool)ShownBool(Cfg.BuildPullMaterials) &&
-                                                            !(bool)ShownBool(Cfg.NearbyChests) &&
-                                                            !(bool)ShownBool(Cfg.ChestFinder);
+        Toggle(crafting, Cfg.CraftKeepOne).NoEffect = () => !ShownBool(Cfg.CraftFromContainers) &&
+                                                            !ShownBool(Cfg.BuildFromContainers) &&
+                                                            !ShownBool(Cfg.BuildPullMaterials) &&
+                                                            !ShownBool(Cfg.NearbyChests) &&
+                                                            !ShownBool(Cfg.ChestFinder);
         Number(crafting, Cfg.CraftingRange).Example =
             () => Translation.T("ex_range", Cfg.Format(Cfg.CraftingRange, Shown(Cfg.CraftingRange)));
         Toggle(crafting, Cfg.RecipeSearch);
         Toggle(crafting, Cfg.RecipeTypeFilter);
-        Toggle(crafting, Cfg.RecipeTypeButtons).NoEffect = () => !(bool)ShownBool(Cfg.RecipeTypeFilter);
+        Toggle(crafting, Cfg.RecipeTypeButtons).NoEffect = () => !ShownBool(Cfg.RecipeTypeFilter);
         Toggle(crafting, Cfg.CraftQuantity);
         Toggle(crafting, Cfg.RepairOnWorkbenchOpen);
         Toggle(crafting, Cfg.StationSpacingOn);
         PanelCard spacing = Number(crafting, Cfg.StationSpacing);
-        spacing.NoEffect = () => !(bool)ShownBool(Cfg.StationSpacingOn);
+        spacing.NoEffect = () => !ShownBool(Cfg.StationSpacingOn);
         // The stored spacing is in tenths and is shown with one decimal, for example 25 as "2.5".
         // Unlike the fuel note, this uses the player's culture, so some locales show "2,5".
         spacing.Example = () => Translation.T("ss_ex",
@@ -156,18 +156,18 @@ internal sealed partial class ConfigPanel : MonoBehaviour
             NumberOf(Shown(Cfg.BuildRadius)) <= 0f ? "build_radius_none" : "build_radius_ex",
             Cfg.Format(Cfg.BuildRadius, Shown(Cfg.BuildRadius)));
         Toggle(building, Cfg.SmartSnap);
-        Toggle(building, Cfg.SnapContainers).NoEffect = () => !(bool)ShownBool(Cfg.SmartSnap);
-        Toggle(building, Cfg.SnapFences).NoEffect = () => !(bool)ShownBool(Cfg.SmartSnap);
-        Toggle(building, Cfg.SnapStructures).NoEffect = () => !(bool)ShownBool(Cfg.SmartSnap);
+        Toggle(building, Cfg.SnapContainers).NoEffect = () => !ShownBool(Cfg.SmartSnap);
+        Toggle(building, Cfg.SnapFences).NoEffect = () => !ShownBool(Cfg.SmartSnap);
+        Toggle(building, Cfg.SnapStructures).NoEffect = () => !ShownBool(Cfg.SmartSnap);
         Toggle(building, Cfg.StackableChests);
         Toggle(building, Cfg.RepairAllEnabled);
-        Number(building, Cfg.RepairAllRange).NoEffect = () => !(bool)ShownBool(Cfg.RepairAllEnabled);
+        Number(building, Cfg.RepairAllRange).NoEffect = () => !ShownBool(Cfg.RepairAllEnabled);
         Toggle(building, Cfg.DismantleVehicles);
         Toggle(building, Cfg.BuildPieceMod);
         Toggle(building, Cfg.BuildPanelMove);
         Toggle(building, Cfg.BuildPanelResize);
         Toggle(building, Cfg.DemisterPostEnabled);
-        Number(building, Cfg.DemisterPostRange).NoEffect = () => !(bool)ShownBool(Cfg.DemisterPostEnabled);
+        Number(building, Cfg.DemisterPostRange).NoEffect = () => !ShownBool(Cfg.DemisterPostEnabled);
 
         PanelPage buildRules = AddPage("build_rules", "page_buildrules", "page_buildrules_intro",
             "piece_stonecutter");
@@ -179,7 +179,7 @@ internal sealed partial class ConfigPanel : MonoBehaviour
         Toggle(buildRules, Cfg.SeasonalComfort);
 
         PanelPage abuild = AddPage("abuild", "page_abuild", "page_abuild_intro", "piece_workbench_ext3");
-        Func<bool> abOff = () => !(bool)ShownBool(Cfg.AbEnabled);
+        Func<bool> abOff = () => !ShownBool(Cfg.AbEnabled);
         Toggle(abuild, Cfg.AbEnabled);
         Key(abuild, Cfg.AbKey).NoEffect = abOff;
         Number(abuild, Cfg.AbMoveStep).NoEffect = abOff;
@@ -201,11 +201,11 @@ internal sealed partial class ConfigPanel : MonoBehaviour
         Toggle(structures, Cfg.SiNoHeightLimit);
         Toggle(structures, Cfg.NoRainDamage);
         for (int i = 0; i < Cfg.SiSupport.Count; i++)
-            if (Cfg.SiSupport[i].Value != null) Number(structures, Cfg.SiSupport[i].Value).NoEffect = () => (bool)ShownBool(Cfg.SiNoCollapse);
+            if (Cfg.SiSupport[i].Value != null) Number(structures, Cfg.SiSupport[i].Value).NoEffect = () => ShownBool(Cfg.SiNoCollapse);
 
         PanelPage qolWards = AddPage("qol_wards", "page_wards", "page_wards_intro", "guard_stone");
         Toggle(qolWards, Cfg.WardSystem);
-        Func<bool> wardsOff = () => !(bool)ShownBool(Cfg.WardSystem);
+        Func<bool> wardsOff = () => !ShownBool(Cfg.WardSystem);
         Toggle(qolWards, Cfg.WardAllowCircle).NoEffect = wardsOff;
         Toggle(qolWards, Cfg.WardAllowSquare).NoEffect = wardsOff;
         Toggle(qolWards, Cfg.WardAllowRect).NoEffect = wardsOff;
@@ -219,21 +219,21 @@ internal sealed partial class ConfigPanel : MonoBehaviour
         Toggle(qolWards, Cfg.WardAdminBypass).NoEffect = wardsOff;
         // Sanctuary minutes and plant pins need both the ward system and sanctuary. The sanctuary
         // switch itself dims only with the ward system.
-        Func<bool> wardSanctuaryOff = () => wardsOff() || !(bool)ShownBool(Cfg.WardSanctuary);
+        Func<bool> wardSanctuaryOff = () => wardsOff() || !ShownBool(Cfg.WardSanctuary);
         Toggle(qolWards, Cfg.WardSanctuary).NoEffect = wardsOff;
         Number(qolWards, Cfg.WardSanctuaryMinutes).NoEffect = wardSanctuaryOff;
         Toggle(qolWards, Cfg.WardSanctuaryNoPlantPins).NoEffect = wardSanctuaryOff;
 
         PanelPage signs = AddPage("signs", "page_signs", "page_signs_intro", "sign");
         Toggle(signs, Cfg.SignStylesEnabled);
-        Func<bool> signOff = () => !(bool)ShownBool(Cfg.SignStylesEnabled);
+        Func<bool> signOff = () => !ShownBool(Cfg.SignStylesEnabled);
         Toggle(signs, Cfg.SignAllowHidden).NoEffect = signOff;
         Number(signs, Cfg.SignMaxSize).NoEffect = signOff;
         Number(signs, Cfg.SignMaxChars).NoEffect = signOff;
 
         PanelPage difficulty = AddPage("difficulty", "page_difficulty", "page_difficulty_intro",
             "TrophySkeleton", true, null, "side_difficulty");
-        Func<bool> dfOff = () => !(bool)ShownBool(Cfg.DifficultyCustom);
+        Func<bool> dfOff = () => !ShownBool(Cfg.DifficultyCustom);
         Toggle(difficulty, Cfg.DifficultyCustom);
         IntSetting[] dfNumbers = { Cfg.DfEnemyHealth, Cfg.DfBossHealth, Cfg.DfEnemyDamage,
             Cfg.DfBossDamage, Cfg.DfPlayerDamage, Cfg.DfStars, Cfg.DfLoot, Cfg.DfRaids,
@@ -242,7 +242,7 @@ internal sealed partial class ConfigPanel : MonoBehaviour
             Cfg.DfMinStars, Cfg.DfMaxStars, Cfg.DfBossMinStars, Cfg.DfBossMaxStars };
         // Star counts can come from the star table instead of these numbers. That is why star
         // cards dim when the table is on, not just when custom difficulty is off.
-        Func<bool> tableOn = () => (bool)ShownBool(Cfg.DfStarTable);
+        Func<bool> tableOn = () => ShownBool(Cfg.DfStarTable);
         Func<bool> starsOdd = () => dfOff() || tableOn();
         // The reason note appears only when the table is the cause. When custom difficulty itself
         // is off it returns null, and the card has no note.
@@ -331,8 +331,8 @@ internal sealed partial class ConfigPanel : MonoBehaviour
         scaleDays.ZeroKey = "df_zero_off";
         scaleDays.PlainExample = true;
         scaleDays.Example = TablePreview;
-        Func<bool> extraStarsOff = () => dfOff() || !(bool)ShownBool(Cfg.DsOn);
-        Func<bool> borrowedStarsOff = () => dfOff() || (!(bool)ShownBool(Cfg.DsOn) && !(bool)ShownBool(Cfg.DcOn));
+        Func<bool> extraStarsOff = () => dfOff() || !ShownBool(Cfg.DsOn);
+        Func<bool> borrowedStarsOff = () => dfOff() || (!ShownBool(Cfg.DsOn) && !ShownBool(Cfg.DcOn));
         Toggle(stars, Cfg.DsOn).NoEffect = dfOff;
         Setting[] dsItems = { Cfg.DsStart, Cfg.DsWidth, Cfg.DsChance, Cfg.DsMaxExtra, Cfg.DsMinEvery, Cfg.DsBosses, Cfg.DsTemple, Cfg.DsMapRings };
         for (int i = 0; i < dsItems.Length; i++)
@@ -346,14 +346,14 @@ internal sealed partial class ConfigPanel : MonoBehaviour
             card.NoEffect = borrowed ? borrowedStarsOff : extraStarsOff;
             if (dsItems[i] == Cfg.DsMinEvery) card.ZeroKey = "df_zero_off";
         }
-        Func<bool> dcOff = () => dfOff() || !(bool)ShownBool(Cfg.DcOn);
+        Func<bool> dcOff = () => dfOff() || !ShownBool(Cfg.DcOn);
         Toggle(stars, Cfg.DcOn).NoEffect = dfOff;
         Number(stars, Cfg.DcBase).NoEffect = dcOff;
         PanelCard dcPerRing = Number(stars, Cfg.DcPerRing);
         dcPerRing.NoEffect = dcOff;
         dcPerRing.PlainExample = true;
         dcPerRing.Example = () => dcOff() ? null : CapPreview();
-        Func<bool> subOff = () => dfOff() || !(bool)ShownBool(Cfg.NsOn);
+        Func<bool> subOff = () => dfOff() || !ShownBool(Cfg.NsOn);
         Toggle(stars, Cfg.NsOn).NoEffect = dfOff;
         Number(stars, Cfg.NsChance).NoEffect = subOff;
         Number(stars, Cfg.NsMax).NoEffect = subOff;
@@ -373,7 +373,7 @@ internal sealed partial class ConfigPanel : MonoBehaviour
 
         PanelPage infusions = AddPage("infusions", "page_infusions", "page_infusions_intro",
             "TrophyGreydwarfBrute", true);
-        Func<bool> ciOff = () => !(bool)ShownBool(Cfg.CiEnabled);
+        Func<bool> ciOff = () => !ShownBool(Cfg.CiEnabled);
         Toggle(infusions, Cfg.CiEnabled);
         Setting[] ciNumbers = { Cfg.CiTraitChance, Cfg.CiInfusionChance, Cfg.CiStarBonus,
             Cfg.CiBosses, Cfg.CiTraitPower, Cfg.CiInfusionPower, Cfg.CiHealthBonus, Cfg.CiLootBonus,
@@ -387,7 +387,7 @@ internal sealed partial class ConfigPanel : MonoBehaviour
 
         PanelPage skills = AddPage("skills", "page_skills", "page_skills_intro", "SwordBronze",
             true);
-        Func<bool> skOff = () => !(bool)ShownBool(Cfg.SkillsCustom);
+        Func<bool> skOff = () => !ShownBool(Cfg.SkillsCustom);
         Toggle(skills, Cfg.SkillsCustom);
         Number(skills, Cfg.SkillDeathLoss).NoEffect = skOff;
         Toggle(skills, Cfg.PrPvpSkill);
@@ -396,7 +396,7 @@ internal sealed partial class ConfigPanel : MonoBehaviour
         // off.
         Number(skills, Cfg.SkillRecovery); Number(skills, Cfg.SkillCatchUp);
         Toggle(skills, Cfg.XpShare);
-        Func<bool> xpShareOff = () => !(bool)ShownBool(Cfg.XpShare);
+        Func<bool> xpShareOff = () => !ShownBool(Cfg.XpShare);
         Number(skills, Cfg.XpSharePercent).NoEffect = xpShareOff;
         Number(skills, Cfg.XpShareRange).NoEffect = xpShareOff;
         for (int i = 0; i < SkillRules.Types.Count; i++)
@@ -429,8 +429,8 @@ internal sealed partial class ConfigPanel : MonoBehaviour
         Toggle(tombstones, Cfg.TombClearsPin);
         Toggle(tombstones, Cfg.TombRestore);
         Toggle(tombstones, Cfg.TombReach);
-        Key(tombstones, Cfg.TombReachModifier).NoEffect = () => !(bool)ShownBool(Cfg.TombReach);
-        Key(tombstones, Cfg.TombReachKey).NoEffect = () => !(bool)ShownBool(Cfg.TombReach);
+        Key(tombstones, Cfg.TombReachModifier).NoEffect = () => !ShownBool(Cfg.TombReach);
+        Key(tombstones, Cfg.TombReachKey).NoEffect = () => !ShownBool(Cfg.TombReach);
 
         BuildCombatPage();
         BuildBossPages();
@@ -440,7 +440,7 @@ internal sealed partial class ConfigPanel : MonoBehaviour
             "forge", false, null, "side_stations");
         Toggle(pieceStation, Cfg.StationFromContainers);
         PanelCard pieceStationRange = Number(pieceStation, Cfg.StationRange);
-        pieceStationRange.NoEffect = () => !(bool)ShownBool(Cfg.StationFromContainers);
+        pieceStationRange.NoEffect = () => !ShownBool(Cfg.StationFromContainers);
         pieceStationRange.Example = () =>
             Translation.T("ex_range", Cfg.Format(Cfg.StationRange, Shown(Cfg.StationRange)));
         Toggle(pieceStation, Cfg.PiecePanelAdminOnly);
@@ -457,10 +457,10 @@ internal sealed partial class ConfigPanel : MonoBehaviour
             StationDef captured = station;
             // This is false for stations without an infinite-fuel setting, so their cards dim only
             // when the station itself is off.
-            Func<bool> infinite = () => captured.InfiniteFuel != null && (bool)ShownBool(captured.InfiniteFuel);
+            Func<bool> infinite = () => captured.InfiniteFuel != null && ShownBool(captured.InfiniteFuel);
             // Input and fuel limits have no effect when the station is off or runs on infinite
             // fuel.
-            Func<bool> off = () => !(bool)ShownBool(captured.Enabled) || infinite();
+            Func<bool> off = () => !ShownBool(captured.Enabled) || infinite();
             if (station.InfiniteFuel != null) Toggle(page, station.InfiniteFuel);
             PanelCard stationEnabled = Toggle(page, station.Enabled);
             // With infinite fuel on, the station's own enabled switch is shown as having no

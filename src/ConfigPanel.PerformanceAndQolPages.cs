@@ -71,10 +71,10 @@ namespace UltimateQOL
                     float cy = row.y + (rowH - 30f * s) * 0.5f;
                     // Each click moves the value by one. "<" is disabled at lo and ">" at hi, so
                     // the buttons never step outside the range.
-                    if (Button(new Rect(plusX, cy, bw2, 30f * s), "<", 0, shown > lo) && PerfGame.Set(gs, shown - 1))
+                    if (Button(new Rect(plusX, cy, bw2, 30f * s), "<", ButtonKind.Plain, shown > lo) && PerfGame.Set(gs, shown - 1))
                         _pfVersion = -1;
                     Centered(new Rect(plusX + bw2, cy, vw, 30f * s), _gameIntText[i], _sName);
-                    if (Button(new Rect(plusX + bw2 + vw, cy, bw2, 30f * s), ">", 0, shown < hi) && PerfGame.Set(gs, shown + 1))
+                    if (Button(new Rect(plusX + bw2 + vw, cy, bw2, 30f * s), ">", ButtonKind.Plain, shown < hi) && PerfGame.Set(gs, shown + 1))
                         _pfVersion = -1;
                 }
                 y += rowH + gap;
@@ -175,7 +175,7 @@ namespace UltimateQOL
             float rw = Mathf.Max(260f * s, Measure(_screenReset, _sBtnText).x + 40f * s);
             // The button is enabled only when at least one listed row is hidden, but this is not
             // checked while only measuring.
-            if (draw && Button(new Rect(r.x, y, rw, 38f * s), _screenReset, 0, anyOff))
+            if (draw && Button(new Rect(r.x, y, rw, 38f * s), _screenReset, ButtonKind.Plain, anyOff))
             {
                 List<KeyValuePair<Setting, object>> all = new List<KeyValuePair<Setting, object>>();
                 // This covers every row whose Off is set, including rows skipped above because
@@ -207,22 +207,22 @@ namespace UltimateQOL
                     PanelCard level = Number(page, a.Level);
                     level.Title = SrTitle(() => Translation.T(a.Key) + " · " + Translation.T("sr_level"));
                     // Dimming follows the toggle as shown on the panel, through ShownBool.
-                    level.NoEffect = () => !(bool)ShownBool(a.On);
+                    level.NoEffect = () => !ShownBool(a.On);
                     PanelCard power = Number(page, a.Power);
                     power.Title = SrTitle(() => Translation.T(a.Key) + " · " + Translation.T("sr_power"));
-                    power.NoEffect = () => !(bool)ShownBool(a.On);
-                    if (a == SkillRewards.Vein) { PanelCard veinKey = Key(page, Cfg.SrVeinKey); veinKey.NoEffect = () => !(bool)ShownBool(a.On); }
-                    if (a == SkillRewards.Terraform) { PanelCard terraKey = Key(page, Cfg.SrTerraKey); terraKey.NoEffect = () => !(bool)ShownBool(a.On); }
+                    power.NoEffect = () => !ShownBool(a.On);
+                    if (a == SkillRewards.Vein) { PanelCard veinKey = Key(page, Cfg.SrVeinKey); veinKey.NoEffect = () => !ShownBool(a.On); }
+                    if (a == SkillRewards.Terraform) { PanelCard terraKey = Key(page, Cfg.SrTerraKey); terraKey.NoEffect = () => !ShownBool(a.On); }
                     if (a == SkillRewards.Net)
                     {
-                        PanelCard net = Number(page, Cfg.NetMaxFish); net.NoEffect = () => !(bool)ShownBool(a.On);
+                        PanelCard net = Number(page, Cfg.NetMaxFish); net.NoEffect = () => !ShownBool(a.On);
                         // The bait price card has no NoEffect, so it stays active even when the
                         // net reward is off.
                         Number(page, Cfg.BaitPrice);
                         for (int q = 0; q < Cfg.NetRecipes.Length; q++)
                         {
                             TextSetting ns = Cfg.NetRecipes[q];
-                            PanelCard card = PickCard(page, ns, 3); card.NoEffect = () => !(bool)ShownBool(a.On);
+                            PanelCard card = PickCard(page, ns, 3); card.NoEffect = () => !ShownBool(a.On);
                             card.PlainExample = true; card.Example = () => RecipeLine(Shown(ns) as string);
                         }
                     }
@@ -237,7 +237,7 @@ namespace UltimateQOL
         {
             PanelPage page = AddPage("sr_net", "page_sr_net", "page_sr_net_intro", "FishingBait", true, null, null);
             // The whole page dims while the net reward is off.
-            Func<bool> off = () => !(bool)ShownBool(SkillRewards.Net.On);
+            Func<bool> off = () => !ShownBool(SkillRewards.Net.On);
             for (int i = 0; i < FishingNet.Biomes.Length; i++)
             {
                 // A for loop shares one variable across all iterations, so the lambda below needs
@@ -292,7 +292,7 @@ namespace UltimateQOL
         {
             PanelPage page = AddPage("qol_buildcam", "page_buildcam", "page_buildcam_intro", "Crystal", true, null, null);
             Toggle(page, Cfg.BuildCamEnabled);
-            Func<bool> off = () => !(bool)ShownBool(Cfg.BuildCamEnabled);
+            Func<bool> off = () => !ShownBool(Cfg.BuildCamEnabled);
             Toggle(page, Cfg.BuildCamRequireSanct).NoEffect = off;
             Key(page, Cfg.BuildCamKey).NoEffect = off;
             Number(page, Cfg.BuildCamRadius).NoEffect = off;
@@ -334,17 +334,17 @@ namespace UltimateQOL
             if (d.Run != null) Toggle(page, d.Run);
             if (d.Recoil != null) Number(page, d.Recoil);
             Toggle(page, d.Zoom);
-            Func<bool> zoomOff = () => !(bool)ShownBool(def.Zoom);
+            Func<bool> zoomOff = () => !ShownBool(def.Zoom);
             Number(page, d.ZoomAmount).NoEffect = zoomOff;
             Key(page, d.ZoomKey).NoEffect = zoomOff;
-            if (d.Cancel != null) { Toggle(page, d.Cancel); Key(page, d.CancelKey).NoEffect = () => !(bool)ShownBool(def.Cancel); }
+            if (d.Cancel != null) { Toggle(page, d.Cancel); Key(page, d.CancelKey).NoEffect = () => !ShownBool(def.Cancel); }
             Number(page, d.Retrieve);
             Number(page, d.Sneak);
             Number(page, d.CritChance);
             // Crit damage dims while crit chance is zero or less.
             Number(page, d.CritDamage).NoEffect = () => (int)Shown(def.CritChance) <= 0;
             Toggle(page, d.Cycle);
-            Key(page, d.CycleKey).NoEffect = () => !(bool)ShownBool(def.Cycle);
+            Key(page, d.CycleKey).NoEffect = () => !ShownBool(def.Cycle);
         }
 
         private static void BuildExtraPages(PanelPage adminTools)
@@ -379,7 +379,7 @@ namespace UltimateQOL
         {
             PanelPage page = AddPage("qol_stone", "page_stone", "page_stone_intro", "Thunderstone", true, null, null);
             Toggle(page, Cfg.StoneEnabled);
-            Func<bool> off = () => !(bool)ShownBool(Cfg.StoneEnabled);
+            Func<bool> off = () => !ShownBool(Cfg.StoneEnabled);
 
             Toggle(page, Cfg.StoneAdminsBuild).NoEffect = off;
             StoneChoice(page, Cfg.StoneWhoUses, StoneWhoKeys, off);
@@ -391,7 +391,7 @@ namespace UltimateQOL
             // Zero has its own caption through ZeroKey, so an example is given only above zero.
             idle.PlainExample = true; idle.Example = () => { float m = NumberOf(Shown(Cfg.StoneEmptyMinutes)); return m > 0f ? Translation.T("us_ex_empty", (object)UStone.Hours(m)) : null; };
 
-            Func<bool> infinite = () => (bool)ShownBool(Cfg.StoneInfinite);
+            Func<bool> infinite = () => ShownBool(Cfg.StoneInfinite);
             PanelCard fuelItem = PickCard(page, Cfg.StoneFuelItem, 1);
             fuelItem.NoEffect = off;
             fuelItem.Icon = () => GameAccess.ItemIcon((Shown(Cfg.StoneFuelItem) as string ?? "").Trim());
@@ -426,7 +426,7 @@ namespace UltimateQOL
             Toggle(page, Cfg.StoneFixed).NoEffect = off;
             // Spawner cards only matter while the stone is on and at least one of nests or fixed
             // spawners is on.
-            Func<bool> noSpawners = () => off() || (!(bool)ShownBool(Cfg.StoneNests) && !(bool)ShownBool(Cfg.StoneFixed));
+            Func<bool> noSpawners = () => off() || (!ShownBool(Cfg.StoneNests) && !ShownBool(Cfg.StoneFixed));
             StoneChoice(page, Cfg.StoneSpawnerFilter, StoneFilterKeys, noSpawners);
             // The list only applies when the filter rounds to option 1.
             PickCard(page, Cfg.StoneSpawnerList, 4).NoEffect = () => noSpawners() || Mathf.RoundToInt(NumberOf(Shown(Cfg.StoneSpawnerFilter))) != 1;
@@ -499,16 +499,16 @@ namespace UltimateQOL
         private static void BuildBossPages()
         {
             PanelPage p = AddPage("bg_bosses", "page_bg_bosses", "page_bg_bosses_intro", "TrophyEikthyr", true, null, "side_bosses");
-            p.Custom = 20; p.Public = true;
+            p.Custom = BossOverview; p.Public = true;
             Toggle(p, Cfg.BgLock);
             Toggle(p, Cfg.BgNoVegvisir);
             Number(p, Cfg.BgDespawnMinutes).ZeroKey = "bg_despawn_off";
             Toggle(p, Cfg.BossScoreboard);
-            Key(p, Cfg.BossScoreboardKey).NoEffect = () => !(bool)ShownBool(Cfg.BossScoreboard);
+            Key(p, Cfg.BossScoreboardKey).NoEffect = () => !ShownBool(Cfg.BossScoreboard);
             // The records toggle depends on the scoreboard, but its key depends only on the
             // records toggle.
-            Toggle(p, Cfg.BossRecords).NoEffect = () => !(bool)ShownBool(Cfg.BossScoreboard);
-            Key(p, Cfg.BossRecordsKey).NoEffect = () => !(bool)ShownBool(Cfg.BossRecords);
+            Toggle(p, Cfg.BossRecords).NoEffect = () => !ShownBool(Cfg.BossScoreboard);
+            Key(p, Cfg.BossRecordsKey).NoEffect = () => !ShownBool(Cfg.BossRecords);
 
             // One card per boss that has a day limit.
             PanelPage d = AddPage("bg_days", "page_bg_days", "page_bg_days_intro", "TrophyTheElder", true, null, null);
@@ -519,7 +519,7 @@ namespace UltimateQOL
                 // Bosses with no day setting get no card.
                 if (b.Day == null) continue;
                 // Every day card dims while BgLock is on.
-                PanelCard c = Number(d, b.Day); c.Title = () => BossRules.Name(b); c.ZeroKey = "bg_no_limit"; c.NoEffect = () => (bool)ShownBool(Cfg.BgLock);
+                PanelCard c = Number(d, b.Day); c.Title = () => BossRules.Name(b); c.ZeroKey = "bg_no_limit"; c.NoEffect = () => ShownBool(Cfg.BgLock);
             }
 
             PanelPage o = AddPage("bg_order", "page_bg_order", "page_bg_order_intro", "TrophyGoblinKing", true, null, null);

@@ -109,15 +109,15 @@ namespace UltimateQOL
 
                     // Amounts stay in 1..9999. For example, 5 - 10 gives 1 and 9995 + 10 gives
                     // 9999.
-                    if (Button(minus10, "-10", 0, true))
+                    if (Button(minus10, "-10", ButtonKind.Plain, true))
                         _pickAmounts[i] = Mathf.Clamp(_pickAmounts[i] - 10, 1, 9999);
-                    if (Button(minus1, "-", 0, true))
+                    if (Button(minus1, "-", ButtonKind.Plain, true))
                         _pickAmounts[i] = Mathf.Clamp(_pickAmounts[i] - 1, 1, 9999);
-                    if (Button(plus1, "+", 0, true))
+                    if (Button(plus1, "+", ButtonKind.Plain, true))
                         _pickAmounts[i] = Mathf.Clamp(_pickAmounts[i] + 1, 1, 9999);
-                    if (Button(plus10, "+10", 0, true))
+                    if (Button(plus10, "+10", ButtonKind.Plain, true))
                         _pickAmounts[i] = Mathf.Clamp(_pickAmounts[i] + 10, 1, 9999);
-                    if (Button(removeRect, "x", 3, true))
+                    if (Button(removeRect, "x", ButtonKind.Danger, true))
                         remove = i;
                     y += rowH + 3f * s;
                 }
@@ -247,7 +247,7 @@ namespace UltimateQOL
             if (multi)
             {
                 Rect apply = new Rect(close.x - 10f * s - 170f * s, footY, 170f * s, footH);
-                if (Button(apply, Translation.T("pk_apply"), 1, true))
+                if (Button(apply, Translation.T("pk_apply"), ButtonKind.Gold, true))
                 {
                     Commit(card.Setting, PickJoin(pick));
                     ClosePicker();
@@ -258,7 +258,7 @@ namespace UltimateQOL
                 if (pick == 4 || pick == 5)
                 {
                     Rect clear = new Rect(x, footY, 190f * s, footH);
-                    if (Button(clear, Translation.T("pk_clear"), 3, true))
+                    if (Button(clear, Translation.T("pk_clear"), ButtonKind.Danger, true))
                     {
                         _pickNames.Clear();
                         _pickAmounts.Clear();
@@ -269,7 +269,7 @@ namespace UltimateQOL
                 }
             }
             // Closing without Commit drops any multi-pick edits.
-            if (Button(close, Translation.T(multi ? "pk_cancel" : "pk_close"), 0, true))
+            if (Button(close, Translation.T(multi ? "pk_cancel" : "pk_close"), ButtonKind.Plain, true))
                 ClosePicker();
         }
 
@@ -322,7 +322,7 @@ namespace UltimateQOL
             if (PerfPages.Count > 0)
                 return;
             // This reads the shown value, so cards grey out as soon as the master toggle changes.
-            Func<bool> off = () => !(bool)ShownBool(Cfg.PfOn);
+            Func<bool> off = () => !ShownBool(Cfg.PfOn);
 
             PanelPage general = AddPerfPage("pf_general", "GreydwarfEye", "side_perf");
             general.Custom = PfGeneralPage;
@@ -343,7 +343,7 @@ namespace UltimateQOL
 
             PanelPage detail = AddPerfPage("pf_detail", "PineCone", null);
             Toggle(detail, Cfg.PfAutoLod);
-            Func<bool> lodOff = () => off() || !(bool)ShownBool(Cfg.PfAutoLod);
+            Func<bool> lodOff = () => off() || !ShownBool(Cfg.PfAutoLod);
             Number(detail, Cfg.PfLodTarget).ZeroKey = "pf_zero_auto";
             Number(detail, Cfg.PfLodMin);
             Number(detail, Cfg.PfGrassDist);
@@ -382,7 +382,7 @@ namespace UltimateQOL
             foreach (PanelCard card in effects.Cards)
                 card.NoEffect = off;
             // Set after the page loop so this card's rule replaces the plain master-off rule.
-            voyageKm.NoEffect = () => off() || !(bool)ShownBool(Cfg.PfVoyageClean);
+            voyageKm.NoEffect = () => off() || !ShownBool(Cfg.PfVoyageClean);
 
             PanelPage play = AddPerfPage("pf_play", "YagluthDrop", null);
             Toggle(play, Cfg.PfStability);
@@ -394,7 +394,7 @@ namespace UltimateQOL
 
             PanelPage counter = AddPerfPage("pf_counter", "FreezeGland", null);
             Toggle(counter, Cfg.PfFps);
-            Func<bool> fpsOff = () => !(bool)ShownBool(Cfg.PfFps);
+            Func<bool> fpsOff = () => !ShownBool(Cfg.PfFps);
             Toggle(counter, Cfg.PfFpsMs).NoEffect = fpsOff;
             Number(counter, Cfg.PfFpsSize).NoEffect = fpsOff;
             Number(counter, Cfg.PfFpsX).NoEffect = fpsOff;
@@ -408,7 +408,7 @@ namespace UltimateQOL
 
             PanelPage pickup = AddPerfPage("pf_pickup", "LeatherScraps", null);
             Toggle(pickup, Cfg.PfPickList);
-            Func<bool> pickOff = () => !(bool)ShownBool(Cfg.PfPickList);
+            Func<bool> pickOff = () => !ShownBool(Cfg.PfPickList);
             Number(pickup, Cfg.PfPickCorner).NoEffect = pickOff;
             Number(pickup, Cfg.PfPickSize).NoEffect = pickOff;
             Number(pickup, Cfg.PfPickSeconds).NoEffect = pickOff;
@@ -424,14 +424,14 @@ namespace UltimateQOL
 
             PanelPage view = AddPerfPage("pf_view", "TrophyGreydwarf", null);
             Func<bool> viewOff = () => PlayerView.OtherModActive;
-            Toggle(view, Cfg.ViewBowOn).NoEffect = () => viewOff() || !(bool)ShownBool(Cfg.ViewBowAllow);
-            Func<bool> fpOff = () => viewOff() || !(bool)ShownBool(Cfg.ViewFpAllow);
+            Toggle(view, Cfg.ViewBowOn).NoEffect = () => viewOff() || !ShownBool(Cfg.ViewBowAllow);
+            Func<bool> fpOff = () => viewOff() || !ShownBool(Cfg.ViewFpAllow);
             Toggle(view, Cfg.ViewFpOn).NoEffect = fpOff;
-            Key(view, Cfg.ViewFpKey).NoEffect = () => fpOff() || !(bool)ShownBool(Cfg.ViewFpOn);
+            Key(view, Cfg.ViewFpKey).NoEffect = () => fpOff() || !ShownBool(Cfg.ViewFpOn);
             Number(view, Cfg.ViewFarDist).ZeroKey = "pv_zero_vanilla";
             // Card 3 is ViewFarDist (Toggle, Toggle, Key, Number). The index depends on that add
             // order, and this card ignores viewOff.
-            view.Cards[3].NoEffect = () => !(bool)ShownBool(Cfg.ViewFarAllow);
+            view.Cards[3].NoEffect = () => !ShownBool(Cfg.ViewFarAllow);
 
             AddPerfPage("pf_game", "AmberPearl", null).Custom = PfGamePage;
             AddPerfPage("pf_screen", "YmirRemains", null).Custom = PfScreenPage;
@@ -495,7 +495,7 @@ namespace UltimateQOL
                 : _pfCurrent < 0 ? Translation.T("pf_prof_custom")
                 : PfProfileNames[_pfCurrent - 1];
             // A matching profile or custom set is reported as off while the master toggle is off.
-            if (_pfCurrent != 0 && !(bool)ShownBool(Cfg.PfOn))
+            if (_pfCurrent != 0 && !ShownBool(Cfg.PfOn))
                 current = Translation.T("pf_prof_off");
             _pfCurrentText = Translation.T("pf_prof_now", new object[] { current });
             // These resets force the FPS text and button widths to be rebuilt with the new
@@ -556,7 +556,7 @@ namespace UltimateQOL
                 _pfPortalW = Mathf.Max(260f * s, Mathf.Max(Measure(Translation.T("pf_portal_on"), _sBtnText).x, Measure(Translation.T("pf_portal_off"), _sBtnText).x) + 40f * s);
             }
 
-            if (draw && Button(new Rect(r.x, y, _pfResetW, btnH), _pfReset, 3, true))
+            if (draw && Button(new Rect(r.x, y, _pfResetW, btnH), _pfReset, ButtonKind.Danger, true))
                 ResetPerf();
             y += btnH + 6f * s;
             float resetHelpH = HeightOf(_pfResetHelp, _sMeta, width);

@@ -367,7 +367,7 @@ namespace UltimateQOL
             if (string.IsNullOrEmpty(_search) && !focused)
                 Label(new Rect(field.x + 8f * _scale, field.y + (field.height - 18f * _scale) * 0.5f, field.width - 12f * _scale, 20f * _scale),
                       Translation.T("search_placeholder"), _sMeta);
-            if (clearW > 0f && Button(new Rect(field.xMax, box.y, clearW, box.height), "×", 0, true)) ClearSearch();
+            if (clearW > 0f && Button(new Rect(field.xMax, box.y, clearW, box.height), "×", ButtonKind.Plain, true)) ClearSearch();
             Fill(new Rect(r.x, r.yMax - Mathf.Max(1f, _scale), r.width, Mathf.Max(1f, _scale)), _texLine);
 
             // On focus, the current IME mode is saved once and composition switched on so CJK text
@@ -444,10 +444,10 @@ namespace UltimateQOL
         static void BuildCharacterPage()
         {
             PanelPage page = AddPage("cd_page", "cd_page_title", "cd_page_intro", "ArmorBronzeChest", true);
-            page.Custom = 60;
+            page.Custom = CdPage;
             Toggle(page, Cfg.CharServerEnabled);
             // these fold away while the server switch is off
-            System.Func<bool> none = delegate { return !(bool)ShownBool(Cfg.CharServerEnabled); };
+            System.Func<bool> none = delegate { return !ShownBool(Cfg.CharServerEnabled); };
             Toggle(page, Cfg.CharAllowImport).NoEffect = none;
             Number(page, Cfg.CharLimit).NoEffect = none;
         }
@@ -460,7 +460,7 @@ namespace UltimateQOL
         {
             // With draw false only heights are measured; both passes run the same layout math so
             // the measured height matches the drawn one.
-            if (!(bool)ShownBool(Cfg.CharServerEnabled)) return 0f;
+            if (!ShownBool(Cfg.CharServerEnabled)) return 0f;
             float y = r.y + 6f * _scale;
             float w = r.width;
             bool canEdit = ConfigSync.LocalCanEdit;
@@ -484,7 +484,7 @@ namespace UltimateQOL
             if (draw)
             {
                 float bw = Mathf.Max(300f * _scale, Measure(archiveCaption, _sBtnText).x + 40f * _scale);
-                if (Button(new Rect(r.x, y + 8f * _scale, bw, 38f * _scale), archiveCaption, 3, noData == null))
+                if (Button(new Rect(r.x, y + 8f * _scale, bw, 38f * _scale), archiveCaption, ButtonKind.Danger, noData == null))
                 {
                     // The first click arms for 6 seconds of unscaled time; a click inside that
                     // window sends.
@@ -508,7 +508,7 @@ namespace UltimateQOL
             if (draw)
             {
                 float bw = Mathf.Max(300f * _scale, Measure(resumeCaption, _sBtnText).x + 40f * _scale);
-                if (Button(new Rect(r.x, y + 8f * _scale, bw, 38f * _scale), resumeCaption, 0, noRestore == null))
+                if (Button(new Rect(r.x, y + 8f * _scale, bw, 38f * _scale), resumeCaption, ButtonKind.Plain, noRestore == null))
                 {
                     if (resumeArmed)
                     {
@@ -588,7 +588,7 @@ namespace UltimateQOL
             {
                 string refreshCaption = Translation.T("cd_rest_refresh");
                 float rw = Mathf.Max(160f * _scale, Measure(refreshCaption, _sBtnText).x + 40f * _scale);
-                if (Button(new Rect(r.x, y, rw, 34f * _scale), refreshCaption, 0, block == null))
+                if (Button(new Rect(r.x, y, rw, 34f * _scale), refreshCaption, ButtonKind.Plain, block == null))
                 {
                     _cdListAskedAt = Time.unscaledTime;
                     CdPanelBridge.Request(3, null, 0L, null);

@@ -27,13 +27,13 @@ namespace UltimateQOL
             Toggle(rc, Cfg.RecycleEnabled);
             // The gate reads the staged value, so switching recycling off dims its key and percent
             // before anything is saved.
-            Func<bool> rcOff = () => !(bool)ShownBool(Cfg.RecycleEnabled);
+            Func<bool> rcOff = () => !ShownBool(Cfg.RecycleEnabled);
             Key(rc, Cfg.RecycleKey).NoEffect = rcOff;
             Number(rc, Cfg.RecyclePercent).NoEffect = rcOff;
             Toggle(rc, Cfg.ObliteratorRecycle);
             // The obliterator percent has its own switch and does not depend on the main recycling
             // switch.
-            Func<bool> oblOff = () => !(bool)ShownBool(Cfg.ObliteratorRecycle);
+            Func<bool> oblOff = () => !ShownBool(Cfg.ObliteratorRecycle);
             Number(rc, Cfg.ObliteratorPercent).NoEffect = oblOff;
             // The level cap is shared by both recycling paths, so it dims only when both are off.
             Number(rc, Cfg.RecycleMaxLevel).NoEffect = () => rcOff() && oblOff();
@@ -41,7 +41,7 @@ namespace UltimateQOL
             // something. A path counts as dead when its switch is off or its percent is zero. For
             // example, recycling on at 0% with the obliterator off dims every kind.
             Func<bool> dimRc = () =>
-                (!(bool)ShownBool(Cfg.RecycleEnabled) ||
+                (!ShownBool(Cfg.RecycleEnabled) ||
                  Mathf.Approximately(NumberOf(Shown(Cfg.RecyclePercent)), 0f))
                 && (oblOff() || Mathf.Approximately(NumberOf(Shown(Cfg.ObliteratorPercent)), 0f));
             foreach (BoolSetting kind in new[]
@@ -57,7 +57,7 @@ namespace UltimateQOL
                 "Coins", true, null, null);
             pch.Custom = PageIds.PageQol;
             Toggle(pch, Cfg.CoinPouchEnabled);
-            Func<bool> poOff = () => !(bool)ShownBool(Cfg.CoinPouchEnabled);
+            Func<bool> poOff = () => !ShownBool(Cfg.CoinPouchEnabled);
             Toggle(pch, Cfg.CoinPouchWeight).NoEffect = poOff;
             Toggle(pch, Cfg.CoinPouchKeepOnDeath).NoEffect = poOff;
 
@@ -68,7 +68,7 @@ namespace UltimateQOL
             Number(slots, Cfg.ExtraInventoryRows);
             Toggle(slots, Cfg.AmmoCounter);
             Toggle(slots, Cfg.ExtraSlotsEnabled);
-            Func<bool> xsOff = () => !(bool)ShownBool(Cfg.ExtraSlotsEnabled);
+            Func<bool> xsOff = () => !ShownBool(Cfg.ExtraSlotsEnabled);
             Toggle(slots, Cfg.ExtraSlotsArmor).NoEffect = xsOff;
             Toggle(slots, Cfg.ExtraSlotsUtility).NoEffect = xsOff;
             Toggle(slots, Cfg.ExtraSlotsWisplight).NoEffect = xsOff;
@@ -87,22 +87,22 @@ namespace UltimateQOL
             // A null or empty modifier string counts as unset, and any non-empty key dims both
             // cards.
             Func<bool> noQuickMod = () =>
-                !(bool)ShownBool(Cfg.ExtraSlotsEnabled)
-                || !(bool)ShownBool(Cfg.ExtraSlotsQuick)
+                !ShownBool(Cfg.ExtraSlotsEnabled)
+                || !ShownBool(Cfg.ExtraSlotsQuick)
                 || !string.IsNullOrEmpty(Shown(Cfg.ExtraSlotsModifier) as string);
             Toggle(slots, Cfg.ExtraSlotsTapUses).NoEffect = noQuickMod;
             Number(slots, Cfg.ExtraSlotsHoldTime).NoEffect = noQuickMod;
             // The slot HUD depends only on quick slots, so setting a modifier key does not dim it.
             Toggle(slots, Cfg.ExtraSlotsHud).NoEffect = () =>
-                !(bool)ShownBool(Cfg.ExtraSlotsEnabled)
-                || !(bool)ShownBool(Cfg.ExtraSlotsQuick);
+                !ShownBool(Cfg.ExtraSlotsEnabled)
+                || !ShownBool(Cfg.ExtraSlotsQuick);
 
             /* ---- Items ---- */
             var itemTab = AddPage("qol_items", "page_items", "page_items_intro",
                 "Wood", true, null, null);
             // Trophies, meat, hides, gear, treasure and both pick lists all hang on this one
             // switch.
-            Func<bool> noFloat = () => !(bool)ShownBool(Cfg.FlOn);
+            Func<bool> noFloat = () => !ShownBool(Cfg.FlOn);
             /* Read the gates from the shown (staged) values so changing a gate dims its
                pickers straight away, instead of waiting for the change to be saved. */
             Toggle(itemTab, Cfg.ItemMod);
@@ -135,11 +135,11 @@ namespace UltimateQOL
             Toggle(itemTab, Cfg.PickupEncumbered);
             Toggle(itemTab, Cfg.QuickLoot);
             PanelCard questDropCard = Number(itemTab, Cfg.QuickLootSeconds);
-            questDropCard.NoEffect = () => !(bool)ShownBool(Cfg.QuickLoot);
+            questDropCard.NoEffect = () => !ShownBool(Cfg.QuickLoot);
             questDropCard.ZeroKey = "qd_zero";
             Toggle(itemTab, Cfg.GrappleAutoPull);
             Toggle(itemTab, Cfg.WispUpgrade);
-            Func<bool> noWisp = () => !(bool)ShownBool(Cfg.WispUpgrade);
+            Func<bool> noWisp = () => !ShownBool(Cfg.WispUpgrade);
             Number(itemTab, Cfg.WispLevels).NoEffect = noWisp;
             Number(itemTab, Cfg.WispPercent).NoEffect = noWisp;
             PanelCard wispCard = PickCard(itemTab, Cfg.WispCost, 3);
@@ -149,7 +149,7 @@ namespace UltimateQOL
             // null is passed.
             wispCard.Example = () => RecipeLine(Shown(Cfg.WispCost) as string);
             Toggle(itemTab, Cfg.MegUpgrade);
-            Func<bool> noMeg = () => !(bool)ShownBool(Cfg.MegUpgrade);
+            Func<bool> noMeg = () => !ShownBool(Cfg.MegUpgrade);
             Number(itemTab, Cfg.MegLevels).NoEffect = noMeg;
             Number(itemTab, Cfg.MegPerLevel).NoEffect = noMeg;
             PanelCard megCard = PickCard(itemTab, Cfg.MegCost, 3);
@@ -161,9 +161,9 @@ namespace UltimateQOL
             Toggle(itemTab, Cfg.SellHides);
             // One percent covers both kinds of sale, so it stays active while either is on.
             Number(itemTab, Cfg.SellPercent).NoEffect =
-                () => !(bool)ShownBool(Cfg.SellFood) && !(bool)ShownBool(Cfg.SellHides);
+                () => !ShownBool(Cfg.SellFood) && !ShownBool(Cfg.SellHides);
             Toggle(itemTab, Cfg.StandSwap);
-            Key(itemTab, Cfg.StandSwapKey).NoEffect = () => !(bool)ShownBool(Cfg.StandSwap);
+            Key(itemTab, Cfg.StandSwapKey).NoEffect = () => !ShownBool(Cfg.StandSwap);
             Toggle(itemTab, Cfg.StandWindow);
             Toggle(itemTab, Cfg.StandOneKind);
 
@@ -172,12 +172,12 @@ namespace UltimateQOL
                 "Cultivator", true, null, null);
             farm.Custom = PageIds.PageQol;
             Toggle(farm, Cfg.GridEnabled);
-            Func<bool> noGrid = () => !(bool)ShownBool(Cfg.GridEnabled);
+            Func<bool> noGrid = () => !ShownBool(Cfg.GridEnabled);
             Number(farm, Cfg.GridMaxRows).NoEffect = noGrid;
             Number(farm, Cfg.GridMaxCols).NoEffect = noGrid;
             Toggle(farm, Cfg.GridValidOnly).NoEffect = noGrid;
             Toggle(farm, Cfg.HarvestEnabled);
-            Func<bool> noHarvest = () => !(bool)ShownBool(Cfg.HarvestEnabled);
+            Func<bool> noHarvest = () => !ShownBool(Cfg.HarvestEnabled);
             Number(farm, Cfg.HarvestRadius).NoEffect = noHarvest;
             Key(farm, Cfg.HarvestModifier).NoEffect = noHarvest;
             Key(farm, Cfg.HarvestKey).NoEffect = noHarvest;
@@ -196,10 +196,10 @@ namespace UltimateQOL
             Toggle(farm, Cfg.CropsAnyBiome);
             Toggle(farm, Cfg.ExtraCultivatorPlants);
             Toggle(farm, Cfg.WildPlantsOwnBiome).NoEffect =
-                () => !(bool)ShownBool(Cfg.ExtraCultivatorPlants);
+                () => !ShownBool(Cfg.ExtraCultivatorPlants);
             Toggle(farm, Cfg.RemoveNaturalPlants);
             Key(farm, Cfg.RemovePlantsKey).NoEffect =
-                () => !(bool)ShownBool(Cfg.RemoveNaturalPlants);
+                () => !ShownBool(Cfg.RemoveNaturalPlants);
             Toggle(farm, Cfg.TreeRegrow);
 
             /* ---- Portals ---- */
@@ -207,7 +207,7 @@ namespace UltimateQOL
                 "portal_wood", false, null, null);
             portalsTab.Custom = PageIds.PageQol;
             Toggle(portalsTab, Cfg.PortalsEnabled);
-            Func<bool> noPortals = () => !(bool)ShownBool(Cfg.PortalsEnabled);
+            Func<bool> noPortals = () => !ShownBool(Cfg.PortalsEnabled);
             Toggle(portalsTab, Cfg.PortalOrgAdminOnly).NoEffect = noPortals;
             Toggle(portalsTab, Cfg.PortalMapPins).NoEffect = noPortals;
             Key(portalsTab, Cfg.PortalOrganizeModifier).NoEffect = noPortals;
@@ -231,18 +231,18 @@ namespace UltimateQOL
             Toggle(portalsTab, Cfg.FastPortals);
             Toggle(portalsTab, Cfg.PortalPreview);
             Key(portalsTab, Cfg.PortalPreviewKey).NoEffect =
-                () => !(bool)ShownBool(Cfg.PortalPreview);
+                () => !ShownBool(Cfg.PortalPreview);
             Toggle(portalsTab, Cfg.PtCarts);
             Toggle(portalsTab, Cfg.PtBoats);
             Toggle(portalsTab, Cfg.PtTames);
             // Range and modifier are shared by boat and tame calls, so they dim only when both are
             // off. Each call key dims with its own switch below.
             Func<bool> noCall = () =>
-                !(bool)ShownBool(Cfg.PtBoats) && !(bool)ShownBool(Cfg.PtTames);
+                !ShownBool(Cfg.PtBoats) && !ShownBool(Cfg.PtTames);
             Number(portalsTab, Cfg.PtRange).NoEffect = noCall;
             Key(portalsTab, Cfg.PtModifier).NoEffect = noCall;
-            Key(portalsTab, Cfg.PtBoatKey).NoEffect = () => !(bool)ShownBool(Cfg.PtBoats);
-            Key(portalsTab, Cfg.PtTameKey).NoEffect = () => !(bool)ShownBool(Cfg.PtTames);
+            Key(portalsTab, Cfg.PtBoatKey).NoEffect = () => !ShownBool(Cfg.PtBoats);
+            Key(portalsTab, Cfg.PtTameKey).NoEffect = () => !ShownBool(Cfg.PtTames);
             Toggle(portalsTab, Cfg.AllTamesFollow);
             Toggle(portalsTab, Cfg.PortalNoTarget);
             AddVolume(portalsTab, "Portals");
@@ -255,9 +255,9 @@ namespace UltimateQOL
             Toggle(dung, Cfg.DungeonOreToFeet);
             Toggle(dung, Cfg.WishboneFinds);
             Number(dung, Cfg.WishboneRange).NoEffect =
-                () => !(bool)ShownBool(Cfg.WishboneFinds);
+                () => !ShownBool(Cfg.WishboneFinds);
             Toggle(dung, Cfg.DgEnabled);
-            Func<bool> noDungeonGen = () => !(bool)ShownBool(Cfg.DgEnabled);
+            Func<bool> noDungeonGen = () => !ShownBool(Cfg.DgEnabled);
             Number(dung, Cfg.DgMin).NoEffect = noDungeonGen;
             Number(dung, Cfg.DgMax).NoEffect = noDungeonGen;
             // Every per-type min and max shares the general zero text and dims with the dungeon
@@ -274,7 +274,7 @@ namespace UltimateQOL
                 c.NoEffect = noDungeonGen;
             }
             Toggle(dung, Cfg.DgrEnabled);
-            Func<bool> noDungeonReset = () => !(bool)ShownBool(Cfg.DgrEnabled);
+            Func<bool> noDungeonReset = () => !ShownBool(Cfg.DgrEnabled);
             Number(dung, Cfg.DgrDays).NoEffect = noDungeonReset;
             // The per-type reset days share the general zero text and dim with the reset switch,
             // just like the overall days card.
@@ -339,14 +339,14 @@ namespace UltimateQOL
             Toggle(boats, Cfg.BoatNoWaveDamage);
             Toggle(boats, Cfg.BoatNudge);
             Key(boats, Cfg.BoatNudgeKey).NoEffect =
-                () => !(bool)ShownBool(Cfg.BoatNudge);
+                () => !ShownBool(Cfg.BoatNudge);
             Number(boats, Cfg.BoatNudgeStrength).NoEffect =
-                () => !(bool)ShownBool(Cfg.BoatNudge);
+                () => !ShownBool(Cfg.BoatNudge);
             Toggle(boats, Cfg.CaptainOwnsShip);
             Number(boats, Cfg.SerpentSpawnPercent);
             Toggle(boats, Cfg.SerpentsByDay);
             Toggle(boats, Cfg.NjordWrath);
-            Func<bool> noNjord = () => !(bool)ShownBool(Cfg.NjordWrath);
+            Func<bool> noNjord = () => !ShownBool(Cfg.NjordWrath);
             Number(boats, Cfg.NjordLevel).NoEffect = noNjord;
             Toggle(boats, Cfg.NjordFog).NoEffect = noNjord;
             Toggle(boats, Cfg.NjordLightning).NoEffect = noNjord;
@@ -361,7 +361,7 @@ namespace UltimateQOL
             Toggle(view, Cfg.ViewFpAllow);
             Toggle(view, Cfg.ViewFarAllow);
             Number(view, Cfg.ViewFarMax).NoEffect =
-                () => !(bool)ShownBool(Cfg.ViewFarAllow);
+                () => !ShownBool(Cfg.ViewFarAllow);
 
             /* ---- Back Weapons ---- */
             var backTab = AddPage("qol_backweapons", "page_backweapons",
@@ -392,11 +392,11 @@ namespace UltimateQOL
             Toggle(clock, Cfg.SleepAnyBed);
             Toggle(clock, Cfg.RestVote);
             Number(clock, Cfg.RestStartPercent).NoEffect =
-                () => !(bool)ShownBool(Cfg.RestVote);
+                () => !ShownBool(Cfg.RestVote);
             Number(clock, Cfg.RestApprovePercent).NoEffect =
-                () => !(bool)ShownBool(Cfg.RestVote);
+                () => !ShownBool(Cfg.RestVote);
             Number(clock, Cfg.RestVoteSeconds).NoEffect =
-                () => !(bool)ShownBool(Cfg.RestVote);
+                () => !ShownBool(Cfg.RestVote);
 
             /* ---- Survival ---- */
             var surv = AddPage("survival", "page_survival", "page_survival_intro",
@@ -404,7 +404,7 @@ namespace UltimateQOL
             Toggle(surv, Cfg.FoodNoDecay);
             Toggle(surv, Cfg.AutoEat);
             Number(surv, Cfg.AutoEatSeconds).NoEffect =
-                () => !(bool)ShownBool(Cfg.AutoEat);
+                () => !ShownBool(Cfg.AutoEat);
             Toggle(surv, Cfg.TorchWarmth);
             Toggle(surv, Cfg.PlacedTorchWarmth);
             Toggle(surv, Cfg.KeepRested);
@@ -418,16 +418,16 @@ namespace UltimateQOL
             Toggle(fixes, Cfg.FxWarmth);
             Toggle(fixes, Cfg.FxGroundFish);
             Number(fixes, Cfg.FxGroundLimit).NoEffect =
-                () => !(bool)ShownBool(Cfg.FxGroundFish);
+                () => !ShownBool(Cfg.FxGroundFish);
 
             /* ---- Base Building ---- */
             var build = AddPage("qol_base", "page_base", "page_base_intro",
                 "piece_chair", false, null, null);
             Toggle(build, Cfg.DoorAuto);
             Number(build, Cfg.DoorSeconds).NoEffect =
-                () => !(bool)ShownBool(Cfg.DoorAuto);
+                () => !ShownBool(Cfg.DoorAuto);
             Toggle(build, Cfg.SpawnFreeOn);
-            Func<bool> noSpawnFree = () => !(bool)ShownBool(Cfg.SpawnFreeOn);
+            Func<bool> noSpawnFree = () => !ShownBool(Cfg.SpawnFreeOn);
             // All three free-spawn distances follow the one free-spawn switch.
             Number(build, Cfg.SpawnFreeStation).NoEffect = noSpawnFree;
             Number(build, Cfg.SpawnFreeFire).NoEffect = noSpawnFree;
@@ -444,36 +444,36 @@ namespace UltimateQOL
             Toggle(notify, Cfg.LeftSideNotifications);
             // The duration and max count only apply to the left-side notification style.
             Number(notify, Cfg.NotificationSeconds).NoEffect =
-                () => !(bool)ShownBool(Cfg.LeftSideNotifications);
+                () => !ShownBool(Cfg.LeftSideNotifications);
             Number(notify, Cfg.NotificationMax).NoEffect =
-                () => !(bool)ShownBool(Cfg.LeftSideNotifications);
+                () => !ShownBool(Cfg.LeftSideNotifications);
             Toggle(notify, Cfg.DeathMessages);
             Toggle(notify, Cfg.HudShowTime);
             Toggle(notify, Cfg.HudShowDay);
             // The 24-hour format only applies while the time of day is shown.
             Toggle(notify, Cfg.Hud24Hour).NoEffect =
-                () => !(bool)ShownBool(Cfg.HudShowTime);
+                () => !ShownBool(Cfg.HudShowTime);
             Toggle(notify, Cfg.SkillBars);
             Number(notify, Cfg.SkillBarsSeconds).NoEffect =
-                () => !(bool)ShownBool(Cfg.SkillBars);
+                () => !ShownBool(Cfg.SkillBars);
             Number(notify, Cfg.SkillBarsStep).NoEffect =
-                () => !(bool)ShownBool(Cfg.SkillBars);
+                () => !ShownBool(Cfg.SkillBars);
             Toggle(notify, Cfg.SkillBarsLoss).NoEffect =
-                () => !(bool)ShownBool(Cfg.SkillBars);
+                () => !ShownBool(Cfg.SkillBars);
             // This is inverted: boss health is dimmed while the boss bar is hidden, not while a
             // switch is off.
             Toggle(notify, Cfg.HudBossHealth).NoEffect =
-                () => (bool)ShownBool(Cfg.HudHideBossBar);
+                () => ShownBool(Cfg.HudHideBossBar);
             // This is inverted the same way: enemy health dims while enemy bars are hidden.
             Toggle(notify, Cfg.HudEnemyHealth).NoEffect =
-                () => (bool)ShownBool(Cfg.HudHideEnemyBars);
+                () => ShownBool(Cfg.HudHideEnemyBars);
             Toggle(notify, Cfg.HudHideBossBar);
             Toggle(notify, Cfg.HudHideEnemyBars);
             Toggle(notify, Cfg.FoodColors);
             Toggle(notify, Cfg.StatusList);
             // This is true while the status list is ON. The size and offset cards are dimmed when
             // the list is shown and active when it is off.
-            Func<bool> noStatusList = () => (bool)ShownBool(Cfg.StatusList);
+            Func<bool> noStatusList = () => ShownBool(Cfg.StatusList);
             PanelCard statusRows = Number(notify, Cfg.StatusRows);
             statusRows.ZeroKey = "df_zero_vanilla";
             Func<string> listSizeNote = () => "hud_st_list_dim";
@@ -492,7 +492,7 @@ namespace UltimateQOL
             var perfPg = AddPage("sv_opt", "page_opt", "page_opt_intro",
                 "Coal", true, null, "side_server");
             perfPg.Custom = PageIds.PagePerformance;
-            Func<bool> noCleanup = () => !(bool)ShownBool(Cfg.CleanupEnabled);
+            Func<bool> noCleanup = () => !ShownBool(Cfg.CleanupEnabled);
             Toggle(perfPg, Cfg.CleanupEnabled);
             PanelCard cleanupCard = Number(perfPg, Cfg.CleanupHours);
             cleanupCard.NoEffect = noCleanup;
@@ -507,18 +507,18 @@ namespace UltimateQOL
             Toggle(perfPg, Cfg.CleanOnStart).NoEffect = noCleanup;
             Toggle(perfPg, Cfg.MobDespawn);
             PanelCard despawnCard = Number(perfPg, Cfg.MobDespawnMinutes);
-            despawnCard.NoEffect = () => !(bool)ShownBool(Cfg.MobDespawn);
+            despawnCard.NoEffect = () => !ShownBool(Cfg.MobDespawn);
             // The shown time never drops below 300 seconds. For example, 2 minutes shows 5 minutes
             // and 10 minutes shows 600 seconds.
             despawnCard.Example = () => Translation.T(
                 "md_ex", AutomationSystem.Duration(
                     Mathf.Max(300f, NumberOf(Shown(Cfg.MobDespawnMinutes)) * 60f)));
             Toggle(perfPg, Cfg.MobDespawnAnimals).NoEffect =
-                () => !(bool)ShownBool(Cfg.MobDespawn);
+                () => !ShownBool(Cfg.MobDespawn);
             Toggle(perfPg, Cfg.BuildBigBase);
             Toggle(perfPg, Cfg.SmokeReduce);
             PanelCard smokeCard = Number(perfPg, Cfg.SmokeNear);
-            smokeCard.NoEffect = () => !(bool)ShownBool(Cfg.SmokeReduce);
+            smokeCard.NoEffect = () => !ShownBool(Cfg.SmokeReduce);
             smokeCard.ZeroKey = "vl_smoke_zero";
             Toggle(perfPg, Cfg.ErrorProtection);
             Toggle(perfPg, Cfg.LoadingCleanup);
@@ -531,7 +531,7 @@ namespace UltimateQOL
             AddPage("sv_mon", "page_mon", "page_mon_intro", "SurtlingCore", true, null, null).Custom = PageIds.PageMonitor;
 
             /* ---- Join & Leave ---- */
-            Func<bool> noAfk = () => !(bool)ShownBool(Cfg.AfkEnabled);
+            Func<bool> noAfk = () => !ShownBool(Cfg.AfkEnabled);
             var afkPage = AddPage("sv_afk", "page_afk", "page_afk_intro",
                 "TrophyWraith", true, null, null);
             Toggle(afkPage, Cfg.AfkEnabled);
@@ -549,7 +549,7 @@ namespace UltimateQOL
                 "page_admintools_intro", "Feathers", true, null, null);
             Toggle(toolsPage, Cfg.FreecamEnabled);
             Key(toolsPage, Cfg.FreecamKey).NoEffect =
-                () => !(bool)ShownBool(Cfg.FreecamEnabled);
+                () => !ShownBool(Cfg.FreecamEnabled);
             BuildExtraPages(toolsPage);
 
             /* ---- Players & Spawning ---- */
@@ -560,7 +560,7 @@ namespace UltimateQOL
                 new[] { "pr_respawn_0", "pr_respawn_1", "pr_respawn_2" }, null);
             Toggle(players, Cfg.PrProtect);
             Number(players, Cfg.PrProtectSeconds).NoEffect =
-                () => !(bool)ShownBool(Cfg.PrProtect);
+                () => !ShownBool(Cfg.PrProtect);
             StoneChoice(players, Cfg.PrArrival,
                 new[] { "pr_arrival_0", "pr_arrival_1", "pr_arrival_2", "pr_arrival_3" }, null);
             // The text field applies only when the arrival choice rounds to 3, the fourth option
@@ -610,7 +610,7 @@ namespace UltimateQOL
             achPage.Custom = AchPage;
             Toggle(achPage, Cfg.AchievementsAllowed);
             Toggle(achPage, Cfg.AchievementsAnyway).NoEffect =
-                () => !(bool)ShownBool(Cfg.AchievementsAllowed);
+                () => !ShownBool(Cfg.AchievementsAllowed);
 
             /* ---- Map & Pins ---- */
             var map = AddPage("sv_map", "page_map", "page_map_intro",
@@ -626,10 +626,10 @@ namespace UltimateQOL
             Toggle(map, Cfg.DisableMap);
             // ctLocked is true while DisableMap is OFF. The table options are then dimmed and
             // locked, and carry the lock note.
-            Func<bool> ctLocked = () => !(bool)ShownBool(Cfg.DisableMap);
+            Func<bool> ctLocked = () => !ShownBool(Cfg.DisableMap);
             // The rows also dim when the table switch itself is off. In that case they get no lock
             // note and are not locked, because ctLockNote and LockWhenDim follow ctLocked only.
-            Func<bool> ctOff = () => ctLocked() || !(bool)ShownBool(Cfg.CtOn);
+            Func<bool> ctOff = () => ctLocked() || !ShownBool(Cfg.CtOn);
             // Null while unlocked, so no note appears in that case.
             Func<string> ctLockNote = () => ctLocked() ? "ct_locked" : null;
             PanelCard ctOnCard = Toggle(map, Cfg.CtOn);
@@ -649,12 +649,12 @@ namespace UltimateQOL
             Toggle(map, Cfg.MapIconsNearOnly);
             // The distance applies only when icons are limited to nearby ones.
             Number(map, Cfg.MapIconsDistance).NoEffect =
-                () => !(bool)ShownBool(Cfg.MapIconsNearOnly);
+                () => !ShownBool(Cfg.MapIconsNearOnly);
             Number(map, Cfg.MapRevealPct);
             Number(map, Cfg.MapRevealSailPct);
 
             /* ---- Automatic Pins (sub-tab of Map & Pins) ---- */
-            Func<bool> noAutoPins = () => !(bool)ShownBool(Cfg.AutoPinsOn);
+            Func<bool> noAutoPins = () => !ShownBool(Cfg.AutoPinsOn);
             var autoPinsTab = AddPage("sv_autopins", "page_autopins",
                 "page_autopins_intro", "TinOre", true, null, null);
             Toggle(autoPinsTab, Cfg.AutoPinsOn);
@@ -676,9 +676,9 @@ namespace UltimateQOL
             Toggle(savePage, Cfg.ManualWorldSave);
             // Both the everyone option and the cooldown depend on manual world save being on.
             Toggle(savePage, Cfg.SaveForEveryone).NoEffect =
-                () => !(bool)ShownBool(Cfg.ManualWorldSave);
+                () => !ShownBool(Cfg.ManualWorldSave);
             Number(savePage, Cfg.SaveCooldownMinutes).NoEffect =
-                () => !(bool)ShownBool(Cfg.ManualWorldSave);
+                () => !ShownBool(Cfg.ManualWorldSave);
             Toggle(savePage, Cfg.SmoothSave);
 
             /* ---- Restart & Shutdown ---- */

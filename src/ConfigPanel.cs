@@ -42,7 +42,7 @@ namespace UltimateQOL
             float hC = 34 * s;
 
             float look = Measure(Translation.T("mm_look"), _sBtnText).x + 30 * s;
-            if (draw && Button(new Rect(r.x, y0, look, hC), Translation.T("mm_look"), 0))
+            if (draw && Button(new Rect(r.x, y0, look, hC), Translation.T("mm_look"), ButtonKind.Plain))
             {
                 if (MmLeaveOk()) MmPickLooked();
             }
@@ -395,7 +395,7 @@ namespace UltimateQOL
                 float bw = Measure(label, _sBtnText).x + 30 * s;
                 if (draw)
                 {
-                    if (Button(new Rect(r.x, y, bw, 36 * s), label, 3, canEdit && CreatureEdits.Text.Length > 0))
+                    if (Button(new Rect(r.x, y, bw, 36 * s), label, ButtonKind.Danger, canEdit && CreatureEdits.Text.Length > 0))
                     {
                         if (!armed)
                         {
@@ -436,10 +436,10 @@ namespace UltimateQOL
                 if (draw)
                 {
                     float bx = r.x;
-                    if (Button(new Rect(bx, y, we, 36 * s), exp, 0, _mmShown.Count > 0)) MmExport(cur);
+                    if (Button(new Rect(bx, y, we, 36 * s), exp, ButtonKind.Plain, _mmShown.Count > 0)) MmExport(cur);
                     float bx2 = bx + we + 8 * s;
-                    if (Button(new Rect(bx2, y, wi, 36 * s), imp, 0, canEdit)) MmImport(cur);
-                    if (Button(new Rect(bx2 + wi + 8 * s, y, wf, 36 * s), fol, 0)) MmOpenFolder();
+                    if (Button(new Rect(bx2, y, wi, 36 * s), imp, ButtonKind.Plain, canEdit)) MmImport(cur);
+                    if (Button(new Rect(bx2 + wi + 8 * s, y, wf, 36 * s), fol, ButtonKind.Plain)) MmOpenFolder();
                 }
                 y += 36 * s + 8 * s;
                 string lng = _mmLang ?? ModTexts.MyLanguage;
@@ -675,7 +675,7 @@ namespace UltimateQOL
             if (draw)
             {
                 // Save needs non-empty text. Removing an entry goes through the Remove button.
-                if (Button(new Rect(r.x + pad, y, wSave, 38 * s), save, 1, canEdit && changed && newText.Length > 0))
+                if (Button(new Rect(r.x + pad, y, wSave, 38 * s), save, ButtonKind.Gold, canEdit && changed && newText.Length > 0))
                 {
                     Dictionary<string, ModText> add = new Dictionary<string, ModText>(StringComparer.Ordinal);
                     add[key] = new ModText { Text = newText, Force = _mmEditForce };
@@ -683,7 +683,7 @@ namespace UltimateQOL
                     bool ok = ModTexts.Send(lang, add, false);
                     Toast(Translation.T(ok ? "toast_sending" : "toast_refused"), ok ? 0 : 2);
                 }
-                if (Button(new Rect(r.x + pad + wSave + 8 * s, y, wDel, 38 * s), remove, 3, canEdit && had))
+                if (Button(new Rect(r.x + pad + wSave + 8 * s, y, wDel, 38 * s), remove, ButtonKind.Danger, canEdit && had))
                 {
                     Dictionary<string, ModText> del = new Dictionary<string, ModText>(StringComparer.Ordinal);
                     // A null value in the sent map asks for deletion of that key.

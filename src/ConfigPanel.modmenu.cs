@@ -102,8 +102,8 @@ namespace UltimateQOL
                 float left = r.x;
                 if (Button(new Rect(left, y, cw, rowH), cap)) { GUIUtility.systemCopyBuffer = RcExport(); Toast(Translation.T("rc_copied"), 1); }
                 float pasteX = left + cw + 8f * s;
-                if (Button(new Rect(pasteX, y, pw, rowH), pcap, 0, canEdit)) RcImport();
-                if (Button(new Rect(pasteX + pw + 8f * s, y, rw, rowH), rcap, 3, canEdit && anything))
+                if (Button(new Rect(pasteX, y, pw, rowH), pcap, ButtonKind.Plain, canEdit)) RcImport();
+                if (Button(new Rect(pasteX + pw + 8f * s, y, rw, rowH), rcap, ButtonKind.Danger, canEdit && anything))
                 {
                     if (!raw) { _mmCostRestoreAt = Time.unscaledTime; }
                     else

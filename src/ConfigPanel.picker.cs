@@ -291,7 +291,7 @@ namespace UltimateQOL
             // The label is built only on Repaint; the other events still handle the click, but
             // skip the name lookups.
             string text = Event.current.type == EventType.Repaint ? PickLabel(c) : "";
-            if (Button(new Rect(control.x, control.y, control.width, 30f * _scale), text, 0, !ReadOnly)) OpenPicker(c);
+            if (Button(new Rect(control.x, control.y, control.width, 30f * _scale), text, ButtonKind.Plain, !ReadOnly)) OpenPicker(c);
         }
 
         // The filtering is done once per change and handed to the list as indexes into the pool,

@@ -12,7 +12,7 @@ namespace UltimateQOL
         private static void BuildRestartPage()
         {
             PanelPage page = AddPage("sv_restart", "page_restart", "page_restart_intro", "bed", false, null, null);
-            Func<bool> off = delegate { return !((bool)ShownBool(Cfg.RsEnabled)); };
+            Func<bool> off = delegate { return !(ShownBool(Cfg.RsEnabled)); };
             Toggle(page, Cfg.RsEnabled);
             PanelCard times = Add(page, Cfg.RsTimes, CardKind.Text);
             times.NoEffect = off;
@@ -34,7 +34,7 @@ namespace UltimateQOL
             };
             cancel.OnAction = delegate(int what)
             {
-                if (!((bool)ShownBool(Cfg.RsEnabled))) return;
+                if (!(ShownBool(Cfg.RsEnabled))) return;
                 if (!ServerRestart.HasCancelled() && Time.unscaledTime >= _restartSure)
                 {
                     _restartSure = Time.unscaledTime + 5f;
@@ -84,7 +84,7 @@ namespace UltimateQOL
             if (draw)
             {
                 float buttonW = Mathf.Max(260f * _scale, Measure(label, _sBtnText).x + 40f * _scale);
-                if (Button(new Rect(r.x, y + 8f * _scale, buttonW, 38f * _scale), label, 3, canDo))
+                if (Button(new Rect(r.x, y + 8f * _scale, buttonW, 38f * _scale), label, ButtonKind.Danger, canDo))
                 {
                     if (sure)
                     {
@@ -235,7 +235,7 @@ namespace UltimateQOL
                 if (string.IsNullOrEmpty(st.Input) && QolUi.FocusName() != st.Control)
                     Label(new Rect(field.x + 10f * _scale, field.y + 8f * _scale, field.width - 20f * _scale, 22f * _scale),
                         Translation.T("bc_placeholder"), _sMeta);
-                if (Button(new Rect(field.xMax + 8f * _scale, y, addW, 38f * _scale), Translation.T("bc_add"), 0, canEdit))
+                if (Button(new Rect(field.xMax + 8f * _scale, y, addW, 38f * _scale), Translation.T("bc_add"), ButtonKind.Plain, canEdit))
                     add = CommandBlock.Clean(st.Input);
             }
             y += 50f * _scale;
@@ -263,7 +263,7 @@ namespace UltimateQOL
                     Fill(row, _texCard);
                     Frame(row, 1f, _texLine);
                     Label(new Rect(row.x + 10f * _scale, row.y + 8f * _scale, row.width - 70f * _scale, 22f * _scale), names[i], _sName);
-                    if (Button(new Rect(row.xMax - 52f * _scale, row.y + 3f * _scale, 48f * _scale, rowH - 6f * _scale), "x", 3, canEdit))
+                    if (Button(new Rect(row.xMax - 52f * _scale, row.y + 3f * _scale, 48f * _scale, rowH - 6f * _scale), "x", ButtonKind.Danger, canEdit))
                         removeAt = i;
                 }
                 y += rowH + 4f * _scale;
@@ -581,24 +581,24 @@ namespace UltimateQOL
 
         private static float CustomHeight(PanelPage page, float width)
         {
-            if (page.Custom == 4) return DrawOptimizeExtra(new Rect(0f, 0f, width, 0f), false);
-            if (page.Custom == 5) return DrawMonitor(new Rect(0f, 0f, width, 0f), false);
-            if (page.Custom == 6) return DrawCommandBlock(new Rect(0f, 0f, width, 0f), false);
-            if (page.Custom == 45) return DrawCommandAllow(new Rect(0f, 0f, width, 0f), false);
-            if (page.Custom == 7) return DrawMapPlaces(new Rect(0f, 0f, width, 0f), false);
+            if (page.Custom == PageIds.PagePerformance) return DrawOptimizeExtra(new Rect(0f, 0f, width, 0f), false);
+            if (page.Custom == PageIds.PageMonitor) return DrawMonitor(new Rect(0f, 0f, width, 0f), false);
+            if (page.Custom == PageIds.PageCommands) return DrawCommandBlock(new Rect(0f, 0f, width, 0f), false);
+            if (page.Custom == MgPerms) return DrawCommandAllow(new Rect(0f, 0f, width, 0f), false);
+            if (page.Custom == PageIds.PageMap) return DrawMapPlaces(new Rect(0f, 0f, width, 0f), false);
             if (page.Custom == 1) return DrawAddPage(new Rect(0f, 0f, width, 0f), false);
             if (page.Custom == 2 || page.Custom == 3)
                 if (page.Animal != null) return DrawAnimalExtra(new Rect(0f, 0f, width, 0f), false, page.Animal);
-            if (page.Custom >= 20 && page.Custom <= 25) return DrawBossPage(page.Custom, new Rect(0f, 0f, width, 0f), false);
+            if (page.Custom >= BossOverview && page.Custom <= BossRewards) return DrawBossPage(page.Custom, new Rect(0f, 0f, width, 0f), false);
             if (page.Custom == 30) return DrawIntegration(new Rect(0f, 0f, width, 0f), false);
-            if (page.Custom == 60) return DrawCharacterData(new Rect(0f, 0f, width, 0f), false);
-            if (page.Custom >= 40 && page.Custom <= 44) return DrawManagement(page.Custom, new Rect(0f, 0f, width, 0f), false);
-            if (page.Custom == 50) return DrawConnection(new Rect(0f, 0f, width, 0f), false);
-            if (page.Custom == 61) return DrawAchievementPromo(new Rect(0f, 0f, width, 0f), false);
-            if (page.Custom == 63) return DrawModManager(new Rect(0f, 0f, width, 0f), false);
-            if (page.Custom == 64) return DrawPerfGeneral(new Rect(0f, 0f, width, 0f), false);
-            if (page.Custom == 65) return DrawPerfGame(new Rect(0f, 0f, width, 0f), false);
-            if (page.Custom == 66) return DrawPerfScreen(new Rect(0f, 0f, width, 0f), false);
+            if (page.Custom == CdPage) return DrawCharacterData(new Rect(0f, 0f, width, 0f), false);
+            if (page.Custom >= MgPlayers && page.Custom <= MgConflicts) return DrawManagement(page.Custom, new Rect(0f, 0f, width, 0f), false);
+            if (page.Custom == CnPage) return DrawConnection(new Rect(0f, 0f, width, 0f), false);
+            if (page.Custom == AchPage) return DrawAchievementPromo(new Rect(0f, 0f, width, 0f), false);
+            if (page.Custom == MmPage) return DrawModManager(new Rect(0f, 0f, width, 0f), false);
+            if (page.Custom == PfGeneralPage) return DrawPerfGeneral(new Rect(0f, 0f, width, 0f), false);
+            if (page.Custom == PfGamePage) return DrawPerfGame(new Rect(0f, 0f, width, 0f), false);
+            if (page.Custom == PfScreenPage) return DrawPerfScreen(new Rect(0f, 0f, width, 0f), false);
             return 0f;
         }
     }

@@ -292,7 +292,7 @@ namespace UltimateQOL
             if (item != null || sm == null || !LocalUser(user, out p, out inv)) return;
             // Skip when there is no room for a whole unit. Example: maxFuel 10 skips at fuel 9.5
             // and borrows at 9. An unknown fuel level (-1) still borrows.
-            if (CallFloat(SmelterFuelM, sm, -1f) > (float)(sm.m_maxFuel - 1)) return;
+            if (CallFloat(SmelterFuelM, sm, -1f) > sm.m_maxFuel - 1) return;
             Candidates.Clear();
             SmelterFuel(sm);
             Borrow(p, inv, out state);
@@ -374,7 +374,7 @@ namespace UltimateQOL
             Player p;
             Inventory inv;
             if (item != null || c == null || c.m_fuelItem == null || !LocalUser(user, out p, out inv)) return;
-            if (CallFloat(CookFuelM, c, -1f) > (float)(c.m_maxFuel - 1))
+            if (CallFloat(CookFuelM, c, -1f) > c.m_maxFuel - 1)
                 return;
             Candidates.Clear();
             Add(c.m_fuelItem);
@@ -415,7 +415,7 @@ namespace UltimateQOL
             Player p;
             Inventory inv;
             if (item != null || g == null || !LocalUser(user, out p, out inv)) return;
-            if (CallFloat(ShieldFuelM, g, -1f) > (float)(g.m_maxFuel - 1)) return;
+            if (CallFloat(ShieldFuelM, g, -1f) > g.m_maxFuel - 1) return;
             Candidates.Clear();
             ShieldFuel(g);
             Borrow(p, inv, out state);
