@@ -137,9 +137,9 @@ namespace UltimateQOL
             if (Event.current.type != EventType.Repaint || Time.unscaledTime >= _end || string.IsNullOrEmpty(_label)) return;
             Camera cam = Utils.GetMainCamera();
             if (cam == null) return;
-            Vector3 sp3 = cam.WorldToScreenPoint(transform.position + Vector3.up * 1.6f);
+            Vector3 screen = cam.WorldToScreenPoint(transform.position + Vector3.up * 1.6f);
             // z <= 0 means the point is behind the camera; off-screen points are skipped as well.
-            if (sp3.z <= 0f || sp3.x < 0f || sp3.x > Screen.width || sp3.y < 0f || sp3.y > Screen.height) return;
+            if (screen.z <= 0f || screen.x < 0f || screen.x > Screen.width || screen.y < 0f || screen.y > Screen.height) return;
             float s = QolUi.Scale;
             // The styles are static, so all pulses share them. They are rebuilt only when the UI
             // scale moves by 0.01 or more. The font never goes below 11, so a scale of 0.6 gives
@@ -174,7 +174,7 @@ namespace UltimateQOL
             float h = _textSize.y + 4f * s;
             // GUI y runs down from the top while screen y runs up, so it is flipped. The rect is
             // centred on the anchor with its bottom edge there, on whole pixels.
-            Rect r = new Rect(Mathf.Round(sp3.x - w * 0.5f), Mathf.Round(Screen.height - sp3.y - h), w, h);
+            Rect r = new Rect(Mathf.Round(screen.x - w * 0.5f), Mathf.Round(Screen.height - screen.y - h), w, h);
             // The label fades over the same final 0.6 s as the glow.
             GUI.color = new Color(1f, 1f, 1f, fade);
             GUI.Label(new Rect(r.x + 1f, r.y + 1f, r.width, r.height), line, _shadow);

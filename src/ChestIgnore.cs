@@ -76,13 +76,13 @@ internal static class ChestIgnore
         if (_measured != _text || _measuredScale != k) { _measured = _text; _measuredScale = k; _size = _label.CalcSize(new GUIContent(_text)); }
         Vector2 size = _size;
         float w = box + 6f * k + size.x;
-        Rect r2 = new Rect(home.xMax - w - 10f * k, home.y - box - 6f * k, w, box);
+        Rect area = new Rect(home.xMax - w - 10f * k, home.y - box - 6f * k, w, box);
         Event e = Event.current;
-        bool hot = r2.Contains(e.mousePosition);
+        bool hot = area.Contains(e.mousePosition);
 
         if (e.type == EventType.Repaint)
         {
-            Rect square = new Rect(r2.x, r2.y, box, box);
+            Rect square = new Rect(area.x, area.y, box, box);
             QolUi.Fill(square, new Color(0.08f, 0.07f, 0.06f, 0.85f));
             Color rim = hot ? new Color(1f, 0.78f, 0.3f, 1f) : new Color(0.62f, 0.5f, 0.3f, 1f);
             QolUi.Fill(new Rect(square.x, square.y, square.width, 1.5f), rim);
@@ -92,9 +92,9 @@ internal static class ChestIgnore
             if (ignored) QolUi.Fill(new Rect(square.x + 4f * k, square.y + 4f * k, square.width - 8f * k, square.height - 8f * k), new Color(1f, 0.76f, 0.2f, 1f));
             Color c = _label.normal.textColor;
             _label.normal.textColor = new Color(0f, 0f, 0f, 0.8f);
-            GUI.Label(new Rect(r2.x + box + 6f * k + 1.5f, r2.y + 1.5f, size.x, box), _text, _label);
+            GUI.Label(new Rect(area.x + box + 6f * k + 1.5f, area.y + 1.5f, size.x, box), _text, _label);
             _label.normal.textColor = c;
-            GUI.Label(new Rect(r2.x + box + 6f * k, r2.y, size.x, box), _text, _label);
+            GUI.Label(new Rect(area.x + box + 6f * k, area.y, size.x, box), _text, _label);
         }
         else if (e.type == EventType.MouseDown && e.button == 0 && hot)
         {

@@ -230,15 +230,15 @@ namespace UltimateQOL {
             Light light = lampT.GetComponentInChildren<Light>(true);
             if (light != null) lampCenter = light.transform.position;
             else {
-                bool have2 = false; Bounds b2 = new Bounds();
+                bool haveLamp = false; Bounds lampBounds = new Bounds();
                 Renderer[] inner = lampT.GetComponentsInChildren<Renderer>(false);
                 for (int i = 0; i < inner.Length; i++) {
                     var rr = inner[i];
                     if (rr == null || rr.GetType().Name.IndexOf("Particle", StringComparison.Ordinal) >= 0) continue;
-                    if (!have2) { b2 = rr.bounds; have2 = true; }
-                    else b2.Encapsulate(rr.bounds);
+                    if (!haveLamp) { lampBounds = rr.bounds; haveLamp = true; }
+                    else lampBounds.Encapsulate(rr.bounds);
                 }
-                if (have2) lampCenter = b2.center;
+                if (haveLamp) lampCenter = lampBounds.center;
             }
 
             // Only the lamp moves. The post stays where it was placed.

@@ -1517,10 +1517,10 @@ namespace UltimateQOL
             bool hot = false;
             Remaining.Clear();
             var inputs = FilterInputs(st, rules);
-            int taken2 = inputs.Count > 0 ? ContainerTransfer.TakeAccepted(Buffer, inputs, currentType, missing, out loaded, out hot) : 0;
-            if (taken2 <= 0) return Retry(st, now);
+            int taken = inputs.Count > 0 ? ContainerTransfer.TakeAccepted(Buffer, inputs, currentType, missing, out loaded, out hot) : 0;
+            if (taken <= 0) return Retry(st, now);
             var zdo = st.NView.GetZDO();
-            zdo.Set(ZDOVars.s_ammo, ammo + taken2, false);
+            zdo.Set(ZDOVars.s_ammo, ammo + taken, false);
             zdo.Set(ZDOVars.s_ammoType, loaded);
             // Refreshes the bolt shown on the turret.
             if (TurretVisual != null) TurretVisual.Invoke(t, null);

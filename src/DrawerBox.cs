@@ -450,10 +450,10 @@ namespace UltimateQOL
 			}
 
 			// The result is cached even when it is m itself, so later calls skip the scan.
-			Material r2 = new_ ?? m;
-			Steadied[m] = r2;
+			Material result = new_ ?? m;
+			Steadied[m] = result;
 			if (new_ != null) Plugin.Log("Item drawer look: the vertex movement of " + m.name + " is turned off for the drawers.");
-			return r2;
+			return result;
 		}
 
 		// A private copy that is neither shown nor saved with the scene.

@@ -932,12 +932,12 @@ namespace UltimateQOL
                 { minX = 0; minY = 0; maxX = 319; maxY = 319; }
 
             // The crop is a square around the drawn content with a 5 px margin per side. Example:
-            // content 254 x 204 gives side2 264 and step 264 / 128 = 2.06 source pixels per icon
+            // content 254 x 204 gives cropSide 264 and step 264 / 128 = 2.06 source pixels per icon
             // pixel.
-            float side2 = Mathf.Max(maxX - minX + 1, maxY - minY + 1) + 10f;
-            float left = (minX + maxX + 1) / 2f - side2 / 2f;
-            float topEdge = (minY + maxY + 1) / 2f - side2 / 2f;
-            float step = side2 / IconResolution;
+            float cropSide = Mathf.Max(maxX - minX + 1, maxY - minY + 1) + 10f;
+            float left = (minX + maxX + 1) / 2f - cropSide / 2f;
+            float topEdge = (minY + maxY + 1) / 2f - cropSide / 2f;
+            float step = cropSide / IconResolution;
             var output = new Color32[IconResolution * IconResolution];
 
             for (int y = 0; y < IconResolution; y++)

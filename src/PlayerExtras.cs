@@ -94,25 +94,25 @@ namespace UltimateQOL
                     {
                         float pct = Mathf.Clamp01((s - min) / Mathf.Max(0.0001f, max - min)) * 100f;
                         // Green while comfortable, amber once it is worth caring about, red when falling is close.
-                        string col2 = pct >= 50f ? "#7fe07f" : (pct >= 20f ? "#ffd060" : "#ff6050");
-                        _text = "<color=" + col2 + ">" + Translation.T("pf_stab_text", pct.ToString("0", System.Globalization.CultureInfo.InvariantCulture)) + "</color>";
+                        string color = pct >= 50f ? "#7fe07f" : (pct >= 20f ? "#ffd060" : "#ff6050");
+                        _text = "<color=" + color + ">" + Translation.T("pf_stab_text", pct.ToString("0", System.Globalization.CultureInfo.InvariantCulture)) + "</color>";
                         if (pct < 10f) _text += "  <color=#ff6050>" + Translation.T("pf_stab_fall") + "</color>";
                     }
                 }
             }
             if (string.IsNullOrEmpty(_text)) return;
-            float s2 = QolUi.Scale;
-            if (_style == null || Mathf.Abs(_scale - s2) > 0.01f)
+            float scale = QolUi.Scale;
+            if (_style == null || Mathf.Abs(_scale - scale) > 0.01f)
             {
-                _scale = s2;
+                _scale = scale;
                 _style = new GUIStyle(GUI.skin.label);
-                _style.fontSize = Mathf.RoundToInt(17f * s2);
+                _style.fontSize = Mathf.RoundToInt(17f * scale);
                 _style.alignment = TextAnchor.MiddleCenter;
                 _style.normal.textColor = Color.white;
                 _style.fontStyle = FontStyle.Bold;
                 _style.richText = true;
             }
-            TextFit.Label(new Rect(0f, Screen.height * 0.5f + 70f * s2, Screen.width, 28f * s2), _text, _style);
+            TextFit.Label(new Rect(0f, Screen.height * 0.5f + 70f * scale, Screen.width, 28f * scale), _text, _style);
         }
     }
 }

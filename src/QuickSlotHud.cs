@@ -292,13 +292,13 @@ namespace UltimateQOL
       if (go == null) return null;
       UiClone.DarkenCell(tmpl, go, CellParts, new Color(0f, 0f, 0f, 0.5f), null);
       string[] keep = new string[] { "queued", "selected", AmmoName };
-      Transform dur0 = go.transform.Find("durability");
-      if (dur0 != null)
+      Transform durability = go.transform.Find("durability");
+      if (durability != null)
       {
-        Behaviour gui = dur0.GetComponent("GuiBar") as Behaviour;
+        Behaviour gui = durability.GetComponent("GuiBar") as Behaviour;
         if (gui != null) gui.enabled = true;
         // GuiBar is enabled but its object stays hidden until Durability() decides to show it.
-        dur0.gameObject.SetActive(false);
+        durability.gameObject.SetActive(false);
       }
       // These parts are copied from the template and must start hidden on the clone.
       for (int k = 0; k < keep.Length; k++)

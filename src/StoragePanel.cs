@@ -256,9 +256,9 @@ namespace UltimateQOL
                         try { icon = it.GetIcon(); } catch { }
                         Icons[raw] = icon;
                     }
-                    InChest.TryGetValue(raw, out int in1);
+                    InChest.TryGetValue(raw, out int counted);
                     // A stack reported as 0 or less still counts as one item.
-                    InChest[raw] = in1 + Mathf.Max(1, it.m_stack);
+                    InChest[raw] = counted + Mathf.Max(1, it.m_stack);
                 }
 
                 foreach (KeyValuePair<string, int> kv in InChest)
@@ -937,12 +937,12 @@ namespace UltimateQOL
                 }
 
                 // The item parts are looked up — by name — once per cell and kept.
-                Transform[] parts2 = CellParts[i];
-                if (parts2 == null)
+                Transform[] cellParts = CellParts[i];
+                if (cellParts == null)
                 {
-                    parts2 = new Transform[parts.Length];
-                    for (int t = 0; t < parts.Length; t++) parts2[t] = go.transform.Find(parts[t]);
-                    CellParts[i] = parts2;
+                    cellParts = new Transform[parts.Length];
+                    for (int t = 0; t < parts.Length; t++) cellParts[t] = go.transform.Find(parts[t]);
+                    CellParts[i] = cellParts;
                 }
 
                 int at = (_scrollRow + i / _cols) * _cols + i % _cols;
@@ -951,7 +951,7 @@ namespace UltimateQOL
 
                 for (int t = 0; t < parts.Length; t++)
                 {
-                    Transform part = parts2[t];
+                    Transform part = cellParts[t];
                     if (part == null) continue;
 
                     // The icon shows only for a filled cell with a sprite, the amount for any
