@@ -74,8 +74,7 @@ namespace UltimateQOL
             StationState st = AutomationSystem.Get(__instance);
             if (st == null || !st.Def.Enabled.Value || st.Def.StoreOutput == null || !st.Def.StoreOutput.Value) return true;
             if (st.NView == null || !st.NView.IsValid() || !st.NView.IsOwner()) return true;
-            var cfg = AutomationSystem.Rules(st);
-            if (cfg.Off) return true;
+            if (AutomationSystem.Rules(st).Off) return true;
 
             try
             {

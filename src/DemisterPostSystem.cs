@@ -242,8 +242,7 @@ namespace UltimateQOL {
             }
 
             // Only the lamp moves. The post stays where it was placed.
-            Vector3 shift = topCenter - lampCenter;
-            lampT.position += shift;
+            lampT.position += topCenter - lampCenter;
         }
 
         static void EnsureIcon(Piece piece) {

@@ -12,8 +12,7 @@ internal static class DepositFeedback
     /// </summary>
     internal const string RpcName = "Cynotix.UQ.DepositFx";
     /// <summary>
-    /// Seconds a list or pulse stays up. UnloadList and DepositPulse repeat 3.64f as a literal, so
-    /// change all three together.
+    /// Seconds a list or pulse stays up, for UnloadList and DepositPulse as well.
     /// </summary>
     internal const float Duration = 3.64f;
     static readonly List<string> OutNames = new(8), InNames = new(8);
@@ -262,7 +261,7 @@ internal sealed class UnloadList : MonoBehaviour
         int i = _names.IndexOf(item);
         if (i < 0) { _names.Add(item); _counts.Add(amount); _lines.Add(null); }
         else { _counts[i] += amount; _lines[i] = null; }
-        _end = now + 3.64f;
+        _end = now + DepositFeedback.Duration;
         enabled = true;
     }
 
@@ -337,7 +336,7 @@ internal sealed class DepositPulse : MonoBehaviour
         float now = Time.unscaledTime;
         // A deposit during a running pulse extends it without restarting the fade-in.
         if (_end <= now) _start = now;
-        _end = now + 3.64f;
+        _end = now + DepositFeedback.Duration;
         enabled = true;
     }
 

@@ -1509,7 +1509,7 @@ namespace UltimateQOL
             // actually taken.
             string currentType = ammo > 0 ? t.GetAmmoType() : null;
             // For example, a request of 50 and a capacity of 40 with 3 loaded gives 37.
-            int missing = Mathf.Min(req, (int)t.m_maxAmmo) - ammo;
+            int missing = Mathf.Min(req, t.m_maxAmmo) - ammo;
             if (missing <= 0) return MaxDelay;
             // Only a matching type is good once the turret already holds some, so the ammo
             // taken is recorded against what is really loaded.

@@ -1003,8 +1003,8 @@ namespace UltimateQOL
             if (src == null)
                 return;
             // While the layout is applied, copies take the panel's original scale times the layout factor.
-            Vector3 s = _applied && src == (Transform)_origA ? _scaleA
-                : (_applied && src == (Transform)_origW ? _scaleW : src.localScale);
+            Vector3 s = _applied && src == _origA ? _scaleA
+                : (_applied && src == _origW ? _scaleW : src.localScale);
             // While the layout is applied, the live panel's scale already holds the factor. The
             // saved original is used instead so the copy is not shrunk twice.
             Vector3 want = _layOk && _applied ? s * _layK : s;

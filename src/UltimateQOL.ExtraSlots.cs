@@ -782,8 +782,7 @@ namespace UltimateQOL
             // takes the grid cell, and the occupant is equipped if it went into an equipment cell.
             if (tin == own && InGrid(own, occupant.m_gridPos) && SlotActive(srcIdx) && Allows(srcIdx, occupant))
             {
-                Vector2i srcPos = item.m_gridPos;
-                occupant.m_gridPos = srcPos;
+                occupant.m_gridPos = item.m_gridPos;
                 SetTag(occupant, srcIdx);
                 ClearTag(item);
                 item.m_gridPos = pos;
@@ -1335,8 +1334,7 @@ namespace UltimateQOL
 
             for (int j = 0; j < Shown.Count; j++)
             {
-                int sl = Shown[j];
-                Cells[sl] = new Rect(px + padX + (Pos[j] % GridCols) * (cell + gap),
+                Cells[Shown[j]] = new Rect(px + padX + (Pos[j] % GridCols) * (cell + gap),
                     RowY[Pos[j] / GridCols] + py, cell, cell);
             }
             _panelValid = true;
@@ -1547,8 +1545,7 @@ namespace UltimateQOL
             string detail = "";
             try { detail = GameAccess.Localize(it.GetTooltip(-1)) ?? ""; }
             catch { detail = it.m_shared.m_description != null ? GameAccess.Localize(it.m_shared.m_description) : ""; }
-            string raw = GameAccess.Localize(it.m_shared.m_name);
-            _tipText = "<b><color=#FFC34D>" + raw + "</color></b>"
+            _tipText = "<b><color=#FFC34D>" + GameAccess.Localize(it.m_shared.m_name) + "</color></b>"
                 + (detail.Trim().Length > 0 ? "\n" + detail.Trim() : "");
             return _tipText;
         }
@@ -1839,8 +1836,7 @@ namespace UltimateQOL
                     GameAccess.Center(Translation.T("es_wrong", SlotName(srcIdx)));
                     return;
                 }
-                Vector2i back = item.m_gridPos;
-                occupant.m_gridPos = back;
+                occupant.m_gridPos = item.m_gridPos;
                 if (fromSlot) SetTag(occupant, srcIdx); else ClearTag(occupant);
                 item.m_gridPos = pos;
                 SetTag(item, idx);
