@@ -359,7 +359,7 @@ namespace UltimateQOL
                         nt.m_fedDuration = t.m_fedDuration; nt.m_tamingTime = t.m_tamingTime;
                     }
                 }
-                if (ai != null && useFoodsLoaded(useTameable, useFoods))
+                if (ai != null && CanUseFoods(useTameable, useFoods))
                 {
                     System.Collections.Generic.List<Character> all = Character.GetAllCharacters();
                     for (int i = 0; i < all.Count; i++)
@@ -517,7 +517,7 @@ namespace UltimateQOL
             return Mathf.Clamp(fed + 2f, 5f, CheckEvery);
         }
 
-        private static bool useFoodsLoaded(bool tameOk, System.Collections.Generic.List<ItemDrop> foods)
+        private static bool CanUseFoods(bool tameOk, System.Collections.Generic.List<ItemDrop> foods)
         {
             return tameOk && foods != null && foods.Count > 0;
         }

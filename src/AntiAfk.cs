@@ -320,8 +320,8 @@ namespace UltimateQOL
             QolUi.Label(new Rect(cx, y, cw, 30 * s), Translation.T("afk_title"), QolUi.Title); y += 34 * s;
             QolUi.Label(new Rect(cx, y, cw, 40 * s), Translation.T("afk_reason"), QolUi.Desc); y += 42 * s;
             // Rebuilt only when the scaled font size changes.
-            if (_code4 == null || _code4.fontSize != Mathf.RoundToInt(30f * s)) { _code4 = new GUIStyle(QolUi.Title) { fontSize = Mathf.RoundToInt(30f * s), alignment = TextAnchor.MiddleCenter }; }
-            QolUi.Label(new Rect(cx, y, cw * 0.45f, 40 * s), _code, _code4);
+            if (_codeStyle == null || _codeStyle.fontSize != Mathf.RoundToInt(30f * s)) { _codeStyle = new GUIStyle(QolUi.Title) { fontSize = Mathf.RoundToInt(30f * s), alignment = TextAnchor.MiddleCenter }; }
+            QolUi.Label(new Rect(cx, y, cw * 0.45f, 40 * s), _code, _codeStyle);
 
             // Enter submits while the field has focus.
             Event ev = Event.current;
@@ -362,7 +362,7 @@ namespace UltimateQOL
         private static int _infoLeft = -2, _infoLang = -1;
         private static readonly List<Player> Away = new List<Player>(4);
         private static string _tagText = "AFK";
-        private static GUIStyle _tag, _code4;
+        private static GUIStyle _tag, _codeStyle;
 
         private static void DrawTags()
         {

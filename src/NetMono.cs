@@ -185,15 +185,15 @@ namespace UltimateQOL
                         // Requirements that are skipped still move _gaveIndex past them. A later
                         // call therefore resumes after the last entry handled.
                         if (req == null || req.m_resItem == null || req.m_amount <= 0 || !req.m_recover) { _gaveIndex = i + 1; continue; }
-                        int left2 = req.m_amount;
-                        while (left2 > 0 && inv.AddItem(req.m_resItem.gameObject, 1)) left2--;
+                        int remaining = req.m_amount;
+                        while (remaining > 0 && inv.AddItem(req.m_resItem.gameObject, 1)) remaining--;
                         // Whatever the pack would not take is dropped as one stack. With m_amount
                         // 4 and room for only one, a single stack of 3 lands at the drop point.
-                        if (left2 > 0)
+                        if (remaining > 0)
                         {
                             var copy = req.m_resItem.m_itemData.Clone();
                             copy.m_dropPrefab = req.m_resItem.gameObject;
-                            copy.m_stack = left2;
+                            copy.m_stack = remaining;
                             FishingNet.Drop(copy, at);
                         }
                         _gaveIndex = i + 1;
@@ -521,7 +521,7 @@ namespace UltimateQOL
     }
 
     [HarmonyPatch(typeof(Inventory), nameof(Inventory.AddItem), typeof(ItemDrop.ItemData))]
-    internal static class NetAddPatch1
+    internal static class NetAddItemPatch
     {
         private static bool Prefix(Inventory __instance, object[] __args, ref bool __result)
         {
@@ -535,7 +535,7 @@ namespace UltimateQOL
         }
     }
     [HarmonyPatch(typeof(Inventory), nameof(Inventory.AddItem), typeof(ItemDrop.ItemData), typeof(Vector2i))]
-    internal static class NetAddPatch2
+    internal static class NetAddItemAtPatch
     {
         private static bool Prefix(Inventory __instance, object[] __args, ref bool __result)
         {
@@ -549,7 +549,7 @@ namespace UltimateQOL
         }
     }
     [HarmonyPatch(typeof(Inventory), nameof(Inventory.AddItem), typeof(ItemDrop.ItemData), typeof(int), typeof(int), typeof(int), typeof(bool))]
-    internal static class NetAddPatch3
+    internal static class NetAddAmountPatch
     {
         private static bool Prefix(Inventory __instance, object[] __args, ref bool __result)
         {
@@ -563,7 +563,7 @@ namespace UltimateQOL
         }
     }
     [HarmonyPatch(typeof(Inventory), nameof(Inventory.MoveItemToThis), typeof(Inventory), typeof(ItemDrop.ItemData), typeof(int), typeof(int), typeof(int))]
-    internal static class NetMovePatch1
+    internal static class NetMoveAmountPatch
     {
         private static bool Prefix(Inventory __instance, object[] __args, ref bool __result)
         {
@@ -580,7 +580,7 @@ namespace UltimateQOL
     }
 
     [HarmonyPatch(typeof(Inventory), nameof(Inventory.MoveItemToThis), typeof(Inventory), typeof(ItemDrop.ItemData))]
-    internal static class NetMovePatch2
+    internal static class NetMoveWholePatch
     {
         private static bool Prefix(Inventory __instance, object[] __args)
         {

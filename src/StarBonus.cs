@@ -246,7 +246,7 @@ namespace UltimateQOL
             Rect view, uv;
             if (minimap == null || !WardMap.MapView(out view, out uv)) return;
             // The chip and the ring labels only show on the large map.
-            bool minimap8 = minimap.m_mode == Minimap.MapMode.Large;
+            bool largeMap = minimap.m_mode == Minimap.MapMode.Large;
 
             float sc = QolUi.Scale;
             if (_ringStyle == null || Mathf.Abs(sc - _styleScale) > 0.01f)
@@ -261,7 +261,7 @@ namespace UltimateQOL
                 _chipStyle = new GUIStyle(_ringStyle) { fontSize = Mathf.RoundToInt(13f * sc) };
             }
 
-            if (minimap8)
+            if (largeMap)
             {
                 if (_chipOn == null || _chipLang != Translation.Version)
                 { _chipLang = Translation.Version; _chipOn = Translation.T("ds_map_hide"); _chipOff = Translation.T("ds_map_show"); }
@@ -292,7 +292,7 @@ namespace UltimateQOL
             var full = GUI.color;
             GUI.color = Color.white;
 
-            if (minimap8)
+            if (largeMap)
             {
                 QolUi.Fill(_chip, new Color(0f, 0f, 0f, 0.55f));
                 _chipStyle.normal.textColor = Hidden ? new Color(0.75f, 0.75f, 0.75f, 1f) : new Color(1f, 0.86f, 0.35f, 1f);
@@ -324,7 +324,7 @@ namespace UltimateQOL
             float far = Mathf.Max(Mathf.Abs(cx), Mathf.Abs(cx - view.width));
             float farY = Mathf.Max(Mathf.Abs(cy), Mathf.Abs(cy - view.height));
             float far2 = Mathf.Sqrt(far * far + farY * farY);
-            float grace = minimap8 ? Mathf.Max(1.5f, 2f * sc) : 1.5f;
+            float grace = largeMap ? Mathf.Max(1.5f, 2f * sc) : 1.5f;
 
             GUI.BeginGroup(view);
             try
@@ -346,7 +346,7 @@ namespace UltimateQOL
                     // The label, on the side of the ring towards the view's centre;
                     // left out when the rings are too close together or the spot
                     // is near the view's edge.
-                    if (!minimap8) continue;
+                    if (!largeMap) continue;
                     // Labels are skipped when rings are under 60 scaled pixels apart on screen.
                     if (width / px * vh < 60f * sc) continue;
                     float dx = view.width * 0.5f - cx, dy = view.height * 0.5f - cy;
