@@ -350,8 +350,7 @@ namespace UltimateQOL
                 _infoLeft = left; _infoWrong = _wrongShown; _infoLang = Translation.Version;
                 _info = (_wrongShown ? Translation.T("afk_wrong") + "  " : Translation.T("afk_type_code") + "  ") + (kick ? Translation.T("afk_kick_in", left) : Translation.T("afk_locked"));
             }
-            string info = _info;
-            QolUi.Label(new Rect(cx, y, cw, 36 * s), info, QolUi.Meta);
+            QolUi.Label(new Rect(cx, y, cw, 36 * s), _info, QolUi.Meta);
             y += 40f * s;
             if (QolUi.Button(new Rect(r.xMax - pad - 140 * s, y, 140 * s, 32 * s), Translation.T("afk_confirm"), 1, true))
                 Submit();

@@ -381,7 +381,7 @@ namespace UltimateQOL
                         for (int i = 0; i < attacks.Count; i++)
                         {
                             int pct;
-                            if (!e.Attacks.TryGetValue(((UnityEngine.Object)attacks[i].gameObject).name, out pct)) continue;
+                            if (!e.Attacks.TryGetValue(attacks[i].gameObject.name, out pct)) continue;
                             ItemDrop.ItemData.SharedData sh = attacks[i].m_itemData.m_shared;
                             // The first recorded damage is the game's own, whichever creature changed
                             // the shared attack first.

@@ -17,8 +17,8 @@ namespace UltimateQOL
 
         private static double _t0;
         private static int _d0;
-        private static double _len = 1800.0;
-        private static double _half = 0.15;
+        private static double _len = VanillaLength;
+        private static double _half = VanillaNightHalf;
         private static string _raw;
         private static long _vanillaDayLength = -1L;
 

@@ -95,7 +95,7 @@ namespace UltimateQOL
         {
             // Without the field no item is ever returned, so the cultivator is never recognised
             // and grid mode never starts.
-            return (p != null && RightItemRef != null) ? RightItemRef((Humanoid)p) : null;
+            return (p != null && RightItemRef != null) ? RightItemRef(p) : null;
         }
 
         private static ZNetView PickView(Pickable pk)

@@ -146,7 +146,7 @@ namespace UltimateQOL
             // Cleared before the replayed save, so a job is saved at most once.
             _job = null;
             Game game = Game.instance;
-            if (game == null || (UnityEngine.Object)game != job.Game ||
+            if (game == null || game != job.Game ||
                 !ReferenceEquals(game.GetPlayerProfile(), job.Profile))
                 return; // left the world while it ran; nothing to save
             if (job.Error != null)

@@ -66,7 +66,7 @@ namespace UltimateQOL
         {
             // This is done in long so a large per-ring setting cannot overflow before the clamp.
             // With base 1, 1 per ring and ring 3, the cap is 4 stars.
-            long v = (long)Val(Cfg.DcBase, 1) + (long)Mathf.Max(0, ring) * Val(Cfg.DcPerRing, 1);
+            long v = Val(Cfg.DcBase, 1) + (long)Mathf.Max(0, ring) * Val(Cfg.DcPerRing, 1);
             return (int)System.Math.Max(0, System.Math.Min(10, v));
         }
 
@@ -195,8 +195,7 @@ namespace UltimateQOL
             {
                 if (!_chipShown) return false;
                 var m = ZInput.pointerPosition;
-                var g = new Vector2(m.x, Screen.height - m.y);
-                return _chip.Contains(g);
+                return _chip.Contains(new Vector2(m.x, Screen.height - m.y));
             }
         }
 

@@ -361,8 +361,7 @@ namespace UltimateQOL
             try
             {
                 string key = pkg.ReadString();
-                int wait = pkg.ReadInt();
-                Show(key, wait);
+                Show(key, pkg.ReadInt());
             }
             catch { }
         }
