@@ -89,23 +89,23 @@ namespace UltimateQOL
             {
                 // === Boss state ===
                 // stars = level - 1
-                var plat = new List<string>(4);
+                var bossLines = new List<string>(4);
                 // Level 1 is an unstarred boss. A null boss or a level below 1 gives zero stars.
                 int stars = boss != null ? Mathf.Max(0, boss.GetLevel() - 1) : 0;
-                if (stars > 0) { plat.Add("bd_stars=" + stars.ToString(CultureInfo.InvariantCulture)); _harder++; }
-                var bst = CreatureInfusions.Get(boss);
-                int btr = CreatureInfusions.ActiveTrait(bst);
-                int bel = CreatureInfusions.ActiveElement(bst);
+                if (stars > 0) { bossLines.Add("bd_stars=" + stars.ToString(CultureInfo.InvariantCulture)); _harder++; }
+                var infused = CreatureInfusions.Get(boss);
+                int trait = CreatureInfusions.ActiveTrait(infused);
+                int element = CreatureInfusions.ActiveElement(infused);
                 // Tokens go into the canonical stats the same way on both sides (their
                 // display name is local to the client), so the comparison key matches.
-                if (btr != 0) { plat.Add("bd_trait=@ci_tag_t" + btr.ToString(CultureInfo.InvariantCulture)); _harder++; }
-                if (bel != 0) { plat.Add("bd_infusion=@ci_tag_e" + bel.ToString(CultureInfo.InvariantCulture)); _harder++; }
+                if (trait != 0) { bossLines.Add("bd_trait=@ci_tag_t" + trait.ToString(CultureInfo.InvariantCulture)); _harder++; }
+                if (element != 0) { bossLines.Add("bd_infusion=@ci_tag_e" + element.ToString(CultureInfo.InvariantCulture)); _harder++; }
                 // A section header is written only when its section has entries, so Lines never
                 // shows an empty heading.
-                if (plat.Count > 0)
+                if (bossLines.Count > 0)
                 {
                     parts.Add("#bd_h_boss");
-                    parts.AddRange(plat);
+                    parts.AddRange(bossLines);
                 }
 
                 // === Tuning modifiers ===

@@ -371,12 +371,12 @@ namespace UltimateQOL {
         // On the right side the accent bar is at the right edge, so the amount moves in by its 3
         // unit width.
         Rect amtRect = new Rect(r.xMax - pad - amtW - (right ? 3f * s : 0f), r.y, amtW, h);
-        string s2 = l.Text;
+        string text = l.Text;
         GUIStyle gs = _name;
         // Text and style are passed as copies, so whatever the fit substitutes applies to this row
         // only.
-        TextFit.Fit(nameRect, ref s2, ref gs);
-        Shadowed(nameRect, s2, gs, alpha);
+        TextFit.Fit(nameRect, ref text, ref gs);
+        Shadowed(nameRect, text, gs, alpha);
         if (l.Notice) {
           // The shared style takes the accent only for this label. It is restored so item amounts
           // stay gold.

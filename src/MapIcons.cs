@@ -206,15 +206,15 @@ namespace UltimateQOL
                     else if (name.StartsWith("Hildir", StringComparison.Ordinal)) k = Hildir;
                     // Negative values cannot index the array: skip them
                     // (they classify as Others below).
-                    int idx0 = Convert.ToInt32(v);
+                    int value = Convert.ToInt32(v);
                     // Any number of names, for example every name starting with "Icon", may map to
                     // the same kind.
-                    if (idx0 >= 0) _byType[idx0] = k;
+                    if (value >= 0) _byType[value] = k;
                 }
             }
-            int i2 = (int)t;
-            if (i2 < 0 || i2 >= _byType.Length) return Others;
-            return _byType[i2];
+            int index = (int)t;
+            if (index < 0 || index >= _byType.Length) return Others;
+            return _byType[index];
         }
 
         private static int KindOf(Minimap.PinData pin)

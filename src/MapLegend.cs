@@ -672,11 +672,11 @@ namespace UltimateQOL
 
             // Draws `first` rows starting at _scroll. The clamp on _scroll keeps the last index at
             // or below Rows.Count - 1.
-            for (var s2 = 0; s2 < first; s2++)
+            for (var slot = 0; slot < first; slot++)
             {
-                var idx = s2 + _scroll;
+                var idx = slot + _scroll;
                 var row = Rows[idx];
-                var r = new Rect(x + pad, top + s2 * rowH, width - pad * 2f, rowH);
+                var r = new Rect(x + pad, top + slot * rowH, width - pad * 2f, rowH);
                 var hover = r.Contains(ev.mousePosition);
                 if (hover) QolUi.Fill(r, new Color(1f, 1f, 1f, 0.07f));
                 var click = ev.type == EventType.MouseDown && ev.button == 0 && hover;

@@ -835,19 +835,19 @@ namespace UltimateQOL
 
         private static bool Near(ZNetPeer peer, bool local, Vector3 pos)
         {
-            Vector3 ref_;
+            Vector3 reference;
             if (local)
             {
                 // With no local player, the host is treated as near.
                 if (Player.m_localPlayer == null) return true;
-                ref_ = Player.m_localPlayer.transform.position;
+                reference = Player.m_localPlayer.transform.position;
             }
             else
             {
                 if (peer == null) return false;
-                ref_ = peer.m_refPos;
+                reference = peer.m_refPos;
             }
-            return (ref_ - pos).sqrMagnitude <= MaxUseDistance * MaxUseDistance;
+            return (reference - pos).sqrMagnitude <= MaxUseDistance * MaxUseDistance;
         }
 
         private static void ServerSetTarget(ZDOMan man, long sender, ZNetPeer peer, bool local, ZDOID src, ZDOID dst)

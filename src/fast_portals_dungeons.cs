@@ -246,7 +246,7 @@ namespace UltimateQOL
             Ref<Vector3>("m_teleportTargetPos");
         private static readonly FieldInfo View =
             AccessTools.Field(typeof(Character), "m_nview");
-        private static readonly FieldInfo Temp =
+        private static readonly FieldInfo CurrentObjects =
             AccessTools.Field(typeof(ZNetScene), "m_tempCurrentObjects");
 
         /// <summary>
@@ -332,8 +332,8 @@ namespace UltimateQOL
 
                 // If the field is missing, count is always 0, and only area readiness and time
                 // decide the end.
-                int count = Temp != null
-                    ? ((List<ZDO>)Temp.GetValue(ZNetScene.instance)).Count : 0;
+                int count = CurrentObjects != null
+                    ? ((List<ZDO>)CurrentObjects.GetValue(ZNetScene.instance)).Count : 0;
                 // Counts of 40 and then 40 across 0.5 s end the wait. Any change restarts the 0.5
                 // s.
                 if (count != FastPortalState.LastCount)
