@@ -161,8 +161,7 @@ namespace UltimateQOL
                 Player p = players[i];
                 if (p != null && p.transform.position.y >= SkyY && Within(pos, p.transform.position, radius)) return true;
             }
-            Scene scene = SceneManager.GetActiveScene();
-            foreach (GameObject obj in scene.GetRootGameObjects())
+            foreach (GameObject obj in SceneManager.GetActiveScene().GetRootGameObjects())
             {
                 if (obj == null || obj.transform.position.y < SkyY || !Within(pos, obj.transform.position, radius)) continue;
                 if (obj.GetComponent<TombStone>() != null) return true;
@@ -321,8 +320,7 @@ namespace UltimateQOL
         private static void Clear(DungeonGenerator dg, float radius)
         {
             Vector3 pos = dg.transform.position;
-            Scene scene = SceneManager.GetActiveScene();
-            foreach (GameObject obj in scene.GetRootGameObjects())
+            foreach (GameObject obj in SceneManager.GetActiveScene().GetRootGameObjects())
             {
                 if (obj == null || obj.transform.position.y < SkyY || !Within(pos, obj.transform.position, radius)) continue;
                 if (obj.GetComponent<DungeonGenerator>() != null) continue;      // this instance / others sharing the footprint
@@ -419,8 +417,7 @@ namespace UltimateQOL
             if (player == null) return;
             Vector3 pos = _dg.transform.position;
             float dx = player.transform.position.x - pos.x, dz = player.transform.position.z - pos.z;
-            // This is the same 120 as DungeonReset.NearRange.
-            if (dx * dx + dz * dz > 120f * 120f) { _next = now + 15f; return; }      // far away: just keep an eye open
+            if (dx * dx + dz * dz > DungeonReset.NearRange * DungeonReset.NearRange) { _next = now + 15f; return; }      // far away: just keep an eye open
 
             // Wait until the location is actually around us.
             if (ZNetScene.instance == null || !ZNetScene.instance.IsAreaReady(pos)) return;

@@ -528,7 +528,7 @@ namespace UltimateQOL
             if (!MapIcons.On) return;
             MapIcons.Tally(Minimap.instance);
             var iconStarted = false;
-            for (var k = 0; k < 17; k++)
+            for (var k = 0; k < MapIcons.Count; k++)
             {
                 // A hidden icon kind stays listed even with no icons, so it can be turned back on.
                 var shown = MapIcons.Counts[k] > 0 || !MapIcons.IsShown(k);
@@ -674,8 +674,7 @@ namespace UltimateQOL
             // or below Rows.Count - 1.
             for (var slot = 0; slot < first; slot++)
             {
-                var idx = slot + _scroll;
-                var row = Rows[idx];
+                var row = Rows[slot + _scroll];
                 var r = new Rect(x + pad, top + slot * rowH, width - pad * 2f, rowH);
                 var hover = r.Contains(ev.mousePosition);
                 if (hover) QolUi.Fill(r, new Color(1f, 1f, 1f, 0.07f));

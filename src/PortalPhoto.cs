@@ -985,8 +985,7 @@ internal static class PortalPhoto
         _encode = ic.GetMethod("EncodeToJPG", BindingFlags.Public | BindingFlags.Static, null, new[] { typeof(Texture2D), typeof(int) }, null);
         try
         {
-            Type fmt = typeof(GraphicsFormat);
-            _encodeArray = ic.GetMethod("EncodeArrayToJPG", BindingFlags.Public | BindingFlags.Static, null, new[] { typeof(Array), fmt, typeof(uint), typeof(uint), typeof(uint), typeof(int) }, null);
+            _encodeArray = ic.GetMethod("EncodeArrayToJPG", BindingFlags.Public | BindingFlags.Static, null, new[] { typeof(Array), typeof(GraphicsFormat), typeof(uint), typeof(uint), typeof(uint), typeof(int) }, null);
         }
         catch { _encodeArray = null; }
         _decode = ic.GetMethod("LoadImage", BindingFlags.Public | BindingFlags.Static, null, new[] { typeof(Texture2D), typeof(byte[]), typeof(bool) }, null);

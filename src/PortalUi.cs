@@ -761,12 +761,12 @@ namespace UltimateQOL
                 if (!PortalSystem.Reg.TryGetValue(_editId, out PortalInfo p)) return;
                 // Portal names are cut to 40 characters and group names to 32. An unchanged name
                 // sends no request.
-                string name = PortalSystem.Clean(_editText, 40);
+                string name = PortalSystem.Clean(_editText, PortalSystem.MaxName);
                 if (!String.Equals(name, p.Name, StringComparison.Ordinal)) PortalSystem.RequestOrgRename(p.Id, name);
             }
             else if (kind == EditGroup)
             {
-                string name = PortalSystem.Clean(_editText, 32);
+                string name = PortalSystem.Clean(_editText, PortalSystem.MaxGroup);
                 if (String.Equals(name, _editGroup, StringComparison.Ordinal)) return;
                 int idx = NewGroups.IndexOf(_editGroup);
                 if (idx >= 0)
@@ -783,7 +783,7 @@ namespace UltimateQOL
             }
             else if (kind == EditNewGroup)
             {
-                string name = PortalSystem.Clean(_editText, 32);
+                string name = PortalSystem.Clean(_editText, PortalSystem.MaxGroup);
                 if (name.Length == 0) return;
                 // Entering a name that already exists only unfolds that group and creates nothing.
                 if (GroupExists(name) || NewGroups.Contains(name))
@@ -1149,7 +1149,7 @@ namespace UltimateQOL
                 case ActEditGroup: StartEdit(EditGroup, ZDOID.None, pending.Group, pending.Group); break;
                 // Editing starts from the cleaned name, so saving an untouched field sends
                 // nothing.
-                case ActEditPortal: StartEdit(EditPortal, pending.P.Id, "", PortalSystem.Clean(pending.P.Name, 40)); break;
+                case ActEditPortal: StartEdit(EditPortal, pending.P.Id, "", PortalSystem.Clean(pending.P.Name, PortalSystem.MaxName)); break;
                 // pending.Group and pending.Pos come from the row as it was drawn this frame.
                 case ActPortalUp: PortalSystem.RequestPlace(pending.P.Id, pending.Group, pending.Pos - 1); break;
                 case ActPortalDown: PortalSystem.RequestPlace(pending.P.Id, pending.Group, pending.Pos + 1); break;
