@@ -690,8 +690,8 @@ namespace UltimateQOL
             {
                 // A sanctuary is checked first; a bench is checked only when the position is not
                 // in one.
-                bool yurt = remote ? WardSystem.SanctuaryInWorldData(pos) : WardSystem.InSanctuary(pos);
-                if (yurt) return null;
+                bool inSanctuary = remote ? WardSystem.SanctuaryInWorldData(pos) : WardSystem.InSanctuary(pos);
+                if (inSanctuary) return null;
             }
             if (BenchMode)
                 return (remote ? BenchInWorldData(pos) : BenchNear(pos)) ? null : "bc_why_bench";

@@ -266,7 +266,7 @@ internal static class SignEditor
         y += row + gap;
         // The text tab shows white while no text colour is set; HasColor stays false until a
         // swatch or slider sets a colour.
-        Color cur2 = _colorTab == 0 ? (_look.HasColor ? _look.TextColor : Color.white)
+        Color curColor = _colorTab == 0 ? (_look.HasColor ? _look.TextColor : Color.white)
             : _colorTab == 1 ? _look.OutlineColor : _look.GlowColor;
         {
             float sw = (iw - gap * (Swatches.Length - 1)) / Swatches.Length;
@@ -277,15 +277,15 @@ internal static class SignEditor
                 QolUi.Frame(r);
                 if (GUI.Button(r, GUIContent.none, GUIStyle.none))
                 {
-                    cur2 = Swatches[i];
-                    changed |= SetColor(cur2);
+                    curColor = Swatches[i];
+                    changed |= SetColor(curColor);
                 }
             }
         }
         y += row + gap;
-        float cr = cur2.r;
-        float cg = cur2.g;
-        float cb = cur2.b;
+        float cr = curColor.r;
+        float cg = curColor.g;
+        float cb = curColor.b;
         float sliders = y;
         // The non-short-circuit | draws and reads all three sliders every frame. With || a change
         // on R would skip drawing G and B for that frame.
@@ -296,7 +296,7 @@ internal static class SignEditor
             changed |= SetColor(new Color(cr, cg, cb, 1f));
         }
         Rect cell = new Rect(x + iw - 60f * s, sliders, 60f * s, y - sliders - 6f * s);
-        QolUi.Fill(cell, cur2);
+        QolUi.Fill(cell, curColor);
         QolUi.Frame(cell);
 
         if (SignStyles.AllowHidden)

@@ -236,21 +236,21 @@ namespace UltimateQOL
                     return;
                 ZDOID id = pkg.ReadZDOID();
                 bool on = pkg.ReadBool();
-                bool isp = pkg.ReadBool();
-                long owner = pkg.ReadLong();
-                float seconds = pkg.ReadSingle();
-                float maxSeconds = pkg.ReadSingle();
-                bool infinite = pkg.ReadBool();
-                int level = pkg.ReadInt();
-                bool connected = pkg.ReadBool();
-                string token = pkg.ReadString();
+                bool paused = pkg.ReadBool();
+                long endMs = pkg.ReadLong();
+                float left = pkg.ReadSingle();
+                float rate = pkg.ReadSingle();
+                bool spawners = pkg.ReadBool();
+                int ok = pkg.ReadInt();
+                bool cap = pkg.ReadBool();
+                string name = pkg.ReadString();
 
                 ZDO zdo = ZDOMan.instance != null ? ZDOMan.instance.GetZDO(id) : null;
                 // Only the current owner of the object writes the state. The prefab check ensures
                 // the id really names one of these stones.
                 if (zdo == null || !zdo.IsOwner() || zdo.GetPrefab() != UStone.PrefabHash)
                     return;
-                UStone.Write(zdo, on, isp, owner, seconds, maxSeconds, infinite, level, connected, token);
+                UStone.Write(zdo, on, paused, endMs, left, rate, spawners, ok, cap, name);
             }
             catch (Exception ex)
             {

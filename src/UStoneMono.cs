@@ -474,12 +474,12 @@ namespace UltimateQOL
 
             // The idle glow swings between 0.09 and 0.23 times the ink while burning, and is 0
             // otherwise.
-            float g0 = burning ? (0.16f + 0.07f * Mathf.Sin(now * 1.7f)) * ink : 0f;
-            float total = g0 + hit * ink;
+            float idle = burning ? (0.16f + 0.07f * Mathf.Sin(now * 1.7f)) * ink : 0f;
+            float total = idle + hit * ink;
             if (Mathf.Abs(total - _glowShown) < 0.002f) return;
             _glowShown = total;
-            RuneGlow(_stoneGlow, g0, hit * ink);
-            RuneGlow(_stepGlow, g0 * 0.6f, hit * ink * 0.8f);
+            RuneGlow(_stoneGlow, idle, hit * ink);
+            RuneGlow(_stepGlow, idle * 0.6f, hit * ink * 0.8f);
         }
 
         private void RuneGlow(Renderer r, float idle, float hit)
@@ -703,17 +703,17 @@ namespace UltimateQOL
             // Sideways jitter is up to 12% of the bolt length, shaped by sin so both ends of the 9
             // points stay fixed.
             float wild = span.magnitude * 0.12f;
-            for (int t2 = 0; t2 < 9; t2++)
+            for (int i = 0; i < 9; i++)
             {
-                float f = t2 / 8f;
+                float f = i / 8f;
                 Vector3 p = from + span * f;
-                if (t2 > 0 && t2 < 8)
+                if (i > 0 && i < 8)
                 {
                     float w = wild * Mathf.Sin(f * Mathf.PI);
                     p += sideways * (UnityEngine.Random.Range(-1f, 1f) * w)
                        + beside  * (UnityEngine.Random.Range(-1f, 1f) * w);
                 }
-                _pts[t2] = p;
+                _pts[i] = p;
             }
             for (int i = 0; i < 4; i++)
             {

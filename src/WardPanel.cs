@@ -554,10 +554,10 @@ namespace UltimateQOL
             y += viewportH + gap;
 
             // the way back out, and what the last press did
-            float closeW2 = 110f * scale;
+            float footerCloseW = 110f * scale;
             if (_message != null && Time.unscaledTime < _messageUntil)
-                QolUi.Label(new Rect(x, y, iw - closeW2 - 10f * scale, footerH), _message, _footer);
-            if (QolUi.Button(new Rect(x + iw - closeW2, y, closeW2, footerH), Translation.T("close"), 1, true)) { Close(); return; }
+                QolUi.Label(new Rect(x, y, iw - footerCloseW - 10f * scale, footerH), _message, _footer);
+            if (QolUi.Button(new Rect(x + iw - footerCloseW, y, footerCloseW, footerH), Translation.T("close"), 1, true)) { Close(); return; }
         }
 
         private static void Card(Rect r, string title)

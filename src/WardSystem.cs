@@ -403,7 +403,7 @@ namespace UltimateQOL
                 if (LastOp.Count > 256) LastOp.Clear();
                 LastOp[sender] = now;
                 if (pkg.ReadInt() != Proto) return;
-                ZDOID prefab = pkg.ReadZDOID();
+                ZDOID wardId = pkg.ReadZDOID();
                 int op = pkg.ReadInt();
                 ZPackage args = pkg.ReadPackage();
 
@@ -413,7 +413,7 @@ namespace UltimateQOL
                 if (!ServerAuth.Sender(sender, out pos, out sid) || sid == 0L) return;
                 // The host's own requests count as admin.
                 bool isAdmin = sender == ZNet.GetUID() || ConfigSync.IsPeerAdmin(znet.GetPeer(sender));
-                var zdo = ZDOMan.instance.GetZDO(prefab);
+                var zdo = ZDOMan.instance.GetZDO(wardId);
                 if (zdo == null) return;
                 var fwd = new ZPackage();
                 fwd.Write(Proto);
@@ -444,7 +444,7 @@ namespace UltimateQOL
                 }
                 if (op == OpMap || zdo.GetBool(WardMap.MapHash, false)) WardMap.Changed();
                 if (ZRoutedRpc.instance != null)
-                    ZRoutedRpc.instance.InvokeRoutedRPC(owner, prefab, RpcOp, new object[] { fwd });
+                    ZRoutedRpc.instance.InvokeRoutedRPC(owner, wardId, RpcOp, new object[] { fwd });
             }
             catch (Exception e) { Plugin.Warn("Ward change request failed: " + e.Message); }
         }
