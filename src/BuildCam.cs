@@ -398,7 +398,7 @@ namespace UltimateQOL
             for (int i = 0; i < all.Count; i++)
             {
                 var c = all[i];
-                if (c == null || c == (Character)p || c.IsDead())
+                if (c == null || c == p || c.IsDead())
                     continue;
                 if ((c.transform.position - me).sqrMagnitude > r2)
                     continue;

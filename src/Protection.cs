@@ -94,7 +94,7 @@ namespace UltimateQOL
             if (hold || !ReferenceEquals(human, Player.m_localPlayer)) return false;
             if (WardSystem.LocalCanToggle(state))
             {
-                WardSystem.Send(state, 1);
+                WardSystem.Send(state, WardSystem.OpToggle);
                 __result = true;
             }
             else

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace UltimateQOL
 {
-    // --------------------------------------------------------- V5: sign looks
+    // --------------------------------------------------------- sign looks
     //
     // TextMesh Pro only, reached by reflection.  A sign whose widget is some
     // other text system is left alone.

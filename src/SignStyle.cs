@@ -162,7 +162,7 @@ namespace UltimateQOL {
             if (look.Glow > 0 && baseMat != null) MakeHalo(look, baseMat);
             _depth = Mathf.Clamp01(look.Depth / 100f);
             // Bit 16 of the look requests a hidden board, honoured only while hiding is allowed.
-            SetHidden(look.Has(16) && SignStyles.AllowHidden);
+            SetHidden(look.Has(SignLook.FHidden) && SignStyles.AllowHidden);
         }
         private void MakeHalo(SignLook look, Material baseMat) {
             try {

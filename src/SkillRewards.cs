@@ -113,7 +113,7 @@ internal static class SkillRewards
         float cached;
         if (Levels.TryGetValue((int)skill, out cached))
             return cached;
-        Skills skills = ((Character)p).GetSkills();
+        Skills skills = p.GetSkills();
         // A player without skills reads as level 0, and that 0 is cached like a real level.
         cached = skills != null ? skills.GetSkillLevel(skill) : 0f;
         Levels[(int)skill] = cached;
@@ -339,7 +339,7 @@ internal static class SkillRewards
         if (_fullSince < 0f || Event.current.type != EventType.Repaint)
             return;
         Player p = Player.m_localPlayer;
-        if (p == null || !((Character)p).IsDrawingBow() || Time.time - _fullSince < 1f)
+        if (p == null || !p.IsDrawingBow() || Time.time - _fullSince < 1f)
             return;
         float s = QolUi.Scale;
         if (_mark == null || _markScale != s)
@@ -717,9 +717,9 @@ internal static class SkillRewards
         }
 
         // Swimmer: still in the water restores stamina.
-        if (Has(Float, p) && ((Character)p).IsSwimming())
+        if (Has(Float, p) && p.IsSwimming())
         {
-            Vector3 v = ((Character)p).GetVelocity();
+            Vector3 v = p.GetVelocity();
             v.y = 0f;
             // 0.49 is 0.7², so the player has to drift under 0.7 m/s horizontally. Stamina comes
             // back at Power per second.
@@ -1234,7 +1234,7 @@ internal static class SkillRewards
         // looked up once.
         System.Reflection.FieldInfo fe = AccessTools.Field(typeof(SkillsDialog), "m_elements");
         List<GameObject> elements = fe != null ? fe.GetValue(dialog) as List<GameObject> : null;
-        List<Skills.Skill> skills = ((Character)p).GetSkills() != null ? ((Character)p).GetSkills().GetSkillList() : null;
+        List<Skills.Skill> skills = p.GetSkills() != null ? p.GetSkills().GetSkillList() : null;
         if (elements == null || skills == null)
             return;
         for (int e = 0; e < elements.Count; e++)

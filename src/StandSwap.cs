@@ -233,7 +233,7 @@ namespace UltimateQOL
                 if (item == null || !StandSwap.OneKind || user == null || user != (Humanoid)Player.m_localPlayer) return true;
                 int slot = -1;
                 for (int k = 0; k < __instance.m_slots.Count; k++)
-                    if ((UnityEngine.Object)__instance.m_slots[k].m_switch == (UnityEngine.Object)caller) { slot = k; break; }
+                    if (__instance.m_slots[k].m_switch == caller) { slot = k; break; }
                 if (slot < 0 || !StandSwap.KindTaken(__instance, slot, item)) return true;
                 // Tell the player why nothing was hung.
                 (Player.m_localPlayer as Character).Message(MessageHud.MessageType.Center, Translation.T("it_standone_msg"), 0, null);

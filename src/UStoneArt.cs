@@ -39,7 +39,7 @@ namespace UltimateQOL
             if (_tried) return _built;
             _tried = true;
             Shader shader = Shader.Find("Sprites/Default");
-            if ((UnityEngine.Object)shader == (UnityEngine.Object)null)
+            if (shader == null)
             {
                 Plugin.Warn("Ultimate Stone: no shader for the stone's art; the stone is shown without it.");
                 return false;
@@ -74,10 +74,10 @@ namespace UltimateQOL
         /// </summary>
         internal static Material StoneMaterial(Material source)
         {
-            if ((UnityEngine.Object)source != (UnityEngine.Object)null)
+            if (source != null)
                 return new Material(source) { name = "UQ_StoneMasonry", hideFlags = HideFlags.HideAndDontSave };
             Shader shader = Shader.Find("Sprites/Default");
-            return (UnityEngine.Object)shader == (UnityEngine.Object)null
+            return shader == null
                 ? null
                 : Plain(shader, "UQ_StoneMasonry", Color.grey);
         }

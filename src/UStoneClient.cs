@@ -51,7 +51,7 @@ namespace UltimateQOL
 
             int req = ++_req;
             ZPackage pkg = new ZPackage();
-            pkg.Write(1);
+            pkg.Write(UStone.Protocol);
             pkg.Write(req);
             pkg.Write(id);
             pkg.Write(act);
@@ -81,7 +81,7 @@ namespace UltimateQOL
             // carry and the server's answer will echo. ServerReady was already checked above, so
             // SendAction will not return before taking that id.
             PendingFuel[_req + 1] = new Pend { Token = token, Taken = taken, At = Time.unscaledTime };
-            SendAction(id, 2, taken);
+            SendAction(id, UStone.ActFuel, taken);
         }
 
         private static void GiveBack(int count)
@@ -153,7 +153,7 @@ namespace UltimateQOL
                 return;
 
             ZPackage pkg = new ZPackage();
-            pkg.Write(1);
+            pkg.Write(UStone.Protocol);
             pkg.Write(id);
             ServerAuth.ToServer("UQOL_US_Placed", pkg, UStoneServer.OnPlaced);
         }
@@ -165,7 +165,7 @@ namespace UltimateQOL
                 if (!ServerAuth.FromServer(sender) || pkg == null)
                     return;
                 // Only format version 1 is read. Anything else is ignored.
-                if (pkg.ReadInt() != 1)
+                if (pkg.ReadInt() != UStone.Protocol)
                     return;
                 int req = pkg.ReadInt();
                 int code = pkg.ReadInt();
@@ -180,7 +180,7 @@ namespace UltimateQOL
                     // 0..Taken, so the refund is never negative and never more than was taken.
                     // With Taken 10 and value 7, 3 are given back. Any other code gives all 10
                     // back.
-                    int added = code == 13 ? Mathf.Clamp(value, 0, pend.Taken) : 0;
+                    int added = code == UStone.ResFuelAdded ? Mathf.Clamp(value, 0, pend.Taken) : 0;
                     GiveBack(pend.Taken - added);
                 }
 
@@ -188,7 +188,7 @@ namespace UltimateQOL
                 // This answer came after the 20-second timeout, which already refunded everything.
                 // The fuel the server did take is removed from the inventory again. Setting mine
                 // shows the fuel-added message.
-                if (!mine && code == 13 && value > 0 && LateFuel.TryGetValue(req, out lateToken))
+                if (!mine && code == UStone.ResFuelAdded && value > 0 && LateFuel.TryGetValue(req, out lateToken))
                 {
                     LateFuel.Remove(req);
                     Player late = Player.m_localPlayer;
@@ -199,21 +199,21 @@ namespace UltimateQOL
 
                 switch (code)
                 {
-                    case 1: UStone.Message("us_msg_on"); break;
-                    case 2: UStone.Message("us_msg_off"); break;
-                    case 3: UStone.Message("us_msg_no_fuel", UStone.FuelName()); break;
-                    case 4: UStone.Message("us_msg_full"); break;
-                    case 5: UStone.Message("us_msg_player_limit", value); break;
-                    case 6: UStone.Message("us_msg_server_limit", value); break;
-                    case 7: UStone.Message("us_msg_denied"); break;
-                    case 8: UStone.Message("us_msg_admins_only"); break;
-                    case 9: UStone.Message("us_msg_sp_on"); break;
-                    case 10: UStone.Message("us_msg_sp_off"); break;
-                    case 11: UStone.Message("us_msg_sp_server"); break;
-                    case 12: UStone.Message("us_msg_disabled"); break;
-                    case 14: UStone.Message("us_msg_too_far"); break;
-                    case 15: UStone.Message("us_msg_infinite"); break;
-                    case 13:
+                    case UStone.ResOn: UStone.Message("us_msg_on"); break;
+                    case UStone.ResOff: UStone.Message("us_msg_off"); break;
+                    case UStone.ResNoFuel: UStone.Message("us_msg_no_fuel", UStone.FuelName()); break;
+                    case UStone.ResFull: UStone.Message("us_msg_full"); break;
+                    case UStone.ResPlayerLimit: UStone.Message("us_msg_player_limit", value); break;
+                    case UStone.ResServerLimit: UStone.Message("us_msg_server_limit", value); break;
+                    case UStone.ResDenied: UStone.Message("us_msg_denied"); break;
+                    case UStone.ResAdminsOnly: UStone.Message("us_msg_admins_only"); break;
+                    case UStone.ResSpawnersOn: UStone.Message("us_msg_sp_on"); break;
+                    case UStone.ResSpawnersOff: UStone.Message("us_msg_sp_off"); break;
+                    case UStone.ResSpawnersOffServer: UStone.Message("us_msg_sp_server"); break;
+                    case UStone.ResDisabled: UStone.Message("us_msg_disabled"); break;
+                    case UStone.ResTooFar: UStone.Message("us_msg_too_far"); break;
+                    case UStone.ResInfinite: UStone.Message("us_msg_infinite"); break;
+                    case UStone.ResFuelAdded:
                         // The fuel-added message is shown only for this client's own requests.
                         if (mine && value > 0)
                             UStone.Message("us_msg_fuel_added", value, UStone.FuelName());
@@ -232,7 +232,7 @@ namespace UltimateQOL
             {
                 if (!ServerAuth.FromServer(sender) || pkg == null)
                     return;
-                if (pkg.ReadInt() != 1)
+                if (pkg.ReadInt() != UStone.Protocol)
                     return;
                 ZDOID id = pkg.ReadZDOID();
                 bool on = pkg.ReadBool();
@@ -264,7 +264,7 @@ namespace UltimateQOL
             {
                 if (!ServerAuth.FromServer(sender) || pkg == null)
                     return;
-                if (pkg.ReadInt() != 1)
+                if (pkg.ReadInt() != UStone.Protocol)
                     return;
                 SetInside(pkg.ReadBool());
             }
@@ -343,7 +343,7 @@ namespace UltimateQOL
             {
                 if (!ServerAuth.FromServer(sender) || pkg == null)
                     return;
-                if (pkg.ReadInt() != 1)
+                if (pkg.ReadInt() != UStone.Protocol)
                     return;
                 // The count is clamped, so a bad value cannot loop more than 1000 times and a
                 // negative one reads nothing.
@@ -397,7 +397,7 @@ namespace UltimateQOL
             {
                 _nextAsk = Time.unscaledTime + 30f;
                 ZPackage pkg = new ZPackage();
-                pkg.Write(1);
+                pkg.Write(UStone.Protocol);
                 ServerAuth.ToServer("UQOL_US_MapAsk", pkg, UStoneServer.OnMapAsk);
             }
 

@@ -202,14 +202,14 @@ namespace UltimateQOL
             // the area display.
             if (sk != KeyCode.None && GameAccess.KeyHeld(sk))
             {
-                UStoneClient.SendAction(zdo.m_uid, 3);
+                UStoneClient.SendAction(zdo.m_uid, UStone.ActSpawners);
                 return true;
             }
 
             // Hold alt → show the power area (client-only, no server needed).
             if (alt) { UStoneClient.ShowArea(this); return true; }
 
-            UStoneClient.SendAction(zdo.m_uid, 1);
+            UStoneClient.SendAction(zdo.m_uid, UStone.ActToggle);
             return true;
         }
 

@@ -31,15 +31,15 @@ namespace UltimateQOL
 
         internal static void OnSceneAwake(ZNetScene scene)
         {
-            if ((UnityEngine.Object)scene == (UnityEngine.Object)null)
+            if (scene == null)
                 return;
             try
             {
                 // A new scene drops the old prefab. The same scene with a live prefab does
                 // nothing. Exceptions only warn, and Tick retries later.
-                if ((UnityEngine.Object)scene != (UnityEngine.Object)_scene)
+                if (scene != _scene)
                     Reset(scene);
-                if ((UnityEngine.Object)_prefab == (UnityEngine.Object)null)
+                if (_prefab == null)
                     Build();
             }
             catch (Exception ex)
@@ -55,11 +55,11 @@ namespace UltimateQOL
         /// </summary>
         private static void Reset(ZNetScene scene)
         {
-            if ((UnityEngine.Object)_hammer != (UnityEngine.Object)null && (UnityEngine.Object)_prefab != (UnityEngine.Object)null)
+            if (_hammer != null && _prefab != null)
                 _hammer.m_pieces.Remove(_prefab);
             _hammer = null;
-            if ((UnityEngine.Object)_prefab != (UnityEngine.Object)null)
-                UnityEngine.Object.Destroy((UnityEngine.Object)_prefab);
+            if (_prefab != null)
+                UnityEngine.Object.Destroy(_prefab);
             _prefab = null;
             _scene = scene;
             _db = null;
@@ -71,38 +71,38 @@ namespace UltimateQOL
         {
             // Unscaled time keeps counting while the game's time scale is 0, so the check still
             // runs every 2 seconds when paused.
-            if ((double)Time.unscaledTime < (double)_nextTick)
+            if (Time.unscaledTime < _nextTick)
                 return;
             _nextTick = Time.unscaledTime + 2f;
 
             // Catches a scene change even when OnSceneAwake did not run. With no scene, Reset
             // clears the prefab and the return below waits for one.
-            if ((UnityEngine.Object)ZNetScene.instance != (UnityEngine.Object)_scene)
+            if (ZNetScene.instance != _scene)
                 Reset(ZNetScene.instance);
-            if ((UnityEngine.Object)_scene == (UnityEngine.Object)null)
+            if (_scene == null)
                 return;
             // A failed Build is retried every 2 seconds. Its warning is shown only once, through
             // _warned.
-            if ((UnityEngine.Object)_prefab == (UnityEngine.Object)null && !Build())
+            if (_prefab == null && !Build())
                 return;
 
             WriteSpawnerList();
 
             // A new ObjectDB invalidates the cached hammer piece table and the item references in
             // the recipe, so both are rebuilt against it.
-            if ((UnityEngine.Object)ObjectDB.instance != (UnityEngine.Object)_db)
+            if (ObjectDB.instance != _db)
             {
-                if ((UnityEngine.Object)_hammer != (UnityEngine.Object)null)
+                if (_hammer != null)
                     _hammer.m_pieces.Remove(_prefab);
                 _hammer = null;
                 _db = ObjectDB.instance;
                 _recipeVersion = -1;
             }
-            if ((UnityEngine.Object)_db == (UnityEngine.Object)null)
+            if (_db == null)
                 return;
 
             Piece piece = _prefab.GetComponent<Piece>();
-            if ((UnityEngine.Object)piece == (UnityEngine.Object)null)
+            if (piece == null)
                 return;
 
             // Recipe and station are rebuilt only when the config version changes. An empty recipe
@@ -125,13 +125,13 @@ namespace UltimateQOL
                     : desc;
             }
 
-            if ((UnityEngine.Object)_hammer == (UnityEngine.Object)null)
+            if (_hammer == null)
             {
                 // Any missing link in the chain leaves _hammer null. The visibility step is then
                 // skipped and retried next tick.
                 GameObject hammer = _db.GetItemPrefab("Hammer");
-                ItemDrop hammerItem = (UnityEngine.Object)hammer != (UnityEngine.Object)null ? hammer.GetComponent<ItemDrop>() : null;
-                _hammer = (UnityEngine.Object)hammerItem != (UnityEngine.Object)null && hammerItem.m_itemData != null && hammerItem.m_itemData.m_shared != null
+                ItemDrop hammerItem = hammer != null ? hammer.GetComponent<ItemDrop>() : null;
+                _hammer = hammerItem != null && hammerItem.m_itemData != null && hammerItem.m_itemData.m_shared != null
                     ? hammerItem.m_itemData.m_shared.m_buildPieces : null;
             }
             // A null admin-only entry counts as off. When that option is on, only players with
@@ -139,7 +139,7 @@ namespace UltimateQOL
             bool show = UStone.Enabled
                 && (Cfg.StoneAdminsBuild == null || !Cfg.StoneAdminsBuild.Value || ConfigSync.LocalCanEdit);
             piece.m_enabled = show;
-            if ((UnityEngine.Object)_hammer != (UnityEngine.Object)null)
+            if (_hammer != null)
             {
                 bool changed = false;
                 if (show && !_hammer.m_pieces.Contains(_prefab))
@@ -155,7 +155,7 @@ namespace UltimateQOL
                 Player me = Player.m_localPlayer;
                 // Also refreshes when a new local player object appears while shown, so its build
                 // list includes the stone without the hammer list changing.
-                if (changed || (show && (UnityEngine.Object)me != (UnityEngine.Object)null && (object)me != (object)_listedFor))
+                if (changed || (show && me != null && (object)me != (object)_listedFor))
                     RefreshBuildList(me, show);
             }
         }
@@ -165,7 +165,7 @@ namespace UltimateQOL
             // Cleared while hidden, so showing the piece again refreshes the list even for the
             // same player.
             _listedFor = show ? me : null;
-            if ((UnityEngine.Object)me == (UnityEngine.Object)null)
+            if (me == null)
                 return;
             try
             {
@@ -191,16 +191,16 @@ namespace UltimateQOL
         /// </summary>
         private static GameObject FindPrefab(string name)
         {
-            if ((UnityEngine.Object)_scene == (UnityEngine.Object)null || string.IsNullOrEmpty(name))
+            if (_scene == null || string.IsNullOrEmpty(name))
                 return null;
             GameObject direct = _scene.GetPrefab(name);
-            if ((UnityEngine.Object)direct != (UnityEngine.Object)null)
+            if (direct != null)
                 return direct;
             if (_scene.m_prefabs != null)
             {
                 for (int i = 0; i < _scene.m_prefabs.Count; i++)
                 {
-                    if ((UnityEngine.Object)_scene.m_prefabs[i] != (UnityEngine.Object)null && _scene.m_prefabs[i].name == name)
+                    if (_scene.m_prefabs[i] != null && _scene.m_prefabs[i].name == name)
                         return _scene.m_prefabs[i];
                 }
             }
@@ -215,7 +215,7 @@ namespace UltimateQOL
         private static Piece.Requirement[] Recipe(string text)
         {
             List<Piece.Requirement> list = new List<Piece.Requirement>(6);
-            if (!string.IsNullOrEmpty(text) && (UnityEngine.Object)_db != (UnityEngine.Object)null)
+            if (!string.IsNullOrEmpty(text) && _db != null)
             {
                 string[] parts = text.Split(new char[] { ',' });
                 for (int i = 0; i < parts.Length; i++)
@@ -232,8 +232,8 @@ namespace UltimateQOL
                         amount = 1;
                     amount = Mathf.Clamp(amount, 1, 9999);
                     GameObject prefab = _db.GetItemPrefab(item);
-                    ItemDrop drop = (UnityEngine.Object)prefab != (UnityEngine.Object)null ? prefab.GetComponent<ItemDrop>() : null;
-                    if ((UnityEngine.Object)drop == (UnityEngine.Object)null)
+                    ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
+                    if (drop == null)
                     {
                         // Each unknown name is warned once per process, case-insensitively,
                         // because WarnedItems is never cleared.
@@ -258,10 +258,10 @@ namespace UltimateQOL
             if (name.Length == 0)
                 return null;
             GameObject prefab = FindPrefab(name);
-            CraftingStation station = (UnityEngine.Object)prefab != (UnityEngine.Object)null ? prefab.GetComponentInChildren<CraftingStation>(true) : null;
+            CraftingStation station = prefab != null ? prefab.GetComponentInChildren<CraftingStation>(true) : null;
             // The "station:" prefix keeps station warnings apart from item names in the shared
             // set.
-            if ((UnityEngine.Object)station == (UnityEngine.Object)null && WarnedItems.Add("station:" + name))
+            if (station == null && WarnedItems.Add("station:" + name))
                 Plugin.Warn("Ultimate Stone: crafting station '" + name + "' not found; the stone needs no station.");
             return station;
         }
@@ -273,16 +273,16 @@ namespace UltimateQOL
             // Takes the first name in BaseNames order that has Piece, WearNTear and ZNetView. The
             // code below uses the first two without null checks.
             GameObject source = null;
-            for (int i = 0; i < BaseNames.Length && (UnityEngine.Object)source == (UnityEngine.Object)null; i++)
+            for (int i = 0; i < BaseNames.Length && source == null; i++)
             {
                 GameObject candidate = FindPrefab(BaseNames[i]);
-                if ((UnityEngine.Object)candidate != (UnityEngine.Object)null
-                    && (UnityEngine.Object)candidate.GetComponent<Piece>() != (UnityEngine.Object)null
-                    && (UnityEngine.Object)candidate.GetComponent<WearNTear>() != (UnityEngine.Object)null
-                    && (UnityEngine.Object)candidate.GetComponent<ZNetView>() != (UnityEngine.Object)null)
+                if (candidate != null
+                    && candidate.GetComponent<Piece>() != null
+                    && candidate.GetComponent<WearNTear>() != null
+                    && candidate.GetComponent<ZNetView>() != null)
                     source = candidate;
             }
-            if ((UnityEngine.Object)source == (UnityEngine.Object)null)
+            if (source == null)
             {
                 if (!_warned)
                     Plugin.Warn("Ultimate Stone unavailable: no stone piece of the game was found to build it from.");
@@ -293,7 +293,7 @@ namespace UltimateQOL
             // The clone is instantiated under an inactive parent, so it stays inactive and its
             // components do not start as a live object. DontDestroyOnLoad keeps the parent across
             // scene loads, and it is reused when the prefab is rebuilt.
-            if ((UnityEngine.Object)_parent == (UnityEngine.Object)null)
+            if (_parent == null)
             {
                 _parent = new GameObject("Cynotix_UQ_StoneStorage");
                 _parent.SetActive(false);
@@ -310,8 +310,8 @@ namespace UltimateQOL
             // the base piece's own visuals.
             foreach (Renderer renderer in p.GetComponentsInChildren<Renderer>(true))
             {
-                if ((UnityEngine.Object)masonry == (UnityEngine.Object)null && renderer is MeshRenderer
-                    && (UnityEngine.Object)renderer.sharedMaterial != (UnityEngine.Object)null)
+                if (masonry == null && renderer is MeshRenderer
+                    && renderer.sharedMaterial != null)
                     masonry = renderer.sharedMaterial;
                 renderer.enabled = false;
             }
@@ -361,13 +361,13 @@ namespace UltimateQOL
             {
                 Material glowStoneSource = null;
                 GameObject src = FindPrefab("Thunderstone");
-                if ((UnityEngine.Object)src != (UnityEngine.Object)null)
+                if (src != null)
                     foreach (MeshRenderer mr in ModelRenderers(src))
-                        if ((UnityEngine.Object)mr != (UnityEngine.Object)null && (UnityEngine.Object)mr.sharedMaterial != (UnityEngine.Object)null)
+                        if (mr != null && mr.sharedMaterial != null)
                         { glowStoneSource = mr.sharedMaterial; break; }
 
                 AddLook(p, glowStoneSource ?? masonry, layer);
-                if ((UnityEngine.Object)UStoneArt.Icon != (UnityEngine.Object)null)
+                if (UStoneArt.Icon != null)
                     piece.m_icon = UStoneArt.Icon;
             }
 
@@ -410,7 +410,7 @@ namespace UltimateQOL
             o.layer = layer;
             o.transform.SetParent(parent, false);
             o.transform.localPosition = pos;
-            if ((UnityEngine.Object)mesh != (UnityEngine.Object)null)
+            if (mesh != null)
             {
                 o.AddComponent<MeshFilter>().sharedMesh = mesh;
                 MeshRenderer mr = o.AddComponent<MeshRenderer>();
@@ -515,14 +515,14 @@ namespace UltimateQOL
             // them. When there is no LODGroup or LOD0 is empty, every MeshRenderer is used.
             List<MeshRenderer> list = new List<MeshRenderer>(4);
             LODGroup group = src.GetComponentInChildren<LODGroup>(true);
-            if ((UnityEngine.Object)group != (UnityEngine.Object)null)
+            if (group != null)
             {
                 LOD[] lods = group.GetLODs();
                 if (lods != null && lods.Length != 0 && lods[0].renderers != null)
                     foreach (Renderer r in lods[0].renderers)
                     {
                         MeshRenderer mr = r as MeshRenderer;
-                        if ((UnityEngine.Object)mr != (UnityEngine.Object)null && !list.Contains(mr))
+                        if (mr != null && !list.Contains(mr))
                             list.Add(mr);
                     }
             }
@@ -537,7 +537,7 @@ namespace UltimateQOL
         // are not changed, the game's own Thunderstone stays as it is).
         private static bool ThunderModel(GameObject src, Transform holder, float size, int layer)
         {
-            if ((UnityEngine.Object)src == (UnityEngine.Object)null)
+            if (src == null)
                 return false;
             try
             {
@@ -551,8 +551,8 @@ namespace UltimateQOL
                 for (int i = 0; i < renderers.Count; i++)
                 {
                     MeshRenderer mr = renderers[i];
-                    MeshFilter mf = (UnityEngine.Object)mr != (UnityEngine.Object)null ? mr.GetComponent<MeshFilter>() : null;
-                    if ((UnityEngine.Object)mf == (UnityEngine.Object)null || (UnityEngine.Object)mf.sharedMesh == (UnityEngine.Object)null)
+                    MeshFilter mf = mr != null ? mr.GetComponent<MeshFilter>() : null;
+                    if (mf == null || mf.sharedMesh == null)
                         continue;
                     // Renderer pose relative to the Thunderstone root, so where the source sits in
                     // the world does not matter.
@@ -613,14 +613,14 @@ namespace UltimateQOL
         /// </summary>
         private static bool Register()
         {
-            if ((UnityEngine.Object)_scene == (UnityEngine.Object)null || (UnityEngine.Object)_prefab == (UnityEngine.Object)null)
+            if (_scene == null || _prefab == null)
                 return false;
             ModCatalog.MarkOwn(_prefab);
 
             if (_scene.m_prefabs != null && !_scene.m_prefabs.Contains(_prefab))
                 _scene.m_prefabs.Add(_prefab);
 
-            if ((UnityEngine.Object)_scene.GetPrefab("UQOL_UltimateStone") == (UnityEngine.Object)_prefab)
+            if (_scene.GetPrefab("UQOL_UltimateStone") == _prefab)
                 return true;
             try
             {
@@ -637,7 +637,7 @@ namespace UltimateQOL
                         GameObject existing;
                         // Another object already under the same hash is left in place and
                         // registration fails, rather than replacing it.
-                        if (dict.TryGetValue(UStone.PrefabHash, out existing) && (UnityEngine.Object)existing != (UnityEngine.Object)null && (UnityEngine.Object)existing != (UnityEngine.Object)_prefab)
+                        if (dict.TryGetValue(UStone.PrefabHash, out existing) && existing != null && existing != _prefab)
                         {
                             Plugin.Warn("Ultimate Stone: prefab name already used by " + existing.name);
                             return false;
@@ -649,7 +649,7 @@ namespace UltimateQOL
             {
                 Plugin.Warn("Ultimate Stone prefab list: " + ex.Message);
             }
-            return (UnityEngine.Object)_scene.GetPrefab("UQOL_UltimateStone") == (UnityEngine.Object)_prefab;
+            return _scene.GetPrefab("UQOL_UltimateStone") == _prefab;
         }
 
         // -- Spawner name list for the config -------------------------------------
@@ -660,7 +660,7 @@ namespace UltimateQOL
         {
             // Runs once per process: the flag is never reset and is set before the work, so a
             // failure is not retried every tick.
-            if (_listWritten || (UnityEngine.Object)_scene == (UnityEngine.Object)null || _scene.m_prefabs == null)
+            if (_listWritten || _scene == null || _scene.m_prefabs == null)
                 return;
             _listWritten = true;
             try
@@ -670,12 +670,12 @@ namespace UltimateQOL
                 for (int i = 0; i < _scene.m_prefabs.Count; i++)
                 {
                     GameObject prefab = _scene.m_prefabs[i];
-                    if ((UnityEngine.Object)prefab == (UnityEngine.Object)null)
+                    if (prefab == null)
                         continue;
                     // A prefab with both components appears in both lists.
-                    if ((UnityEngine.Object)prefab.GetComponentInChildren<SpawnArea>(true) != (UnityEngine.Object)null)
+                    if (prefab.GetComponentInChildren<SpawnArea>(true) != null)
                         nests.Add(prefab.name);
-                    if ((UnityEngine.Object)prefab.GetComponentInChildren<CreatureSpawner>(true) != (UnityEngine.Object)null)
+                    if (prefab.GetComponentInChildren<CreatureSpawner>(true) != null)
                         fixedSpawners.Add(prefab.name);
                 }
                 nests.Sort(System.StringComparer.OrdinalIgnoreCase);

@@ -449,7 +449,7 @@ namespace UltimateQOL
             }
             if (ZRoutedRpc.instance == null) return;
             ZPackage msg = new ZPackage();
-            msg.Write(1);
+            msg.Write(UStone.Protocol);
             msg.Write(s.Id);
             msg.Write(s.On);
             msg.Write(s.Paused);
@@ -588,7 +588,7 @@ namespace UltimateQOL
             try
             {
                 if (!IsServer || pkg == null) return;
-                if (pkg.ReadInt() != 1) return;
+                if (pkg.ReadInt() != UStone.Protocol) return;
                 int req = pkg.ReadInt();
                 ZDOID id = pkg.ReadZDOID();
                 int kind = pkg.ReadInt();
@@ -597,19 +597,19 @@ namespace UltimateQOL
                 Vector3 at;
                 long playerId;
                 if (!ServerAuth.Sender(sender, out at, out playerId)) return;
-                if (!UStone.Enabled) { Reply(sender, req, 12, 0); return; }
+                if (!UStone.Enabled) { Reply(sender, req, UStone.ResDisabled, 0); return; }
                 StoneState s = ZDOMan.instance != null ? Track(ZDOMan.instance.GetZDO(id)) : null;
                 if (s == null) return;
                 Vector3 offset = at - s.Pos;
                 offset.y = 0f;
                 // The sender must stand within 12 m of the stone horizontally. Height is ignored.
-                if (offset.sqrMagnitude > 12f * 12f) { Reply(sender, req, 14, 0); return; }
+                if (offset.sqrMagnitude > 12f * 12f) { Reply(sender, req, UStone.ResTooFar, 0); return; }
                 bool admin = IsAdmin(sender);
-                if (!CanUse(s, playerId, admin)) { Reply(sender, req, 7, 0); return; }
+                if (!CanUse(s, playerId, admin)) { Reply(sender, req, UStone.ResDenied, 0); return; }
 
-                if (kind == 1) Toggle(sender, req, s, admin);
-                else if (kind == 2) Refuel(sender, req, s, amount);
-                else if (kind == 3) Spawners(sender, req, s);
+                if (kind == UStone.ActToggle) Toggle(sender, req, s, admin);
+                else if (kind == UStone.ActFuel) Refuel(sender, req, s, amount);
+                else if (kind == UStone.ActSpawners) Spawners(sender, req, s);
 
                 // Applies the change at once so the reply, the ZDO and the map agree before the
                 // next tick.
@@ -629,63 +629,63 @@ namespace UltimateQOL
             if (s.On)
             {
                 SetOn(s, false);
-                Reply(sender, req, 2, 0);
+                Reply(sender, req, UStone.ResOff, 0);
                 return;
             }
             // With admins-build set, a non-admin may not light a stone that was not placed by an
             // admin (Ok other than 1).
             if (Cfg.StoneAdminsBuild != null && Cfg.StoneAdminsBuild.Value && s.Ok != 1 && !admin)
             {
-                Reply(sender, req, 8, 0);
+                Reply(sender, req, UStone.ResAdminsOnly, 0);
                 return;
             }
             // Under half a second of fuel counts as empty.
-            if (!UStone.Infinite && Left1x(s) <= 0.5f) { Reply(sender, req, 3, 0); return; }
+            if (!UStone.Infinite && Left1x(s) <= 0.5f) { Reply(sender, req, UStone.ResNoFuel, 0); return; }
             if (!AdminStone(s))
             {
                 int perPlayer = Cfg.StonePerPlayer != null ? Cfg.StonePerPlayer.Value : 1;
                 int serverMax = Cfg.StoneServerMax != null ? Cfg.StoneServerMax.Value : 5;
                 // The test is >= because lighting this stone would add one more.
-                if (LitOf(s.Creator) >= perPlayer) { Reply(sender, req, 5, perPlayer); return; }
-                if (LitTotal() >= serverMax) { Reply(sender, req, 6, serverMax); return; }
+                if (LitOf(s.Creator) >= perPlayer) { Reply(sender, req, UStone.ResPlayerLimit, perPlayer); return; }
+                if (LitTotal() >= serverMax) { Reply(sender, req, UStone.ResServerLimit, serverMax); return; }
             }
             SetOn(s, true);
-            Reply(sender, req, 1, 0);
+            Reply(sender, req, UStone.ResOn, 0);
         }
 
         private static void Refuel(long sender, int req, StoneState s, int amount)
         {
-            if (UStone.Infinite) { Reply(sender, req, 15, 0); return; }
+            if (UStone.Infinite) { Reply(sender, req, UStone.ResInfinite, 0); return; }
             int capacity = UStone.Capacity;
             int held = UStone.Units(Left1x(s));
             // Room is counted in whole units. With a capacity of 10 and 7 held, room is 3, and a
             // request for 5 adds 3. The seconds are still capped at CapacitySeconds.
             int room = capacity - held;
-            if (room <= 0) { Reply(sender, req, 4, 0); return; }
+            if (room <= 0) { Reply(sender, req, UStone.ResFull, 0); return; }
             int add = Mathf.Clamp(amount, 1, room);
             float value = Mathf.Min(Left1x(s) + add * UStone.SecondsPerUnit, UStone.CapacitySeconds);
             s.Burn = false;
             s.Left = value;
             Rebuild(s);
-            Reply(sender, req, 13, add);
+            Reply(sender, req, UStone.ResFuelAdded, add);
         }
 
         private static void Spawners(long sender, int req, StoneState s)
         {
-            if (!UStone.SpawnersAllowed) { Reply(sender, req, 11, 0); return; }
+            if (!UStone.SpawnersAllowed) { Reply(sender, req, UStone.ResSpawnersOffServer, 0); return; }
             float left = Left1x(s);
             s.Spawners = !s.Spawners;
             s.Burn = false;
             s.Left = left;
             Rebuild(s);
             _zonesDirty = true;
-            Reply(sender, req, s.Spawners ? 9 : 10, 0);
+            Reply(sender, req, s.Spawners ? UStone.ResSpawnersOn : UStone.ResSpawnersOff, 0);
         }
 
         private static void Reply(long target, int req, int code, int value)
         {
             ZPackage pkg = new ZPackage();
-            pkg.Write(1);
+            pkg.Write(UStone.Protocol);
             pkg.Write(req);
             pkg.Write(code);
             pkg.Write(value);
@@ -696,7 +696,7 @@ namespace UltimateQOL
         {
             try
             {
-                if (!IsServer || pkg == null || pkg.ReadInt() != 1) return;
+                if (!IsServer || pkg == null || pkg.ReadInt() != UStone.Protocol) return;
                 ZDOID id = pkg.ReadZDOID();
                 if (!ServerAuth.RateOk(sender)) return;
                 Vector3 at;
@@ -742,7 +742,7 @@ namespace UltimateQOL
                 Inside[p.m_uid] = inside;
                 if (ZRoutedRpc.instance == null) continue;
                 ZPackage pkg = new ZPackage();
-                pkg.Write(1);
+                pkg.Write(UStone.Protocol);
                 pkg.Write(inside);
                 ZRoutedRpc.instance.InvokeRoutedRPC(p.m_uid, "UQOL_US_Inside", pkg);
             }
@@ -792,7 +792,7 @@ namespace UltimateQOL
             bool admin = IsAdmin(target);
 
             ZPackage pkg = new ZPackage();
-            pkg.Write(1);
+            pkg.Write(UStone.Protocol);
             int count = 0;
             // The count must be written before the entries, so both loops must apply the same
             // filter. When disabled the count is 0 and no entries follow.

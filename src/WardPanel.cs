@@ -591,7 +591,7 @@ namespace UltimateQOL
             bool prev = GUI.enabled;
             GUI.enabled = prev && canToggle;
             // an invisible button over the drawn switch
-            if (GUI.Button(t, GUIContent.none, GUIStyle.none) && canToggle) WardSystem.Send(_ws, 1, null);
+            if (GUI.Button(t, GUIContent.none, GUIStyle.none) && canToggle) WardSystem.Send(_ws, WardSystem.OpToggle, null);
             GUI.enabled = prev;
         }
 
@@ -695,7 +695,7 @@ namespace UltimateQOL
             }
             int sh = _shape;
             float sx = _x;
-            WardSystem.Send(_ws, 2, pkg => { pkg.Write(sh); pkg.Write(sx); pkg.Write(z); });
+            WardSystem.Send(_ws, WardSystem.OpArea, pkg => { pkg.Write(sh); pkg.Write(sx); pkg.Write(z); });
             _sentAt = Time.unscaledTime;
             return true;
         }
@@ -726,7 +726,7 @@ namespace UltimateQOL
             bool onMap = _ws.NView.GetZDO().GetBool(WardMap.MapHash, false);
             if (SwitchRow(x, y, cw, Translation.T("wd_p_map"), onMap, canManage))
             {
-                WardSystem.Send(_ws, 6, pkg => pkg.Write(!onMap));
+                WardSystem.Send(_ws, WardSystem.OpMap, pkg => pkg.Write(!onMap));
                 WardMap.Soon();
             }
         }
@@ -754,7 +754,7 @@ namespace UltimateQOL
 
         private static void SendVisual(bool line, bool dome)
         {
-            WardSystem.Send(_ws, 4, pkg => { pkg.Write(line); pkg.Write(dome); });
+            WardSystem.Send(_ws, WardSystem.OpVisual, pkg => { pkg.Write(line); pkg.Write(dome); });
         }
 
         private static void DrawSanctuary(Rect r, string state, string help, bool canManage, string monHelp, string plantsHelp, bool plantsChoice)
@@ -791,7 +791,7 @@ namespace UltimateQOL
 
         private static void SendSanct(bool monstersIn, bool noPlants)
         {
-            WardSystem.Send(_ws, 5, pkg => { pkg.Write(monstersIn); pkg.Write(noPlants); });
+            WardSystem.Send(_ws, WardSystem.OpSanct, pkg => { pkg.Write(monstersIn); pkg.Write(noPlants); });
         }
 
         // ---- the permitted list and who may be added ----
@@ -818,7 +818,7 @@ namespace UltimateQOL
                 if (canManage && QolUi.Button(new Rect(rr.xMax - remW, rr.y + 3f * scale, remW, rowH - 6f * scale), Translation.T("wd_p_remove"), 0, true))
                 {
                     long id = p.Key;
-                    WardSystem.Send(_ws, 3, pkg => { pkg.Write(false); pkg.Write(id); pkg.Write(""); });
+                    WardSystem.Send(_ws, WardSystem.OpPermit, pkg => { pkg.Write(false); pkg.Write(id); pkg.Write(""); });
                     Say(Translation.T("wd_p_removed", p.Value));
                     _listAt = -10f;
                 }
@@ -848,7 +848,7 @@ namespace UltimateQOL
                 {
                     long id = p.Key;
                     string name = p.Value;
-                    WardSystem.Send(_ws, 3, pkg => { pkg.Write(true); pkg.Write(id); pkg.Write(name); });
+                    WardSystem.Send(_ws, WardSystem.OpPermit, pkg => { pkg.Write(true); pkg.Write(id); pkg.Write(name); });
                     Say(Translation.T("wd_p_added", name));
                     _listAt = -10f;
                 }

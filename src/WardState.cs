@@ -438,9 +438,7 @@ internal sealed class WardState : MonoBehaviour
         }
         else
         {
-            var hx = X;
-            var hz = Z;
-            var s = new Vector3(hx, e * 0.5f, hz);
+            var s = new Vector3(X, e * 0.5f, Z);
             BoxFace(s, Vector3.right, Vector3.up, Vector3.forward);
             BoxFace(s, -Vector3.right, Vector3.up, -Vector3.forward);
             BoxFace(s, Vector3.forward, Vector3.up, -Vector3.right);
