@@ -581,9 +581,9 @@ namespace UltimateQOL
                 // Marked sent before sending. If no link exists the wish is lost, and MarkChanged
                 // cannot re-arm it until a capture clears _changed.
                 _changedSent = true;
-                ZNet net0 = ZNet.instance;
+                ZNet net = ZNet.instance;
                 // The host reports to its own server part directly.
-                if (net0 != null && net0.IsServer()) CdServer.WishHost(CdWhy.Changed);
+                if (net != null && net.IsServer()) CdServer.WishHost(CdWhy.Changed);
                 else
                 {
                     ZNetPeer p = Link();

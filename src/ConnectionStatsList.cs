@@ -189,26 +189,26 @@ namespace UltimateQOL
       ISocket s = p.m_socket;
       if (s != null)
       {
-        float quality = -1f, mismatch = -1f, ping3 = 0f, out3 = 0f;
+        float localQuality = -1f, remoteQuality = -1f, outRate = 0f, inRate = 0f;
         int ping = 0;
-        try { s.GetConnectionQuality(out quality, out mismatch, out ping, out ping3, out out3); }
-        catch { ping = 0; quality = -1f; mismatch = -1f; ping3 = 0f; }
+        try { s.GetConnectionQuality(out localQuality, out remoteQuality, out ping, out outRate, out inRate); }
+        catch { ping = 0; localQuality = -1f; remoteQuality = -1f; outRate = 0f; }
         // On a dedicated server the socket may report nothing; then the game server's own
         // status reading is tried instead.
-        if ((ping <= 0 || quality < 0f || mismatch < 0f) && z.IsDedicated())
+        if ((ping <= 0 || localQuality < 0f || remoteQuality < 0f) && z.IsDedicated())
         {
-          int pg; float q, mm, ot;
-          if (MonsterOwnership.TryGameServerStatus(s, out pg, out q, out mm, out ot))
+          int gsPing; float gsLocal, gsRemote, gsOut;
+          if (MonsterOwnership.TryGameServerStatus(s, out gsPing, out gsLocal, out gsRemote, out gsOut))
           {
-            ping = pg; quality = q; mismatch = mm; ping3 = ot;
+            ping = gsPing; localQuality = gsLocal; remoteQuality = gsRemote; outRate = gsOut;
           }
         }
         c.PingMs = System.Math.Max(0, ping);
-        // The weaker of quality and mismatch is kept, capped at 1. If either is unknown, the value
-        // is -1.
-        c.Quality = quality >= 0f && mismatch >= 0f ? System.Math.Min(1f, System.Math.Min(quality, mismatch)) : -1f;
+        // The weaker of the local and remote quality is kept, capped at 1. If either is unknown, the
+        // value is -1.
+        c.Quality = localQuality >= 0f && remoteQuality >= 0f ? System.Math.Min(1f, System.Math.Min(localQuality, remoteQuality)) : -1f;
         // Bytes are turned into whole KB by truncation, for example 3000 becomes 2.
-        c.OutKb = (int)(System.Math.Max(0f, ping3) / 1024f);
+        c.OutKb = (int)(System.Math.Max(0f, outRate) / 1024f);
         try { c.QueueBytes = System.Math.Max(0, s.GetSendQueueSize()); }
         catch { c.QueueBytes = 0; }
         int kb, cap, state;

@@ -381,25 +381,25 @@ namespace UltimateQOL
         {
             if (c.Broken) return;
             ISocket s = c.Sock;
-            float queue = -1f, local = -1f, outRate = 0f, inRate = 0f;
+            float localQuality = -1f, remoteQuality = -1f, outRate = 0f, inRate = 0f;
             int ping = 0;
-            try { s.GetConnectionQuality(out queue, out local, out ping, out outRate, out inRate); }
-            catch { queue = -1f; local = -1f; }
+            try { s.GetConnectionQuality(out localQuality, out remoteQuality, out ping, out outRate, out inRate); }
+            catch { localQuality = -1f; remoteQuality = -1f; }
             // On a dedicated server the quality may have to be read through the
             // game server's status instead.
-            if (queue < 0f || local < 0f)
+            if (localQuality < 0f || remoteQuality < 0f)
             {
-                int gsPing; float gsQueue, gsLocal, gsOut;
-                if (z.IsDedicated() && MonsterOwnership.TryGameServerStatus(s, out gsPing, out gsQueue, out gsLocal, out gsOut))
+                int gsPing; float gsLocal, gsRemote, gsOut;
+                if (z.IsDedicated() && MonsterOwnership.TryGameServerStatus(s, out gsPing, out gsLocal, out gsRemote, out gsOut))
                 {
-                    queue = gsQueue;
-                    local = gsLocal;
+                    localQuality = gsLocal;
+                    remoteQuality = gsRemote;
                     outRate = gsOut;
                 }
             }
 
-            bool measured = queue >= 0f && local >= 0f;
-            float quality = measured ? Math.Min(queue, local) : -1f;
+            bool measured = localQuality >= 0f && remoteQuality >= 0f;
+            float quality = measured ? Math.Min(localQuality, remoteQuality) : -1f;
             int owed = s.GetSendQueueSize();
             c.LastQuality = quality; c.LastQueue = owed; c.LastOut = outRate;
 
@@ -596,26 +596,26 @@ namespace UltimateQOL
                 ISocket s = peers[i] != null ? peers[i].m_socket : null;
                 if (!IsSteamSocket(s)) continue;
                 connected++;
-                float queue = -1f, local = -1f, outRate = 0f, inRate = 0f;
+                float localQuality = -1f, remoteQuality = -1f, outRate = 0f, inRate = 0f;
                 int ping = 0;
-                try { s.GetConnectionQuality(out queue, out local, out ping, out outRate, out inRate); }
-                catch { queue = -1f; local = -1f; }
+                try { s.GetConnectionQuality(out localQuality, out remoteQuality, out ping, out outRate, out inRate); }
+                catch { localQuality = -1f; remoteQuality = -1f; }
                 // On a dedicated server the quality may have to be read through
                 // the game server's status instead.
-                if (queue < 0f || local < 0f)
+                if (localQuality < 0f || remoteQuality < 0f)
                 {
-                    int gsPing; float gsQueue, gsLocal, gsOut;
-                    if (z.IsDedicated() && MonsterOwnership.TryGameServerStatus(s, out gsPing, out gsQueue, out gsLocal, out gsOut))
+                    int gsPing; float gsLocal, gsRemote, gsOut;
+                    if (z.IsDedicated() && MonsterOwnership.TryGameServerStatus(s, out gsPing, out gsLocal, out gsRemote, out gsOut))
                     {
-                        queue = gsQueue;
-                        local = gsLocal;
+                        localQuality = gsLocal;
+                        remoteQuality = gsRemote;
                         outRate = gsOut;
                     }
                 }
                 // A connection without a measured quality blocks raising the ceiling but not
                 // lowering it.
-                if (queue < 0f || local < 0f) gap = true;
-                else worst = Math.Min(worst, Math.Min(queue, local));
+                if (localQuality < 0f || remoteQuality < 0f) gap = true;
+                else worst = Math.Min(worst, Math.Min(localQuality, remoteQuality));
                 if (outRate > maxOut) maxOut = outRate;
                 int q = s.GetSendQueueSize();
                 if (q > maxQueue) maxQueue = q;
