@@ -117,7 +117,7 @@ namespace UltimateQOL
                 if (rpc == null || p == null) return;
                 ZPackage pkg = new ZPackage();
                 // The field order (an int, player ID, name) is what the server reads for Hello.
-                pkg.Write(1);
+                pkg.Write(CdNet.Protocol);
                 pkg.Write(p.GetPlayerID());
                 pkg.Write(p.GetName() ?? "");
                 rpc.Invoke("Cynotix.UQ.CD.Hello", pkg);
@@ -572,7 +572,7 @@ namespace UltimateQOL
             {
                 ZNetPeer lp = Link();
                 if (lp == null || lp.m_rpc == null) _leaveSender = null;
-                else if (_leaveSender.Pump(lp.m_rpc, lp.m_socket, 8, 262144)) _leaveSender = null;
+                else if (_leaveSender.Pump(lp.m_rpc, lp.m_socket, 8, CdNet.LeaveQueueLimit)) _leaveSender = null;
             }
             // The client never rate-limits its own wishes; it simply tells the authority that
             // something changed.

@@ -68,7 +68,7 @@ namespace UltimateQOL
             int version = pkg.ReadInt();
             if (version != 2) return null;
             int count = pkg.ReadInt();
-            if (count < 0 || count > 64) return null;
+            if (count < 0 || count > ConnectionStats.MaxPlayers) return null;
             CnSnapshot snap = new CnSnapshot();
             for (int i = 0; i < count; i++)
             {

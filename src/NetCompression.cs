@@ -306,7 +306,7 @@ namespace UltimateQOL
             {
                 // Bytes 0 to 8 are left free for the header and filled in after compression;
                 // leaveOpen keeps the shared Buffer usable once the DeflateStream is disposed.
-                Buffer.SetLength(0); Buffer.Position = 9;
+                Buffer.SetLength(0); Buffer.Position = HeaderBytes;
                 using (var def = new DeflateStream(Buffer, CompressionLevel.Fastest, true))
                     def.Write(raw, 0, raw.Length);
                 // Buffer.Length includes the 9 header bytes. For a 1000-byte package, the whole
@@ -342,7 +342,7 @@ namespace UltimateQOL
         private static byte[] Decode(byte[] frame)
         {
             // A frame of 9 bytes or fewer holds only the header, with nothing to inflate.
-            if (frame == null || frame.Length <= 9) throw new InvalidDataException("frame too short");
+            if (frame == null || frame.Length <= HeaderBytes) throw new InvalidDataException("frame too short");
             if (frame[0] != FrameVersion) throw new InvalidDataException("unknown frame version " + frame[0]);
             int rawLen = GetInt(frame, 1);
             // The length is checked against MaxRaw before the buffer is allocated, so a frame
@@ -352,7 +352,7 @@ namespace UltimateQOL
             int checksum = GetInt(frame, 5);
 
             byte[] raw = new byte[rawLen];
-            using (var src = new MemoryStream(frame, 9, frame.Length - 9, false))
+            using (var src = new MemoryStream(frame, HeaderBytes, frame.Length - HeaderBytes, false))
             using (var inf = new DeflateStream(src, CompressionMode.Decompress))
             {
                 int got = 0;
