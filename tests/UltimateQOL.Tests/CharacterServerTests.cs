@@ -8,7 +8,7 @@ using Xunit;
 
 namespace UltimateQOL.Tests
 {
-    /// <summary>Issue 13: characters kept on the server (CdServer, CdWorldStore), a client driven over the network stand-in.</summary>
+    /// <summary>Characters kept on the server (CdServer, CdWorldStore), a client driven over the network stand-in.</summary>
     public sealed class CharacterServerTests : IDisposable
     {
         private readonly List<KeyValuePair<Setting, object>> _restore = new List<KeyValuePair<Setting, object>>();
