@@ -495,9 +495,10 @@ namespace UltimateQOL
                 if (QolUi.Button(b, ShapeName(shape), on ? 1 : 0, canManage && !on && Shapes.Count > 1) && !on)
                 {
                     int prevShape = _shape;
+                    float prevZ = _z;
                     _shape = shape;
                     if (shape != Ward.ShapeRect) _z = _x;
-                    if (!Commit()) _shape = prevShape;
+                    if (!Commit()) { _shape = prevShape; _z = prevZ; }
                 }
             }
             y += 34f * S + 8f * S;

@@ -622,11 +622,12 @@ namespace UltimateQOL
                 if (QolUi.Button(b, ShapeName(index), chosen ? 1 : 0, chosen || choice) && !chosen && choice)
                 {
                     int previous = _shape;
+                    float previousZ = _z;
                     _shape = index;
                     // only a rectangle keeps a length of its own; the other shapes use the radius for both
                     if (index != 2) _z = _x;
                     // reverted when the change is refused, so the buttons never show a change that did not happen
-                    if (!Commit()) _shape = previous;
+                    if (!Commit()) { _shape = previous; _z = previousZ; }
                 }
             }
             y += 34f * scale + 8f * scale;

@@ -270,6 +270,38 @@ namespace UltimateQOL.Tests
             finally { Loaded.MovePlayer(was); Undo(undo); Gone(mine, theirs, prefab); }
         }
 
+        [Fact]
+        public void WardPanel_AShapeChangeRefusedForAnothersWard_KeepsTheRectanglesLength()
+        {
+            Ready();
+            Piece prefab = PiecePrefab("guard_stone_uq3", true, typeof(PrivateArea));
+            Action[] undo = { Set(Cfg.WardSystem, true), Set(Cfg.WardAllowCircle, true), Set(Cfg.WardAllowRect, true), Set(Cfg.PiecePanelKey, "LeftAlt") };
+            Vector3 at = new Vector3(460f, 0f, 380f);
+            Vector3 was = Me.transform.position;
+            Piece mine = Place(prefab, at), theirs = Place(prefab, at + new Vector3(0f, 0f, 25f));
+            mine.SetCreator(Me.GetPlayerID());
+            theirs.SetCreator(Me.GetPlayerID() + 1);
+            // Mine a rectangle 20 m to each side and 10 m ahead and behind; theirs a circle of 8 m, 25 m ahead, which a circle of 20 m reaches.
+            ZDO zdo = mine.GetComponent<ZNetView>().GetZDO(), other = theirs.GetComponent<ZNetView>().GetZDO();
+            zdo.Set(WardSystem.ShapeHash, 2); zdo.Set(WardSystem.XHash, 20f); zdo.Set(WardSystem.ZHash, 10f);
+            other.Set(WardSystem.ShapeHash, 0); other.Set(WardSystem.XHash, 8f);
+            Loaded.MovePlayer(at - new Vector3(0f, 0f, 2f));
+            try
+            {
+                // The panel key held with Use opens the panel.
+                Input.PressKey(KeyCode.LeftAlt);
+                HostSession.Frames(1);
+                Me.Interact(mine.gameObject, false, false);
+                Assert.True(WardPanel.IsOpen);
+                HostSession.Press(Translation.T("wd_shape_circle"));
+                HostSession.Frames(2);
+                Assert.Contains(GuiLog.Controls, c => c.Text == Translation.T("wd_overlap"));
+                Assert.Contains(GuiLog.Controls, c => c.Text == WardPanel.AreaText(2, 20f, 10f));
+                Assert.Equal(10f, zdo.GetFloat(WardSystem.ZHash, 0f));
+            }
+            finally { if (WardPanel.IsOpen) WardPanel.Close(); Loaded.MovePlayer(was); Undo(undo); Gone(mine, theirs, prefab); }
+        }
+
         // ---- 16. torch warmth -----------------------------------------------------------------
 
         [Fact]
