@@ -45,9 +45,8 @@ public class PrivateArea : MonoBehaviour, Hoverable, Interactable
             return true;
         }
         if (IsEnabled()) return false;
-        string permitted = m_nview.GetZDO().GetString(ZDOVars.s_permitted, "");
-        string id = player.GetPlayerID().ToString();
-        m_nview.GetZDO().Set(ZDOVars.s_permitted, IsPermitted(player.GetPlayerID()) ? permitted.Replace(id + ";", "") : permitted + id + ";");
+        if (IsPermitted(player.GetPlayerID())) RemovePermitted(player.GetPlayerID());
+        else AddPermitted(player.GetPlayerID(), player.GetPlayerName());
         return true;
     }
 
@@ -61,9 +60,46 @@ public class PrivateArea : MonoBehaviour, Hoverable, Interactable
         if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_enabled, enabled);
     }
 
+    // The permitted players are kept in the ward's record as a count under "permitted" and pu_id0/pu_name0, pu_id1/pu_name1, ...
+    public List<KeyValuePair<long, string>> GetPermittedPlayers()
+    {
+        List<KeyValuePair<long, string>> list = new List<KeyValuePair<long, string>>();
+        if (m_nview == null || !m_nview.IsValid()) return list;
+        ZDO zdo = m_nview.GetZDO();
+        int count = zdo.GetInt(ZDOVars.s_permitted, 0);
+        for (int i = 0; i < count; i++) list.Add(new KeyValuePair<long, string>(zdo.GetLong("pu_id" + i, 0L), zdo.GetString("pu_name" + i, "")));
+        return list;
+    }
+
+    private void SetPermittedPlayers(List<KeyValuePair<long, string>> list)
+    {
+        ZDO zdo = m_nview.GetZDO();
+        zdo.Set(ZDOVars.s_permitted, list.Count);
+        for (int i = 0; i < list.Count; i++)
+        {
+            zdo.Set("pu_id" + i, list[i].Key);
+            zdo.Set("pu_name" + i, list[i].Value);
+        }
+    }
+
+    public void AddPermitted(long playerID, string playerName)
+    {
+        if (m_nview == null || !m_nview.IsValid() || IsPermitted(playerID)) return;
+        List<KeyValuePair<long, string>> list = GetPermittedPlayers();
+        list.Add(new KeyValuePair<long, string>(playerID, playerName));
+        SetPermittedPlayers(list);
+    }
+
+    public void RemovePermitted(long playerID)
+    {
+        if (m_nview == null || !m_nview.IsValid()) return;
+        List<KeyValuePair<long, string>> list = GetPermittedPlayers();
+        if (list.RemoveAll(p => p.Key == playerID) > 0) SetPermittedPlayers(list);
+    }
+
     public bool IsPermitted(long playerID)
     {
-        return m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetString(ZDOVars.s_permitted, "").Contains(playerID + ";");
+        return GetPermittedPlayers().Exists(p => p.Key == playerID);
     }
 
     public bool HaveLocalAccess()

@@ -302,6 +302,53 @@ namespace UltimateQOL.Tests
             finally { if (WardPanel.IsOpen) WardPanel.Close(); Loaded.MovePlayer(was); Undo(undo); Gone(mine, theirs, prefab); }
         }
 
+        [Fact]
+        public void WardPanel_TheOwnerAddsAnOnlinePlayer_WhoIsPermittedUntilRemoved()
+        {
+            Ready();
+            Piece prefab = PiecePrefab("guard_stone_uq4", true, typeof(PrivateArea));
+            Action[] undo = { Set(Cfg.WardSystem, true), Set(Cfg.PiecePanelKey, "LeftAlt") };
+            Vector3 at = new Vector3(520f, 0f, 380f);
+            Vector3 was = Me.transform.position;
+            Loaded.MovePlayer(at - new Vector3(0f, 0f, 2f));
+            Piece mine = Place(prefab, at);
+            mine.SetCreator(Me.GetPlayerID());
+            // A friend online on this server, whose character names his player id.
+            ZLoopbackSocket.CreatePair("server", "ward-friend", out ZLoopbackSocket serverEnd, out ZLoopbackSocket clientEnd);
+            ZNetPeer peer = ZNet.instance.Connect(serverEnd);
+            ZPackage info = new ZPackage();
+            info.Write(7707L); info.Write(ZNet.c_version); info.Write(ZNet.c_networkVersion); info.Write(Vector3.zero); info.Write("Friend"); info.Write("");
+            new ZRpc(clientEnd).Invoke("PeerInfo", info);
+            HostSession.Frames(2);
+            ZDO character = new ZDO(new ZDOID(7707L, 1), at);
+            ZDOMan.instance.m_objectsByID[character.m_uid] = character;
+            character.Set(ZDOVars.s_playerID, 7707000L);
+            peer.m_characterID = character.m_uid;
+            try
+            {
+                Input.PressKey(KeyCode.LeftAlt);
+                HostSession.Frames(1);
+                Me.Interact(mine.gameObject, false, false);
+                Assert.True(WardPanel.IsOpen);
+                HostSession.Frames(2);
+                WardState ws = mine.GetComponent<WardState>();
+                HostSession.Press(Translation.T("wd_p_add"));
+                HostSession.Frames(10);
+                Assert.True(WardSystem.IsPermitted(ws, 7707000L));
+                Assert.Contains(GuiLog.Controls, c => c.Text == "Friend");
+                HostSession.Press(Translation.T("wd_p_remove"));
+                HostSession.Frames(2);
+                Assert.False(WardSystem.IsPermitted(ws, 7707000L));
+            }
+            finally
+            {
+                if (WardPanel.IsOpen) WardPanel.Close();
+                ZNet.instance.Disconnect(peer);
+                ZDOMan.instance.m_objectsByID.Remove(character.m_uid);
+                Loaded.MovePlayer(was); Undo(undo); Gone(mine, prefab);
+            }
+        }
+
         // ---- 16. torch warmth -----------------------------------------------------------------
 
         [Fact]
